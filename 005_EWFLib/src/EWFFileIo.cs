@@ -1,0 +1,425 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Common;
+using EWFLib.Exceptions;
+using EWFLib.Sections;
+using Logger;
+
+namespace EWFLib;
+
+internal class EWFFileIo : IDisposable
+{
+	public class CompressionResult
+	{
+		public Segment CompressedBuffer { get; }
+
+		public Segment SourceBuffer { get; }
+
+		public uint Length => (uint)(IsCompressed ? CompressedBuffer.Size : (SourceBuffer.Size + 4));
+
+		public bool IsCompressed => SourceBuffer.Size > CompressedBuffer.Size;
+
+		public CompressionResult(Segment source, Segment compressed)
+		{
+			SourceBuffer = source;
+			CompressedBuffer = compressed;
+		}
+	}
+
+	public const uint ADLER32_CHECKSUM_LEN = 4u;
+
+	private readonly Zlib __Zlib = new Zlib();
+
+	private readonly IDataSource __DataSource;
+
+	private readonly ChunkOffsetListProvider __ChunkOffsetListProvider;
+
+	private readonly EWFBufferPool __BufferPool;
+
+	private readonly Segment __ChecksumBuff = new Segment(4u);
+
+	private volatile uint __ChunkSize;
+
+	public ulong Position { get; set; }
+
+	public ulong RawSize => __DataSource.Size;
+
+	public bool IsEof => Position >= __DataSource.Size;
+
+	public ChunkOffsetListProvider ChunksOffsetsListProvider => __ChunkOffsetListProvider;
+
+	public EWFType Type { get; }
+
+	public EWFFileIo(IDataSource dataSource, EWFBufferPool bufferPool, EWFType type)
+	{
+		Check.NotNull(dataSource, "dataSource");
+		Check.NotNull(bufferPool, "bufferPool");
+		__DataSource = dataSource;
+		__BufferPool = bufferPool;
+		__ChunkOffsetListProvider = new ChunkOffsetListProvider(this);
+		Type = type;
+	}
+
+	public void InitializeBuffers(uint chunkSize)
+	{
+		Check.Requires(chunkSize != 0, "");
+		__ChunkSize = chunkSize;
+	}
+
+	private void ProcessZlibError(uint bufferLength, ZlibResult error, bool hideBufferTooSmallException = false)
+	{
+		switch (error)
+		{
+		case ZlibResult.Z_MEM_ERROR:
+			throw new EWFIoException(Position, bufferLength, error, "zlib - not enough memory");
+		case ZlibResult.Z_DATA_ERROR:
+			throw new EWFIoException(Position, bufferLength, error, "zlib - corrupted data");
+		case ZlibResult.Z_BUF_ERROR:
+			if (!hideBufferTooSmallException)
+			{
+				throw new EWFIoException(Position, bufferLength, error, "zlib - not enough space in destination buffer");
+			}
+			break;
+		}
+	}
+
+	public uint ReadRaw(Segment buffer)
+	{
+		Check.Requires((int)buffer.Size > 0, "");
+		Check.Requires((object)buffer != null, "buffer");
+		ReadInternal(buffer.Data, (uint)buffer.Size);
+		Position += buffer.Size;
+		return (uint)buffer.Size;
+	}
+
+	public Segment AllocateReadRaw(int length)
+	{
+		Check.Requires(length > 0, "");
+		Segment result = new Segment(length);
+		ReadRaw(result);
+		return result;
+	}
+
+	public void WriteRaw(Segment buffer)
+	{
+		Check.Requires((object)buffer != null, "buffer");
+		WriteInternal(buffer.Data, (uint)buffer.Size);
+		Position += buffer.Size;
+	}
+
+	public uint ReadWithChecksum(Segment buffer, uint bufferLength)
+	{
+		Check.Requires(bufferLength != 0, "");
+		Check.Requires((object)buffer != null, "buffer");
+		ReadInternal(buffer.Data, bufferLength);
+		int y = Marshal.ReadInt32(buffer.Data, (int)bufferLength - 4);
+		int num = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - 4));
+		if (y != num)
+		{
+			throw new EWFChecksumException(Position, bufferLength, EWFHelper.ErrorMsg("checksum error", "ReadWithChecksum"));
+		}
+		Position += bufferLength;
+		return bufferLength;
+	}
+
+	public Segment AllocateReadWithChecksum(int length)
+	{
+		Check.Requires(length > 0, "");
+		var segment = new Segment(length);
+		try
+		{
+			ReadWithChecksum(segment, (uint)segment.Size);
+			return segment.Shrink(0u, (uint)(length - 4));
+		}
+		catch
+		{
+			segment.Dispose();
+			return null;
+		}
+	}
+
+	public uint WriteWithChecksum(Segment buffer)
+	{
+		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer.Size != 0L, "");
+		uint data = __Zlib.Adler32(buffer);
+		Marshal.WriteInt32(__ChecksumBuff.Data, (int)data);
+		WriteInternal(buffer.Data, (uint)buffer.Size);
+		Position += buffer.Size;
+		WriteInternal(__ChecksumBuff.Data, 4u);
+		Position += 4L;
+		return (uint)buffer.Size + 4;
+	}
+
+	private void ReadInternal(nint buffer, uint bufferLength)
+	{
+		try
+		{
+			__DataSource.Read(buffer, bufferLength, Position);
+		}
+		catch (System.IO.IOException exc)
+		{
+			throw new EWFIoException(Position, bufferLength, exc.HResult, "");
+		}
+	}
+
+	private void WriteInternal(nint buffer, uint bufferLength)
+	{
+		try
+		{
+			__DataSource.Write(buffer, bufferLength, Position);
+		}
+		catch (System.IO.IOException exc)
+		{
+			throw new EWFIoException(Position, bufferLength, exc.HResult, "");
+		}
+	}
+
+	public uint ReadCompressed(Segment buffer, uint compressedLength, uint uncompressedOffset, uint uncompressedLength, bool hideBufferTooSmallException = false)
+	{
+		Check.Requires(((int)buffer.Size > 0), "");
+		Check.Requires(uncompressedLength != 0, "");
+		Check.Requires(compressedLength != 0, "");
+		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(uncompressedLength >= (int)buffer.Size, "");
+		bool flag = uncompressedLength > buffer.Size;
+		var segment = (flag ? __BufferPool.Allocate(uncompressedLength) : buffer);
+		var segment2 = __BufferPool.Allocate(Math.Max(2097152u, compressedLength));
+		try
+		{
+			ReadInternal(segment2.Data, compressedLength);
+			var (zlibResult, num) = __Zlib.Uncompress(segment2.Slice(0uL, compressedLength), segment);
+			if ((int)zlibResult < 0)
+			{
+				ProcessZlibError((uint)segment.Size, zlibResult, hideBufferTooSmallException);
+				return 0u;
+			}
+			if (num <= 0)
+			{
+				throw new EWFDataError("Wrong uncompressed size: " + num);
+			}
+			uint num2 = Math.Min((uint)num, (uint)buffer.Size);
+			if (flag)
+			{
+				buffer.FillFrom(segment, uncompressedOffset, 0u, num2);
+			}
+			Position += compressedLength;
+			return num2;
+		}
+		finally
+		{
+			if (flag)
+			{
+				__BufferPool.Free(segment);
+			}
+			__BufferPool.Free(segment2);
+		}
+	}
+
+	public Segment AllocateReadCompressed(uint compressedLength)
+	{
+		Check.Requires(compressedLength != 0, "");
+		uint num = compressedLength;
+		while (true)
+		{
+			num *= 2;
+			using Segment segment = new Segment(num);
+			if (compressedLength > __ChunkSize)
+			{
+				InitializeBuffers(compressedLength);
+			}
+			Segment segment2 = null;
+			try
+			{
+				uint num2 = ReadCompressed(segment, compressedLength, 0u, (uint)segment.Size, hideBufferTooSmallException: true);
+				if (num2 == 0)
+				{
+					continue;
+				}
+				segment2 = new Segment(num2);
+				Segment.HLCopyMemory(segment2.Data, segment.Data, num2);
+				return segment2;
+			}
+			catch (EWFIoException ex)
+			{
+				if (ex.Code == -5)
+				{
+					continue;
+				}
+				throw;
+			}
+			catch (Exception)
+			{
+				segment2?.Dispose();
+				continue;
+			}
+		}
+	}
+
+	public uint WriteCompressed(Segment buffer, EWFCompressionLevel level)
+	{
+		return WriteCompressedInternal(buffer, level, writeUncompressedIfSmaller: false).Item1;
+	}
+
+	public (uint, bool) WriteChunk(Segment buffer, ulong fileOffset, EWFCompressionLevel compressionLevel)
+	{
+		Position = fileOffset;
+		if (compressionLevel != 0)
+		{
+			return WriteCompressedUnlessBigger(buffer, compressionLevel);
+		}
+		return (WriteWithChecksum(buffer), item2: false);
+	}
+
+	private (uint length, bool isInflated) WriteCompressedUnlessBigger(Segment buffer, EWFCompressionLevel level)
+	{
+		return WriteCompressedInternal(buffer, level, writeUncompressedIfSmaller: true);
+	}
+
+	private (uint length, bool isInflated) WriteCompressedInternal(Segment src, EWFCompressionLevel level, bool writeUncompressedIfSmaller)
+	{
+		Check.NotNull(src, "src");
+		Check.Requires(src.Size != 0L, "");
+		var segment = __BufferPool.Allocate(__Zlib.CompressBound((uint)src.Size));
+		try
+		{
+			var (zlibResult, num) = __Zlib.Compress2(src, segment, level.ToLevel());
+			if ((int)zlibResult < 0)
+			{
+				ProcessZlibError((uint)src.Size, zlibResult);
+			}
+			if (num > src.Size && writeUncompressedIfSmaller)
+			{
+				return (length: WriteWithChecksum(src), isInflated: true);
+			}
+			WriteInternal(segment.Data, num);
+			Position += num;
+			return (length: num, isInflated: false);
+		}
+		finally
+		{
+			__BufferPool.Free(segment);
+		}
+	}
+
+	public void WriteCompressedParallel(IReadOnlyCollection<Segment> subSegments, EWFCompressionLevel level, Func<CompressionResult[], ulong> appendChunksOffsets)
+	{
+		Check.NotNull(subSegments, "subSegments");
+		Check.NotNull(appendChunksOffsets, "appendChunksOffsets");
+		var array = AllocateCompressionBuffers(subSegments);
+		try
+		{
+			var compressedChunksData = CompressInParallel(subSegments, array, level);
+			Position = appendChunksOffsets(compressedChunksData);
+			WriteParallellyCompressed(compressedChunksData);
+		}
+		finally
+		{
+			var array2 = array;
+			foreach (var segment in array2)
+			{
+				__BufferPool.Free(segment);
+			}
+		}
+	}
+
+	private Segment[] AllocateCompressionBuffers(IEnumerable<Segment> subSegments)
+	{
+		return subSegments.Select((Segment seg) => __Zlib.CompressBound((uint)seg.Size)).Select(__BufferPool.Allocate).ToArray();
+	}
+
+	private CompressionResult[] CompressInParallel(IReadOnlyCollection<Segment> subSegments, IReadOnlyList<Segment> compressionBuffers, EWFCompressionLevel level)
+	{
+		CompressionResult[] compressedSegments = new CompressionResult[subSegments.Count];
+		const int threadsCount = 8;
+		if (subSegments.Count > 16)
+		{
+			ulong[] compressResults = new ulong[threadsCount];
+			ulong compressSize = 0uL;
+			Parallel.For(0, threadsCount, delegate(int i)
+			{
+				var arg = subSegments.ElementAt(i);
+				Segment segment = compressionBuffers[i];
+				ulong num = CompressOneChunk(arg, segment, level);
+				compressResults[i] = num;
+				lock (compressResults)
+				{
+					compressSize += num;
+				}
+			});
+			if (threadsCount * subSegments.First().Size * 80 / 100 < compressSize)
+			{
+				for (int j = 0; j < subSegments.Count; j++)
+				{
+					compressedSegments[j] = new CompressionResult(subSegments.ElementAt(j), subSegments.ElementAt(j));
+				}
+				return compressedSegments;
+			}
+			for (int k = 0; k < 8; k++)
+			{
+				compressedSegments[k] = new CompressionResult(subSegments.ElementAt(k), compressionBuffers[k].Slice(0uL, compressResults[k]));
+			}
+			Parallel.For(8, subSegments.Count, delegate(int i)
+			{
+				var arg = subSegments.ElementAt(i);
+				Segment segment = compressionBuffers[i];
+				ulong num = CompressOneChunk(arg, segment, level);
+				compressedSegments[i] = new CompressionResult(arg, segment.Slice(0uL, num));
+			});
+			return compressedSegments;
+		}
+		Parallel.ForEach(subSegments, delegate(Segment segment, ParallelLoopState _, long index)
+		{
+			Segment segment2 = compressionBuffers[(int)index];
+			ulong num2 = CompressOneChunk(segment, segment2, level);
+			compressedSegments[(int)index] = new CompressionResult(segment, segment2.Slice(0uL, num2));
+		});
+		return compressedSegments;
+	}
+
+	private ulong CompressOneChunk(Segment segment, Segment compressed, EWFCompressionLevel level)
+	{
+		var (zlibResult, num) = __Zlib.Compress2(segment, compressed, level.ToLevel());
+		if ((int)zlibResult < 0)
+		{
+			ProcessZlibError(__ChunkSize, zlibResult, hideBufferTooSmallException: false);
+		}
+		return num;
+	}
+
+	private void WriteParallellyCompressed(IEnumerable<CompressionResult> compressedChunksData)
+	{
+		foreach (CompressionResult result in compressedChunksData)
+		{
+			if (result.IsCompressed)
+			{
+				WriteInternal(result.CompressedBuffer.Data, result.Length);
+				Position += result.Length;
+				continue;
+			}
+			WriteWithChecksum(result.SourceBuffer);
+		}
+	}
+
+	public void Dispose()
+	{
+		try
+		{
+			__DataSource.Dispose();
+		}
+		catch (System.IO.IOException exc)
+		{
+			throw new EWFIoException(0uL, 0u, exc.HResult, exc.Message);
+		}
+		__ChecksumBuff.Dispose();
+		__BufferPool.Dispose();
+	}
+
+	public void Flush()
+	{
+		__DataSource.Flush();
+	}
+}

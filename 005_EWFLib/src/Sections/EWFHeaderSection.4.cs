@@ -1,0 +1,69 @@
+using System;
+using System.Dynamic;
+using System.Linq;
+
+using Common;
+
+using EWFLib.Sections;
+
+using Logger;
+
+using static Common.EwfInterop;
+
+namespace EWFLib.Sections {
+	internal partial class EWFHeaderSection : EWFSection {
+		/// <summary>
+		/// Returns a tuple whose first item is the tab-joined field codes and whose second is the
+		/// tab-joined values, with each value at the same index as its code.
+		/// </summary>
+		private Tuple<string, string> MakeMain() {
+			var headerValues =
+				new[] { "a", "c", "n", "e", "t", "md", "sn", "l", "av", "ov", "m", "u", "p", "pid", "dc", "ext" };
+			// Positional with headerValues: the nth value belongs to the nth code, so reordering
+			// either array alone mislabels every field after that point.
+			var hdrNames = new[] {
+				Try<string>(() => PreprocessData(Main.Description)),
+				Try<string>(() => PreprocessData(Main.CaseNumber)),
+				Try<string>(() => PreprocessData(Main.EvidenceNumber)),
+				Try<string>(() => PreprocessData(Main.ExaminerName)),
+				Try<string>(() => PreprocessData(Main.Notes)),
+				Try<string>(() => PreprocessData(Main.Model)),
+				Try<string>(() => PreprocessData(Main.Serial)),
+				Try<string>(() => PreprocessData(Main.Label)),
+				Try<string>(() => PreprocessData(Main.Version)),
+				Try<string>(() => PreprocessData(Main.AcquiryOs)),
+				Try<string>(() => PreprocessData(Main.AcquiredDate)),
+				Try<string>(() => PreprocessData(Main.SystemDate)),
+				Try<string>(() => PreprocessData(Main.PasswordHash)),
+				Try<string>(() => PreprocessData(Main.Pid)),
+				Try<string>(() => PreprocessData(Main.Dc)),
+				Try<string>(() => PreprocessData(Main.Extents))
+			};
+
+			if (Type == HeaderSectionType.Logical) {
+				// Logical images use ten fields in a different order, with case number first
+				// instead of description.
+				headerValues = new[] { "c", "n", "a", "e", "t", "av", "ov", "m", "u", "p" };
+				hdrNames = new[] {
+					Try<string>(() => PreprocessData(Main.CaseNumber)),
+					Try<string>(() => PreprocessData(Main.EvidenceNumber)),
+					Try<string>(() => PreprocessData(Main.Description)),
+					Try<string>(() => PreprocessData(Main.ExaminerName)),
+					Try<string>(() => PreprocessData(Main.Notes)),
+					Try<string>(() => PreprocessData(Main.Version)),
+					Try<string>(() => PreprocessData(Main.AcquiryOs)),
+					Try<string>(() => PreprocessData(Main.AcquiredDate)),
+					Try<string>(() => PreprocessData(Main.SystemDate)),
+					Try<string>(() => PreprocessData(Main.PasswordHash))
+				};
+			}
+
+			// Null values become empty strings, so each field still occupies its tab-separated
+			// slot and the two rows stay aligned.
+			hdrNames = hdrNames.Select(x => x ?? "").ToArray();
+			var hdrCopy = string.Join(__Tab.ToString(), headerValues);
+			var hdrResult = string.Join(__Tab.ToString(), hdrNames);
+			return new Tuple<string, string>(hdrCopy, hdrResult);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace EWFLib.Sections
+{
+	internal partial class EWFHeaderSection : EWFSection
+	{
+	}
+}

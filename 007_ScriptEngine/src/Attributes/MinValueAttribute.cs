@@ -1,0 +1,106 @@
+using Common;
+using ScriptEngine.ValidationErrors;
+using System;
+
+namespace ScriptEngine.Attributes
+{
+    /// <summary>
+    /// Attribute, which describes a minimum value for parameter.
+    /// </summary>
+    public class MinValueAttribute : CommandParameterAttribute
+    {
+        /// <summary>
+        /// The bound is stored as a plain object, so its boxed type must match the checked value's
+        /// type for the comparison below to hold.
+        /// </summary>
+        public MinValueAttribute(string parameterName, object value) :  base(parameterName)
+        {
+            Value = value;
+        }
+
+        private ParameterValueException CreateParameterValueException<T>(T[] value ) => CreateParameterValueException(value, "Val_NotSuiteConstraint_Smaller_ExceptionHint");
+
+        private bool CheckInternal(object value)
+        { 
+            // Only the listed numeric types and char are accepted; any other type, including
+            // decimal and uint, falls through to the exception at the end.
+            if (value is char) 
+            {
+                var result = (char)value;
+                return result >= (char)Value;
+            }
+
+            if (value is byte)
+            {
+                var result = (byte)value;
+                // If Value is not boxed as the same type, the "as" cast yields null and the lifted
+                // comparison is false, so the value is rejected rather than converted.
+                return result >= (Value as byte?);
+            }
+
+            if (value is short)
+            {
+                var result = (short)value;
+                return result >= (Value as short?);
+            }
+
+            if (value is int)
+            {
+                var result = (int)value;
+                return result >= (Value as int?);
+            }
+
+            if (value is long)
+            {
+                var result = (long)value;
+                return result >= (Value as long?);
+            }
+
+            if (value is float)
+            {
+                var result = (float)value;
+                return result >= (Value as float?);
+            }
+
+            if (value is double)
+            {
+                var result = (double)value;
+                return result >= (Value as double?);
+            }
+
+            // A null value reaches here and throws on GetType instead of being reported as an
+            // unhandled type.
+            throw new UnhandledTypeException(Common.Str.Get("TypeUnhandled_ExceptionMessage"), 0, 0, value.GetType().FullName, null);
+        }
+
+        public override void Check<T>(params T[] value)
+        {
+            // Derived checks expect exactly one element; any other count is treated as a calling
+            // error, not a validation failure.
+            if (value.Length != 1)
+            {
+                throw new Exception(Common.Str.Get("WrongParamsCount_ExceptionMessage") + value.Length);
+            }
+
+            if (CheckInternal(value[0]))
+            {
+                return;
+            }
+
+            throw CreateParameterValueException(value);
+        }
+
+        public override string Validate(object parsedValue)
+        {
+            if (CheckInternal(parsedValue))
+            {
+                return string.Empty;
+            }
+
+            // Unlike Check, this returns the hint text for display instead of throwing; an empty
+            // string means the value passed.
+            return Common.Str.Get("Val_NotSuiteConstraint_Smaller_ExceptionHint", new object[] { Value});
+        }
+
+    }
+}

@@ -1,0 +1,37 @@
+using System.Threading;
+
+namespace GUILib.Controls.HexEditor
+{
+    /// <summary>
+    /// Типовой класс для всех видов Hex-редактора.
+    /// Предоставляет доступ к внутренним полям класса и методам из визуального (WPF) типового класса
+    /// </summary>
+    public class HexEditorControl
+    {
+        private readonly HexEditorContainerWorker __CurrentHexViewerType;
+        public HexEditorControl(HexEditorContainerWorker currentHexViewerType)
+        {
+            __CurrentHexViewerType = currentHexViewerType;
+        }
+
+        public HexEditorContainer HexEditorContainer
+        {
+            get
+            {
+                return __CurrentHexViewerType.HexEditor;
+            }
+        }
+
+        /// <summary>
+        /// Null data or a cancelled token makes the call do nothing, so the current lines stay in
+        /// place.
+        /// </summary>
+        public void FillWithLines(byte[] data, ulong offset, CancellationToken token)
+        {
+            if (data != null && !token.IsCancellationRequested)
+            {
+                __CurrentHexViewerType.FillWithLines(data, offset);
+            }
+        }
+    }
+}

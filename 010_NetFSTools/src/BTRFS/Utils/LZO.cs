@@ -1,0 +1,38 @@
+using System.Runtime.InteropServices;
+using Common;
+
+namespace NetFSTools.BTRFS.Utils
+{
+  internal class LZO
+  {
+    [DllImport("liblzo2-2", EntryPoint = "lzo1x_decompress_safe", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int lzo1x_decompress_safe(IntPtr src, int src_len, IntPtr dst, IntPtr dst_len, IntPtr wrkmem);
+
+    /// <summary>
+    /// Decompress src into dst
+    /// </summary>
+    /// <param name="src">Byte buffer compressed</param>
+    /// <param name="srcLen">Byte source length</param>
+    /// <param name="dst">Byte buffer decompressed</param>
+    /// <param name="dstLen">Byte dest length</param>
+    /// <returns>Size decompressed,0 if error</returns>
+    public static int Decompress(Segment src, int srcLen, Segment dst, int dstLen)
+    {
+      var dstLenPtr = Marshal.AllocHGlobal(4); 
+      try {
+        Marshal.WriteInt32(dstLenPtr, dstLen);
+        int err = lzo1x_decompress_safe(src.Data, srcLen, dst.Data, dstLenPtr, IntPtr.Zero);
+         
+        if(err == 0) {
+          return Marshal.ReadInt32(dstLenPtr);
+        } else {
+          return 0;
+        }
+      }
+      finally {
+        Marshal.FreeHGlobal(dstLenPtr);
+      }
+    }
+  }
+
+}

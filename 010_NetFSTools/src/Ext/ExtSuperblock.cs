@@ -1,0 +1,103 @@
+using System;
+using System.Runtime.InteropServices;
+using Common;
+
+namespace NetFSTools.Ext
+{
+    public class ExtSuperblock
+    {
+        private ExtSuperblockFields __CommonFields;
+        private ExtSuperblockExtendedFields __ExtendedFields;
+        private uint __BlockSize;
+        private bool __SpaceForBootRecordDataSkipped;
+        public short GroupDescriptorSize { get; private set; }
+
+        public ExtSuperblock(IClusterSpace space)
+        {
+            if(space == null)
+                throw new ArgumentNullException($"{nameof(ExtSuperblock)}.{nameof(IClusterSpace)} {space} is null");
+
+            Segment segment = new Segment(1024);
+            Segment b1 = new Segment(1024);
+            Segment b3 = new Segment(1024);
+
+            space.ReadClusters(2, 2, b3);
+            space.ReadClusters(0, 2, b1);
+
+            ExtSuperblockFields bootSector1 =
+                (ExtSuperblockFields)Marshal.PtrToStructure(b3.Data, typeof(ExtSuperblockFields));
+
+            ExtSuperblockFields bootSector2 =
+                (ExtSuperblockFields)Marshal.PtrToStructure(b1.Data, typeof(ExtSuperblockFields));
+
+            if (ExtBootSector.IsExtBootSector(bootSector1))
+            {
+                segment = b3;
+                __CommonFields = bootSector1;
+                __SpaceForBootRecordDataSkipped = false;
+            }
+            else if (ExtBootSector.IsExtBootSector(bootSector2))
+            {
+                segment = b1;
+                __CommonFields = bootSector2;
+                __SpaceForBootRecordDataSkipped = true;
+            }
+            else
+            {
+                throw new Exception(Str.Get("extSuperBlock_FileSystemNotValid"));
+            }
+
+            // Block sizes range from 1 KiB to 64 KiB.
+            if (__CommonFields.s_log_block_size > 6)
+                throw new Exception(Str.Get("extSuperBlock_FileSystemNotValid"));
+
+            Int64 ptr = ((Int64)segment.Data + 84);
+            __BlockSize = 1024U << (Int32)(__CommonFields.s_log_block_size);
+            __ExtendedFields =
+                (ExtSuperblockExtendedFields)Marshal.PtrToStructure(new IntPtr(ptr), typeof(ExtSuperblockExtendedFields));
+
+            ushort inodeSize = InodeSize;
+            if (inodeSize < 128 || inodeSize > __BlockSize || (inodeSize & (inodeSize - 1)) != 0)
+                throw new Exception(Str.Get("extSuperBlock_FileSystemNotValid"));
+
+            GroupDescriptorSize = 32;
+            if (RevisionLevel == 1 && (ExtendedFields.s_feature_incompat & 0x80) == 0x80)
+            {
+                // s_desc_size contains the size of each group descriptor in bytes.
+                GroupDescriptorSize = Marshal.ReadInt16(segment.Data, 254);
+
+                if (GroupDescriptorSize < 32 || GroupDescriptorSize > __BlockSize)
+                    throw new Exception(Str.Get("extSuperBlock_FileSystemNotValid"));
+            }
+        }
+        
+        public bool SpaceForBootRecordDataSkipped => __SpaceForBootRecordDataSkipped;
+        public ExtSuperblock(Segment data)
+        {
+            __CommonFields =
+                (ExtSuperblockFields)
+                Marshal.PtrToStructure(data.Data, typeof(ExtSuperblockFields));
+
+            Int64 ptr = ((Int64)data.Data + 84);
+            __BlockSize = 1024U << (Int32)(__CommonFields.s_log_block_size);
+            __ExtendedFields =
+                (ExtSuperblockExtendedFields)Marshal.PtrToStructure(new IntPtr(ptr), typeof(ExtSuperblockExtendedFields));
+        }
+        
+        public ExtSuperblockFields CommonFields                 => __CommonFields;
+        public ExtSuperblockExtendedFields ExtendedFields       => __ExtendedFields;
+        
+        public uint RevisionLevel                               => CommonFields.s_rev_level;
+        public ushort InodeSize
+        {
+            get
+            {
+                if (__ExtendedFields.s_inode_size != 0)
+                    return __ExtendedFields.s_inode_size;
+
+                return 128;
+            }
+        }
+        public UInt32 BlockSize                                 => __BlockSize;
+    }
+}

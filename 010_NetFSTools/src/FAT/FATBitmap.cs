@@ -1,0 +1,89 @@
+using System;
+using System.Runtime.InteropServices;
+using Common;
+
+namespace NetFSTools.FAT
+{
+    /// <summary>
+    /// Exposes the allocation table as a bitmap with one bit per data cluster. A bit is set when
+    /// the cluster's FAT entry is in use.
+    /// </summary>
+    public class FATBitmap : IFileSystemBitmap
+    {
+        private ulong __FATStartsAt;
+
+        private FATFileSystem __FileSystem;
+
+        // FAT Entry size in bytes
+        private ulong __FATEntrySize;
+
+        private ulong __EntriesPerSector;
+
+        private ulong __Size;
+
+        public FATBitmap(IFileSystem fileSystem)
+        {
+            __FileSystem = fileSystem as FATFileSystem;
+            __FATStartsAt = __FileSystem.SystemData.ReservedSectorsCount;
+            __FATEntrySize = __FileSystem.SystemData.FATType == FATType.FAT32 ? (ulong)4 : 2;
+            // These counts assume 512-byte sectors: 512/4 = 128 and 512/2 = 256.
+            __EntriesPerSector = __FileSystem.SystemData.FATType == FATType.FAT32 ? (ulong)128 : 256;
+            // One bit per cluster, rounded up, so 20 clusters give 3 bytes.
+            __Size = (ulong)Math.Ceiling(__FileSystem.DataSpaceClusterCount / 8.00d);
+        }
+
+        /// <summary>
+        /// startPos and byteCount are in bitmap bytes, and each bitmap byte covers 8 clusters. The
+        /// destination must hold at least byteCount bytes.
+        /// </summary>
+        public void ReadData(ulong startPos, uint byteCount, Segment destination)
+        {
+            if (!__FileSystem.Cached)
+            {
+                __FileSystem.Cached = true;
+            }
+
+            ulong curClusterPos = startPos;
+            ulong curDestPos = 0;
+            while (curClusterPos < startPos + byteCount)
+            {
+                byte bmpByte = 0;
+                ulong firstCluster = curClusterPos * 8;
+                ulong sectorNumber = firstCluster / __EntriesPerSector;
+                ulong clusterNumber = firstCluster % __EntriesPerSector;
+                // The two reserved leading FAT entries are skipped. Example for FAT16 with
+                // startPos 40: cluster 320, sector 1, index 64, offset 64*2+2*2 = 132.
+                ulong offset = clusterNumber * __FATEntrySize + 2 * __FATEntrySize;
+                // A second sector is read when the 8 entries would run past the first 512 bytes.
+                int sectorCount = offset + __FATEntrySize * 8 > 512 ? 2 : 1;
+                Segment data = new Segment(512 * sectorCount);
+                __FileSystem.Space.ReadClusters(__FATStartsAt + sectorNumber, (uint)sectorCount, data);
+
+                for (int i = 0; i < 8; ++i, offset += __FATEntrySize)
+                {
+                    uint fat_entry = __FileSystem.SystemData.FATType == FATType.FAT32
+                        ? (uint)Marshal.ReadInt32(data.Data, (int)offset)
+                        : (uint)Marshal.ReadInt16(data.Data, (int)offset);
+                    // Free entries leave the bit clear.
+                    if (fat_entry == 0)
+                        continue;
+
+                    // Entries equal to 0x0FFFFFF7 also leave the bit clear.
+                    if (fat_entry == 0x0FFFFFF7)
+                        continue;
+
+                    bmpByte |= (byte)(1 << i);
+                }
+
+                Marshal.WriteByte(destination.Data, (int)curDestPos, bmpByte);
+                ++curClusterPos;
+                ++curDestPos;
+            }
+        }
+
+        public ulong Size
+        {
+            get { return __Size; }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace NetFSTools.SearchPartitions
+{
+    /// <summary>
+    /// Result of a partition search; NeedMoreScan means the search ended without a final answer.
+    /// </summary>
+    public enum FinderStatus
+    {
+        OK,
+        NeedMoreScan,
+        Cancelled
+    }
+}

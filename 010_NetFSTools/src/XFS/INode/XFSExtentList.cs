@@ -1,0 +1,33 @@
+using Common;
+using System.Collections.Generic;
+
+namespace NetFSTools.XFS.INode;
+
+public class XFSExtentList : XFSExtent
+{
+	#region Constant
+	private const ulong RECORD_SIZE_IN_BYTES = 16;
+	#endregion
+
+	#region Property
+	public override IEnumerable<XFSExtentRecord> Records { get; }
+	#endregion
+
+	public XFSExtentList(Segment buffer, int extentCount, XFSClusterSpace xfsSpace) : base(xfsSpace)
+	{
+		this.Records = ReadRecords(buffer, extentCount);
+	}
+
+	private static IEnumerable<XFSExtentRecord> ReadRecords(Segment buffer, int extentCount)
+	{
+		ulong offset = 0;
+		for (int i = 0; i < extentCount; i++)
+		{
+			Segment recordSegment = buffer.Slice(offset, RECORD_SIZE_IN_BYTES);
+			XFSExtentRecord record = new XFSExtentRecord(recordSegment);
+			yield return record;
+
+			offset += RECORD_SIZE_IN_BYTES;
+		}
+	}
+}

@@ -1,0 +1,172 @@
+using System.Runtime.InteropServices;
+using System.Text;
+
+using NetFSTools.Space;
+
+using Common;
+
+namespace NetFSTools.exFAT;
+
+public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
+{
+    private readonly ExFATFileEntry __FileEntry;
+
+    private readonly ExFATFileInfo __FileInfo;
+
+    private readonly byte[] __Descriptor;
+
+    public object Descriptor => __Descriptor;
+
+    public DateTime AccessTime { get; private set; }
+
+    public DateTime CreateTime { get; private set; }
+
+    public DateTime ModifyTime { get; private set; }
+
+    public FileAttributes Attributes
+    {
+        get
+        {
+            FileAttributes result = 0;
+            if ((__FileEntry.attributes & 32) == 32)
+            {
+                result |= FileAttributes.Archive;
+            }
+            if ((__FileEntry.attributes & 2) == 2)
+            {
+                result |= FileAttributes.Hidden;
+            }
+            if ((__FileEntry.attributes & 4) == 4)
+            {
+                result |= FileAttributes.System;
+            }
+            if ((__FileEntry.attributes & 1) == 1)
+            {
+                result |= FileAttributes.ReadOnly;
+            }
+            return result;
+        }
+    }
+
+    public string FileName { get; }
+
+    public bool IsAlias => false;
+
+    public bool IsDirectory => (__FileEntry.attributes & 16) == 16;
+
+    public ulong FileSize => __FileInfo.size;
+
+    public uint StartCluster => __FileInfo.startCluster;
+
+    public bool IsFATChainValid => !((__FileInfo.flags & 2) == 2);
+
+    public ExFATFileNameInfo(Segment entryData)
+    {
+        if (entryData == null)
+        {
+            throw new ArgumentNullException();
+        }
+        if (Marshal.ReadByte(entryData.Data) != 133)
+        {
+            throw new ArgumentException("Wrong entry type.");
+        }
+        if ((long)entryData.Size < 32L)
+        {
+            throw new ArgumentException("Entry data is too short.");
+        }
+        Segment fileEntryData = entryData.Slice(0ul, 32ul);
+        __FileEntry = ParseFileEntry(fileEntryData);
+        byte continuations = __FileEntry.continuations;
+        if ((long)entryData.Size < (continuations + 1) * 32L)
+        {
+            throw new ArgumentException("Entry data is too short.");
+        }
+        int num = 32;
+        FileName = "";
+        for (byte i = 0; i < continuations; num += 32, i++)
+        {
+            byte entryType = Marshal.ReadByte(entryData.Data, num);
+            Segment auxData = entryData.Slice((uint)num, 32ul);
+            switch (entryType)
+            {
+            case 192:
+                __FileInfo = ParseFileInfo(auxData);
+                continue;
+            case 193:
+                break;
+            default:
+                continue;
+            }
+
+            FileName += ParseFileName(auxData);
+        }
+        FileName = Helper.ConvertInvalidFileNameCharacters(FileName);
+        __Descriptor = new byte[entryData.Size];
+        Marshal.Copy(entryData.Data, __Descriptor, 0, __Descriptor.Length);
+    }
+
+    public ExtentList GetClusterChain(ExFATAllocationTable fatTable, IClusterSpace dataSpace, FSFileAbortToken abortHelper)
+    {
+        if (fatTable == null)
+        {
+            throw new ArgumentNullException("fatTable");
+        }
+        if (IsFATChainValid)
+        {
+            return fatTable.GetChainForCluster(StartCluster, abortHelper);
+        }
+        uint clusterCount = (uint)Math.Ceiling(__FileInfo.size / (double)dataSpace.ClusterSize);
+        ExtentList extentList = new ExtentList();
+        extentList.AddMapping(0ul, StartCluster - 2, clusterCount);
+        return extentList;
+    }
+
+    public IClusterSpace GetUsedSpace(ExFATAllocationTable fatTable, IClusterSpace dataSpace)
+    {
+        ExtentList usedClusters = GetClusterChain(fatTable, dataSpace, new FSFileAbortToken());
+        return new MappedClusterSpace(dataSpace, usedClusters);
+    }
+
+    private DateTime ParseTime(ushort date, ushort time, byte centiseconds)
+    {
+        int year = (date >> 9) + 1980;
+        int month = (date & 480) >> 5;
+        int day = date & 31;
+        int hour = time >> 11;
+        int minute = (time & 2016) >> 5;
+        int second = (time & 31) * 2;
+        if (centiseconds >= 100)
+        {
+            second += centiseconds / 100;
+            centiseconds = (byte)(centiseconds % 100);
+        }
+        int milliseconds = centiseconds * 10;
+        return new DateTime(year, month, day, hour, minute, second, milliseconds);
+    }
+
+    private ExFATFileEntry ParseFileEntry(Segment entryData)
+    {
+        ExFATFileEntry result = (ExFATFileEntry)Marshal.PtrToStructure(entryData.Data, typeof(ExFATFileEntry));
+        AccessTime = ParseTime(result.accessDate, result.accessTime, 0);
+        CreateTime = ParseTime(result.createDate, result.createTime, result.createTimeCentiseconds);
+        ModifyTime = ParseTime(result.modifyDate, result.modifyTime, result.modifyTimeCentiseconds);
+        return result;
+    }
+
+    private ExFATFileInfo ParseFileInfo(Segment entryData)
+    {
+        return (ExFATFileInfo)Marshal.PtrToStructure(entryData.Data, typeof(ExFATFileInfo));
+    }
+
+    private string ParseFileName(Segment entryData)
+    {
+        byte[] dataBytes = new byte[30];
+        Marshal.Copy(new IntPtr(entryData.Data + 2), dataBytes, 0, 30);
+        string filename = Encoding.Unicode.GetString(dataBytes);
+        if (__FileInfo.nameLenght - FileName.Length < filename.Length)
+        {
+            filename = filename.Remove(__FileInfo.nameLenght - FileName.Length);
+        }
+        return filename;
+    }
+}
