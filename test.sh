@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Builds Security and runs its tests under Mono; the last line is "N passed, N failed".
+set -eu
+cd "$(dirname "$0")"
+need=""
+command -v mono >/dev/null || need="$need mono-complete"
+command -v gcc >/dev/null || need="$need gcc"
+command -v xvfb-run >/dev/null || need="$need xvfb xauth"
+if [ -n "$need" ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
+fi
+dotnet build Security.sln -c Debug -v q -nologo
+runner=$(ls ~/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe)
+export MONO_IOMAP=all
+set +e
+mono "$runner" bin/Debug/Tests.dll --noresult --where "cat != NeedsAbsentData" "$@" > bin/test-output.txt 2>&1
+rc=$?
+set -e
+grep -E "^\s*(Test Count|Overall result|[0-9]+\))|Failed :|Error :" bin/test-output.txt || true
+line=$(grep -m1 "Test Count:" bin/test-output.txt || true)
+passed=$(echo "$line" | sed -n 's/.*Passed: \([0-9]*\).*/\1/p')
+failed=$(echo "$line" | sed -n 's/.*Failed: \([0-9]*\).*/\1/p')
+echo "${passed:-0} passed, ${failed:-1} failed"
+[ "$rc" -eq 0 ] && [ -n "$line" ]
