@@ -159,15 +159,15 @@ namespace Aff4
                 // FileMode.OpenOrCreate creates an empty file if the path is missing, and OpenAFF4
                 // then fails on it. FileShare.Read lets other readers in while this handle is
                 // open.
-                __NativeFile.Item2 = File.OpenHandle(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-                __NativeFile.Item1 = new FileStream(__NativeFile.Item2, FileAccess.ReadWrite);
+                __NativeFile.Item1 = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                __NativeFile.Item2 = __NativeFile.Item1.SafeFileHandle;
             }
             catch (UnauthorizedAccessException)
             {
                 // On a read-only file or share, open for reading only. A later Write would then
                 // fail when WriteFile reports an error.
-                __NativeFile.Item2 = File.OpenHandle(filePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
-                __NativeFile.Item1 = new FileStream(__NativeFile.Item2, FileAccess.Read);
+                __NativeFile.Item1 = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
+                __NativeFile.Item2 = __NativeFile.Item1.SafeFileHandle;
             }
 
             __NativeFileActualSize = __NativeFile.Item1.Length;
@@ -178,7 +178,7 @@ namespace Aff4
             __Aff4Stream = OpenAFF4(__ReadFunction, __WriteFunction, __SizeFunction);
             // A zero handle means the native open failed. The file handle stays open here because
             // the constructor throws before Dispose can ever be reached.
-            if (__Aff4Stream == nint.Zero)
+            if (__Aff4Stream == IntPtr.Zero)
             {
                 throw new IOException();
             }
@@ -295,7 +295,7 @@ namespace Aff4
 
             // Length is narrowed to int, so a single request larger than int.MaxValue wraps
             // around.
-            if (ReadFile(__NativeFile.Item2, dstBuffer, (int)length, out var readLength, nint.Zero) != true)
+            if (ReadFile(__NativeFile.Item2, dstBuffer, (int)length, out var readLength, IntPtr.Zero) != true)
             {
                 throw new IOException("ReadFile failed");
             }
@@ -317,7 +317,7 @@ namespace Aff4
                 throw new IOException("Seek failed");
             }
 
-            if (WriteFile(__NativeFile.Item2, srcBuffer, (int)length, out var actualLength, nint.Zero) != true)
+            if (WriteFile(__NativeFile.Item2, srcBuffer, (int)length, out var actualLength, IntPtr.Zero) != true)
             {
                 throw new IOException("WriteFile failed");
             }
@@ -388,9 +388,11 @@ namespace Aff4
                 __NativeFile.Item1 = null;
             }
 
+            // The FileStream owns the handle and has closed it; Mono throws on a second Dispose.
             if (__NativeFile.Item2 != null)
             {
-                __NativeFile.Item2?.Dispose();
+                if (!__NativeFile.Item2.IsClosed)
+                    __NativeFile.Item2.Dispose();
                 __NativeFile.Item2 = null;
             }
         }

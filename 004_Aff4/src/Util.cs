@@ -8,7 +8,7 @@ namespace Aff4
         {
             // Zero reads as "", so a null string and an empty string look the same after a round
             // trip.
-            if (p == nint.Zero)
+            if (p == IntPtr.Zero)
             {
                 return "";
             }
@@ -24,7 +24,7 @@ namespace Aff4
                 return Marshal.StringToHGlobalUni(s);
             }
 
-            return nint.Zero;
+            return IntPtr.Zero;
         }
     }
 }
