@@ -204,6 +204,25 @@ namespace Aff4.Tests
         }
 
         [Test]
+        public void TooLongMetadataIsRefused()
+        {
+            var md = new Aff4Metadata(new string('д', 51), "", "", "", "", "", "", "", 512, 1000, Aff4CompressionLevel.ZLIB);
+
+            var e = Assert.Throws<Aff4MetadataTooLongException>(() => Aff4Adapter.CreateNew(FILE_PATH, md));
+            Assert.AreEqual(Aff4MetadataField.EvidenceNumber, e.Field);
+            Assert.IsFalse(File.Exists(FILE_PATH));
+        }
+
+        [Test]
+        public void OpenNotAContainer()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[100]);
+            Assert.Throws<IOException>(() => Aff4Adapter.OpenExisting(path));
+            File.Delete(path);
+        }
+
+        [Test, Category("NeedsAbsentData")]
         public void BigFileTest()
         {
             // 0x80000000 bytes is 2 GiB. Offsets reach past int.MaxValue, so they must be handled
@@ -286,7 +305,7 @@ namespace Aff4.Tests
             VerifyAff4(Aff4CompressionLevel.LZ4);
         }
 
-        [Test]
+        [Test, Category("NeedsAbsentData")]
         public void PerformanceTest()
         {
             void PerformWriteWithCompression(Aff4CompressionLevel compression)
@@ -329,7 +348,7 @@ namespace Aff4.Tests
             .ForEach(PerformWriteWithCompression);
         }
 
-        [Test]
+        [Test, Category("NeedsAbsentData")]
         public void VerifyReferenceImage()
         {
             // The path is relative to the test build output folder, so the test depends on the
