@@ -10,10 +10,20 @@ if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
 dotnet build Security.sln -c Debug -v q -nologo
+# Native stand-ins (README): each stubs/NAME.c becomes libNAME.so beside the assemblies.
+for c in stubs/*.c; do
+  gcc -shared -fPIC -O2 -o "bin/Debug/lib$(basename "$c" .c).so" "$c"
+done
 runner=$(ls ~/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe)
 export MONO_IOMAP=all
+# Tests named in the README need data that can't be had here; `./test.sh --where EXPR` narrows the run.
+where="cat != NeedsAbsentData"
+if [ "${1:-}" = "--where" ]; then where="$where && ($2)"; shift 2; fi
+# The WinForms program's tests need a display: Xvfb gives one.
+x=""
+[ -n "${DISPLAY:-}" ] || x="xvfb-run -a"
 set +e
-mono "$runner" bin/Debug/Tests.dll --noresult --where "cat != NeedsAbsentData" "$@" > bin/test-output.txt 2>&1
+$x mono "$runner" bin/Debug/Tests.dll --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
 rc=$?
 set -e
 grep -E "^\s*(Test Count|Overall result|[0-9]+\))|Failed :|Error :" bin/test-output.txt || true

@@ -872,6 +872,12 @@ namespace Common
             return fullFilename;
         }
 
+        public static void FillArray(byte[] array, byte value)
+        {
+            for (int i = 0; i < array.Length; i++)
+                array[i] = value;
+        }
+
         public static bool ByteArrayCompare(byte[] first, byte[] second)
         {
             // A null on either side gives false, even when both are null.

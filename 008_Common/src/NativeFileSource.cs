@@ -1,4 +1,3 @@
-using Logger.Attributes;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

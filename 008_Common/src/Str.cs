@@ -48,7 +48,7 @@ namespace Common
         {
             Check.Requires(!string.IsNullOrWhiteSpace(resName), nameof(resName));
 
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -63,7 +63,7 @@ namespace Common
         {
             Check.Requires(!string.IsNullOrWhiteSpace(resName), nameof(resName));
 
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -85,7 +85,7 @@ namespace Common
         /// </summary>
         public static string TryGet(string key, params object[] parameters)
         {
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -102,5 +102,20 @@ namespace Common
             return res;
         }
 
+        /// <summary>
+        /// True when no WPF application runs, and also where WPF itself is absent (Mono has no
+        /// PresentationFramework, and touching Application there throws).
+        /// </summary>
+        static bool NoApplication
+        {
+            get
+            {
+                try { return CurrentApplication() == null; }
+                catch (System.IO.FileNotFoundException) { return true; }
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static object CurrentApplication() => Application.Current;
     }
 }

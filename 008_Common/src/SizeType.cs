@@ -1,4 +1,4 @@
-namespace GUILib.Enums
+namespace Common
 {
     /// <summary>
     /// Each unit added here needs a case in every switch, or those calls throw.

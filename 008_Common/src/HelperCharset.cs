@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum HelperCharset
+    {
+        UTF8,
+        UTF16LE,
+        UTF16BE,
+        ASCII
+    }
+}

@@ -1,0 +1,9 @@
+namespace Common
+{
+    public interface IFlushable
+    {
+        void Flush();
+
+        bool IsReadOnly { get; }
+    }
+}

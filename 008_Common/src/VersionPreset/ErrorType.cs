@@ -1,0 +1,9 @@
+namespace Common.VersionPreset
+{
+    public enum ErrorType
+    {
+        InvalidData,
+        TypeMismatch,
+        DataNotFound
+    }
+}
