@@ -17,7 +17,7 @@ public class Base58ChecksumVerifier
 
 	readonly SHA256 __sha256 = new SHA256Managed();
 
-	private static Dictionary<char, int> __DigitsDictionary = new Dictionary<char, int>(DIGITS.Select((x, i) => new KeyValuePair<char, int>(x, i)));
+	private static Dictionary<char, int> __DigitsDictionary = DIGITS.Select((x, i) => new KeyValuePair<char, int>(x, i)).ToDictionary(p => p.Key, p => p.Value);
 
 	#endregion
 
@@ -41,7 +41,9 @@ public class Base58ChecksumVerifier
 		int nZeros = data.TakeWhile(c => c == '1').Count();
 
 		IEnumerable<byte> pad = Enumerable.Repeat((byte)0, nZeros);
-		byte[] decoded = bi.ToByteArray(isUnsigned: true, isBigEndian: true);
+		// net48's ToByteArray is little-endian and signed: reversed, less the sign byte.
+		byte[] signed = bi.ToByteArray();
+		byte[] decoded = signed.Reverse().Skip(signed.Length > 1 && signed[signed.Length - 1] == 0 ? 1 : 0).ToArray();
 
 		return pad.Concat(decoded).ToArray();
 	}

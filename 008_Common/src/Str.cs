@@ -56,7 +56,7 @@ namespace Common
                 return resName;
             }
 
-            return (string)Application.Current.FindResource(resName);
+            return (string)FindResource(resName, false);
         }
 
         public static string Get(string resName, params object[] args)
@@ -71,7 +71,7 @@ namespace Common
                 return resName;
             }
 
-            string res = (string)Application.Current.FindResource(resName);
+            string res = (string)FindResource(resName, false);
             if (args != null && args.Any())
             {
                 return string.Format(res, args);
@@ -93,7 +93,7 @@ namespace Common
                 return key;
             }
 
-            var res = (string)Application.Current.TryFindResource(key);
+            var res = (string)FindResource(key, true);
             if (!string.IsNullOrEmpty(res) && parameters != null && parameters.Any())
             {
                 return string.Format(res, parameters);
@@ -104,7 +104,8 @@ namespace Common
 
         /// <summary>
         /// True when no WPF application runs, and also where WPF itself is absent (Mono has no
-        /// PresentationFramework, and touching Application there throws).
+        /// PresentationFramework, and a method that names Application throws there). So only
+        /// the two methods below name it.
         /// </summary>
         static bool NoApplication
         {
@@ -117,5 +118,9 @@ namespace Common
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static object CurrentApplication() => Application.Current;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static object FindResource(string key, bool orNull) =>
+            orNull ? Application.Current.TryFindResource(key) : Application.Current.FindResource(key);
     }
 }
