@@ -48,7 +48,7 @@ namespace Common
         {
             Check.Requires(!string.IsNullOrWhiteSpace(resName), nameof(resName));
 
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -56,14 +56,14 @@ namespace Common
                 return resName;
             }
 
-            return (string)Application.Current.FindResource(resName);
+            return (string)FindResource(resName, false);
         }
 
         public static string Get(string resName, params object[] args)
         {
             Check.Requires(!string.IsNullOrWhiteSpace(resName), nameof(resName));
 
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -71,7 +71,7 @@ namespace Common
                 return resName;
             }
 
-            string res = (string)Application.Current.FindResource(resName);
+            string res = (string)FindResource(resName, false);
             if (args != null && args.Any())
             {
                 return string.Format(res, args);
@@ -85,7 +85,7 @@ namespace Common
         /// </summary>
         public static string TryGet(string key, params object[] parameters)
         {
-            if (Application.Current == null)
+            if (NoApplication)
             {
                 //
                 // Сборка Service
@@ -93,7 +93,7 @@ namespace Common
                 return key;
             }
 
-            var res = (string)Application.Current.TryFindResource(key);
+            var res = (string)FindResource(key, true);
             if (!string.IsNullOrEmpty(res) && parameters != null && parameters.Any())
             {
                 return string.Format(res, parameters);
@@ -102,5 +102,25 @@ namespace Common
             return res;
         }
 
+        /// <summary>
+        /// True when no WPF application runs, and also where WPF itself is absent (Mono has no
+        /// PresentationFramework, and a method that names Application throws there). So only
+        /// the two methods below name it.
+        /// </summary>
+        static bool NoApplication
+        {
+            get
+            {
+                try { return CurrentApplication() == null; }
+                catch (System.IO.FileNotFoundException) { return true; }
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static object CurrentApplication() => Application.Current;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static object FindResource(string key, bool orNull) =>
+            orNull ? Application.Current.TryFindResource(key) : Application.Current.FindResource(key);
     }
 }
