@@ -15,7 +15,7 @@ namespace Aff4.Tests
     [TestFixture]
     public class Aff4AdapterTest
     {
-        private const string FILE_PATH = @"Torvirix\Sample.aff4";
+        private static readonly string FILE_PATH = Path.Combine("Torvirix", "Sample.aff4");
 
         [TearDown]
         public void Teardown()
