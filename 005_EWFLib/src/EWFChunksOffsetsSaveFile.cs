@@ -40,7 +40,7 @@ public static class EWFChunksOffsetsSaveFile
 			}
 			using FileStream fileStream = File.Create(path);
 			byte[] buffer = save.SerializeInByteArray();
-			fileStream.Write(buffer);
+			fileStream.Write(buffer, 0, buffer.Length);
 		}
 		catch (Exception ex)
 		{

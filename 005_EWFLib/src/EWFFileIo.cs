@@ -420,6 +420,6 @@ internal class EWFFileIo : IDisposable
 
 	public void Flush()
 	{
-		__DataSource.Flush();
+		((IFlushable)__DataSource).Flush();
 	}
 }

@@ -5,8 +5,10 @@ using ATADevices.EWFImageFile;
 using Common;
 using EWFLib.DataSources;
 using EWFLib.Exceptions;
+#if L01
 using EWFLib.L01;
 using EWFLib.L01.Sections;
+#endif
 using EWFLib.Sections;
 
 namespace EWFLib
@@ -17,7 +19,9 @@ namespace EWFLib
     /// </summary>
     public class EWFImageFile: IDisposable, IDataSource, IFlushable
     {
+#if L01
         public EWFLib.L01.L01LogicalFacade Logical { get; }
+#endif
 
         public const string EWF_VERSION_TORVIRIX_SIGNATURE = "TorvirixIF{0}";
         public const string EWF_VERSION_TORVIRIX_SIGNATURE_REGEX = @"Torvirix\s*IF\s*([0-9.]+)";
@@ -36,6 +40,7 @@ namespace EWFLib
             __Segments = segments;
             __AfterDataSections = afterDataSections;
             __SegmentsFactory = segmentsFactory;
+#if L01
             // Logical is set only when an ltree section exists, and it stays null for plain
             // images.
             if (__AfterDataSections.FirstOrDefault(s => s is EWFLtreeSection) is EWFLtreeSection ltree)
@@ -43,6 +48,7 @@ namespace EWFLib
                     (int) __Segments.SectionsOfType<EWFVolumeSection>().FirstOrDefault().BytesPerSector
                     , this, ltree
                 );
+#endif
         }
 
         public uint SectorsPerChunk => __Segments.FirstSectionOfType<EWFVolumeSection>()?.SectorsPerChunk ?? 0;
@@ -53,7 +59,9 @@ namespace EWFLib
 
         public EWFCompressionLevel CompressionLevel => __Segments.SectionsOfType<EWFVolumeSection>().FirstOrDefault()?.CompressionLevel ?? EWFCompressionLevel.None;
 
+#if L01
         internal EWFLtreeSection Ltree => __AfterDataSections.SectionsOfType<EWFLtreeSection>().FirstOrDefault();
+#endif
         
         public EWFType Type => __SegmentsFactory.Type;
         
@@ -253,6 +261,7 @@ namespace EWFLib
                 EWFSection.MakeWithoutDimensions<EWFDoneSection>(SectionType.Done)
             };
 
+#if L01
             // Only L01 images get an ltree section, which is what makes Logical non-null.
             if (type == EWFType.L01)
             {
@@ -260,6 +269,7 @@ namespace EWFLib
                     EWFSection.MakeWithoutDimensions<EWFLtreeSection>(SectionType.Ltree)
                 );
             }
+#endif
 
             return afterDataSections;
         }
@@ -357,7 +367,9 @@ namespace EWFLib
             
             // The logical facade is disposed first so its ltree changes are in place before the
             // sections are reordered and written.
+#if L01
             Logical?.Dispose();
+#endif
 
             // After-data sections must be put in on-disk order before the last segment writes
             // them.
@@ -368,7 +380,7 @@ namespace EWFLib
             // type; for example, 1,048,576 bytes at 512 bytes per sector gives 2048.
             volumeSection.UpdateMediaDataSize(
                 (uint)__Segments.ChunkCount,
-                (long) (__Segments.MediaSize / __SegmentsFactory.Type.BytesPerSectorInVolumeDataSection)
+                (long) (__Segments.MediaSize / (ulong)__SegmentsFactory.Type.BytesPerSectorInVolumeDataSection)
             );
 
             // Volume counts must be updated before every segment's data section and the final

@@ -78,7 +78,7 @@ namespace EWFLib
         {
             // While the portion is open and last in the list, its final chunk and any chunk past
             // it are served by the unflushed kind backed by the shared last-chunk cache.
-            if (!IsFinalized && IsLast && index >= Table.NumberOfChunks - 1)
+            if (!IsFinalized && IsLast && index + 1 >= Table.NumberOfChunks)
             {
                 return new EWFChunkNotFlushed(Table, __Sectors, index, __Io, __ChunkSize, __LastChunkCache, __CompressionLevel, __ReReadBuffer);
             }
@@ -93,7 +93,7 @@ namespace EWFLib
         private ulong GetChunkIndex(ulong portionOffset)
             => portionOffset / __ChunkSize;
 
-        private bool IsCompressed => __CompressionLevel != EWFCompressionLevel.NoCompression;
+        private bool IsCompressed => __CompressionLevel != EWFCompressionLevel.None;
 
         public uint Read(Segment buffer, ulong offsetInSegment)
         {
@@ -161,7 +161,7 @@ namespace EWFLib
             {
                 // Full chunks go through the parallel path only when compression is on and the
                 // block fits the configured maximum; otherwise each chunk is written in turn.
-                if (__CompressionLevel != EWFCompressionLevel.NoCompression && chunksToWrite <= __ParallelMaxChunksInOneBlock)
+                if (__CompressionLevel != EWFCompressionLevel.None && chunksToWrite <= __ParallelMaxChunksInOneBlock)
                 {
                     bytesWritten += WriteCompressedChunksInParallel(buffer.Slice(bytesWritten, (uint)(chunksToWrite * __ChunkSize)), firstChunk);
                     firstChunk += chunksToWrite;

@@ -49,23 +49,23 @@ public struct EWFSave
 	{
 		List<uint> list = new List<uint>();
 		byte[] array = new byte[4];
-		stream.Read(array);
-		var b = BitConverter.ToUInt32(array);
+		stream.Read(array, 0, array.Length);
+		var b = BitConverter.ToUInt32(array, 0);
 		EnsureAvailable(stream, (ulong)b * 4uL);
 		for (ulong num = 0uL; num < b; num++)
 		{
-			stream.ReadExactly(array);
-			list.Add(BitConverter.ToUInt32(array));
+			if (stream.Read(array, 0, array.Length) != array.Length) throw new EndOfStreamException();
+			list.Add(BitConverter.ToUInt32(array, 0));
 		}
 		byte[] array2 = new byte[8];
-		stream.Read(array);
-		int segmentNumber = BitConverter.ToInt32(array);
-		stream.Read(array2);
-		ulong portionStart = BitConverter.ToUInt64(array2);
-		stream.Read(array2);
-		ulong portionSize = BitConverter.ToUInt64(array2);
-		stream.Read(array);
-		b = BitConverter.ToUInt32(array);
+		stream.Read(array, 0, array.Length);
+		int segmentNumber = BitConverter.ToInt32(array, 0);
+		stream.Read(array2, 0, array2.Length);
+		ulong portionStart = BitConverter.ToUInt64(array2, 0);
+		stream.Read(array2, 0, array2.Length);
+		ulong portionSize = BitConverter.ToUInt64(array2, 0);
+		stream.Read(array, 0, array.Length);
+		b = BitConverter.ToUInt32(array, 0);
 		EnsureAvailable(stream, b);
 		byte[] array3 = new byte[b];
 		for (ulong num2 = 0uL; num2 < b; num2++)

@@ -14,7 +14,7 @@ internal class Zlib
             Marshal.WriteInt64(pDestLen, (long)dest.Size);
             // On input the length is the capacity of dest. On return it holds the number of bytes
             // actually written.
-            var result = Native.Compress2(dest.Data, pDestLen, src.Data, (uint)src.Size, level);
+            var result = Native.Compress2(dest.Data, pDestLen, src.Data, (nuint)src.Size, level);
             var destLen = (uint)Marshal.ReadInt64(pDestLen);
 
             return (result, destLen);
@@ -27,7 +27,7 @@ internal class Zlib
         var pDestLen = Marshal.AllocHGlobal(8);
         try {
             Marshal.WriteInt64(pDestLen, (long)dest.Size);
-            var result = Native.Uncompress(dest.Data, pDestLen, src.Data, (uint)src.Size);
+            var result = Native.Uncompress(dest.Data, pDestLen, src.Data, (nuint)src.Size);
             var destLen = Marshal.ReadInt64(pDestLen);
 
             return (result, destLen);
@@ -37,7 +37,7 @@ internal class Zlib
     }
 
     public uint CompressBound(uint srcLen) {
-        return Native.CompressBound(srcLen);
+        return (uint)Native.CompressBound(srcLen);
     }
 
     public uint Adler32(Segment buffer) {
@@ -53,8 +53,8 @@ internal class Zlib
             nint dest,
             nint destLen,
             nint src,
-            uint srcLen,
-            short level
+            nuint srcLen,
+            int level
         );
 
         [DllImport("zlib-ng2", EntryPoint = "zng_uncompress", CallingConvention = CallingConvention.Cdecl)]
@@ -62,17 +62,17 @@ internal class Zlib
             nint dest,
             nint destLen,
             nint src,
-            uint srcLen
+            nuint srcLen
         );
 
         [DllImport("zlib-ng2", EntryPoint = "zng_compressBound", CallingConvention = CallingConvention.Cdecl)]
-        public static extern uint CompressBound(
-            uint srcLen
+        public static extern nuint CompressBound(
+            nuint srcLen
         );
 
         [DllImport("zlib-ng2", EntryPoint = "zng_adler32", CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Adler32(
-            uint adler,
+            nuint adler,
             nint buff,
             uint len
         );

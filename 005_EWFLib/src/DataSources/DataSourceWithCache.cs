@@ -50,7 +50,7 @@ namespace EWFLib.DataSources
         private ulong __Size;
         private Exception? __WriteException;
 
-        public bool IsReadOnly => __DataSource.IsReadOnly;
+        public bool IsReadOnly => ((IFlushable)__DataSource).IsReadOnly;
 
         public DataSourceWithCache(IDataSource dataSource)
         {
@@ -143,7 +143,7 @@ namespace EWFLib.DataSources
                     __IsFlushedInFile = false;
                 }
 
-                Segment.HLCopyMemory((nint)(__WorkingBuffer.Data + __PositionInBuffer), source, byteCount);
+                Segment.HLCopyMemory((nint)(__WorkingBuffer.Data + (int)__PositionInBuffer), source, byteCount);
 
                 __PositionInBuffer += byteCount;
                 __WriteCount++;
@@ -229,7 +229,7 @@ namespace EWFLib.DataSources
 
                     if (item.FlushInOS)
                     {
-                        __DataSource.Flush();
+                        ((IFlushable)__DataSource).Flush();
                         lock (__FlushInOSLock)
                         {
                             Monitor.Pulse(__FlushInOSLock);
@@ -292,7 +292,8 @@ namespace EWFLib.DataSources
         {
             lock (__BufferLock)
             {
-                if (!__FreeSegments.TryDequeue(out var segment))
+                var segment = __FreeSegments.Count > 0 ? __FreeSegments.Dequeue() : null;
+                if (segment == null)
                 {
                     segment = new Segment(BUFFER_SIZE);
                 }

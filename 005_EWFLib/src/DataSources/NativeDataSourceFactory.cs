@@ -16,21 +16,19 @@ namespace EWFLib.DataSources
 
         /// <summary>
         /// Takes the file name without its directory and without its last extension, e.g.
-        /// "C:\img\case.E01" gives "case". Only '\' counts as a separator, so the path must use
-        /// backslashes.
+        /// "C:\img\case.E01" gives "case".
         /// </summary>
         private static string GetBaseName(string filepath)
         {
-            string filename = filepath.Substring(0, filepath.LastIndexOf('.'));
-            return filename.Substring(filename.LastIndexOf('\\')).TrimStart('\\');
+            return Path.GetFileNameWithoutExtension(filepath);
         }
 
         /// <summary>
-        /// Returns everything before the last backslash, e.g. "C:\img\case.E01" gives "C:\img".
+        /// Returns the directory of the full path, e.g. "C:\img\case.E01" gives "C:\img".
         /// </summary>
         private static string GetDir(string filepath)
         {
-            return filepath.Substring(0, filepath.LastIndexOf('\\')).TrimEnd('\\');
+            return Path.GetDirectoryName(Path.GetFullPath(filepath));
         }
 
         /// <summary>
@@ -53,7 +51,7 @@ namespace EWFLib.DataSources
 
         private string GetFullPath(string extension)
         {
-            return __BaseDir + @"\" + GetSegmentName(extension);
+            return Path.Combine(__BaseDir, GetSegmentName(extension));
         }
 
         /// <summary>

@@ -8,8 +8,6 @@ using EWFLib.Sections;
 
 using Logger;
 
-using static Common.EwfInterop;
-
 namespace EWFLib.Sections {
 	internal partial class EWFHeaderSection : EWFSection {
 		/// <summary>
@@ -40,6 +38,7 @@ namespace EWFLib.Sections {
 				Try<string>(() => PreprocessData(Main.Extents))
 			};
 
+#if L01
 			if (Type == HeaderSectionType.Logical) {
 				// Logical images use ten fields in a different order, with case number first
 				// instead of description.
@@ -57,6 +56,7 @@ namespace EWFLib.Sections {
 					Try<string>(() => PreprocessData(Main.PasswordHash))
 				};
 			}
+#endif
 
 			// Null values become empty strings, so each field still occupies its tab-separated
 			// slot and the two rows stay aligned.

@@ -1,5 +1,4 @@
 using Common;
-using EWFLib.Images;
 
 namespace EWFLib.Sections
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using EWFLib.Exceptions;
-using EWFLib.Images;
 using Common;
 
 namespace EWFLib.Sections
@@ -265,8 +264,10 @@ namespace EWFLib.Sections
 				case SectionType.Hash:
 					return new EWFHashSection(descriptor.Start, descriptor.NextOffset, descriptor.Size);
 
+#if L01
 				case SectionType.Ltree:
 					return new L01.Sections.EWFLtreeSection(descriptor.Start, descriptor.NextOffset, descriptor.Size);
+#endif
 
 				case SectionType.Error2:
 					return new EWFError2Section(descriptor.Start, descriptor.NextOffset, descriptor.Size);
@@ -332,8 +333,10 @@ namespace EWFLib.Sections
 				case SectionType.Done:
 					return (T)(EWFSection)new EWFDoneSection(sectionStart, 0, 0);
 
+#if L01
 				case SectionType.Ltree:
 					return (T)(EWFSection)new L01.Sections.EWFLtreeSection(sectionStart, 0, 0);
+#endif
 
 				default:
 					throw new ArgumentOutOfRangeException(nameof(type), type, null);

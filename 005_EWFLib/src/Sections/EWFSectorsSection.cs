@@ -1,6 +1,5 @@
 using Common;
 using EWFLib.Exceptions;
-using EWFLib.Images;
 
 namespace EWFLib.Sections
 {

@@ -1,6 +1,5 @@
 using System;
 using EWFLib.Exceptions;
-using EWFLib.Images;
 
 namespace EWFLib.Sections
 {

@@ -32,7 +32,7 @@ internal abstract class EWFVolumeDataSection : EWFSection
         Check.NotNull(io);
         isUnknownFormat = false;
 
-        var data = new BinaryReaderWriter(ReadBody(io));
+        var data = new BinaryReaderWriter(ReadBody(io, false));
 
         Properties.MediaType = data.Read<byte>(); //1
         data.SkipRead(3);

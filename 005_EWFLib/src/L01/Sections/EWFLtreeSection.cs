@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Common;
 using Common.Hashing;
-using EWFLib.IO;
 using EWFLib.L01.Sections.Categories.FileEntries;
 using EWFLib.L01.Sections.Categories.Permissions;
 using EWFLib.L01.Sections.Categories.Records;

@@ -1,4 +1,3 @@
-using EWFLib.IO;
 using EWFLib.Sections;
 
 namespace EWFLib.L01.Sections;

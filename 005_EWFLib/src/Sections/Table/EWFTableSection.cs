@@ -1,5 +1,4 @@
 using EWFLib.Exceptions;
-using EWFLib.IO;
 using Common;
 
 namespace EWFLib.Sections.Table;

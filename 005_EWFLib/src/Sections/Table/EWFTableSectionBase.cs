@@ -1,4 +1,3 @@
-using EWFLib.IO;
 using Common;
 
 namespace EWFLib.Sections.Table;
