@@ -22,10 +22,10 @@ namespace EWFLib.Tests
     {
 
         /// <summary>
-        /// This path is relative to the test working directory. EWFVerify runs this executable and
-        /// fails the test on any nonzero exit code.
+        /// libewf's verifier (Debian's ewf-tools). EWFVerify runs this executable and fails the test
+        /// on any nonzero exit code.
         /// </summary>
-        private const string EWF_VERIFY = @"..\..\..\ThirdParty\ewfverify\ewfverify.exe";
+        private const string EWF_VERIFY = "ewfverify";
         private string __TestDir;
         private string __BaseFilePath;
         private static Random __Random;
@@ -44,7 +44,7 @@ namespace EWFLib.Tests
             // in the previous directory is removed first.
             Cleanup();
             __TestDir = CreateTempDir();
-            __BaseFilePath = __TestDir + @"\file.E01";
+            __BaseFilePath = Path.Combine(__TestDir, "file.E01");
             __Random = new Random(1337);
         }
 
@@ -80,7 +80,7 @@ namespace EWFLib.Tests
         {
             // Each portion holds at most TEST_PORTION_MEDIA_SIZE bytes of media. A segment size of
             // 0 is passed through unchanged, and VerifySegments skips its size check for it.
-            return EWFImageFile.CreateNew(new EWFImageFile.EWFImageFileCreateParams(__BaseFilePath, 0, new Version())
+            return EWFImageFile.CreateNew(new ATADevices.EWFImageFile.EWFImageFileCreateParams(__BaseFilePath, 0, new Version())
             {
                 SectorsPerChunk = sectorsPerChunk,
                 MaxPortionMediaDataSize = (uint) TEST_PORTION_MEDIA_SIZE,

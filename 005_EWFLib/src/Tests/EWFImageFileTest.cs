@@ -13,10 +13,10 @@ namespace EWFLib.Tests
     internal class EWFImageFileTest
     {
         /// <summary>
-        /// This fixed data directory also holds reference images, and ClearDirectory keeps those
+        /// This data directory may also hold reference images, and ClearDirectory keeps those
         /// two files.
         /// </summary>
-        private const string PATH_TO_FILES = @"..\..\Tests\Data\";
+        private static readonly string PATH_TO_FILES = Path.Combine(Path.GetTempPath(), "EWFImageFileTest");
 
         [TearDown]
         public void Teardown()
@@ -27,6 +27,7 @@ namespace EWFLib.Tests
         [SetUp]
         public void SetUp()
         {
+            Directory.CreateDirectory(PATH_TO_FILES);
             ClearDirectory();
         }
 
@@ -73,9 +74,9 @@ namespace EWFLib.Tests
         {
             Console.WriteLine(@"Test {0} {1}{2}{3}.", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? " big" : "", resume ? " with resume" : "");
 
-            string ewfName = string.Format(@"..\..\Tests\Data\{0}-{1}{2}.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
-            string ewfCopy = string.Format(@"..\..\Tests\Data\{0}-{1}{2}-csharp.E01", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
-            string copyName = string.Format(@"..\..\Tests\Data\{0}-{1}{2}-copy.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
+            string ewfName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
+            string ewfCopy = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}-csharp.E01", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
+            string copyName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}-copy.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
             // Big runs always log their progress, because they run for a long time.
             log |= big;
 
@@ -276,9 +277,9 @@ namespace EWFLib.Tests
             }
         }
 
-        internal static EWFImageFile.EWFImageFileCreateParams CreateParams(string ewfName, uint ewfChunkSize, bool compressed)
+        internal static ATADevices.EWFImageFile.EWFImageFileCreateParams CreateParams(string ewfName, uint ewfChunkSize, bool compressed)
         {
-            return new EWFImageFile.EWFImageFileCreateParams(ewfName, 0, new Version())
+            return new ATADevices.EWFImageFile.EWFImageFileCreateParams(ewfName, 0, new Version())
             {
                 CaseNumber = "case",
                 Description = "desc",

@@ -12,7 +12,7 @@ namespace EWFLib.Tests
     {
         private const string TEST_FILES_ROOT_DIR = @"\\10.0.0.11\Images\Test E01 files";
 
-        [Test, Ignore("Here should be some reason")]
+        [Test, Ignore("Here should be some reason"), Category("NeedsAbsentData")]
         public void TestSupport()
         {
             foreach(var sub in EnumerateFilesRecursive(TEST_FILES_ROOT_DIR, "*.E01"))
