@@ -13,7 +13,7 @@ namespace EWFLib.DataSources
     /// handed to a background writer one segment at a time. A read-only source bypasses it and
     /// starts no writer.
     /// </summary>
-    internal class DataSourceWithCache : IDataSource
+    internal class DataSourceWithCache : IDataSource, IFlushable
     {
         private const uint BUFFER_SIZE = 2097152; //2MB
         /// <summary>
