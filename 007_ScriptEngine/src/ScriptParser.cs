@@ -20,8 +20,6 @@ using ScriptEngine;
 using ScriptEngine.Attributes;
 using ScriptEngine.ValidationErrors;
 
-using ICSharpCode.NRefactory.CSharp;
-
 using Syntax = Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using ImmutableExtension = System.Linq.ImmutableArrayExtensions;
@@ -1364,10 +1362,16 @@ namespace ScriptEngine
 			// The runtime assemblies' folder is taken from the location of the core library, so
 			// the references always follow the host runtime.
 			var dotnetLocation = Path.GetDirectoryName(typeof(object).Assembly.Location);
+			var systemRuntime = Path.Combine(dotnetLocation, "System.Runtime.dll");
+			if (!File.Exists(systemRuntime))
+			{
+				// Mono keeps it in the Facades folder beside the core library
+				systemRuntime = Path.Combine(dotnetLocation, "Facades", "System.Runtime.dll");
+			}
 			var metadataReferences = new List<MetadataReference>
 			{
 				// 7.0+ does not provide System.Runtime anymore, but C# scrips require it
-				MetadataReference.CreateFromFile(Path.Combine(dotnetLocation, "System.Runtime.dll")),
+				MetadataReference.CreateFromFile(systemRuntime),
 				// just to avoid error fast without parsing errors from diagnostics
 				MetadataReference.CreateFromFile(typeof(object).Assembly.Location),
 				// Needed for Linq usage
@@ -1404,30 +1408,34 @@ namespace ScriptEngine
 		private const string OPERATORS_RX = @"(?:\+=)|(?:-=)|(?:\*=)|(?:/=)|(?:%=)|(?:&=)|(?:\|=)|(?:\^=)|(?:<<)|(?:>>)|(?:\+\+)|(?:\-\-)|(?:=)";
 
 		/// <summary>
-		/// Walks the NRefactory AST of the wrapped code. Byte-array declarations are recorded, and
+		/// Walks the Roslyn syntax tree of the wrapped code. Byte-array declarations are recorded, and
 		/// later assignments to them are rewritten with explicit (byte[]) or (byte) casts on the
 		/// raw source lines. The AST line numbers are shifted by CS_CODE_CONTAINER_ADDITIONAL_LINES
 		/// to index csCodeLines.
 		/// </summary>
-		private static void AddExplicitCasting(AstNode node, string[] csCodeLines, Dictionary<string, string> declarations = null)
+		private static void AddExplicitCasting(SyntaxNode node, string[] csCodeLines, Dictionary<string, string> declarations = null)
 		{
 			if (declarations == null)
 			{
 				declarations = new Dictionary<string, string>();
 			}
 
-			foreach (var nodeChild in node.Children)
+			foreach (var nodeChild in node.ChildNodes())
 			{
-				if (nodeChild is Statement)
+				if (nodeChild is Syntax.StatementSyntax)
 				{
-					if (nodeChild is VariableDeclarationStatement)
+					// The statement's text on one line, with each run of whitespace as one space,
+					// and its 1-based line in the wrapped code.
+					var text = Regex.Replace(nodeChild.ToString(), @"\s+", " ");
+					var line = nodeChild.GetLocation().GetLineSpan().StartLinePosition.Line + 1;
+					if (nodeChild is Syntax.LocalDeclarationStatementSyntax)
 					{
-						var srchByteArray = Regex.Match(nodeChild.ToString(), @"(?n:^byte\[\] (?<var>\w+) = new byte\[\d+\];)");
+						var srchByteArray = Regex.Match(text, @"(?n:^byte\[\] (?<var>\w+) = new byte\[\d+\];)");
 						if (srchByteArray.Success && !declarations.ContainsKey(srchByteArray.Groups["var"].Value))
 						{
 							declarations.Add(srchByteArray.Groups["var"].Value, "byte");
 						}
-						var srchStaticByteArray = Regex.Match(nodeChild.ToString(), @"(?n:^byte\[\] (?<var>\w+) = new byte\[\] \{(?<digits>[\dxA-Fa-f\t, ]*)\};)");
+						var srchStaticByteArray = Regex.Match(text, @"(?n:^byte\[\] (?<var>\w+) = new byte\[\] \{(?<digits>[\dxA-Fa-f\t, ]*)\};)");
 						if (srchStaticByteArray.Success && !declarations.ContainsKey(srchStaticByteArray.Groups["var"].Value))
 						{
 							declarations.Add(srchStaticByteArray.Groups["var"].Value, "byte");
@@ -1442,18 +1450,18 @@ namespace ScriptEngine
 									digits = "(byte)" + digits.Replace(",", ",(byte)");
 								}
 
-								csCodeLines[nodeChild.StartLocation.Line - CS_CODE_CONTAINER_ADDITIONAL_LINES] = "byte[] " + srchStaticByteArray.Groups["var"].Value + " = new byte[] {" + digits + "};";
+								csCodeLines[line - CS_CODE_CONTAINER_ADDITIONAL_LINES] = "byte[] " + srchStaticByteArray.Groups["var"].Value + " = new byte[] {" + digits + "};";
 							}
 						}
 					}
-					if (nodeChild is ExpressionStatement)
+					if (nodeChild is Syntax.ExpressionStatementSyntax)
 					{
-						var srchAssignment = Regex.Match(nodeChild.ToString(), @"(?n:^(?<var>\w+) (?<item>\[\d+\] )?= (?<expr>.+);)");
+						var srchAssignment = Regex.Match(text, @"(?n:^(?<var>\w+) (?<item>\[\d+\] )?= (?<expr>.+);)");
 						if (srchAssignment.Success && declarations.ContainsKey(srchAssignment.Groups["var"].Value))
 						{
 							var typeName = declarations[srchAssignment.Groups["var"].Value];
 
-							var lineIndex = nodeChild.StartLocation.Line - CS_CODE_CONTAINER_ADDITIONAL_LINES;
+							var lineIndex = line - CS_CODE_CONTAINER_ADDITIONAL_LINES;
 							var csLine = csCodeLines[lineIndex];
 
 							// Assigning to an element ("a[0] = ...") casts to "(byte)". Assigning
@@ -1473,16 +1481,14 @@ namespace ScriptEngine
 
 		private static string GetFixedCsharpCode(string csCode, Type facade)
 		{
-			var csParser = new CSharpParser();
-
 			var source = GetSurroundedCode(csCode, GetDefaultFacadeUsings(facade));
 			
-			var sTree = csParser.Parse(source, "");
+			var sTree = CSharpSyntaxTree.ParseText(source);
 			// Both line-ending forms are split so that indices line up with the AST line numbers
 			// of the wrapped source.
 			var csCodeLines = csCode.Split(new[] { Environment.NewLine, "\n" }, StringSplitOptions.None);
 
-			foreach (var node in sTree.Children)
+			foreach (var node in sTree.GetRoot().ChildNodes())
 			{
 				AddExplicitCasting(node, csCodeLines);
 			}
