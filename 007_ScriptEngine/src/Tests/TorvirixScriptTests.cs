@@ -12,7 +12,11 @@ namespace ScriptEngine.Tests
     [TestFixture]
     class TorvirixScriptTests
     {
-        private readonly static string[] __Assemblies;
+        /// <summary>
+        /// These tests are built into Tests.dll, not into ScriptEngine.dll, so the compile stage is
+        /// given both the facade's assembly and ScriptEngine's (the generated code names Result).
+        /// </summary>
+        private readonly static string[] __Assemblies = { typeof(CommandFacade).Assembly.Location, typeof(ScriptParser).Assembly.Location };
 
         /// <summary>
         /// Parses against CommandFacade, so the attributes on its methods are the rules checked
