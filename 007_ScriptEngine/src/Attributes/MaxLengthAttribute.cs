@@ -13,10 +13,10 @@ namespace ScriptEngine.Attributes
             Value = value;
         }
 
-        void ThrowTooLongException<T>()
+        void ThrowTooLongException<T>(T[] value)
         {
             throw new ValidationErrors.ParameterValueException(
-            Str.Get("StringTooLong_ExceptionMessage", ParameterName, Value), 0, 0, "", ParameterName);
+            Str.Get("StringTooLong_ExceptionMessage", ParameterName, Value), 0, 0, "", value[0]?.ToString());
         }
         public override void Check<T>(params T[] value)
         {
@@ -53,7 +53,7 @@ namespace ScriptEngine.Attributes
                     // passes, and 515 fails.
                     if (val3.Length > (int)Value + 2)
                     {
-                        ThrowTooLongException<T>();
+                        ThrowTooLongException(value);
                     }
 
                     return;
@@ -65,7 +65,7 @@ namespace ScriptEngine.Attributes
                 {
                     if (val.ToString().Replace("\\\"", " ").Length > (int)Value)
                     {
-                        ThrowTooLongException<T>();
+                        ThrowTooLongException(value);
                     }
 
                     return;
