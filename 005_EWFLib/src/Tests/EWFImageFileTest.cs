@@ -40,7 +40,7 @@ namespace EWFLib.Tests
         [Test]
         public void TestNotCompressedRandom()
         {
-            TestWriteRead(false, true, false, false, true);
+            TestWriteRead(false, false, false, false, true);
         }
 
         [Test]

@@ -101,7 +101,7 @@ internal class EWFLtreeSection : EWFSection
             checksum.Update(segment, (int)segment.Size);
         }
 
-        return Helper.ConvertHexStringToByteArray(checksum.Digest(), reverseIfLittleEndian: false);
+        return Helper.ConvertHexStringToByteArray(checksum.Digest(), false);
     }
 
     public override void Write(EWFFileIo io)
@@ -122,7 +122,7 @@ internal class EWFLtreeSection : EWFSection
         }
 
         var header = new LtreeHeader(
-            Helper.ConvertHexStringToByteArray(checksum.Digest(), reverseIfLittleEndian: false).ToArray(),
+            Helper.ConvertHexStringToByteArray(checksum.Digest(), false).ToArray(),
             (long)dataSize, 0u, Header.Unknown).WithChecksum();
 
         // Goes back to write the finished header over the placeholder.

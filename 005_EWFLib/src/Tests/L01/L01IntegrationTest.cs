@@ -10,7 +10,6 @@ using ATADevices;
 using Common;
 using Common.Hashing;
 using Common.Logical;
-using Common.NetFS;
 
 using EWFLib.L01;
 
@@ -234,7 +233,7 @@ internal class L01IntegrationTest
         }
     }
 
-    private EWFImageFile.EWFImageFileCreateParams CreateParameters(string path) =>
+    private ATADevices.EWFImageFile.EWFImageFileCreateParams CreateParameters(string path) =>
         new(path, 65536, new Version("0.0"));
 
     private readonly EntryInfo __FileParams = CreateFileParamsAtCurrentTime();
