@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Common;
 
 namespace NetFSTools
 {
@@ -107,7 +108,7 @@ namespace NetFSTools
       {
         PartitionInfo part = new PartitionInfo
         {
-          PartitionType = EPartitionType.UnkPartition,
+          PartitionType = FileSystemType.Unknown,
           StartingSector = (uint)pair.Distance,
           Status = (EPartitionStatus)(((pair.Counter - worstPairCounter) * 3) / (bestPairCounter - worstPairCounter))
         };
@@ -127,7 +128,7 @@ namespace NetFSTools
     {
       get 
       {
-        return StringsHelper.GetResource("ArtificialPartitionFinder_AlgorithmName");
+        return Str.Get("ArtificialPartitionFinder_AlgorithmName");
       }
     }
 

@@ -127,7 +127,7 @@ namespace NetFSTools
 
     protected override void JobProc(object context)
     {
-      this.SetupActionAndIncrement(StringsHelper.GetResource("ContextBuilder_ScanningDrives"));
+      this.SetupActionAndIncrement(Str.Get("ContextBuilder_ScanningDrives"));
       this.__Scanner.Start();
       this.__Scanner.WaitCompletion();
       if (this.IsStopping)
@@ -137,7 +137,7 @@ namespace NetFSTools
       //-- partitions search
       foreach (PartitionFinder bpf in this.__PartitionFinders)
       {
-        this.SetupActionAndIncrement(StringsHelper.GetResource("ContextBuilder_SearchingPartitionsByMethod", bpf.AlgorithmName));
+        this.SetupActionAndIncrement(Str.Get("ContextBuilder_SearchingPartitionsByMethod", bpf.AlgorithmName));
         bpf.OnReportNotify += this.PartitionFinder_OnReportNotify;
         bpf.OnStart += this.PartitionFinder_OnStart;
         bpf.OnFinish += this.PartitionFinder_OnFinish;

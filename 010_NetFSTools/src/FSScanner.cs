@@ -100,7 +100,7 @@ namespace NetFSTools
                         validator = __ScannerContext.Validators[validatorIndex];
                         var currentComplexity = validator.Complexity;
                         tagValue = 0;
-                        validationFlag = validator.Validate(block, __ScannerContext, out tagValue);
+                        validationFlag = validator.Validate(block, __ScannerContext, ref tagValue);
 
                         if (validationFlag == EStructureValidationStatus.Valid)
                         {
@@ -143,8 +143,8 @@ namespace NetFSTools
                             uint granularity = __Granularity;
                             int validatorIndex = -1;
 
-                            if(fp.GetFileBaseInformation(buffer, i, __ScannerContext, out isDir, out parentStructure,
-                                out extension, out fileLength, out fileSignatureSector, out granularity, out validatorIndex))
+                            if(fp.GetFileBaseInformation(buffer, i, __ScannerContext, ref isDir, ref parentStructure,
+                                ref extension, ref fileLength, ref fileSignatureSector, ref granularity, ref validatorIndex))
                             {
                                 // Placement is recorded only for a named, non-parent structure
                                 // with a nonzero signature sector, nonzero length and a resolved

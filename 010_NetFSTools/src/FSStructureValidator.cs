@@ -11,7 +11,15 @@ namespace NetFSTools
     {
         public abstract EStructureClass Class { get; }
         public abstract EStructureComplexity Complexity { get; }
-        public abstract EStructureValidationStatus Validate(Segment data, FSScannerContext context, out uint tagValue);
+        public abstract EStructureValidationStatus Validate(Segment data, FSScannerContext context, ref uint tagValue);
+
+        /// <summary>
+        /// The results callers compare Validate against.
+        /// </summary>
+        public static class ValidationResults
+        {
+            public const EStructureValidationStatus NotThisStructure = EStructureValidationStatus.Invalid;
+        }
         
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Common;
-using NetFSTools.NTFS.CommonData.FileSystemInterfaces;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

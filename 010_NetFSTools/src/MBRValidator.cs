@@ -1,5 +1,4 @@
 using Common;
-using NetFSTools.NTFS.CompoundElements.StaticData.MBRStuff;
 using System;
 using System.Runtime.Serialization;
 using System.Runtime.InteropServices;

@@ -2,13 +2,6 @@ using System;
 
 namespace NetFSTools
 {
-  [Serializable]
-  public enum CacheMethod
-  {
-    DotNetCache = 0,
-    NoCaching = 1
-  }
-
   public abstract class PartitionFinder : ReportableThreadJob
   {
     private FSScannerContext __Context;

@@ -293,6 +293,7 @@ namespace NetFSTools
                 for (int cPart = 0; cPart < (int)(4 * diskSpace.ClusterSize / 512) && !bEndLoop && ptBasePtr + entrySize <= ptEndPtr; cPart++) {
                     gptEntry = (GPT.GPTEntry)Marshal.PtrToStructure(new IntPtr(ptBasePtr), typeof(GPT.GPTEntry));
                     if (gptEntry.type_guid != GPT.GPTTypes.UNUSED_ENTRY) {
+                        info = new PartitionInfo();
                         info.SectorCount = (long)(gptEntry.last_lba - gptEntry.first_lba + 1);
                         info.StartingSector = (long)gptEntry.first_lba;
 

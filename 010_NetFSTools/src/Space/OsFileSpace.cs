@@ -120,7 +120,7 @@ public class OsFileSpace : IDisposable, IFileSpace
         {
             // A failed open returns -1. The exception is caught at once, so the constructor only
             // leaves IsInitialized false.
-            if(__Handle.ToInt32() == -1)
+            if(__Handle == -1)
             {
                 throw new OsFileSpaceException(Marshal.GetLastWin32Error(), "Cannot open device: " + fileName + ", Code=" + Marshal.GetLastWin32Error(), fileName);
             }
