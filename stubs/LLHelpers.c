@@ -77,3 +77,67 @@ int WinGetFileSizeEx(intptr_t h, int64_t *size)
 }
 
 int FlushDevice(intptr_t h) { return fsync((int)h) == 0; }
+
+/* NetFSTools (OsFileSpace, WinHelpers). */
+#include <string.h>
+#include <sys/ioctl.h>
+#include <sys/stat.h>
+#include <linux/fs.h>
+#include <linux/falloc.h>
+
+int fallocate(int fd, int mode, off_t offset, off_t len);
+
+/* A block device reports its logical sector size and length; a file counts in 512-byte sectors. */
+int GetDeviceGeometry(intptr_t h, uint32_t *sectorSize, uint64_t *sectorCount)
+{
+    struct stat st;
+    uint64_t bytes;
+    int ssz = 512;
+    if (fstat((int)h, &st) != 0) return 0;
+    if (S_ISBLK(st.st_mode)) {
+        if (ioctl((int)h, BLKSSZGET, &ssz) != 0 || ioctl((int)h, BLKGETSIZE64, &bytes) != 0) return 0;
+    } else bytes = st.st_size;
+    *sectorSize = ssz;
+    *sectorCount = bytes / ssz;
+    return 1;
+}
+
+/* BY_HANDLE_FILE_INFORMATION; a file with fewer blocks than its length is reported sparse. */
+struct file_info {
+    uint32_t attributes;
+    uint64_t creation, access, write;
+    uint32_t volumeSerial, sizeHigh, sizeLow, links, indexHigh, indexLow;
+} __attribute__((packed));
+
+static uint64_t filetime(time_t t) { return ((uint64_t)t + 11644473600ULL) * 10000000ULL; }
+
+int GetFileInformationByHandle(intptr_t h, struct file_info *info)
+{
+    struct stat st;
+    if (fstat((int)h, &st) != 0) return 0;
+    memset(info, 0, sizeof *info);
+    info->attributes = 0x80 /* normal */ | ((uint64_t)st.st_blocks * 512 < (uint64_t)st.st_size ? 0x200 /* sparse */ : 0);
+    info->creation = filetime(st.st_ctime);
+    info->access = filetime(st.st_atime);
+    info->write = filetime(st.st_mtime);
+    info->volumeSerial = (uint32_t)st.st_dev;
+    info->sizeHigh = (uint32_t)((uint64_t)st.st_size >> 32);
+    info->sizeLow = (uint32_t)st.st_size;
+    info->links = (uint32_t)st.st_nlink;
+    info->indexHigh = (uint32_t)((uint64_t)st.st_ino >> 32);
+    info->indexLow = (uint32_t)st.st_ino;
+    return 1;
+}
+
+/* Zeroes a range by freeing its blocks, or by writing zeros where holes can't be punched. */
+int WinSetZeroRange(intptr_t h, int64_t offset, int64_t length)
+{
+    static char zeros[65536];
+    if (fallocate((int)h, FALLOC_FL_PUNCH_HOLE | FALLOC_FL_KEEP_SIZE, offset, length) == 0) return 1;
+    for (int64_t done = 0; done < length; ) {
+        ssize_t n = pwrite((int)h, zeros, length - done < (int64_t)sizeof zeros ? (size_t)(length - done) : sizeof zeros, offset + done);
+        if (n <= 0) return 0;
+        done += n;
+    }
+    return 1;
+}
