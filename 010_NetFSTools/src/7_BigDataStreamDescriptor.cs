@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Common;
 using System.Runtime.InteropServices;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using Common;
 using System.IO;
 using NetFSTools;
-using NetFSTools.NTFS.BinaryStructs;
 
 namespace NetFSTools
 {
@@ -237,7 +236,8 @@ namespace NetFSTools
         {
             // The last element of the base path is the link itself, so resolution starts from its
             // containing directory.
-            var baseDirectoryParts = GetPartsOfAbsolutePath(basePath).SkipLast(1).ToList();
+            var basePathParts = GetPartsOfAbsolutePath(basePath);
+            var baseDirectoryParts = basePathParts.Take(basePathParts.Length - 1).ToList();
 
             var pathParts = relativePath.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var part in pathParts)

@@ -1,7 +1,5 @@
 using NetFSTools.APFS;
 using NetFSTools.NTFS;
-using NetFSTools.NTFS.BinaryStructs;
-using NetFSTools.NTFS.CompoundElements.StaticData;
 using Common;
 
 namespace NetFSTools

@@ -1,5 +1,6 @@
 using Common;
 using System;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-using OSTools.PartitionInfos;
 using Common;
-using Partitions;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

@@ -3,6 +3,7 @@ using System;
 using System.Runtime.InteropServices;
 
 using Common;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 
 using Common;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

@@ -1,6 +1,7 @@
 using System;
 using Common;
 using System.Runtime.InteropServices;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {

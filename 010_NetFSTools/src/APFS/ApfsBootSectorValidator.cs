@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using NetFSTools.APFS.DataStructures.Native;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.APFS
 {

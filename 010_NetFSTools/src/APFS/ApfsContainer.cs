@@ -5,8 +5,7 @@ using System.Runtime.InteropServices;
 using NetFSTools.APFS.DataStructures;
 using NetFSTools.APFS.DataStructures.Native;
 using NetFSTools.APFS.Exception;
-using NetFSTools.APFS.Spaceman;
-using NetFSTools.Common;
+using Common;
 using NetFSTools.Space;
 
 namespace NetFSTools.APFS

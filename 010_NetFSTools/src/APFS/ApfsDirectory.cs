@@ -5,7 +5,7 @@ using System.IO;
 using NetFSTools.APFS.BTree;
 using NetFSTools.APFS.DataStructures;
 using NetFSTools.APFS.DataStructures.Native;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.APFS
 {

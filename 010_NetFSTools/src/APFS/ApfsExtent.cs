@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using NetFSTools.APFS.DataStructures.Native;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.APFS
 {

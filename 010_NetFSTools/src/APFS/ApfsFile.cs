@@ -3,7 +3,7 @@ using System.Linq;
 using NetFSTools.APFS.BTree;
 using NetFSTools.APFS.DataStructures;
 using NetFSTools.APFS.DataStructures.Native;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.APFS
 {

@@ -1,5 +1,5 @@
 using NetFSTools.APFS.Exception;
-using NetFSTools.Common;
+using Common;
 using NetFSTools.Space;
 
 namespace NetFSTools.APFS

@@ -6,7 +6,6 @@ using NetFSTools.APFS.DataStructures;
 using NetFSTools.APFS.DataStructures.Native;
 using NetFSTools.APFS.Exception;
 using NetFSTools.Space;
-using Native;
 
 public static class ApfsHelper
 {

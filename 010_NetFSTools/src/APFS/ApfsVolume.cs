@@ -9,7 +9,6 @@ using DataStructures;
 using DataStructures.Native;
 using APFS.Exception;
 using NetFSTools.Space;
-using Native;
 using Common.Encryption;
 
 public partial class ApfsVolume : IFileSystemWithBitmap

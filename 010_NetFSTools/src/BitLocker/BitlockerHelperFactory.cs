@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.BitLocker
 {

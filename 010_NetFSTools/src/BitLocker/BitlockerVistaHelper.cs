@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.BitLocker
 {

@@ -1,4 +1,4 @@
-using NetFSTools.Common;
+using Common;
 
 namespace NetFSTools.BitLocker
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Common;
-using NetFSTools.Adfs;
 using NetFSTools.Space;
 
 namespace NetFSTools.Ext;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Common;
-using NetFSTools.Ext.Extents;
 
 namespace NetFSTools.Ext
 {

@@ -44,7 +44,7 @@ public class HFSCheckerJob : BaseSpaceCheckerJob
 		var volumeHeader = HfsHelper.GetVolumeHeaderSegment(Space);
 		var hfsType = HfsHelper.GetHfsType(volumeHeader);
 
-		if (hfsType is HfsType.HFS_X or HfsType.HFS_PLUS)
+		if (hfsType is HfsType.Hfsx or HfsType.HfsPlus)
 		{
 			Emit(ESpaceCheckerMessageType.FscmtNotify, Common.Str.Get("Diagnostics_FileSystems_HFS_CheckingVolumeHeader"));
 			var hfsPlusVh = (HfsPlusVolumeHeaderFields)CustomMarshaler.PtrToStructure(volumeHeader, typeof(HfsPlusVolumeHeaderFields));

@@ -1,4 +1,3 @@
-using NetFSTools.HFS.DataStructures.Abstract;
 using NetFSTools.HFS.DataStructures.Native;
 using NetFSTools.HFS.Utils;
 using System;

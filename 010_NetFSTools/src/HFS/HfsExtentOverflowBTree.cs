@@ -44,7 +44,7 @@ namespace NetFSTools.HFS
             ExtentList retVal = new ExtentList();
             switch (__Type)
             {
-                case HfsType.HFS:
+                case HfsType.Hfs:
                     foreach (KeyValuePair<UInt32, HFSExtentRecord> extent in GetAdditionalDataStream<HfsExtentKey, HFSExtentRecord>(__HeaderRecord.rootNode, fileID))
                     {
                         foreach (HfsExtentDescriptor ext in extent.Value.extents)
@@ -58,8 +58,8 @@ namespace NetFSTools.HFS
                         }
                     }
                     return retVal;
-                case HfsType.HFSPlus:
-                case HfsType.HFSX:
+                case HfsType.HfsPlus:
+                case HfsType.Hfsx:
                     foreach (KeyValuePair<UInt32, HfsPlusExtentRecord> extent in GetAdditionalDataStream<HfsPlusExtentKey, HfsPlusExtentRecord>(__HeaderRecord.rootNode, fileID))
                     {
                         foreach (HfsPlusExtentDescriptor ext in extent.Value.extents)

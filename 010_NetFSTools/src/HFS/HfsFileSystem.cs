@@ -86,7 +86,7 @@ namespace NetFSTools.HFS
 
             if (token.IsCancellationRequested) return deletedEntities;
 
-            if (type == HfsType.HFS)
+            if (type == HfsType.Hfs)
             {
                 return deletedEntities;
             }

@@ -1,9 +1,7 @@
 using System;
 using Common;
-using FileStructures.Scanning;
 using NetFSTools;
 using NetFSTools.FileValidators;
-using NetFSTools.Space.FragmentGenerator;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 

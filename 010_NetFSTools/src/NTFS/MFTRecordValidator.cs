@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Common;
-using FileStructures.Scanning;
 using NetFSTools.FileValidators;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;

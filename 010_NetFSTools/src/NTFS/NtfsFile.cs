@@ -44,7 +44,7 @@ namespace NetFSTools.NTFS
 
         public Dictionary<ulong, NtfsFileEntry> Entries { get; } = new Dictionary<ulong, NtfsFileEntry>();
 
-        private readonly List<NTFSAttrListAttr> __AttrLists = new List<NTFSAttrListAttr>();
+        private readonly List<NtfsAttrListAttr> __AttrLists = new List<NtfsAttrListAttr>();
 
         /// <summary>
         /// Every distinct MFT reference named by any attribute list, read in the order first seen.
@@ -107,16 +107,16 @@ namespace NetFSTools.NTFS
                                 // corrupt rather than read.
                                 throw new NTFSException(Str.Get("NTFSException_InvalidAttrListLength", attribute.DataSize));
                             }
-                            var attributeList = new NTFSAttrListAttr(
+                            var attributeList = new NtfsAttrListAttr(
                                 new ClusterLinearizer(new MappedClusterSpace(volumeSpace, attribute.Extents), attribute.DataSize),
                                 0, (uint)attribute.DataSize);
 
                             __AttrLists.Add(attributeList);
 
                             // update references
-                            foreach (NTFSAttrListEntry attributeEntry in attributeList.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MFTReference)))
+                            foreach (NtfsAttrListEntry attributeEntry in attributeList.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MftReference)))
                             {
-                                __MftReferences.Add(attributeEntry.MFTReference);
+                                __MftReferences.Add(attributeEntry.MftReference);
                             }
                         }
                         catch
@@ -220,13 +220,13 @@ namespace NetFSTools.NTFS
                         __StdInfos.Add(stdInfAttr);
                         break;
                     case ATTR_TYPES.AT_ATTRIBUTE_LIST:
-                        var attrListAttr = new NTFSAttrListAttr(entry.Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength);
+                        var attrListAttr = new NtfsAttrListAttr(entry.Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength);
                         __AttrLists.Add(attrListAttr);
 
                         // update references
-                        foreach (NTFSAttrListEntry attributeEntry in attrListAttr.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MFTReference)))
+                        foreach (NtfsAttrListEntry attributeEntry in attrListAttr.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MftReference)))
                         {
-                            __MftReferences.Add(attributeEntry.MFTReference);
+                            __MftReferences.Add(attributeEntry.MftReference);
                         }
                         break;
                     case ATTR_TYPES.AT_DATA:
@@ -431,7 +431,7 @@ namespace NetFSTools.NTFS
             return StreamDescriptors.ContainsKey(name);
         }
 
-        public IEnumerable<NTFSAttrListAttr> EnumAttrLists()
+        public IEnumerable<NtfsAttrListAttr> EnumAttrLists()
         {
             return __AttrLists;
         }

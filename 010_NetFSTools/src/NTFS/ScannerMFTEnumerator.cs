@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Common;
-using FileStructures.Scanning;
 
 namespace NetFSTools.NTFS
     {

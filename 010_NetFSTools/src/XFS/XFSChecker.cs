@@ -53,7 +53,7 @@ public class XFSChecker : BaseSpaceCheckerJob
 			Emit(ESpaceCheckerMessageType.FscmtWarning, Common.Str.Get("Diagnostics_FileSystems_XFS_VerifySuperblock_DataBlocksTooFew"));
 		}
 
-		if (sb.BlocksPerAllocationGroupLog != Math.Ceiling(Math.Log2(sb.AllocationGroupSizeInBlocks)))
+		if (sb.BlocksPerAllocationGroupLog != Math.Ceiling(Math.Log(sb.AllocationGroupSizeInBlocks, 2)))
 		{
 			Emit(ESpaceCheckerMessageType.FscmtWarning, Common.Str.Get("Diagnostics_FileSystems_XFS_VerifySuperblock_InconsistentGeometryInformation"));
 		}

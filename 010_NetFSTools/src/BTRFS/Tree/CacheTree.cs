@@ -25,7 +25,7 @@ namespace NetFSTools.BTRFS.Tree
 
     private ExtentBuffer? LookupExtentBuffer(UInt64 bytenr)
     {
-      return this.__BTree.GetValueOrDefault(bytenr);
+      return this.__BTree.TryGetValue(bytenr, out ExtentBuffer buffer) ? buffer : default;
     }
 
     public ExtentBuffer ReedTreeBlock(UInt64 bytenr, Boolean putInCache)

@@ -22,7 +22,8 @@ namespace NetFSTools.BTRFS.Utils
 
     private static UInt64 DecompressZlib(Segment input, Segment output)
     {
-      using(ZLibStream zlibStream = new ZLibStream(new SegmentStream(input), CompressionMode.Decompress))
+      // A zlib stream is a 2-byte header and a raw deflate stream.
+      using(DeflateStream zlibStream = new DeflateStream(new SegmentStream(input.Slice(2)), CompressionMode.Decompress))
       {
         zlibStream.CopyTo(new SegmentStream(output));
         return output.Size;
