@@ -120,9 +120,8 @@ public class ThreadedSpaceReader : ManagableThreadJob
     {
         lock(__ReadyBuffers)
         {
-            // Once the reader finishes, it reports no more data even if the ready queue still
-            // holds entries.
-            if (ReadComplete)
+            // Once the reader finishes and the ready queue is empty, there is no more data.
+            if (ReadComplete && __ReadyBuffers.Count == 0)
                 return null;
             return __ReadyBuffers.Dequeue();
         }
