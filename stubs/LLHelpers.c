@@ -141,3 +141,52 @@ int WinSetZeroRange(intptr_t h, int64_t offset, int64_t length)
     }
     return 1;
 }
+
+/* NetFSTools MountPoints: the directories where partitions of a disk (paths that start with the
+ * disk's device path, as /dev/sda1 for /dev/sda) are mounted, from /proc/self/mounts. */
+#include <mntent.h>
+#include <stdio.h>
+
+struct mount_points { uint32_t count; char **dirs; };
+
+void *GetDiskMountPoints(const char *devicePath)
+{
+    struct mount_points *mp = calloc(1, sizeof *mp);
+    FILE *f = setmntent("/proc/self/mounts", "r");
+    struct mntent *e;
+    size_t len = strlen(devicePath);
+    while (f && (e = getmntent(f))) {
+        if (strncmp(e->mnt_fsname, devicePath, len) != 0) continue;
+        mp->dirs = realloc(mp->dirs, (mp->count + 1) * sizeof *mp->dirs);
+        mp->dirs[mp->count++] = strdup(e->mnt_dir);
+    }
+    if (f) endmntent(f);
+    return mp;
+}
+
+void FreeDiskMountPoints(struct mount_points *mp)
+{
+    for (uint32_t i = 0; mp && i < mp->count; i++) free(mp->dirs[i]);
+    if (mp) free(mp->dirs);
+    free(mp);
+}
+
+uint32_t MountPointCount(struct mount_points *mp) { return mp->count; }
+
+/* Returned as a new UTF-16 string, which the caller's marshaller frees. */
+uint16_t *MountPoint(struct mount_points *mp, uint32_t index)
+{
+    if (index >= mp->count) return NULL;
+    const unsigned char *s = (const unsigned char *)mp->dirs[index];
+    uint16_t *out = malloc((strlen((const char *)s) + 1) * sizeof *out), *p = out;
+    while (*s) {
+        uint32_t c = *s++;
+        if (c >= 0xF0) { c = (c & 7) << 18 | (s[0] & 63) << 12 | (s[1] & 63) << 6 | (s[2] & 63); s += 3; }
+        else if (c >= 0xE0) { c = (c & 15) << 12 | (s[0] & 63) << 6 | (s[1] & 63); s += 2; }
+        else if (c >= 0xC0) { c = (c & 31) << 6 | (s[0] & 63); s += 1; }
+        if (c >= 0x10000) { c -= 0x10000; *p++ = 0xD800 | c >> 10; *p++ = 0xDC00 | (c & 1023); }
+        else *p++ = c;
+    }
+    *p = 0;
+    return out;
+}
