@@ -77,3 +77,116 @@ int WinGetFileSizeEx(intptr_t h, int64_t *size)
 }
 
 int FlushDevice(intptr_t h) { return fsync((int)h) == 0; }
+
+/* NetFSTools (OsFileSpace, WinHelpers). */
+#include <string.h>
+#include <sys/ioctl.h>
+#include <sys/stat.h>
+#include <linux/fs.h>
+#include <linux/falloc.h>
+
+int fallocate(int fd, int mode, off_t offset, off_t len);
+
+/* A block device reports its logical sector size and length; a file counts in 512-byte sectors. */
+int GetDeviceGeometry(intptr_t h, uint32_t *sectorSize, uint64_t *sectorCount)
+{
+    struct stat st;
+    uint64_t bytes;
+    int ssz = 512;
+    if (fstat((int)h, &st) != 0) return 0;
+    if (S_ISBLK(st.st_mode)) {
+        if (ioctl((int)h, BLKSSZGET, &ssz) != 0 || ioctl((int)h, BLKGETSIZE64, &bytes) != 0) return 0;
+    } else bytes = st.st_size;
+    *sectorSize = ssz;
+    *sectorCount = bytes / ssz;
+    return 1;
+}
+
+/* BY_HANDLE_FILE_INFORMATION; a file with fewer blocks than its length is reported sparse. */
+struct file_info {
+    uint32_t attributes;
+    uint64_t creation, access, write;
+    uint32_t volumeSerial, sizeHigh, sizeLow, links, indexHigh, indexLow;
+} __attribute__((packed));
+
+static uint64_t filetime(time_t t) { return ((uint64_t)t + 11644473600ULL) * 10000000ULL; }
+
+int GetFileInformationByHandle(intptr_t h, struct file_info *info)
+{
+    struct stat st;
+    if (fstat((int)h, &st) != 0) return 0;
+    memset(info, 0, sizeof *info);
+    info->attributes = 0x80 /* normal */ | ((uint64_t)st.st_blocks * 512 < (uint64_t)st.st_size ? 0x200 /* sparse */ : 0);
+    info->creation = filetime(st.st_ctime);
+    info->access = filetime(st.st_atime);
+    info->write = filetime(st.st_mtime);
+    info->volumeSerial = (uint32_t)st.st_dev;
+    info->sizeHigh = (uint32_t)((uint64_t)st.st_size >> 32);
+    info->sizeLow = (uint32_t)st.st_size;
+    info->links = (uint32_t)st.st_nlink;
+    info->indexHigh = (uint32_t)((uint64_t)st.st_ino >> 32);
+    info->indexLow = (uint32_t)st.st_ino;
+    return 1;
+}
+
+/* Zeroes a range by freeing its blocks, or by writing zeros where holes can't be punched. */
+int WinSetZeroRange(intptr_t h, int64_t offset, int64_t length)
+{
+    static char zeros[65536];
+    if (fallocate((int)h, FALLOC_FL_PUNCH_HOLE | FALLOC_FL_KEEP_SIZE, offset, length) == 0) return 1;
+    for (int64_t done = 0; done < length; ) {
+        ssize_t n = pwrite((int)h, zeros, length - done < (int64_t)sizeof zeros ? (size_t)(length - done) : sizeof zeros, offset + done);
+        if (n <= 0) return 0;
+        done += n;
+    }
+    return 1;
+}
+
+/* NetFSTools MountPoints: the directories where partitions of a disk (paths that start with the
+ * disk's device path, as /dev/sda1 for /dev/sda) are mounted, from /proc/self/mounts. */
+#include <mntent.h>
+#include <stdio.h>
+
+struct mount_points { uint32_t count; char **dirs; };
+
+void *GetDiskMountPoints(const char *devicePath)
+{
+    struct mount_points *mp = calloc(1, sizeof *mp);
+    FILE *f = setmntent("/proc/self/mounts", "r");
+    struct mntent *e;
+    size_t len = strlen(devicePath);
+    while (f && (e = getmntent(f))) {
+        if (strncmp(e->mnt_fsname, devicePath, len) != 0) continue;
+        mp->dirs = realloc(mp->dirs, (mp->count + 1) * sizeof *mp->dirs);
+        mp->dirs[mp->count++] = strdup(e->mnt_dir);
+    }
+    if (f) endmntent(f);
+    return mp;
+}
+
+void FreeDiskMountPoints(struct mount_points *mp)
+{
+    for (uint32_t i = 0; mp && i < mp->count; i++) free(mp->dirs[i]);
+    if (mp) free(mp->dirs);
+    free(mp);
+}
+
+uint32_t MountPointCount(struct mount_points *mp) { return mp->count; }
+
+/* Returned as a new UTF-16 string, which the caller's marshaller frees. */
+uint16_t *MountPoint(struct mount_points *mp, uint32_t index)
+{
+    if (index >= mp->count) return NULL;
+    const unsigned char *s = (const unsigned char *)mp->dirs[index];
+    uint16_t *out = malloc((strlen((const char *)s) + 1) * sizeof *out), *p = out;
+    while (*s) {
+        uint32_t c = *s++;
+        if (c >= 0xF0) { c = (c & 7) << 18 | (s[0] & 63) << 12 | (s[1] & 63) << 6 | (s[2] & 63); s += 3; }
+        else if (c >= 0xE0) { c = (c & 15) << 12 | (s[0] & 63) << 6 | (s[1] & 63); s += 2; }
+        else if (c >= 0xC0) { c = (c & 31) << 6 | (s[0] & 63); s += 1; }
+        if (c >= 0x10000) { c -= 0x10000; *p++ = 0xD800 | c >> 10; *p++ = 0xDC00 | (c & 1023); }
+        else *p++ = c;
+    }
+    *p = 0;
+    return out;
+}
