@@ -1,6 +1,4 @@
-#if L01
 using EWFLib.L01.Sections;
-#endif
 using EWFLib.Sections;
 
 namespace EWFLib;
@@ -15,9 +13,7 @@ internal class AfterDataSectionList : SectionList
         // volume data second. Each Add goes to the end, so the final order of the tail is digest,
         // then hash, then done.
         var sectionVolumeData = this.FirstSectionOfType<EWFVolumeDataSection>();
-#if L01
         var sectionLtree = this.FirstSectionOfType<EWFLtreeSection>();
-#endif
         var sectionDone = this.FirstSectionOfType<EWFDoneSection>();
         var sectionDigest = this.FirstSectionOfType<EWFDigestSection>();
         var sectionHash = this.FirstSectionOfType<EWFHashSection>();
@@ -25,12 +21,10 @@ internal class AfterDataSectionList : SectionList
             this.Remove(sectionVolumeData);
             this.Insert(0, sectionVolumeData);
         }
-#if L01
         if (sectionLtree is not null) {
             this.Remove(sectionLtree);
             this.Insert(0, sectionLtree);
         }
-#endif
         if (sectionDigest is not null) {
             this.Remove(sectionDigest);
             this.Add(sectionDigest);

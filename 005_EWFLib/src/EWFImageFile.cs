@@ -5,10 +5,8 @@ using ATADevices.EWFImageFile;
 using Common;
 using EWFLib.DataSources;
 using EWFLib.Exceptions;
-#if L01
 using EWFLib.L01;
 using EWFLib.L01.Sections;
-#endif
 using EWFLib.Sections;
 
 namespace EWFLib
@@ -19,9 +17,7 @@ namespace EWFLib
     /// </summary>
     public class EWFImageFile: IDisposable, IDataSource, IFlushable
     {
-#if L01
         public EWFLib.L01.L01LogicalFacade Logical { get; }
-#endif
 
         public const string EWF_VERSION_TORVIRIX_SIGNATURE = "TorvirixIF{0}";
         public const string EWF_VERSION_TORVIRIX_SIGNATURE_REGEX = @"Torvirix\s*IF\s*([0-9.]+)";
@@ -40,7 +36,6 @@ namespace EWFLib
             __Segments = segments;
             __AfterDataSections = afterDataSections;
             __SegmentsFactory = segmentsFactory;
-#if L01
             // Logical is set only when an ltree section exists, and it stays null for plain
             // images.
             if (__AfterDataSections.FirstOrDefault(s => s is EWFLtreeSection) is EWFLtreeSection ltree)
@@ -48,7 +43,6 @@ namespace EWFLib
                     (int) __Segments.SectionsOfType<EWFVolumeSection>().FirstOrDefault().BytesPerSector
                     , this, ltree
                 );
-#endif
         }
 
         public uint SectorsPerChunk => __Segments.FirstSectionOfType<EWFVolumeSection>()?.SectorsPerChunk ?? 0;
@@ -59,9 +53,7 @@ namespace EWFLib
 
         public EWFCompressionLevel CompressionLevel => __Segments.SectionsOfType<EWFVolumeSection>().FirstOrDefault()?.CompressionLevel ?? EWFCompressionLevel.None;
 
-#if L01
         internal EWFLtreeSection Ltree => __AfterDataSections.SectionsOfType<EWFLtreeSection>().FirstOrDefault();
-#endif
         
         public EWFType Type => __SegmentsFactory.Type;
         
@@ -261,7 +253,6 @@ namespace EWFLib
                 EWFSection.MakeWithoutDimensions<EWFDoneSection>(SectionType.Done)
             };
 
-#if L01
             // Only L01 images get an ltree section, which is what makes Logical non-null.
             if (type == EWFType.L01)
             {
@@ -269,7 +260,6 @@ namespace EWFLib
                     EWFSection.MakeWithoutDimensions<EWFLtreeSection>(SectionType.Ltree)
                 );
             }
-#endif
 
             return afterDataSections;
         }
@@ -367,9 +357,7 @@ namespace EWFLib
             
             // The logical facade is disposed first so its ltree changes are in place before the
             // sections are reordered and written.
-#if L01
             Logical?.Dispose();
-#endif
 
             // After-data sections must be put in on-disk order before the last segment writes
             // them.

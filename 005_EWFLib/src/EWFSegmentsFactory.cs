@@ -188,7 +188,7 @@ internal class EWFSegmentsFactory(IEWFDataSourceFactory dataSourceFactory, uint?
             var sectionHeader2 = EWFSection.MakeWithoutDimensions<EWFHeaderSection>(SectionType.Header2, 0);
             var sectionHeader2Copy = EWFSection.MakeWithoutDimensions<EWFHeaderSection>(SectionType.Header2, 0);
             var sectionHeader = EWFSection.MakeWithoutDimensions<EWFHeaderSection>(SectionType.Header, 0);
-            FillHeaderSections(prms, sectionHeader2, sectionHeader2Copy, sectionHeader);
+            FillHeaderSections(prms, Type, sectionHeader2, sectionHeader2Copy, sectionHeader);
 
             sectionHeader2.SectionStart = headerSectionOffset;
             sectionHeader2.Write(io);
@@ -212,11 +212,12 @@ internal class EWFSegmentsFactory(IEWFDataSourceFactory dataSourceFactory, uint?
         });
     }
 
-    private static void FillHeaderSections(EWFImageFileCreateParams prms, EWFHeaderSection header2, EWFHeaderSection header2Copy, EWFHeaderSection header) {
+    private static void FillHeaderSections(EWFImageFileCreateParams prms, EWFType type, EWFHeaderSection header2, EWFHeaderSection header2Copy, EWFHeaderSection header) {
         var appOsVersion = $"TorvirixIF{$"{@prms.InsightVersion.Major}.{@prms.InsightVersion.Minor}"}";
 
         var sectionHeaderList = new List<EWFHeaderSection> { header2, header2Copy, header };
         foreach (var it in sectionHeaderList) {
+            it.ImageType = type;
             it.Fill(@prms.CaseNumber, @prms.Description, @prms.EvidenceNumber, @prms.ExaminerName, @prms.Notes, @prms.AcquiryOS, appOsVersion, @prms.Model, @prms.Serial);
         }
     }

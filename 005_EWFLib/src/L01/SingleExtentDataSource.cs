@@ -21,7 +21,8 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
     public BinaryExtent Extent => new(__Offset, __Size);
     public ulong Size => (ulong)__Size;
     public int AlignmentInBytes => EWFType.L01.BytesPerSectorInVolumeDataSection;
-    public bool IsReadOnly => __Target.IsReadOnly;
+    // Common's IDataSource has no IsReadOnly/Flush: they come from IFlushable, which the targets implement.
+    public bool IsReadOnly => __Target is IFlushable { IsReadOnly: true };
 
     public int AlignmentOverflowInBytes()
     {
@@ -63,6 +64,6 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
 
     public void Flush()
     {
-        __Target.Flush();
+        (__Target as IFlushable)?.Flush();
     }
 }

@@ -11,6 +11,11 @@ using Logger;
 namespace EWFLib.Sections {
 	internal partial class EWFHeaderSection : EWFSection {
 		/// <summary>
+		/// Type of the image written: an L01 gets the logical main header.
+		/// </summary>
+		public EWFType ImageType { get; set; } = EWFType.E01;
+
+		/// <summary>
 		/// Returns a tuple whose first item is the tab-joined field codes and whose second is the
 		/// tab-joined values, with each value at the same index as its code.
 		/// </summary>
@@ -38,8 +43,7 @@ namespace EWFLib.Sections {
 				Try<string>(() => PreprocessData(Main.Extents))
 			};
 
-#if L01
-			if (Type == HeaderSectionType.Logical) {
+			if (ImageType == EWFType.L01) {
 				// Logical images use ten fields in a different order, with case number first
 				// instead of description.
 				headerValues = new[] { "c", "n", "a", "e", "t", "av", "ov", "m", "u", "p" };
@@ -56,7 +60,6 @@ namespace EWFLib.Sections {
 					Try<string>(() => PreprocessData(Main.PasswordHash))
 				};
 			}
-#endif
 
 			// Null values become empty strings, so each field still occupies its tab-separated
 			// slot and the two rows stay aligned.

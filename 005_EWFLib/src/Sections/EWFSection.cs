@@ -264,10 +264,8 @@ namespace EWFLib.Sections
 				case SectionType.Hash:
 					return new EWFHashSection(descriptor.Start, descriptor.NextOffset, descriptor.Size);
 
-#if L01
 				case SectionType.Ltree:
 					return new L01.Sections.EWFLtreeSection(descriptor.Start, descriptor.NextOffset, descriptor.Size);
-#endif
 
 				case SectionType.Error2:
 					return new EWFError2Section(descriptor.Start, descriptor.NextOffset, descriptor.Size);
@@ -333,10 +331,8 @@ namespace EWFLib.Sections
 				case SectionType.Done:
 					return (T)(EWFSection)new EWFDoneSection(sectionStart, 0, 0);
 
-#if L01
 				case SectionType.Ltree:
 					return (T)(EWFSection)new L01.Sections.EWFLtreeSection(sectionStart, 0, 0);
-#endif
 
 				default:
 					throw new ArgumentOutOfRangeException(nameof(type), type, null);

@@ -83,21 +83,21 @@ internal class LTreeData(
         lines.MoveNext();
         var categoriesCount = int.Parse(lines.Current);
         lines.MoveNext();
-        var records = ICategory.Parse(lines, "rec", voluntary: false, 
+        var records = CategoryParser.Parse(lines, "rec", voluntary: false, 
             categoryLines => new RecordsCategory(categoryLines));
         lines.MoveNext();
-        var permissions = ICategory.Parse(lines, "perm", voluntary: true, 
+        var permissions = CategoryParser.Parse(lines, "perm", voluntary: true, 
             constructor: categoryLines => new PermissionsCategory(categoryLines));
         lines.MoveNext();
-        var sources = ICategory.Parse(lines, "srce", voluntary: true,
+        var sources = CategoryParser.Parse(lines, "srce", voluntary: true,
             categoryLines => new SourcesCategory(categoryLines));
         lines.MoveNext();
-        var subjects = ICategory.Parse(lines, "sub", true,
+        var subjects = CategoryParser.Parse(lines, "sub", true,
             categoryLines => new SubjectsCategory(categoryLines));
         lines.MoveNext();
         // Reads from the shared enumerator only when first accessed; the enumerator must stay
         // valid until then.
-        Lazy<FilesCategory> fileEntries = new(() => ICategory.Parse(lines, "entry", voluntary: true,
+        Lazy<FilesCategory> fileEntries = new(() => CategoryParser.Parse(lines, "entry", voluntary: true,
             categoryLines => new FilesCategory(categoryLines)));
         return new LTreeData(categoriesCount, records, permissions, sources, subjects, fileEntries);
     }

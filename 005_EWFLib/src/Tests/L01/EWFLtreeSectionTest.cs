@@ -18,6 +18,7 @@ using Assert = NUnit.Framework.Assert;
 /// Tests the stored file-tree section against a captured section image that is read from disk
 /// before each test.
 /// </summary>
+[Category("NeedsAbsentData")]
 internal class EWFLtreeSectionTest
 {
     [SetUp]
@@ -82,7 +83,7 @@ internal class EWFLtreeSectionTest
         var serialized = string.Join("\n", section.Data.Serialize());
         // The section bytes from offset 48 are decoded as UTF-16, and only as many characters as
         // were serialized are compared, so trailing bytes after the text are ignored.
-        var expected = Encoding.Unicode.GetString(this.__SectionData.AsSpan(48)).Take(serialized.Length);
+        var expected = Encoding.Unicode.GetString(this.__SectionData, 48, this.__SectionData.Length - 48).Take(serialized.Length);
 
         Assert.That(serialized, Is.EqualTo(expected));
     }

@@ -20,7 +20,7 @@ using NUnit.Framework.Internal;
 
 internal class L01IntegrationTest
 {
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     public void OpenEnCaseL01()
     {
         var image = EWFImageFile.OpenExisting(Path.Combine("..", "..", "Tests", "L01", "2files.L01"), EmptyLongOperation.Instance);
@@ -31,7 +31,7 @@ internal class L01IntegrationTest
         Assert.That(sectorBitmaps, Is.EqualTo(3));
     }
 
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     public void ReadFileFromL01()
     {
         var image = EWFImageFile.OpenExisting(Path.Combine("..", "..", "Tests", "L01", "2files.L01"), EmptyLongOperation.Instance);
@@ -45,7 +45,7 @@ internal class L01IntegrationTest
         Assert.That(checksum, Is.EqualTo("ddcfdc20c05afe3f6b6b4232dad5f85c"));
     }
 
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     [TestCase("/HashSets.json")]
     [TestCase("/3_APPLE SSD SD0128F_A222821_1330AE402953/FillOrErase0.csv")]
     public void ReadBinaryExtents(string path)

@@ -20,9 +20,9 @@ internal class SingleExtentDataSourceTest
     [SetUp]
     public void SetUp()
     {
-        // The backing store holds 1024 bytes and the data source starts with no extent, so its
-        // reported size begins at 0.
-        this._mockSrc = new ByteBufferDataSource(new MemoryStream(new byte[1_024]));
+        // The backing store is empty with room for 1024 bytes and the data source starts with no
+        // extent at its end, so its reported size begins at 0.
+        this._mockSrc = new ByteBufferDataSource(new MemoryStream(1_024));
         this._sut = new SingleExtentDataSource(this._mockSrc, null);
 
         // Source buffer and unmanaged pointer

@@ -48,7 +48,7 @@ namespace EWFLib.Tests.L01.Categories
         {
             // Parsing starts from the enumerator over the sample lines, with "entry" as the
             // category id and true passed for the flag.
-            var category = ICategory.Parse<FilesCategory>(
+            var category = CategoryParser.Parse<FilesCategory>(
                 __Lines.GetEnumerator(),
                 "entry",
                 true,

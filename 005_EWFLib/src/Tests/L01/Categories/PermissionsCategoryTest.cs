@@ -33,7 +33,7 @@ namespace EWFLib.Tests.L01.Categories
         [SetUp]
         public void DoBeforeEach()
         {
-            __Category = ICategory.Parse<PermissionsCategory>(
+            __Category = CategoryParser.Parse<PermissionsCategory>(
                 __Lines.GetEnumerator(),
                 "perm",
                 true,

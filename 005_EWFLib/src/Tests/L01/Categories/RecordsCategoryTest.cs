@@ -22,7 +22,7 @@ namespace EWFLib.Tests.L01.Categories
 
             // False is passed here where the other category tests pass true; this format has no
             // count line.
-            var records = ICategory.Parse<RecordsCategory>(
+            var records = CategoryParser.Parse<RecordsCategory>(
                 lines.GetEnumerator(),
                 "rec",
                 false,

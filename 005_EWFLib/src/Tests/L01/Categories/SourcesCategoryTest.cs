@@ -27,7 +27,7 @@ namespace EWFLib.Tests.L01.Categories
         [Test]
         public void ParseAndSerialize()
         {
-            var category = ICategory.Parse<SourcesCategory>(
+            var category = CategoryParser.Parse<SourcesCategory>(
                 __Lines.GetEnumerator(),
                 "srce",
                 true,

@@ -22,7 +22,7 @@ namespace EWFLib.Tests.L01.Categories
             };
 
             Assert.That(
-                ICategory.Parse<SubjectsCategory>(lines.GetEnumerator(), "sub", true, t => new SubjectsCategory(t))
+                CategoryParser.Parse<SubjectsCategory>(lines.GetEnumerator(), "sub", true, t => new SubjectsCategory(t))
                     .Serialize().ToList(),
                 Is.EquivalentTo(lines));
         }

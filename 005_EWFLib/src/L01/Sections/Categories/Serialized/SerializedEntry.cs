@@ -95,7 +95,7 @@ internal class SerializedEntry
                 {
                     // The range copies only the filled part, so the shared buffer can be reused
                     // after the yield.
-                    yield return new SerializedEntry(result[..position]);
+                    yield return new SerializedEntry(result.Take(position).ToArray());
                     position = 0;
                 }
                 else
@@ -111,7 +111,7 @@ internal class SerializedEntry
 
         if (position > 0)
         {
-            yield return new SerializedEntry(result[..position]);
+            yield return new SerializedEntry(result.Take(position).ToArray());
         }
     }
 }
