@@ -51,7 +51,10 @@ internal class L01LogicalImagingTargetContainer : L01LogicalEntry, ILogicalImagi
 
     public void RemoveFile(IDataSourceHashSaver entry)
     {
-        // Removes the entry from the root only, so entries in subdirectories are not found here.
-        __LTree.Data.FileEntries.RootEntry.RemoveChild(((L01LogicalEntry)entry).Entry);
+        // Removes the entry from the directory that holds it, at any depth below the root.
+        var file = ((L01LogicalEntry)entry).Entry;
+        __LTree.Data.FileEntries.RootEntry.Collect("").FirstOrDefault(it => it.Item2.Entries.All.Contains(file)).Item2?.RemoveChild(file);
+        // A write of no bytes marks the image changed, so that closing it writes the ltree again.
+        __DataSource.Write(IntPtr.Zero, 0, __DataSource.Size);
     }
 }

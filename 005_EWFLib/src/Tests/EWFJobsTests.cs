@@ -77,7 +77,7 @@ namespace EWFLib.Tests
         /// <summary>
         /// Runs one of the ewf-tools and returns what it printed; it must exit with 0.
         /// </summary>
-        private static string Tool(string name, string arguments)
+        internal static string Tool(string name, string arguments)
         {
             var process = Helper.StartProcess(new ProcessStartInfo
             {
