@@ -76,6 +76,7 @@ namespace EWFLib.Tests.L01
                 CaseNumber = "C-9",
                 EvidenceNumber = "EV-3",
                 ExaminerName = "Jane Roe",
+                Model = "Cruzer",
                 CompressionLevel = compression
             };
             using var image = EWFImageFile.CreateNew(parameters);
@@ -144,6 +145,8 @@ namespace EWFLib.Tests.L01
             Assert.AreEqual(EWFType.L01, image.Type);
             Assert.AreEqual("C-9", image.CaseNumber);
             Assert.AreEqual("Jane Roe", image.ExaminerName);
+            // An L01 gets the logical main header, which has no model field.
+            Assert.AreEqual("", image.Model);
             AssertFilesRead(image);
             var entries = image.Ltree.Data.FileEntries;
             CollectionAssert.AreEquivalent(
