@@ -6,6 +6,7 @@ namespace NetFSTools.Ext
 {
     public class ExtInode
     {
+        private const int LINUX_EXT2_S_IFMT = 0xF000;
         private const int LINUX_EXT2_S_IFLINK = 0xA000;
         private const int LINUX_EXT2_S_IFBLK = 0x6000;
         private const int LINUX_EXT2_S_IFCHR = 0x2000;
@@ -47,13 +48,13 @@ namespace NetFSTools.Ext
             }
         }
 
-        public bool IsLink => (__InodeFields.i_mode & LINUX_EXT2_S_IFLINK) == LINUX_EXT2_S_IFLINK;
-        public bool IsBlockDevice => (__InodeFields.i_mode & LINUX_EXT2_S_IFBLK) == LINUX_EXT2_S_IFBLK;
-        public bool IsCharacterDevice => (__InodeFields.i_mode & LINUX_EXT2_S_IFCHR) == LINUX_EXT2_S_IFCHR;
-        public bool IsRegularFile => (__InodeFields.i_mode & LINUX_EXT2_S_IFREG) == LINUX_EXT2_S_IFREG;
+        public bool IsLink => (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFLINK;
+        public bool IsBlockDevice => (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFBLK;
+        public bool IsCharacterDevice => (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFCHR;
+        public bool IsRegularFile => (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFREG;
         public bool IsDirectory => !(IsBlockDevice || IsCharacterDevice || IsSocket) 
-                                   && (__InodeFields.i_mode & LINUX_EXT2_S_IFDIR) == LINUX_EXT2_S_IFDIR;
-        public bool IsSocket => (__InodeFields.i_mode & LINUX_EXT2_S_IFSOCK) == LINUX_EXT2_S_IFSOCK;
+                                   && (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFDIR;
+        public bool IsSocket => (__InodeFields.i_mode & LINUX_EXT2_S_IFMT) == LINUX_EXT2_S_IFSOCK;
         public bool IsUsingExtents => (__InodeFields.i_flags & EXT4_EXTENTS_FL) == EXT4_EXTENTS_FL;
         public ExtFileSystem FileSystem => __FileSystem;
         public ExtInodeFields InodeFields => __InodeFields;
