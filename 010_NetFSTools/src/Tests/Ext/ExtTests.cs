@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Common;
+using NetFSTools.Ext;
+using NetFSTools.Space;
+using NUnit.Framework;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// Ext2/3/4 images made with mkfs.ext2/3/4 -d from a folder the fixture fills (e2fsprogs).
+    /// </summary>
+    [TestFixture]
+    public class ExtTests
+    {
+        private static readonly DateTime FileTime = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+        private const string LongLinkTarget = "sub/a-link-target-name-longer-than-the-sixty-bytes-of-the-inode-block-array";
+
+        private string __Folder;
+        private readonly Dictionary<string, byte[]> __Files = new Dictionary<string, byte[]>();
+
+        [OneTimeSetUp]
+        public void MakeImages()
+        {
+            __Folder = Path.Combine(Path.GetTempPath(), "netfstools-ext-" + Guid.NewGuid());
+            string content = Path.Combine(__Folder, "content");
+            Directory.CreateDirectory(Path.Combine(content, "sub"));
+
+            var random = new Random(12);
+            byte[] big = new byte[300000];
+            random.NextBytes(big);
+            __Files["hello.txt"] = System.Text.Encoding.ASCII.GetBytes("Hello, ext!\n");
+            __Files["big.bin"] = big;
+            __Files["sub/inner.txt"] = System.Text.Encoding.ASCII.GetBytes("inner file\n");
+            foreach (var file in __Files)
+                File.WriteAllBytes(Path.Combine(content, file.Key), file.Value);
+
+            // 5000 bytes, a 64 KiB hole, 3000 bytes.
+            byte[] sparse = new byte[5000 + 65536 + 3000];
+            random.NextBytes(sparse);
+            Array.Clear(sparse, 5000, 65536);
+            using (var stream = File.Create(Path.Combine(content, "sparse.bin")))
+            {
+                stream.Write(sparse, 0, 5000);
+                stream.Seek(65536, SeekOrigin.Current);
+                stream.Write(sparse, 5000 + 65536, 3000);
+            }
+            __Files["sparse.bin"] = sparse;
+
+            Run("ln", "-s sub/inner.txt " + Path.Combine(content, "link"));
+            Run("ln", "-s " + LongLinkTarget + " " + Path.Combine(content, "longlink"));
+            foreach (string path in __Files.Keys.Concat(new[] { "sub" }))
+            {
+                File.SetLastWriteTimeUtc(Path.Combine(content, path), FileTime);
+                File.SetLastAccessTimeUtc(Path.Combine(content, path), FileTime);
+            }
+
+            // ext4 with 4 KiB blocks maps by extents; ext2 and ext3 with 1 KiB blocks use direct, single
+            // and double indirect blocks for big.bin.
+            foreach (var (type, blockSize) in new[] { ("ext2", 1024), ("ext3", 1024), ("ext4", 4096) })
+                Run("mkfs." + type, $"-q -F -b {blockSize} -L Vol_{type} -d {content} {Image(type)} 8M");
+        }
+
+        [OneTimeTearDown]
+        public void RemoveImages() => Directory.Delete(__Folder, true);
+
+        private string Image(string type) => Path.Combine(__Folder, type + ".img");
+
+        private static void Run(string tool, string arguments)
+        {
+            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
+                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
+            Assert.IsNotNull(path, tool + " is missing (e2fsprogs, coreutils)");
+            var start = new ProcessStartInfo(path, arguments) { UseShellExecute = false, RedirectStandardError = true };
+            using var process = Process.Start(start);
+            string errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + errors);
+        }
+
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
+            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+
+        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info)
+        {
+            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            Assert.AreEqual(info.FileSize, data.Size);
+            using var buffer = new Segment(data.Size);
+            data.ReadData(0, (uint)data.Size, buffer);
+            return buffer.GetByteArray();
+        }
+
+        [TestCase("ext2", ExtType.Ext2, 1024u)]
+        [TestCase("ext3", ExtType.Ext3, 1024u)]
+        [TestCase("ext4", ExtType.Ext4, 4096u)]
+        public void MountsWithLabelAndSizes(string type, ExtType extType, uint blockSize)
+        {
+            using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
+            var fs = new ExtFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual("Vol_" + type, fs.PartitionLabel);
+            Assert.AreEqual(blockSize, fs.Superblock.BlockSize);
+            Assert.AreEqual(blockSize / 512, fs.SectorsPerCluster);
+            Assert.AreEqual(8ul * 1024 * 1024, (ulong)fs.Superblock.CommonFields.s_blocks_count * blockSize);
+            Assert.AreEqual(8ul * 1024 * 1024 / blockSize, fs.DataSpace.ClusterCount);
+            Assert.AreEqual(16384ul, fs.SectorCount);
+
+            using var superblock = new Segment(1024);
+            space.ReadClusters(2, 2, superblock);
+            var bootSector = new ExtBootSector(superblock);
+            Assert.AreEqual(extType, bootSector.ExtType);
+            Assert.AreEqual(16384L, bootSector.NumberOfSectors);
+        }
+
+        [TestCase("ext2")]
+        [TestCase("ext3")]
+        [TestCase("ext4")]
+        public void ListsRootSubdirectoryAndSymlinks(string type)
+        {
+            using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
+            var fs = new ExtFileSystem(space, 0, space.ClusterCount);
+
+            var root = List(fs, fs.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { ".", "..", "lost+found", "hello.txt", "big.bin", "sparse.bin", "sub", "link", "longlink" }, root.Keys);
+            Assert.AreEqual(12ul, root["hello.txt"].FileSize);
+            Assert.AreEqual(300000ul, root["big.bin"].FileSize);
+            Assert.AreEqual(FileTime, root["big.bin"].ModifyTime);
+            Assert.IsFalse(root["big.bin"].IsDirectory);
+            Assert.IsTrue(root["sub"].IsDirectory);
+            Assert.AreEqual(FileTime, root["sub"].ModifyTime);
+
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { ".", "..", "inner.txt" }, sub.Keys);
+            Assert.AreEqual(11ul, sub["inner.txt"].FileSize);
+            Assert.AreEqual(FileTime, sub["inner.txt"].ModifyTime);
+            Assert.AreEqual(FileAttributes.Archive, sub["inner.txt"].Attributes);
+
+            Assert.AreEqual(FileAttributes.SymbolicLink, root["link"].Attributes);
+            Assert.AreEqual("sub/inner.txt", fs.FileForDescriptor(root["link"].Descriptor).SymbolicLink);
+            Assert.AreEqual(LongLinkTarget, fs.FileForDescriptor(root["longlink"].Descriptor).SymbolicLink);
+        }
+
+        [TestCase("ext2")]
+        [TestCase("ext3")]
+        [TestCase("ext4")]
+        public void ReadsFilesBackByteForByte(string type)
+        {
+            using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
+            var fs = new ExtFileSystem(space, 0, space.ClusterCount);
+            var root = List(fs, fs.RootDirectory);
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+
+            CollectionAssert.AreEqual(__Files["hello.txt"], ReadFile(fs, root["hello.txt"]));
+            CollectionAssert.AreEqual(__Files["big.bin"], ReadFile(fs, root["big.bin"]));
+            CollectionAssert.AreEqual(__Files["sub/inner.txt"], ReadFile(fs, sub["inner.txt"]));
+            CollectionAssert.AreEqual(__Files["sparse.bin"], ReadFile(fs, root["sparse.bin"]));
+
+            // The hole has no blocks: only those of the first 5000 and the last 3000 bytes are used.
+            uint blockSize = fs.Superblock.BlockSize;
+            ulong end = (ulong)__Files["sparse.bin"].Length;
+            ExtentList used = fs.FileForDescriptor(root["sparse.bin"].Descriptor).GetUsedClusters(new FSFileAbortToken());
+            Assert.AreEqual((5000 + blockSize - 1) / blockSize + (end - 1) / blockSize - (end - 3000) / blockSize + 1, used.MappingLength);
+        }
+
+        [TestCase("ext2")]
+        [TestCase("ext3")]
+        [TestCase("ext4")]
+        public void CheckerRunsToTheEnd(string type)
+        {
+            using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
+            var checker = new ExtChecker(space, 0, 0);
+            var warnings = new List<string>();
+            checker.OnEmit += (messageType, message) =>
+            {
+                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
+                    warnings.Add(message);
+            };
+            checker.Start();
+            checker.WaitCompletion();
+
+            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
+            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            // A volume never mounted has mount time 0, before its creation time.
+            CollectionAssert.AreEqual(new[] { "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime" }, warnings);
+        }
+    }
+}
