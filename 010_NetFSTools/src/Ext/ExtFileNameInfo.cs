@@ -145,7 +145,7 @@ public class ExtFileNameInfo : IFileNameInfo, IFileAttributes
             if (__Inode.FileSystem.Superblock.CommonFields.s_rev_level >= ExtHelper.EXT_DYNAMIC_REV
                 && !__Inode.IsLink)
             {
-                return __Inode.IsRegularFile ? (__Inode.InodeFields.i_dir_acl << 4) + __Inode.InodeFields.i_size : 0;
+                return __Inode.IsRegularFile ? ((ulong)__Inode.InodeFields.i_dir_acl << 32) + __Inode.InodeFields.i_size : 0;
             }
             return __Inode.InodeFields.i_size;
 

@@ -19,6 +19,12 @@ namespace NetFSTools.Tests
         private static readonly DateTime FileTime = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
         private const string LongLinkTarget = "sub/a-link-target-name-longer-than-the-sixty-bytes-of-the-inode-block-array";
 
+        private const int SparseRuns = 6;
+        private const int SparseRunStep = 3000 + 65536;
+
+        private const long HugeSize = (5L << 30) + 10;
+        private static readonly byte[] HugeTail = System.Text.Encoding.ASCII.GetBytes("tail-bytes");
+
         private string __Folder;
         private readonly Dictionary<string, byte[]> __Files = new Dictionary<string, byte[]>();
 
@@ -38,17 +44,29 @@ namespace NetFSTools.Tests
             foreach (var file in __Files)
                 File.WriteAllBytes(Path.Combine(content, file.Key), file.Value);
 
-            // 5000 bytes, a 64 KiB hole, 3000 bytes.
-            byte[] sparse = new byte[5000 + 65536 + 3000];
-            random.NextBytes(sparse);
-            Array.Clear(sparse, 5000, 65536);
+            // Six runs of 3000 bytes with 64 KiB holes between them: more extents than the inode holds,
+            // so ext4 gives the file an extent tree block.
+            byte[] sparse = new byte[SparseRuns * SparseRunStep - 65536];
             using (var stream = File.Create(Path.Combine(content, "sparse.bin")))
             {
-                stream.Write(sparse, 0, 5000);
-                stream.Seek(65536, SeekOrigin.Current);
-                stream.Write(sparse, 5000 + 65536, 3000);
+                for (int run = 0; run < SparseRuns; run++)
+                {
+                    var bytes = new byte[3000];
+                    random.NextBytes(bytes);
+                    Array.Copy(bytes, 0, sparse, run * SparseRunStep, 3000);
+                    stream.Seek(run * SparseRunStep, SeekOrigin.Begin);
+                    stream.Write(bytes, 0, 3000);
+                }
             }
             __Files["sparse.bin"] = sparse;
+
+            // A sparse file past 4 GiB: its size needs the high 32 bits, and with 1 KiB blocks its tail
+            // sits behind the triple indirect block.
+            using (var stream = File.Create(Path.Combine(content, "huge.bin")))
+            {
+                stream.Seek(HugeSize - HugeTail.Length, SeekOrigin.Begin);
+                stream.Write(HugeTail, 0, HugeTail.Length);
+            }
 
             Run("ln", "-s sub/inner.txt " + Path.Combine(content, "link"));
             Run("ln", "-s " + LongLinkTarget + " " + Path.Combine(content, "longlink"));
@@ -124,7 +142,7 @@ namespace NetFSTools.Tests
             var fs = new ExtFileSystem(space, 0, space.ClusterCount);
 
             var root = List(fs, fs.RootDirectory);
-            CollectionAssert.AreEquivalent(new[] { ".", "..", "lost+found", "hello.txt", "big.bin", "sparse.bin", "sub", "link", "longlink" }, root.Keys);
+            CollectionAssert.AreEquivalent(new[] { ".", "..", "lost+found", "hello.txt", "big.bin", "sparse.bin", "huge.bin", "sub", "link", "longlink" }, root.Keys);
             Assert.AreEqual(12ul, root["hello.txt"].FileSize);
             Assert.AreEqual(300000ul, root["big.bin"].FileSize);
             Assert.AreEqual(FileTime, root["big.bin"].ModifyTime);
@@ -158,11 +176,13 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(__Files["sub/inner.txt"], ReadFile(fs, sub["inner.txt"]));
             CollectionAssert.AreEqual(__Files["sparse.bin"], ReadFile(fs, root["sparse.bin"]));
 
-            // The hole has no blocks: only those of the first 5000 and the last 3000 bytes are used.
+            // The holes have no blocks: only those of the six runs are used.
             uint blockSize = fs.Superblock.BlockSize;
-            ulong end = (ulong)__Files["sparse.bin"].Length;
+            ulong usedBlocks = 0;
+            for (uint run = 0; run < SparseRuns; run++)
+                usedBlocks += (run * SparseRunStep + 2999) / blockSize - run * SparseRunStep / blockSize + 1;
             ExtentList used = fs.FileForDescriptor(root["sparse.bin"].Descriptor).GetUsedClusters(new FSFileAbortToken());
-            Assert.AreEqual((5000 + blockSize - 1) / blockSize + (end - 1) / blockSize - (end - 3000) / blockSize + 1, used.MappingLength);
+            Assert.AreEqual(usedBlocks, used.MappingLength);
         }
 
         [TestCase("ext2")]
@@ -185,6 +205,22 @@ namespace NetFSTools.Tests
             Assert.AreEqual(100u, checker.CurrentActionPercent);
             // A volume never mounted has mount time 0, before its creation time.
             CollectionAssert.AreEqual(new[] { "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime" }, warnings);
+        }
+
+        [TestCase("ext2")]
+        [TestCase("ext3")]
+        [TestCase("ext4")]
+        public void ReadsTheTailOfAFileOver4GiB(string type)
+        {
+            using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
+            var fs = new ExtFileSystem(space, 0, space.ClusterCount);
+            IFileNameInfo huge = List(fs, fs.RootDirectory)["huge.bin"];
+
+            Assert.AreEqual((ulong)HugeSize, huge.FileSize);
+            ILinearSpace data = fs.FileForDescriptor(huge.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            using var buffer = new Segment(4096);
+            data.ReadData((ulong)HugeSize - 4096, 4096, buffer);
+            CollectionAssert.AreEqual(new byte[4096 - HugeTail.Length].Concat(HugeTail), buffer.GetByteArray());
         }
     }
 }
