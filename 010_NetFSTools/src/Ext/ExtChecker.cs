@@ -35,9 +35,8 @@ public class ExtChecker : BaseSpaceCheckerJob
     protected override void JobProc(
         object context)
     {
-        // The whole cluster range is passed as the file system's extent, starting at the given
-        // offset.
-        var fileSystem = new ExtFileSystem(Space, __ExtStart, Space.ClusterCount);
+        // The file system runs from the given offset to the end of the space.
+        var fileSystem = new ExtFileSystem(Space, __ExtStart, Space.ClusterCount - __ExtStart);
 
         Emit(ESpaceCheckerMessageType.FscmtNotify, Str.Get("Diagnostics_FileSystems_Ext_VerifySuperblock"));
         // Both checks only emit warnings and never stop, so every problem is reported in one run.
@@ -124,7 +123,7 @@ public class ExtChecker : BaseSpaceCheckerJob
 
             // Rounds up to whole clusters: 512-byte clusters need 2 reads, 4096-byte clusters need
             // 1.
-            Space.ReadClusters(0, (uint)Math.Ceiling((double)TWO_SECTORS / Space.ClusterSize), segment);
+            Space.ReadClusters(ExtHelper.SECTOR_SIZE * __ExtStart / Space.ClusterSize, (uint)Math.Ceiling((double)TWO_SECTORS / Space.ClusterSize), segment);
             // Only the first 1024 bytes are tested, so data in the rest of the cluster does not
             // warn.
             if (Helper.GetByteArray(segment).Take(TWO_SECTORS).Any(b => b != 0))

@@ -87,6 +87,41 @@ namespace NetFSTools.Tests
 
         private string Image(string type) => Path.Combine(__Folder, type + ".img");
 
+        /// <summary>
+        /// A copy of an image, behind `before` bytes of which the first sector holds an MBR signature,
+        /// with bytes patched at given offsets of the copied image.
+        /// </summary>
+        private string CopyImage(string type, int before, params (long offset, byte[] bytes)[] patches)
+        {
+            string path = Path.Combine(__Folder, Guid.NewGuid() + ".img");
+            using var stream = File.Create(path);
+            stream.Seek(510, SeekOrigin.Begin);
+            stream.Write(new byte[] { 0x55, 0xAA }, 0, 2);
+            stream.Seek(before, SeekOrigin.Begin);
+            byte[] image = File.ReadAllBytes(Image(type));
+            foreach (var (offset, bytes) in patches)
+                Array.Copy(bytes, 0, image, offset, bytes.Length);
+            stream.Write(image, 0, image.Length);
+            return path;
+        }
+
+        private static List<string> RunChecker(IClusterSpace space, ulong extStart)
+        {
+            var checker = new ExtChecker(space, 0, extStart);
+            var warnings = new List<string>();
+            checker.OnEmit += (messageType, message) =>
+            {
+                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
+                    warnings.Add(message);
+            };
+            checker.Start();
+            checker.WaitCompletion();
+
+            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
+            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            return warnings;
+        }
+
         private static void Run(string tool, string arguments)
         {
             string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
@@ -191,20 +226,47 @@ namespace NetFSTools.Tests
         public void CheckerRunsToTheEnd(string type)
         {
             using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
-            var checker = new ExtChecker(space, 0, 0);
-            var warnings = new List<string>();
-            checker.OnEmit += (messageType, message) =>
-            {
-                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            checker.Start();
-            checker.WaitCompletion();
-
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            List<string> warnings = RunChecker(space, 0);
             // A volume never mounted has mount time 0, before its creation time.
-            CollectionAssert.AreEqual(new[] { "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime" }, warnings);
+            CollectionAssert.AreEqual(new[] { NeverMounted }, warnings);
+        }
+
+        private const string NeverMounted = "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime";
+
+        [Test]
+        public void CheckerChecksAVolumeInsideADisk()
+        {
+            // The volume starts at sector 2048, behind a first sector that holds an MBR signature.
+            using var space = new OsFileSpace(CopyImage("ext4", 2048 * 512), OsFileOpenMode.ReadOnly);
+            CollectionAssert.AreEqual(new[] { NeverMounted }, RunChecker(space, 2048));
+        }
+
+        [Test]
+        public void CheckerWarnsOfFreeCountsAboveTotalsAndBootAreaData()
+        {
+            // s_free_blocks_count (superblock offset 12) and s_free_inodes_count (16) above any total.
+            byte[] many = BitConverter.GetBytes(uint.MaxValue);
+            using var space = new OsFileSpace(CopyImage("ext2", 0, (0, new byte[] { 0xEB }), (1024 + 12, many), (1024 + 16, many)), OsFileOpenMode.ReadOnly);
+            CollectionAssert.AreEqual(new[]
+            {
+                "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_TotalInodesLessThanFreeInodes",
+                "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_TotalBlockLessThanFreeInodes",
+                NeverMounted,
+                "Diagnostics_FileSystems_Ext_First1024bytesContainsSomeData"
+            }, RunChecker(space, 0));
+        }
+
+        [Test]
+        public void RefusesAVolumeWithoutTheExtMagic()
+        {
+            // s_magic is at offset 56 of the superblock.
+            using var space = new OsFileSpace(CopyImage("ext2", 0, (1024 + 56, new byte[2])), OsFileOpenMode.ReadOnly);
+            Assert.Throws<Exception>(() => new ExtFileSystem(space, 0, space.ClusterCount));
+
+            using var superblock = new Segment(1024);
+            space.ReadClusters(2, 2, superblock);
+            uint tag = 0;
+            Assert.AreEqual(EStructureValidationStatus.Invalid, new ExtBootSectorValidator().Validate(superblock, null, ref tag));
         }
 
         [TestCase("ext2")]
