@@ -57,7 +57,7 @@ namespace Common
             Free();
         }
 
-        public IntPtr Data { get; private set; }
+        public nint Data { get; private set; }
 
         public ulong Size { get; private set; }
 

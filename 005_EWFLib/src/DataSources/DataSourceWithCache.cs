@@ -292,7 +292,8 @@ namespace EWFLib.DataSources
         {
             lock (__BufferLock)
             {
-                if (!__FreeSegments.TryDequeue(out var segment))
+                var segment = __FreeSegments.Count > 0 ? __FreeSegments.Dequeue() : null;
+                if (segment == null)
                 {
                     segment = new Segment(BUFFER_SIZE);
                 }
