@@ -3,7 +3,7 @@ namespace Common
     /// <summary>
     /// Bytes read and written at an offset through unmanaged memory.
     /// </summary>
-    public interface IDataSource : IDisposable
+    public interface IDataSource : IDisposable, IFlushable
     {
         ulong Size { get; }
 
