@@ -19,6 +19,11 @@ namespace NetFSTools.Tests
         private static readonly DateTime FileTime = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
         private const string LongLinkTarget = "sub/a-link-target-name-longer-than-the-sixty-bytes-of-the-inode-block-array";
 
+        /// <summary>
+        /// The checker's warning for a volume never mounted: mount time 0 is before its creation time.
+        /// </summary>
+        private const string NeverMounted = "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime";
+
         private const int SparseRuns = 6;
         private const int SparseRunStep = 3000 + 65536;
 
@@ -71,10 +76,7 @@ namespace NetFSTools.Tests
             Run("ln", "-s sub/inner.txt " + Path.Combine(content, "link"));
             Run("ln", "-s " + LongLinkTarget + " " + Path.Combine(content, "longlink"));
             foreach (string path in __Files.Keys.Concat(new[] { "sub" }))
-            {
                 File.SetLastWriteTimeUtc(Path.Combine(content, path), FileTime);
-                File.SetLastAccessTimeUtc(Path.Combine(content, path), FileTime);
-            }
 
             // ext4 with 4 KiB blocks maps by extents; ext2 and ext3 with 1 KiB blocks use direct, single
             // and double indirect blocks for big.bin.
@@ -226,12 +228,8 @@ namespace NetFSTools.Tests
         public void CheckerRunsToTheEnd(string type)
         {
             using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
-            List<string> warnings = RunChecker(space, 0);
-            // A volume never mounted has mount time 0, before its creation time.
-            CollectionAssert.AreEqual(new[] { NeverMounted }, warnings);
+            CollectionAssert.AreEqual(new[] { NeverMounted }, RunChecker(space, 0));
         }
-
-        private const string NeverMounted = "Diagnostics_FileSystems_Ext_VerifySuperblockConstants_LastMountTimeLessThanCreatedTime";
 
         [Test]
         public void CheckerChecksAVolumeInsideADisk()
