@@ -151,7 +151,7 @@ namespace GUILib
                 return result;
             // Splits on newlines, drops empty lines and joins the rest again, so there is no
             // trailing newline.
-            var list = fileNames.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var list = fileNames.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach(var file in list)
             {
                 result += ShorterFileName(file) + "\n";

@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using CommonLib;
 using Forms = System.Windows.Forms;
 using System.Windows.Media.Effects;
 using GUILib;

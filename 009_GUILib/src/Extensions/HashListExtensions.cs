@@ -13,7 +13,7 @@ public static class HashListExtensions
         _ => Str.Get("HashSetType_Unknown")
     };
 
-    public static HashList GetTypeByString(string text)
+    public static HashList GetTypeByString(this string text)
     {
         // Matches the localized label, so only text from GetString in the current language
         // round-trips; anything else throws.

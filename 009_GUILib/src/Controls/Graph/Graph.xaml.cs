@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using GUILib.Resources;
 using System.Windows.Threading;
 
 namespace GUILib.Controls.Graph

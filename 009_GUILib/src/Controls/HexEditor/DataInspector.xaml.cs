@@ -6,9 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CheckBox = System.Windows.Controls.CheckBox;
 using System.Windows;
-using GUILib.Tools;
-using HexEditor;
-using GUILib.Common;
+using Common;
 
 namespace GUILib.Controls.HexEditor
 {
@@ -281,14 +279,14 @@ namespace GUILib.Controls.HexEditor
             // An empty or null selection shows all bits cleared.
             byte value = (__SelectionBytes != null && __SelectionBytes.Length != 0) ? __SelectionBytes[0] : (byte)0;
             __BitCheckBoxChangedByCode = true;
-            __Bit0.IsChecked = value.GetBit(0);
-            __Bit1.IsChecked = value.GetBit(1);
-            __Bit2.IsChecked = value.GetBit(2);
-            __Bit3.IsChecked = value.GetBit(3);
-            __Bit4.IsChecked = value.GetBit(4);
-            __Bit5.IsChecked = value.GetBit(5);
-            __Bit6.IsChecked = value.GetBit(6);
-            __Bit7.IsChecked = value.GetBit(7);
+            __Bit0.IsChecked = Helper.GetBit(value, 0);
+            __Bit1.IsChecked = Helper.GetBit(value, 1);
+            __Bit2.IsChecked = Helper.GetBit(value, 2);
+            __Bit3.IsChecked = Helper.GetBit(value, 3);
+            __Bit4.IsChecked = Helper.GetBit(value, 4);
+            __Bit5.IsChecked = Helper.GetBit(value, 5);
+            __Bit6.IsChecked = Helper.GetBit(value, 6);
+            __Bit7.IsChecked = Helper.GetBit(value, 7);
             __BitCheckBoxChangedByCode = false;
         }
 
@@ -314,8 +312,8 @@ namespace GUILib.Controls.HexEditor
                     // That is why the source index is mirrored within the window of bytesCount
                     // bytes, not within the whole selection.
                     bits_decimal[byteIndx * 8 + bitIndx] = isLittleEndian ?
-                        bytes[byteIndx].GetBit(bitIndx) :
-                        bytes[bytesCount - byteIndx - 1].GetBit(bitIndx);
+                        Helper.GetBit(bytes[byteIndx], bitIndx) :
+                        Helper.GetBit(bytes[bytesCount - byteIndx - 1], bitIndx);
                 }
             }
             for (int bitIndx = 0; bitIndx < bits; bitIndx++)

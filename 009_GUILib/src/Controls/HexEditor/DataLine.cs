@@ -41,7 +41,7 @@ namespace GUILib.Controls.HexEditor
 
         #region Public methods
 
-        public void FillDataLine(long lineOffset, byte offsetSectionSize, uint sectorSize, byte[] data, byte bytesPerLine, byte realBytesPerLine, Common.SectorState state)
+        public void FillDataLine(long lineOffset, byte offsetSectionSize, uint sectorSize, byte[] data, byte bytesPerLine, byte realBytesPerLine, SectorState state)
         {
             FillLine(lineOffset, offsetSectionSize, bytesPerLine, sectorSize, state);
             __Data = data;
@@ -283,7 +283,7 @@ namespace GUILib.Controls.HexEditor
         {
             // Edits are ignored unless the sector is loaded, because the original byte to compare
             // against exists only then.
-            if (State != Common.SectorState.READY)
+            if (State != SectorState.READY)
                 return;
 
             string hex = string.Format("{0:X2}", value);
@@ -327,7 +327,7 @@ namespace GUILib.Controls.HexEditor
             base.OnStateChanged();
 
             // A line whose sector is not ready is drawn in translucent grey.
-            if (State != Common.SectorState.READY)
+            if (State != SectorState.READY)
             {
                 __HexDataForeground = new SolidColorBrush(new Color()
                 {

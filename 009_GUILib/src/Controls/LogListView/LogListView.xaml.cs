@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using WPF;
+using GUILib.Controls;
 using System.Windows.Markup;
 using System.Windows.Data;
 using System.ComponentModel;

@@ -45,7 +45,7 @@ namespace GUILib.Controls.EntityMatching.Enums
         /// Reverse lookup compares against each type's current localized label, so labels must be
         /// distinct. The first match wins, and unknown text throws.
         /// </summary>
-        public static FilterType GetFilterTypeByString(String str)
+        public static FilterType GetFilterTypeByString(this String str)
         {
             foreach (FilterType type in (FilterType[])Enum.GetValues(typeof(FilterType)))
             {

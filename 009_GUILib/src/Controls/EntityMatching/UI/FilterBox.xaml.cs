@@ -340,11 +340,11 @@ public partial class FilterBox : UserControl, INotifyPropertyChanged
 
         // Entries whose control rejects its data are skipped silently. The result stays true even
         // if nothing was added.
-        foreach(var (type, s) in model.Filters)
+        foreach(var pair in model.Filters)
         {
             // With importing set, ExistingFilesFilter receives false as its second argument.
-            var control = GetControlByFilter(type, true);
-            if(control.ImportData(s))
+            var control = GetControlByFilter(pair.Key, true);
+            if(control.ImportData(pair.Value))
             {
                 AddFilter(control);
             }
@@ -611,7 +611,7 @@ public partial class FilterBox : UserControl, INotifyPropertyChanged
 
         // The container version and history must match those Import_Click loads with, or the file
         // will not read back.
-        var dataManager = new VersionSaveDataManager(new Version(1, 0), typeof(FilterBoxDataModel));
+        var dataManager = new VersionPresetManager(new Version(1, 0), typeof(FilterBoxDataModel));
 
         dataManager.SetAllVersions(this.GetHistory());
 
@@ -641,7 +641,7 @@ public partial class FilterBox : UserControl, INotifyPropertyChanged
         __InitialDirectoryForImport = Path.GetDirectoryName(fileName);
 
         // A null result means the file could not be read in this format.
-        var loadedObj = VersionSaveDataManager.Load(fileName, new Version(1, 0), this.GetHistory());
+        var loadedObj = VersionPresetManager.Load(fileName, new Version(1, 0), this.GetHistory());
 
         if(loadedObj is null)
         {

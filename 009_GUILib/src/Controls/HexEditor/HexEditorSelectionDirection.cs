@@ -4,7 +4,7 @@ namespace GUILib.Controls.HexEditor
   /// Defines a list of possible selection directions for the ATA HexEditor.
   /// </summary>
 
-  public enum HexEditorSelectionDirecion
+  public enum HexEditorSelectionDirection
   {
     /// <summary>
     /// Signifies there is no current selection in the ATA HexEditor.
