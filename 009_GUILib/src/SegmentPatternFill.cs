@@ -41,7 +41,7 @@ namespace GUILib
         return false;
       }
 
-      List<byte> pattern = Helper.ConvertHexStringToByteArray(hexPattern);
+      List<byte> pattern = Helper.ConvertHexStringToByteArray(hexPattern).ToList();
 
       int maxLength = (int)segment.Size;
 

@@ -770,7 +770,7 @@ public sealed class SpeedGraph : Control
 
 		// Scans cells 0 to MaxX / BlockSize - 1 for the largest value. Markers are negative and
 		// never win.
-		var maxY = __GraphData[0].Value;
+		long maxY = __GraphData[0].Value;
 		if(__BlockSize == 0)
 			return (float)__DrawingRect.Height / maxY;
 

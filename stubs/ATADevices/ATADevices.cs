@@ -14,6 +14,16 @@ namespace ATADevices
         READ_ERROR
     }
 
+    /// <summary>
+    /// A disk could not do what was asked (an unreadable sector, a failed command).
+    /// </summary>
+    public class DiskException : Exception
+    {
+        public DiskException(string message) : base(message)
+        {
+        }
+    }
+
     public enum ATADeviceLocation
     {
         Master,

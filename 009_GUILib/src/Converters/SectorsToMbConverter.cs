@@ -21,7 +21,7 @@ namespace GUILib.Converters
 
             // Sector count times 512 bytes, divided by the mebibyte multiplier; integer division
             // truncates, e.g. 3000 sectors is 1,536,000 bytes, giving 1.
-            return (sectorSize * SECTOR_SIZE) / SizeType.Mebibyte.GetBinaryMultiplier();
+            return (sectorSize * SECTOR_SIZE) / SizeType.MBytes.GetBinaryMultiplier();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -143,7 +143,7 @@ namespace GUILib.Controls.HexEditor
         {
             // A line without data still shows zero bytes for its real width, so unloaded or bad
             // sectors keep the same layout as loaded ones.
-            string result = HexEditorHelper.GetHexString((__Data != null && __Data.Length > 0) ? __Data : Enumerable.Repeat((byte)0, __RealBytesPerLine).ToArray(), BytesPerLine);
+            string result = HexEditorHelper.GetHexString((__Data != null && __Data.Length > 0) ? __Data : Enumerable.Repeat((byte)0, __RealBytesPerLine).ToArray(), (byte)BytesPerLine);
             if (result == "")
             {
                 __HexString = Regex.Replace(result, @"\s", "");

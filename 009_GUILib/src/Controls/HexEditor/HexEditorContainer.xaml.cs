@@ -829,7 +829,7 @@ namespace GUILib.Controls.HexEditor
             long endLine = GetVisualLineNumber((long)(offset + selectedValueLength) / BytesPerLine);
             sbyte startElement = (sbyte)(offset % BytesPerLine);
             sbyte endElement = (sbyte)((offset + selectedValueLength) % BytesPerLine);
-            __TemplateSelection.SetSelection(startLine, startElement, endLine, endElement, enableClear: true);
+            __TemplateSelection.SetSelection(startLine, startElement, endLine, endElement, setEndToLast: true);
             MoveSelection(startLine, startElement);
             ApplySelection(SelectionType.Template);
             Autoscroll(startLine);
