@@ -9,7 +9,7 @@ using Common.Hashing.HashStorage.Enums;
 
 namespace Common.Hashing.HashStorage
 {
-   public class HashStorage
+   public class HashStorage : IHashStorage
    {
       private const String __NotInitialized = "Hash storage not initialized";
 
@@ -307,6 +307,17 @@ namespace Common.Hashing.HashStorage
          var chunkImportResult = file.Join(sourceInfo, callBack, cancellationToken);
 
          return chunkImportResult;
+      }
+
+      /// <summary>
+      /// The list that holds the hash, black before white; None when neither does. The flag
+      /// changes nothing here.
+      /// </summary>
+      public HashList ContainsSync(String hash, HashType hashType, Boolean flag)
+      {
+         if (Exists(hash, hashType, HashList.Black))
+            return HashList.Black;
+         return Exists(hash, hashType, HashList.White) ? HashList.White : HashList.None;
       }
 
       /// <summary>
