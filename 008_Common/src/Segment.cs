@@ -5,9 +5,9 @@ namespace Common
 {
     /// <summary>
     /// A block of unmanaged memory: owned (allocated here and freed on Dispose), borrowed from a pointer,
-    /// or a slice that refers into another segment.
+    /// or a slice that refers into another segment. It is also the linear space of its own bytes.
     /// </summary>
-    public sealed class Segment : IDisposable, ICloneable
+    public sealed class Segment : IDisposable, ICloneable, ILinearSpace
     {
         public Segment(int size) : this((ulong)size) { }
 
@@ -144,6 +144,10 @@ namespace Common
                 throw new ArgumentOutOfRangeException(nameof(count));
             Marshal.Copy(Data + (int)offset, destination, 0, (int)count);
         }
+
+        public void ReadData(ulong offset, uint count, Segment destination) => destination.FillFrom(this, offset, 0, count);
+
+        public long GetAbsoluteByte(long position) => position;
 
         public byte[] GetByteArray()
         {
