@@ -45,7 +45,9 @@ namespace NetFSTools.FAT
 
       uint cluster = __StartCluster;
       uint prevOffset = uint.MaxValue;
-      Segment fatCluster = new Segment(space.ClusterSize);
+      // A FAT12 entry can straddle two sectors.
+      uint fatSectors = __FS.SystemData.FATEntrySize == 12 ? 2u : 1u;
+      Segment fatCluster = new Segment(space.ClusterSize * fatSectors);
       while (!IsLastCluster(cluster) && !__Chain.Contains(cluster))
       {
         if (abortHelper.IsAborted)
@@ -54,7 +56,7 @@ namespace NetFSTools.FAT
           return;
         }
 
-        if (__FS.SystemData.FATType == FATType.FAT16 && __FS.SystemData.RootClusterNumber == __StartCluster)
+        if (__FS.SystemData.FATType != FATType.FAT32 && __FS.SystemData.RootClusterNumber == __StartCluster)
         {
           for (uint idx = 0; idx < __FS.SystemData.StartDataSector - cluster; idx++)
             __Chain.Add(cluster + idx);
@@ -68,12 +70,17 @@ namespace NetFSTools.FAT
           break;
         if (prevOffset != offset)
         {
-          space.ReadClusters(fatOffset + offset, 1u, fatCluster);
+          space.ReadClusters(fatOffset + offset, fatSectors, fatCluster);
           prevOffset = offset;
         }
         if (__FS.SystemData.FATEntrySize == 32)
         {
           cluster = (uint)Marshal.ReadInt32(fatCluster.Data, (int)(index));
+        }
+        if (__FS.SystemData.FATEntrySize == 12)
+        {
+          ushort pair = (ushort)Marshal.ReadInt16(fatCluster.Data, (int)(index));
+          cluster = (cluster & 1) == 1 ? (uint)(pair >> 4) : (uint)(pair & 0xFFF);
         }
         if (__FS.SystemData.FATEntrySize == 16)
         {

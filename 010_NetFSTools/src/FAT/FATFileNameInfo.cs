@@ -221,7 +221,7 @@ namespace NetFSTools.FAT
 
     public DateTime AccessTime => __AccessTime;
 
-    public Common.FileAttributes Attributes
+    public FileAttributes Attributes
     {
       get
       {

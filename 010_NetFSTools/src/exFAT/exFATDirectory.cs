@@ -18,6 +18,14 @@ public class ExFATDirectory : ExFATFile, IFSDirectory, IFsFile
         exFATFileSystem fs = FileSystem.TryGetRealFileSystem() as exFATFileSystem;
         ExFATAllocationTable fatTable = fs.FATTable;
         IClusterSpace directorySpace = FileNameInfo.GetUsedSpace(fatTable, fs.DataSpace);
+        return EnumEntrySets(directorySpace);
+    }
+
+    /// <summary>
+    /// The file entry sets of a directory's clusters; exFATRootDirectory reads the root with it.
+    /// </summary>
+    internal static IEnumerable<IFileNameInfo> EnumEntrySets(IClusterSpace directorySpace)
+    {
         uint currentCluster = 0u;
         uint currentOffset = 0u;
         Segment clusterData = new Segment(directorySpace.ClusterSize);

@@ -161,7 +161,7 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
     private string ParseFileName(Segment entryData)
     {
         byte[] dataBytes = new byte[30];
-        Marshal.Copy(new IntPtr(entryData.Data + 2), dataBytes, 0, 30);
+        Marshal.Copy(entryData.Data + 2, dataBytes, 0, 30);
         string filename = Encoding.Unicode.GetString(dataBytes);
         if (__FileInfo.nameLenght - FileName.Length < filename.Length)
         {

@@ -1,0 +1,28 @@
+using NetFSTools.exFAT;
+using NetFSTools.FAT;
+
+namespace NetFSTools
+{
+  /// <summary>
+  /// Stand-in for the two members of IFileSystemExtensions that FAT and exFAT (and
+  /// PartitionBitmapSpace) call, while IFileSystemExtensions.cs stays out of the build until every
+  /// file system it names compiles. Same bodies, reduced to FAT and exFAT; no logical-volume wrapper
+  /// exists without LVM. Delete this file when IFileSystemExtensions.cs comes in.
+  /// </summary>
+  public static class IFileSystemExtensionsStandIn
+  {
+    public static long ClusterSpaceStartSector(this IFileSystem fs)
+    {
+      if (fs is FATFileSystem fats)
+        return (long)fats.FirstClusterSector;
+      if (fs is exFATFileSystem exfs)
+        return (long)exfs.FirstClusterSector;
+      return 0;
+    }
+
+    public static IFileSystem TryGetRealFileSystem(this IFileSystem fileSystem)
+    {
+      return fileSystem;
+    }
+  }
+}
