@@ -69,6 +69,7 @@ namespace NetFSTools.Tests
                 using (FileStream image = File.Create(Path.Combine(__Dir, "fs.img")))
                     image.SetLength(4 << 20);
                 Run("mkfs.exfat", $"-L \"{label}\" fs.img");
+                AddExFATEntries(Path.Combine(__Dir, "fs.img"));
             }
             else
             {
@@ -102,6 +103,58 @@ namespace NetFSTools.Tests
                 output.SetLength(output.Length + 8 * 512);
             }
             return disk;
+        }
+
+        /// <summary>
+        /// One file entry set as exFAT stores it: file entry, stream extension (contiguous data, no
+        /// FAT chain) and name entries of 15 characters; all its times are BigFileTime.
+        /// </summary>
+        private static byte[] EntrySet(string name, ushort attributes, uint cluster, ulong size)
+        {
+            int nameEntries = (name.Length + 14) / 15;
+            byte[] set = new byte[64 + 32 * nameEntries];
+            set[0] = 0x85;
+            set[1] = (byte)(1 + nameEntries);
+            BitConverter.GetBytes(attributes).CopyTo(set, 4);
+            for (int offset = 8; offset < 20; offset += 4)
+            {
+                BitConverter.GetBytes((ushort)(5 << 11 | 6 << 5 | 4)).CopyTo(set, offset);
+                BitConverter.GetBytes((ushort)((2021 - 1980) << 9 | 3 << 5 | 4)).CopyTo(set, offset + 2);
+            }
+            set[32] = 0xC0;
+            set[33] = 3;
+            set[35] = (byte)name.Length;
+            BitConverter.GetBytes(size).CopyTo(set, 40);
+            BitConverter.GetBytes(cluster).CopyTo(set, 52);
+            BitConverter.GetBytes(size).CopyTo(set, 56);
+            for (int entry = 0; entry < nameEntries; entry++)
+            {
+                set[64 + 32 * entry] = 0xC1;
+                System.Text.Encoding.Unicode.GetBytes(name.Substring(15 * entry, Math.Min(15, name.Length - 15 * entry))).CopyTo(set, 66 + 32 * entry);
+            }
+            return set;
+        }
+
+        /// <summary>
+        /// exfatprogs writes no files: the root gets "Big Fragmented File.bin" (clusters 40..) and
+        /// "SubDir" (cluster 30) holding "Inner File.txt" (cluster 31), after its label, bitmap and
+        /// up-case entries.
+        /// </summary>
+        private void AddExFATEntries(string image)
+        {
+            byte[] fs = File.ReadAllBytes(image);
+            int clusterSize = 512 << fs[109];
+            int Cluster(uint cluster) => (int)(BitConverter.ToUInt32(fs, 88) * 512 + (cluster - 2) * clusterSize);
+            int root = Cluster(BitConverter.ToUInt32(fs, 96));
+            while (fs[root] != 0)
+                root += 32;
+            byte[] big = EntrySet("Big Fragmented File.bin", 0x23, 40, (ulong)__Big.Length);
+            big.CopyTo(fs, root);
+            EntrySet("SubDir", 0x10, 30, (ulong)clusterSize).CopyTo(fs, root + big.Length);
+            EntrySet("Inner File.txt", 0x20, 31, (ulong)__Inner.Length).CopyTo(fs, Cluster(30));
+            __Big.CopyTo(fs, Cluster(40));
+            __Inner.CopyTo(fs, Cluster(31));
+            File.WriteAllBytes(image, fs);
         }
 
         private IFileSystem Mount(string kind, IClusterSpace space) => kind == "exfat"
@@ -176,6 +229,38 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(__Inner, ReadAll(fs.FileForDescriptor(Entry(fs, subDir, "Inner File.txt").Descriptor), fs));
         }
 
+        [Test]
+        public void ExFATListsAndReadsTheRootAndASubdirectory()
+        {
+            using var space = new OsFileSpace(MakeDisk("exfat"), OsFileOpenMode.ReadOnly);
+            IFileSystem fs = Mount("exfat", space);
+
+            List<IFileNameInfo> root = fs.RootDirectory.EnumDirContents(fs).ToList();
+            CollectionAssert.AreEqual(new[] { "Big Fragmented File.bin", "SubDir" }, root.Select(info => info.FileName));
+            var big = (ExFATFileNameInfo)root[0];
+            Assert.AreEqual(FileAttributes.Archive | FileAttributes.Hidden | FileAttributes.ReadOnly, big.Attributes);
+            Assert.AreEqual((ulong)__Big.Length, big.FileSize);
+            Assert.AreEqual(BigFileTime.Ticks, big.ModifyTime.Ticks);
+            Assert.IsTrue(root[1].IsDirectory);
+            CollectionAssert.AreEqual(__Big, ReadAll(fs.FileForDescriptor(big.Descriptor), fs));
+
+            IFSDirectory subDir = fs.DirectoryForDescriptor(root[1].Descriptor);
+            CollectionAssert.AreEqual(__Inner, ReadAll(fs.FileForDescriptor(Entry(fs, subDir, "Inner File.txt").Descriptor), fs));
+        }
+
+        [Test]
+        public void AFAT12RootListsPastItsFirstSector()
+        {
+            // FAT12/16 keep the root in the sectors after the FATs; 20 entries fill more than one.
+            Run("mkfs.fat", "-F 12 -S 512 -C fs.img 2048");
+            string[] names = Enumerable.Range(0, 20).Select(i => Put($"F{i:D2}.BIN", new[] { (byte)i })).ToArray();
+            Run("mcopy", "-i fs.img " + string.Join(" ", names) + " ::/");
+            using var space = new OsFileSpace(Path.Combine(__Dir, "fs.img"), OsFileOpenMode.ReadOnly);
+            var fs = new FATFileSystem(space, 0, space.ClusterCount);
+
+            CollectionAssert.AreEqual(names, fs.RootDirectory.EnumDirContents(fs).Select(info => info.FileName));
+        }
+
         private static List<string> RunToTheEnd(BaseSpaceCheckerJob job)
         {
             var warnings = new List<string>();
@@ -202,6 +287,30 @@ namespace NetFSTools.Tests
             BaseSpaceCheckerJob job = kind == "exfat" ? new exFATCheckerJob(partition, 0) : new FATCheckerJob(partition, 0);
 
             CollectionAssert.IsEmpty(RunToTheEnd(job));
+        }
+
+        [TestCase("fat16", "Diagnostics_FileSystems_FAT_CopiesDifferent")]
+        [TestCase("exfat", "Diagnostics_FileSystems_exFAT_MainBackupBootSectorsNotIdentity")]
+        public void CheckerJobsWarnWhenTheCopiesDiffer(string kind, string warning)
+        {
+            string disk = MakeDisk(kind);
+            using (var image = new FileStream(disk, FileMode.Open, FileAccess.ReadWrite))
+            {
+                // FAT16: the whole second FAT; exFAT: the backup boot sector's serial number.
+                byte[] boot = new byte[512];
+                image.Position = (long)PartitionStart * 512;
+                image.Read(boot, 0, 512);
+                int fatSize = BitConverter.ToUInt16(boot, 22);
+                image.Position = (long)(PartitionStart + (kind == "exfat" ? 12ul : BitConverter.ToUInt16(boot, 14) + (ulong)fatSize)) * 512
+                    + (kind == "exfat" ? 100 : 0);
+                byte[] garbage = Enumerable.Repeat((byte)0xAB, kind == "exfat" ? 4 : fatSize * 512).ToArray();
+                image.Write(garbage, 0, garbage.Length);
+            }
+            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+            var partition = new BoundedClusterSpace(space, PartitionStart, __PartitionLength);
+            BaseSpaceCheckerJob job = kind == "exfat" ? new exFATCheckerJob(partition, 0) : new FATCheckerJob(partition, 0);
+
+            CollectionAssert.AreEqual(new[] { warning }, RunToTheEnd(job));
         }
     }
 }
