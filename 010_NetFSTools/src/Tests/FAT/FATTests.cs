@@ -203,7 +203,7 @@ namespace NetFSTools.Tests
             Assert.AreEqual("BIGFRA~1BIN", big.ShortFileName);
             Assert.AreEqual(800000ul, big.FileSize);
             Assert.AreEqual(FileAttributes.Archive | FileAttributes.Hidden | FileAttributes.ReadOnly, big.Attributes);
-            Assert.AreEqual(BigFileTime.Ticks / TimeSpan.TicksPerSecond, big.ModifyTime.Ticks / TimeSpan.TicksPerSecond);
+            Assert.AreEqual(BigFileTime.Ticks, big.ModifyTime.Ticks);
             Assert.IsFalse(big.IsDirectory);
             Assert.IsTrue(root[3].IsDirectory);
 
