@@ -58,8 +58,9 @@ namespace NetFSTools.Tests
         }
 
         /// <summary>
-        /// Formats fs.img as kind ("fat12", "fat16", "fat32", "exfat") labelled "DISK KIND", fills a
-        /// FAT with files, and returns a disk image holding it at PartitionStart.
+        /// Formats fs.img as kind ("fat12", "fat16", "fat32", "exfat") labelled "DISK KIND", puts the
+        /// files in (mtools; entry sets written in for exFAT), and returns a disk image holding it at
+        /// PartitionStart. FAT32 needs at least 65525 clusters: 34 MB with 512-byte clusters.
         /// </summary>
         private string MakeDisk(string kind)
         {
@@ -73,7 +74,6 @@ namespace NetFSTools.Tests
             }
             else
             {
-                // FAT32 needs at least 65525 clusters.
                 string size = kind == "fat12" ? "-s 4 fs.img 2048" : kind == "fat16" ? "-s 4 fs.img 20480" : "-s 1 fs.img 34000";
                 Run("mkfs.fat", $"-F {kind.Substring(3)} -S 512 -n \"{label}\" -C {size}");
                 Run("mcopy", "-i fs.img " + Put("small1", __Small1) + " ::/SMALL1.BIN");
@@ -82,10 +82,10 @@ namespace NetFSTools.Tests
                 if (kind == "fat32")
                 {
                     // FSInfo's next-free hint unknown: mtools then fills the hole SMALL1 left.
-                    byte[] fs = File.ReadAllBytes(Path.Combine(__Dir, "fs.img"));
-                    for (int i = 0; i < 4; i++)
-                        fs[BitConverter.ToUInt16(fs, 48) * 512 + 492 + i] = 0xFF;
-                    File.WriteAllBytes(Path.Combine(__Dir, "fs.img"), fs);
+                    using var fs = new FileStream(Path.Combine(__Dir, "fs.img"), FileMode.Open, FileAccess.ReadWrite);
+                    fs.Position = 48;
+                    fs.Position = (fs.ReadByte() | fs.ReadByte() << 8) * 512 + 492;
+                    fs.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 0, 4);
                 }
                 File.SetLastWriteTimeUtc(Path.Combine(__Dir, Put("big", __Big)), BigFileTime);
                 Run("mcopy", "-m -i fs.img big \"::/Big Fragmented File.bin\"");
