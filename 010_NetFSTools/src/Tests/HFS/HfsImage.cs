@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// Builds a small HFS+ (or HFSX) volume from bytes, as TN1150 lays it out: 32 blocks of 4096 bytes;
+    /// block 1 the allocation bitmap, block 2 an empty extents overflow tree, blocks 3-6 the catalog
+    /// (header node, one index node over two leaf nodes). The root holds a.txt, big.bin (two extents)
+    /// and the folder sub with inner.txt. Debian serves no mkfs.hfsplus.
+    /// </summary>
+    internal static class HfsImage
+    {
+        public const int BlockSize = 4096, NodeSize = 4096, Blocks = 32;
+        public const string VolumeName = "HfsVol";
+        public const uint SubID = 18;
+        public static readonly DateTime Created = new DateTime(2021, 3, 4, 5, 6, 7);
+        public static readonly DateTime Modified = new DateTime(2022, 8, 9, 10, 11, 12);
+        public static readonly byte[] Small = Encoding.ASCII.GetBytes("Hello, HFS+!\n");
+        public static readonly byte[] Inner = Encoding.ASCII.GetBytes("inner file\n");
+        public static readonly byte[] Big = Enumerable.Range(0, 4 * BlockSize + 100).Select(i => (byte)(i * 7 + i / 4096)).ToArray();
+
+        private static readonly uint CreatedDate = HfsDate(Created), ModifiedDate = HfsDate(Modified);
+
+        public static uint HfsDate(DateTime time) => (uint)(time - new DateTime(1904, 1, 1)).TotalSeconds;
+
+        public static byte[] Build(bool hfsx = false)
+        {
+            var image = new byte[Blocks * BlockSize];
+            // Used blocks: 0-13 and the last, which holds the alternate volume header.
+            for (int block = 0; block < Blocks; block++)
+                if (block <= 13 || block == Blocks - 1)
+                    image[BlockSize + block / 8] |= (byte)(0x80 >> (block % 8));
+
+            var header = new byte[512];
+            Put(header, 0, hfsx ? 0x4858u : 0x482Bu, 2);
+            Put(header, 2, hfsx ? 5u : 4u, 2);
+            Put(header, 4, 0x100, 4);                 // unmounted cleanly
+            Put(header, 8, 0x31302E30, 4);            // last mounted by "10.0"
+            Put(header, 16, CreatedDate, 4);
+            Put(header, 20, ModifiedDate, 4);
+            Put(header, 32, 3, 4);
+            Put(header, 36, 1, 4);
+            Put(header, 40, BlockSize, 4);
+            Put(header, 44, Blocks, 4);
+            Put(header, 48, Blocks - 15, 4);
+            Put(header, 64, 20, 4);
+            Fork(header, 112, BlockSize, (1, 1));
+            Fork(header, 192, NodeSize, (2, 1));
+            Fork(header, 272, 4 * NodeSize, (3, 4));
+            header.CopyTo(image, 1024);
+            header.CopyTo(image, image.Length - 1024);
+
+            // An empty extents overflow tree: its header node only.
+            Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(0, 0, 0, 0, 0, 10, 2));
+
+            byte[][] records =
+            {
+                Concat(Key(1, VolumeName), Folder(2, 2)),
+                Concat(Key(2, ""), Thread(3, 1, VolumeName)),
+                Concat(Key(2, "a.txt"), File(16, Small.Length, (7, 1))),
+                Concat(Key(2, "big.bin"), File(17, Big.Length, (8, 3), (12, 2))),
+                Concat(Key(2, "sub"), Folder(SubID, 1)),
+                Concat(Key(SubID, ""), Thread(3, 2, "sub")),
+                Concat(Key(SubID, "inner.txt"), File(19, Inner.Length, (11, 1))),
+            };
+            // Catalog nodes: 0 header, 1 index (root), 2 and 3 leaves linked forward.
+            int catalog = 3 * BlockSize;
+            Node(image, catalog, 0, 0, 1, 0, HeaderRecord(2, 1, records.Length, 2, 4, 516, 6));
+            Node(image, catalog + NodeSize, 0, 0, 0, 2, Concat(Key(1, VolumeName), Be(2, 4)), Concat(Key(2, "sub"), Be(3, 4)));
+            Node(image, catalog + 2 * NodeSize, 3, 0, 0xFF, 1, records.Take(4).ToArray());
+            Node(image, catalog + 3 * NodeSize, 0, 2, 0xFF, 1, records.Skip(4).ToArray());
+
+            Small.CopyTo(image, 7 * BlockSize);
+            Inner.CopyTo(image, 11 * BlockSize);
+            Array.Copy(Big, 0, image, 8 * BlockSize, 3 * BlockSize);
+            Array.Copy(Big, 3 * BlockSize, image, 12 * BlockSize, Big.Length - 3 * BlockSize);
+            return image;
+        }
+
+        private static void Put(byte[] bytes, int at, ulong value, int length)
+        {
+            for (int i = length - 1; i >= 0; i--, value >>= 8)
+                bytes[at + i] = (byte)value;
+        }
+
+        private static byte[] Be(ulong value, int length)
+        {
+            var bytes = new byte[length];
+            Put(bytes, 0, value, length);
+            return bytes;
+        }
+
+        private static byte[] Concat(params byte[][] parts) => parts.SelectMany(part => part).ToArray();
+
+        private static byte[] Name(string name) => Concat(Be((ulong)name.Length, 2), Encoding.BigEndianUnicode.GetBytes(name));
+
+        private static byte[] Key(uint parentID, string name) => Concat(Be(6 + 2 * (ulong)name.Length, 2), Be(parentID, 4), Name(name));
+
+        private static void Fork(byte[] bytes, int at, long size, params (uint Start, uint Count)[] extents)
+        {
+            Put(bytes, at, (ulong)size, 8);
+            Put(bytes, at + 12, (ulong)extents.Sum(extent => extent.Count), 4);
+            for (int i = 0; i < extents.Length; i++)
+            {
+                Put(bytes, at + 16 + 8 * i, extents[i].Start, 4);
+                Put(bytes, at + 20 + 8 * i, extents[i].Count, 4);
+            }
+        }
+
+        /// <summary>Folder (type 1) and file (type 2) records share their first 88 bytes.</summary>
+        private static byte[] CatalogRecord(int length, uint type, uint id, uint valence, ushort mode)
+        {
+            var record = new byte[length];
+            Put(record, 0, type, 2);
+            Put(record, 4, valence, 4);
+            Put(record, 8, id, 4);
+            Put(record, 12, CreatedDate, 4);
+            Put(record, 16, ModifiedDate, 4);
+            Put(record, 24, ModifiedDate, 4);
+            Put(record, 42, mode, 2);
+            return record;
+        }
+
+        private static byte[] Folder(uint id, uint valence) => CatalogRecord(88, 1, id, valence, 0x41ED);
+
+        private static byte[] File(uint id, long size, params (uint, uint)[] extents)
+        {
+            byte[] record = CatalogRecord(248, 2, id, 0, 0x81A4);
+            Fork(record, 88, size, extents);
+            return record;
+        }
+
+        private static byte[] Thread(uint type, uint parentID, string name) => Concat(Be(type, 2), Be(0, 2), Be(parentID, 4), Name(name));
+
+        private static byte[] HeaderRecord(ushort depth, uint root, int leafRecords, uint firstLeaf, uint lastLeaf, ushort maxKeyLength, uint attributes)
+        {
+            var record = new byte[106];
+            Put(record, 0, depth, 2);
+            Put(record, 2, root, 4);
+            Put(record, 6, (ulong)leafRecords, 4);
+            Put(record, 10, firstLeaf, 4);
+            Put(record, 14, lastLeaf, 4);
+            Put(record, 18, NodeSize, 2);
+            Put(record, 20, maxKeyLength, 2);
+            Put(record, 22, lastLeaf + 1, 4);
+            Put(record, 36, attributes, 4);
+            return record;
+        }
+
+        /// <summary>
+        /// A node descriptor, the records from byte 14 on, and their offsets from the node's end
+        /// backwards, the last one giving the start of free space.
+        /// </summary>
+        private static void Node(byte[] image, int at, uint fLink, uint bLink, byte kind, byte height, params byte[][] records)
+        {
+            Put(image, at, fLink, 4);
+            Put(image, at + 4, bLink, 4);
+            image[at + 8] = kind;
+            image[at + 9] = height;
+            Put(image, at + 10, (ulong)records.Length, 2);
+            int offset = 14;
+            for (int i = 0; i <= records.Length; i++)
+            {
+                Put(image, at + NodeSize - 2 * (i + 1), (ulong)offset, 2);
+                if (i < records.Length)
+                {
+                    records[i].CopyTo(image, at + offset);
+                    offset += records[i].Length;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Common;
+using NetFSTools.HFS;
+using NetFSTools.Space;
+using NUnit.Framework;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// HFS+ and HFSX volumes built from bytes by HfsImage, mounted from an image file.
+    /// </summary>
+    [TestFixture]
+    public class HfsTests
+    {
+        private readonly List<string> __Paths = new List<string>();
+
+        [TearDown]
+        public void RemoveImages()
+        {
+            __Paths.ForEach(File.Delete);
+            __Paths.Clear();
+        }
+
+        private OsFileSpace Space(byte[] image)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "netfstools-hfs-" + Guid.NewGuid() + ".img");
+            File.WriteAllBytes(path, image);
+            __Paths.Add(path);
+            return new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+        }
+
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
+            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+
+        private static byte[] Read(IFileSystem fs, IFileNameInfo info)
+        {
+            ILinearSpace stream = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            using var buffer = new Segment((uint)stream.Size);
+            stream.ReadData(0, (uint)stream.Size, buffer);
+            return buffer.GetByteArray();
+        }
+
+        [TestCase(false, "HfsPlus", "4")]
+        [TestCase(true, "Hfsx", "5")]
+        public void MountsAndNamesTheVolume(bool hfsx, string type, string version)
+        {
+            using var space = Space(HfsImage.Build(hfsx));
+            var fs = new HfsFileSystem(space, 0, space.ClusterCount);
+            Assert.AreEqual(HfsImage.VolumeName, fs.PartitionLabel);
+            Assert.AreEqual(type, fs.FSTypeName);
+            Assert.AreEqual(version, fs.FSVersion);
+            Assert.AreEqual(8ul, fs.SectorsPerCluster);
+        }
+
+        [Test]
+        public void ListsTheRootAndAFolder()
+        {
+            using var space = Space(HfsImage.Build());
+            var fs = new HfsFileSystem(space, 0, space.ClusterCount);
+
+            // The root's records run from the first leaf node into the second.
+            var root = List(fs, fs.RootDirectory);
+            CollectionAssert.AreEqual(new[] { "a.txt", "big.bin", "sub" }, root.Keys);
+            Assert.AreEqual((ulong)HfsImage.Small.Length, root["a.txt"].FileSize);
+            Assert.AreEqual((ulong)HfsImage.Big.Length, root["big.bin"].FileSize);
+            Assert.IsTrue(root["sub"].IsDirectory);
+            Assert.IsFalse(root["a.txt"].IsDirectory);
+            Assert.AreEqual(HfsImage.Created, root["a.txt"].CreateTime);
+            Assert.AreEqual(HfsImage.Modified, root["a.txt"].ModifyTime);
+
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            CollectionAssert.AreEqual(new[] { "inner.txt" }, sub.Keys);
+            Assert.AreEqual((ulong)HfsImage.Inner.Length, sub["inner.txt"].FileSize);
+            Assert.AreEqual(HfsImage.Modified, sub["inner.txt"].AccessTime);
+        }
+
+        [Test]
+        public void ReadsFilesBackByteForByte()
+        {
+            using var space = Space(HfsImage.Build());
+            var fs = new HfsFileSystem(space, 0, space.ClusterCount);
+            var root = List(fs, fs.RootDirectory);
+
+            CollectionAssert.AreEqual(HfsImage.Small, Read(fs, root["a.txt"]));
+            // Two extents, blocks 8-10 and 12-13, the last one partly used.
+            CollectionAssert.AreEqual(HfsImage.Big, Read(fs, root["big.bin"]));
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            CollectionAssert.AreEqual(HfsImage.Inner, Read(fs, sub["inner.txt"]));
+        }
+
+        [Test]
+        public void CheckerRunsToTheEnd()
+        {
+            using var space = Space(HfsImage.Build());
+            var checker = new HFSCheckerJob(space, 0, 0);
+            var messages = new List<(BaseSpaceCheckerJob.ESpaceCheckerMessageType, string)>();
+            checker.OnEmit += (messageType, message) => messages.Add((messageType, message));
+            checker.Start();
+            checker.WaitCompletion();
+
+            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
+            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            CollectionAssert.AreEqual(new[] { BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtNotify }, messages.Select(m => m.Item1));
+        }
+    }
+}
