@@ -6,14 +6,15 @@ using System.Text;
 namespace NetFSTools.Tests
 {
     /// <summary>
-    /// Builds a small HFS+ (or HFSX) volume from bytes, as TN1150 lays it out: 32 blocks of 4096 bytes;
-    /// block 1 the allocation bitmap, block 2 an empty extents overflow tree, blocks 3-6 the catalog
-    /// (header node, one index node over two leaf nodes). The root holds a.txt, big.bin (two extents)
-    /// and the folder sub with inner.txt. Debian serves no mkfs.hfsplus.
+    /// Builds a small HFS+ (or HFSX) volume from bytes, as TN1150 lays it out: 48 blocks of 4096 bytes;
+    /// block 1 the allocation bitmap, blocks 2-3 the extents overflow tree (header node, one leaf),
+    /// blocks 4-7 the catalog (header node, one index node over two leaf nodes). The root holds a.txt,
+    /// big.bin (two extents), frag.bin (ten one-block extents, the last two in the extents overflow
+    /// tree) and the folder sub with inner.txt. Debian serves no mkfs.hfsplus.
     /// </summary>
     internal static class HfsImage
     {
-        public const int BlockSize = 4096, NodeSize = 4096, Blocks = 32;
+        public const int BlockSize = 4096, NodeSize = 4096, Blocks = 48;
         public const string VolumeName = "HfsVol";
         public const uint SubID = 18;
         public static readonly DateTime Created = new DateTime(2021, 3, 4, 5, 6, 7);
@@ -21,6 +22,8 @@ namespace NetFSTools.Tests
         public static readonly byte[] Small = Encoding.ASCII.GetBytes("Hello, HFS+!\n");
         public static readonly byte[] Inner = Encoding.ASCII.GetBytes("inner file\n");
         public static readonly byte[] Big = Enumerable.Range(0, 4 * BlockSize + 100).Select(i => (byte)(i * 7 + i / 4096)).ToArray();
+        public static readonly byte[] Fragmented = Enumerable.Range(0, 10 * BlockSize - 50).Select(i => (byte)(i * 13 + i / 4096)).ToArray();
+        private static readonly (uint, uint)[] FragmentedExtents = Enumerable.Range(0, 10).Select(i => ((uint)(16 + 2 * i), 1u)).ToArray();
 
         private static readonly uint CreatedDate = HfsDate(Created), ModifiedDate = HfsDate(Modified);
 
@@ -29,10 +32,9 @@ namespace NetFSTools.Tests
         public static byte[] Build(bool hfsx = false)
         {
             var image = new byte[Blocks * BlockSize];
-            // Used blocks: 0-13 and the last, which holds the alternate volume header.
-            for (int block = 0; block < Blocks; block++)
-                if (block <= 13 || block == Blocks - 1)
-                    image[BlockSize + block / 8] |= (byte)(0x80 >> (block % 8));
+            // Used blocks: 0-15, frag.bin's and the last, which holds the alternate volume header.
+            var used = Enumerable.Range(0, 16).Concat(FragmentedExtents.Select(extent => (int)extent.Item1)).Concat(new[] { Blocks - 1 }).ToList();
+            used.ForEach(block => image[BlockSize + block / 8] |= (byte)(0x80 >> (block % 8)));
 
             var header = new byte[512];
             Put(header, 0, hfsx ? 0x4858u : 0x482Bu, 2);
@@ -41,42 +43,49 @@ namespace NetFSTools.Tests
             Put(header, 8, 0x31302E30, 4);            // last mounted by "10.0"
             Put(header, 16, CreatedDate, 4);
             Put(header, 20, ModifiedDate, 4);
-            Put(header, 32, 3, 4);
+            Put(header, 32, 4, 4);
             Put(header, 36, 1, 4);
             Put(header, 40, BlockSize, 4);
             Put(header, 44, Blocks, 4);
-            Put(header, 48, Blocks - 15, 4);
-            Put(header, 64, 20, 4);
+            Put(header, 48, (ulong)(Blocks - used.Count), 4);
+            Put(header, 64, 21, 4);
             Fork(header, 112, BlockSize, (1, 1));
-            Fork(header, 192, NodeSize, (2, 1));
-            Fork(header, 272, 4 * NodeSize, (3, 4));
+            Fork(header, 192, 2 * NodeSize, (2, 2));
+            Fork(header, 272, 4 * NodeSize, (4, 4));
             header.CopyTo(image, 1024);
             header.CopyTo(image, image.Length - 1024);
 
-            // An empty extents overflow tree: its header node only.
-            Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(0, 0, 0, 0, 0, 10, 2));
+            // Extents overflow tree: node 0 header, node 1 the leaf with frag.bin's data fork extents
+            // from its block 8 on (key: forkType 0, fileID, startBlock).
+            Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(1, 1, 1, 1, 1, 10, 2));
+            var overflow = new byte[64];
+            Extents(overflow, 0, FragmentedExtents.Skip(8).ToArray());
+            Node(image, 3 * BlockSize, 0, 0, 0xFF, 1, Concat(Be(10, 2), Be(0, 2), Be(20, 4), Be(8, 4), overflow));
 
             byte[][] records =
             {
                 Concat(Key(1, VolumeName), Folder(2, 2)),
                 Concat(Key(2, ""), Thread(3, 1, VolumeName)),
-                Concat(Key(2, "a.txt"), File(16, Small.Length, (7, 1))),
-                Concat(Key(2, "big.bin"), File(17, Big.Length, (8, 3), (12, 2))),
+                Concat(Key(2, "a.txt"), File(16, Small.Length, (8, 1))),
+                Concat(Key(2, "big.bin"), File(17, Big.Length, (9, 3), (13, 2))),
+                Concat(Key(2, "frag.bin"), File(20, Fragmented.Length, FragmentedExtents.Take(8).ToArray())),
                 Concat(Key(2, "sub"), Folder(SubID, 1)),
                 Concat(Key(SubID, ""), Thread(3, 2, "sub")),
-                Concat(Key(SubID, "inner.txt"), File(19, Inner.Length, (11, 1))),
+                Concat(Key(SubID, "inner.txt"), File(19, Inner.Length, (12, 1))),
             };
             // Catalog nodes: 0 header, 1 index (root), 2 and 3 leaves linked forward.
-            int catalog = 3 * BlockSize;
+            int catalog = 4 * BlockSize;
             Node(image, catalog, 0, 0, 1, 0, HeaderRecord(2, 1, records.Length, 2, 4, 516, 6));
-            Node(image, catalog + NodeSize, 0, 0, 0, 2, Concat(Key(1, VolumeName), Be(2, 4)), Concat(Key(2, "sub"), Be(3, 4)));
+            Node(image, catalog + NodeSize, 0, 0, 0, 2, Concat(Key(1, VolumeName), Be(2, 4)), Concat(Key(2, "frag.bin"), Be(3, 4)));
             Node(image, catalog + 2 * NodeSize, 3, 0, 0xFF, 1, records.Take(4).ToArray());
             Node(image, catalog + 3 * NodeSize, 0, 2, 0xFF, 1, records.Skip(4).ToArray());
 
-            Small.CopyTo(image, 7 * BlockSize);
-            Inner.CopyTo(image, 11 * BlockSize);
-            Array.Copy(Big, 0, image, 8 * BlockSize, 3 * BlockSize);
-            Array.Copy(Big, 3 * BlockSize, image, 12 * BlockSize, Big.Length - 3 * BlockSize);
+            Small.CopyTo(image, 8 * BlockSize);
+            Inner.CopyTo(image, 12 * BlockSize);
+            Array.Copy(Big, 0, image, 9 * BlockSize, 3 * BlockSize);
+            Array.Copy(Big, 3 * BlockSize, image, 13 * BlockSize, Big.Length - 3 * BlockSize);
+            for (int i = 0; i < FragmentedExtents.Length; i++)
+                Array.Copy(Fragmented, i * BlockSize, image, FragmentedExtents[i].Item1 * BlockSize, Math.Min(BlockSize, Fragmented.Length - i * BlockSize));
             return image;
         }
 
@@ -103,10 +112,15 @@ namespace NetFSTools.Tests
         {
             Put(bytes, at, (ulong)size, 8);
             Put(bytes, at + 12, (ulong)extents.Sum(extent => extent.Count), 4);
+            Extents(bytes, at + 16, extents);
+        }
+
+        private static void Extents(byte[] bytes, int at, (uint Start, uint Count)[] extents)
+        {
             for (int i = 0; i < extents.Length; i++)
             {
-                Put(bytes, at + 16 + 8 * i, extents[i].Start, 4);
-                Put(bytes, at + 20 + 8 * i, extents[i].Count, 4);
+                Put(bytes, at + 8 * i, extents[i].Start, 4);
+                Put(bytes, at + 4 + 8 * i, extents[i].Count, 4);
             }
         }
 

@@ -63,7 +63,7 @@ namespace NetFSTools.Tests
 
             // The root's records run from the first leaf node into the second.
             var root = List(fs, fs.RootDirectory);
-            CollectionAssert.AreEqual(new[] { "a.txt", "big.bin", "sub" }, root.Keys);
+            CollectionAssert.AreEqual(new[] { "a.txt", "big.bin", "frag.bin", "sub" }, root.Keys);
             Assert.AreEqual((ulong)HfsImage.Small.Length, root["a.txt"].FileSize);
             Assert.AreEqual((ulong)HfsImage.Big.Length, root["big.bin"].FileSize);
             Assert.IsTrue(root["sub"].IsDirectory);
@@ -85,8 +85,10 @@ namespace NetFSTools.Tests
             var root = List(fs, fs.RootDirectory);
 
             CollectionAssert.AreEqual(HfsImage.Small, Read(fs, root["a.txt"]));
-            // Two extents, blocks 8-10 and 12-13, the last one partly used.
+            // Two extents, blocks 9-11 and 13-14, the last one partly used.
             CollectionAssert.AreEqual(HfsImage.Big, Read(fs, root["big.bin"]));
+            // Ten extents: eight in the catalog record, two in the extents overflow tree.
+            CollectionAssert.AreEqual(HfsImage.Fragmented, Read(fs, root["frag.bin"]));
             var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
             CollectionAssert.AreEqual(HfsImage.Inner, Read(fs, sub["inner.txt"]));
         }
