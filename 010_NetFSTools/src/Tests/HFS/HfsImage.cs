@@ -89,7 +89,7 @@ namespace NetFSTools.Tests
             return image;
         }
 
-        private static void Put(byte[] bytes, int at, ulong value, int length)
+        public static void Put(byte[] bytes, int at, ulong value, int length)
         {
             for (int i = length - 1; i >= 0; i--, value >>= 8)
                 bytes[at + i] = (byte)value;

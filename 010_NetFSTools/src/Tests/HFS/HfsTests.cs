@@ -93,19 +93,51 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(HfsImage.Inner, Read(fs, sub["inner.txt"]));
         }
 
-        [Test]
-        public void CheckerRunsToTheEnd()
+        private List<string> RunChecker(byte[] image, uint percent)
         {
-            using var space = Space(HfsImage.Build());
+            using var space = Space(image);
             var checker = new HFSCheckerJob(space, 0, 0);
-            var messages = new List<(BaseSpaceCheckerJob.ESpaceCheckerMessageType, string)>();
-            checker.OnEmit += (messageType, message) => messages.Add((messageType, message));
+            var warnings = new List<string>();
+            checker.OnEmit += (messageType, message) =>
+            {
+                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
+                    warnings.Add(message);
+            };
             checker.Start();
             checker.WaitCompletion();
 
             Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
-            CollectionAssert.AreEqual(new[] { BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtNotify }, messages.Select(m => m.Item1));
+            Assert.AreEqual(percent, checker.CurrentActionPercent);
+            return warnings;
+        }
+
+        [Test]
+        public void CheckerRunsToTheEnd()
+        {
+            CollectionAssert.IsEmpty(RunChecker(HfsImage.Build(), 100));
+        }
+
+        [Test]
+        public void CheckerWarnsOfHeaderFields()
+        {
+            byte[] image = HfsImage.Build();
+            HfsImage.Put(image, 1024 + 4, 1 << 13, 4);         // journaled, with journalInfoBlock 0
+            HfsImage.Put(image, 1024 + 8, 0x41424344, 4);      // last mounted by "ABCD"
+            HfsImage.Put(image, 1024 + 16, 0, 8);              // no create or modify date
+            CollectionAssert.AreEqual(new[]
+            {
+                "Diagnostics_FileSystems_HFS_CreateTimeUnset", "Diagnostics_FileSystems_HFS_ModifyTimeUnset",
+                "Diagnostics_FileSystems_HFS_UnusualLastMountedVersion", "Diagnostics_FileSystems_HFS_JournalBlockEmpty",
+            }, RunChecker(image, 100));
+        }
+
+        [Test]
+        public void CheckerEndsWithOneWarningOnAVolumeItCannotMount()
+        {
+            byte[] image = HfsImage.Build();
+            HfsImage.Put(image, 1024, 0x4142, 2);
+            // The bad signature fails the mount (a PartitionException) before any check runs.
+            CollectionAssert.AreEqual(new[] { "PartitionException_MessageBase" }, RunChecker(image, 0));
         }
     }
 }
