@@ -1,6 +1,7 @@
 using NetFSTools.exFAT;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
+using NetFSTools.HFS;
 
 namespace NetFSTools
 {
@@ -18,6 +19,8 @@ namespace NetFSTools
         return (long)fats.FirstClusterSector;
       if (fs is ExtFileSystem exts && exts.SectorsPerCluster == 2 && !exts.SpaceForBootRecordDataSkipped)
         return 2;
+      if (fs is HfsFileSystem hfss)
+        return (long)hfss.FirstClusterSector;
       if (fs is exFATFileSystem exfs)
         return (long)exfs.FirstClusterSector;
       return 0;
