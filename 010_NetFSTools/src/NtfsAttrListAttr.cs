@@ -47,7 +47,7 @@ namespace NetFSTools
 
         public UInt64 MftReference
         {
-            get { return ( UInt64 ) ( Marshal.ReadInt64 ( __Segment.Data, (int) __Offset + 16 )
+            get { return ( ( UInt64 ) Marshal.ReadInt64 ( __Segment.Data, (int) __Offset + 16 )
                 & NetFSConstants.NTFS_MFT_REF_MASK); }
         }
 
@@ -87,7 +87,7 @@ namespace NetFSTools
         {
             if ( SizeLimit > 0x40000 )
             {
-               throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidNTFSAttributeList_TooBig" ) );
+               throw new NTFSException ( Str.Get ( "NTFSException_InvalidNTFSAttributeList_TooBig" ) );
             }
 
             Segment newSegment = new Segment ( SizeLimit );
@@ -110,9 +110,9 @@ namespace NetFSTools
                 }
 
                 ATTR_TYPES nextType = ( ATTR_TYPES ) Marshal.ReadInt32 ( ASegment.Data, (int) curOffset );
-                if ( !NTFSTransport.is_valid_attr_type ( nextType ) )
+                if ( !NtfsTransport.is_valid_attr_type ( nextType ) )
                 {
-                    throw new NTFSException( StringsHelper.GetResource ( "NTFSException_InvalidAttributeInList" ) );
+                    throw new NTFSException( Str.Get ( "NTFSException_InvalidAttributeInList" ) );
                 }
 
                 uint nextLength = ( uint ) Marshal.ReadInt16 ( ASegment.Data, (int)curOffset + 4 );
@@ -128,7 +128,7 @@ namespace NetFSTools
 
                 if ( nextLength + curOffset > ASegment.Size )
                 {
-                    throw new NTFSException( StringsHelper.GetResource ( "NTFSException_InvalidAttributeListContent" ) );
+                    throw new NTFSException( Str.Get ( "NTFSException_InvalidAttributeListContent" ) );
                 }
 
                 NtfsAttrListEntry attrEntry = new NtfsAttrListEntry ( ASegment, curOffset );
@@ -236,7 +236,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -251,7 +251,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -266,7 +266,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -281,7 +281,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -296,7 +296,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -311,7 +311,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -326,7 +326,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace NetFSTools.NTFS
             }
 
             if((this.FileNameType & ~(FILE_NAME_TYPE_FLAGS.FILE_NAME_POSIX | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32 | 
-                FILE_NAME_TYPE_FLAGS.FILE_NAME_DOS | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32_DOS)) != 0)
+                FILE_NAME_TYPE_FLAGS.FILE_NAME_DOS | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32_AND_DOS)) != 0)
             {
                 throw new NTFSException(Str.Get("NTFSFileNameAttr_InvalidFileType"));
             }
@@ -82,7 +82,7 @@ namespace NetFSTools.NTFS
         public bool IsDOSFileNameOnly => this.FileNameType == FILE_NAME_TYPE_FLAGS.FILE_NAME_DOS;
         public bool IsPosixFileName => this.FileNameType == FILE_NAME_TYPE_FLAGS.FILE_NAME_POSIX;
 
-        public string FileName => Marshal.PtrToStringUni((IntPtr)(this.__Segment.Data + (long)this.__Offset + 66), (Int32)this.FileNameLength);
+        public string FileName => Marshal.PtrToStringUni(this.__Segment.Data + (int)this.__Offset + 66, (Int32)this.FileNameLength);
 
         public DateTime LastMFTChangeTime => FsHelper.SafeFromFileTime(Marshal.ReadInt64(this.__Segment.Data, (int)this.__Offset + 24));
 

@@ -18,6 +18,11 @@ namespace NetFSTools.NTFS
         /// </summary>
         public const string DEFAULT_DATA_STREAM_NAME = "";
 
+        /// <summary>
+        /// The name NTFSCheckerJob gives the unnamed data stream.
+        /// </summary>
+        public const string DefaultDataStreamSuffix = DEFAULT_DATA_STREAM_NAME;
+
         public string SymbolicLink
         {
             get
@@ -445,7 +450,7 @@ namespace NetFSTools.NTFS
             // Small data stream residing in MFT isn't backed by cluster space, so return the original segment
             if (descriptor is NTFSSmallDataStreamDescriptor nDescriptor)
             {
-                return nDescriptor.Segment;
+                return new SegmentLinearSpace(nDescriptor.Segment);
             }
 
             if (!(descriptor is NtfsBigDataStreamDescriptor bDescriptor))

@@ -80,7 +80,7 @@ namespace NetFSTools.NTFS
                 if (this.__CachedExtents is not null)
                     return this.__CachedExtents;
                 this.__CachedExtents = this.__DecodeExtents(
-                    (IntPtr)(this.Segment.Data + (long)this.Offset + this.MappingPairsOffset),
+                    this.Segment.Data + (int)(this.Offset + this.MappingPairsOffset),
                     this.Length - this.MappingPairsOffset, this.LowestVcn);
                 return this.__CachedExtents;
             }
