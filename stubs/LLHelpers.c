@@ -190,3 +190,54 @@ uint16_t *MountPoint(struct mount_points *mp, uint32_t index)
     *p = 0;
     return out;
 }
+
+/* NetFSTools NTFSCompressedSpace: LZNT1, the NTFS compression of one compression unit.
+ * The source is a run of chunks, each with a 2-byte header: bits 0-11 the chunk's data length
+ * minus 1, bit 15 set when the data is compressed. A chunk stands for 4096 bytes of output;
+ * a compressed chunk is groups of a flag byte and 8 items, a literal byte for a 0 bit, a
+ * 16-bit back-reference for a 1 bit, whose offset/length split moves with the position in the
+ * chunk. Output that no chunk covers is zero. Returns 0 when done, 1 on damaged input. */
+int NTFSDecompress(uint8_t *dest, uint32_t destSize, const uint8_t *src, uint32_t srcSize)
+{
+    uint32_t out = 0, in = 0;
+    while (in + 2 <= srcSize && out < destSize) {
+        uint16_t header = src[in] | src[in + 1] << 8;
+        if (header == 0) break;
+        uint32_t len = (header & 0x0FFF) + 1, end = in + 2 + len, chunk = out;
+        uint32_t chunkEnd = out + 4096 < destSize ? out + 4096 : destSize;
+        if (end > srcSize) return 1;
+        in += 2;
+        if (!(header & 0x8000)) {
+            if (len > chunkEnd - out) return 1;
+            memcpy(dest + out, src + in, len);
+            out += len;
+            in = end;
+        } else {
+            while (in < end) {
+                uint8_t flags = src[in++];
+                for (int bit = 0; bit < 8 && in < end; bit++, flags >>= 1) {
+                    if (!(flags & 1)) {
+                        if (out >= chunkEnd) return 1;
+                        dest[out++] = src[in++];
+                        continue;
+                    }
+                    if (in + 2 > end) return 1;
+                    uint16_t token = src[in] | src[in + 1] << 8;
+                    in += 2;
+                    uint32_t lengthMask = 0x0FFF, offsetShift = 12;
+                    for (uint32_t pos = out - chunk - 1; pos >= 0x10 && out > chunk; pos >>= 1) {
+                        lengthMask >>= 1;
+                        offsetShift--;
+                    }
+                    uint32_t offset = (token >> offsetShift) + 1, length = (token & lengthMask) + 3;
+                    if (offset > out - chunk || length > chunkEnd - out) return 1;
+                    for (uint32_t i = 0; i < length; i++, out++) dest[out] = dest[out - offset];
+                }
+            }
+        }
+        memset(dest + out, 0, chunkEnd - out);
+        out = chunkEnd;
+    }
+    memset(dest + out, 0, destSize - out);
+    return 0;
+}
