@@ -49,7 +49,7 @@ namespace NetFSTools.NTFS
                         yield return fnAttr;
                     }
                 }
-                else if (fnAttr.MFTRef > 23)
+                else if ((fnAttr.MFTRef & NetFSConstants.NTFS_MFT_REF_MASK) > 23)
                     yield return fnAttr;
             }
         }

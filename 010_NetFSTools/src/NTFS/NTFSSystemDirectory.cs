@@ -49,7 +49,7 @@ namespace NetFSTools.NTFS
                     }
                 else
                     {
-                    if (fun.MFTRef < 24UL)
+                    if ((fun.MFTRef & NetFSConstants.NTFS_MFT_REF_MASK) < 24UL)
                         {
                         yield return fun;
                         }

@@ -98,8 +98,8 @@ namespace NetFSTools.Tests.NTFS
             Directory.Delete(__Dir, true);
         }
 
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory dir) =>
-            dir.EnumDirContents(fs).Where(n => !n.IsAlias).ToDictionary(n => n.FileName);
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory dir, bool fast = false) =>
+            dir.EnumDirContents(fs, fast).Where(n => !n.IsAlias).ToDictionary(n => n.FileName);
 
         private static byte[] ReadAll(ILinearSpace space)
         {
@@ -150,6 +150,10 @@ namespace NetFSTools.Tests.NTFS
             Assert.IsTrue(system["$Extend"].IsDirectory);
             var extend = List(__Fs, __Fs.DirectoryForDescriptor(system["$Extend"].Descriptor));
             CollectionAssert.IsSubsetOf(new[] { "$ObjId", "$Quota", "$Reparse" }, extend.Keys);
+
+            // Fast mode takes the record number from the index entry instead of reading the record.
+            CollectionAssert.AreEquivalent(root.Keys, List(__Fs, __Fs.RootDirectory, true).Keys);
+            CollectionAssert.AreEquivalent(system.Keys, List(__Fs, __Fs.SystemDirectory, true).Keys);
         }
 
         [Test]
