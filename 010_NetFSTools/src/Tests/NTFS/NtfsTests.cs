@@ -120,6 +120,22 @@ namespace NetFSTools.Tests.NTFS
         }
 
         [Test]
+        public void MountFallsBackToTheMftMirrorWhenMftRecordZeroIsDamaged()
+        {
+            string copy = Path.Combine(__Dir, "mirror.img");
+            File.Copy(__Image, copy);
+            using (var f = new FileStream(copy, FileMode.Open))
+            {
+                f.Position = (long)__Fs.BootSector.MFTlcn * 4096;
+                f.WriteByte(0);
+            }
+            using var space = new OsFileSpace(copy, OsFileOpenMode.ReadOnly);
+            var fs = new NtfsFileSystem(space, 0, space.ClusterCount, string.Empty);
+            Assert.AreEqual(__Fs.BootSector.MFTMirrLcn, fs.MFT.StartCluster);
+            Assert.AreEqual(Label, fs.PartitionLabel);
+        }
+
+        [Test]
         public void BootSectorIsRefusedWhenDamaged()
         {
             using var sector = new Segment(512);
@@ -199,6 +215,30 @@ namespace NetFSTools.Tests.NTFS
             var space = new NTFSCompressedSpace(new ClusterMultiplier(damaged, 8), mapping, 4, 16 * 4096);
             using var buffer = new Segment(16 * 4096);
             Assert.Throws<NTFSException>(() => space.ReadClusters(0, 16, buffer));
+        }
+
+        /// <summary>
+        /// An attribute list names the records that hold a file's other attributes: 32-byte
+        /// entries of type, length, lowest VCN and MFT reference (the sequence number masked off).
+        /// </summary>
+        [Test]
+        public void AttributeListGivesRecordNumbersAndRefusesUnknownTypes()
+        {
+            using var list = new Segment(96);
+            void Entry(int at, uint type, ulong mftRef)
+            {
+                Marshal.WriteInt32(list.Data, at, (int)type);
+                Marshal.WriteInt16(list.Data, at + 4, 32);
+                Marshal.WriteInt64(list.Data, at + 16, (long)mftRef);
+            }
+            Entry(0, 0x10, 0x0003_0000_0000_0040);
+            Entry(32, 0x80, 0x0005_0000_0000_0042);
+            var attr = new NtfsAttrListAttr(list, 0, 64);
+            CollectionAssert.AreEqual(new[] { ATTR_TYPES.AT_STANDARD_INFORMATION, ATTR_TYPES.AT_DATA }, attr.Select(e => e.Type));
+            CollectionAssert.AreEqual(new[] { 0x40ul, 0x42ul }, attr.Select(e => e.MftReference));
+
+            Entry(64, 0x11, 0x43);
+            Assert.Throws<NTFSException>(() => new NtfsAttrListAttr(list, 0, 96));
         }
 
         [Test]
