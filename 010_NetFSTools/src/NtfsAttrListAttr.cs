@@ -61,7 +61,7 @@ namespace NetFSTools
             get
             {
                 return Marshal.PtrToStringUni ( new IntPtr (
-                    __Segment.Data.ToInt64 () + __Offset + 26 ), NameLength );
+                    ( long ) __Segment.Data + __Offset + 26 ), NameLength );
             }
         }
     }
