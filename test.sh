@@ -3,9 +3,11 @@
 set -eu
 cd "$(dirname "$0")"
 need=""
-command -v mono >/dev/null || need="$need mono-complete"
-command -v gcc >/dev/null || need="$need gcc"
-command -v xvfb-run >/dev/null || need="$need xvfb xauth"
+# command:package pairs; the tests make their images with these tools.
+for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
+          mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g; do
+  PATH="$PATH:/usr/sbin:/sbin" command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
+done
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
@@ -23,12 +25,14 @@ if [ "${1:-}" = "--where" ]; then where="$where && ($2)"; shift 2; fi
 x=""
 [ -n "${DISPLAY:-}" ] || x="xvfb-run -a"
 set +e
-$x mono "$runner" bin/Debug/Tests.dll --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
+$x mono "$runner" bin/Debug/Tests.dll --inprocess --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
 rc=$?
 set -e
 grep -E "^\s*(Test Count|Overall result|[0-9]+\))|Failed :|Error :" bin/test-output.txt || true
 line=$(grep -m1 "Test Count:" bin/test-output.txt || true)
 passed=$(echo "$line" | sed -n 's/.*Passed: \([0-9]*\).*/\1/p')
 failed=$(echo "$line" | sed -n 's/.*Failed: \([0-9]*\).*/\1/p')
+# The summary decides: Mono's test agent has been seen to drop its connection after a passing run.
+[ -n "$line" ] || { tail -20 bin/test-output.txt; echo "runner exit $rc"; }
 echo "${passed:-0} passed, ${failed:-1} failed"
-[ "$rc" -eq 0 ] && [ -n "$line" ]
+[ -n "$line" ] && [ "$failed" = 0 ]

@@ -420,6 +420,6 @@ internal class EWFFileIo : IDisposable
 
 	public void Flush()
 	{
-		((IFlushable)__DataSource).Flush();
+		__DataSource.Flush();
 	}
 }

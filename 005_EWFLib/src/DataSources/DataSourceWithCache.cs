@@ -13,7 +13,7 @@ namespace EWFLib.DataSources
     /// handed to a background writer one segment at a time. A read-only source bypasses it and
     /// starts no writer.
     /// </summary>
-    internal class DataSourceWithCache : IDataSource, IFlushable
+    internal class DataSourceWithCache : IDataSource
     {
         private const uint BUFFER_SIZE = 2097152; //2MB
         /// <summary>
@@ -50,7 +50,7 @@ namespace EWFLib.DataSources
         private ulong __Size;
         private Exception? __WriteException;
 
-        public bool IsReadOnly => ((IFlushable)__DataSource).IsReadOnly;
+        public bool IsReadOnly => __DataSource.IsReadOnly;
 
         public DataSourceWithCache(IDataSource dataSource)
         {
@@ -143,7 +143,7 @@ namespace EWFLib.DataSources
                     __IsFlushedInFile = false;
                 }
 
-                Segment.HLCopyMemory((nint)(__WorkingBuffer.Data + (int)__PositionInBuffer), source, byteCount);
+                Segment.HLCopyMemory((nint)(__WorkingBuffer.Data + __PositionInBuffer), source, byteCount);
 
                 __PositionInBuffer += byteCount;
                 __WriteCount++;
@@ -229,7 +229,7 @@ namespace EWFLib.DataSources
 
                     if (item.FlushInOS)
                     {
-                        ((IFlushable)__DataSource).Flush();
+                        __DataSource.Flush();
                         lock (__FlushInOSLock)
                         {
                             Monitor.Pulse(__FlushInOSLock);
