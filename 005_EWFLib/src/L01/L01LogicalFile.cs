@@ -1,6 +1,7 @@
 using Common;
 using Common.Hashing;
 using Common.Logical;
+using EWFLib.L01.Sections.Categories;
 using EWFLib.L01.Sections.Categories.FileEntries;
 
 namespace EWFLib.L01;
@@ -105,12 +106,13 @@ internal class L01LogicalFile : L01LogicalEntry, IDataSourceHashSaver
         var hashes = new Dictionary<HashType, string>();
         lock (__Sync)
         {
-            if (Entry.MD5 != null)
+            // A hash not set holds its "not set" value, which is no hash of the file.
+            if (Entry.MD5 != ITreeCategory.MD5_NOT_SET_CHECKSUM)
             {
                 hashes.Add(HashType.MD5, Entry.MD5);
             }
 
-            if (Entry.SHA1 != null)
+            if (Entry.SHA1 != ITreeCategory.SHA1_NOT_SET_CHECKSUM)
             {
                 hashes.Add(HashType.SHA1, Entry.SHA1);
             }

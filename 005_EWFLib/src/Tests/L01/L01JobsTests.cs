@@ -59,7 +59,7 @@ namespace EWFLib.Tests.L01
 
         private static Dictionary<HashType, string> Hashes(byte[] content)
         {
-            using var buffer = new Segment(Math.Max(content.Length, 1));
+            using var buffer = new Segment(content.Length);
             buffer.FillFrom(content);
             return new[] { HashType.MD5, HashType.SHA1 }.ToDictionary(type => type, type =>
             {
@@ -90,7 +90,9 @@ namespace EWFLib.Tests.L01
                 var half = file.Value.Length / 2;
                 Write(target, file.Value, 0, half);
                 Write(target, file.Value, half, file.Value.Length - half);
-                target.SetHashes(Hashes(file.Value));
+                // The empty file is left without hashes.
+                if (file.Value.Length > 0)
+                    target.SetHashes(Hashes(file.Value));
             }
 
             image.Ltree.Data.Sources.Fill("EV-3", "1709294400",
@@ -126,7 +128,7 @@ namespace EWFLib.Tests.L01
                 var target = root.OpenFile(file.Key);
                 Assert.AreEqual((ulong)file.Value.Length, target.Size, file.Key);
                 CollectionAssert.AreEqual(file.Value, Read(target), file.Key);
-                CollectionAssert.AreEquivalent(Hashes(file.Value), target.GetHashes(), file.Key);
+                CollectionAssert.AreEquivalent(file.Value.Length > 0 ? Hashes(file.Value) : new Dictionary<HashType, string>(), target.GetHashes(), file.Key);
             }
 
             var entries = image.Ltree.Data.FileEntries;
