@@ -1,4 +1,3 @@
-using System.Buffers;
 using Common;
 using NetFSTools.XFS.INode;
 

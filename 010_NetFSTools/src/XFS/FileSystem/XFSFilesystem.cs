@@ -88,6 +88,11 @@ namespace NetFSTools.XFS.FileSystem
             OccupiedSpace = FreeSpaceManagement;
         }
 
+        public void Verify(VerifyLevel level)
+        {
+            throw new NotSupportedException();
+        }
+
         public bool IsDirectory(object descriptor)
         {
             return descriptor is XFSDirectory;
