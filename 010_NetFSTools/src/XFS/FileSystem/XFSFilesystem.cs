@@ -28,7 +28,7 @@ namespace NetFSTools.XFS.FileSystem
             get
             {
                 XFSSuperblock superBlock = RootInode.Superblock;
-                return superBlock.FileSystemVersion.ToString();
+                return superBlock.ParsedFileSystemVersion.ToString();
             }
         }
         public bool IsFSCaseSensitive { get; }
@@ -79,7 +79,7 @@ namespace NetFSTools.XFS.FileSystem
             Space = XFSSpace;
             RootInode = new XFSInode(XFSSpace, Superblock.RootInode);
 
-            PartitionLabel = Encoding.GetString(Superblock.FileSystemName);
+            PartitionLabel = Encoding.GetString(Superblock.FileSystemName).TrimEnd('\0');
             SectorsPerCluster = (ulong)XFSSpace.GetSectorsPerBlock();
 
             RootDirectory = new XFSDirectory(this, new XFSFileNameInfo(Str.Get("FileRecovery_FSEntry_RootDirectory"), RootInode));

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Common;
+using NetFSTools.Space;
+using NetFSTools.XFS;
+using NetFSTools.XFS.FileSystem;
+using NetFSTools.XFS.INode;
+using NUnit.Framework;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// XFS images made with mkfs.xfs -p from a protofile the fixture writes (xfsprogs); xfs_db -x
+    /// then turns one file's single extent into two out of order with a hole between them.
+    /// </summary>
+    [TestFixture]
+    public class XFSTests
+    {
+        private const int BlockSize = 4096;
+        // Two allocation groups of 5120 blocks (the smallest AG is 16 MiB); mostly sparse on disk.
+        private const long VolumeSize = 40 << 20;
+        private const int LeafEntries = 300;
+        private const int BlockEntries = 50;
+        // frag.bin: 3 blocks, a 2-block hole, then 5000 bytes of 2 blocks.
+        private const int FragHeadBlocks = 3, FragHoleBlocks = 2, FragTailBlocks = 2, FragTailBytes = 5000;
+
+        private string __Folder;
+        private readonly Dictionary<string, byte[]> __Files = new Dictionary<string, byte[]>();
+
+        [OneTimeSetUp]
+        public void MakeImage()
+        {
+            __Folder = Path.Combine(Path.GetTempPath(), "netfstools-xfs-" + Guid.NewGuid());
+            Directory.CreateDirectory(__Folder);
+            var random = new Random(16);
+            byte[] RandomBytes(int count) { var bytes = new byte[count]; random.NextBytes(bytes); return bytes; }
+
+            __Files["hello.txt"] = Encoding.ASCII.GetBytes("Hello, XFS!\n");
+            __Files["big.bin"] = RandomBytes(100000);
+            byte[] head = RandomBytes(FragHeadBlocks * BlockSize), tail = RandomBytes(FragTailBlocks * BlockSize);
+            __Files["frag.bin"] = head.Concat(new byte[FragHoleBlocks * BlockSize]).Concat(tail.Take(FragTailBytes)).ToArray();
+            foreach (var file in __Files)
+                File.WriteAllBytes(Source(file.Key), file.Value);
+            // mkfs copies frag.bin as one extent: the tail blocks first, the head blocks behind them.
+            File.WriteAllBytes(Source("frag.bin"), tail.Concat(head).ToArray());
+            File.WriteAllBytes(Source("empty"), new byte[0]);
+
+            var proto = new StringBuilder("/dev/null\n0 0\nd--755 0 0\n");
+            foreach (string name in __Files.Keys)
+                proto.Append($"{name} ---644 0 0 {Source(name)}\n");
+            proto.Append("link l--777 0 0 hello.txt\n");
+            proto.Append($"short d--755 0 0\none ---644 0 0 {Source("hello.txt")}\ntwo ---644 0 0 {Source("empty")}\n$\n");
+            proto.Append("block d--755 0 0\n");
+            for (int i = 0; i < BlockEntries; i++)
+                proto.Append($"file-{i:D2} ---644 0 0 {Source("empty")}\n");
+            proto.Append("$\nleaf d--755 0 0\n");
+            for (int i = 0; i < LeafEntries; i++)
+                proto.Append($"an-entry-with-a-longer-name-{i:D3} ---644 0 0 {Source("empty")}\n");
+            proto.Append("$\n$\n");
+            File.WriteAllText(Path.Combine(__Folder, "proto"), proto.ToString());
+
+            using (var image = File.Create(Image))
+                image.SetLength(VolumeSize);
+            Run("mkfs.xfs", $"-q -f -b size={BlockSize} -d agcount=2 -L TestVol -p {Path.Combine(__Folder, "proto")} {Image}");
+
+            string map = Run("xfs_db", $"-r -c \"path /frag.bin\" -c bmap {Image}");
+            long start = long.Parse(Regex.Match(map, @"startblock (\d+)").Groups[1].Value);
+            Run("xfs_db", $"-x -c \"path /frag.bin\" -c \"write core.nextents 2\" " +
+                $"-c \"write u3.bmx[0].startoff 0\" -c \"write u3.bmx[0].startblock {start + FragTailBlocks}\" -c \"write u3.bmx[0].blockcount {FragHeadBlocks}\" " +
+                $"-c \"write u3.bmx[1].startoff {FragHeadBlocks + FragHoleBlocks}\" -c \"write u3.bmx[1].startblock {start}\" -c \"write u3.bmx[1].blockcount {FragTailBlocks}\" " +
+                $"-c \"write core.size {__Files["frag.bin"].Length}\" {Image}");
+        }
+
+        [OneTimeTearDown]
+        public void RemoveImage() => Directory.Delete(__Folder, true);
+
+        private string Image => Path.Combine(__Folder, "xfs.img");
+
+        private string Source(string name) => Path.Combine(__Folder, "source-" + name);
+
+        private static string Run(string tool, string arguments)
+        {
+            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
+                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
+            Assert.IsNotNull(path, tool + " is missing (xfsprogs)");
+            var start = new ProcessStartInfo(path, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // mkfs.xfs makes volumes under 300 MB only for the XFS test suite, which it knows by these.
+            start.EnvironmentVariables["TEST_DIR"] = start.EnvironmentVariables["TEST_DEV"] = start.EnvironmentVariables["QA_CHECK_FS"] = "1";
+            using var process = Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            string errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + errors);
+            return output;
+        }
+
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
+            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+
+        private static XFSInodeHeader Inode(IFileNameInfo info) => ((XFSFileNameInfo)info).Inode.Header;
+
+        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info)
+        {
+            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            Assert.AreEqual(info.FileSize, data.Size);
+            using var buffer = new Segment(data.Size);
+            data.ReadData(0, (uint)data.Size, buffer);
+            return buffer.GetByteArray();
+        }
+
+        [Test]
+        public void MountsWithLabelAndSizes()
+        {
+            using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual("TestVol", fs.PartitionLabel);
+            Assert.AreEqual("5", fs.FSVersion);
+            Assert.AreEqual((uint)BlockSize, fs.Superblock.BlockSize);
+            Assert.AreEqual(8ul, fs.SectorsPerCluster);
+            Assert.AreEqual(2u, fs.Superblock.AllocationGroupCount);
+            Assert.AreEqual((ulong)VolumeSize, fs.Superblock.DataBlocks * BlockSize);
+            Assert.AreEqual((ulong)VolumeSize / BlockSize, fs.Space.ClusterCount);
+            Assert.AreEqual((ulong)VolumeSize / 512, fs.SectorCount);
+        }
+
+        [Test]
+        public void ListsShortFormBlockAndLeafDirectories()
+        {
+            using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+
+            // The root and short hold their entries in the inode, without "." and "..".
+            var root = List(fs, fs.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { "hello.txt", "big.bin", "frag.bin", "link", "short", "block", "leaf" }, root.Keys);
+            Assert.AreEqual(12ul, root["hello.txt"].FileSize);
+            Assert.AreEqual(100000ul, root["big.bin"].FileSize);
+            Assert.IsFalse(root["big.bin"].IsDirectory);
+            Assert.IsTrue(root["short"].IsDirectory);
+            Assert.AreEqual(FileAttributes.SymbolicLink, root["link"].Attributes);
+            Assert.AreEqual("hello.txt", fs.FileForDescriptor(root["link"].Descriptor).SymbolicLink);
+
+            Assert.AreEqual(XFSDataForkFormat.XFS_DINODE_FMT_LOCAL, Inode(root["short"]).DataForkFormat);
+            Assert.AreEqual(XFSDataForkFormat.XFS_DINODE_FMT_EXTENTS, Inode(root["block"]).DataForkFormat);
+            Assert.AreEqual(1, Inode(root["block"]).DataForkExtentCount);
+            Assert.AreEqual(XFSDataForkFormat.XFS_DINODE_FMT_EXTENTS, Inode(root["leaf"]).DataForkFormat);
+            Assert.Greater(Inode(root["leaf"]).DataForkExtentCount, 1);
+
+            var shortDir = List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { "one", "two" }, shortDir.Keys);
+            Assert.AreEqual(12ul, shortDir["one"].FileSize);
+
+            var block = List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { ".", ".." }.Concat(Enumerable.Range(0, BlockEntries).Select(i => $"file-{i:D2}")), block.Keys);
+            Assert.IsTrue(block[".."].IsDirectory);
+
+            var leaf = List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { ".", ".." }.Concat(Enumerable.Range(0, LeafEntries).Select(i => $"an-entry-with-a-longer-name-{i:D3}")), leaf.Keys);
+            Assert.AreEqual(0ul, leaf["an-entry-with-a-longer-name-299"].FileSize);
+        }
+
+        [Test]
+        public void ReadsFilesOfOneAndSeveralExtents()
+        {
+            using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+            var root = List(fs, fs.RootDirectory);
+
+            foreach (string name in __Files.Keys)
+                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+        }
+
+        [Test]
+        public void CheckerRunsToTheEnd()
+        {
+            using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            var checker = new XFSChecker(space, 0);
+            var warnings = new List<string>();
+            checker.OnEmit += (messageType, message) =>
+            {
+                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
+                    warnings.Add(message);
+            };
+            checker.Start();
+            checker.WaitCompletion();
+
+            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
+            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            CollectionAssert.IsEmpty(warnings);
+        }
+    }
+}
