@@ -53,7 +53,9 @@ public class XFSChecker : BaseSpaceCheckerJob
 			Emit(ESpaceCheckerMessageType.FscmtWarning, Common.Str.Get("Diagnostics_FileSystems_XFS_VerifySuperblock_DataBlocksTooFew"));
 		}
 
-		if (sb.BlocksPerAllocationGroupLog != Math.Ceiling(Math.Log(sb.AllocationGroupSizeInBlocks, 2)))
+		int agBlocksLog = 0;
+		while ((1ul << agBlocksLog) < sb.AllocationGroupSizeInBlocks) agBlocksLog++;
+		if (sb.BlocksPerAllocationGroupLog != agBlocksLog)
 		{
 			Emit(ESpaceCheckerMessageType.FscmtWarning, Common.Str.Get("Diagnostics_FileSystems_XFS_VerifySuperblock_InconsistentGeometryInformation"));
 		}

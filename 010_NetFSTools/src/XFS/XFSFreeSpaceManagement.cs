@@ -115,7 +115,7 @@ public class XFSFreeSpaceManagement : IPartitionOccupiedSpace
 
 		if (block != null)
 		{
-			return block.ContainsLBA((long)absoluteStartLba) ? block.Shift(((long)absoluteStartLba) - block.LBA) : block;
+			return block.ContainsLBA((long)absoluteStartLba) ? new BlockOfSectors((long)absoluteStartLba, block.LastLBAExclusive - (long)absoluteStartLba) : block;
 		}
 
 		// couldn't find any free block -> cluster OCCUPIED

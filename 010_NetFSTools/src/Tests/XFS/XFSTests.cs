@@ -179,6 +179,39 @@ namespace NetFSTools.Tests
         public void CheckerRunsToTheEnd()
         {
             using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            CollectionAssert.IsEmpty(RunChecker(space));
+        }
+
+        [Test]
+        public void CheckerTakesAnAGOfTwoToThe29BlocksAsConsistent()
+        {
+            // The first MiB of the image, its superblock telling of one AG of 2^29 blocks (log 29).
+            byte[] head = new byte[1 << 20];
+            using (var image = File.OpenRead(Image))
+                image.Read(head, 0, head.Length);
+            Array.Copy(new byte[] { 0x20, 0, 0, 0, 0, 0, 0, 1 }, 0, head, 84, 8); // agblocks, agcount
+            head[124] = 29; // agblklog
+            string path = Path.Combine(__Folder, "ag29.img");
+            File.WriteAllBytes(path, head);
+
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            CollectionAssert.IsEmpty(RunChecker(space));
+        }
+
+        [Test]
+        public void LinearFreeBlockEndsWithItsFreeRun()
+        {
+            using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+            BlockOfSectors run = fs.FreeSpaceManagement.GetAbsoluteAddressedFreeBlocks().First(block => block.Count > 8);
+
+            BlockOfSectors found = fs.FreeSpaceManagement.FindLinearBlockFrom((ulong)run.LBA + 8, ClusterState.Free);
+            Assert.AreEqual(run.LBA + 8, found.LBA);
+            Assert.AreEqual(run.LastLBAExclusive, found.LastLBAExclusive);
+        }
+
+        private static List<string> RunChecker(IClusterSpace space)
+        {
             var checker = new XFSChecker(space, 0);
             var warnings = new List<string>();
             checker.OnEmit += (messageType, message) =>
@@ -191,7 +224,7 @@ namespace NetFSTools.Tests
 
             Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
             Assert.AreEqual(100u, checker.CurrentActionPercent);
-            CollectionAssert.IsEmpty(warnings);
+            return warnings;
         }
     }
 }
