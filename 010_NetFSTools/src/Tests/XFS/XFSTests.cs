@@ -64,9 +64,12 @@ namespace NetFSTools.Tests
             proto.Append("$\n$\n");
             File.WriteAllText(Path.Combine(__Folder, "proto"), proto.ToString());
 
-            using (var image = File.Create(Image))
-                image.SetLength(VolumeSize);
-            Run("mkfs.xfs", $"-q -f -b size={BlockSize} -d agcount=2 -L TestVol -p {Path.Combine(__Folder, "proto")} {Image}");
+            foreach (var (image, options) in new[] { (Image, ""), (ImageV4, "-m crc=0") })
+            {
+                using (var stream = File.Create(image))
+                    stream.SetLength(VolumeSize);
+                Run("mkfs.xfs", $"-q -f -b size={BlockSize} -d agcount=2 -L TestVol {options} -p {Path.Combine(__Folder, "proto")} {image}");
+            }
 
             string map = Run("xfs_db", $"-r -c \"path /frag.bin\" -c bmap {Image}");
             long start = long.Parse(Regex.Match(map, @"startblock (\d+)").Groups[1].Value);
@@ -80,6 +83,9 @@ namespace NetFSTools.Tests
         public void RemoveImage() => Directory.Delete(__Folder, true);
 
         private string Image => Path.Combine(__Folder, "xfs.img");
+
+        /// <summary>The same files on a version 4 volume (no metadata CRCs, shorter inode and block headers).</summary>
+        private string ImageV4 => Path.Combine(__Folder, "xfs-v4.img");
 
         private string Source(string name) => Path.Combine(__Folder, "source-" + name);
 
@@ -172,6 +178,21 @@ namespace NetFSTools.Tests
             var root = List(fs, fs.RootDirectory);
 
             foreach (string name in __Files.Keys)
+                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+        }
+
+        [Test]
+        public void ListsAndReadsAVersion4Volume()
+        {
+            using var space = new OsFileSpace(ImageV4, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+            Assert.AreEqual("4", fs.FSVersion);
+
+            var root = List(fs, fs.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { "one", "two" }, List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor)).Keys);
+            Assert.AreEqual(BlockEntries + 2, List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor)).Count);
+            Assert.AreEqual(LeafEntries + 2, List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor)).Count);
+            foreach (string name in new[] { "hello.txt", "big.bin" })
                 CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
         }
 
