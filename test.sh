@@ -4,8 +4,9 @@ set -eu
 cd "$(dirname "$0")"
 need=""
 # command:package pairs; the tests make their images with these tools.
-for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools; do
-  command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
+for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
+          mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g; do
+  PATH="$PATH:/usr/sbin:/sbin" command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
 done
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null

@@ -18,6 +18,11 @@ namespace NetFSTools.NTFS
         /// </summary>
         public const string DEFAULT_DATA_STREAM_NAME = "";
 
+        /// <summary>
+        /// The name NTFSCheckerJob gives the unnamed data stream.
+        /// </summary>
+        public const string DefaultDataStreamSuffix = DEFAULT_DATA_STREAM_NAME;
+
         public string SymbolicLink
         {
             get

@@ -12,7 +12,7 @@ public readonly struct XFSInodeHeader
 	public readonly ushort MagicNumber; //"IN"
 	public readonly ushort Mode; //file type and permissions
 	public readonly byte Version;
-	public readonly XFSDataForkFormat DataForkFormat;
+	public readonly byte Format; //data fork format, see DataForkFormat
 	public readonly ushort OldLinkCount;
 	public readonly uint UserId;
 	public readonly uint GroupId;
@@ -37,6 +37,8 @@ public readonly struct XFSInodeHeader
 	public readonly uint NextUnlinked;
 
 	private const int S_IFMT_SHIFT = 12;
+
+	public XFSDataForkFormat DataForkFormat => (XFSDataForkFormat)Format;
 
 	/// <summary>The file type from the mode's S_IFMT bits (FIFO 1, CHR 2, DIR 4, BLK 6, REG 8, LNK 10, SOCK 12).</summary>
 	public XFSFileType EntryType => (Mode >> S_IFMT_SHIFT) switch
