@@ -2,6 +2,7 @@ using NetFSTools.exFAT;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
 using NetFSTools.HFS;
+using NetFSTools.XFS.FileSystem;
 
 namespace NetFSTools
 {
@@ -23,6 +24,8 @@ namespace NetFSTools
         return (long)hfss.FirstClusterSector;
       if (fs is exFATFileSystem exfs)
         return (long)exfs.FirstClusterSector;
+      if (fs is XFSFileSystem xfss)
+        return (long)xfss.FirstClusterSector;
       return 0;
     }
 
