@@ -21,8 +21,7 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
     public BinaryExtent Extent => new(__Offset, __Size);
     public ulong Size => (ulong)__Size;
     public int AlignmentInBytes => EWFType.L01.BytesPerSectorInVolumeDataSection;
-    // Common's IDataSource has no IsReadOnly/Flush: they come from IFlushable, which the targets implement.
-    public bool IsReadOnly => __Target is IFlushable { IsReadOnly: true };
+    public bool IsReadOnly => __Target.IsReadOnly;
 
     public int AlignmentOverflowInBytes()
     {
@@ -64,6 +63,6 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
 
     public void Flush()
     {
-        (__Target as IFlushable)?.Flush();
+        __Target.Flush();
     }
 }
