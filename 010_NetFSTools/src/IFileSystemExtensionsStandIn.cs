@@ -2,14 +2,14 @@ using NetFSTools.exFAT;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
 using NetFSTools.HFS;
+using NetFSTools.LVM;
 
 namespace NetFSTools
 {
   /// <summary>
   /// Stand-in for the two members of IFileSystemExtensions that the built file systems (and
   /// PartitionBitmapSpace) call, while IFileSystemExtensions.cs stays out of the build until every
-  /// file system it names compiles. Same bodies, reduced to the file systems built; no
-  /// logical-volume wrapper exists without LVM. Delete this file when IFileSystemExtensions.cs comes in.
+  /// file system it names compiles. Same bodies, reduced to the file systems built. Delete this file when IFileSystemExtensions.cs comes in.
   /// </summary>
   public static class IFileSystemExtensionsStandIn
   {
@@ -28,6 +28,11 @@ namespace NetFSTools
 
     public static IFileSystem TryGetRealFileSystem(this IFileSystem fileSystem)
     {
+      FileSystemInLogicalVolume containerFileSystem = fileSystem as FileSystemInLogicalVolume;
+      if (containerFileSystem != null)
+      {
+        return containerFileSystem.FileSystem;
+      }
       return fileSystem;
     }
   }
