@@ -27,6 +27,7 @@ namespace NetFSTools.Tests
 
         private string __Folder;
         private string __Image;
+        private byte[] __Fs;
         private readonly byte[] __Data = new byte[2500000];
 
         [OneTimeSetUp]
@@ -39,12 +40,19 @@ namespace NetFSTools.Tests
             File.WriteAllBytes(Path.Combine(content, "data.bin"), __Data);
             string ext4 = Path.Combine(__Folder, "ext4.img");
             Run("mkfs.ext4", $"-q -F -b 4096 -L lvdata -d {content} {ext4} 4M");
-            byte[] fs = File.ReadAllBytes(ext4);
+            __Fs = File.ReadAllBytes(ext4);
+            __Image = WriteImage("pv.img");
+        }
 
+        /// <summary>
+        /// Writes the physical volume, with its metadata text edited and its bytes patched if asked.
+        /// </summary>
+        private string WriteImage(string name, Func<string, string> editMetadata = null, Action<byte[]> patch = null)
+        {
             var image = new byte[PeStart + 6 * ExtentSize];
             // lv_data's logical extents 0-1 lie on physical extents 0-1, its extents 2-3 on 4-5.
-            Array.Copy(fs, 0, image, PeStart, 2 * ExtentSize);
-            Array.Copy(fs, 2 * ExtentSize, image, PeStart + 4 * ExtentSize, 2 * ExtentSize);
+            Array.Copy(__Fs, 0, image, PeStart, 2 * ExtentSize);
+            Array.Copy(__Fs, 2 * ExtentSize, image, PeStart + 4 * ExtentSize, 2 * ExtentSize);
 
             string metadata = $@"vg0 {{
 id = ""{VgId}""
@@ -134,7 +142,7 @@ description = """"
 creation_host = ""host""
 creation_time = 1600000000
 ";
-            byte[] text = Encoding.ASCII.GetBytes(metadata);
+            byte[] text = Encoding.ASCII.GetBytes(editMetadata == null ? metadata : editMetadata(metadata));
 
             // Label in sector 1: label header, PV header (UUID, size, one data area, one metadata
             // area), PV header extension.
@@ -160,8 +168,10 @@ creation_time = 1600000000
             mda.Write(512UL); mda.Write((ulong)text.Length); mda.Write(0U); mda.Write(0U);
             Array.Copy(text, 0, image, 4096 + 512, text.Length);
 
-            __Image = Path.Combine(__Folder, "pv.img");
-            File.WriteAllBytes(__Image, image);
+            patch?.Invoke(image);
+            string path = Path.Combine(__Folder, name);
+            File.WriteAllBytes(path, image);
+            return path;
         }
 
         [OneTimeTearDown]
@@ -278,6 +288,41 @@ creation_time = 1600000000
                 "Diagnostics_PartitionChecker_LVM_Partitions",
                 "Diagnostics_FileSystems_FoundPartitionAt"
             }, messages);
+        }
+
+        [Test]
+        public void CreateGivesNothingWhenAnotherPhysicalVolumeOfTheGroupIsMissing()
+        {
+            string path = WriteImage("two-pvs.img", metadata => metadata.Replace("physical_volumes {\n", @"physical_volumes {
+pv1 {
+id = ""Mn12Bv-34Cx-56Zl-78Kj-90Hg-12Fd-34SaPo""
+device = ""/dev/sdc""
+dev_size = 14336
+pe_start = 2048
+pe_count = 6
+}
+"));
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            var partition = LabelPartition(space);
+            Assert.IsNull(LVMContainer.Create(space, partition, new List<FnMPartitionInfo> { partition }));
+        }
+
+        [Test]
+        public void CreateRefusesABrokenMetadataAreaSignature()
+        {
+            string path = WriteImage("bad-mda.img", patch: image => image[4096 + 4] = (byte)'X');
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            var partition = LabelPartition(space);
+            Assert.Throws<PartitionException>(() => LVMContainer.Create(space, partition, new List<FnMPartitionInfo> { partition }));
+        }
+
+        [Test]
+        public void CreateRefusesMetadataTextCutShort()
+        {
+            string path = WriteImage("cut.img", metadata => metadata.Substring(0, metadata.IndexOf("logical_volumes")));
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            var partition = LabelPartition(space);
+            Assert.Throws<PartitionException>(() => LVMContainer.Create(space, partition, new List<FnMPartitionInfo> { partition }));
         }
     }
 }
