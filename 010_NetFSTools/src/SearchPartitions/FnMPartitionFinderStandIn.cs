@@ -1,7 +1,7 @@
 // Stand-in for src/SearchPartitions/FnMPartitionFinder.cs while SearchPartitions stays out of the build
-// (it mounts APFS, BTRFS and XFS, which do not compile yet). LVMContainer.GetFileSystems needs the
+// (it mounts APFS and BTRFS, which do not compile yet). LVMContainer.GetFileSystems needs the
 // finder's QuickSearch: these are the same bodies, reduced to the file systems built (FAT, exFAT,
-// NTFS, Ext, HFS, LVM); the partition-table walk and the BitLocker check are left out.
+// NTFS, Ext, HFS, XFS, LVM); the partition-table walk and the BitLocker check are left out.
 // Delete this file when FnMPartitionFinder.cs comes in.
 using System;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ using NetFSTools.HFS;
 using NetFSTools.HFS.Utils;
 using NetFSTools.LVM;
 using NetFSTools.NTFS;
+using NetFSTools.XFS.FileSystem;
 using NetFSTools.exFAT;
 
 namespace NetFSTools.SearchPartitions
@@ -26,6 +27,7 @@ namespace NetFSTools.SearchPartitions
         private static readonly ExtBootSectorValidator __ExtBootSectorValidator = new ExtBootSectorValidator();
         private static readonly HfsVolumeHeaderValidator __HfsVolumeHeaderValidator = new HfsVolumeHeaderValidator();
         private static readonly ExFATBootSectorValidator __ExFatBootSectorValidator = new ExFATBootSectorValidator();
+        private static readonly XFSBootSectorValidator __XFSBootSectorValidator = new XFSBootSectorValidator();
         private static readonly LVMContainerBootSectorValidator __LVMBootSectorValidator = new LVMContainerBootSectorValidator();
 
         private static readonly FnMPartitionInfo __UnknownPartition = new FnMPartitionInfo(FileSystemType.Unknown, 0L, 0L, string.Empty);
@@ -216,6 +218,15 @@ namespace NetFSTools.SearchPartitions
                 return Tuple.Create(true, returnValue);
             }
 
+            if (fnMPartitionInfo.FSType == FileSystemType.XFS)
+            {
+                if (!ValidateXFSPartition(longThread, fnMPartitionInfo, out validFileSystem))
+                    return Tuple.Create(false, returnValue);
+
+                fnMPartitionInfo.ValidFileSystem = validFileSystem;
+                return Tuple.Create(true, returnValue);
+            }
+
             if (fnMPartitionInfo.FSType == FileSystemType.NTFS)
             {
                 if (ValidateNtfsPartition(longThread, fnMPartitionInfo, out validFileSystem))
@@ -393,6 +404,35 @@ namespace NetFSTools.SearchPartitions
                 }
 
                 validFileSystem = new exFATFileSystem(__Space, start, size);
+                return true;
+            }
+            catch (Exception e)
+            {
+                LogException(longThread, e);
+            }
+
+            return false;
+        }
+
+        private bool ValidateXFSPartition(ILongOperationThread longThread, FnMPartitionInfo fnMPartitionInfo, out IFileSystem? validFileSystem)
+        {
+            validFileSystem = null;
+            if (longThread.IsAborted)
+                return false;
+
+            try
+            {
+                var size = (ulong)fnMPartitionInfo.SectorsCount;
+                var start = (ulong)fnMPartitionInfo.StartSector;
+                if ((size + start) > __Space.ClusterCount)
+                {
+                    if (__Space.ClusterCount <= start) return false;
+                    LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
+
+                    size = (ulong)(__Space.ClusterCount - start);
+                }
+
+                validFileSystem = new XFSFileSystem(__Space, start, size);
                 return true;
             }
             catch (Exception e)
@@ -719,6 +759,14 @@ namespace NetFSTools.SearchPartitions
                         }
 
                         return __UnknownPartition;
+                    }
+                    else if (__XFSBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+                    {
+                        if (longThread.IsAborted)
+                            return __UnknownPartition;
+
+                        var sb = (NetFSTools.XFS.XFSSuperblock)CustomMarshaler.PtrToStructure(oneSector, typeof(NetFSTools.XFS.XFSSuperblock));
+                        return new FnMPartitionInfo(FileSystemType.XFS, sectorStart, (long)sb.DataBlocks * (long)(sb.BlockSize / __Space.ClusterSize), label);
                     }
                 }
 
