@@ -13,10 +13,10 @@ namespace EWFLib.Tests
     internal class EWFImageFileTest
     {
         /// <summary>
-        /// This data directory may also hold reference images, and ClearDirectory keeps those
-        /// two files.
+        /// ClearDirectory keeps two reference image names. Each run has its own folder, so runs
+        /// side by side don't delete or overwrite each other's images.
         /// </summary>
-        private static readonly string PATH_TO_FILES = Path.Combine(Path.GetTempPath(), "EWFImageFileTest");
+        private static readonly string PATH_TO_FILES = Path.Combine(Path.GetTempPath(), "EWFImageFileTest-" + Guid.NewGuid().ToString("N"));
 
         [TearDown]
         public void Teardown()
