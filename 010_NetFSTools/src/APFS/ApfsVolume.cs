@@ -77,7 +77,7 @@ public partial class ApfsVolume : IFileSystemWithBitmap
         }
 
         string tmpName = Encoding.GetString(__Superblock.VolumeName);
-        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(tmpName.Trim());
+        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(tmpName.Trim(), "");
         OccupiedSpace = new PartitionBitmapSpace(this);
 
         if (IsSealed)
