@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Common;
+using NetFSTools.APFS;
+using NetFSTools.APFS.DataStructures.Native;
+using NetFSTools.APFS.Exception;
+using NetFSTools.Space;
+using NUnit.Framework;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// APFS containers made with mkapfs (apfsprogs); ApfsImage adds a file and an encrypted volume.
+    /// </summary>
+    [TestFixture]
+    public class ApfsTests
+    {
+        private const string ContainerUuid = "0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0";
+        private const string VolumeUuid = "11223344-5566-7788-99aa-bbccddeeff00";
+        private const ulong DataBlock = 30000;
+
+        private string __Folder;
+        private string __Plain;
+        private string __Encrypted;
+        private byte[] __Content;
+
+        [OneTimeSetUp]
+        public void MakeImages()
+        {
+            __Folder = Path.Combine(Path.GetTempPath(), "netfstools-apfs-" + Guid.NewGuid());
+            Directory.CreateDirectory(__Folder);
+            __Content = new byte[6000];
+            new Random(14).NextBytes(__Content);
+            __Plain = ApfsImage.Make(__Folder, "plain.img", "TestVol", ContainerUuid, VolumeUuid);
+            ApfsImage.AddFile(__Plain, "hello.bin", __Content, DataBlock);
+            __Encrypted = ApfsImage.Make(__Folder, "encrypted.img", "Secret", ContainerUuid, VolumeUuid);
+            ApfsImage.MakeEncrypted(__Encrypted, ApfsImage.DiskGuid(ContainerUuid), Guid.NewGuid(), DataBlock);
+        }
+
+        [OneTimeTearDown]
+        public void DeleteImages() => Directory.Delete(__Folder, true);
+
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
+            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+
+        [Test]
+        public void OpensContainerAndListsVolumes()
+        {
+            using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
+            var container = ApfsContainer.Create(space, 0, space.ClusterCount, "disk");
+
+            Assert.AreEqual(4096u, container.ClusterSize);
+            Assert.AreEqual(32768ul, container.ClusterCount);
+            var volume = container.Volumes().Single();
+            Assert.AreEqual("TestVol", volume.PartitionLabel);
+            Assert.AreEqual(VolumeUuid, volume.UUID.ToLowerInvariant());
+            Assert.IsFalse(volume.IsEncrypted);
+            Assert.AreEqual("TestVol", container.GetVolume(0).PartitionLabel);
+        }
+
+        [Test]
+        public void ListsRootAndReadsFile()
+        {
+            using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
+            var volume = ApfsContainer.Create(space, 0, space.ClusterCount, "disk").Volumes().Single();
+
+            var root = List(volume, volume.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { "root", "private-dir" }, root.Keys);
+            Assert.IsTrue(root["root"].IsDirectory);
+
+            var files = List(volume, volume.DirectoryForDescriptor(root["root"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { "hello.bin" }, files.Keys);
+            var file = files["hello.bin"];
+            Assert.IsFalse(file.IsDirectory);
+            Assert.AreEqual((ulong)__Content.Length, file.FileSize);
+
+            ILinearSpace data = volume.FileForDescriptor(file.Descriptor).EnumDataStreams(volume.DataSpace).Single();
+            using var buffer = new Segment(data.Size);
+            data.ReadData(0, (uint)data.Size, buffer);
+            CollectionAssert.AreEqual(__Content, buffer.GetByteArray());
+        }
+
+        [Test]
+        public void EncryptedVolumeAsksForPassword()
+        {
+            using var space = new OsFileSpace(__Encrypted, OsFileOpenMode.ReadOnly);
+            var container = ApfsContainer.Create(space, 0, space.ClusterCount, "disk");
+            var volume = container.Volumes().Single();
+
+            Assert.IsTrue(volume.IsEncrypted);
+            Assert.IsFalse(volume.IsUnlocked);
+            Assert.AreEqual("", volume.PasswordHint);
+            Assert.IsFalse(volume.TrySetPassword("password"));
+
+            using var uuid = new Segment(16);
+            uuid.FillFrom(ApfsImage.DiskGuid(VolumeUuid).ToByteArray());
+            Assert.Throws<ApfsVolumePasswordException>(() =>
+                container.GetVolumeKey(Marshal.PtrToStructure<APFS_UUID>(uuid.Data), System.Text.Encoding.UTF8.GetBytes("password")));
+        }
+
+        [Test]
+        public void CheckerRunsToTheEnd()
+        {
+            using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
+            var checker = new APFSCheckerJob(space, 0);
+            var warnings = new List<string>();
+            checker.OnEmit += (messageType, message) =>
+            {
+                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
+                    warnings.Add(message);
+            };
+            checker.Start();
+            checker.WaitCompletion();
+
+            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
+            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            CollectionAssert.IsEmpty(warnings);
+        }
+    }
+}
