@@ -17,7 +17,8 @@ namespace NetFSTools.Tests
     {
         internal const int BlockSize = 4096;
         private const ulong TypeInode = 3, TypeExtent = 8, TypeDirRecord = 9;
-        private const ulong ParentDirId = 2, FileId = 16;
+        private const ulong ParentDirId = 2, FileId = 16, LeafOid = 5000;
+        private const ushort Root = 1, Leaf = 2, Fixed = 4;
         private const int VolumeFlagsOffset = 264, ContainerKeylockerOffset = 1296;
 
         /// <summary>
@@ -40,15 +41,16 @@ namespace NetFSTools.Tests
 
         /// <summary>
         /// Puts a file in the root's "root" directory: its inode (with name and data-stream fields),
-        /// its directory record and one extent, all in the file-system tree's only (root leaf) node,
-        /// and its data at dataBlock.
+        /// its directory record and one extent, in the file-system tree, and its data at dataBlock.
+        /// With twoLevels the tree's records go into two leaves (at the blocks after the data) under
+        /// an index root, and the volume's object map places the leaves.
         /// </summary>
-        internal static void AddFile(string image, string name, byte[] content, ulong dataBlock)
+        internal static void AddFile(string image, string name, byte[] content, ulong dataBlock, bool twoLevels)
         {
             using var stream = File.Open(image, FileMode.Open);
-            ulong node = FindBlock(stream, type: 2, subtype: 0xE);
-            byte[] block = Read(stream, node);
-            var records = ReadLeaf(block);
+            ulong rootBlock = FindBlock(stream, 2, 0xE);
+            byte[] root = Read(stream, rootBlock);
+            var records = ReadNode(root);
 
             byte[] nameBytes = Encoding.UTF8.GetBytes(name + "\0");
             ulong allocated = (ulong)(content.Length + BlockSize - 1) / BlockSize * BlockSize;
@@ -69,10 +71,39 @@ namespace NetFSTools.Tests
                                 paddedName, BitConverter.GetBytes((ulong)content.Length), BitConverter.GetBytes(allocated), new byte[24])));
             records.Add((Key(FileId, TypeExtent, BitConverter.GetBytes(0UL)),
                          Concat(BitConverter.GetBytes(allocated), BitConverter.GetBytes(dataBlock), BitConverter.GetBytes(0UL))));
+            records = records.OrderBy(r => BitConverter.ToUInt64(r.Key, 0) & 0x0FFFFFFFFFFFFFFF)
+                             .ThenBy(r => BitConverter.ToUInt64(r.Key, 0) >> 60).ToList();
 
-            WriteLeaf(block, records.OrderBy(r => BitConverter.ToUInt64(r.Key, 0) & 0x0FFFFFFFFFFFFFFF)
-                                    .ThenBy(r => BitConverter.ToUInt64(r.Key, 0) >> 60).ToList());
-            Write(stream, node, block);
+            byte[] info = root.Skip(BlockSize - 40).ToArray();
+            BitConverter.GetBytes((uint)records.Max(r => r.Key.Length)).CopyTo(info, 16);
+            BitConverter.GetBytes((uint)records.Max(r => r.Value.Length)).CopyTo(info, 20);
+            BitConverter.GetBytes((ulong)records.Count).CopyTo(info, 24);
+            BitConverter.GetBytes(twoLevels ? 3UL : 1UL).CopyTo(info, 32);
+            byte[] rootHeader = root.Take(32).ToArray();
+            if (!twoLevels)
+            {
+                Write(stream, rootBlock, Node(rootHeader, Root | Leaf, 0, records, info));
+            }
+            else
+            {
+                // The root directory's two records land in different leaves.
+                var leaves = new[] { records.Take(1).ToList(), records.Skip(1).ToList() };
+                var index = new List<(byte[] Key, byte[] Value)>();
+                ulong omapBlock = FindBlocks(stream, 0x40000002, 0xB).First(b => ReadNode(Read(stream, b)).Any(r => BitConverter.ToUInt64(r.Key, 0) == BitConverter.ToUInt64(rootHeader, 8)));
+                byte[] omap = Read(stream, omapBlock);
+                var mappings = ReadNode(omap);
+                for (int i = 0; i < 2; i++)
+                {
+                    ulong oid = LeafOid + (ulong)i, block = dataBlock + 2 + (ulong)i;
+                    Write(stream, block, Node(Concat(new byte[8], BitConverter.GetBytes(oid), BitConverter.GetBytes(1UL), BitConverter.GetBytes(3u), BitConverter.GetBytes(0xEu)), Leaf, 0, leaves[i], null));
+                    index.Add((leaves[i][0].Key, BitConverter.GetBytes(oid)));
+                    mappings.Add((Concat(BitConverter.GetBytes(oid), BitConverter.GetBytes(1UL)), Concat(BitConverter.GetBytes(0u), BitConverter.GetBytes((uint)BlockSize), BitConverter.GetBytes(block))));
+                }
+                Write(stream, rootBlock, Node(rootHeader, Root, 1, index, info));
+                byte[] omapInfo = omap.Skip(BlockSize - 40).ToArray();
+                BitConverter.GetBytes((ulong)mappings.Count).CopyTo(omapInfo, 24);
+                Write(stream, omapBlock, Node(omap.Take(32).ToArray(), Root | Leaf | Fixed, 0, mappings, omapInfo));
+            }
             stream.Position = (long)dataBlock * BlockSize;
             stream.Write(content, 0, content.Length);
         }
@@ -106,57 +137,77 @@ namespace NetFSTools.Tests
         }
 
         /// <summary>
+        /// The free-block count of the space manager's main device.
+        /// </summary>
+        internal static ulong FreeBlocks(string image)
+        {
+            using var stream = File.OpenRead(image);
+            return BitConverter.ToUInt64(Read(stream, FindBlock(stream, 0x80000005, 0)), 48 + 24);
+        }
+
+        /// <summary>
         /// mkapfs writes the UUIDs as given; a Guid's bytes start with its first three fields
         /// little-endian, so the text is turned into the on-disk byte order.
         /// </summary>
         internal static Guid DiskGuid(string uuid) => new Guid(Enumerable.Range(0, 16).Select(i => Convert.ToByte(uuid.Replace("-", "").Substring(i * 2, 2), 16)).ToArray());
 
-        private static ulong FindBlock(FileStream stream, uint type, uint subtype)
+        private static IEnumerable<ulong> FindBlocks(FileStream stream, uint type, uint subtype)
         {
             for (ulong index = 0; index < (ulong)stream.Length / BlockSize; index++)
             {
                 byte[] block = Read(stream, index);
                 if (BitConverter.ToUInt32(block, 24) == type && BitConverter.ToUInt32(block, 28) == subtype)
-                    return index;
+                    yield return index;
             }
-            throw new AssertionException("no block of type " + type);
         }
 
-        private static List<(byte[] Key, byte[] Value)> ReadLeaf(byte[] block)
+        private static ulong FindBlock(FileStream stream, uint type, uint subtype) => FindBlocks(stream, type, subtype).First();
+
+        /// <summary>
+        /// The records of a root node, with a table of 8-byte entries or, for a fixed-size tree,
+        /// 4-byte entries and 16-byte keys and values.
+        /// </summary>
+        private static List<(byte[] Key, byte[] Value)> ReadNode(byte[] block)
         {
+            bool isFixed = (BitConverter.ToUInt16(block, 32) & Fixed) != 0;
             int count = BitConverter.ToInt32(block, 36), table = BitConverter.ToUInt16(block, 42);
             var records = new List<(byte[], byte[])>();
             for (int i = 0; i < count; i++)
             {
-                int[] toc = Enumerable.Range(0, 4).Select(f => (int)BitConverter.ToUInt16(block, 56 + i * 8 + f * 2)).ToArray();
+                int[] toc = Enumerable.Range(0, 4).Select(f => (int)BitConverter.ToUInt16(block, 56 + i * (isFixed ? 4 : 8) + f * 2)).ToArray();
+                if (isFixed)
+                    toc = new[] { toc[0], 16, toc[1], 16 };
                 records.Add((block.Skip(56 + table + toc[0]).Take(toc[1]).ToArray(), block.Skip(BlockSize - 40 - toc[2]).Take(toc[3]).ToArray()));
             }
             return records;
         }
 
         /// <summary>
-        /// Keys follow the table of contents, values grow back from the tree info at the end.
+        /// A node with room for 16 entries in its table: keys follow the table, values grow back from
+        /// the end, or from the tree info of a root node.
         /// </summary>
-        private static void WriteLeaf(byte[] block, List<(byte[] Key, byte[] Value)> records)
+        private static byte[] Node(byte[] header, ushort flags, ushort level, List<(byte[] Key, byte[] Value)> records, byte[] info)
         {
-            int table = BitConverter.ToUInt16(block, 42), keys = 0, values = 0;
-            Array.Clear(block, 56, BlockSize - 40 - 56);
+            bool isFixed = (flags & Fixed) != 0;
+            int table = 16 * (isFixed ? 4 : 8), end = info == null ? BlockSize : BlockSize - 40, keys = 0, values = 0;
+            byte[] block = new byte[BlockSize];
+            Concat(header, BitConverter.GetBytes(flags), BitConverter.GetBytes(level), BitConverter.GetBytes(records.Count),
+                   BitConverter.GetBytes((ushort)0), BitConverter.GetBytes((ushort)table)).CopyTo(block, 0);
             for (int i = 0; i < records.Count; i++)
             {
                 var (key, value) = records[i];
                 values += value.Length;
-                Concat(BitConverter.GetBytes((ushort)keys), BitConverter.GetBytes((ushort)key.Length),
-                       BitConverter.GetBytes((ushort)values), BitConverter.GetBytes((ushort)value.Length)).CopyTo(block, 56 + i * 8);
+                (isFixed ? Concat(BitConverter.GetBytes((ushort)keys), BitConverter.GetBytes((ushort)values))
+                         : Concat(BitConverter.GetBytes((ushort)keys), BitConverter.GetBytes((ushort)key.Length),
+                                  BitConverter.GetBytes((ushort)values), BitConverter.GetBytes((ushort)value.Length))).CopyTo(block, 56 + i * (isFixed ? 4 : 8));
                 key.CopyTo(block, 56 + table + keys);
-                value.CopyTo(block, BlockSize - 40 - values);
+                value.CopyTo(block, end - values);
                 keys += key.Length;
             }
-            BitConverter.GetBytes(records.Count).CopyTo(block, 36);
             BitConverter.GetBytes((ushort)keys).CopyTo(block, 44);
-            BitConverter.GetBytes((ushort)(BlockSize - 40 - 56 - table - keys - values)).CopyTo(block, 46);
-            BitConverter.GetBytes((uint)records.Max(r => r.Key.Length)).CopyTo(block, BlockSize - 40 + 16);
-            BitConverter.GetBytes((uint)records.Max(r => r.Value.Length)).CopyTo(block, BlockSize - 40 + 20);
-            BitConverter.GetBytes((ulong)records.Count).CopyTo(block, BlockSize - 40 + 24);
+            BitConverter.GetBytes((ushort)(end - 56 - table - keys - values)).CopyTo(block, 46);
+            info?.CopyTo(block, end);
+            return block;
         }
 
         private static byte[] Key(ulong id, ulong type, params byte[][] rest) => Concat(new[] { BitConverter.GetBytes(id | (type << 60)) }.Concat(rest).ToArray());

@@ -24,6 +24,7 @@ namespace NetFSTools.Tests
 
         private string __Folder;
         private string __Plain;
+        private string __TwoLevels;
         private string __Encrypted;
         private byte[] __Content;
 
@@ -35,7 +36,9 @@ namespace NetFSTools.Tests
             __Content = new byte[6000];
             new Random(14).NextBytes(__Content);
             __Plain = ApfsImage.Make(__Folder, "plain.img", "TestVol", ContainerUuid, VolumeUuid);
-            ApfsImage.AddFile(__Plain, "hello.bin", __Content, DataBlock);
+            ApfsImage.AddFile(__Plain, "hello.bin", __Content, DataBlock, false);
+            __TwoLevels = ApfsImage.Make(__Folder, "two-levels.img", "TestVol", ContainerUuid, VolumeUuid);
+            ApfsImage.AddFile(__TwoLevels, "hello.bin", __Content, DataBlock, true);
             __Encrypted = ApfsImage.Make(__Folder, "encrypted.img", "Secret", ContainerUuid, VolumeUuid);
             ApfsImage.MakeEncrypted(__Encrypted, ApfsImage.DiskGuid(ContainerUuid), Guid.NewGuid(), DataBlock);
         }
@@ -61,10 +64,15 @@ namespace NetFSTools.Tests
             Assert.AreEqual("TestVol", container.GetVolume(0).PartitionLabel);
         }
 
-        [Test]
-        public void ListsRootAndReadsFile()
+        /// <summary>
+        /// With two levels, the lookups go through the index root and the object map, and the root
+        /// listing goes on from one leaf to the next.
+        /// </summary>
+        [TestCase(false)]
+        [TestCase(true)]
+        public void ListsRootAndReadsFile(bool twoLevels)
         {
-            using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
+            using var space = new OsFileSpace(twoLevels ? __TwoLevels : __Plain, OsFileOpenMode.ReadOnly);
             var volume = ApfsContainer.Create(space, 0, space.ClusterCount, "disk").Volumes().Single();
 
             var root = List(volume, volume.RootDirectory);
@@ -81,6 +89,30 @@ namespace NetFSTools.Tests
             using var buffer = new Segment(data.Size);
             data.ReadData(0, (uint)data.Size, buffer);
             CollectionAssert.AreEqual(__Content, buffer.GetByteArray());
+        }
+
+        [Test]
+        public void BitmapMarksTheUsedBlocks()
+        {
+            using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
+            var container = ApfsContainer.Create(space, 0, space.ClusterCount, "disk");
+
+            Assert.AreEqual(container.ClusterCount / 8, container.Bitmap.Size);
+            using var bitmap = new Segment(container.Bitmap.Size);
+            container.Bitmap.ReadData(0, (uint)bitmap.Size, bitmap);
+            ulong used = (ulong)bitmap.GetByteArray().Sum(b => Enumerable.Range(0, 8).Count(bit => (b >> bit & 1) != 0));
+            Assert.AreEqual(container.ClusterCount - ApfsImage.FreeBlocks(__Plain), used);
+            Assert.IsTrue(bitmap.BitState(0));
+        }
+
+        [Test]
+        public void OtherDataIsNoContainer()
+        {
+            string path = Path.Combine(__Folder, "zeros.img");
+            File.WriteAllBytes(path, new byte[1 << 20]);
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+
+            Assert.IsNull(ApfsContainer.Create(space, 0, space.ClusterCount, "disk"));
         }
 
         [Test]
