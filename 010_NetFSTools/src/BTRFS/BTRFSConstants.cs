@@ -26,6 +26,11 @@ public static class BTRFSConstants
     // Size of on-disk superblock
     internal const int BTRFS_SUPERBLOCK_SIZE_IN_BYTES       = 4096;
 
+    // Sizes of on-disk structures: struct btrfs_disk_key, struct btrfs_item, struct btrfs_header
+    internal const int BTRFS_KEY_SIZE                       = 17;
+    internal const int BTRFS_ITEM_SIZE                      = 25;
+    internal const int BTRFS_HEADER_SIZE                    = 101;
+
     // Known object IDs
     internal const byte BTRFS_CHUNK_ITEM_KEY                = 0xE4;  // 228 decimal
     /// <summary>

@@ -107,7 +107,7 @@ namespace NetFSTools.BTRFS
                 BTRFSFileExtentItem fileExtentItem = path.GetStructure<BTRFSFileExtentItem>(0,
                     (Segment it) => new BTRFSFileExtentItem(it));
                 
-                if (fileExtentItem.Type == BTRFSConstants.FILE_EXTENT_INLINE)
+                if (fileExtentItem.Type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE)
                 {
                     ulong data_size = fileExtentItem.RamBytes;
                     logical += data_size;
@@ -127,7 +127,7 @@ namespace NetFSTools.BTRFS
                 ulong cluster_count = (fileExtentItem.Compression != 0 ? fileExtentItem.DiskNumBytes : extent_length) / cluster_size;
                 ulong cluster_number = __FS.MappingTree.LogicalBytenrToCluster(extent_start);
                 
-                if (fileExtentItem.Type == BTRFSConstants.FILE_EXTENT_PREALLOC || fileExtentItem.DiskBytenr == 0) // hole
+                if (fileExtentItem.Type == BTRFSConstants.BTRFS_FILE_EXTENT_PREALLOC || fileExtentItem.DiskBytenr == 0) // hole
                 {
                     if (current_extent != null)
                     {
@@ -180,7 +180,7 @@ namespace NetFSTools.BTRFS
 
         private (bool Success, ulong Found) LookupFileExtent(BTRFSPath path, ulong fileOffset)
         {
-            BTRFSKey key = new BTRFSKey(__Inode.Ino, BTRFSConstants.EXTENT_DATA, fileOffset);
+            BTRFSKey key = new BTRFSKey(__Inode.Ino, BTRFSConstants.BTRFS_EXTENT_DATA_KEY, fileOffset);
             if (__Inode.Root.SearchKey(key, path))
                 return (true, 0);
             
@@ -192,17 +192,17 @@ namespace NetFSTools.BTRFS
             path.Slots[0]--;
 
             BTRFSKey found = path.GetKey(0);
-            if (found.ObjectId != __Inode.Ino || found.Type != BTRFSConstants.EXTENT_DATA)
+            if (found.ObjectId != __Inode.Ino || found.Type != BTRFSConstants.BTRFS_EXTENT_DATA_KEY)
                 return (false, max);
             
-            if (found.Type == BTRFSConstants.EXTENT_DATA)
+            if (found.Type == BTRFSConstants.BTRFS_EXTENT_DATA_KEY)
             {
                 BTRFSFileExtentItem fileExtent = path.GetStructure<BTRFSFileExtentItem>(0,
                     (Segment it) => new BTRFSFileExtentItem(it));
-                if (fileExtent.Type == BTRFSConstants.FILE_EXTENT_INLINE && found.Offset != 0) 
+                if (fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE && found.Offset != 0) 
                     throw new PartitionException($"unexpected inline extent at inode {__Inode.Ino} file offset {found.Offset}");
                 
-                ulong len = fileExtent.Type == BTRFSConstants.FILE_EXTENT_INLINE ? 
+                ulong len = fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE ? 
                     __FS.Superblock.SectorSize : fileExtent.NumBytes;
                 
                 if (found.Offset + len > fileOffset)
@@ -224,7 +224,7 @@ namespace NetFSTools.BTRFS
             }
 
             BTRFSKey found = path.GetKey(0);
-            if (found.ObjectId != __Inode.Ino || found.Type != BTRFSConstants.EXTENT_DATA)
+            if (found.ObjectId != __Inode.Ino || found.Type != BTRFSConstants.BTRFS_EXTENT_DATA_KEY)
                 return (false, max);
             
             return (false, found.Offset);
@@ -241,7 +241,7 @@ namespace NetFSTools.BTRFS
                 return ReadCompressedFileExtent(path, fileOffset, dst, fileExtent, numBytes);
             }
 
-            if (fileExtent.Type == BTRFSConstants.FILE_EXTENT_INLINE)
+            if (fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE)
             {
                 ulong inline_item_size = path.GetItem(0).Size;
                 if (inline_item_size < 21 || fileExtent.RamBytes > inline_item_size - 21)
@@ -256,7 +256,7 @@ namespace NetFSTools.BTRFS
             ulong extentSize = fileExtent.NumBytes;
             ulong available2 = Math.Min(key.Offset + extentSize, fileOffset + numBytes) - fileOffset;
 
-            if (fileExtent.Type == BTRFSConstants.FILE_EXTENT_PREALLOC || fileExtent.DiskBytenr == 0)
+            if (fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_PREALLOC || fileExtent.DiskBytenr == 0)
             {
                 dst.FillZero(0, (uint)available2);
                 return available2;
@@ -298,10 +298,10 @@ namespace NetFSTools.BTRFS
        {
             byte type = fileExtent.Type;
             byte compression_type  = fileExtent.Compression;
-            if (type != BTRFSConstants.FILE_EXTENT_INLINE && type != BTRFSConstants.FILE_EXTENT_REGULAR)
+            if (type != BTRFSConstants.BTRFS_FILE_EXTENT_INLINE && type != BTRFSConstants.BTRFS_FILE_EXTENT_REG)
                 return null;
     
-            if (type == BTRFSConstants.FILE_EXTENT_INLINE)
+            if (type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE)
             {
                 if (fileOffset != 0)
                     return null;

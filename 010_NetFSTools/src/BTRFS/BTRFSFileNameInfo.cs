@@ -26,13 +26,13 @@ namespace NetFSTools.BTRFS
             DirItem = dirItem;
             BTRFSDescriptor = new BTRFSDescriptor(inode.Ino, inode.Root.ObjectId);
             BTRFSPath path = BTRFSPath.Create();
-            BTRFSKey key = new BTRFSKey(inode.Ino, BTRFSConstants.INODE_ITEM, 0);
+            BTRFSKey key = new BTRFSKey(inode.Ino, BTRFSConstants.BTRFS_INODE_ITEM_KEY, 0);
             inode.Root.SearchKey(key, path);
             BTRFSInodeItem inodeItem = path.GetStructure(0, (data) => Marshal.PtrToStructure<BTRFSInodeItem>(data.Data));
             FileSize = inodeItem.Size;
             AccessTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Atime.Sec).DateTime;
-            CreateTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Atime.Sec).DateTime;
-            ModifyTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Atime.Sec).DateTime;
+            CreateTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Otime.Sec).DateTime;
+            ModifyTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Mtime.Sec).DateTime;
             IsDirectory = inode.FileType == 2;
         }
 

@@ -76,12 +76,12 @@ namespace NetFSTools.BTRFS
       MappingTree = new MappingTree(sysChunkArray, Space);
       ExtentTree = new CacheTree(Superblock.NodeSize, MappingTree);
 
-      __ChunkRoot = new ChunkTree(ReadRoot(BTRFSStructures.BTRFS_CHUNK_TREE_OBJECTID));
+      __ChunkRoot = new ChunkTree(ReadRoot(BTRFSConstants.BTRFS_CHUNK_TREE_OBJECTID));
 
       __ChunkRoot.ReadChunkTree(MappingTree);
 
-      __TreeRoot = new TreeRoot(ReadRoot(BTRFSStructures.BTRFS_ROOT_TREE_OBJECTID));
-      __CsumRoot = ReadRoot(BTRFSStructures.BTRFS_CSUM_TREE_OBJECTID);
+      __TreeRoot = new TreeRoot(ReadRoot(BTRFSConstants.BTRFS_ROOT_TREE_OBJECTID));
+      __CsumRoot = ReadRoot(BTRFSConstants.BTRFS_CSUM_TREE_OBJECTID);
 
       DefaultRoot = ReadDefaultRoot();
 
@@ -108,7 +108,7 @@ namespace NetFSTools.BTRFS
 
     public IEnumerable<IFileNameInfo> EnumDirContents(IFSDirectory directory)
     {
-      return directory.EnumDirContents(this, readAdditionalInfo: false);
+      return directory.EnumDirContents(this, false);
     }
 
     public IFsFile FileForDescriptor(object descriptor)
@@ -137,7 +137,7 @@ namespace NetFSTools.BTRFS
         throw new ArgumentException("Invalid descriptor");
       }
 
-      return (ulong?)__RootDirectory.FileNameInfo.Descriptor == fNameInfo.Descriptor && __RootDirectory.FileNameInfo.FileName == fNameInfo.FileName;
+      return __RootDirectory.FileNameInfo.BTRFSDescriptor.Equals(fNameInfo.BTRFSDescriptor) && __RootDirectory.FileNameInfo.FileName == fNameInfo.FileName;
     }
 
     public void Verify(VerifyLevel level)
@@ -153,17 +153,17 @@ namespace NetFSTools.BTRFS
         return rootSubVolume;
       }
 
-      BTRFSKey key = new BTRFSKey(rootId, BTRFSStructures.BTRFS_ROOT_ITEM_KEY, 0);
+      BTRFSKey key = new BTRFSKey(rootId, BTRFSConstants.BTRFS_ROOT_ITEM_KEY, 0);
       ulong rootDirId = 0;
       ulong rootBytenr = 0;
 
       ulong t = rootId;
       switch (t)
       {
-        case BTRFSStructures.BTRFS_ROOT_TREE_OBJECTID:
+        case BTRFSConstants.BTRFS_ROOT_TREE_OBJECTID:
           rootBytenr = Superblock.Root;
           break;
-        case BTRFSStructures.BTRFS_CHUNK_TREE_OBJECTID:
+        case BTRFSConstants.BTRFS_CHUNK_TREE_OBJECTID:
           rootBytenr = Superblock.ChunkRoot;
           break;
         default:
@@ -192,7 +192,7 @@ namespace NetFSTools.BTRFS
     {
       BTRFSPath path = BTRFSPath.Create();
 
-      BTRFSKeyRange range = new BTRFSKeyRange(BTRFSStructures.BTRFS_ROOT_TREE_DIR_ITEM_OBJECTID, BTRFSStructures.BTRFS_DIR_ITEM_KEY, BTRFSStructures.BTRFS_DIR_ITEM_KEY, 0, ulong.MaxValue);
+      BTRFSKeyRange range = new BTRFSKeyRange(BTRFSConstants.BTRFS_ROOT_TREE_DIR_OBJECTID, BTRFSConstants.BTRFS_DIR_ITEM_KEY, BTRFSConstants.BTRFS_DIR_ITEM_KEY, 0, ulong.MaxValue);
 
       if (!__TreeRoot.SearchKeysStart(range, path))
       {

@@ -20,7 +20,7 @@ namespace NetFSTools.BTRFS
 
     public static BTRFSItem GetBTRFSItem(Segment data, int slot)
     {
-      return Marshal.PtrToStructure<BTRFSItem>(data.Data + 101 + (slot * BTRFSStructures.BTRFS_ITEM_SIZE));
+      return Marshal.PtrToStructure<BTRFSItem>(data.Data + 101 + (slot * BTRFSConstants.BTRFS_ITEM_SIZE));
     }
   }
 }

@@ -23,7 +23,7 @@ namespace NetFSTools.BTRFS.Tree
 
     private void ReadDevItems()
     {
-      BTRFSKeyRange keyRange = new BTRFSKeyRange(BTRFSStructures.BTRFS_DEV_ITEMS_OBJECTID, BTRFSStructures.BTRFS_DEV_ITEM_KEY, BTRFSStructures.BTRFS_DEV_ITEM_KEY, 0, UInt64.MaxValue);
+      BTRFSKeyRange keyRange = new BTRFSKeyRange(BTRFSConstants.BTRFS_DEV_ITEMS_OBJECTID, BTRFSConstants.BTRFS_DEV_ITEM_KEY, BTRFSConstants.BTRFS_DEV_ITEM_KEY, 0, UInt64.MaxValue);
       BTRFSPath path = BTRFSPath.Create();
 
       if (!this.Root.SearchKeysStart(keyRange, path))
@@ -46,7 +46,7 @@ namespace NetFSTools.BTRFS.Tree
 
     private void ReadChunkTreeItems(MappingTree mappingTree)
     {
-      BTRFSKeyRange range = new BTRFSKeyRange(BTRFSStructures.BTRFS_FIRST_CHUNK_TREE_OBJECTID, BTRFSStructures.BTRFS_CHUNK_ITEM_KEY, BTRFSStructures.BTRFS_CHUNK_ITEM_KEY, 0, UInt64.MaxValue);
+      BTRFSKeyRange range = new BTRFSKeyRange(BTRFSConstants.BTRFS_FIRST_CHUNK_TREE_OBJECTID, BTRFSConstants.BTRFS_CHUNK_ITEM_KEY, BTRFSConstants.BTRFS_CHUNK_ITEM_KEY, 0, UInt64.MaxValue);
       BTRFSPath path = BTRFSPath.Create();
 
       if (!this.Root.SearchKeysStart(range, path))

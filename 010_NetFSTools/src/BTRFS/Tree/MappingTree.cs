@@ -31,15 +31,15 @@ namespace NetFSTools.BTRFS.Tree
 
       while (curOffset < (Int64)sysChunkArray.Size)
       {
-        if ((Int64)curOffset + BTRFSStructures.BTRFS_KEY_SIZE > (Int64)sysChunkArray.Size)
+        if ((Int64)curOffset + BTRFSConstants.BTRFS_KEY_SIZE > (Int64)sysChunkArray.Size)
         {
           break;
         }
 
         BTRFSKey key = Marshal.PtrToStructure<BTRFSKey>(sysChunkArray.Data + curOffset);
-        curOffset += BTRFSStructures.BTRFS_KEY_SIZE;
+        curOffset += BTRFSConstants.BTRFS_KEY_SIZE;
 
-        if (key.Type != BTRFSStructures.BTRFS_CHUNK_ITEM_KEY)
+        if (key.Type != BTRFSConstants.BTRFS_CHUNK_ITEM_KEY)
         {
           break;
         }

@@ -17,7 +17,7 @@ namespace NetFSTools.BTRFS.Tree
     public (BTRFSKey, BTRFSRootItem)? SearchRootItem(UInt64 rootId)
     {
       BTRFSPath path = BTRFSPath.Create();
-      BTRFSKeyRange keyRange = new BTRFSKeyRange(rootId, BTRFSStructures.BTRFS_ROOT_ITEM_KEY, BTRFSStructures.BTRFS_ROOT_ITEM_KEY, 0, UInt64.MaxValue);
+      BTRFSKeyRange keyRange = new BTRFSKeyRange(rootId, BTRFSConstants.BTRFS_ROOT_ITEM_KEY, BTRFSConstants.BTRFS_ROOT_ITEM_KEY, 0, UInt64.MaxValue);
 
       if (!this.Root.SearchKeysStart(keyRange, path))
       {

@@ -11,11 +11,11 @@ namespace NetFSTools.BTRFS.Utils
       switch (compressionType)
       {
         /* zlib compression */
-        case BTRFSStructures.BTRFS_COMPRESS_ZLIB: return BTRFSCompression.DecompressZlib(input, output);
+        case BTRFSConstants.BTRFS_COMPRESS_ZLIB: return BTRFSCompression.DecompressZlib(input, output);
         /* LZO compression */
-        case BTRFSStructures.BTRFS_COMPRESS_LZO: return BTRFSCompression.DecompressLZO(lzoSectorSize: sectorSize, input: input, output: output);
+        case BTRFSConstants.BTRFS_COMPRESS_LZO: return BTRFSCompression.DecompressLZO(lzoSectorSize: sectorSize, input: input, output: output);
         /* zstd compression */
-        case BTRFSStructures.BTRFS_COMPRESS_ZSTD: return BTRFSCompression.DecompressZstd(input, output);
+        case BTRFSConstants.BTRFS_COMPRESS_ZSTD: return BTRFSCompression.DecompressZstd(input, output);
         default: return 0;
       }
     }

@@ -6,7 +6,7 @@ namespace NetFSTools.BTRFS.Utils
   internal class LZO
   {
     [DllImport("liblzo2-2", EntryPoint = "lzo1x_decompress_safe", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lzo1x_decompress_safe(IntPtr src, int src_len, IntPtr dst, IntPtr dst_len, IntPtr wrkmem);
+    private static extern int lzo1x_decompress_safe(IntPtr src, UIntPtr src_len, IntPtr dst, IntPtr dst_len, IntPtr wrkmem);
 
     /// <summary>
     /// Decompress src into dst
@@ -18,13 +18,14 @@ namespace NetFSTools.BTRFS.Utils
     /// <returns>Size decompressed,0 if error</returns>
     public static int Decompress(Segment src, int srcLen, Segment dst, int dstLen)
     {
-      var dstLenPtr = Marshal.AllocHGlobal(4); 
+      // lzo_uint is as wide as a pointer.
+      var dstLenPtr = Marshal.AllocHGlobal(IntPtr.Size); 
       try {
-        Marshal.WriteInt32(dstLenPtr, dstLen);
-        int err = lzo1x_decompress_safe(src.Data, srcLen, dst.Data, dstLenPtr, IntPtr.Zero);
+        Marshal.WriteIntPtr(dstLenPtr, (IntPtr)dstLen);
+        int err = lzo1x_decompress_safe(src.Data, (UIntPtr)srcLen, dst.Data, dstLenPtr, IntPtr.Zero);
          
         if(err == 0) {
-          return Marshal.ReadInt32(dstLenPtr);
+          return (int)Marshal.ReadIntPtr(dstLenPtr);
         } else {
           return 0;
         }

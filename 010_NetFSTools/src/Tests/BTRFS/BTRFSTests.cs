@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using Common;
+using NetFSTools.BTRFS;
+using NetFSTools.Space;
+using NUnit.Framework;
+using ZstdSharp;
+
+namespace NetFSTools.Tests
+{
+    /// <summary>
+    /// A Btrfs image made with mkfs.btrfs --rootdir from a folder the fixture fills (btrfs-progs).
+    /// mkfs.btrfs 6.2 writes no compressed extents, so the fixture compresses three files' extents
+    /// itself (zlib, LZO through liblzo2-2, zstd) and marks their extent items as btrfs does; node and
+    /// data checksums are left as they were (the reader checks none).
+    /// </summary>
+    [TestFixture]
+    public class BTRFSTests
+    {
+        private const string Label = "BtrfsTestVol";
+        private static readonly DateTime FileTime = new DateTime(2022, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+        private const int ManyFiles = 300;
+
+        private string __Folder, __Image;
+        private readonly Dictionary<string, byte[]> __Files = new Dictionary<string, byte[]>();
+
+        [OneTimeSetUp]
+        public void MakeImage()
+        {
+            __Folder = Path.Combine(Path.GetTempPath(), "netfstools-btrfs-" + Guid.NewGuid());
+            string content = Path.Combine(__Folder, "content");
+            Directory.CreateDirectory(Path.Combine(content, "sub"));
+            Directory.CreateDirectory(Path.Combine(content, "many"));
+
+            var random = new Random(15);
+            byte[] big = new byte[300000];
+            random.NextBytes(big);
+            string text = string.Concat(Enumerable.Range(0, 1500).Select(i => $"line {i} of a text that compresses\n"));
+            __Files["small.txt"] = System.Text.Encoding.ASCII.GetBytes("Hello, btrfs!\n");
+            __Files["big.bin"] = big;
+            __Files["sub/inner.txt"] = System.Text.Encoding.ASCII.GetBytes("inner file\n");
+            foreach (string name in new[] { "zlib.txt", "lzo.txt", "zstd.txt" })
+                __Files[name] = System.Text.Encoding.ASCII.GetBytes(name + "\n" + text);
+            // Enough entries that the file tree has more than one leaf.
+            for (int i = 0; i < ManyFiles; i++)
+                __Files[$"many/file{i:D3}"] = System.Text.Encoding.ASCII.GetBytes($"file {i}\n");
+            foreach (var file in __Files)
+            {
+                File.WriteAllBytes(Path.Combine(content, file.Key), file.Value);
+                File.SetLastWriteTimeUtc(Path.Combine(content, file.Key), FileTime);
+            }
+            Directory.SetLastWriteTimeUtc(Path.Combine(content, "sub"), FileTime);
+
+            __Image = Path.Combine(__Folder, "btrfs.img");
+            using (var image = File.Create(__Image))
+                image.SetLength(16 << 20);
+            Run("mkfs.btrfs", "-q", "-L", Label, "--rootdir", content, __Image);
+
+            string fsTree = Run("btrfs", "inspect-internal", "dump-tree", "-t", "5", __Image);
+            CompressExtent(fsTree, "zlib.txt", 1, Zlib);
+            CompressExtent(fsTree, "lzo.txt", 2, Lzo);
+            CompressExtent(fsTree, "zstd.txt", 3, data => new Compressor().Wrap(data).ToArray());
+        }
+
+        [OneTimeTearDown]
+        public void RemoveImage() => Directory.Delete(__Folder, true);
+
+        private static string Run(string tool, params string[] args)
+        {
+            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
+                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
+            Assert.IsNotNull(path, tool + " is missing (btrfs-progs)");
+            var info = new ProcessStartInfo(path, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            using var process = Process.Start(info);
+            string output = process.StandardOutput.ReadToEnd();
+            string error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.AreEqual(0, process.ExitCode, tool + ": " + error);
+            return output;
+        }
+
+        /// <summary>
+        /// The physical offsets of a logical address in the image, one per mirror.
+        /// </summary>
+        private long[] Physical(ulong logical) =>
+            Regex.Matches(Run("btrfs-map-logical", "-l", logical.ToString(), __Image), @"physical (\d+)")
+                .Cast<Match>().Select(m => long.Parse(m.Groups[1].Value)).ToArray();
+
+        /// <summary>
+        /// Writes the compressed form of a file's only extent over its data and sets the extent item's
+        /// compression and on-disk size, as btrfs stores a compressed extent.
+        /// </summary>
+        private void CompressExtent(string fsTree, string name, byte compression, Func<byte[], byte[]> compress)
+        {
+            string ino = Regex.Match(fsTree, @"location key \((\d+) INODE_ITEM 0\) type FILE\s+transid \d+ data_len \d+ name_len \d+\s+name: " + Regex.Escape(name) + "\n").Groups[1].Value;
+            Match item = Regex.Match(fsTree, @"leaf (\d+) items(?:(?!\nleaf \d+ items)[\s\S])*?item \d+ key \(" + ino + @" EXTENT_DATA 0\) itemoff (\d+)[\s\S]*?disk byte (\d+) nr (\d+)\s+extent data offset 0 nr \d+ ram (\d+)");
+            Assert.IsTrue(item.Success, name);
+            ulong leaf = ulong.Parse(item.Groups[1].Value), diskBytenr = ulong.Parse(item.Groups[3].Value);
+            int itemOffset = int.Parse(item.Groups[2].Value), ramBytes = int.Parse(item.Groups[5].Value);
+
+            byte[] data = new byte[ramBytes];
+            Array.Copy(__Files[name], data, __Files[name].Length);
+            byte[] compressed = compress(data);
+            int diskBytes = (compressed.Length + 4095) / 4096 * 4096;
+            Assert.Less(diskBytes, ramBytes, name);
+
+            using var image = File.Open(__Image, FileMode.Open);
+            image.Seek(Physical(diskBytenr).Single(), SeekOrigin.Begin);
+            image.Write(compressed.Concat(new byte[diskBytes - compressed.Length]).ToArray(), 0, diskBytes);
+            // In struct btrfs_file_extent_item, compression is at 16 and disk_num_bytes at 29.
+            foreach (long node in Physical(leaf))
+            {
+                image.Seek(node + 101 + itemOffset + 16, SeekOrigin.Begin);
+                image.WriteByte(compression);
+                image.Seek(node + 101 + itemOffset + 29, SeekOrigin.Begin);
+                image.Write(BitConverter.GetBytes((ulong)diskBytes), 0, 8);
+            }
+        }
+
+        private static byte[] Zlib(byte[] data)
+        {
+            var output = new MemoryStream();
+            output.Write(new byte[] { 0x78, 0x9C }, 0, 2);
+            using (var deflate = new DeflateStream(output, CompressionMode.Compress, true))
+                deflate.Write(data, 0, data.Length);
+            uint a = 1, b = 0;
+            foreach (byte value in data)
+            {
+                a = (a + value) % 65521;
+                b = (b + a) % 65521;
+            }
+            output.Write(BitConverter.GetBytes(b << 16 | a).Reverse().ToArray(), 0, 4);
+            return output.ToArray();
+        }
+
+        [DllImport("liblzo2.so.2")]
+        private static extern int lzo1x_1_compress(byte[] src, UIntPtr srcLen, byte[] dst, ref UIntPtr dstLen, byte[] wrkmem);
+
+        /// <summary>
+        /// Btrfs' LZO layout: the total length, then per 4 KiB of data its compressed length and bytes;
+        /// a length never straddles a 4 KiB boundary of the compressed stream.
+        /// </summary>
+        private static byte[] Lzo(byte[] data)
+        {
+            var output = new List<byte>(new byte[4]);
+            byte[] workMemory = new byte[16384 * 8];
+            for (int offset = 0; offset < data.Length; offset += 4096)
+            {
+                byte[] page = data.Skip(offset).Take(4096).ToArray();
+                byte[] compressed = new byte[page.Length + page.Length / 16 + 64 + 3];
+                UIntPtr length = (UIntPtr)compressed.Length;
+                Assert.AreEqual(0, lzo1x_1_compress(page, (UIntPtr)page.Length, compressed, ref length, workMemory));
+                if (4096 - output.Count % 4096 < 4)
+                    output.AddRange(new byte[4096 - output.Count % 4096]);
+                output.AddRange(BitConverter.GetBytes((uint)length));
+                output.AddRange(compressed.Take((int)length));
+            }
+            byte[] result = output.ToArray();
+            BitConverter.GetBytes(result.Length).CopyTo(result, 0);
+            return result;
+        }
+
+        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
+            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+
+        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info, ulong start = 0, uint count = 0)
+        {
+            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            Assert.AreEqual(info.FileSize, data.Size);
+            if (count == 0)
+                count = (uint)data.Size;
+            using var buffer = new Segment(count);
+            data.ReadData(start, count, buffer);
+            return buffer.GetByteArray();
+        }
+
+        [Test]
+        public void MountsWithLabelAndSizes()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual(Label, fs.PartitionLabel);
+            Assert.AreEqual(4096u, fs.Superblock.SectorSize);
+            Assert.AreEqual(16384u, fs.Superblock.NodeSize);
+            Assert.AreEqual(8ul, fs.SectorsPerCluster);
+            Assert.AreEqual((ulong)new FileInfo(__Image).Length, fs.Superblock.TotalBytes);
+            Assert.AreEqual(space.ClusterCount, fs.Superblock.SectorCount);
+            Assert.AreEqual(space.ClusterCount / 8, fs.DataSpace.ClusterCount);
+        }
+
+        [Test]
+        public void ListsRootAndSubdirectory()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
+
+            var root = List(fs, fs.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "sub", "many" }, root.Keys);
+            Assert.AreEqual(14ul, root["small.txt"].FileSize);
+            Assert.AreEqual(300000ul, root["big.bin"].FileSize);
+            Assert.AreEqual(FileTime, root["big.bin"].ModifyTime);
+            Assert.IsFalse(root["big.bin"].IsDirectory);
+            Assert.IsTrue(root["sub"].IsDirectory);
+            Assert.AreEqual(FileTime, root["sub"].ModifyTime);
+            Assert.IsFalse(fs.IsRootDirDescriptor(root["sub"].Descriptor));
+
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            CollectionAssert.AreEquivalent(new[] { "inner.txt" }, sub.Keys);
+            Assert.AreEqual(11ul, sub["inner.txt"].FileSize);
+            Assert.AreEqual(FileTime, sub["inner.txt"].ModifyTime);
+        }
+
+        [Test]
+        public void ReadsInlineRegularAndCompressedFilesBack()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
+            var root = List(fs, fs.RootDirectory);
+            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+
+            CollectionAssert.AreEqual(__Files["small.txt"], ReadFile(fs, root["small.txt"]));
+            CollectionAssert.AreEqual(__Files["sub/inner.txt"], ReadFile(fs, sub["inner.txt"]));
+            CollectionAssert.AreEqual(__Files["big.bin"], ReadFile(fs, root["big.bin"]));
+            foreach (string name in new[] { "zlib.txt", "lzo.txt", "zstd.txt" })
+            {
+                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+                Assert.IsTrue(((BTRFSFile)fs.FileForDescriptor(root[name].Descriptor)).IsCompressed(), name);
+            }
+            Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
+        }
+    }
+}
