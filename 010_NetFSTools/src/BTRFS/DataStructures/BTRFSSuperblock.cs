@@ -101,10 +101,15 @@ public class BTRFSSuperblock
     }
 
     /// <summary>
-    /// The superblock in <paramref name="data"/> (at least 4096 bytes), or null if the magic is not there.
+    /// The superblock that <paramref name="data"/> starts with, or null if the magic is not there.
+    /// The partition finder passes only its first sector: what the data lacks reads as zeros.
     /// </summary>
     public static BTRFSSuperblock? Create(Segment data)
     {
-        return IsBTRFSSuperBlock(data) ? Marshal.PtrToStructure<BTRFSSuperblock>(data.Data) : null;
+        if (!IsBTRFSSuperBlock(data))
+            return null;
+        using var whole = new Segment(BTRFSConstants.BTRFS_SUPERBLOCK_SIZE_IN_BYTES);
+        whole.FillFrom(data, 0, 0, Math.Min(data.Size, whole.Size));
+        return Marshal.PtrToStructure<BTRFSSuperblock>(whole.Data);
     }
 }

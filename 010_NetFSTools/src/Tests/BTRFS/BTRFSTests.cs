@@ -238,5 +238,44 @@ namespace NetFSTools.Tests
             }
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
         }
+
+        [Test]
+        public void ListsAndReadsADirectoryWhoseEntriesSpanLeaves()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
+            Assert.Greater(fs.DefaultRoot.Node.Header.Level, 0, "the file tree has one leaf only");
+
+            var many = List(fs, fs.DirectoryForDescriptor(List(fs, fs.RootDirectory)["many"].Descriptor));
+            CollectionAssert.AreEquivalent(Enumerable.Range(0, ManyFiles).Select(i => $"file{i:D3}"), many.Keys);
+            foreach (int i in new[] { 0, ManyFiles / 2, ManyFiles - 1 })
+                CollectionAssert.AreEqual(__Files[$"many/file{i:D3}"], ReadFile(fs, many[$"file{i:D3}"]));
+        }
+
+        [Test]
+        public void ReadsFromInsideAnExtent()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
+            var root = List(fs, fs.RootDirectory);
+
+            foreach (string name in new[] { "big.bin", "zlib.txt", "lzo.txt", "zstd.txt" })
+                CollectionAssert.AreEqual(__Files[name].Skip(5000).Take(1000), ReadFile(fs, root[name], 5000, 1000), name);
+        }
+
+        [Test]
+        public void RefusesAVolumeWithoutTheMagic()
+        {
+            using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
+            using var sector = new Segment(512);
+            uint tag = 0;
+            space.ReadClusters(128, 1, sector);
+            Assert.AreEqual(EStructureValidationStatus.Valid, new BTRFSBootSectorValidator().Validate(sector, null, ref tag));
+            space.ReadClusters(127, 1, sector);
+            Assert.AreEqual(EStructureValidationStatus.Invalid, new BTRFSBootSectorValidator().Validate(sector, null, ref tag));
+
+            // The superblock is 64 KiB in: a volume taken to start one sector late has none there.
+            Assert.Throws<PartitionException>(() => new BTRFSFileSystem(space, 1, space.ClusterCount - 1));
+        }
     }
 }
