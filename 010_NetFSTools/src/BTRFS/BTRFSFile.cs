@@ -246,9 +246,10 @@ namespace NetFSTools.BTRFS
                 ulong inline_item_size = path.GetItem(0).Size;
                 if (inline_item_size < 21 || fileExtent.RamBytes > inline_item_size - 21)
                     return null;
-                ulong available = Math.Min(fileExtent.RamBytes, numBytes);
+                ulong inline_offset = fileOffset - key.Offset;
+                ulong available = Math.Min(fileExtent.RamBytes - inline_offset, numBytes);
                 var data = path.Nodes[0].Data;
-                ulong offset = path.GetItem(0).Offset + 21 + BTRFSConstants.BTRFS_HEADER_SIZE;
+                ulong offset = path.GetItem(0).Offset + 21 + BTRFSConstants.BTRFS_HEADER_SIZE + inline_offset;
                 data.ReadData(offset, (uint)available, dst);
                 return available;
             }

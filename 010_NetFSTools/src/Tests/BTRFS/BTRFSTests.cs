@@ -261,6 +261,7 @@ namespace NetFSTools.Tests
 
             foreach (string name in new[] { "big.bin", "zlib.txt", "lzo.txt", "zstd.txt" })
                 CollectionAssert.AreEqual(__Files[name].Skip(5000).Take(1000), ReadFile(fs, root[name], 5000, 1000), name);
+            CollectionAssert.AreEqual(__Files["small.txt"].Skip(7).Take(5), ReadFile(fs, root["small.txt"], 7, 5));
         }
 
         [Test]
