@@ -12,7 +12,7 @@ namespace NetFSTools
         private readonly IFileSystemBitmap __Bitmap;
         private readonly Segment __BitmapBlockBuffer;
 
-        public FileSystemBitmapReader(IFileSystem fileSystem, UInt64 startSector, UInt64 partitionSectorCount)
+        public FileSystemBitmapReader(IFileSystemWithBitmap fileSystem, UInt64 startSector, UInt64 partitionSectorCount)
         {
             if (fileSystem is FAT.FATFileSystem) { throw new ArgumentException("fileSystem not supported"); }
             __Bitmap = fileSystem.Bitmap;
@@ -24,7 +24,7 @@ namespace NetFSTools
 
         public ulong Offset { get; }
 
-        private static UInt64 GetBitmapSize(IFileSystem fileSystem, UInt64 partitionSectorCount)
+        private static UInt64 GetBitmapSize(IFileSystemWithBitmap fileSystem, UInt64 partitionSectorCount)
         {
             var bitmapSize = fileSystem.Bitmap.Size;
             var requiredBitmapSize = (UInt64)Math.Ceiling(partitionSectorCount / fileSystem.SectorsPerCluster / BITS_IN_BYTE);

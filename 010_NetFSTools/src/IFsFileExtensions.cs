@@ -24,7 +24,7 @@ namespace NetFSTools
                 {
                     return ntfsFile.GetDefaultDataStreamSpace(fileSystem.Space);
                 }
-                DataStreamDescriptor desc = ntfsFile.DataDescriptorForName(dataStream);
+                NTFSDataStreamDescriptor desc = ntfsFile.DataDescriptorForName(dataStream);
                 return NtfsFile.DataStreamDescToLinearSpace(fileSystem.Space, desc);
             }
 
