@@ -4,8 +4,10 @@ using System.Linq;
 namespace NetFSTools.SearchPartitions
 {
     /// <summary>
-    /// The partitions found so far. An entry equal to one already listed (same type, start, size
-    /// and volume) is not added again.
+    /// The partitions found so far. An entry that starts inside one already listed is not added:
+    /// it is a copy of a boot sector (FAT32 keeps one 6 sectors in) or a volume the listed one
+    /// holds. Utility partitions (dynamic disk data, Core Storage, ...) hold the volumes that a
+    /// search finds in them, so they rule nothing out.
     /// </summary>
     public class FnMPartitionsList : List<FnMPartitionInfo>
     {
@@ -16,12 +18,12 @@ namespace NetFSTools.SearchPartitions
         }
 
         /// <summary>
-        /// True when the entry is already listed, so a search need not validate it again.
+        /// True when the entry starts inside one already listed, so a search need not validate it.
         /// </summary>
         public bool IsExceptionToTheRules(FnMPartitionInfo info)
         {
-            return this.Any(it => it.FSType == info.FSType && it.StartSector == info.StartSector &&
-                                  it.SectorsCount == info.SectorsCount && it.VolumeIndex == info.VolumeIndex);
+            return this.Any(it => it.FSType is not FileSystemType.UtilityPartition &&
+                                  it.StartSector <= info.StartSector && info.StartSector < it.StartSector + it.SectorsCount);
         }
     }
 }
