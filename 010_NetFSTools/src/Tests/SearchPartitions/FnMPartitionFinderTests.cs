@@ -121,6 +121,20 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void ValidatePartitionOfAnNtfsBootSectorCopyFindsTheVolumeBeforeIt()
+        {
+            using var space = new OsFileSpace(__Disk, OsFileOpenMode.ReadOnly);
+            var finder = new FnMPartitionFinder(space);
+            // mkntfs writes the copy in the volume's last sector, one past the size its boot sector gives.
+            var copy = new FnMPartitionInfo(FileSystemType.NTFS, NtfsStart + NtfsCount - 1, NtfsCount - 1, "");
+            Assert.IsTrue(finder.ValidatePartition(EmptyLongOperation.Instance, copy).Item1);
+            Assert.AreEqual(NtfsStart, copy.StartSector);
+            Assert.IsTrue(copy.UseCustomBootSector);
+            Assert.AreEqual(NtfsStart + NtfsCount - 1, copy.CustomBootSectorLBA);
+            Assert.AreEqual("NTFSVOL", copy.ValidFileSystem.PartitionLabel);
+        }
+
+        [Test]
         public void ABitLockerVolumeInThePartitionTableIsReported()
         {
             const long start = 2048;
