@@ -46,7 +46,7 @@ internal class ApfsSpaceman
         return Marshal.PtrToStructure<APFS_BitmapRecordBlockEntry>(cib.Data + entryOffset);
     }
 
-    internal Segment ReadBlock(ulong blockId)
+    private Segment ReadBlock(ulong blockId)
     {
         var block = new Segment(__Container.BlockSize);
         if (!__Container.ReadAndVerifyHeaderBlock(blockId, block))

@@ -3,8 +3,9 @@ using System.Runtime.InteropServices;
 namespace NetFSTools.APFS.DataStructures.Native;
 
 /// <summary>
-/// The head of the space manager object. Each device's AddressOffset points, from the start of
-/// this object, to its array of 64-bit chunk-info (or address) block numbers.
+/// The head of the space manager object, up to its main device. The device's AddressOffset
+/// points, from the start of this object, to its array of 64-bit chunk-info (or address) block
+/// numbers.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 internal struct APFS_Spaceman
@@ -15,14 +16,4 @@ internal struct APFS_Spaceman
     internal readonly uint ChunksPerCib;
     internal readonly uint CibsPerCab;
     internal readonly APFS_SpacemanDevice MainDev;
-    internal readonly APFS_SpacemanDevice TierDev;
-    internal readonly uint Flags;
-    internal readonly uint IpBmTxMultiplier;
-    internal readonly ulong IpBlockCount;
-    internal readonly uint IpBmSizeInBlocks;
-    internal readonly uint IpBmBlockCount;
-    internal readonly ulong IpBmBase;
-    internal readonly ulong IpBase;
-    internal readonly ulong FsReserveBlockCount;
-    internal readonly ulong FsReserveAllocCount;
 }
