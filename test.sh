@@ -5,7 +5,8 @@ cd "$(dirname "$0")"
 need=""
 # command:package pairs; the tests make their images with these tools.
 for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
-          mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g mkfs.xfs:xfsprogs; do
+          mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g mkfs.xfs:xfsprogs \
+          mkapfs:apfsprogs; do
   PATH="$PATH:/usr/sbin:/sbin" command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
 done
 if [ -n "$need" ]; then
