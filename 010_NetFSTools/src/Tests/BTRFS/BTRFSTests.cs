@@ -96,34 +96,47 @@ namespace NetFSTools.Tests
                 .Cast<Match>().Select(m => long.Parse(m.Groups[1].Value)).ToArray();
 
         /// <summary>
+        /// Where a file's extent item for offset 0 is (its leaf's logical address and its offset there),
+        /// the extent's logical address and its size.
+        /// </summary>
+        private static (ulong Leaf, int ItemOffset, ulong DiskBytenr, int RamBytes) FindExtent(string fsTree, string name)
+        {
+            string ino = Regex.Match(fsTree, @"location key \((\d+) INODE_ITEM 0\) type FILE\s+transid \d+ data_len \d+ name_len \d+\s+name: " + Regex.Escape(name) + "\n").Groups[1].Value;
+            Match item = Regex.Match(fsTree, @"leaf (\d+) items(?:(?!\nleaf \d+ items)[\s\S])*?item \d+ key \(" + ino + @" EXTENT_DATA 0\) itemoff (\d+)[\s\S]*?disk byte (\d+) nr \d+\s+extent data offset 0 nr \d+ ram (\d+)");
+            Assert.IsTrue(item.Success, name);
+            return (ulong.Parse(item.Groups[1].Value), int.Parse(item.Groups[2].Value), ulong.Parse(item.Groups[3].Value), int.Parse(item.Groups[4].Value));
+        }
+
+        /// <summary>
+        /// Writes bytes at a field's offset of a struct btrfs_file_extent_item, in each copy of its leaf.
+        /// </summary>
+        private void PatchExtentItem(Stream image, (ulong Leaf, int ItemOffset, ulong, int) item, int field, byte[] bytes)
+        {
+            foreach (long node in Physical(item.Leaf))
+            {
+                image.Seek(node + 101 + item.ItemOffset + field, SeekOrigin.Begin);
+                image.Write(bytes, 0, bytes.Length);
+            }
+        }
+
+        /// <summary>
         /// Writes the compressed form of a file's only extent over its data and sets the extent item's
-        /// compression and on-disk size, as btrfs stores a compressed extent.
+        /// compression (offset 16) and on-disk size (offset 29), as btrfs stores a compressed extent.
         /// </summary>
         private void CompressExtent(string fsTree, string name, byte compression, Func<byte[], byte[]> compress)
         {
-            string ino = Regex.Match(fsTree, @"location key \((\d+) INODE_ITEM 0\) type FILE\s+transid \d+ data_len \d+ name_len \d+\s+name: " + Regex.Escape(name) + "\n").Groups[1].Value;
-            Match item = Regex.Match(fsTree, @"leaf (\d+) items(?:(?!\nleaf \d+ items)[\s\S])*?item \d+ key \(" + ino + @" EXTENT_DATA 0\) itemoff (\d+)[\s\S]*?disk byte (\d+) nr (\d+)\s+extent data offset 0 nr \d+ ram (\d+)");
-            Assert.IsTrue(item.Success, name);
-            ulong leaf = ulong.Parse(item.Groups[1].Value), diskBytenr = ulong.Parse(item.Groups[3].Value);
-            int itemOffset = int.Parse(item.Groups[2].Value), ramBytes = int.Parse(item.Groups[5].Value);
-
-            byte[] data = new byte[ramBytes];
+            var extent = FindExtent(fsTree, name);
+            byte[] data = new byte[extent.RamBytes];
             Array.Copy(__Files[name], data, __Files[name].Length);
             byte[] compressed = compress(data);
             int diskBytes = (compressed.Length + 4095) / 4096 * 4096;
-            Assert.Less(diskBytes, ramBytes, name);
+            Assert.Less(diskBytes, extent.RamBytes, name);
 
             using var image = File.Open(__Image, FileMode.Open);
-            image.Seek(Physical(diskBytenr).Single(), SeekOrigin.Begin);
+            image.Seek(Physical(extent.DiskBytenr).Single(), SeekOrigin.Begin);
             image.Write(compressed.Concat(new byte[diskBytes - compressed.Length]).ToArray(), 0, diskBytes);
-            // In struct btrfs_file_extent_item, compression is at 16 and disk_num_bytes at 29.
-            foreach (long node in Physical(leaf))
-            {
-                image.Seek(node + 101 + itemOffset + 16, SeekOrigin.Begin);
-                image.WriteByte(compression);
-                image.Seek(node + 101 + itemOffset + 29, SeekOrigin.Begin);
-                image.Write(BitConverter.GetBytes((ulong)diskBytes), 0, 8);
-            }
+            PatchExtentItem(image, extent, 16, new[] { compression });
+            PatchExtentItem(image, extent, 29, BitConverter.GetBytes((ulong)diskBytes));
         }
 
         private static byte[] Zlib(byte[] data)
@@ -179,6 +192,8 @@ namespace NetFSTools.Tests
             if (count == 0)
                 count = (uint)data.Size;
             using var buffer = new Segment(count);
+            // Every byte must be written: none may keep this value.
+            buffer.FillValue(0xEE);
             data.ReadData(start, count, buffer);
             return buffer.GetByteArray();
         }
