@@ -2,12 +2,13 @@
 # Builds Security and runs its tests under Mono; the last line is "N passed, N failed".
 set -eu
 cd "$(dirname "$0")"
+export PATH="$PATH:/usr/sbin:/sbin"
 need=""
 # command:package pairs; the tests make their images with these tools.
 for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
           mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g mkfs.xfs:xfsprogs \
           mkapfs:apfsprogs mkfs.btrfs:btrfs-progs; do
-  PATH="$PATH:/usr/sbin:/sbin" command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
+  command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
 done
 ldconfig -p | grep -q liblzo2.so.2 || need="$need liblzo2-2"
 if [ -n "$need" ]; then
