@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -20,11 +19,7 @@ namespace EWFLib.Tests
         private string ImagePath => Path.Combine(__Dir, "image.E01");
 
         [SetUp]
-        public void SetUp()
-        {
-            __Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(__Dir);
-        }
+        public void SetUp() => __Dir = TestTools.NewFolder();
 
         [TearDown]
         public void TearDown()
@@ -74,25 +69,6 @@ namespace EWFLib.Tests
             return buffer.GetByteArray();
         }
 
-        /// <summary>
-        /// Runs one of the ewf-tools and returns what it printed; it must exit with 0.
-        /// </summary>
-        internal static string Tool(string name, string arguments)
-        {
-            var process = Helper.StartProcess(new ProcessStartInfo
-            {
-                FileName = name,
-                Arguments = arguments,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            string output = process.StandardOutput.ReadToEnd() + "\n" + process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, output);
-            return output;
-        }
-
         [Test]
         public void CreateWithCaseMetadataInSegments([Values(EWFCompressionLevel.None, EWFCompressionLevel.Best)] EWFCompressionLevel compression)
         {
@@ -104,10 +80,10 @@ namespace EWFLib.Tests
             }
 
             Assert.Greater(Directory.GetFiles(__Dir, "image.E0?").Length, 1);
-            string info = Tool("ewfinfo", $"\"{ImagePath}\"");
+            string info = TestTools.Tool("ewfinfo", $"\"{ImagePath}\"");
             foreach (var value in new[] { "C-42", "usb stick", "EV-7", "Jane Roe", "seized" })
                 StringAssert.Contains(value, info);
-            Tool("ewfverify", $"-q \"{ImagePath}\"");
+            TestTools.Tool("ewfverify", $"-q \"{ImagePath}\"");
         }
 
         [Test]
@@ -119,7 +95,7 @@ namespace EWFLib.Tests
             {
                 var raw = Path.Combine(__Dir, "source.raw");
                 File.WriteAllBytes(raw, data);
-                Tool("ewfacquire", $"-u -q -c best -S 1MiB -C C-42 -D \"usb stick\" -E EV-7 -e \"Jane Roe\" -N seized -t \"{Path.Combine(__Dir, "image")}\" \"{raw}\"");
+                TestTools.Tool("ewfacquire", $"-u -q -c best -S 1MiB -C C-42 -D \"usb stick\" -E EV-7 -e \"Jane Roe\" -N seized -t \"{Path.Combine(__Dir, "image")}\" \"{raw}\"");
             }
             else
             {
@@ -164,7 +140,7 @@ namespace EWFLib.Tests
                 image.Md5Hash = MD5.Create().ComputeHash(data);
             }
 
-            Tool("ewfverify", $"-q \"{ImagePath}\"");
+            TestTools.Tool("ewfverify", $"-q \"{ImagePath}\"");
             using (image = EWFImageFile.OpenExisting(ImagePath, EmptyLongOperation.Instance, isReadOnly: true))
                 CollectionAssert.AreEqual(data, ReadAll(image));
         }
@@ -191,7 +167,7 @@ namespace EWFLib.Tests
                 CollectionAssert.AreEqual(md5, image.Md5Hash);
                 CollectionAssert.AreEqual(sha1, image.Sha1Hash);
             }
-            string info = Tool("ewfinfo", $"\"{ImagePath}\"");
+            string info = TestTools.Tool("ewfinfo", $"\"{ImagePath}\"");
             StringAssert.Contains(Helper.ConvertByteArrayToHexString(sha1).Replace(" ", "").ToLowerInvariant(), info);
             StringAssert.Contains("at sector(s): 100 - 101", info);
         }

@@ -38,11 +38,7 @@ namespace EWFLib.Tests.L01
         };
 
         [SetUp]
-        public void SetUp()
-        {
-            __Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(__Dir);
-        }
+        public void SetUp() => __Dir = TestTools.NewFolder();
 
         [TearDown]
         public void TearDown()
@@ -167,9 +163,9 @@ namespace EWFLib.Tests.L01
             Assert.AreEqual(0, image.Ltree.Data.Subjects.EntriesCount);
 
             // Debian's libewf reads the same tree and contents.
-            StringAssert.Contains("Case number:\t\tC-9", EWFJobsTests.Tool("ewfinfo", $"\"{ImagePath}\""));
+            StringAssert.Contains("Case number:\t\tC-9", TestTools.Tool("ewfinfo", $"\"{ImagePath}\""));
             var exported = Path.Combine(__Dir, "out");
-            EWFJobsTests.Tool("ewfexport", $"-q -f files -t \"{exported}\" \"{ImagePath}\"");
+            TestTools.Tool("ewfexport", $"-q -f files -t \"{exported}\" \"{ImagePath}\"");
             foreach (var file in __Files)
                 CollectionAssert.AreEqual(file.Value, File.ReadAllBytes(exported + "/LogicalEntries" + file.Key), file.Key);
         }
@@ -197,7 +193,7 @@ namespace EWFLib.Tests.L01
                 AssertFilesRead(image);
             }
 
-            StringAssert.DoesNotContain("report.bin", EWFJobsTests.Tool("ewfinfo", $"\"{ImagePath}\""));
+            StringAssert.DoesNotContain("report.bin", TestTools.Tool("ewfinfo", $"\"{ImagePath}\""));
         }
 
         [Test]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -24,20 +23,8 @@ namespace NetFSTools.Tests
         /// <summary>
         /// 128 MiB, the smallest container mkapfs makes; the file stays sparse.
         /// </summary>
-        internal static string Make(string folder, string name, string label, string containerUuid, string volumeUuid)
-        {
-            string path = Path.Combine(folder, name);
-            using (var stream = File.Create(path))
-                stream.SetLength(128L << 20);
-            var start = new ProcessStartInfo("/usr/sbin/mkapfs", $"-L {label} -U {containerUuid} -u {volumeUuid} {path}")
-                { UseShellExecute = false, RedirectStandardError = true };
-            Assert.IsTrue(File.Exists(start.FileName), "mkapfs is missing (apfsprogs)");
-            using var process = Process.Start(start);
-            string errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, errors);
-            return path;
-        }
+        internal static string Make(string folder, string name, string label, string containerUuid, string volumeUuid) =>
+            TestTools.MakeImage(Path.Combine(folder, name), 128L << 20, "mkapfs", $"-L {label} -U {containerUuid} -u {volumeUuid}", "apfsprogs");
 
         /// <summary>
         /// Puts a file in the root's "root" directory: its inode (with name and data-stream fields),

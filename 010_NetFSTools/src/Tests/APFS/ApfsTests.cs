@@ -46,9 +46,6 @@ namespace NetFSTools.Tests
         [OneTimeTearDown]
         public void DeleteImages() => Directory.Delete(__Folder, true);
 
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
-            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
-
         [Test]
         public void OpensContainerAndListsVolumes()
         {
@@ -75,11 +72,11 @@ namespace NetFSTools.Tests
             using var space = new OsFileSpace(twoLevels ? __TwoLevels : __Plain, OsFileOpenMode.ReadOnly);
             var volume = ApfsContainer.Create(space, 0, space.ClusterCount, "disk").Volumes().Single();
 
-            var root = List(volume, volume.RootDirectory);
+            var root = TestTools.List(volume, volume.RootDirectory);
             CollectionAssert.AreEquivalent(new[] { "root", "private-dir" }, root.Keys);
             Assert.IsTrue(root["root"].IsDirectory);
 
-            var files = List(volume, volume.DirectoryForDescriptor(root["root"].Descriptor));
+            var files = TestTools.List(volume, volume.DirectoryForDescriptor(root["root"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { "hello.bin" }, files.Keys);
             var file = files["hello.bin"];
             Assert.IsFalse(file.IsDirectory);
@@ -137,19 +134,7 @@ namespace NetFSTools.Tests
         public void CheckerRunsToTheEnd()
         {
             using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
-            var checker = new APFSCheckerJob(space, 0);
-            var warnings = new List<string>();
-            checker.OnEmit += (messageType, message) =>
-            {
-                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            checker.Start();
-            checker.WaitCompletion();
-
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
-            CollectionAssert.IsEmpty(warnings);
+            CollectionAssert.IsEmpty(TestTools.RunToTheEnd(new APFSCheckerJob(space, 0)));
         }
     }
 }

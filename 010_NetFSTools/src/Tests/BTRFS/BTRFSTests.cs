@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -58,9 +57,7 @@ namespace NetFSTools.Tests
             Directory.SetLastWriteTimeUtc(Path.Combine(content, "sub"), FileTime);
 
             __Image = Path.Combine(__Folder, "btrfs.img");
-            using (var image = File.Create(__Image))
-                image.SetLength(16 << 20);
-            Run("mkfs.btrfs", "-q", "-L", Label, "--rootdir", content, __Image);
+            TestTools.MakeImage(__Image, 16 << 20, "mkfs.btrfs", TestTools.Quoted(new[] { "-q", "-L", Label, "--rootdir", content }), "btrfs-progs");
 
             string fsTree = Run("btrfs", "inspect-internal", "dump-tree", "-t", "5", __Image);
             CompressExtent(fsTree, "zlib.txt", 1, Zlib);
@@ -71,22 +68,7 @@ namespace NetFSTools.Tests
         [OneTimeTearDown]
         public void RemoveImage() => Directory.Delete(__Folder, true);
 
-        private static string Run(string tool, params string[] args)
-        {
-            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
-                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(path, tool + " is missing (btrfs-progs)");
-            var info = new ProcessStartInfo(path, string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            using var process = Process.Start(info);
-            string output = process.StandardOutput.ReadToEnd();
-            string error = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + ": " + error);
-            return output;
-        }
+        private static string Run(string tool, params string[] args) => TestTools.Run(tool, TestTools.Quoted(args), "btrfs-progs");
 
         /// <summary>
         /// The physical offsets of a logical address in the image, one per mirror.
@@ -182,22 +164,6 @@ namespace NetFSTools.Tests
             return result;
         }
 
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
-            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
-
-        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info, ulong start = 0, uint count = 0)
-        {
-            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
-            Assert.AreEqual(info.FileSize, data.Size);
-            if (count == 0)
-                count = (uint)data.Size;
-            using var buffer = new Segment(count);
-            // Every byte must be written: none may keep this value.
-            buffer.FillValue(0xEE);
-            data.ReadData(start, count, buffer);
-            return buffer.GetByteArray();
-        }
-
         [Test]
         public void MountsWithLabelAndSizes()
         {
@@ -219,7 +185,7 @@ namespace NetFSTools.Tests
             using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
 
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
             CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "sub", "many" }, root.Keys);
             Assert.AreEqual(14ul, root["small.txt"].FileSize);
             Assert.AreEqual(300000ul, root["big.bin"].FileSize);
@@ -229,7 +195,7 @@ namespace NetFSTools.Tests
             Assert.AreEqual(FileTime, root["sub"].ModifyTime);
             Assert.IsFalse(fs.IsRootDirDescriptor(root["sub"].Descriptor));
 
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { "inner.txt" }, sub.Keys);
             Assert.AreEqual(11ul, sub["inner.txt"].FileSize);
             Assert.AreEqual(FileTime, sub["inner.txt"].ModifyTime);
@@ -240,15 +206,15 @@ namespace NetFSTools.Tests
         {
             using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
-            var root = List(fs, fs.RootDirectory);
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var root = TestTools.List(fs, fs.RootDirectory);
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
 
-            CollectionAssert.AreEqual(__Files["small.txt"], ReadFile(fs, root["small.txt"]));
-            CollectionAssert.AreEqual(__Files["sub/inner.txt"], ReadFile(fs, sub["inner.txt"]));
-            CollectionAssert.AreEqual(__Files["big.bin"], ReadFile(fs, root["big.bin"]));
+            CollectionAssert.AreEqual(__Files["small.txt"], TestTools.ReadFile(fs, root["small.txt"]));
+            CollectionAssert.AreEqual(__Files["sub/inner.txt"], TestTools.ReadFile(fs, sub["inner.txt"]));
+            CollectionAssert.AreEqual(__Files["big.bin"], TestTools.ReadFile(fs, root["big.bin"]));
             foreach (string name in new[] { "zlib.txt", "lzo.txt", "zstd.txt" })
             {
-                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+                CollectionAssert.AreEqual(__Files[name], TestTools.ReadFile(fs, root[name]), name);
                 Assert.IsTrue(((BTRFSFile)fs.FileForDescriptor(root[name].Descriptor)).IsCompressed(), name);
             }
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
@@ -261,10 +227,10 @@ namespace NetFSTools.Tests
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
             Assert.Greater(fs.DefaultRoot.Node.Header.Level, 0, "the file tree has one leaf only");
 
-            var many = List(fs, fs.DirectoryForDescriptor(List(fs, fs.RootDirectory)["many"].Descriptor));
+            var many = TestTools.List(fs, fs.DirectoryForDescriptor(TestTools.List(fs, fs.RootDirectory)["many"].Descriptor));
             CollectionAssert.AreEquivalent(Enumerable.Range(0, ManyFiles).Select(i => $"file{i:D3}"), many.Keys);
             foreach (int i in new[] { 0, ManyFiles / 2, ManyFiles - 1 })
-                CollectionAssert.AreEqual(__Files[$"many/file{i:D3}"], ReadFile(fs, many[$"file{i:D3}"]));
+                CollectionAssert.AreEqual(__Files[$"many/file{i:D3}"], TestTools.ReadFile(fs, many[$"file{i:D3}"]));
         }
 
         [Test]
@@ -272,11 +238,11 @@ namespace NetFSTools.Tests
         {
             using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
 
             foreach (string name in new[] { "big.bin", "zlib.txt", "lzo.txt", "zstd.txt" })
-                CollectionAssert.AreEqual(__Files[name].Skip(5000).Take(1000), ReadFile(fs, root[name], 5000, 1000), name);
-            CollectionAssert.AreEqual(__Files["small.txt"].Skip(7).Take(5), ReadFile(fs, root["small.txt"], 7, 5));
+                CollectionAssert.AreEqual(__Files[name].Skip(5000).Take(1000), TestTools.ReadFile(fs, root[name], 5000, 1000), name);
+            CollectionAssert.AreEqual(__Files["small.txt"].Skip(7).Take(5), TestTools.ReadFile(fs, root["small.txt"], 7, 5));
         }
 
         [Test]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Common;
@@ -107,46 +106,9 @@ namespace NetFSTools.Tests
             return path;
         }
 
-        private static List<string> RunChecker(IClusterSpace space, ulong extStart)
-        {
-            var checker = new ExtChecker(space, 0, extStart);
-            var warnings = new List<string>();
-            checker.OnEmit += (messageType, message) =>
-            {
-                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            checker.Start();
-            checker.WaitCompletion();
+        private static List<string> RunChecker(IClusterSpace space, ulong extStart) => TestTools.RunToTheEnd(new ExtChecker(space, 0, extStart));
 
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
-            return warnings;
-        }
-
-        private static void Run(string tool, string arguments)
-        {
-            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
-                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(path, tool + " is missing (e2fsprogs, coreutils)");
-            var start = new ProcessStartInfo(path, arguments) { UseShellExecute = false, RedirectStandardError = true };
-            using var process = Process.Start(start);
-            string errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + errors);
-        }
-
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
-            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
-
-        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info)
-        {
-            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
-            Assert.AreEqual(info.FileSize, data.Size);
-            using var buffer = new Segment(data.Size);
-            data.ReadData(0, (uint)data.Size, buffer);
-            return buffer.GetByteArray();
-        }
+        private static void Run(string tool, string arguments) => TestTools.Run(tool, arguments, "e2fsprogs, coreutils");
 
         [TestCase("ext2", ExtType.Ext2, 1024u)]
         [TestCase("ext3", ExtType.Ext3, 1024u)]
@@ -178,7 +140,7 @@ namespace NetFSTools.Tests
             using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
             var fs = new ExtFileSystem(space, 0, space.ClusterCount);
 
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
             CollectionAssert.AreEquivalent(new[] { ".", "..", "lost+found", "hello.txt", "big.bin", "sparse.bin", "huge.bin", "sub", "link", "longlink" }, root.Keys);
             Assert.AreEqual(12ul, root["hello.txt"].FileSize);
             Assert.AreEqual(300000ul, root["big.bin"].FileSize);
@@ -187,7 +149,7 @@ namespace NetFSTools.Tests
             Assert.IsTrue(root["sub"].IsDirectory);
             Assert.AreEqual(FileTime, root["sub"].ModifyTime);
 
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { ".", "..", "inner.txt" }, sub.Keys);
             Assert.AreEqual(11ul, sub["inner.txt"].FileSize);
             Assert.AreEqual(FileTime, sub["inner.txt"].ModifyTime);
@@ -205,13 +167,13 @@ namespace NetFSTools.Tests
         {
             using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
             var fs = new ExtFileSystem(space, 0, space.ClusterCount);
-            var root = List(fs, fs.RootDirectory);
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var root = TestTools.List(fs, fs.RootDirectory);
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
 
-            CollectionAssert.AreEqual(__Files["hello.txt"], ReadFile(fs, root["hello.txt"]));
-            CollectionAssert.AreEqual(__Files["big.bin"], ReadFile(fs, root["big.bin"]));
-            CollectionAssert.AreEqual(__Files["sub/inner.txt"], ReadFile(fs, sub["inner.txt"]));
-            CollectionAssert.AreEqual(__Files["sparse.bin"], ReadFile(fs, root["sparse.bin"]));
+            CollectionAssert.AreEqual(__Files["hello.txt"], TestTools.ReadFile(fs, root["hello.txt"]));
+            CollectionAssert.AreEqual(__Files["big.bin"], TestTools.ReadFile(fs, root["big.bin"]));
+            CollectionAssert.AreEqual(__Files["sub/inner.txt"], TestTools.ReadFile(fs, sub["inner.txt"]));
+            CollectionAssert.AreEqual(__Files["sparse.bin"], TestTools.ReadFile(fs, root["sparse.bin"]));
 
             // The holes have no blocks: only those of the six runs are used.
             uint blockSize = fs.Superblock.BlockSize;
@@ -274,7 +236,7 @@ namespace NetFSTools.Tests
         {
             using var space = new OsFileSpace(Image(type), OsFileOpenMode.ReadOnly);
             var fs = new ExtFileSystem(space, 0, space.ClusterCount);
-            IFileNameInfo huge = List(fs, fs.RootDirectory)["huge.bin"];
+            IFileNameInfo huge = TestTools.List(fs, fs.RootDirectory)["huge.bin"];
 
             Assert.AreEqual((ulong)HugeSize, huge.FileSize);
             ILinearSpace data = fs.FileForDescriptor(huge.Descriptor).EnumDataStreams(fs.DataSpace).Single();

@@ -37,18 +37,15 @@ namespace NetFSTools.Tests
         [TearDown]
         public void RemoveDir() => Directory.Delete(__Dir, true);
 
-        private void Run(string tool, string arguments)
+        private const string Packages = "dosfstools, mtools, exfatprogs";
+
+        private void Run(string tool, string arguments) => TestTools.Run(tool, arguments, Packages, InDir);
+
+        private void InDir(ProcessStartInfo start)
         {
-            var start = new ProcessStartInfo(File.Exists("/usr/sbin/" + tool) ? "/usr/sbin/" + tool : tool, arguments)
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = __Dir
-            };
+            start.WorkingDirectory = __Dir;
             start.EnvironmentVariables["MTOOLS_SKIP_CHECK"] = "1";
             start.EnvironmentVariables["TZ"] = "UTC";
-            using Process process = Process.Start(start);
-            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + output);
         }
 
         private string Put(string name, byte[] content)
@@ -67,10 +64,7 @@ namespace NetFSTools.Tests
             string label = "DISK " + kind.ToUpperInvariant();
             if (kind == "exfat")
             {
-                using (FileStream image = File.Create(Path.Combine(__Dir, "fs.img")))
-                    image.SetLength(4 << 20);
-                Run("mkfs.exfat", $"-L \"{label}\" fs.img");
-                AddExFATEntries(Path.Combine(__Dir, "fs.img"));
+                AddExFATEntries(TestTools.MakeImage(Path.Combine(__Dir, "fs.img"), 4 << 20, "mkfs.exfat", $"-L \"{label}\"", Packages, InDir));
             }
             else
             {
@@ -261,21 +255,6 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(names, fs.RootDirectory.EnumDirContents(fs).Select(info => info.FileName));
         }
 
-        private static List<string> RunToTheEnd(BaseSpaceCheckerJob job)
-        {
-            var warnings = new List<string>();
-            job.OnEmit += (type, message) =>
-            {
-                if (type == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            job.Start();
-            job.WaitCompletion();
-            Assert.AreEqual(JobCompleteonStatus.Complete, job.CompleteonStatus);
-            Assert.AreEqual(100u, job.CurrentActionPercent);
-            return warnings;
-        }
-
         [TestCase("fat12")]
         [TestCase("fat16")]
         [TestCase("fat32")]
@@ -286,7 +265,7 @@ namespace NetFSTools.Tests
             var partition = new BoundedClusterSpace(space, PartitionStart, __PartitionLength);
             BaseSpaceCheckerJob job = kind == "exfat" ? new exFATCheckerJob(partition, 0) : new FATCheckerJob(partition, 0);
 
-            CollectionAssert.IsEmpty(RunToTheEnd(job));
+            CollectionAssert.IsEmpty(TestTools.RunToTheEnd(job));
         }
 
         [TestCase("fat16", "Diagnostics_FileSystems_FAT_CopiesDifferent")]
@@ -310,7 +289,7 @@ namespace NetFSTools.Tests
             var partition = new BoundedClusterSpace(space, PartitionStart, __PartitionLength);
             BaseSpaceCheckerJob job = kind == "exfat" ? new exFATCheckerJob(partition, 0) : new FATCheckerJob(partition, 0);
 
-            CollectionAssert.AreEqual(new[] { warning }, RunToTheEnd(job));
+            CollectionAssert.AreEqual(new[] { warning }, TestTools.RunToTheEnd(job));
         }
     }
 }

@@ -32,9 +32,6 @@ namespace NetFSTools.Tests
             return new OsFileSpace(path, OsFileOpenMode.ReadOnly);
         }
 
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
-            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
-
         private static byte[] Read(IFileSystem fs, IFileNameInfo info)
         {
             ILinearSpace stream = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
@@ -62,7 +59,7 @@ namespace NetFSTools.Tests
             var fs = new HfsFileSystem(space, 0, space.ClusterCount);
 
             // The root's records run from the first leaf node into the second.
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
             CollectionAssert.AreEqual(new[] { "a.txt", "big.bin", "frag.bin", "sub" }, root.Keys);
             Assert.AreEqual((ulong)HfsImage.Small.Length, root["a.txt"].FileSize);
             Assert.AreEqual((ulong)HfsImage.Big.Length, root["big.bin"].FileSize);
@@ -71,7 +68,7 @@ namespace NetFSTools.Tests
             Assert.AreEqual(HfsImage.Created, root["a.txt"].CreateTime);
             Assert.AreEqual(HfsImage.Modified, root["a.txt"].ModifyTime);
 
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
             CollectionAssert.AreEqual(new[] { "inner.txt" }, sub.Keys);
             Assert.AreEqual((ulong)HfsImage.Inner.Length, sub["inner.txt"].FileSize);
             Assert.AreEqual(HfsImage.Modified, sub["inner.txt"].AccessTime);
@@ -82,33 +79,21 @@ namespace NetFSTools.Tests
         {
             using var space = Space(HfsImage.Build());
             var fs = new HfsFileSystem(space, 0, space.ClusterCount);
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
 
             CollectionAssert.AreEqual(HfsImage.Small, Read(fs, root["a.txt"]));
             // Two extents, blocks 9-11 and 13-14, the last one partly used.
             CollectionAssert.AreEqual(HfsImage.Big, Read(fs, root["big.bin"]));
             // Ten extents: eight in the catalog record, two in the extents overflow tree.
             CollectionAssert.AreEqual(HfsImage.Fragmented, Read(fs, root["frag.bin"]));
-            var sub = List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
+            var sub = TestTools.List(fs, fs.DirectoryForDescriptor(root["sub"].Descriptor));
             CollectionAssert.AreEqual(HfsImage.Inner, Read(fs, sub["inner.txt"]));
         }
 
         private List<string> RunChecker(byte[] image, uint percent)
         {
             using var space = Space(image);
-            var checker = new HFSCheckerJob(space, 0, 0);
-            var warnings = new List<string>();
-            checker.OnEmit += (messageType, message) =>
-            {
-                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            checker.Start();
-            checker.WaitCompletion();
-
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(percent, checker.CurrentActionPercent);
-            return warnings;
+            return TestTools.RunToTheEnd(new HFSCheckerJob(space, 0, 0), percent);
         }
 
         [Test]

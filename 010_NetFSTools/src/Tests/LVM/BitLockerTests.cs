@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -81,17 +80,7 @@ namespace NetFSTools.Tests
         [Test]
         public void AnNtfsBootSectorIsNotTakenForBitLocker()
         {
-            string path = Path.Combine(__Folder, "ntfs.img");
-            using (var file = File.Create(path))
-                file.SetLength(2 * 1024 * 1024);
-            string mkntfs = new[] { "/usr/sbin", "/sbin", "/usr/bin" }.Select(dir => Path.Combine(dir, "mkntfs")).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(mkntfs, "mkntfs is missing (ntfs-3g)");
-            using (var process = Process.Start(new ProcessStartInfo(mkntfs, "-F -q -Q " + path) { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.AreEqual(0, process.ExitCode);
-            }
+            string path = TestTools.MakeImage(Path.Combine(__Folder, "ntfs.img"), 2 * 1024 * 1024, "mkntfs", "-F -q -Q", "ntfs-3g");
 
             using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
             Assert.IsNull(BitlockerHelperFactory.GetBitlockerHelper(space, 0));

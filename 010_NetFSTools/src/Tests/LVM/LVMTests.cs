@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -177,17 +176,7 @@ creation_time = 1600000000
         [OneTimeTearDown]
         public void RemoveImage() => Directory.Delete(__Folder, true);
 
-        private static void Run(string tool, string arguments)
-        {
-            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
-                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(path, tool + " is missing (e2fsprogs)");
-            var start = new ProcessStartInfo(path, arguments) { UseShellExecute = false, RedirectStandardError = true };
-            using var process = Process.Start(start);
-            string errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + errors);
-        }
+        private static void Run(string tool, string arguments) => TestTools.Run(tool, arguments, "e2fsprogs");
 
         /// <summary>
         /// The partition entry a search gives for the label it found.
@@ -269,13 +258,7 @@ creation_time = 1600000000
                 FileSystemType.LVM, partition.StartSector, partition.SectorsCount, partition.CustomBootSectorLBA) { LVMContainer = container };
 
             var checker = new LVMChecker(space, 0, entry);
-            var messages = new List<string>();
-            checker.OnEmit += (type, message) => messages.Add(message);
-            checker.Start();
-            checker.WaitCompletion();
-
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
+            var messages = TestTools.RunToTheEnd(checker, warningsOnly: false);
             CollectionAssert.AreEqual(new[]
             {
                 "Diagnostics_PartitionChecker_LVM_FoundPhysicalVolume",

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -29,19 +28,7 @@ namespace NetFSTools.Tests.NTFS
         private OsFileSpace __Space;
         private NtfsFileSystem __Fs;
 
-        private static string Run(string tool, params string[] args)
-        {
-            var info = new ProcessStartInfo(tool, string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            using var p = Process.Start(info);
-            string output = p.StandardOutput.ReadToEnd();
-            string error = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            Assert.AreEqual(0, p.ExitCode, tool + ": " + error);
-            return output;
-        }
+        private static string Run(string tool, params string[] args) => TestTools.Run(tool, TestTools.Quoted(args), "ntfs-3g");
 
         private void Copy(string name, byte[] data, DateTime? time = null)
         {
@@ -65,9 +52,7 @@ namespace NetFSTools.Tests.NTFS
             __Dir = Path.Combine(Path.GetTempPath(), "netfstools-ntfs-" + Guid.NewGuid());
             Directory.CreateDirectory(__Dir);
             __Image = Path.Combine(__Dir, "ntfs.img");
-            using (var f = File.Create(__Image))
-                f.SetLength(8 << 20);
-            Run("mkntfs", "-F", "-q", "-Q", "-L", Label, __Image);
+            TestTools.MakeImage(__Image, 8 << 20, "mkntfs", TestTools.Quoted(new[] { "-F", "-q", "-Q", "-L", Label }), "ntfs-3g");
 
             var random = new Random(11);
             __Small = Encoding.ASCII.GetBytes("A small file: it stays resident in its MFT record.\n");
@@ -245,13 +230,8 @@ namespace NetFSTools.Tests.NTFS
         public void CheckerJobRunsToTheEnd()
         {
             var job = new NTFSCheckerJob(new BoundedClusterSpace(__Space, 0, __Space.ClusterCount), 100);
-            var warnings = new List<string>();
-            job.OnEmit += (type, message) => warnings.Add(message);
-            job.Start();
-            job.WaitCompletion();
-            Assert.AreEqual(JobCompleteonStatus.Complete, job.CompleteonStatus);
+            var warnings = TestTools.RunToTheEnd(job, warningsOnly: false);
             Assert.AreEqual(2u, job.CurrentAction);
-            Assert.AreEqual(100u, job.CurrentActionPercent);
             CollectionAssert.IsEmpty(warnings);
         }
 

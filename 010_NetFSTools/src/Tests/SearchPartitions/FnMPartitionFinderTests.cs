@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -33,18 +32,6 @@ namespace NetFSTools.Tests
             public void NewErrorMessage(string message) => Errors.Add(message);
         }
 
-        private void Make(string tool, string arguments, string image, long sectors)
-        {
-            using (var file = File.Create(image))
-                file.SetLength(sectors * 512);
-            string path = new[] { "/usr/sbin/", "/sbin/", "/usr/bin/" }.Select(dir => dir + tool).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(path, tool + " is missing");
-            using var process = Process.Start(new ProcessStartInfo(path, arguments + " " + image) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + ": " + output);
-        }
-
         private static void Entry(byte[] sector0, int index, byte type, long start, long count)
         {
             sector0[446 + 16 * index + 4] = type;
@@ -60,9 +47,9 @@ namespace NetFSTools.Tests
             __Folder = Path.Combine(Path.GetTempPath(), "netfstools-fnm-" + Guid.NewGuid());
             Directory.CreateDirectory(__Folder);
             string fat = Path.Combine(__Folder, "fat.img"), ntfs = Path.Combine(__Folder, "ntfs.img"), ext = Path.Combine(__Folder, "ext.img");
-            Make("mkfs.fat", "-F 32 -s 1 -n FATVOL", fat, FatCount);
-            Make("mkntfs", "-F -q -Q -L NTFSVOL", ntfs, NtfsCount);
-            Make("mkfs.ext4", "-q -F -L EXTVOL", ext, ExtCount);
+            TestTools.MakeImage(fat, FatCount * 512, "mkfs.fat", "-F 32 -s 1 -n FATVOL", "dosfstools");
+            TestTools.MakeImage(ntfs, NtfsCount * 512, "mkntfs", "-F -q -Q -L NTFSVOL", "ntfs-3g");
+            TestTools.MakeImage(ext, ExtCount * 512, "mkfs.ext4", "-q -F -L EXTVOL", "e2fsprogs");
 
             var sector0 = new byte[512];
             Entry(sector0, 0, 0x0C, FatStart, FatCount);

@@ -65,11 +65,7 @@ namespace NetFSTools.Tests
             File.WriteAllText(Path.Combine(__Folder, "proto"), proto.ToString());
 
             foreach (var (image, options) in new[] { (Image, ""), (ImageV4, "-m crc=0") })
-            {
-                using (var stream = File.Create(image))
-                    stream.SetLength(VolumeSize);
-                Run("mkfs.xfs", $"-q -f -b size={BlockSize} -d agcount=2 -L TestVol {options} -p {Path.Combine(__Folder, "proto")} {image}");
-            }
+                TestTools.MakeImage(image, VolumeSize, "mkfs.xfs", $"-q -f -b size={BlockSize} -d agcount=2 -L TestVol {options} -p {Path.Combine(__Folder, "proto")}", "xfsprogs", TestSuite);
 
             string map = Run("xfs_db", $"-r -c \"path /frag.bin\" -c bmap {Image}");
             long start = long.Parse(Regex.Match(map, @"startblock (\d+)").Groups[1].Value);
@@ -89,35 +85,13 @@ namespace NetFSTools.Tests
 
         private string Source(string name) => Path.Combine(__Folder, "source-" + name);
 
-        private static string Run(string tool, string arguments)
-        {
-            string path = new[] { "/usr/local/sbin", "/usr/sbin", "/sbin", "/usr/bin", "/bin" }
-                .Select(dir => Path.Combine(dir, tool)).FirstOrDefault(File.Exists);
-            Assert.IsNotNull(path, tool + " is missing (xfsprogs)");
-            var start = new ProcessStartInfo(path, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            // mkfs.xfs makes volumes under 300 MB only for the XFS test suite, which it knows by these.
-            start.EnvironmentVariables["TEST_DIR"] = start.EnvironmentVariables["TEST_DEV"] = start.EnvironmentVariables["QA_CHECK_FS"] = "1";
-            using var process = Process.Start(start);
-            string output = process.StandardOutput.ReadToEnd();
-            string errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.AreEqual(0, process.ExitCode, tool + " " + arguments + ": " + errors);
-            return output;
-        }
+        private static string Run(string tool, string arguments) => TestTools.Run(tool, arguments, "xfsprogs", TestSuite);
 
-        private static Dictionary<string, IFileNameInfo> List(IFileSystem fs, IFSDirectory directory) =>
-            fs.EnumDirContents(directory).ToDictionary(info => info.FileName);
+        // mkfs.xfs makes volumes under 300 MB only for the XFS test suite, which it knows by these.
+        private static void TestSuite(ProcessStartInfo start) =>
+            start.EnvironmentVariables["TEST_DIR"] = start.EnvironmentVariables["TEST_DEV"] = start.EnvironmentVariables["QA_CHECK_FS"] = "1";
 
         private static XFSInodeHeader Inode(IFileNameInfo info) => ((XFSFileNameInfo)info).Inode.Header;
-
-        private static byte[] ReadFile(IFileSystem fs, IFileNameInfo info)
-        {
-            ILinearSpace data = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
-            Assert.AreEqual(info.FileSize, data.Size);
-            using var buffer = new Segment(data.Size);
-            data.ReadData(0, (uint)data.Size, buffer);
-            return buffer.GetByteArray();
-        }
 
         [Test]
         public void MountsWithLabelAndSizes()
@@ -142,7 +116,7 @@ namespace NetFSTools.Tests
             var fs = new XFSFileSystem(space, 0, space.ClusterCount);
 
             // The root and short hold their entries in the inode, without "." and "..".
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
             CollectionAssert.AreEquivalent(new[] { "hello.txt", "big.bin", "frag.bin", "link", "short", "block", "leaf" }, root.Keys);
             Assert.AreEqual(12ul, root["hello.txt"].FileSize);
             Assert.AreEqual(100000ul, root["big.bin"].FileSize);
@@ -157,15 +131,15 @@ namespace NetFSTools.Tests
             Assert.AreEqual(XFSDataForkFormat.XFS_DINODE_FMT_EXTENTS, Inode(root["leaf"]).DataForkFormat);
             Assert.Greater(Inode(root["leaf"]).DataForkExtentCount, 1);
 
-            var shortDir = List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor));
+            var shortDir = TestTools.List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { "one", "two" }, shortDir.Keys);
             Assert.AreEqual(12ul, shortDir["one"].FileSize);
 
-            var block = List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor));
+            var block = TestTools.List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { ".", ".." }.Concat(Enumerable.Range(0, BlockEntries).Select(i => $"file-{i:D2}")), block.Keys);
             Assert.IsTrue(block[".."].IsDirectory);
 
-            var leaf = List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor));
+            var leaf = TestTools.List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor));
             CollectionAssert.AreEquivalent(new[] { ".", ".." }.Concat(Enumerable.Range(0, LeafEntries).Select(i => $"an-entry-with-a-longer-name-{i:D3}")), leaf.Keys);
             Assert.AreEqual(0ul, leaf["an-entry-with-a-longer-name-299"].FileSize);
         }
@@ -175,10 +149,10 @@ namespace NetFSTools.Tests
         {
             using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
             var fs = new XFSFileSystem(space, 0, space.ClusterCount);
-            var root = List(fs, fs.RootDirectory);
+            var root = TestTools.List(fs, fs.RootDirectory);
 
             foreach (string name in __Files.Keys)
-                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+                CollectionAssert.AreEqual(__Files[name], TestTools.ReadFile(fs, root[name]), name);
         }
 
         [Test]
@@ -188,12 +162,12 @@ namespace NetFSTools.Tests
             var fs = new XFSFileSystem(space, 0, space.ClusterCount);
             Assert.AreEqual("4", fs.FSVersion);
 
-            var root = List(fs, fs.RootDirectory);
-            CollectionAssert.AreEquivalent(new[] { "one", "two" }, List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor)).Keys);
-            Assert.AreEqual(BlockEntries + 2, List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor)).Count);
-            Assert.AreEqual(LeafEntries + 2, List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor)).Count);
+            var root = TestTools.List(fs, fs.RootDirectory);
+            CollectionAssert.AreEquivalent(new[] { "one", "two" }, TestTools.List(fs, fs.DirectoryForDescriptor(root["short"].Descriptor)).Keys);
+            Assert.AreEqual(BlockEntries + 2, TestTools.List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor)).Count);
+            Assert.AreEqual(LeafEntries + 2, TestTools.List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor)).Count);
             foreach (string name in new[] { "hello.txt", "big.bin" })
-                CollectionAssert.AreEqual(__Files[name], ReadFile(fs, root[name]), name);
+                CollectionAssert.AreEqual(__Files[name], TestTools.ReadFile(fs, root[name]), name);
         }
 
         [Test]
@@ -231,21 +205,6 @@ namespace NetFSTools.Tests
             Assert.AreEqual(run.LastLBAExclusive, found.LastLBAExclusive);
         }
 
-        private static List<string> RunChecker(IClusterSpace space)
-        {
-            var checker = new XFSChecker(space, 0);
-            var warnings = new List<string>();
-            checker.OnEmit += (messageType, message) =>
-            {
-                if (messageType == BaseSpaceCheckerJob.ESpaceCheckerMessageType.FscmtWarning)
-                    warnings.Add(message);
-            };
-            checker.Start();
-            checker.WaitCompletion();
-
-            Assert.AreEqual(JobCompleteonStatus.Complete, checker.CompleteonStatus);
-            Assert.AreEqual(100u, checker.CurrentActionPercent);
-            return warnings;
-        }
+        private static List<string> RunChecker(IClusterSpace space) => TestTools.RunToTheEnd(new XFSChecker(space, 0));
     }
 }
