@@ -1,6 +1,5 @@
 using System;
 
-using Communication.ComLink;
 
 namespace ATADevices
 {

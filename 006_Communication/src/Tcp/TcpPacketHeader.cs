@@ -42,6 +42,21 @@ namespace Communication.Tcp
 			set { this.__Crc32 = value; }
 			}
 
+		/// <summary>
+		/// Writes the header's five bytes at the start of buffer: the length big-endian, as the
+		/// unit's side is Java, then the checksum byte.
+		/// </summary>
+		public void WriteTo(Byte[] buffer)
+			{
+			for(int i = 0; i < 4; i++) { buffer[i] = (Byte)(this.__Length >> (24 - 8 * i)); }
+			buffer[4] = this.__Crc32;
+			}
+
+		public static TcpPacketHeader ReadFrom(Byte[] buffer)
+			{
+			return new TcpPacketHeader((buffer[0] << 24) | (buffer[1] << 16) | (buffer[2] << 8) | buffer[3], buffer[4]);
+			}
+
 		public override Boolean Equals(Object obj)
 			{
 			if(obj == null) { return false; }
