@@ -48,7 +48,6 @@ namespace DiskSenseUnit
             foreach (int port in ports)
             {
                 var listener = new TcpListener(IPAddress.Loopback, port);
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 __Listeners.Add(listener);
                 new Thread(() => Accept(listener)) { IsBackground = true }.Start();
@@ -74,6 +73,9 @@ namespace DiskSenseUnit
                 for (;;)
                 {
                     TcpClient client = listener.AcceptTcpClient();
+                    // Closing with a reset leaves no TIME_WAIT, so a unit started next can bind the
+                    // ports again (ReuseAddress would let two units share them under Mono).
+                    client.LingerState = new LingerOption(true, 0);
                     lock (__Clients)
                     {
                         __Clients.Add(client);
