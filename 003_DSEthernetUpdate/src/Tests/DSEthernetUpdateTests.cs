@@ -215,6 +215,22 @@ namespace DSEthernetUpdate.Tests
         }
 
         [Test]
+        public void Firmware_UnitCannotInstallIt_ShowsTheUnitsErrorAndEnds()
+        {
+            __Unit.Start();
+            string file = MakeFirmware("update.ade", "root/ds/NoVersion", "4.7.0", 0);
+            StartMain();
+            MainForm main = WaitForm<MainForm>();
+
+            UpdateFirmware(main, file);
+
+            string text = ClickMessageBox("OK");
+            StringAssert.Contains("Please restart your DiskSense unit", text);
+            StringAssert.Contains("No root/ds/Version in the firmware", text);
+            AssertMainEnds();
+        }
+
+        [Test]
         public void Exit_EndsTheProgramWithoutReconnecting()
         {
             __Unit.Start();

@@ -220,8 +220,9 @@ namespace Communication.Tcp
 		private static byte TagOf(Type type)
 		{
 			if (type.IsEnum) return CommunicationConstants.DATAFIELD_TYPE_ENUM;
-			if (type.IsArray) return CommunicationConstants.DATAFIELD_TYPE_ARRAY;
+			// Nested values are an object; they come back typed as object.
 			if (type == typeof(DataValue[])) return CommunicationConstants.DATAFIELD_TYPE_OBJECT;
+			if (type.IsArray) return CommunicationConstants.DATAFIELD_TYPE_ARRAY;
 			byte tag;
 			if (__Tags.TryGetValue(type, out tag)) return tag;
 			throw new CommunicationException("Type " + type + " cannot be sent");
