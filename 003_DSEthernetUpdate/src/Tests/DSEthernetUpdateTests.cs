@@ -130,6 +130,25 @@ namespace DSEthernetUpdate.Tests
         }
 
         [Test]
+        public void IpList_DropBelowTheEnd_MovesTheItemToTheLastPlace()
+        {
+            __Unit.Ips = new List<string> { "127.0.0.1/255.0.0.0", "10.0.0.5/255.0.0.0", "10.0.0.6/255.0.0.0" };
+            __Unit.Start();
+            StartMain();
+            MainForm main = WaitForm<MainForm>();
+            ListBox list = Field<ListBox>(main, "lbNewIps");
+
+            main.Invoke((Action)(() =>
+            {
+                System.Drawing.Point below = list.PointToScreen(new System.Drawing.Point(5, list.ClientSize.Height - 2));
+                var drop = new DragEventArgs(new DataObject("127.0.0.1/255.0.0.0"), 0, below.X, below.Y, DragDropEffects.Move, DragDropEffects.Move);
+                typeof(MainForm).GetMethod("lbNewIps_DragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, new object[] { list, drop });
+                CollectionAssert.AreEqual(new[] { "10.0.0.5/255.0.0.0", "10.0.0.6/255.0.0.0", "127.0.0.1/255.0.0.0" }, list.Items.Cast<string>());
+            }));
+            Exit(main);
+        }
+
+        [Test]
         public void EnterIP_AddressWithoutMask_IsRefused()
         {
             __Unit.Start();

@@ -244,7 +244,9 @@ namespace DiskSenseUnit
 
         private void AddLog(string record)
         {
-            lock (Log) Log.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + record);
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + record;
+            Console.WriteLine(line);
+            lock (Log) Log.Add(line);
         }
 
         private static object Arg(DataPacket request, string name)
