@@ -278,6 +278,8 @@ namespace DSEthernetUpdate.Tests
 
         private void Exit(MainForm main)
         {
+            // A message box just clicked may still hold the form disabled, which ignores the click.
+            WaitFor(() => (bool)main.Invoke((Func<bool>)(() => main.Enabled)) ? "" : null);
             main.BeginInvoke((Action)(() => Field<Button>(main, "btnExit").PerformClick()));
             AssertMainEnds();
         }
