@@ -25,6 +25,7 @@ namespace DSEthernetUpdate.Tests
         private string __Folder;
         private Thread __Main;
         private Exception __MainError;
+        private Form __LastMessageBox;
 
         [SetUp]
         public void SetUp()
@@ -37,6 +38,7 @@ namespace DSEthernetUpdate.Tests
             new InsightConfiguration { DiskSenseIp = "127.0.0.1" }.SaveXml();
             __Unit = new DiskSenseUnit.Unit();
             __MainError = null;
+            __LastMessageBox = null;
         }
 
         [TearDown]
@@ -278,8 +280,9 @@ namespace DSEthernetUpdate.Tests
 
         private void Exit(MainForm main)
         {
-            // A message box just clicked may still hold the form disabled, which ignores the click.
-            WaitFor(() => (bool)main.Invoke((Func<bool>)(() => main.Enabled)) ? "" : null);
+            // A click handled inside a message box's modal loop would close the form there and
+            // leave the program's loop waiting, so Exit waits for that loop to end.
+            WaitFor(() => __LastMessageBox != null && __LastMessageBox.Modal ? null : "");
             main.BeginInvoke((Action)(() => Field<Button>(main, "btnExit").PerformClick()));
             AssertMainEnds();
         }
@@ -316,14 +319,13 @@ namespace DSEthernetUpdate.Tests
         /// <summary>
         /// Waits for a message box, clicks its button and returns its text.
         /// </summary>
-        private static string ClickMessageBox(string button)
+        private string ClickMessageBox(string button)
         {
-            Form box = WaitForm<Form>(form => form.GetType().Name == "MessageBoxForm");
+            Form box = __LastMessageBox = WaitForm<Form>(form => form.GetType().Name == "MessageBoxForm");
             return (string)box.Invoke((Func<string>)(() =>
             {
-                string text = Field<string>(box, "msgbox_text");
                 Field<Button[]>(box, "buttons").First(b => b != null && b.Text.Replace("&", "") == button).PerformClick();
-                return text;
+                return Field<string>(box, "msgbox_text");
             }));
         }
 
