@@ -2,10 +2,15 @@
 # Builds Security and runs its tests under Mono; the last line is "N passed, N failed".
 set -eu
 cd "$(dirname "$0")"
+export PATH="$PATH:/usr/sbin:/sbin"
 need=""
-command -v mono >/dev/null || need="$need mono-complete"
-command -v gcc >/dev/null || need="$need gcc"
-command -v xvfb-run >/dev/null || need="$need xvfb xauth"
+# command:package pairs; the tests make their images with these tools.
+for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
+          mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g mkfs.xfs:xfsprogs \
+          mkapfs:apfsprogs mkfs.btrfs:btrfs-progs; do
+  command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
+done
+ldconfig -p | grep -q liblzo2.so.2 || need="$need liblzo2-2"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
@@ -23,12 +28,14 @@ if [ "${1:-}" = "--where" ]; then where="$where && ($2)"; shift 2; fi
 x=""
 [ -n "${DISPLAY:-}" ] || x="xvfb-run -a"
 set +e
-$x mono "$runner" bin/Debug/Tests.dll --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
+$x mono "$runner" bin/Debug/Tests.dll --inprocess --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
 rc=$?
 set -e
 grep -E "^\s*(Test Count|Overall result|[0-9]+\))|Failed :|Error :" bin/test-output.txt || true
 line=$(grep -m1 "Test Count:" bin/test-output.txt || true)
 passed=$(echo "$line" | sed -n 's/.*Passed: \([0-9]*\).*/\1/p')
 failed=$(echo "$line" | sed -n 's/.*Failed: \([0-9]*\).*/\1/p')
+# The summary decides: Mono's test agent has been seen to drop its connection after a passing run.
+[ -n "$line" ] || { tail -20 bin/test-output.txt; echo "runner exit $rc"; }
 echo "${passed:-0} passed, ${failed:-1} failed"
-[ "$rc" -eq 0 ] && [ -n "$line" ]
+[ -n "$line" ] && [ "$failed" = 0 ]

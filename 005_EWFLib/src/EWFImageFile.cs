@@ -368,7 +368,7 @@ namespace EWFLib
             // type; for example, 1,048,576 bytes at 512 bytes per sector gives 2048.
             volumeSection.UpdateMediaDataSize(
                 (uint)__Segments.ChunkCount,
-                (long) (__Segments.MediaSize / __SegmentsFactory.Type.BytesPerSectorInVolumeDataSection)
+                (long) (__Segments.MediaSize / (ulong)__SegmentsFactory.Type.BytesPerSectorInVolumeDataSection)
             );
 
             // Volume counts must be updated before every segment's data section and the final

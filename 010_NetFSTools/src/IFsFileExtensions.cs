@@ -1,7 +1,5 @@
 using NetFSTools.APFS;
 using NetFSTools.NTFS;
-using NetFSTools.NTFS.BinaryStructs;
-using NetFSTools.NTFS.CompoundElements.StaticData;
 using Common;
 
 namespace NetFSTools
@@ -26,7 +24,7 @@ namespace NetFSTools
                 {
                     return ntfsFile.GetDefaultDataStreamSpace(fileSystem.Space);
                 }
-                DataStreamDescriptor desc = ntfsFile.DataDescriptorForName(dataStream);
+                NTFSDataStreamDescriptor desc = ntfsFile.DataDescriptorForName(dataStream);
                 return NtfsFile.DataStreamDescToLinearSpace(fileSystem.Space, desc);
             }
 

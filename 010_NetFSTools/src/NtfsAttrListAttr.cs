@@ -4,6 +4,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 
 using Common;
+using NetFSTools.NTFS;
 
 namespace NetFSTools
 {
@@ -46,7 +47,7 @@ namespace NetFSTools
 
         public UInt64 MftReference
         {
-            get { return ( UInt64 ) ( Marshal.ReadInt64 ( __Segment.Data, (int) __Offset + 16 )
+            get { return ( ( UInt64 ) Marshal.ReadInt64 ( __Segment.Data, (int) __Offset + 16 )
                 & NetFSConstants.NTFS_MFT_REF_MASK); }
         }
 
@@ -60,7 +61,7 @@ namespace NetFSTools
             get
             {
                 return Marshal.PtrToStringUni ( new IntPtr (
-                    __Segment.Data.ToInt64 () + __Offset + 26 ), NameLength );
+                    ( long ) __Segment.Data + __Offset + 26 ), NameLength );
             }
         }
     }
@@ -86,7 +87,7 @@ namespace NetFSTools
         {
             if ( SizeLimit > 0x40000 )
             {
-               throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidNTFSAttributeList_TooBig" ) );
+               throw new NTFSException ( Str.Get ( "NTFSException_InvalidNTFSAttributeList_TooBig" ) );
             }
 
             Segment newSegment = new Segment ( SizeLimit );
@@ -109,9 +110,9 @@ namespace NetFSTools
                 }
 
                 ATTR_TYPES nextType = ( ATTR_TYPES ) Marshal.ReadInt32 ( ASegment.Data, (int) curOffset );
-                if ( !NTFSTransport.is_valid_attr_type ( nextType ) )
+                if ( !NtfsTransport.is_valid_attr_type ( nextType ) )
                 {
-                    throw new NTFSException( StringsHelper.GetResource ( "NTFSException_InvalidAttributeInList" ) );
+                    throw new NTFSException( Str.Get ( "NTFSException_InvalidAttributeInList" ) );
                 }
 
                 uint nextLength = ( uint ) Marshal.ReadInt16 ( ASegment.Data, (int)curOffset + 4 );
@@ -127,7 +128,7 @@ namespace NetFSTools
 
                 if ( nextLength + curOffset > ASegment.Size )
                 {
-                    throw new NTFSException( StringsHelper.GetResource ( "NTFSException_InvalidAttributeListContent" ) );
+                    throw new NTFSException( Str.Get ( "NTFSException_InvalidAttributeListContent" ) );
                 }
 
                 NtfsAttrListEntry attrEntry = new NtfsAttrListEntry ( ASegment, curOffset );
@@ -235,7 +236,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -250,7 +251,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -265,7 +266,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -280,7 +281,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -295,7 +296,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -310,7 +311,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }
@@ -325,7 +326,7 @@ namespace NetFSTools
                 }
                 else
                 {
-                   throw new NTFSException ( StringsHelper.GetResource ( "NTFSException_InvalidAttributeQuery" ) );
+                   throw new NTFSException ( Str.Get ( "NTFSException_InvalidAttributeQuery" ) );
                 }
             }
         }

@@ -8,10 +8,13 @@ using EWFLib.Sections;
 
 using Logger;
 
-using static Common.EwfInterop;
-
 namespace EWFLib.Sections {
 	internal partial class EWFHeaderSection : EWFSection {
+		/// <summary>
+		/// Type of the image written: an L01 gets the logical main header.
+		/// </summary>
+		public EWFType ImageType { get; set; } = EWFType.E01;
+
 		/// <summary>
 		/// Returns a tuple whose first item is the tab-joined field codes and whose second is the
 		/// tab-joined values, with each value at the same index as its code.
@@ -40,7 +43,7 @@ namespace EWFLib.Sections {
 				Try<string>(() => PreprocessData(Main.Extents))
 			};
 
-			if (Type == HeaderSectionType.Logical) {
+			if (ImageType == EWFType.L01) {
 				// Logical images use ten fields in a different order, with case number first
 				// instead of description.
 				headerValues = new[] { "c", "n", "a", "e", "t", "av", "ov", "m", "u", "p" };

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using EWFLib.Exceptions;
-using EWFLib.Images;
 using Common;
 
 namespace EWFLib.Sections

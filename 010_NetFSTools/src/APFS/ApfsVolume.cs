@@ -9,7 +9,6 @@ using DataStructures;
 using DataStructures.Native;
 using APFS.Exception;
 using NetFSTools.Space;
-using Native;
 using Common.Encryption;
 
 public partial class ApfsVolume : IFileSystemWithBitmap
@@ -78,7 +77,7 @@ public partial class ApfsVolume : IFileSystemWithBitmap
         }
 
         string tmpName = Encoding.GetString(__Superblock.VolumeName);
-        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(tmpName.Trim());
+        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(tmpName.Trim(), "");
         OccupiedSpace = new PartitionBitmapSpace(this);
 
         if (IsSealed)

@@ -18,6 +18,11 @@ namespace NetFSTools.NTFS
         /// </summary>
         public const string DEFAULT_DATA_STREAM_NAME = "";
 
+        /// <summary>
+        /// The name NTFSCheckerJob gives the unnamed data stream.
+        /// </summary>
+        public const string DefaultDataStreamSuffix = DEFAULT_DATA_STREAM_NAME;
+
         public string SymbolicLink
         {
             get
@@ -44,7 +49,7 @@ namespace NetFSTools.NTFS
 
         public Dictionary<ulong, NtfsFileEntry> Entries { get; } = new Dictionary<ulong, NtfsFileEntry>();
 
-        private readonly List<NTFSAttrListAttr> __AttrLists = new List<NTFSAttrListAttr>();
+        private readonly List<NtfsAttrListAttr> __AttrLists = new List<NtfsAttrListAttr>();
 
         /// <summary>
         /// Every distinct MFT reference named by any attribute list, read in the order first seen.
@@ -107,16 +112,16 @@ namespace NetFSTools.NTFS
                                 // corrupt rather than read.
                                 throw new NTFSException(Str.Get("NTFSException_InvalidAttrListLength", attribute.DataSize));
                             }
-                            var attributeList = new NTFSAttrListAttr(
+                            var attributeList = new NtfsAttrListAttr(
                                 new ClusterLinearizer(new MappedClusterSpace(volumeSpace, attribute.Extents), attribute.DataSize),
                                 0, (uint)attribute.DataSize);
 
                             __AttrLists.Add(attributeList);
 
                             // update references
-                            foreach (NTFSAttrListEntry attributeEntry in attributeList.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MFTReference)))
+                            foreach (NtfsAttrListEntry attributeEntry in attributeList.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MftReference)))
                             {
-                                __MftReferences.Add(attributeEntry.MFTReference);
+                                __MftReferences.Add(attributeEntry.MftReference);
                             }
                         }
                         catch
@@ -220,13 +225,13 @@ namespace NetFSTools.NTFS
                         __StdInfos.Add(stdInfAttr);
                         break;
                     case ATTR_TYPES.AT_ATTRIBUTE_LIST:
-                        var attrListAttr = new NTFSAttrListAttr(entry.Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength);
+                        var attrListAttr = new NtfsAttrListAttr(entry.Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength);
                         __AttrLists.Add(attrListAttr);
 
                         // update references
-                        foreach (NTFSAttrListEntry attributeEntry in attrListAttr.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MFTReference)))
+                        foreach (NtfsAttrListEntry attributeEntry in attrListAttr.Where(attributeEntry => !__MftReferences.Contains(attributeEntry.MftReference)))
                         {
-                            __MftReferences.Add(attributeEntry.MFTReference);
+                            __MftReferences.Add(attributeEntry.MftReference);
                         }
                         break;
                     case ATTR_TYPES.AT_DATA:
@@ -431,7 +436,7 @@ namespace NetFSTools.NTFS
             return StreamDescriptors.ContainsKey(name);
         }
 
-        public IEnumerable<NTFSAttrListAttr> EnumAttrLists()
+        public IEnumerable<NtfsAttrListAttr> EnumAttrLists()
         {
             return __AttrLists;
         }

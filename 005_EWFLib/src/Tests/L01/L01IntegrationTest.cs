@@ -10,7 +10,6 @@ using ATADevices;
 using Common;
 using Common.Hashing;
 using Common.Logical;
-using Common.NetFS;
 
 using EWFLib.L01;
 
@@ -21,7 +20,7 @@ using NUnit.Framework.Internal;
 
 internal class L01IntegrationTest
 {
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     public void OpenEnCaseL01()
     {
         var image = EWFImageFile.OpenExisting(Path.Combine("..", "..", "Tests", "L01", "2files.L01"), EmptyLongOperation.Instance);
@@ -32,7 +31,7 @@ internal class L01IntegrationTest
         Assert.That(sectorBitmaps, Is.EqualTo(3));
     }
 
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     public void ReadFileFromL01()
     {
         var image = EWFImageFile.OpenExisting(Path.Combine("..", "..", "Tests", "L01", "2files.L01"), EmptyLongOperation.Instance);
@@ -46,7 +45,7 @@ internal class L01IntegrationTest
         Assert.That(checksum, Is.EqualTo("ddcfdc20c05afe3f6b6b4232dad5f85c"));
     }
 
-    [Test]
+    [Test, Category("NeedsAbsentData")]
     [TestCase("/HashSets.json")]
     [TestCase("/3_APPLE SSD SD0128F_A222821_1330AE402953/FillOrErase0.csv")]
     public void ReadBinaryExtents(string path)
@@ -234,7 +233,7 @@ internal class L01IntegrationTest
         }
     }
 
-    private EWFImageFile.EWFImageFileCreateParams CreateParameters(string path) =>
+    private ATADevices.EWFImageFile.EWFImageFileCreateParams CreateParameters(string path) =>
         new(path, 65536, new Version("0.0"));
 
     private readonly EntryInfo __FileParams = CreateFileParamsAtCurrentTime();

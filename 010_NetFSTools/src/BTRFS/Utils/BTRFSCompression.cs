@@ -11,18 +11,19 @@ namespace NetFSTools.BTRFS.Utils
       switch (compressionType)
       {
         /* zlib compression */
-        case BTRFSStructures.BTRFS_COMPRESS_ZLIB: return BTRFSCompression.DecompressZlib(input, output);
+        case BTRFSConstants.BTRFS_COMPRESS_ZLIB: return BTRFSCompression.DecompressZlib(input, output);
         /* LZO compression */
-        case BTRFSStructures.BTRFS_COMPRESS_LZO: return BTRFSCompression.DecompressLZO(lzoSectorSize: sectorSize, input: input, output: output);
+        case BTRFSConstants.BTRFS_COMPRESS_LZO: return BTRFSCompression.DecompressLZO(lzoSectorSize: sectorSize, input: input, output: output);
         /* zstd compression */
-        case BTRFSStructures.BTRFS_COMPRESS_ZSTD: return BTRFSCompression.DecompressZstd(input, output);
+        case BTRFSConstants.BTRFS_COMPRESS_ZSTD: return BTRFSCompression.DecompressZstd(input, output);
         default: return 0;
       }
     }
 
     private static UInt64 DecompressZlib(Segment input, Segment output)
     {
-      using(ZLibStream zlibStream = new ZLibStream(new SegmentStream(input), CompressionMode.Decompress))
+      // A zlib stream is a 2-byte header and a raw deflate stream.
+      using(DeflateStream zlibStream = new DeflateStream(new SegmentStream(input.Slice(2)), CompressionMode.Decompress))
       {
         zlibStream.CopyTo(new SegmentStream(output));
         return output.Size;
