@@ -135,9 +135,10 @@ namespace EWFLib.Tests.L01
         }
 
         [Test]
-        public void CreateAndReopen([Values(EWFCompressionLevel.None, EWFCompressionLevel.Best)] EWFCompressionLevel compression)
+        public void CreateAndReopen()
         {
-            CreateImage(compression);
+            // Uncompressed here; RemoveFile writes a compressed one.
+            CreateImage(EWFCompressionLevel.None);
 
             using var image = EWFImageFile.OpenExisting(ImagePath, EmptyLongOperation.Instance, isReadOnly: true);
             Assert.AreEqual(EWFType.L01, image.Type);
