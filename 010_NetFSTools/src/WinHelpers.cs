@@ -181,12 +181,11 @@ namespace NetFSTools
         }
 
         /// <summary>
-        /// Pads a copy of the running state, so the object can go on being updated. Lower-case hex.
+        /// Pads the running state (ClientChecksum.Digest saves and restores it around this call). Lower-case hex.
         /// </summary>
         public static string HashGetFinalDigest(IntPtr hashObj)
         {
-            HashContext source = __Context(hashObj);
-            HashContext context = new HashContext(source.Sha1) { H = (uint[])source.H.Clone(), Length = source.Length, Block = (byte[])source.Block.Clone() };
+            HashContext context = __Context(hashObj);
             ulong bits = context.Length * 8;
             byte[] padding = new byte[(int)(64 - (context.Length + 8) % 64) + 8];
             padding[0] = 0x80;
