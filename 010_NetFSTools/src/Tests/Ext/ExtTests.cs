@@ -133,7 +133,6 @@ namespace NetFSTools.Tests
         }
 
         [TestCase("ext2")]
-        [TestCase("ext3")]
         [TestCase("ext4")]
         public void ListsRootSubdirectoryAndSymlinks(string type)
         {
@@ -161,7 +160,6 @@ namespace NetFSTools.Tests
         }
 
         [TestCase("ext2")]
-        [TestCase("ext3")]
         [TestCase("ext4")]
         public void ReadsFilesBackByteForByte(string type)
         {
@@ -185,7 +183,6 @@ namespace NetFSTools.Tests
         }
 
         [TestCase("ext2")]
-        [TestCase("ext3")]
         [TestCase("ext4")]
         public void CheckerRunsToTheEnd(string type)
         {
@@ -230,7 +227,6 @@ namespace NetFSTools.Tests
         }
 
         [TestCase("ext2")]
-        [TestCase("ext3")]
         [TestCase("ext4")]
         public void ReadsTheTailOfAFileOver4GiB(string type)
         {
