@@ -16,8 +16,7 @@ namespace NetFSTools.NTFS
         {
             NtfsFile bitmapFile = new NtfsFile();
             bitmapFile.Initialize(fileSystem.MFT.ReadMftEntry(BITMAP_MFT_REF), fileSystem.Space, fileSystem.MFT);
-            __BitmapSpace = bitmapFile.GetDefaultDataStreamSpace(fileSystem.Space)
-                ?? throw new NTFSException(Str.Get("NTFSException_BitmapHasNoData"));
+            __BitmapSpace = bitmapFile.GetDefaultDataStreamSpace(fileSystem.Space);
         }
 
         public void ReadData(ulong startPos, uint byteCount, Segment destination)
