@@ -23,9 +23,6 @@ internal abstract class LVMTreeNode
 
 		public Container(string name) : base(name) { }
 
-		public Container GetContainer(string name) =>
-			Nodes.OfType<Container>().FirstOrDefault(it => it.Name == name) ?? throw new InvalidLVMTreeStructureException($"Section {name} not found in {Name}");
-
 		public Value GetValue(string name) =>
 			Nodes.OfType<Value>().FirstOrDefault(it => it.Name == name) ?? throw new InvalidLVMTreeStructureException($"Value {name} not found in {Name}");
 

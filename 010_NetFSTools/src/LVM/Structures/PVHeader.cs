@@ -14,7 +14,6 @@ internal class PVHeader
 
 	public string UUID { get; }
 	public ulong PhysicalVolumeSizeInBytes { get; }
-	public IReadOnlyList<DataAreaDescriptor> DataAreaDescriptors { get; }
 	public IReadOnlyList<DataAreaDescriptor> MetadataAreaDescriptors { get; }
 	/// <summary>
 	/// Size on disk, up to and including the terminator of the metadata area list.
@@ -26,7 +25,7 @@ internal class PVHeader
 		UUID = Encoding.ASCII.GetString(buffer.GetByteArray(), 0, UUID_LENGTH);
 		PhysicalVolumeSizeInBytes = (ulong)Marshal.ReadInt64(buffer.Data, UUID_LENGTH);
 		int offset = UUID_LENGTH + 8;
-		DataAreaDescriptors = DataAreaDescriptor.ReadList(buffer, ref offset);
+		DataAreaDescriptor.ReadList(buffer, ref offset);
 		MetadataAreaDescriptors = DataAreaDescriptor.ReadList(buffer, ref offset);
 		SizeInBytes = offset;
 	}
