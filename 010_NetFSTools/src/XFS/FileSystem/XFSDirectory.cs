@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using NetFSTools.XFS.INode;
 using NetFSTools.XFS.INode.Directory;
@@ -18,9 +17,6 @@ namespace NetFSTools.XFS.FileSystem
 
         public IEnumerable<IFileNameInfo> EnumDirContents(IFileSystem fileSystem, bool fast = false)
         {
-            if (fileSystem == null)
-                throw new ArgumentNullException($"XFSDirectory.EnumDirContents {fileSystem}");
-
             foreach (IXFSEntryDescriptor entry in XFSEntryDirectory.Create(FileNameInfo.Inode, FileSystem).EnumDirContents())
             {
                 yield return new XFSFileNameInfo(entry.Name, new XFSInode(FileSystem.XFSSpace, entry.InodeNumber));

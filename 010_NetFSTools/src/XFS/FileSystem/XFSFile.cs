@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Common;
 using NetFSTools.Space;
@@ -18,8 +17,8 @@ namespace NetFSTools.XFS.FileSystem
 
         public XFSFile(XFSFileSystem fileSystem, XFSFileNameInfo fileNameInfo)
         {
-            FileSystem = fileSystem ?? throw new ArgumentNullException($"XFSFile.XFSFileSystem {fileSystem}");
-            FileNameInfo = fileNameInfo ?? throw new ArgumentNullException($"XFSFile.XFSFileNameInfo {fileNameInfo}");
+            FileSystem = fileSystem;
+            FileNameInfo = fileNameInfo;
         }
 
         public object Descriptor => FileNameInfo.Descriptor;
