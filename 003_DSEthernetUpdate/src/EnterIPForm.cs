@@ -31,7 +31,7 @@ namespace DSEthernetUpdate
 
         private void tbIp_TextChanged(object sender, EventArgs e)
         {
-            btnOK.Enabled = __Validator == null || __Validator(tbIp.Text.Trim());
+            btnOK.Enabled = __Validator(tbIp.Text.Trim());
         }
     }
 }

@@ -24,7 +24,7 @@ namespace DSEthernetUpdate
             get { return __ProgressBar.Value; }
             set
             {
-                __ProgressBar.Value = Math.Min(value, __ProgressBar.Maximum);
+                __ProgressBar.Value = value;
                 __ProgressBar.Refresh();
             }
         }

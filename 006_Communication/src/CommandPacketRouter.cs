@@ -24,7 +24,7 @@ namespace Communication
 
 		public CommandPacketRouter(string ip)
 		{
-			__IP = ip ?? throw new ArgumentNullException(nameof(ip));
+			__IP = ip;
 		}
 
 		public string CurrentIP

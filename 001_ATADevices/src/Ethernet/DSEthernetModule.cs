@@ -50,7 +50,7 @@ namespace ATADevices.Ethernet
         /// </summary>
         public void Initialize(CommandPacketRouter router)
         {
-            __Router = router ?? throw new ArgumentNullException(nameof(router));
+            __Router = router;
             DataPacket answer = Send(Commands.GET_SERVER_VERSION);
             __IsForensicUnit = (bool)ValueOf(answer, "IsForensic");
             __IsDiskSense2 = (bool)ValueOf(answer, "IsDiskSense2");

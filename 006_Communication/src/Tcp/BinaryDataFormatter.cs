@@ -46,7 +46,6 @@ namespace Communication.Tcp
 
 		public byte[] Serialize(DataPacket packet)
 		{
-			if (packet == null) throw new ArgumentNullException(nameof(packet));
 			using (var stream = new MemoryStream())
 			{
 				WriteString(stream, packet.CommandName);
@@ -70,7 +69,6 @@ namespace Communication.Tcp
 		/// </summary>
 		public DataPacket Deserialize(byte[] data, int length)
 		{
-			if (data == null) throw new ArgumentNullException(nameof(data));
 			try
 			{
 				using (var stream = new MemoryStream(data, 0, length, false))
