@@ -149,7 +149,7 @@ namespace DiskSenseUnit
                 case Commands.LOG_GET_LAST_RECORDS:
                     return Reply(request, Value("Records", Log.Skip(Math.Max(0, Log.Count - LOG_RECORDS_ANSWERED)).ToArray()));
                 case Commands.SEND_LARGE_DATA:
-                    return Reply(request, Value("Result", ReceiveFirmware(request, (byte[])Arg(request, "Data"))));
+                    return Reply(request, Value("Result", ReceiveFirmware((byte[])Arg(request, "Data"))));
                 case Commands.SCRIPT_START:
                     return Reply(request, Value("Result", RunScript(request)));
                 default:
@@ -167,15 +167,15 @@ namespace DiskSenseUnit
                     AddLog("IP addresses set to " + string.Join(", ", Ips));
                     return true;
                 case ServerScriptCaller.UPDATE_FIRMWARE_START_SCRIPT:
-                    return StartFirmware(request, (long)Arg(request, "Length"))
-                        && (Arg(request, "Data") == null || ReceiveFirmware(request, (byte[])Arg(request, "Data")));
+                    return StartFirmware((long)Arg(request, "Length"))
+                        && (Arg(request, "Data") == null || ReceiveFirmware((byte[])Arg(request, "Data")));
                 case ServerScriptCaller.UPDATE_FIRMWARE_FINISH_SCRIPT:
                     InstallFirmware();
                     return true;
                 case ServerScriptCaller.UPDATE_FIRMWARE_SCRIPT:
                     // The old command: the whole firmware in one call, installed at once.
                     var data = (byte[])Arg(request, "Data");
-                    if (!StartFirmware(request, data.Length) || !ReceiveFirmware(request, data)) throw new InvalidDataException("Firmware refused");
+                    if (!StartFirmware(data.Length) || !ReceiveFirmware(data)) throw new InvalidDataException("Firmware refused");
                     InstallFirmware();
                     return true;
                 default:
@@ -183,14 +183,9 @@ namespace DiskSenseUnit
             }
         }
 
-        private bool StartFirmware(DataPacket request, long length)
+        private bool StartFirmware(long length)
         {
             __Firmware = null;
-            if (Arg(request, "IsDS2") is bool isDS2 && isDS2 != IsDiskSense2)
-            {
-                AddLog("Firmware update refused: the firmware is for another unit type");
-                return false;
-            }
             if (length <= 0 || length > Capacity)
             {
                 AddLog("Firmware update refused: " + length + " bytes do not fit in " + Capacity + " bytes");
@@ -202,7 +197,7 @@ namespace DiskSenseUnit
             return true;
         }
 
-        private bool ReceiveFirmware(DataPacket request, byte[] data)
+        private bool ReceiveFirmware(byte[] data)
         {
             if (__Firmware == null)
             {
