@@ -53,7 +53,8 @@ namespace DSEthernetUpdate.Tests
         [Test]
         public void Start_UnitNotReachable_AsksForAnotherAddressAndConnectsToIt()
         {
-            new InsightConfiguration { DiskSenseIp = "" }.SaveXml();
+            // The unit listens on 127.0.0.1 only, so 127.0.0.2 refuses the connection.
+            new InsightConfiguration { DiskSenseIp = "127.0.0.2" }.SaveXml();
             __Unit.Start();
             StartMain();
 
