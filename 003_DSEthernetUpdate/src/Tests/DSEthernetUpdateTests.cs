@@ -206,6 +206,25 @@ namespace DSEthernetUpdate.Tests
         }
 
         [Test]
+        public void Firmware_UnitBelow400_TakesTheOldCommand()
+        {
+            __Unit.Version = "3.9.0";
+            __Unit.Start();
+            string file = MakeFirmware("update.ade", "root/ds/Version", "4.0.0", 0);
+            StartMain();
+            MainForm main = WaitForm<MainForm>();
+
+            UpdateFirmware(main, file);
+
+            // The old command installs at once: no upload and finish steps, so no progress.
+            WaitForm<Form>(form => form.GetType().Name == "MessageBoxForm");
+            Assert.AreEqual(0, (int)main.Invoke((Func<int>)(() => Field<ProgressBar>(main, "firmwareProgressBar").Value)));
+            StringAssert.Contains("Firmware has been succesfully updated", ClickMessageBox("OK"));
+            Assert.AreEqual("4.0.0", __Unit.Version);
+            Exit(WaitForm<MainForm>(form => form != main));
+        }
+
+        [Test]
         public void Firmware_OtherExtension_IsRefused()
         {
             __Unit.Start();
