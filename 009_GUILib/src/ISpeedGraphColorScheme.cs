@@ -6,8 +6,6 @@ namespace GUILib
     public interface ISpeedGraphColorScheme
     {
         System.Drawing.Brush ColorBackground { get; }
-        System.Drawing.Drawing2D.HatchBrush Hgb { get; }
-        System.Drawing.Drawing2D.HatchBrush Vgb { get; }
         System.Drawing.Pen VGuidePen { get; }
         System.Drawing.Pen HGuidePen { get; }
         System.Drawing.Pen GraphPen { get; }
