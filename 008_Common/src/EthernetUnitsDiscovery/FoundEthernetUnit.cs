@@ -17,7 +17,5 @@ namespace Common.EthernetUnitsDiscovery
         public override bool Equals(object obj) => obj is FoundEthernetUnit other && Equals(IpAddress, other.IpAddress);
 
         public override int GetHashCode() => IpAddress?.GetHashCode() ?? 0;
-
-        public override string ToString() => IpAddress?.ToString();
     }
 }
