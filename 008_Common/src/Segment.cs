@@ -13,8 +13,6 @@ namespace Common
 
         public Segment(uint size) : this((ulong)size) { }
 
-        public Segment(long size) : this((ulong)size) { }
-
         public Segment(ulong size)
         {
             Size = size;
