@@ -1,6 +1,7 @@
 // Stand-in for SvgControl of the SharpVectors library, which is not served: it loads an SVG file
-// (from a pack or file URI) and turns its <path> elements into a WPF drawing. Only the members
-// GUILib calls; paths are drawn with their fill colour, other SVG elements are not drawn.
+// (from a pack URI, as CaptionLine gives it) and turns its <path> elements into a WPF drawing.
+// Only the members GUILib calls; paths are drawn with their fill colour, other SVG elements are
+// not drawn.
 using System;
 using System.ComponentModel;
 using System.Globalization;
@@ -29,11 +30,8 @@ namespace SharpVectors.Converters
 
         public void EndInit()
         {
-            if (Source == null)
-                return;
-
             XDocument svg;
-            using (Stream stream = Source.IsFile ? File.OpenRead(Source.LocalPath) : Application.GetResourceStream(Source).Stream)
+            using (Stream stream = Application.GetResourceStream(Source).Stream)
                 svg = XDocument.Load(stream);
 
             var drawings = new DrawingGroup();
