@@ -1,3 +1,4 @@
+using Logger.Attributes;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
