@@ -28,7 +28,8 @@ if [ "${1:-}" = "--where" ]; then where="$where && ($2)"; shift 2; fi
 x=""
 [ -n "${DISPLAY:-}" ] || x="xvfb-run -a"
 set +e
-$x mono "$runner" bin/Debug/Tests.dll --inprocess --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
+# A hang (a modal window nothing answers) fails the run instead of stalling it.
+timeout 1800 $x mono "$runner" bin/Debug/Tests.dll --inprocess --noresult --where "$where" "$@" > bin/test-output.txt 2>&1
 rc=$?
 set -e
 grep -E "^\s*(Test Count|Overall result|[0-9]+\))|Failed :|Error :" bin/test-output.txt || true

@@ -327,13 +327,17 @@ namespace DSEthernetUpdate.Tests
         private static void UpdateFirmware(MainForm main, string file)
         {
             OpenFileDialog dialog = Field<OpenFileDialog>(main, "ofdZipFile");
+            // Mono's dialog opens in the folder it last used (kept in ~/.mono), and refuses any name
+            // while that folder is gone: the user's own folder is where the dialog starts.
+            dialog.InitialDirectory = Path.GetDirectoryName(file);
             main.BeginInvoke((Action)(() => Field<Button>(main, "btnUpdateFirmware").PerformClick()));
             Form dialogForm = WaitFor(() => Field<Form>(dialog, "form") is Form f && f.Visible ? f : null);
-            dialogForm.Invoke((Action)(() =>
+            dialogForm.BeginInvoke((Action)(() =>
             {
                 Field<ComboBox>(dialog, "fileNameComboBox").Text = file;
                 Field<Button>(dialog, "openSaveButton").PerformClick();
             }));
+            WaitFor(() => dialogForm.Visible ? null : dialogForm);
         }
 
         /// <summary>
