@@ -37,13 +37,13 @@ namespace Logger
     public static class Log
     {
         /// <summary>
-        /// Nothing in the shown code assigns this field, so WriteLine returns at once and
-        /// IsAvailable stays false.
+        /// The writer that WriteLine hands each message to: a LogCatcherWriter, set when Log is first used.
         /// </summary>
         private static LogWriter? __LogWriter;
 
         static Log()
         {
+            __LogWriter = new LogCatcherWriter();
         }
 
         /// <summary>
