@@ -55,8 +55,8 @@ namespace Aff4
         private readonly SizeDelegate __SizeFunction;
 
         /// <summary>
-        /// True until the first Write. Write uses it to call OpenLastSegment once before writing to
-        /// a container that was opened for reading.
+        /// True until the first Write or WriteGap. They use it to call OpenLastSegment once before
+        /// writing to a container that was opened for reading.
         /// </summary>
         private bool __OpenForRead;
 
@@ -258,6 +258,12 @@ namespace Aff4
 
         public void WriteGap(long length, long offset)
         {
+            if (__OpenForRead)
+            {
+                OpenLastSegment(Stream);
+                __OpenForRead = false;
+            }
+
             WriteGapInternal(Stream, length, offset);
         }
 

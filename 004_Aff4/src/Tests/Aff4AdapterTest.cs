@@ -305,6 +305,23 @@ namespace Aff4.Tests
             VerifyAff4(Aff4CompressionLevel.LZ4);
         }
 
+        [Test]
+        public void ResumeWithGapTest()
+        {
+            var digest = MD5.Create();
+            CreateOpenWrite(1000, new CreateParams { Digest = digest });
+
+            // The reopened image is finished with a gap alone, so the stored MD5 covers its zeros.
+            using (var stream = Aff4Adapter.OpenExisting(FILE_PATH))
+            {
+                stream.WriteGap(512, 1000);
+                digest.TransformBlock(new byte[512], 0, 512, null, 0);
+                stream.SetImageStreamHashes(new Aff4ImageStreamHashes(null, null, null, GetHashFromDigest(digest), null));
+            }
+
+            VerifyAff4(Aff4CompressionLevel.LZ4);
+        }
+
         [Test, Category("NeedsAbsentData")]
         public void PerformanceTest()
         {

@@ -33,8 +33,8 @@ namespace EWFExample
             };
 
             // Writes the file through a 1 MiB buffer and stores the MD5 of what was written.
-            using (var image = EWFImageFile.CreateNew(createParams))
             using (var input = File.OpenRead(args[0]))
+            using (var image = EWFImageFile.CreateNew(createParams))
             using (var buffer = new Segment(1 << 20))
             using (var md5 = MD5.Create())
             {
