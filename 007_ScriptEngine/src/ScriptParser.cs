@@ -1598,7 +1598,7 @@ namespace ScriptEngine
 							}
 						}
 					}
-					cl = string.Format("{0}{1}{2}{3}{4}", slc.Value, slc.Variable, slc.Loop, slc.Method, Environment.NewLine);
+					cl = string.Format("{0}{1}{2}{3}", slc.Value, slc.Variable, slc.Loop, slc.Method);
 				}
 				else if (slc.Class.HasFlag(ScriptLineClass.IsArray))
 				{
@@ -1621,12 +1621,6 @@ namespace ScriptEngine
 						{
 							declaredVars.Add(slc.Variable, BYTE_ARRAY);
 						}
-					}
-					if (cl.Contains("0x"))
-					{
-						// Hex literals are cast to byte, because a literal such as 0x80 is an int
-						// and would not convert implicitly in an initializer.
-						cl = cl.Replace("0x", "(byte)0x");
 					}
 				}
 				else if (!slc.Class.HasFlag(ScriptLineClass.IsBracket) && !slc.Class.HasFlag(ScriptLineClass.IsComment))
@@ -2262,7 +2256,7 @@ namespace ScriptEngine
 						}
 						else
 						{
-							var position = value.IndexOf(token, StringComparison.Ordinal);
+							var position = value.IndexOf(token, StringComparison.Ordinal) + token.Length - token.TrimStart().Length;
 							throw new UnknownVariableException(Str.Get("VariableTypeMismatch_ExceptionMessage", token, GetCsharpTypeName(parsedType), GetCsharpTypeName(type)), currentLine, position, Str.Get("VariableTypeMismatch_Hint"));
 						}
 					}

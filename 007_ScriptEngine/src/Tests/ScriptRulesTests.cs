@@ -63,6 +63,12 @@ namespace ScriptEngine.Tests
             Assert.AreEqual(expect, Parse(script).Replace("\r\n", "\n"));
         }
 
+        [Test]
+        public void CastsEachByteOfAMixedList()
+        {
+            Assert.AreEqual("byte[] b = new byte[] {(byte)0x10,(byte) 200};", Parse("b = new {0x10, 200}").Trim());
+        }
+
         // Line and position count from 0 in the trimmed script line; -1 is a name at the line's
         // start. A quoted value's position is its first character inside the quotes.
         [TestCase("Repeat 3\n  Repeat 11", typeof(ParameterValueException), 1, 7)] // MaxValue
@@ -77,6 +83,8 @@ namespace ScriptEngine.Tests
         [TestCase("Range 1", typeof(ParameterCountException), 0, -1)]
         [TestCase("Repeat yes", typeof(ParameterTypeException), 0, 7)]
         [TestCase("for (i = 0; i < q; i++)\n{\n}", typeof(UnknownVariableException), 0, 16)]
+        [TestCase("#CS long x = 1;\nRepeat 2\nFlag x", typeof(CSharpCompilerException), 2, -1)] // compiler error after a #CS line
+        [TestCase("n = 5\non = yes\nm = n + on", typeof(UnknownVariableException), 2, 4)] // type mismatch: the word in "n + on"
         public void RefusesWithLineAndPosition(string script, Type exceptionType, int line, int position)
         {
             var ex = Assert.Catch<ScriptValidationException>(() => Parse(script));
