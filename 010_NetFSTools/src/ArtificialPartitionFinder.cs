@@ -110,7 +110,7 @@ namespace NetFSTools
         {
           PartitionType = FileSystemType.Unknown,
           StartingSector = (uint)pair.Distance,
-          Status = (EPartitionStatus)(((pair.Counter - worstPairCounter) * 3) / (bestPairCounter - worstPairCounter))
+          Status = bestPairCounter == worstPairCounter ? EPartitionStatus.Good : (EPartitionStatus)(((pair.Counter - worstPairCounter) * 3) / (bestPairCounter - worstPairCounter))
         };
         // Each candidate is assumed to run to the end of the space.
         part.SectorCount = totalSectors - part.StartingSector;

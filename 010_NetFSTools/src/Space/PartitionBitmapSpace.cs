@@ -13,6 +13,7 @@ public class PartitionBitmapSpace : IPartitionOccupiedSpace
     const double BITS_IN_BYTE = 8; //value is double because it is used with ulong getting result as double
     private readonly ulong __BitmapSize;
     private readonly ulong __SectorsPerCluster;
+    private readonly ulong __ClusterCount;
     private readonly CachedBitmap __CachedBitmap;
 
     [SuppressMessage("ReSharper", "CompareOfFloatsByEqualityOperator")]
@@ -22,6 +23,7 @@ public class PartitionBitmapSpace : IPartitionOccupiedSpace
         __CachedBitmap = new CachedBitmap(fileSystem.Bitmap, __BitmapSize);
         ClusterSpaceStartLba = fileSystem.StartSector + (ulong)fileSystem.ClusterSpaceStartSector();
         __SectorsPerCluster = fileSystem.SectorsPerCluster;
+        __ClusterCount = Math.Min(__BitmapSize * 8, (fileSystem.SectorCount - (ulong)fileSystem.ClusterSpaceStartSector()) / __SectorsPerCluster);
     }
 
     public ulong ClusterSpaceStartLba { get; }
@@ -98,11 +100,11 @@ public class PartitionBitmapSpace : IPartitionOccupiedSpace
 
         var endCluster = position;
         // The run ends just before the first bit in the opposite state; if none is found, it runs
-        // to the end of the bitmap.
+        // to the volume's last cluster (the bits that pad the bitmap's last byte lie beyond it).
         if (FindBitFrom(endCluster, !lookforValue, ref endCluster))
             return GetBlockOfSectors(position, endCluster - 1);
 
-        return GetBlockOfSectors(position, (ulong)(__BitmapSize * BITS_IN_BYTE));
+        return GetBlockOfSectors(position, __ClusterCount - 1);
     }
 
     public bool IsOccupiedSector(ulong lba)

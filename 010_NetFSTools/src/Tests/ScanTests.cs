@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NetFSTools.FileValidators;
+using NetFSTools.NTFS;
 using NetFSTools.Space;
 using NUnit.Framework;
 
@@ -46,6 +47,40 @@ namespace NetFSTools.Tests
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Test]
+        public void ALoneCandidateStartIsProposedToTheEndOfTheSpace()
+        {
+            // One JPEG on an NTFS volume at sector 4032 of 32 MiB: one signature, one placement.
+            string dir = Path.Combine(Path.GetTempPath(), "netfstools-scan-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string volume = TestTools.MakeImage(Path.Combine(dir, "ntfs.img"), (65536 - 4032) * 512, "mkntfs", "-F -q -Q", "ntfs-3g");
+                string picture = Path.Combine(dir, "pic.jpg");
+                File.WriteAllBytes(picture, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0 }.Concat(new byte[10000]).ToArray());
+                TestTools.Run("ntfscp", TestTools.Quoted(new[] { "-q", volume, picture, "pic.jpg" }), "ntfs-3g");
+                var image = new byte[32 << 20];
+                File.ReadAllBytes(volume).CopyTo(image, 4032 * 512);
+                string disk = Path.Combine(dir, "disk.img");
+                File.WriteAllBytes(disk, image);
+
+                using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+                var context = new FSScannerContext(new ClusterLinearizer(space), 512);
+                var validators = new FSStructureValidator[] { new JpegValidator(), new MFTRecordValidator(), new NTFSBootSectorValidator() };
+                var builder = new ContextBuilder(context, validators, new List<PartitionFinder> { new ArtificialPartitionFinder(context, 4, 0) });
+                builder.Start();
+                builder.WaitCompletion();
+
+                PartitionInfo partition = context.Partitions.Single();
+                Assert.AreEqual(4032, partition.StartingSector);
+                Assert.AreEqual(65536 - 4032, partition.SectorCount);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
     }

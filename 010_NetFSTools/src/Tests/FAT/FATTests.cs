@@ -255,6 +255,18 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(names, fs.RootDirectory.EnumDirContents(fs).Select(info => info.FileName));
         }
 
+        [Test]
+        public void TheLastFreeRunEndsAtTheVolumesLastCluster()
+        {
+            using var space = new OsFileSpace(MakeDisk("fat16"), OsFileOpenMode.ReadOnly);
+            var fs = (FATFileSystem)Mount("fat16", space);
+            ulong dataStart = PartitionStart + fs.FirstClusterSector;
+            // From mid-volume, past every file.
+            BlockOfSectors free = fs.OccupiedSpace.FindLinearBlockFrom(dataStart + fs.DataSpaceClusterCount * 2, ClusterState.Free);
+
+            Assert.AreEqual(dataStart + fs.DataSpaceClusterCount * fs.SectorsPerCluster, (ulong)free.LastLBAExclusive);
+        }
+
         [TestCase("fat12")]
         [TestCase("fat16")]
         [TestCase("fat32")]
