@@ -1,7 +1,8 @@
 /*
  * Stand-in for LLHelpers.dll, the product's native helper on Windows, which is not here.
  * It has only the entry points the C# code calls, doing real I/O on a file or device path
- * with POSIX calls. Built by test.sh into bin/<Configuration>/libLLHelpers.so.
+ * with POSIX calls, and a plain stand-in for ScanGraph's quick graph (at the end). Built by
+ * test.sh into bin/<Configuration>/libLLHelpers.so.
  */
 #define _FILE_OFFSET_BITS 64
 #include <fcntl.h>
@@ -240,4 +241,138 @@ int NTFSDecompress(uint8_t *dest, uint32_t destSize, const uint8_t *src, uint32_
     }
     memset(dest + out, 0, destSize - out);
     return 0;
+}
+
+/* GUILib ScanGraph: a plain stand-in for the quick graph, the native renderer the control draws
+ * through. It keeps the records it is given (the current LBA, the time, the background colour)
+ * and draws each as one column of a 32bpp bitmap, a bar as high as its time in ms, in its colour;
+ * once the records outnumber the columns the newest fill the graph. An indented LBA change leaves
+ * an empty column. No axes or labels are drawn, and the separator is not used. */
+#include <time.h>
+
+#define GRAPH_TOP 5 /* rows above the drawing rectangle, where ScanGraph draws its pointer */
+
+struct graph_record { int64_t lba; int32_t time, background; };
+struct quick_graph {
+    int32_t width, height, blocks;
+    uint32_t *pixels;
+    struct graph_record *records;
+    size_t count, capacity;
+    int64_t lba;
+};
+
+static struct timespec last_data;
+
+static struct graph_record *record_at_x(struct quick_graph *g, int x)
+{
+    size_t first = g->count > (size_t)g->width ? g->count - g->width : 0;
+    if (x < 0 || first + x >= g->count || g->records[first + x].lba < 0) return NULL;
+    return &g->records[first + x];
+}
+
+static void draw_graph(struct quick_graph *g)
+{
+    int32_t rows = g->height > GRAPH_TOP ? g->height - GRAPH_TOP : 0;
+    for (int32_t x = 0; x < g->width; x++) {
+        struct graph_record *r = record_at_x(g, x);
+        for (int32_t y = 0; y < g->height; y++)
+            g->pixels[(size_t)y * g->width + x] =
+                r && y >= g->height - (r->time < rows ? r->time : rows) ? 0xFF000000u | r->background : 0xFF000000u;
+    }
+}
+
+static void add_record(struct quick_graph *g, int64_t lba, int32_t time, int32_t background)
+{
+    if (g->count == g->capacity) {
+        g->capacity = g->capacity ? g->capacity * 2 : 1024;
+        g->records = realloc(g->records, g->capacity * sizeof *g->records);
+    }
+    g->records[g->count++] = (struct graph_record){ lba, time, background };
+    draw_graph(g);
+}
+
+void ResizeQuickGraph(struct quick_graph *g, int32_t width, int32_t height, int32_t *finalWidth, int32_t *finalHeight)
+{
+    free(g->pixels);
+    g->width = width > 0 ? width : 0;
+    g->height = height > 0 ? height : 0;
+    g->pixels = calloc((size_t)g->width * g->height + 1, sizeof *g->pixels);
+    draw_graph(g);
+    *finalWidth = g->width;
+    *finalHeight = g->height;
+}
+
+struct quick_graph *CreateQuickGraph(int32_t width, int32_t height, int32_t blocksInBar)
+{
+    struct quick_graph *g = calloc(1, sizeof *g);
+    int32_t w, h;
+    g->blocks = blocksInBar;
+    ResizeQuickGraph(g, width, height, &w, &h);
+    return g;
+}
+
+void DeleteQuickGraph(struct quick_graph *g, int dropCriticalSection)
+{
+    free(g->pixels);
+    free(g->records);
+    free(g);
+}
+
+void SetNumberGroupSeparator(struct quick_graph *g, const char *separator) { }
+
+uint32_t *GetBitmapPointer(struct quick_graph *g, int32_t *width, int32_t *height)
+{
+    *width = g->width;
+    *height = g->height;
+    return g->pixels;
+}
+
+void GetGraphDrawingRect(struct quick_graph *g, int32_t *x, int32_t *y, int32_t *width, int32_t *height)
+{
+    *x = 0;
+    *y = GRAPH_TOP;
+    *width = g->width;
+    *height = g->height > GRAPH_TOP ? g->height - GRAPH_TOP : 0;
+}
+
+/* Each change is drawn at once, so no job waits here. */
+void DoAllJobs(void) { }
+
+/* -1 for both where the column holds no record. */
+void GetDataFromX(struct quick_graph *g, int32_t x, int64_t *lba, int32_t *timeMs)
+{
+    struct graph_record *r = record_at_x(g, x);
+    *lba = r ? r->lba : -1;
+    *timeMs = r ? r->time : -1;
+}
+
+int64_t GetHeadColourFromCoords(struct quick_graph *g, int32_t x)
+{
+    struct graph_record *r = record_at_x(g, x);
+    return r ? r->background : -1;
+}
+
+/* A record for the blocks at the current LBA, which then moves on past them. */
+void OnNewData(struct quick_graph *g, int32_t timeMs, int32_t background)
+{
+    clock_gettime(CLOCK_MONOTONIC, &last_data);
+    add_record(g, g->lba, timeMs, background);
+    g->lba += g->blocks;
+}
+
+void ChangeLBA(struct quick_graph *g, int64_t lba, int makeIndent)
+{
+    g->lba = lba;
+    if (makeIndent) add_record(g, -1, 0, 0);
+}
+
+/* Nothing runs in the background here, so there is nothing to stop. */
+void StopGraph(struct quick_graph *g) { }
+
+/* Milliseconds since the last data reached any graph. */
+int64_t GetLastWaitReadyTimeDelta(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    return (now.tv_sec - last_data.tv_sec) * 1000 + (now.tv_nsec - last_data.tv_nsec) / 1000000;
 }

@@ -15,4 +15,22 @@ namespace GUILib.Dialogs
     public interface ISaveFileDialog
     {
     }
+
+    /// <summary>
+    /// The folder dialog, TorvirixFolderBrowseDialog.
+    /// </summary>
+    public interface IFolderBrowseDialog
+    {
+        string Description { get; set; }
+
+        string SelectedPath { get; }
+
+        string InitialDirectory { get; set; }
+
+        bool Multiselect { get; set; }
+
+        bool ShowDialog(System.Windows.Window owner);
+
+        void Reset();
+    }
 }
