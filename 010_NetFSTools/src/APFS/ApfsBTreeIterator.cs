@@ -91,6 +91,7 @@ public class ApfsBTreeIterator<TVal>
             else
             {
                 __Indexes[level]--;
+                return null;
             }
         }
 

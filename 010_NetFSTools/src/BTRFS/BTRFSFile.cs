@@ -69,7 +69,7 @@ namespace NetFSTools.BTRFS
                 if (fileExtent.Compression != 0) 
                     return true;
                 
-                offset = path.GetKey(0).Offset + fileExtent.NumBytes;
+                offset = path.GetKey(0).Offset + (fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_INLINE ? fileExtent.RamBytes : fileExtent.NumBytes);
             }
             return false;
         }

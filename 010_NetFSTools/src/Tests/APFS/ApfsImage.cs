@@ -30,9 +30,11 @@ namespace NetFSTools.Tests
         /// Puts a file in the root's "root" directory: its inode (with name and data-stream fields),
         /// its directory record and one extent, in the file-system tree, and its data at dataBlock.
         /// With twoLevels the tree's records go into two leaves (at the blocks after the data) under
-        /// an index root, and the volume's object map places the leaves.
+        /// an index root, the first split records in the first, and the volume's object map places
+        /// the leaves. parent is the folder whose record names the file; no inode is written for a
+        /// parent other than the root's "root".
         /// </summary>
-        internal static void AddFile(string image, string name, byte[] content, ulong dataBlock, bool twoLevels)
+        internal static void AddFile(string image, string name, byte[] content, ulong dataBlock, bool twoLevels, int split = 1, ulong parent = ParentDirId)
         {
             using var stream = File.Open(image, FileMode.Open);
             ulong rootBlock = FindBlock(stream, 2, 0xE);
@@ -42,12 +44,12 @@ namespace NetFSTools.Tests
             byte[] nameBytes = Encoding.UTF8.GetBytes(name + "\0");
             ulong allocated = (ulong)(content.Length + BlockSize - 1) / BlockSize * BlockSize;
             // The name hash is left 0: the directory holds this record only.
-            records.Add((Key(ParentDirId, TypeDirRecord, BitConverter.GetBytes((uint)nameBytes.Length), nameBytes),
+            records.Add((Key(parent, TypeDirRecord, BitConverter.GetBytes((uint)nameBytes.Length), nameBytes),
                          Concat(BitConverter.GetBytes(FileId), BitConverter.GetBytes(0UL), BitConverter.GetBytes((ushort)8))));
             byte[] paddedName = new byte[(nameBytes.Length + 7) / 8 * 8];
             nameBytes.CopyTo(paddedName, 0);
             byte[] inode = new byte[92];
-            BitConverter.GetBytes(ParentDirId).CopyTo(inode, 0);
+            BitConverter.GetBytes(parent).CopyTo(inode, 0);
             BitConverter.GetBytes(FileId).CopyTo(inode, 8);
             BitConverter.GetBytes(1).CopyTo(inode, 56);
             BitConverter.GetBytes((ushort)0x81A4).CopyTo(inode, 80);
@@ -73,8 +75,8 @@ namespace NetFSTools.Tests
             }
             else
             {
-                // The root directory's two records land in different leaves.
-                var leaves = new[] { records.Take(1).ToList(), records.Skip(1).ToList() };
+                // With split 1, the root directory's two records land in different leaves.
+                var leaves = new[] { records.Take(split).ToList(), records.Skip(split).ToList() };
                 var index = new List<(byte[] Key, byte[] Value)>();
                 ulong omapBlock = FindBlocks(stream, 0x40000002, 0xB).First(b => ReadNode(Read(stream, b)).Any(r => BitConverter.ToUInt64(r.Key, 0) == BitConverter.ToUInt64(rootHeader, 8)));
                 byte[] omap = Read(stream, omapBlock);

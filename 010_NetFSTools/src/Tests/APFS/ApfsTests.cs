@@ -88,6 +88,23 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(__Content, buffer.GetByteArray());
         }
 
+        /// <summary>
+        /// A folder made after its file (as when files are moved into a new folder): its record
+        /// ends the tree, alone in the last leaf, and its listing ends there.
+        /// </summary>
+        [Test]
+        public void ListingEndsAtTheEndOfTheTree()
+        {
+            const ulong folder = 17;
+            string image = ApfsImage.Make(__Folder, "moved.img", "TestVol", ContainerUuid, VolumeUuid);
+            ApfsImage.AddFile(image, "hello.bin", __Content, DataBlock, true, split: 6, parent: folder);
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            var volume = ApfsContainer.Create(space, 0, space.ClusterCount, "disk").Volumes().Single();
+
+            var names = volume.EnumDirContents(volume.DirectoryForDescriptor(folder)).Take(10).Select(info => info.FileName);
+            CollectionAssert.AreEqual(new[] { "hello.bin" }, names);
+        }
+
         [Test]
         public void BitmapMarksTheUsedBlocks()
         {

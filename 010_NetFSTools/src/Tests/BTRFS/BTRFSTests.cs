@@ -201,7 +201,7 @@ namespace NetFSTools.Tests
             Assert.AreEqual(FileTime, sub["inner.txt"].ModifyTime);
         }
 
-        [Test]
+        [Test, Timeout(60000)]
         public void ReadsInlineRegularAndCompressedFilesBack()
         {
             using var space = new OsFileSpace(__Image, OsFileOpenMode.ReadOnly);
@@ -218,6 +218,7 @@ namespace NetFSTools.Tests
                 Assert.IsTrue(((BTRFSFile)fs.FileForDescriptor(root[name].Descriptor)).IsCompressed(), name);
             }
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
+            Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["small.txt"].Descriptor)).IsCompressed());
         }
 
         [Test]

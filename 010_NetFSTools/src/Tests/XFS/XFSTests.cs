@@ -16,7 +16,8 @@ namespace NetFSTools.Tests
 {
     /// <summary>
     /// XFS images made with mkfs.xfs -p from a protofile the fixture writes (xfsprogs); xfs_db -x
-    /// then turns one file's single extent into two out of order with a hole between them.
+    /// then turns one file's single extent into two out of order with a hole between them, and
+    /// raises the sizes of tail.bin and of sparse (no extents), so that they end in a hole.
     /// </summary>
     [TestFixture]
     public class XFSTests
@@ -28,6 +29,8 @@ namespace NetFSTools.Tests
         private const int BlockEntries = 50;
         // frag.bin: 3 blocks, a 2-block hole, then 5000 bytes of 2 blocks.
         private const int FragHeadBlocks = 3, FragHoleBlocks = 2, FragTailBlocks = 2, FragTailBytes = 5000;
+        // tail.bin: 10000 bytes of data, then a hole up to 20580 bytes.
+        private const int TailData = 10000, TailSize = 20580, SparseSize = 5000;
 
         private string __Folder;
         private readonly Dictionary<string, byte[]> __Files = new Dictionary<string, byte[]>();
@@ -44,8 +47,12 @@ namespace NetFSTools.Tests
             __Files["big.bin"] = RandomBytes(100000);
             byte[] head = RandomBytes(FragHeadBlocks * BlockSize), tail = RandomBytes(FragTailBlocks * BlockSize);
             __Files["frag.bin"] = head.Concat(new byte[FragHoleBlocks * BlockSize]).Concat(tail.Take(FragTailBytes)).ToArray();
+            __Files["tail.bin"] = RandomBytes(TailData).Concat(new byte[TailSize - TailData]).ToArray();
+            __Files["sparse"] = new byte[SparseSize];
             foreach (var file in __Files)
                 File.WriteAllBytes(Source(file.Key), file.Value);
+            File.WriteAllBytes(Source("tail.bin"), __Files["tail.bin"].Take(TailData).ToArray());
+            File.WriteAllBytes(Source("sparse"), new byte[0]);
             // mkfs copies frag.bin as one extent: the tail blocks first, the head blocks behind them.
             File.WriteAllBytes(Source("frag.bin"), tail.Concat(head).ToArray());
             File.WriteAllBytes(Source("empty"), new byte[0]);
@@ -73,6 +80,7 @@ namespace NetFSTools.Tests
                 $"-c \"write u3.bmx[0].startoff 0\" -c \"write u3.bmx[0].startblock {start + FragTailBlocks}\" -c \"write u3.bmx[0].blockcount {FragHeadBlocks}\" " +
                 $"-c \"write u3.bmx[1].startoff {FragHeadBlocks + FragHoleBlocks}\" -c \"write u3.bmx[1].startblock {start}\" -c \"write u3.bmx[1].blockcount {FragTailBlocks}\" " +
                 $"-c \"write core.size {__Files["frag.bin"].Length}\" {Image}");
+            Run("xfs_db", $"-x -c \"path /tail.bin\" -c \"write core.size {TailSize}\" -c \"path /sparse\" -c \"write core.size {SparseSize}\" {Image}");
         }
 
         [OneTimeTearDown]
@@ -117,11 +125,15 @@ namespace NetFSTools.Tests
 
             // The root and short hold their entries in the inode, without "." and "..".
             var root = TestTools.List(fs, fs.RootDirectory);
-            CollectionAssert.AreEquivalent(new[] { "hello.txt", "big.bin", "frag.bin", "link", "short", "block", "leaf" }, root.Keys);
+            CollectionAssert.AreEquivalent(new[] { "hello.txt", "big.bin", "frag.bin", "tail.bin", "sparse", "link", "short", "block", "leaf" }, root.Keys);
             Assert.AreEqual(12ul, root["hello.txt"].FileSize);
             Assert.AreEqual(100000ul, root["big.bin"].FileSize);
             Assert.IsFalse(root["big.bin"].IsDirectory);
             Assert.IsTrue(root["short"].IsDirectory);
+            Assert.IsTrue(fs.IsDirectory(root["short"].Descriptor));
+            Assert.IsFalse(fs.IsDirectory(root["big.bin"].Descriptor));
+            Assert.IsTrue(fs.IsRootDirDescriptor(fs.RootDirectory.Descriptor));
+            Assert.IsFalse(fs.IsRootDirDescriptor(root["short"].Descriptor));
             Assert.AreEqual(FileAttributes.SymbolicLink, root["link"].Attributes);
             Assert.AreEqual("hello.txt", fs.FileForDescriptor(root["link"].Descriptor).SymbolicLink);
 

@@ -95,7 +95,7 @@ namespace NetFSTools.XFS.FileSystem
 
         public bool IsDirectory(object descriptor)
         {
-            return descriptor is XFSDirectory;
+            return descriptor is XFSFileNameInfo { IsDirectory: true };
         }
 
         public IEnumerable<IFileNameInfo> EnumDirContents(IFSDirectory directory)
@@ -130,8 +130,8 @@ namespace NetFSTools.XFS.FileSystem
                 throw new ArgumentNullException("XFSFileSystem.DirectoryForDescriptor.Object descriptor");
             }
 
-            return descriptor is XFSDirectory directory
-                && directory.FileNameInfo.Inode.InodeNumber == RootInode.InodeNumber;
+            return descriptor is XFSFileNameInfo fileNameInfo
+                && fileNameInfo.Inode.InodeNumber == RootInode.InodeNumber;
         }
     }
 }

@@ -14,7 +14,7 @@ public class BPlusTreeExtent : XFSExtent
 	public override IEnumerable<XFSExtentRecord> Records { get; }
 	#endregion
 
-	public BPlusTreeExtent(Segment buffer, XFSInode inode, XFSClusterSpace xfsSpace) : base(xfsSpace)
+	public BPlusTreeExtent(Segment buffer, XFSInode inode, XFSClusterSpace xfsSpace) : base(xfsSpace, (ulong)inode.Header.Size)
 	{
 		this.Records = CreateExtentBPlusTree(buffer, inode, this.__XFSSpace).EnumRecords();
 	}

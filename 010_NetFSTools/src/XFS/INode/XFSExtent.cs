@@ -12,6 +12,8 @@ public abstract class XFSExtent : XFSDataFork
 
 	private uint __BlockSize { get; }
 
+	private ulong __FileSize { get; }
+
 	public abstract IEnumerable<XFSExtentRecord> Records { get; }
 
 	private IEnumerable<ulong> __RecordPreSum => RecordPreSum();
@@ -23,16 +25,23 @@ public abstract class XFSExtent : XFSDataFork
 		get => __InternalRecords.Aggregate(0UL, (ulong current, XFSExtentRecord record) => current + record.SizeInBytes((int)__BlockSize));
 	}
 
-	protected XFSExtent(XFSClusterSpace xfsSpace)
+	protected XFSExtent(XFSClusterSpace xfsSpace, ulong fileSize)
 	{
 		this.__XFSSpace = xfsSpace;
 		this.__BlockSize = this.__XFSSpace.ClusterSize;
+		this.__FileSize = fileSize;
 	}
 
 	private IEnumerable<XFSExtentRecord> FillGapInRecords()
 	{
+		ulong fileBlocks = (this.__FileSize + this.__BlockSize - 1) / this.__BlockSize;
 		if (!this.Records.Any())
 		{
+			if (fileBlocks > 0)
+			{
+				yield return new XFSExtentRecord(0, 0, ulong.MaxValue, fileBlocks);
+			}
+
 			yield break;
 		}
 
@@ -59,6 +68,12 @@ public abstract class XFSExtent : XFSDataFork
 			yield return record;
 
 			previousRecordWithData = record;
+		}
+
+		ulong endOfRecords = previousRecordWithData.FileOffsetInBlocks + previousRecordWithData.FileSystemBlockCount;
+		if (endOfRecords < fileBlocks)
+		{
+			yield return new XFSExtentRecord(0, endOfRecords, ulong.MaxValue, fileBlocks - endOfRecords);
 		}
 	}
 

@@ -13,7 +13,7 @@ public class XFSExtentList : XFSExtent
 	public override IEnumerable<XFSExtentRecord> Records { get; }
 	#endregion
 
-	public XFSExtentList(Segment buffer, int extentCount, XFSClusterSpace xfsSpace) : base(xfsSpace)
+	public XFSExtentList(Segment buffer, int extentCount, XFSClusterSpace xfsSpace, ulong fileSize) : base(xfsSpace, fileSize)
 	{
 		this.Records = ReadRecords(buffer, extentCount);
 	}

@@ -53,7 +53,7 @@ public class XFSInode
 		DataFork = Header.DataForkFormat switch
 		{
 			XFSDataForkFormat.XFS_DINODE_FMT_LOCAL => new XFSLocalEntry(fork.Slice(0, (ulong)Header.Size), XFSClusterSpace.AGBlockToRawFSBlock(agNumber, agBlock, sb.AllocationGroupSizeInBlocks)),
-			XFSDataForkFormat.XFS_DINODE_FMT_EXTENTS => new XFSExtentList(fork.Slice(0, (ulong)(Header.DataForkExtentCount * EXTENT_RECORD_SIZE)), Header.DataForkExtentCount, xfsSpace),
+			XFSDataForkFormat.XFS_DINODE_FMT_EXTENTS => new XFSExtentList(fork.Slice(0, (ulong)(Header.DataForkExtentCount * EXTENT_RECORD_SIZE)), Header.DataForkExtentCount, xfsSpace, (ulong)Header.Size),
 			XFSDataForkFormat.XFS_DINODE_FMT_BTREE => new BPlusTreeExtent(fork, this, xfsSpace),
 			_ => null,
 		};
