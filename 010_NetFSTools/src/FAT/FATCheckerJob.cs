@@ -72,7 +72,7 @@ namespace NetFSTools.FAT
           int checkCount = 0;
           bool fatError = false;
 
-          while (fatPosition < fatSize - 1)
+          while (fatPosition < fatSize)
           {
             if (IsStopping)
             {

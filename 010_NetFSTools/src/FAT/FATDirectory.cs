@@ -47,10 +47,6 @@ namespace NetFSTools.FAT
             break;
           }
           currentOffset += fileNameInfo.UsedOffset;
-          if (((currentOffset / space.ClusterSize) >= space.ClusterCount))
-          {
-            break;
-          }
           if (fileNameInfo.FATAttributes == FATFileAttibutes.VolumeID)
           {
             continue;
@@ -73,7 +69,7 @@ namespace NetFSTools.FAT
           yield return fileNameInfo;
         }
 
-      } while (true);
+      } while (currentOffset / space.ClusterSize < space.ClusterCount);
     }
     #endregion IFSDirectory Members
   }

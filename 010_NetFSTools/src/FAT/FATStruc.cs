@@ -66,7 +66,7 @@ public static class FATStruc{
 
     	// All arithmetic is unsigned, so a header whose reserved and FAT sectors exceed the total
     	// wraps to a large value instead of going negative.
-    	uint dataSec = totalSec - (reserved + numberOfFat * fatSec) + rootDirSectors;
+    	uint dataSec = totalSec - (reserved + numberOfFat * fatSec + rootDirSectors);
     	uint totalClusters = dataSec / sectPerClust;
 
     	return totalClusters;

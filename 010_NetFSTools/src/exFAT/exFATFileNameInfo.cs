@@ -111,6 +111,10 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
         {
             throw new ArgumentNullException("fatTable");
         }
+        if (StartCluster == 0)
+        {
+            return new ExtentList();
+        }
         if (IsFATChainValid)
         {
             return fatTable.GetChainForCluster(StartCluster, abortHelper);

@@ -131,8 +131,8 @@ namespace NetFSTools.Tests
 
         /// <summary>
         /// exfatprogs writes no files: the root gets "Big Fragmented File.bin" (clusters 40..) and
-        /// "SubDir" (cluster 30) holding "Inner File.txt" (cluster 31), after its label, bitmap and
-        /// up-case entries.
+        /// "SubDir" (cluster 30) holding "Inner File.txt" (cluster 31) and the empty "Empty.txt", after
+        /// its label, bitmap and up-case entries.
         /// </summary>
         private void AddExFATEntries(string image)
         {
@@ -145,7 +145,12 @@ namespace NetFSTools.Tests
             byte[] big = EntrySet("Big Fragmented File.bin", 0x23, 40, (ulong)__Big.Length);
             big.CopyTo(fs, root);
             EntrySet("SubDir", 0x10, 30, (ulong)clusterSize).CopyTo(fs, root + big.Length);
-            EntrySet("Inner File.txt", 0x20, 31, (ulong)__Inner.Length).CopyTo(fs, Cluster(30));
+            byte[] inner = EntrySet("Inner File.txt", 0x20, 31, (ulong)__Inner.Length);
+            inner.CopyTo(fs, Cluster(30));
+            // An empty file: first cluster 0, length 0 and NoFatChain clear (flags 1), as a new file has them.
+            byte[] empty = EntrySet("Empty.txt", 0x20, 0, 0);
+            empty[33] = 1;
+            empty.CopyTo(fs, Cluster(30) + inner.Length);
             __Big.CopyTo(fs, Cluster(40));
             __Inner.CopyTo(fs, Cluster(31));
             File.WriteAllBytes(image, fs);
@@ -243,6 +248,18 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AnEmptyExFATFileHasNoBytesAndNoClusters()
+        {
+            using var space = new OsFileSpace(MakeDisk("exfat"), OsFileOpenMode.ReadOnly);
+            IFileSystem fs = Mount("exfat", space);
+
+            IFSDirectory subDir = fs.DirectoryForDescriptor(Entry(fs, fs.RootDirectory, "SubDir").Descriptor);
+            IFsFile empty = fs.FileForDescriptor(Entry(fs, subDir, "Empty.txt").Descriptor);
+            Assert.AreEqual(0ul, empty.EnumDataStreams(fs.DataSpace).Single().Size);
+            CollectionAssert.IsEmpty(empty.GetUsedClusters(new FSFileAbortToken()));
+        }
+
+        [Test]
         public void AFAT12RootListsPastItsFirstSector()
         {
             // FAT12/16 keep the root in the sectors after the FATs; 20 entries fill more than one.
@@ -253,6 +270,34 @@ namespace NetFSTools.Tests
             var fs = new FATFileSystem(space, 0, space.ClusterCount);
 
             CollectionAssert.AreEqual(names, fs.RootDirectory.EnumDirContents(fs).Select(info => info.FileName));
+        }
+
+        [Test]
+        public void ADirectoryWhoseEntriesFillItsClusterListsItsLastEntry()
+        {
+            // ".", ".." and 14 short-name entries fill one 512-byte cluster.
+            Run("mkfs.fat", "-F 12 -S 512 -s 1 -C fs.img 1024");
+            Run("mmd", "-i fs.img ::/D");
+            string[] names = Enumerable.Range(0, 14).Select(i => Put($"F{i:D2}.BIN", new[] { (byte)i })).ToArray();
+            Run("mcopy", "-i fs.img " + string.Join(" ", names) + " ::/D/");
+            using var space = new OsFileSpace(Path.Combine(__Dir, "fs.img"), OsFileOpenMode.ReadOnly);
+            var fs = new FATFileSystem(space, 0, space.ClusterCount);
+
+            IFSDirectory dir = fs.DirectoryForDescriptor(Entry(fs, fs.RootDirectory, "D").Descriptor);
+            CollectionAssert.AreEqual(new[] { ".", ".." }.Concat(names), dir.EnumDirContents(fs).Select(info => info.FileName));
+        }
+
+        [Test]
+        public void AFAT12JustUnderTheFAT16CountIsFAT12()
+        {
+            // 4039 one-sector clusters; the root directory's 32 sectors are not among them.
+            Run("mkfs.fat", "-F 12 -S 512 -s 1 -C fs.img 2055");
+            Run("mcopy", "-i fs.img " + Put("small1", __Small1) + " ::/SMALL1.BIN");
+            using var space = new OsFileSpace(Path.Combine(__Dir, "fs.img"), OsFileOpenMode.ReadOnly);
+            var fs = new FATFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual("FAT12", fs.FSTypeName);
+            CollectionAssert.AreEqual(__Small1, ReadAll(fs.FileForDescriptor(Entry(fs, fs.RootDirectory, "SMALL1.BIN").Descriptor), fs));
         }
 
         [TestCase("fat12")]
@@ -290,6 +335,23 @@ namespace NetFSTools.Tests
             BaseSpaceCheckerJob job = kind == "exfat" ? new exFATCheckerJob(partition, 0) : new FATCheckerJob(partition, 0);
 
             CollectionAssert.AreEqual(new[] { warning }, TestTools.RunToTheEnd(job));
+        }
+
+        [Test]
+        public void TheFATCheckerComparesOneSectorFATs()
+        {
+            Run("mkfs.fat", "-F 12 -S 512 -C fs.img 400");
+            string image = Path.Combine(__Dir, "fs.img");
+            using (var stream = new FileStream(image, FileMode.Open, FileAccess.ReadWrite))
+            {
+                // One reserved sector and one sector per FAT: the second FAT is sector 2.
+                stream.Position = 2 * 512;
+                stream.Write(Enumerable.Repeat((byte)0xAB, 512).ToArray(), 0, 512);
+            }
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            var job = new FATCheckerJob(new BoundedClusterSpace(space, 0, space.ClusterCount), 0);
+
+            CollectionAssert.AreEqual(new[] { "Diagnostics_FileSystems_FAT_CopiesDifferent" }, TestTools.RunToTheEnd(job));
         }
     }
 }
