@@ -364,9 +364,10 @@ namespace EWFLib
 
 			long extraDataInLastMedia = (long)MediaSize % __ChunkSize;
 
-			if (remainingFileSegSize <= 0)
+			if (remainingFileSegSize < __ChunkSize)
 			{
-				// When there is no room, only the partial last chunk may be completed. With
+				// When there is no room for a whole chunk, only the partial last chunk may be
+				// completed (libewf reads every chunk but the image's last as full). With
 				// 32768-byte chunks and MediaSize 50000, that is 15536 more bytes.
 				if (extraDataInLastMedia > 0)
 					return (__ChunkSize - (ulong)extraDataInLastMedia) + remainingMediaSize;

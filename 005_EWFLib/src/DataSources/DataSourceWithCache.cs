@@ -125,7 +125,8 @@ namespace EWFLib.DataSources
             }
                 
             // A new segment starts after the write limit, on a non-contiguous offset, or when the
-            // data would not fit. A single write larger than the segment would overrun it.
+            // data would not fit. A single write larger than the segment goes straight to the
+            // source once the writer has written the segments before it.
             lock (__Lock)
             {
                 if (
@@ -134,6 +135,14 @@ namespace EWFLib.DataSources
                     || __PositionInBuffer + byteCount > __WorkingBuffer.Size)
                 {
                     FlushWorkingBuffer(false);
+                }
+
+                if (byteCount > __WorkingBuffer.Size)
+                {
+                    WaitWritter();
+                    __DataSource.Write(source, byteCount, dataOffset);
+                    Size = dataOffset + byteCount;
+                    return;
                 }
 
                 // The first write after a flush fixes the source offset of the new segment.

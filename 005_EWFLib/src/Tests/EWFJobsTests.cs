@@ -145,6 +145,48 @@ namespace EWFLib.Tests
                 CollectionAssert.AreEqual(data, ReadAll(image));
         }
 
+        /// <summary>
+        /// The image verifies with ewfverify, and ewfexport gives back the data.
+        /// </summary>
+        private void AssertVerifiesAndExports(byte[] data)
+        {
+            TestTools.Tool("ewfverify", $"-q \"{ImagePath}\"");
+            var exported = Path.Combine(__Dir, "export");
+            TestTools.Tool("ewfexport", $"-u -q -f raw -t \"{exported}\" \"{ImagePath}\"");
+            CollectionAssert.AreEqual(data, File.ReadAllBytes(exported + ".raw"));
+        }
+
+        [Test]
+        public void ChunkLargerThanTheWriteCache()
+        {
+            var data = MakeData();
+            var parameters = CreateParams(ImagePath, EWFCompressionLevel.None, 0);
+            // 4 MiB chunks: one chunk is larger than the cache's 2 MiB buffer.
+            parameters.SectorsPerChunk = 8192;
+            using (var image = EWFImageFile.CreateNew(parameters))
+            {
+                Write(image, data, 0, data.Length);
+                image.Md5Hash = MD5.Create().ComputeHash(data);
+            }
+            AssertVerifiesAndExports(data);
+        }
+
+        [Test]
+        public void ResumeWithLessThanAChunkLeftInTheSegment()
+        {
+            var data = MakeData();
+            // E01 ends in the middle of a chunk, with less than a chunk of room left below 1 MiB.
+            const int first = 1_013_040;
+            using (var image = EWFImageFile.CreateNew(CreateParams(ImagePath, EWFCompressionLevel.None, 1 << 20)))
+                Write(image, data, 0, first);
+            using (var image = EWFImageFile.OpenExisting(ImagePath, EmptyLongOperation.Instance, segmentSize: 1 << 20))
+            {
+                Write(image, data, first, data.Length - first);
+                image.Md5Hash = MD5.Create().ComputeHash(data);
+            }
+            AssertVerifiesAndExports(data);
+        }
+
         [Test]
         public void ReadErrorsAndHashesStored()
         {
