@@ -62,9 +62,8 @@ namespace DSEthernetUpdate
                 lbNewIps.Items.AddRange(DSEthernetModule.Instance.GetServerIps().ToArray());
                 for (int i = 0; i < lbNewIps.Items.Count; i++)
                 {
-                    // Preselects the first entry whose text begins with the router's current
-                    // address.
-                    if (((string)lbNewIps.Items[i]).StartsWith(Router.CurrentIP))
+                    // Preselects the first entry with the router's current address.
+                    if (((string)lbNewIps.Items[i]).Split('/')[0] == Router.CurrentIP)
                     {
                         lbNewIps.SetSelected(i, true);
                         break;
@@ -147,7 +146,7 @@ namespace DSEthernetUpdate
                         }
                         else
                         {
-                            using (FileStream fs = new FileStream(file, FileMode.Open))
+                            using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
                             {
                                 if (!Communication.Services.ServerScriptCaller.UpdateFirmwareStart(DSEthernetModule.Instance.Router, isDS2, fs.Length))
                                 {
@@ -237,7 +236,7 @@ namespace DSEthernetUpdate
                     bool isAdd = true;
                     foreach (string addedIP in newIPs)
                     {
-                        if (addedIP.StartsWith(ip.Split('/')[0]))
+                        if (addedIP.Split('/')[0] == ip.Split('/')[0])
                         {
                             isAdd = false;
                             break;

@@ -133,6 +133,21 @@ namespace DSEthernetUpdate.Tests
         }
 
         [Test]
+        public void IpList_AddressThatBeginsAnEarlierOne_IsSelectedAndSent()
+        {
+            __Unit.Ips = new List<string> { "127.0.0.10/255.0.0.0", "127.0.0.1/255.0.0.0" };
+            __Unit.Start();
+            StartMain();
+            MainForm main = WaitForm<MainForm>();
+            main.Invoke((Action)(() => CollectionAssert.AreEqual(new[] { 1 }, Field<ListBox>(main, "lbNewIps").SelectedIndices.Cast<int>())));
+            main.BeginInvoke((Action)(() => Field<Button>(main, "btnSetNewIP").PerformClick()));
+
+            StringAssert.Contains("DiskSense IPs have been changed", ClickMessageBox("OK"));
+            CollectionAssert.AreEqual(new[] { "127.0.0.10/255.0.0.0", "127.0.0.1/255.0.0.0" }, __Unit.Ips);
+            Exit(WaitForm<MainForm>(form => form != main));
+        }
+
+        [Test]
         public void IpList_DropBelowTheEnd_MovesTheItemToTheLastPlace()
         {
             __Unit.Ips = new List<string> { "127.0.0.1/255.0.0.0", "10.0.0.5/255.0.0.0", "10.0.0.6/255.0.0.0" };
