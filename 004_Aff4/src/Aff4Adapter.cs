@@ -220,6 +220,10 @@ namespace Aff4
 
             // call native API to open/create AFF4 container and write metadata into container
             __Aff4Stream = CreateAFF4(__ReadFunction, __WriteFunction, __SizeFunction, ref metadata);
+            if (__Aff4Stream == IntPtr.Zero)
+            {
+                throw new IOException();
+            }
 
             __OpenForRead = false;
 
@@ -252,8 +256,11 @@ namespace Aff4
                 __OpenForRead = false;
             }
 
-            // The native return value is ignored, so a short write is not reported to the caller.
-            WriteInternal(Stream, segment.Data, length, offset);
+            // A native write that reports fewer bytes than requested is raised to the caller.
+            if (WriteInternal(Stream, segment.Data, length, offset) != length)
+            {
+                throw new IOException("Write failed");
+            }
         }
 
         public void WriteGap(long length, long offset)
@@ -264,7 +271,10 @@ namespace Aff4
                 __OpenForRead = false;
             }
 
-            WriteGapInternal(Stream, length, offset);
+            if (WriteGapInternal(Stream, length, offset) != length)
+            {
+                throw new IOException("Write failed");
+            }
         }
 
         /// <summary>
