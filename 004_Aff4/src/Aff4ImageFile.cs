@@ -346,6 +346,11 @@ namespace Aff4
 
             lock (__CloseLock)
             {
+                if (__File == null)
+                {
+                    return;
+                }
+
                 try
                 {
                     __File.Dispose();
