@@ -94,6 +94,8 @@ namespace ATADevices.EWFImageFile
 			return new EWFImageFileCreateParams(Filepath, SectorsCount, InsightVersion)
 			{
 				SectorsPerChunk = SectorsPerChunk,
+				MaxPortionMediaDataSize = MaxPortionMediaDataSize,
+				SegmentSize = SegmentSize,
 				CompressionLevel = CompressionLevel,
 				MediaType = MediaType,
 				MediaFlags = MediaFlags,
