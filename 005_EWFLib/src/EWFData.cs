@@ -218,6 +218,7 @@ namespace EWFLib
             }
 
             if (__LastChunkWrittenDataLength == __ChunkSize) {
+                __LastChunkWrittenDataLength = 0;
                 __IsLastChunkFlushed = true;
             }
         }
