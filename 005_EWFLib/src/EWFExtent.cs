@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 
 namespace EWFLib
 {
+    [Serializable]
     public class EWFExtent : NetFSTools.Extent
     {
         public EWFExtent(ulong vcn, ulong tag, ulong length, bool isCompressed)
@@ -23,7 +24,7 @@ namespace EWFLib
             get;
         }
 
-        public void GetObjectData(SerializationInfo info, StreamingContext context)
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             // Base fields go first so the stored data matches what the base deserializing
             // constructor reads.

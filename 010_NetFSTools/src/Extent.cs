@@ -145,7 +145,7 @@ public class Extent : ICloneable, ISerializable
     /// </summary>
     /// <param name="info">Information to serialize into</param>
     /// <param name="context">Context place holder</param>
-    public void GetObjectData( SerializationInfo info, StreamingContext context )
+    public virtual void GetObjectData( SerializationInfo info, StreamingContext context )
     {
         info.AddValue( "vcn", Vcn );
         info.AddValue( "len", Length );
