@@ -201,7 +201,7 @@ internal class EWFFileIo : IDisposable
 			{
 				throw new EWFDataError("Wrong uncompressed size: " + num);
 			}
-			uint num2 = Math.Min((uint)num, (uint)buffer.Size);
+			uint num2 = Math.Min((uint)num - (flag ? Math.Min(uncompressedOffset, (uint)num) : 0u), (uint)buffer.Size);
 			if (flag)
 			{
 				buffer.FillFrom(segment, uncompressedOffset, 0u, num2);
@@ -254,7 +254,7 @@ internal class EWFFileIo : IDisposable
 			catch (Exception)
 			{
 				segment2?.Dispose();
-				continue;
+				throw;
 			}
 		}
 	}
