@@ -430,7 +430,7 @@ namespace EWFLib
 			}
 			else
 			{
-				cutPortion = __PortionList.Last(p => GetPortionMediaOffset(p) < size);  //get last portion start < size limit
+				cutPortion = __PortionList.LastOrDefault(p => GetPortionMediaOffset(p) < size);  //get last portion start < size limit
 			}
 			if (cutPortion == null)
 				return new EWFSave();
