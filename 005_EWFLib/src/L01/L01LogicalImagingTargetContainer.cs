@@ -20,7 +20,7 @@ internal class L01LogicalImagingTargetContainer : L01LogicalEntry, ILogicalImagi
     public IDataSourceHashSaver CreateFile(string path, EntryInfo entryInfo)
     {
         return new L01LogicalFile(
-            Entry.CreateChild(path, entryInfo),
+            __LTree.Data.FileEntries.CreateEntry(path, entryInfo),
             new SingleExtentDataSource(__DataSource));
     }
 

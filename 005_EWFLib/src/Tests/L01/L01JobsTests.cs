@@ -197,6 +197,20 @@ namespace EWFLib.Tests.L01
             StringAssert.DoesNotContain("report.bin", TestTools.Tool("ewfinfo", $"\"{ImagePath}\""));
         }
 
+        /// <summary>
+        /// A directory's container takes the same path from the root to create a file as to open it.
+        /// </summary>
+        [Test]
+        public void CreateFileThroughDirectory()
+        {
+            var content = __Files["/docs/report.bin"];
+            using var image = EWFImageFile.CreateNew(new EWFImageFileCreateParams(ImagePath, 0, new Version(1, 0)));
+            var docs = image.Logical.GetRootDirectory().CreateOrOpenDirectory("/docs", new EntryInfo(__Time, __Time, __Time, true));
+            using (var target = docs.CreateFile("/docs/report.bin", new EntryInfo(__Time, __Time, __Time, false)))
+                Write(target, content, 0, content.Length);
+            CollectionAssert.AreEqual(content, Read(docs.OpenFile("/docs/report.bin")));
+        }
+
         [Test]
         public void LtreeSectionRefusesAlteredData()
         {
