@@ -105,6 +105,12 @@ internal class SerializedEntry
                 }
             }
             
+            if (deserializedEntry.Length > result.Length)
+            {
+                yield return new SerializedEntry(deserializedEntry);
+                continue;
+            }
+
             Array.Copy(deserializedEntry, 0, result, position, deserializedEntry.Length);
             position += deserializedEntry.Length;
         }
