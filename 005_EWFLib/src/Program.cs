@@ -102,7 +102,7 @@ namespace EWFLib
                 ulong offset = 0;
                 while (offset < numberberRead)
                 {
-                    var read = Math.Min(4096, offset - io.ClusterSize);
+                    var read = Math.Min(4096, numberberRead - offset);
                     io.ReadClusters(offset, (uint)read, dataSegment, false);
                     // compress2 overwrites destLen with the output size, so it is reset to full
                     // capacity before every call.
@@ -343,7 +343,7 @@ namespace EWFLib
                                 // Clamped to processed so the overwrite never starts before offset
                                 // 0 of written data.
                                 var newchunksize = Math.Min(processed, (ulong) random.Next(minChunkSize, maxChunkSize));
-                                var offset = random.Next((int) processed);
+                                var offset = (long) (random.NextDouble() * processed);
                                 random.NextBytes(rnd);
                                 originStream.Position = offset;
                                 originStream.Write(rnd, 0, (int) newchunksize);
@@ -370,7 +370,7 @@ namespace EWFLib
                                 }
                                 // Ends exactly at processed, so the rewrite touches the last
                                 // written bytes without extending the data.
-                                offset = (int) (processed - newchunksize);
+                                offset = (long) (processed - newchunksize);
                                 random.NextBytes(rnd);
                                 originStream.Position = offset;
                                 originStream.Write(rnd, 0, (int) newchunksize);
