@@ -78,7 +78,7 @@ namespace EWFLib.Sections
         }
 
         /// <summary>
-        /// Returns the bytes consumed, counting both 4-byte checksums. Example: 3 entries gives 24
+        /// Returns the bytes consumed, counting each 4-byte checksum read. Example: 3 entries gives 24
         /// + 4 + 12 + 4 = 44.
         /// </summary>
         public ulong Read(out ulong baseOffset)
@@ -111,6 +111,12 @@ namespace EWFLib.Sections
             if (numberOfEntries > (int.MaxValue - 4) / 4)
             {
                 throw new InvalidDataException($"Invalid number of table entries: {numberOfEntries}");
+            }
+
+            // An empty entry array is not written, so there is no array checksum to read.
+            if (numberOfEntries == 0)
+            {
+                return bytesRead;
             }
 
             // The extra 4 bytes are the checksum after the entry array.
