@@ -79,6 +79,10 @@ internal class EWFHashSection : EWFSection
         {
             bw.Write(this.__Md5);
         }
+        else
+        {
+            bw.SkipWrite(16);
+        }
 
         // skip all other hash length
         bw.SkipWrite(16);
