@@ -48,9 +48,10 @@ internal partial class EWFHeaderSection : EWFSection
             lines = body.Split(new[] {__Eol == "\n" ? HEADER_EOL : "\n"}, StringSplitOptions.None);
         }
 
-        // Seeds the flag from the body text, but the parse helpers and unrecognised lines below
-        // overwrite it, so the last section parsed decides the final value.
+        // Seeds the flag from the body text; the parse helpers and unrecognised lines below
+        // can only raise it, so any unknown section marks the whole header as unknown.
         isUnknownFormat = Regex.IsMatch(body, @"\b(XWF)[\d.]+\b");
+        bool sectionUnknown;
 
         // Line 0 holds the category count and is skipped. Each parse helper returns how many lines
         // it consumed, and the loop advances by that amount.
@@ -64,13 +65,16 @@ internal partial class EWFHeaderSection : EWFSection
                     i++;
                     break;
                 case "main":
-                    i += ParseMain(lines, i, out isUnknownFormat);
+                    i += ParseMain(lines, i, out sectionUnknown);
+                    isUnknownFormat |= sectionUnknown;
                     break;
                 case "srce":
-                    i += ParseSources(lines, i, out isUnknownFormat);
+                    i += ParseSources(lines, i, out sectionUnknown);
+                    isUnknownFormat |= sectionUnknown;
                     break;
                 case "sub":
-                    i += ParseSubjects(lines, i, out isUnknownFormat);
+                    i += ParseSubjects(lines, i, out sectionUnknown);
+                    isUnknownFormat |= sectionUnknown;
                     break;
                 default:
                     if (!string.IsNullOrWhiteSpace(line))
