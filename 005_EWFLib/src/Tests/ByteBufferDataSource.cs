@@ -50,7 +50,8 @@ internal class ByteBufferDataSource(MemoryStream buffer) : IDataSource, IDisposa
             var num = Math.Min(byteCount, Buffer.Length - Buffer.Position);
             // ToArray makes a copy of the whole stream on every read, so the cost grows with the
             // buffer size.
-            Marshal.Copy(Buffer.ToArray(), (int)Buffer.Position, destination, (int)num);
+            if (num > 0)
+                Marshal.Copy(Buffer.ToArray(), (int)Buffer.Position, destination, (int)num);
         }
     }
 
