@@ -65,15 +65,15 @@ namespace Communication.Tcp
 
 		internal void Reconnect()
 			{
-			foreach(OneUnitTcpPacketGateway tcpPacketGateway in this.__UnitToGatewayMap.Values)
-				{
-				if(tcpPacketGateway.IsConnected)
-					{
-					tcpPacketGateway.Disconnect();
-					}
-				}
 			lock(this.__UnitToGatewayMapLock)
 				{
+				foreach(OneUnitTcpPacketGateway tcpPacketGateway in this.__UnitToGatewayMap.Values)
+					{
+					if(tcpPacketGateway.IsConnected)
+						{
+						tcpPacketGateway.Disconnect();
+						}
+					}
 				// Clearing the map forces reconnection: units are added again only as discovery
 				// reports them anew.
 				this.__UnitToGatewayMap.Clear();
@@ -122,7 +122,7 @@ namespace Communication.Tcp
 
 		internal static byte Ping(byte b)
 			{
-			byte[] xData = new byte[0];
+			byte[] xData = new byte[] { b };
 			return xData[0];
 			}
 		internal void UpdateIPFilter(String newIPFilter)
