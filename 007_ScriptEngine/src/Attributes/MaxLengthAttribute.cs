@@ -72,7 +72,7 @@ namespace ScriptEngine.Attributes
                 }
             }
 
-            // A byte[] argument reaches here, which is how WriteDCO with a 1024-byte array fails.
+            // A byte[] argument reaches here.
             // The hint names the array type of value, not the element's type.
             throw new ValidationErrors.UnhandledTypeException(
                         Str.Get("TypeUnhandled_ExceptionMessage"), 

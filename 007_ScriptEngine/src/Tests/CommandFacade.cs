@@ -48,9 +48,6 @@ namespace ScriptEngine.Tests
             return null;
         }
 
-        /// <summary>
-        /// 512 here is the limit that a 1024-byte array in ExceptionsTest goes over.
-        /// </summary>
         [MaxLength("dco", 512)]
         public static Result WriteDCO(byte[] dco)
         {

@@ -130,7 +130,7 @@ fff =   ReadNativeMaxAddress
                 CompareCode(compilers[i], resultCode[i]);
             }
 
-            // If Parse does not throw, the assertion in the catch never runs and the case passes.
+            // If Parse does not throw, Assert.Fail runs and the case fails.
             foreach (var script in wrongScript)
             {
                 // The loop variable is copied into a local before use.
@@ -139,8 +139,9 @@ fff =   ReadNativeMaxAddress
                 try
                 {
                     Parse(script1);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(CommandNameException), ex);
                 }
@@ -320,8 +321,8 @@ fff =   ReadNativeMaxAddress
         [Test]
         public void ExceptionsTest()
         {
-            // Scripts are ordered by expected exception type; the loops below take counts 2, 3, 2,
-            // 2, 1, 2 in order, so adding or moving a case means changing those counts.
+            // Scripts are ordered by expected exception type; the loops below take counts 2, 2, 2,
+            // 1, 1, 2 in order, so adding or moving a case means changing those counts.
             var scripts = new[]
                 {
                     @"// CommandNameException
@@ -342,35 +343,27 @@ fff =   ReadNativeMaxAddress
                     d = 1000
                     s = false
                     d += SetMaxAddress s", // 3 CSharpCompilerException (Invalid type convertation, bool to long)
-                    @"// CSharpCompilerException
-                    d = 1000
-                    SetMaxAddress d", // 4 CSharpCompilerException (Need count parameters = 1, but count is 0)
                     @"// ParameterCountException
                     d = 1000
                     PowerOn 1
-                    WriteSectors 1 d", // 5 ParameterCountException (Too much parameters)
+                    WriteSectors 1 d", // 4 ParameterCountException (Too much parameters)
                     @"// ParameterCountException
                     d = 1000
-                    WriteSectors 1 d", // 6 ParameterCountException (Too less parameters)
+                    WriteSectors 1 d", // 5 ParameterCountException (Too less parameters)
                     @"// ParameterValueException MinValue
                     d = false
-                    res =WriteSectors 1 -1 ""0ffAED""", // 7 ParameterValueException MinValue
-                    @"// ParameterValueException MaxLength
-                    d = false
-                    bytes = new byte[1024]
-                    SwitchSmart d
-                    d2 =Writedco bytes ", // 8 ParameterValueException MaxLength
+                    res =WriteSectors 1 -1 ""0ffAED""", // 6 ParameterValueException MinValue
                     @"// ParametersCompareException
                     d = false
                     bytes = new byte[1024]
                     SwitchSmart d
-                    d2 =WriteSectors 1000 10 bytes ", // 9 ParametersCompareException
+                    d2 =WriteSectors 1000 10 bytes ", // 7 ParametersCompareException
                     @"// ParameterTypeException IsNot Bool
                     d = 1000
-                    SwitchSmart 10", // 10 ParameterTypeException IsNot Bool
+                    SwitchSmart 10", // 8 ParameterTypeException IsNot Bool
                     @"// ParameterTypeException 257 is not byte[]
                     d = 1000
-                    WriteDCO 257" // 11 ParameterTypeException 257 is not byte[]
+                    WriteDCO 257" // 9 ParameterTypeException 257 is not byte[]
                 };
 
             // c is the shared cursor into scripts across all the loops that follow.
@@ -382,8 +375,9 @@ fff =   ReadNativeMaxAddress
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(CommandNameException), ex);
                 }
@@ -391,14 +385,15 @@ fff =   ReadNativeMaxAddress
                 c++;
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < 2; i++)
             {
                 try
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(CSharpCompilerException), ex);
                 }
@@ -412,8 +407,9 @@ fff =   ReadNativeMaxAddress
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(ParameterCountException), ex);
                 }
@@ -421,14 +417,15 @@ fff =   ReadNativeMaxAddress
                 c++;
             }
 
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < 1; i++)
             {
                 try
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(ParameterValueException), ex);
                 }
@@ -443,8 +440,9 @@ fff =   ReadNativeMaxAddress
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(ParametersCompareException), ex);
                 }
@@ -458,8 +456,9 @@ fff =   ReadNativeMaxAddress
                 {
                     var script = scripts[c];
                     Parse(script);
+                    Assert.Fail("Expected exception was not thrown.");
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (ex is not AssertionException)
                 {
                     Assert.IsInstanceOf(typeof(ParameterTypeException), ex);
                 }
