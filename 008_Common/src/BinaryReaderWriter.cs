@@ -13,9 +13,9 @@ namespace Common
 			__Bytes = bytes;
 			__Position = 0;
 
-			// With no array given, writing starts into a 10-byte buffer that grows as needed.
+			// With no array given, writing starts into an empty buffer that grows as needed.
 			if (bytes == null)
-				__Bytes = new byte[10];
+				__Bytes = new byte[0];
 		}
 
 		public byte[] Data
