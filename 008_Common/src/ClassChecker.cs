@@ -33,9 +33,8 @@ namespace Common
                 Object[] attributes = pi.GetCustomAttributes(false);
                 foreach (Object attribute in attributes)
                 {                    
-                    // This compares exact types, so an attribute derived from attributeType is not
-                    // matched.
-                    if (attribute.GetType().Equals(attributeType))
+                    // This matches attributeType and any attribute derived from it.
+                    if (attributeType.IsInstanceOfType(attribute))
                     {
                         hasAttribute = true;
                         break;
