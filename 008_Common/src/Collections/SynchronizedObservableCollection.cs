@@ -162,7 +162,7 @@ namespace Common.Collections
     public IEnumerable<T> Where(Func<T, bool> predicate)
     {
       lock (__Lock) 
-        return __ReadOnlyCollection.Where(predicate);
+        return __ReadOnlyCollection.Where(predicate).ToList();
     }
   }
 }
