@@ -257,6 +257,8 @@ namespace Common.Collections
 				return;
 			}
 
+			__UIDispatcher.InvokeIfRequired( ( ) =>
+			{
 			__SupressNotifications = true;
 
 			var removingCount = Count - startIndex;
@@ -283,6 +285,7 @@ namespace Common.Collections
 			}
 
 			__SupressNotifications = false;
+			}, DispatcherPriority.DataBind );
 
 			__UIDispatcher.InvokeIfRequired( ( ) => OnCollectionChanged( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) ), DispatcherPriority.DataBind );
 		}
@@ -303,6 +306,8 @@ namespace Common.Collections
 				return;
 			}
 
+			__UIDispatcher.InvokeIfRequired( ( ) =>
+			{
 			__SupressNotifications = true;
 			__SlimLock.EnterWriteLock( );
 
@@ -326,6 +331,7 @@ namespace Common.Collections
 			}
 
 			__SupressNotifications = false;
+			}, DispatcherPriority.DataBind );
 
 			__UIDispatcher.InvokeIfRequired( ( ) => OnCollectionChanged( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) ), DispatcherPriority.DataBind );
 		}
