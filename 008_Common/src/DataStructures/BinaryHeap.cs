@@ -314,9 +314,9 @@ namespace Common.DataStructures
 
             bool removed;
 
-            // Reading __Heap[0] throws on an empty heap. An item equal to the top under CompareTo
-            // takes the cheaper extract path.
-            if (item.CompareTo(__Heap[0]) == 0)
+            // An empty heap falls through to the list search. An item that is the top under
+            // Equals takes the cheaper extract path.
+            if (!IsEmpty && EqualityComparer<T>.Default.Equals(item, __Heap[0]))
             {
                 ExtractTop();
                 removed = true;
