@@ -132,10 +132,10 @@ namespace Common.Hashing.HashStorage
 
       private Boolean AnalyseLine(String line)
       {
-         // A whole line that decodes as hex is a plain one-hash-per-line file, so column 0 is
-         // used.
+         // A whole line that decodes as hex of a known hash length is a plain one-hash-per-line
+         // file, so column 0 is used.
          var bytes = HashStorage.DecodeHexStatic(line);
-         if (bytes != null)
+         if (bytes != null && HashTypeExtensions.GetAllTypes().Any(e => (Int32)e.GetLength() == bytes.Length))
          {
             HashLengths.Add(bytes.Length);
             __SelectedCollumnIndex = 0;
