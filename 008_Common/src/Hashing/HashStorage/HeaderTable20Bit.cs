@@ -47,9 +47,9 @@ namespace Common.Hashing.HashStorage
 
       internal HashHeader Get(UInt32 hashId)
       {
-         // In static mode headers come from memory. Otherwise every lookup seeks and reads one
-         // header from the stream.
-         if(__IsStatic)
+         // In static mode, once loaded, headers come from memory. Otherwise every lookup seeks and
+         // reads one header from the stream.
+         if(__IsStatic && __Loaded)
          {
             return __Headers[hashId];
          }
