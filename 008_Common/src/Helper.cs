@@ -226,6 +226,7 @@ namespace Common
                     {
                         canConnectToPort = false;
                     }
+                    client.Close();
                 }
                 else
                 {
@@ -1333,9 +1334,8 @@ namespace Common
                     bool completed;
                     lock (decoder)
                     {
-                        decoder.Reset();
-                        // Reset runs before every Convert, so the decoder carries no state from
-                        // one call to the next. The lock only serializes use of this decoder,
+                        // The decoder keeps any partial character bytes from one call to the
+                        // next. The lock only serializes use of this decoder,
                         // which belongs to this one enumeration. charsUsed counts bytes consumed,
                         // not characters. A segment that decodes to more than 1024 characters is
                         // therefore handled over several passes of this loop.

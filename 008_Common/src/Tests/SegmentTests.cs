@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Text;
 using NUnit.Framework;
 
 namespace Common.Tests
@@ -29,6 +31,17 @@ namespace Common.Tests
       Assert.IsTrue(segment.FindBitFrom(3, true, ref index));
       Assert.AreEqual(10UL, index);
       Assert.IsFalse(segment.FindBitFrom(11, true, ref index));
+    }
+
+    [Test]
+    public void ACharacterSplitBetweenSegmentsIsDecodedWhole()
+    {
+      var bytes = Encoding.UTF8.GetBytes("caf\u00e9\nna\u00efve");
+      using var first = new Segment(4);
+      using var second = new Segment(bytes.Length - 4);
+      first.FillFrom(bytes, 4);
+      second.FillFrom(bytes.Skip(4).ToArray());
+      CollectionAssert.AreEqual(new[] { "caf\u00e9", "na\u00efve" }, new[] { first, second }.DecodeToSequenceLines(Encoding.UTF8));
     }
 
     [Test]
