@@ -43,6 +43,11 @@ namespace NetFSTools
 		private readonly ulong __MaxItemsPerRead;
 
 		/// <summary>
+		/// Число кластеров в одном элементе кэша для текущего чтения.
+		/// </summary>
+		private ulong __ClustersInCacheItem = 1;
+
+		/// <summary>
 		/// метод кэширования.
 		/// </summary>
 		private readonly CacheMethod __Method;
@@ -127,16 +132,16 @@ namespace NetFSTools
 					{
 						// Здесь просто считываем независимо от буфера
 						// что есть в кэше.
-						for (ulong i = startCluster; i < __MaxItemsPerRead + startCluster; i++)
+						for (ulong i = 0; i < __MaxItemsPerRead; i++)
 						{
 							// This counts how many blocks in a row are missing, stopping at the
 							// first one already cached. Read-ahead therefore never re-reads a
 							// block that is already held.
-							var val = ReadCache(i);
+							var val = ReadCache(startCluster + i * __ClustersInCacheItem);
 							if (val != null)
 							{
 								// в кэше уже есть сохраненное значение.
-								return (i - startCluster);
+								return i;
 							}
 						}
 						return __MaxItemsPerRead;
@@ -188,6 +193,7 @@ namespace NetFSTools
 					// Идет избыточная загрузка. 
 					// Сейчас загружается блок сверх данного,
 					// но может и надо больше.
+					__ClustersInCacheItem = __CacheItemSize / target.ClusterSize;
 					uint unreadElementsInRow = (uint)GetUnreadBlocksInRow(startСluster);
 					ulong unreadClustersInRow = (target.ClusterCount - startСluster) / __CacheItemSize;
 					if (unreadClustersInRow <= 0)
@@ -224,7 +230,7 @@ namespace NetFSTools
 				}
 				if (cacheItem != null)
 				{
-					buffer.FillFrom(cacheItem, 0, 0, (uint)buffer.Size);
+					buffer.FillFrom(cacheItem, 0, 0, __CacheItemSize);
 					return;
 				}
 			}
