@@ -108,9 +108,11 @@ namespace NetFSTools
 			{
 				for ( ulong pos = 0; pos < Size; pos += blockSize )
 				{
-					Segment blockBuffer = new Segment( blockSize );
+					uint count = (uint)System.Math.Min( (ulong)blockSize, Size - pos );
 
-					ReadData( pos, blockSize, blockBuffer );
+					Segment blockBuffer = new Segment( count );
+
+					ReadData( pos, count, blockBuffer );
 
 					yield return blockBuffer;
 				}

@@ -74,6 +74,15 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void BlocksLargerThanAClusterEndWithTheShortLastBlock()
+        {
+            using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly);
+            var blocks = new ClusterLinearizer(space, 3000).ReadAllByBlocks(1024).Select(block => block.GetByteArray()).ToList();
+            CollectionAssert.AreEqual(new[] { 1024, 1024, 952 }, blocks.Select(block => block.Length));
+            CollectionAssert.AreEqual(__Image.Take(3000).ToArray(), blocks.SelectMany(block => block).ToArray());
+        }
+
+        [Test]
         public void ReadsOutsideABoundedSpaceAreRefused()
         {
             using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly, 512);
