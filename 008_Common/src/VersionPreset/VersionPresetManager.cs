@@ -13,7 +13,7 @@ namespace Common.VersionPreset
         public const string FILE_EXTENTIONVIEW = "Json";
         public const string FILE_EXTENTION = ".json";
         DataModel __DataModel;
-        List<ErrorMessage> __Errors;
+        List<ErrorMessage> __Errors = new List<ErrorMessage>();
         Type __TargetClassType;
 
         /// <summary>
