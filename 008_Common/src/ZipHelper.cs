@@ -128,7 +128,7 @@ namespace Common
                         if (__ZipFile.ContainsEntry(newEntryName))
                             continue;
 
-                        __ZipFile.AddDirectory(entryData.FullPath, string.Format(@"ziptmp\{0}", entryData.PathInArchieve)).FileName = newEntryName;
+                        __ZipFile.AddDirectory(entryData.FullPath, newEntryName);
 
                         entryData.EntryName = string.Format("{0}_{1}", entryData.EntryName, i.ToString(CultureInfo.InvariantCulture).PadLeft(3, '0'));
                         break;
@@ -278,7 +278,7 @@ namespace Common
                 if (!entry.FileName.StartsWith(baseFolder))
                     continue;
 
-                string entryFileName = destination + "/" + entry.FileName.Replace(string.Format("{0}/", baseFolder), "");
+                string entryFileName = destination + "/" + (entry.FileName.StartsWith(string.Format("{0}/", baseFolder)) ? entry.FileName.Substring(baseFolder.Length + 1) : entry.FileName);
                 if (!IsWithinFolder(destination, entryFileName))
                     continue;
 
@@ -361,7 +361,7 @@ namespace Common
             bool isFolder = string.IsNullOrEmpty(System.IO.Path.GetFileName(fileName));
             if (isFolder)
             {
-                string pathInArchieve = fileName.Replace("\\", "/") + "/";
+                string pathInArchieve = fileName.Replace("\\", "/").TrimEnd('/') + "/";
                 return __ZipFile.Entries.Where(entry => entry.FileName.StartsWith(pathInArchieve)).Any();
             }
             else
