@@ -275,6 +275,19 @@ namespace GUILib.Controls.Carousel
 
         private void Carousel_Loaded(object sender, RoutedEventArgs e)
         {
+            if (__ContentPanel != null)
+                __ContentPanel.SizeChanged -= __ContentPanel_SizeChanged;
+            if (__LeftButton != null)
+                __LeftButton.Click -= LeftButton_Click;
+            if (__RightButton != null)
+                __RightButton.Click -= RightButton_Click;
+            if (__ScrollViewer != null)
+            {
+                __ScrollViewer.SizeChanged -= ScrollViewer_SizeChanged;
+                __ScrollViewer.ScrollChanged -= ScrollViewer_ScrollChanged;
+                __ScrollViewer.PreviewMouseWheel -= __ScrollViewer_PreviewMouseWheel;
+            }
+
             __ScrollViewer = Template.FindName("ScrollViewer", this) as TorvirixScrollViewer;
             __ContentPanel = Template.FindName("ContentPanel", this) as CarouselPanel;
 
@@ -343,8 +356,10 @@ namespace GUILib.Controls.Carousel
         /// </summary>
         private void UpdateIsEnabledForHorizontalScrollButtons()
         {
-            __LeftButton.IsEnabled = __ScrollViewer.CanScrollToTheLeft();
-            __RightButton.IsEnabled = __ScrollViewer.CanScrollToTheRight();
+            if (__LeftButton != null)
+                __LeftButton.IsEnabled = __ScrollViewer.CanScrollToTheLeft();
+            if (__RightButton != null)
+                __RightButton.IsEnabled = __ScrollViewer.CanScrollToTheRight();
         }
 
 
