@@ -77,7 +77,7 @@ namespace GUILib.Controls.Carousel
             double summedWidthFromLeft = 0;
             // A ChildToFill that is not among the children gives -1. Then nothing is arranged, and
             // children keep their previous placement.
-            if (centerIndex == -1)
+            if (centerIndex == -1 || childrenCount == 0)
                 return arrangeSize;
             Rect centerRect = new Rect(0, 0, arrangeSize.Width, arrangeSize.Height);
             Rect sizeRect;
@@ -146,7 +146,7 @@ namespace GUILib.Controls.Carousel
             Rect centerRect = new Rect(0, 0, arrangeSize.Width, arrangeSize.Height);
             // Like the horizontal case, a ChildToFill that is not a child leaves every child
             // unarranged.
-            if (centerIndex != -1)
+            if (centerIndex != -1 && childrenCount > 0)
             {
                 for (int i = 0; i < centerIndex + 1; i++)
                 {
