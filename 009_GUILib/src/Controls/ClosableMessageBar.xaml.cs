@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 
 namespace GUILib.Controls
 {
@@ -41,10 +42,9 @@ namespace GUILib.Controls
         {
             get
             {
-                // Returns the first inline's ToString, which gives the run's text only when the
-                // inline's type overrides ToString.
+                // Returns the plain text held by the hyperlink's inlines.
                 if (this.LinkUrl.Inlines.FirstInline != null)
-                    return this.LinkUrl.Inlines.FirstInline.ToString();
+                    return new TextRange(this.LinkUrl.ContentStart, this.LinkUrl.ContentEnd).Text;
                 else
                     return "";
             }
