@@ -139,9 +139,11 @@ namespace GUILib.Controls.EntityMatching.UI
             // setters.
             if (!ImportDate(ref __DateFrom, serialized[0]))
                 return false;
+            OnPropertyChanged(nameof(DateFrom));
 
             if (!ImportDate(ref __DateTill, serialized[1]))
                 return false;
+            OnPropertyChanged(nameof(DateTill));
 
             return true;
         }
