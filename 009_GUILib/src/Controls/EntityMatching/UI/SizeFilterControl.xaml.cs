@@ -205,16 +205,16 @@ namespace GUILib.Controls.EntityMatching.UI
             // TryParse writes straight into the mode and size-type fields, so a later failure
             // leaves them changed.
             if (!Enum.TryParse(data_arr[0], out __CurrentMode)) return false;
-            // An empty field leaves the value at 0, so a border exported as null is imported as 0.
+            // An empty field leaves the value at 0; such a border is restored as null below.
             if (!String.IsNullOrEmpty(data_arr[1]) && !Int64.TryParse(data_arr[1], out left)) return false;
             if (!String.IsNullOrEmpty(data_arr[2]) && !Int64.TryParse(data_arr[2], out rigth)) return false;
             if (!Enum.TryParse(data_arr[3], out __CurrentSizeType)) return false;
             
             // Установка DataContext через свойства
-            LeftBorder = left;
-            RigthBorder = rigth;
-            NumericTextBoxLeftBorder.Text = left.ToString();
-            NumericTextBoxRigthBorder.Text = rigth.ToString();
+            LeftBorder = String.IsNullOrEmpty(data_arr[1]) ? (Int64?)null : left;
+            RigthBorder = String.IsNullOrEmpty(data_arr[2]) ? (Int64?)null : rigth;
+            NumericTextBoxLeftBorder.Text = LeftBorder.ToString();
+            NumericTextBoxRigthBorder.Text = RigthBorder.ToString();
 
             // If the index is unchanged, no selection event fires. __CurrentMode is already set by
             // the parse, but IsRigthBorderEnable is not refreshed.
