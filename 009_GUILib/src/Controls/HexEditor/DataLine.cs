@@ -45,6 +45,7 @@ namespace GUILib.Controls.HexEditor
         {
             FillLine(lineOffset, offsetSectionSize, bytesPerLine, sectorSize, state);
             __Data = data;
+            __HexString = null;
             __RealBytesPerLine = realBytesPerLine;
             __SelectionStart = null;
             __SelectionEnd = null;
@@ -149,7 +150,7 @@ namespace GUILib.Controls.HexEditor
                 __HexString = Regex.Replace(result, @"\s", "");
                 return result;
             }
-            // The whitespace-free copy is cached only on the first call, and HexString rebuilds it
+            // The whitespace-free copy is cached only on the first call after each fill, and HexString rebuilds it
             // only while it is null or empty.
             if (string.IsNullOrEmpty(__HexString))
                 __HexString = Regex.Replace(result, @"\s", "");
