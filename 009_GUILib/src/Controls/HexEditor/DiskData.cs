@@ -199,7 +199,9 @@ namespace GUILib.Controls.HexEditor
         public byte[] GetSector(long LBA)
         {
             ReadSector(LBA, false);
-            __Cache.TryGetValue(LBA, out byte[] sector);
+            byte[] sector;
+            lock (__ReadLock)
+                __Cache.TryGetValue(LBA, out sector);
             // An unreadable or out-of-range sector is returned as zeros, so callers never get
             // null.
             if (sector == null)
@@ -239,16 +241,24 @@ namespace GUILib.Controls.HexEditor
 
         public void Clear()
         {
-            __Cache.Clear();
+            lock (__ReadLock)
+            {
+                __Cache.Clear();
+                __CacheQueue.Clear();
+                __BadSectors.Clear();
+            }
         }
 
         public void SetValue(ulong offset, byte value)
         {
             long LBA = (long)(offset / SectorSize);
             // A value is written only into a cached sector; otherwise the write is silently lost.
-            if (__Cache.TryGetValue(LBA, out byte[] sector))
+            lock (__ReadLock)
             {
-                sector[(uint)(offset % SectorSize)] = value;
+                if (__Cache.TryGetValue(LBA, out byte[] sector))
+                {
+                    sector[(uint)(offset % SectorSize)] = value;
+                }
             }
         }
 
@@ -349,10 +359,13 @@ namespace GUILib.Controls.HexEditor
 
         public SectorState GetSectorState(long LBA)
         {
-            if (__Cache.ContainsKey(LBA))
-                return SectorState.READY;
-            if (__BadSectors.Contains(LBA))
-                return SectorState.BAD;
+            lock (__ReadLock)
+            {
+                if (__Cache.ContainsKey(LBA))
+                    return SectorState.READY;
+                if (__BadSectors.Contains(LBA))
+                    return SectorState.BAD;
+            }
             return SectorState.LOADING;
         }
 
