@@ -149,7 +149,7 @@ namespace GUILib.Controls.HexEditor
 
             int additional = (int)(BUFFER_SIZE / __Container.SectorSize);
 
-            (__Container.DataSource as DiskData).ReadSectors(lba - (next ? 0 : additional), (int)(BUFFER_SIZE / __Container.SectorSize), __MemoryBuffer);
+            (__Container.DataSource as DiskData).ReadSectors(next ? lba : Math.Max(0L, lba - additional + 1), (int)(BUFFER_SIZE / __Container.SectorSize), __MemoryBuffer);
         }
     }
 }
