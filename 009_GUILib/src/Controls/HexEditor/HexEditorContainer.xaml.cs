@@ -1030,6 +1030,11 @@ namespace GUILib.Controls.HexEditor
                 return;
             }
 
+            if (DataSource is null)
+            {
+                return;
+            }
+
             long visualLine = GetVisualLineNumberFromPosition(currentPosition.Y);
             int element = GetByteNumber(currentPosition.X);
             if (!(DataSource is PredefinedData) &&
@@ -1080,6 +1085,11 @@ namespace GUILib.Controls.HexEditor
             Point currentPosition = e.GetPosition(Lines);
             Rect availableRegion = new Rect(Lines.RenderSize);
             if (!availableRegion.Contains(currentPosition))
+            {
+                return;
+            }
+
+            if (DataSource is null)
             {
                 return;
             }
@@ -1771,7 +1781,7 @@ namespace GUILib.Controls.HexEditor
                     __Selection.Set(__Selection.LastLine, 0);
                     break;
                 case HexEditorSelectionDirection.End:
-                    MoveSelectionTo(__Selection.LastLine, BytesPerLine);
+                    MoveSelectionTo(__Selection.LastLine, BytesPerLine - 1);
                     break;
                 case HexEditorSelectionDirection.CtrlHome:
                     MoveSelectionToOneElement(GetVisualLineNumber(0L), 0);
@@ -2387,12 +2397,12 @@ namespace GUILib.Controls.HexEditor
 
             // Every sector touched by the paste is read, and the first BAD one throws
             // DiskException before any byte is cached, so a paste never half-lands in a bad area.
-            // The loop's last sector is computed as (start + length) / SectorSize − 1.
+            // The loop's last sector is computed as (start + length − 1) / SectorSize.
             ulong index = startByte / SectorSize;
-            long num = (long)((startByte + (uint)availableLength) / SectorSize) - 1;
+            long num = (long)((startByte + (uint)availableLength - 1) / SectorSize);
             for (long i = (long)index; i <= num; i++)
             {
-                ((DiskData)DataSource).ReadSector(i, false);
+                (DataSource as DiskData)?.ReadSector(i, false);
                 if (DataSource.GetSectorState(i) == SectorState.BAD)
                 {
                     throw new DiskException("");
@@ -2531,7 +2541,7 @@ namespace GUILib.Controls.HexEditor
             this.HexEditorFinder.OnNothingFound += () =>
             {
                 this.OnFindEnd?.Invoke(false, false);
-                ((DiskData)DataSource).ReadDataFromSource();
+                (DataSource as DiskData)?.ReadDataFromSource();
             };
         }
 
@@ -2711,7 +2721,9 @@ namespace GUILib.Controls.HexEditor
                     continue;
                 }
 
-                if (index != 0 && modifiedSectors[index - 1] == modifiedSectors[index] - 1 &&
+                if (currentCounter >= 0 &&
+                    sectorCountPairs[currentCounter].Lba + sectorCountPairs[currentCounter].SectorCount ==
+                    modifiedSectors[index] &&
                     sectorCountPairs[currentCounter].SectorCount < maxBlockSize)
                 {
                     sectorCountPairs[currentCounter] = (sectorCountPairs[currentCounter].Lba,
@@ -2844,7 +2856,7 @@ namespace GUILib.Controls.HexEditor
         {
             foreach (int index in this.__HoverLines)
             {
-                if (this.__Lines[index] is DataLine dataLine)
+                if (index < this.__Lines.Count && this.__Lines[index] is DataLine dataLine)
                     dataLine.Clear(SelectionType.Hover);
             }
         }
