@@ -346,7 +346,17 @@ namespace GUILib.Controls.HexEditor
             long div = (long)(hexLinesOffset / HexEditorHelper.HexEditorContainer.BytesPerLine);
             __HexLinesOffset = div * HexEditorHelper.HexEditorContainer.BytesPerLine;
 
+            long previousLinearSpaceOffset = __LinearSpaceOffset;
             ReInitializeLinearSpaceOffsetAfterJump();
+
+            // Within the first half part UpdateHexLines never moves the window, so a window moved
+            // back to the start is read here.
+            if (__HexLinesOffset <= HALF_PART_IN_BYTES && __LinearSpaceOffset != previousLinearSpaceOffset)
+            {
+                CheckLinearSpaceOffsetAndRunReading();
+                return;
+            }
+
             UpdateHexLines();
         }
         #endregion
