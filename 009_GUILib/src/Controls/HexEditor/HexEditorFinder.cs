@@ -18,6 +18,7 @@ namespace GUILib.Controls.HexEditor
 
         private bool __IsStarted;
         private bool __Stop;
+        private Action __PendingResult;  // Result notification raised once the search task has finished
 
         // Проверка на то, что последний вызов был вызван по Next или по Previous (используется при попытке начать новый поиск)
         private bool __IsLastDirectionNext = false;
@@ -135,7 +136,6 @@ namespace GUILib.Controls.HexEditor
         public void Stop()
         {
             __Stop = true;
-            __IsStarted = false;
         }
 
         /// <summary>
@@ -181,7 +181,11 @@ namespace GUILib.Controls.HexEditor
                 {
                     // AfterFind runs even if InternalFind throws, so IsStarted is cleared and a
                     // new search can begin.
+                    Action result = __PendingResult;
+                    __PendingResult = null;
                     AfterFind();
+                    if (result != null)
+                        __Container.Dispatcher.Invoke(result);
                 }
             });
         }
@@ -200,14 +204,15 @@ namespace GUILib.Controls.HexEditor
         protected void NothingFound()
         {
             Stop();
-            __Container.Dispatcher.Invoke(() => OnNothingFound?.Invoke());
+            __PendingResult = () => OnNothingFound?.Invoke();
         }
 
         protected void Finded(ulong offset)
         {
             Stop();
             // The handler receives the match offset and the pattern length.
-            __Container.Dispatcher.Invoke(() => OnFinded?.Invoke(offset, (uint)Values.Length));
+            uint length = (uint)Values.Length;
+            __PendingResult = () => OnFinded?.Invoke(offset, length);
         }
 
         private double __CurrentSectorsCount;
