@@ -22,9 +22,12 @@ namespace GUILib.Controls
             // TransformFromDevice M11 and M22 give the size of one device pixel in
             // device-independent units: at 150% scaling that is 1/1.5, about 0.667.
             PresentationSource source = PresentationSource.FromVisual(this);
+            Matrix fromDevice = source != null && source.CompositionTarget != null
+                ? source.CompositionTarget.TransformFromDevice
+                : Matrix.Identity;
             return new Size(
-                source.CompositionTarget.TransformFromDevice.M11,
-                source.CompositionTarget.TransformFromDevice.M22);
+                fromDevice.M11,
+                fromDevice.M22);
         }
     }
 }
