@@ -88,11 +88,11 @@ namespace GUILib.Controls
 
         private void SetSMARTGraphDrawerBrushes()
         {
-            __SectionIntervalBrush = __DrawingScheme.BackgroundLineBrush;
+            __SectionIntervalBrush = __DrawingScheme.BackgroundLineBrush.Clone();
             __SectionIntervalBrush.Opacity = 0.5;
             __GraphSectionBackgroundBrush = __DrawingScheme.GraphLineBrush.Clone();
             __GraphSectionBackgroundBrush.Opacity = 0.2;
-            __SectionIntervalBrush = __DrawingScheme.BackgroundLineBrush;
+            __SectionIntervalBrush = __DrawingScheme.BackgroundLineBrush.Clone();
             __SectionIntervalBrush.Opacity = 0.5;
         }
 
