@@ -134,6 +134,9 @@ public class SortableListView : ListView
         }
         catch
         {
+            // The items cannot be compared directly, so the view is left unsorted.
+            dataView.SortDescriptions.Clear();
+            dataView.Refresh();
         }
     }
 
