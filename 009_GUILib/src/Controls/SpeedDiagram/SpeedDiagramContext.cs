@@ -273,8 +273,11 @@ namespace GUILib.Controls.SpeedDiagram
                 // The Y axis points down, so higher speeds sit closer to the top of the canvas.
                 return SafeGraphValue(__Diagram.Diagram.Height - (double)currentPoint.Value / ordinateBlockSize);
             }
-            // For a negative value the other point's raw value is returned, not a pixel Y
-            // position.
+            // For a negative value the other point's pixel Y position is used; if that point is
+            // negative too, its negative value is returned so the segment stays transparent.
+            if (otherPoint.Value >= 0) {
+                return SafeGraphValue(__Diagram.Diagram.Height - (double)otherPoint.Value / ordinateBlockSize);
+            }
             return otherPoint.Value;
         }
         private static SolidColorBrush DetermineLineColor(double y1, double y2) {
