@@ -178,13 +178,14 @@ namespace GUILib.Controls.TorvirixGraph
         }
 
         /// <summary>
-        /// Fields are written directly so one reset notification replaces five separate ones.
+        /// Fields are written directly so one reset notification replaces six separate ones.
         /// </summary>
         internal static void Clear(GraphRecord record)
         {
             record.__Opacity = 1;
             record.__HeadIndex = -1;
             record.__OperationTime = 0;
+            record.__RelativeOperationTime = 0;
             record.__LbaNumber = -1;
             record.__SectorStatus = SectorStatus.Good;
             record.OnPropertyChanged(nameof(Clear));
