@@ -535,7 +535,7 @@ namespace GUILib.Controls.TorvirixGraph
                 return;
             }
 
-            __LbaScaleIndex = __CurrentIndex / __LbaScaleInterval + 1;
+            __LbaScaleIndex = __LbaScaleInterval == 0 ? 0 : __CurrentIndex / __LbaScaleInterval + 1;
             if (__LbaScaleIndex >= __LbaLabelsCount)
             {
                 __LbaScaleIndex = __LbaLabelsCount - 1;
