@@ -30,7 +30,7 @@ public sealed class TorvirixScroll : ContentControl
         LeftScrollingButtonVisibilityProperty = DependencyProperty.Register("LeftScrollingButtonVisibility", typeof(Visibility), typeof(TorvirixScroll), new PropertyMetadata(Visibility.Collapsed));
         RightScrollingButtonVisibilityProperty = DependencyProperty.Register("RightScrollingButtonVisibility", typeof(Visibility), typeof(TorvirixScroll), new PropertyMetadata(Visibility.Collapsed));
         TorvirixScrollStepProperty = DependencyProperty.Register(nameof(TorvirixScrollStep), typeof(double), typeof(TorvirixScroll), new PropertyMetadata(16d));
-        LeftSideContentProperty = DependencyProperty.Register(nameof(LeftSideContent), typeof(object), typeof(TorvirixScroll), new PropertyMetadata(Visibility.Collapsed));
+        LeftSideContentProperty = DependencyProperty.Register(nameof(LeftSideContent), typeof(object), typeof(TorvirixScroll), new PropertyMetadata(null));
         RightSideContentProperty = DependencyProperty.Register(nameof(RightSideContent), typeof(object), typeof(TorvirixScroll));
         CanScrollProperty = DependencyProperty.Register(nameof(CanScroll), typeof(bool), typeof(TorvirixScroll), new PropertyMetadata(true));
         DefaultStyleKeyProperty.OverrideMetadata(typeof(TorvirixScroll),
@@ -109,12 +109,14 @@ public sealed class TorvirixScroll : ContentControl
         __TorvirixScrollLeftButton = Template.FindName("LeftButton", this) as RepeatButton;
         if (__TorvirixScrollLeftButton != null)
         {
+            __TorvirixScrollLeftButton.Click -= (TorvirixScrollLeftButtonClick);
             __TorvirixScrollLeftButton.Click += (TorvirixScrollLeftButtonClick);
         }
 
         __TorvirixScrollRightButton = Template.FindName("RightButton", this) as RepeatButton;
         if (__TorvirixScrollRightButton != null)
         {
+            __TorvirixScrollRightButton.Click -= (TorvirixScrollRightButtonClick);
             __TorvirixScrollRightButton.Click += (TorvirixScrollRightButtonClick);
         }
 
@@ -122,6 +124,7 @@ public sealed class TorvirixScroll : ContentControl
         __LeftContentPanel = Template.FindName("ContentPanel", this) as ContentPresenter;
         if (__LeftContentPanel != null)
         {
+            __LeftContentPanel.SizeChanged -= (LeftContentPanel__SizeChanged);
             __LeftContentPanel.SizeChanged += (LeftContentPanel__SizeChanged);
         }
 
@@ -129,6 +132,9 @@ public sealed class TorvirixScroll : ContentControl
         {
             // This part lives inside the scroll viewer's own template, so it is looked up there.
             __TorvirixHorizontalScrollBar = __ScrollViewerControl.Template.FindName("PART_HorizontalScrollBar", __ScrollViewerControl) as ScrollBar;
+            __ScrollViewerControl.SizeChanged -= (ScrollViewerControlSizeChanged);
+            __ScrollViewerControl.ScrollChanged -= (ScrollViewerControlScrollChanged);
+            __ScrollViewerControl.PreviewMouseWheel -= (ScrollViewerControl__PreviewMouseWheel);
             __ScrollViewerControl.SizeChanged += (ScrollViewerControlSizeChanged);
             __ScrollViewerControl.ScrollChanged += (ScrollViewerControlScrollChanged);
             __ScrollViewerControl.PreviewMouseWheel += (ScrollViewerControl__PreviewMouseWheel);
