@@ -26,7 +26,7 @@ namespace GUILib.Converters
         {
             // Positive indices count from the start, zero and negative from the end; e.g. length
             // 10, -3 gives 7, and 0 gives 10, so a zero start needs OpenStart.
-            return inputIndex > 0 ? inputIndex : length + inputIndex;
+            return Math.Max(0, Math.Min(length, inputIndex > 0 ? inputIndex : length + inputIndex));
         }
 
         public object ConvertBack(
