@@ -322,6 +322,7 @@ namespace GUILib.Dialogs.Printing
         {
             new PrintingPermission(PrintingPermissionLevel.DefaultPrinting).Assert();
 
+            XpsDocument xpsDocument = null;
             try
             {
                 // A fixed layout size is used instead of the computed printable area.
@@ -329,7 +330,18 @@ namespace GUILib.Dialogs.Printing
                 CustomizeDocument(flowDocument, pageSize);
                 // This call advances __LastPageNumber by this document's page count, so
                 // consecutive PrintDocument calls number their pages continuously.
-                DocumentPaginatorWrapper docWrapper = GetDocumentPaginatorWrapper(flowDocument, pageSize);
+                DocumentPaginator docWrapper;
+                if (PageRangeSelection == PageRangeSelection.UserPages)
+                {
+                    SaveAsXps(flowDocument, __TempFileName, pageSize);
+                    // The temp package stays open until the pages are written.
+                    xpsDocument = new XpsDocument(__TempFileName, FileAccess.Read);
+                    docWrapper = GetDocumentPaginator(xpsDocument);
+                }
+                else
+                {
+                    docWrapper = GetDocumentPaginatorWrapper(flowDocument, pageSize);
+                }
                 if (docWrapper == null)
                 {
                     return;
@@ -346,6 +358,7 @@ namespace GUILib.Dialogs.Printing
             }
             finally
             {
+                xpsDocument?.Close();
                 CodeAccessPermission.RevertAssert();
             }
 
@@ -435,10 +448,10 @@ namespace GUILib.Dialogs.Printing
                 if (PageRange.PageFrom == PageRange.PageTo)
                 {
                     PageContent source = new PageContent();
-                    // With a single-page range, PageFrom is used directly as a 1-based index into
-                    // this document's pages, with no startPage offset.
-                    source.Source = doc.Pages[PageRange.PageFrom - 1].Source;
-                    ((IUriContext)source).BaseUri = ((IUriContext)doc.Pages[PageRange.PageFrom - 1]).BaseUri;
+                    // With a single-page range, PageFrom is converted into a 0-based index into
+                    // this document's pages through the startPage offset.
+                    source.Source = doc.Pages[PageRange.PageFrom - startPage].Source;
+                    ((IUriContext)source).BaseUri = ((IUriContext)doc.Pages[PageRange.PageFrom - startPage]).BaseUri;
 
                     // The page is loaded while the source package is still open, so the copy stays
                     // readable after the temp package closes.
@@ -492,9 +505,9 @@ namespace GUILib.Dialogs.Printing
         /// </returns>
         private bool IsCrossingPageRange(int startPage)
         {
-            // The comparisons are strict, so a range that touches this document only at its first
-            // or last page counts as not crossing.
-            return startPage < PageRange.PageTo && __LastPageNumber > PageRange.PageFrom;
+            // The comparisons are inclusive, so a range that touches this document only at its first
+            // or last page counts as crossing.
+            return startPage <= PageRange.PageTo && __LastPageNumber >= PageRange.PageFrom;
         }
 
         // Saves FlowDocument to file as XPS in specific size
