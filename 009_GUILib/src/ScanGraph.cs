@@ -350,6 +350,16 @@ namespace GUILib
 			{
 				components.Dispose();
 			}
+			if (disposing && (__GraphBitmap != null))
+			{
+				__GraphBitmap.Dispose();
+				__GraphBitmap = null;
+			}
+			if (__QuickGraphHandle != IntPtr.Zero)
+			{
+				DeleteQuickGraph(__QuickGraphHandle);
+				__QuickGraphHandle = IntPtr.Zero;
+			}
 			base.Dispose(disposing);
 		}
 
