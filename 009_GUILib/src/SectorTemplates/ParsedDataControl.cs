@@ -454,8 +454,8 @@ namespace GUILib.SectorTemplates
 				long sectorsPerCluster = InitializeSectorsPerCluster (item);
 
 				// Важно именно так получить Root Template offset, ибо именно он будет отоброжаться в WhereIsIT-е в виде координаты
-				int rootTemplateOffset =
-					int.Parse (Regex.Matches (__RootShortInfoCollection[__SelectedTemplateRootIndex].FullName, @"#(\d+)")[0]
+				long rootTemplateOffset =
+					long.Parse (Regex.Matches (__RootShortInfoCollection[__SelectedTemplateRootIndex].FullName, @"#(\d+)")[0]
 						        .Groups[1].Value);
 
 				// A cluster number becomes an absolute sector. For example, cluster 4 with 8
