@@ -453,7 +453,8 @@ public sealed class SpeedGraph : Control
 		switch(cursorDirection)
 		{
 			case CursorDirection.Forward:
-				__GraphData[newArrayIndex + 1].Value = UNKNOWN_VALUE;
+				if(newArrayIndex + 1 < MAX_GRAPH_DATA)
+					__GraphData[newArrayIndex + 1].Value = UNKNOWN_VALUE;
 				break;
 			case CursorDirection.Backward:
 				__GraphData[Math.Max(newArrayIndex - 1, 0)].Value = UNKNOWN_VALUE;
@@ -618,6 +619,14 @@ public sealed class SpeedGraph : Control
 		out long ny1,
 		out long ny2)
 	{
+		// Cells past the cache hold no data, as AddValue drops blocks beyond it.
+		if(x1 / __BlockSize >= MAX_GRAPH_DATA)
+		{
+			ny1 = ny2 = UNKNOWN_VALUE;
+			return;
+		}
+
+		x2 = Math.Min(x2, MAX_GRAPH_DATA * __BlockSize);
 		long average = 0, count = 0;
 		long[] excH = new long[3], excC = new long[3];
 		int excCount = 0;
@@ -774,7 +783,7 @@ public sealed class SpeedGraph : Control
 		if(__BlockSize == 0)
 			return (float)__DrawingRect.Height / maxY;
 
-		for(var i = 1; i < __MaxX / __BlockSize; i++)
+		for(var i = 1; i < Math.Min(__MaxX / __BlockSize, MAX_GRAPH_DATA); i++)
 		{
 			if(__GraphData[i].Value > maxY)
 				maxY = __GraphData[i].Value;
