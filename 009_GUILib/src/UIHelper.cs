@@ -438,7 +438,7 @@ namespace GUILib
 
             foreach (var textChange in args.Changes)
             {
-                if (textChange.AddedLength > 0)
+                if (textChange.AddedLength > 0 || textChange.RemovedLength > 0)
                 {
                     newText = newText.Substring(0, textChange.Offset);
                 }
@@ -452,7 +452,7 @@ namespace GUILib
 
                 // The bounds check avoids a Substring past the end when several changes overlap
                 // the current text.
-                if (textChange.AddedLength > 0 && textChange.Offset + textChange.AddedLength <= tb.Text.Length)
+                if ((textChange.AddedLength > 0 || textChange.RemovedLength > 0) && textChange.Offset + textChange.AddedLength <= tb.Text.Length)
                 {
                     newText += tb.Text.Substring(textChange.Offset + textChange.AddedLength);
                 }
