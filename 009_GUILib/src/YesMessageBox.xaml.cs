@@ -106,7 +106,7 @@ namespace GUILib
             if (InputTextBox.Text.Length == 3)
             {
                 // Check text.
-                CheckValidateText(InputTextBox.Text);
+                IsOkButtonEnabled = CheckValidateText(InputTextBox.Text);
                 return;
             }
 
