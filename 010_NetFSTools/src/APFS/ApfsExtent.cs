@@ -5,6 +5,7 @@ using Common;
 
 namespace NetFSTools.APFS
 {
+    [Serializable]
     public class ApfsExtent : Extent
     {
         // ReSharper disable once InconsistentNaming
@@ -21,15 +22,15 @@ namespace NetFSTools.APFS
 
         public ulong CryptoId { get; }
 
-        public new void GetObjectData(SerializationInfo info, StreamingContext context)
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
             info.AddValue("cryptoId", CryptoId);
         }
 
         /// <summary>
-        /// Equality adds the crypto id to the base comparison; GetHashCode is not overridden to
-        /// match.
+        /// Equality adds the crypto id to the base comparison; the base GetHashCode still matches,
+        /// as equal extents share the base fields.
         /// </summary>
         public override string ToString() => "EXTENT(vcn: " + Vcn + "; CryptoID: " + CryptoId + "; TAG: " + Tag + "; LEN: " + Length + ")";
                                                 
