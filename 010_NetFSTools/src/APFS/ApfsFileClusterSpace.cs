@@ -23,7 +23,10 @@ namespace NetFSTools.APFS
 
             // The crypto id advances one per block from the extent's start, so a read from
             // mid-extent uses its own block's id.
-            __Volume.ReadBlocks(destination, startCluster, clusterCount, true, apfsExtent.CryptoId + (startCluster - apfsExtent.Tag));
+            if (!__Volume.ReadBlocks(destination, startCluster, clusterCount, true, apfsExtent.CryptoId + (startCluster - apfsExtent.Tag)))
+            {
+                throw new System.IO.IOException("Failed to read or decrypt file blocks.");
+            }
         }
     }
 }

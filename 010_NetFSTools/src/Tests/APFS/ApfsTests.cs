@@ -148,6 +148,20 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AFileOfALockedVolumeIsNotReadAsItsEncryptedBlocks()
+        {
+            string image = ApfsImage.Make(__Folder, "locked.img", "Secret", ContainerUuid, VolumeUuid);
+            ApfsImage.MakeEncrypted(image, ApfsImage.DiskGuid(ContainerUuid), Guid.NewGuid(), DataBlock);
+            ApfsImage.AddFile(image, "hello.bin", __Content, DataBlock + 1, false);
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            var volume = ApfsContainer.Create(space, 0, space.ClusterCount, "disk").Volumes().Single();
+            var files = TestTools.List(volume, volume.DirectoryForDescriptor(TestTools.List(volume, volume.RootDirectory)["root"].Descriptor));
+
+            Assert.IsFalse(volume.IsUnlocked);
+            Assert.Throws<IOException>(() => TestTools.ReadFile(volume, files["hello.bin"]));
+        }
+
+        [Test]
         public void CheckerRunsToTheEnd()
         {
             using var space = new OsFileSpace(__Plain, OsFileOpenMode.ReadOnly);
