@@ -140,7 +140,7 @@ public static class ApfsHelper
     {
         fixed (byte* magic = superblock.Magic)
         {
-            if (*(ulong*)magic != APFS_NX_MAGIC)
+            if (*(uint*)magic != APFS_NX_MAGIC)
             {
                 throw new ApfsException(Common.Str.Get("APFS_WrongMagic"));
             }
