@@ -96,8 +96,17 @@ namespace NetFSTools.BTRFS.Utils
         {
           var buffer = new Byte[outStream.Remaining];
 
-          decompressionStream.Read(buffer, 0, buffer.Length);
-          outStream.Write(buffer, 0, buffer.Length);
+          Int32 totalRead = 0;
+          while (totalRead < buffer.Length)
+          {
+            Int32 bytesRead = decompressionStream.Read(buffer, totalRead, buffer.Length - totalRead);
+            if (bytesRead <= 0)
+            {
+              break;
+            }
+            outStream.Write(buffer, totalRead, bytesRead);
+            totalRead += bytesRead;
+          }
         }
         catch (ZstdException)
         {
