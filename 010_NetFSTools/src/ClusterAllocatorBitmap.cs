@@ -132,7 +132,7 @@ namespace NetFSTools
                 found = cachedBlock.FindBitFrom(relativeStart, value, ref linearPos);
                 // Converts the window-relative hit back into an absolute cluster number.
                 position = currentCluster + linearPos - relativeStart;
-                currentCluster += (ulong)(cachedBlock.Size * BITS_IN_BYTE);
+                currentCluster = __CachedBitmap.CachedBlockStartCluster.Value + (ulong)(cachedBlock.Size * BITS_IN_BYTE);
                 if (cachedBlock.Size == 0) {
                     return false;
                 }
@@ -173,7 +173,7 @@ namespace NetFSTools
             }
 
 
-            return GetBlockOfSectors(currentStartCluster, (ulong)(__BitmapSize * BITS_IN_BYTE));
+            return GetBlockOfSectors(currentStartCluster, (ulong)(__BitmapSize * BITS_IN_BYTE) - 1);
 
         }
 

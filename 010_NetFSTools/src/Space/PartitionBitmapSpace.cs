@@ -72,7 +72,7 @@ public class PartitionBitmapSpace : IPartitionOccupiedSpace
             found = cachedBlock.FindBitFrom(blockPos, value, ref subPosition);
             position = globalPos + subPosition - blockPos;
 
-            globalPos += (ulong)(cachedBlock.Size * BITS_IN_BYTE);
+            globalPos += (ulong)(cachedBlock.Size * BITS_IN_BYTE) - blockPos;
 
             if (cachedBlock.Size == 0)
                 return false;
