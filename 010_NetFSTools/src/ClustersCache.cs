@@ -174,9 +174,9 @@ namespace NetFSTools
         //return cached item or cached item clone
         if (fc != null)
         {
-          // Copies the whole buffer size from the item; the size check above ensures buffer is at
+          // Copies one item size from the item; the size check above ensures buffer is at
           // least as large as the item.
-          buffer.FillFrom(fc, 0, 0, (uint)buffer.Size);
+          buffer.FillFrom(fc, 0, 0, this.__CacheItemSize);
         }
         else
         {
