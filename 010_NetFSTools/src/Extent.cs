@@ -61,14 +61,20 @@ public class Extent : ICloneable, ISerializable
     /// <returns>True if equal</returns>
     public override bool Equals( object obj )
     {
-        // A null or non-Extent argument is not handled. The cast throws instead of returning
-        // false.
-        var cast = (Extent) obj;
+        if ( obj is not Extent cast )
+        {
+            return false;
+        }
 
-        // GetHashCode is not overridden to match this comparison, so equal extents can still hash
-        // differently.
+        // GetHashCode is overridden to match this comparison, so equal extents hash alike.
         return cast.Vcn == Vcn && cast.Tag == Tag && cast.Length == Length;
     }
+
+    /// <summary>
+    /// Gets a hash code consistent with Equals.
+    /// </summary>
+    /// <returns>Hash code</returns>
+    public override int GetHashCode() => ( Vcn, Tag, Length ).GetHashCode();
 
     /// <summary>
     /// Checks to see if the extent has the requested vcn within its range.
