@@ -417,7 +417,10 @@ public class ExtentList : IEnumerable<Extent>, ICloneable, ISerializable
     /// <returns>True if equal</returns>
     public override bool Equals( object obj )
     {
-        var cast = (ExtentList) obj;
+        if ( obj is not ExtentList cast )
+        {
+            return false;
+        }
 
         // Cheap summary fields are compared first so that mismatched lists return before the
         // per-extent loop.
