@@ -48,7 +48,7 @@ namespace NetFSTools.FAT
         dataSectors = totalSectors16;
       else
         dataSectors = (uint)Marshal.ReadInt32(data.Data, 32);
-      dataSectors = dataSectors - (reservedSectorsCount + fats * totalSectors) + rootDirectoryEntries;
+      dataSectors = dataSectors - (reservedSectorsCount + fats * totalSectors + rootDirectoryEntries);
       __FATClusters = dataSectors / sectorsPerCluster;
 
       return EStructureValidationStatus.LooksLike;

@@ -312,6 +312,18 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(__Small1, ReadAll(fs.FileForDescriptor(Entry(fs, fs.RootDirectory, "SMALL1.BIN").Descriptor), fs));
         }
 
+        [Test]
+        public void AFAT16JustUnderTheFAT32CountMounts()
+        {
+            // 65471 one-sector clusters; with the root directory's 32 sectors added instead of
+            // subtracted they would be 65535, a FAT32 count, and the FAT16 boot sector check fails.
+            Run("mkfs.fat", "-F 16 -S 512 -s 1 -C fs.img 33020");
+            using var space = new OsFileSpace(Path.Combine(__Dir, "fs.img"), OsFileOpenMode.ReadOnly);
+            var fs = new FATFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual("FAT16", fs.FSTypeName);
+        }
+
         [TestCase("fat12")]
         [TestCase("fat16")]
         [TestCase("fat32")]
