@@ -64,7 +64,7 @@ namespace NetFSTools
             }
             // The root directory has 32 bytes per entry, rounded up to whole sectors: 512 entries
             // with 512-byte sectors give 32 sectors.
-            UInt32 rootDirSectors = (((((UInt16)Marshal.ReadInt16(data.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
+            UInt32 rootDirSectors = (((((UInt32)(UInt16)Marshal.ReadInt16(data.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
             UInt32 reservedSectors = (UInt16)Marshal.ReadInt16(data.Data, 0x0E);
             UInt32 sizeBigTotalSectors = (UInt16)Marshal.ReadInt16(data.Data, 0x13); // TotSec16
             UInt32 sizeTotalSectors2 = (UInt16)Marshal.ReadInt16(data.Data, 0x16);
@@ -90,7 +90,7 @@ namespace NetFSTools
             }
             // Unsigned arithmetic: if reserved plus FAT sectors exceed the volume size, the result
             // wraps around to a huge value instead of going negative.
-            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize)) + rootDirSectors;
+            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
             __FATClusters = __DataSectors / sectorsPerCluster;
             return EStructureValidationStatus.LooksLike;
         } //-- Validate
