@@ -147,7 +147,7 @@ namespace NetFSTools
             {
                 return 0;
             }
-            UInt32 rootDirSectors = (((((UInt16)Marshal.ReadInt16(sector.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
+            UInt32 rootDirSectors = (((((UInt32)(UInt16)Marshal.ReadInt16(sector.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
             UInt32 reservedSectors = (UInt16)Marshal.ReadInt16(sector.Data, 0x0E);
             UInt32 sizeBigTotalSectors = (UInt16)Marshal.ReadInt16(sector.Data, 0x13); // TotSec16
             UInt32 sizeTotalSectors2 = (UInt16)Marshal.ReadInt16(sector.Data, 0x16);
@@ -169,7 +169,7 @@ namespace NetFSTools
             {
                 sizeOfVolumeInSectors = (UInt32)Marshal.ReadInt32(sector.Data, 0x20);
             }
-            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize)) + rootDirSectors;
+            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
             return __DataSectors / sectorsPerCluster;
         }//-- __GetFatClusters
         /// <summary>
