@@ -23,16 +23,16 @@ namespace NetFSTools
 
         #region comparings members
         /// <summary>
-        /// Tags are compared by reference with ==, so boxed values such as ulong MFT references
-        /// match only when they are the same object.
+        /// Tags are compared by value with object.Equals, so boxed values such as ulong MFT references
+        /// match when their values are equal.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (obj is FSItem)
             {
                 FSItem X = (FSItem)obj;
-                return (X.FSDependedTag == __FSDependedTag &&
-                    X.FSDependedParentTag == __FSDependedParentTag &&
+                return (object.Equals(X.FSDependedTag, __FSDependedTag) &&
+                    object.Equals(X.FSDependedParentTag, __FSDependedParentTag) &&
                     X.Name == __Name);
             }
             return false;
