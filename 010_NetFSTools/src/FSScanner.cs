@@ -213,11 +213,14 @@ namespace NetFSTools
 
                 
 
+                // Completion is sampled before the dequeue, so a buffer queued just before
+                // completion is still taken on this or the next pass.
+                bool readComplete = __SpaceReader.ReadComplete;
                 ThreadedSpaceReader.SpaceReaderQueueElement element = __SpaceReader.DequeueReadyBuffer();
 
                 if(element == null)
                 {
-                    if(__SpaceReader.ReadComplete)
+                    if(readComplete)
                         break;
                     
                     continue;
