@@ -70,7 +70,7 @@ namespace NetFSTools
                 var bitOffset = (UInt64)(nextCluster % BITS_IN_BYTE);
                 found = block.FindBitFrom(bitOffset, value, ref endIndex);
                 position = nextCluster + endIndex - bitOffset;
-                nextCluster += (UInt64)(block.Size * BITS_IN_BYTE);
+                nextCluster += (UInt64)(block.Size * BITS_IN_BYTE) - bitOffset;
                 if (block.Size == 0) { return false; }
                 if (nextCluster >= __BitmapSize * BITS_IN_BYTE) { return found; }
             }
@@ -84,7 +84,7 @@ namespace NetFSTools
             if (nextCluster >= (ulong)(__BitmapSize * BITS_IN_BYTE) || FindBitFrom(nextCluster, value, ref nextCluster) == false) { return new BlockOfSectors((long)startLba, 0); }
             UInt64 limitCluster = nextCluster;
             if (FindBitFrom(limitCluster, !value, ref limitCluster)) { return GetBlockOfSectors(nextCluster, limitCluster - 1); }
-            return GetBlockOfSectors(nextCluster, (UInt64)(__BitmapSize * BITS_IN_BYTE));
+            return GetBlockOfSectors(nextCluster, (UInt64)(__BitmapSize * BITS_IN_BYTE) - 1);
         }
 
     }
