@@ -37,5 +37,7 @@ namespace NetFSTools.HFS.DataStructures.Native
         /// </summary>
         public HFSExtentRecord dataFork;
         public HFSExtentDescriptor firstResourceFork;
+        public HFSExtentDescriptor secondResourceFork;
+        public HFSExtentDescriptor thirdResourceFork;
     }
 }
