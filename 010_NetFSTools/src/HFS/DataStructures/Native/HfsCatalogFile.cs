@@ -34,4 +34,6 @@ public struct HfsCatalogFile
     public ushort          clumpSize;     /* file clump size - used only in HFS, not HFS Plus */
     public HFSExtentRecord dataFork;      /* initial three extents of data fork */
     public HfsExtentDescriptor firstResourceFork;/* initial extent resource fork */
+    public HfsExtentDescriptor secondResourceFork;/* second extent resource fork */
+    public HfsExtentDescriptor thirdResourceFork;/* third extent resource fork */
 }
