@@ -19,9 +19,9 @@ namespace NetFSTools.HFS
         }
 
         /// <summary>
-        /// Copies bytes one at a time, reversing the bit order of each byte. A 512-byte block is
-        /// reloaded whenever the source position crosses a 512 boundary, and reads always use block
-        /// cstart / 512.
+        /// Copies bytes one at a time, reversing the bit order of each byte. A cluster is reloaded
+        /// whenever the source position crosses a cluster boundary, and reads use cluster
+        /// cstart / ClusterSize.
         /// </summary>
         public void ReadData(ulong startPos, uint byteCount, Segment destination)
         {
@@ -30,12 +30,12 @@ namespace NetFSTools.HFS
             ulong cstart = startPos;
             for (ulong i = 0; i < byteCount; i++)
             {
-                // The i % 512 test also forces a load on the first byte. This is needed when
+                // The i == 0 test forces a load on the first byte. This is needed when
                 // startPos is not aligned, because the cluster buffer starts empty.
-                if (i % 512 == 0 || cstart % 512 == 0)
-                    __Space.ReadClusters(cstart / 512, 1, cluster, true);
+                if (i == 0 || cstart % __Space.ClusterSize == 0)
+                    __Space.ReadClusters(cstart / __Space.ClusterSize, 1, cluster, true);
 
-                int sstart = (int)(cstart % 512);
+                int sstart = (int)(cstart % __Space.ClusterSize);
 
                 byte oneByte = Marshal.ReadByte(cluster.Data, sstart);
                 Marshal.WriteByte(destination.Data, (int)i, this.ReverseByteBits(oneByte));
@@ -51,7 +51,7 @@ namespace NetFSTools.HFS
 
         public ulong Size
         {
-            get { return __Space.ClusterCount * 512; }
+            get { return __Space.ClusterCount * __Space.ClusterSize; }
         }
 
 

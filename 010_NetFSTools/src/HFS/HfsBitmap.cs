@@ -33,12 +33,12 @@ namespace NetFSTools.HFS
 			var buffer = new Common.Segment(__Space.ClusterSize);
 			for (ulong i = 0, storageBitOffset = startPos; i < byteCount; i++)
 			{
-				// Reloads a 512-byte cluster on the first byte and whenever the source offset
-				// crosses a 512 boundary, so each cluster is read once.
-				if (i % 512 == 0 || storageBitOffset % 512 == 0)
-					__Space.ReadClusters(storageBitOffset / 512, 1, buffer);
+				// Reloads a cluster on the first byte and whenever the source offset
+				// crosses a cluster boundary, so each cluster is read once.
+				if (i == 0 || storageBitOffset % __Space.ClusterSize == 0)
+					__Space.ReadClusters(storageBitOffset / __Space.ClusterSize, 1, buffer);
 
-				var index = (int)(storageBitOffset % 512);
+				var index = (int)(storageBitOffset % __Space.ClusterSize);
 				// Bits are mirrored so the most significant bit of the stored byte becomes bit 0
 				// of the output byte.
 				var reversed = ReverseByteBits(Marshal.ReadByte(buffer.Data, index));
@@ -74,8 +74,7 @@ namespace NetFSTools.HFS
 		/// </summary>
 		public ulong Size
 		{
-			// Assumes 512-byte clusters, the same unit ReadData uses, rather than ClusterSize.
-			get { return __Space.ClusterCount * 512; }
+			get { return __Space.ClusterCount * __Space.ClusterSize; }
 		}
 
 		private readonly Common.IClusterSpace __Space;
