@@ -96,7 +96,7 @@ namespace NetFSTools.HFS
         public Segment ReadNode(UInt32 nodeNumber)
         {
             // nodeSize is more likely greater than 512. We should use the header-read field supplied in the HFS+ VolumeHeader specification.
-            UInt32 startingSector = nodeNumber * __HeaderRecord.nodeSize / 512;
+            UInt32 startingSector = (UInt32)(nodeNumber * __HeaderRecord.nodeSize / __Space.ClusterSize);
             Segment nodeData = new Segment((Int32)__HeaderRecord.nodeSize);
             __Space.ReadClusters(startingSector, __HeaderRecord.nodeSize / __Space.ClusterSize, nodeData);
 
@@ -181,7 +181,7 @@ namespace NetFSTools.HFS
                         }
                         else
                         {
-                            foreach (KeyValuePair<uint, ExtentObject> item in GetAdditionalDataStream<ExtentKey, ExtentObject>(nodeDescriptor.fLink, fileID, visitedNodes))
+                            foreach (KeyValuePair<uint, ExtentObject> item in GetAdditionalDataStream<ExtentKey, ExtentObject>(lastPointedNode, fileID, visitedNodes))
                             {
                                 yield return item;
                             }
@@ -232,9 +232,9 @@ namespace NetFSTools.HFS
         {
             // "fileID" is offset 2 (bytes), "forkType" is offset 8 (bytes) for HFSExtentKey and HFSPlusExtentKey
             UInt32 emulatedKeyFileID = Convert.ToUInt32(originalKey.GetType().GetField("fileID").GetValue(originalKey));
-            if (Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey)) != 0)
+            if (emulatedKeyFileID == fileID && Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey)) != 0)
             {
-                return -1;
+                return 1;
             }
             if (emulatedKeyFileID < fileID)
             {

@@ -10,7 +10,9 @@ namespace NetFSTools.Tests
     /// block 1 the allocation bitmap, blocks 2-3 the extents overflow tree (header node, one leaf),
     /// blocks 4-7 the catalog (header node, one index node over two leaf nodes). The root holds a.txt,
     /// big.bin (two extents), frag.bin (ten one-block extents, the last two in the extents overflow
-    /// tree) and the folder sub with inner.txt. Debian serves no mkfs.hfsplus.
+    /// tree) and the folder sub with inner.txt. Debian serves no mkfs.hfsplus. With twoLeafExtents the
+    /// extents overflow tree is an index node over two leaves (the second in blocks 36-37): the first
+    /// holds a bad-block record and frag.bin's, the second starts with a later file's resource fork.
     /// </summary>
     internal static class HfsImage
     {
@@ -29,7 +31,7 @@ namespace NetFSTools.Tests
 
         public static uint HfsDate(DateTime time) => (uint)(time - new DateTime(1904, 1, 1)).TotalSeconds;
 
-        public static byte[] Build(bool hfsx = false)
+        public static byte[] Build(bool hfsx = false, bool twoLeafExtents = false)
         {
             var image = new byte[Blocks * BlockSize];
             // Used blocks: 0-15, frag.bin's and the last, which holds the alternate volume header.
@@ -50,17 +52,34 @@ namespace NetFSTools.Tests
             Put(header, 48, (ulong)(Blocks - used.Count), 4);
             Put(header, 64, 21, 4);
             Fork(header, 112, BlockSize, (1, 1));
-            Fork(header, 192, 2 * NodeSize, (2, 2));
+            if (twoLeafExtents)
+                Fork(header, 192, 4 * NodeSize, (2, 2), (36, 2));
+            else
+                Fork(header, 192, 2 * NodeSize, (2, 2));
             Fork(header, 272, 4 * NodeSize, (4, 4));
             header.CopyTo(image, 1024);
             header.CopyTo(image, image.Length - 1024);
 
             // Extents overflow tree: node 0 header, node 1 the leaf with frag.bin's data fork extents
             // from its block 8 on (key: forkType 0, fileID, startBlock).
-            Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(1, 1, 1, 1, 1, 10, 2));
             var overflow = new byte[64];
             Extents(overflow, 0, FragmentedExtents.Skip(8).ToArray());
-            Node(image, 3 * BlockSize, 0, 0, 0xFF, 1, Concat(Be(10, 2), Be(0, 2), Be(20, 4), Be(8, 4), overflow));
+            byte[] fragKey = Concat(Be(10, 2), Be(0, 2), Be(20, 4), Be(8, 4));
+            if (!twoLeafExtents)
+            {
+                Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(1, 1, 1, 1, 1, 10, 2));
+                Node(image, 3 * BlockSize, 0, 0, 0xFF, 1, Concat(fragKey, overflow));
+            }
+            else
+            {
+                // The bad-block file (ID 5) keeps its extents in this tree; file 21's resource fork key
+                // sorts after every key of file 20.
+                byte[] badBlocksKey = Concat(Be(10, 2), Be(0, 2), Be(5, 4), Be(0, 4)), laterKey = Concat(Be(10, 2), Be(0xFF00, 2), Be(21, 4), Be(0, 4));
+                Node(image, 2 * BlockSize, 0, 0, 1, 0, HeaderRecord(2, 1, 3, 2, 3, 10, 2));
+                Node(image, 3 * BlockSize, 0, 0, 0, 2, Concat(badBlocksKey, Be(2, 4)), Concat(laterKey, Be(3, 4)));
+                Node(image, 36 * BlockSize, 3, 0, 0xFF, 1, Concat(badBlocksKey, Be(46, 4), Be(1, 4), new byte[56]), Concat(fragKey, overflow));
+                Node(image, 37 * BlockSize, 0, 2, 0xFF, 1, Concat(laterKey, new byte[64]));
+            }
 
             byte[][] records =
             {

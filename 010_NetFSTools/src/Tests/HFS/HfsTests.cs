@@ -90,6 +90,15 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(HfsImage.Inner, Read(fs, sub["inner.txt"]));
         }
 
+        [Test]
+        public void FindsOverflowExtentsInTheChildBeforeALaterFilesResourceForkKey()
+        {
+            using var space = Space(HfsImage.Build(twoLeafExtents: true));
+            var fs = new HfsFileSystem(space, 0, space.ClusterCount);
+
+            CollectionAssert.AreEqual(HfsImage.Fragmented, Read(fs, TestTools.List(fs, fs.RootDirectory)["frag.bin"]));
+        }
+
         private List<string> RunChecker(byte[] image, uint percent)
         {
             using var space = Space(image);
