@@ -19,7 +19,7 @@ namespace NetFSTools.HFS.Utils
                 }
                 // Example: with 4096-byte blocks, an extent at block 10 of 3 blocks maps to sector
                 // 80, with 24 sectors.
-                result.AddMapping(result.Count == 0 ? 0 : result.HighestVcn + 1, data.extents[i].startBlock * (blockSize / 512), data.extents[i].blockCount * (blockSize / 512));
+                result.AddMapping(result.Count == 0 ? 0 : result.HighestVcn + 1, (ulong)data.extents[i].startBlock * (ulong)(blockSize / 512), (ulong)data.extents[i].blockCount * (ulong)(blockSize / 512));
             }
 
             return result;
