@@ -275,7 +275,7 @@ namespace NetFSTools
             {
                 var follow = symbolicLink;
                 var ml = regex.Match(symbolicLink).Length;
-                symbolicLink = follow.Substring(ml, follow.Length - ml);
+                symbolicLink = "/" + follow.Substring(ml, follow.Length - ml);
             }
             string[] pathParts;
             if (string.IsNullOrEmpty(symbolicLink))
