@@ -99,7 +99,7 @@ namespace NetFSTools.NTFS
 
             IList<FSStructureValidator> validators = context.Validators;
 
-            if ((structureOffset+NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE) < structureContainingBuffer.Size)
+            if ((structureOffset+NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE) <= structureContainingBuffer.Size)
                 {
                 bool retVal=true;
                 try
