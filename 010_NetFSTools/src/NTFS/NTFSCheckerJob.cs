@@ -351,9 +351,10 @@ namespace NetFSTools.NTFS
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore errors in here...
+                // Report errors in here...
+                Emit(ESpaceCheckerMessageType.FscmtWarning, Str.Get("NTFSCheck_Details", Str.Get("Diagnostics_NTFSChecker_CheckingMetaFiles"), ex.Message));
             }
             SetupPercent(100);
         }
