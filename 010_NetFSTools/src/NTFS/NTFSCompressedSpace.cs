@@ -206,9 +206,9 @@ namespace NetFSTools.NTFS
                 }
                 else
                 {
-                    // Uncompressed reads take at most one block's worth per pass, even when the
-                    // start is not block aligned.
-                    thisClusterCount = Math.Min(__CompressionBlockClusters, clusterCount);
+                    // Uncompressed reads stop at the end of the current block, so each pass
+                    // stays within one block.
+                    thisClusterCount = Math.Min(__CompressionBlockClusters - (uint)(curCluster & __CompressionBlockMask), clusterCount);
                     thisReadSize = thisClusterCount * clusterSize;
 
                     int zeroClusters;

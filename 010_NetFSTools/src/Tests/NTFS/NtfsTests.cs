@@ -203,6 +203,30 @@ namespace NetFSTools.Tests.NTFS
         }
 
         /// <summary>
+        /// A unit stored as is (clusters 0..15) before the compressed unit above (16..17): a read
+        /// from the middle of the first goes on into the second, decompressed.
+        /// </summary>
+        [Test]
+        public void ReadGoesOnFromAStoredUnitIntoACompressedOne()
+        {
+            var disk = new byte[18 * 4096];
+            new Random(5).NextBytes(disk);
+            new byte[] { 0x05, 0xB0, 0x08, (byte)'a', (byte)'b', (byte)'c', 0xFA, 0x2F, 0xFF, 0x3F }.CopyTo(disk, 16 * 4096);
+            Array.Clear(disk, 16 * 4096 + 10 + 4096, 4096 - 10);
+            var expected = disk.Skip(8 * 4096).Take(8 * 4096).Concat(Enumerable.Range(0, 4096).Select(i => (byte)"abc"[i % 3])).Concat(disk.Skip(16 * 4096 + 10).Take(4096)).ToArray();
+
+            string path = Path.Combine(__Dir, "units.bin");
+            File.WriteAllBytes(path, disk);
+            using var file = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            var mapping = new ExtentList();
+            mapping.AddMapping(0, 0, 18);
+            mapping.AddMapping(18, ExtentList.NONE_CLUSTER, 14);
+            using var buffer = new Segment(10 * 4096);
+            new NTFSCompressedSpace(new ClusterMultiplier(file, 8), mapping, 4, 32 * 4096).ReadClusters(8, 10, buffer);
+            CollectionAssert.AreEqual(expected, buffer.GetByteArray());
+        }
+
+        /// <summary>
         /// An attribute list names the records that hold a file's other attributes: 32-byte
         /// entries of type, length, lowest VCN and MFT reference (the sequence number masked off).
         /// </summary>
