@@ -30,7 +30,7 @@ namespace NetFSTools.NTFS
                 throw new NTFSException(Str.Get("NTFSFileNameAttr_InvalidFileType"));
             }
 
-            if (this.__Offset + 66 + this.FileNameLength > segment.Size)
+            if (this.__Offset + 66 + 2u * this.FileNameLength > segment.Size)
             {
                 throw new NTFSException(Str.Get("NTFSFileNameAttr_InvalidNameLength"));
             }
