@@ -85,7 +85,7 @@ namespace NetFSTools.NTFS
             UInt32 size = (UInt32)segment.Size;
             Int16 usn = Marshal.ReadInt16(segment.Data, (Int32)usaOffset);
 
-            for(; secOff < size && usaIndex < usaSize; secOff += sectorSize, usaIndex++)
+            for(; secOff <= size && usaIndex < usaSize; secOff += sectorSize, usaIndex++)
             {
                 if (Marshal.ReadInt16(segment.Data, (Int32)secOff - 2) != usn)
                 {

@@ -150,7 +150,7 @@ namespace NetFSTools.NTFS
             uint currUsaCount = __MftRecord.usa_count;
 
             NTFS_UCHAR usn = Marshal.ReadInt16(entryPtr, (int)usa_ofs);
-            while (currSectorOffset < entrySize && currUsaIndex < currUsaCount)
+            while (currSectorOffset <= entrySize && currUsaIndex < currUsaCount)
             {
                 // check USN of currently passed sector
                 if (Marshal.ReadInt16(entryPtr, (int)currSectorOffset - sizeof(NTFS_UCHAR)) != usn)
