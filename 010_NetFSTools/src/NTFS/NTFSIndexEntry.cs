@@ -32,7 +32,7 @@ namespace NetFSTools.NTFS
             this.__Length = (UInt16)Marshal.ReadInt16(segment.Data, (Int32)offset + 8);
 
             //Выравнивание.
-            if((this.__Length & 0b111) != 0)
+            if((this.__Length & 0b111) != 0 || this.__Length < 16)
             {
                 throw new NTFSException(Str.Get("NTFSException_InvalidNTFSIndex"));
             }
