@@ -45,7 +45,7 @@ namespace NetFSTools
                     StringsHelper.GetResource ( "NTFSException_InvalidAttrType", new object [] { Type } ) );
             }
 
-            if ( ( AOffset + Length ) > segSize )
+            if ( ( ( long ) AOffset + Length ) > segSize )
             {
                 throw new NTFSException ( 
                     StringsHelper.GetResource ( "NTFSException_InvalidAttrLength", new object [] { Length } ) );

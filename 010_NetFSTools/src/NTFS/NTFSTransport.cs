@@ -117,7 +117,7 @@ namespace NetFSTools.NTFS
                 throw new NTFSException(Str.Get("NTFSException_InvalidAttrType", Type));
                 }
 
-            if ((offset+Length)>len)
+            if (((long)offset+Length)>len)
                 {
                 throw new NTFSException(Str.Get("NTFSException_InvalidAttrLength",Length));
                 }
