@@ -293,7 +293,7 @@ namespace NetFSTools.NTFS
             }
             finally
             {
-                __SoftLinksAlreadyProcessed = true;
+                __SoftLinksAlreadyProcessed = IsCompletellyDefined;
             }
         }
         #endregion
