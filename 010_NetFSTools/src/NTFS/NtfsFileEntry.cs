@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Common;
 
@@ -312,7 +313,7 @@ namespace NetFSTools.NTFS
             }
             foreach (var attribute in NonResidents)
             {
-                if (attribute.Type == ATTR_TYPES.AT_DATA && attribute.Name == "" && attribute.LowestVcn == 0)
+                if (attribute.Type == ATTR_TYPES.AT_DATA && attribute.Name == "" && attribute.LowestVcn == 0 && attribute.Extents.Any())
                 {
                     // Only the first extent is checked, and it must start at VCN 0. Its Tag is
                     // returned as the start cluster.
