@@ -81,6 +81,9 @@ namespace NetFSTools
             = new Dictionary<UInt32, UInt32> ();
         #endregion
 
+        private HashSet<FSDirectoryItem> __ItemsBeingAdded
+            = new HashSet<FSDirectoryItem> ();
+
         public NTFSBlockBuilder ( int ReportingInterval )
             : base ( 4, ReportingInterval )
         {
@@ -303,13 +306,17 @@ namespace NetFSTools
             else
             {
                 FSDirectoryItem potential_parent;
-                if ( __DirItemsByMFTRefs.TryGetValue ( ( ulong ) Item.FSDependedParentTag, out potential_parent ) )
+                __ItemsBeingAdded.Add ( Item );
+                if ( __DirItemsByMFTRefs.TryGetValue ( ( ulong ) Item.FSDependedParentTag, out potential_parent )
+                    && !__ItemsBeingAdded.Contains ( potential_parent ) )
                 {
                     RecursiveAddWithParents ( FSBlock, potential_parent );
+                    __ItemsBeingAdded.Remove ( Item );
                     FSBlock.AddItem ( Item, potential_parent );
                 }
                 else
                 {
+                    __ItemsBeingAdded.Remove ( Item );
                     FSBlock.AddItem ( Item, FSBlock.LostDirectory );
                 }
             }
