@@ -136,7 +136,7 @@ namespace NetFSTools
             {
                 // A name set through ModifyFileName takes precedence over the raw record; the
                 // length counts characters, not bytes.
-                return __CustomFileName ?? Marshal.PtrToStringUni((IntPtr)((int)__Segment.Data + __Offset + 66), FileNameLength);
+                return __CustomFileName ?? Marshal.PtrToStringUni((IntPtr)((long)__Segment.Data + __Offset + 66), FileNameLength);
             }
         }
         public DateTime LastMftChangeTime
