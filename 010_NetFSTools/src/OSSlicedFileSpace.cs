@@ -124,7 +124,7 @@ namespace NetFSTools
         }
         /// <summary>
         /// Splits one cluster request across slice files. Positions are bytes, computed as cluster
-        /// times 512 regardless of ClusterSize, while __FileSliceSize is a byte length. Each pass
+        /// times ClusterSize, while __FileSliceSize is a byte length. Each pass
         /// handles the part inside the current slice, then advances data past it.
         /// </summary>
         void DoClusters(ulong startCluster, uint clusterCount, Common.Segment data, DoClustersDelegate clustersProcessAction)
@@ -137,10 +137,10 @@ namespace NetFSTools
             var currentSliceStartSector = currentSliceId * __FileSliceSize;
             var currentSliceMaxSector = (currentSliceId * __FileSliceSize) + __FileSliceSize - 1;
 
-            long __startClusterInt = (long)startCluster * 512;
+            long __startClusterInt = (long)startCluster * __DefaultClusterSize;
 
-            // The multiplication is in uint, so clusterCount above 8388607 wraps before widening.
-            long __clusterCount = (long)(clusterCount * 512u);
+            // The multiplication is done in long, so it does not wrap in uint.
+            long __clusterCount = (long)clusterCount * __DefaultClusterSize;
 
             bool exitNow = false;
 
