@@ -446,8 +446,10 @@ namespace NetFSTools
                         }
 
                         // basic header plus reserved space at the end + backup GPT
-                        for (ulong cLBA = header.backup_lba; cLBA < (header.backup_lba + 34) && cLBA < diskSpace.ClusterCount; cLBA++) {
-                            yield return cLBA;
+                        for (ulong cLBA = (header.backup_lba > 33 ? header.backup_lba - 33 : 0); cLBA < (header.backup_lba + 34) && cLBA < diskSpace.ClusterCount; cLBA++) {
+                            if (cLBA >= header.backup_lba || cLBA > header.last_usable_lba) {
+                                yield return cLBA;
+                            }
                         }
 
                         break;
