@@ -113,8 +113,8 @@ namespace NetFSTools
 		
 		/// <summary>
 		/// Splits one request across consecutive slice files. The position and amount are counted
-		/// as 512 per cluster and compared with slice bounds in slice-size units. For example, with
-		/// a slice size of 1000, cluster 1 and a count of 2 give position 512 and amount 1024.
+		/// as ClusterSize per cluster and compared with slice bounds in slice-size units. For example, with
+		/// a slice size of 1000, a cluster size of 512, cluster 1 and a count of 2 give position 512 and amount 1024.
 		/// Slice 0 takes 488 at offset 512, and slice 1 takes the remaining 536 at offset 0.
 		/// </summary>
 		private void DoClusters(UInt64 startCluster, UInt32 clusterCount, Segment data, DoClustersDelegate clustersProcessAction)
@@ -123,8 +123,8 @@ namespace NetFSTools
 			long currentSliceStartSector = currentSliceId * __FileSliceSize;
 			long currentSliceMaxSector = currentSliceId * __FileSliceSize + __FileSliceSize - 1;
 			
-			long realSectorPositionInFile = (long)startCluster * 512;
-			long dataToOperate = (long)(clusterCount * 512u);
+			long realSectorPositionInFile = (long)startCluster * ClusterSize;
+			long dataToOperate = (long)clusterCount * ClusterSize;
 			
 			bool isComplete = false;
 			// isComplete is set only just before the break, so the loop ends through that break or
@@ -137,10 +137,11 @@ namespace NetFSTools
 					{
 						SliceSpace hCurrentSlice = GetSliceSpace(currentSliceId, currentSliceStartSector, currentSliceMaxSector);
 						
-						// A missing slice file only raises FileDisappeared; the operation still
-						// goes ahead.
+						// A missing slice file raises FileDisappeared and then fails the operation
+						// with an IO error.
 						if(hCurrentSlice.Space == null) {
 							OnFileDissapeared();
+							throw new FileNotFoundException("Slice file is missing.", GetFileName(FileName, currentSliceId));
 						}
 
 						// fits everything in 1 slice
