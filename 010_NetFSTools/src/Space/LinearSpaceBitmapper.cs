@@ -87,7 +87,7 @@ public class LinearSpaceBitmapper : IBitSpace
                 {
                     ulong x = 0;
 
-                    if (__BufferedSegment.FindBitFrom(startPos - __LoBufferedBit, value, ref x))
+                    if (__BufferedSegment.FindBitFrom(startPos - __LoBufferedBit, value, ref x) && x < __BufferedBits)
                     {
                         pos = __LoBufferedBit + x;
 
@@ -123,7 +123,7 @@ public class LinearSpaceBitmapper : IBitSpace
                 {
                     ulong x = 0;
 
-                    if (__BufferedSegment.FindBitFrom(startPos - __LoBufferedBit, value, ref x))
+                    if (__BufferedSegment.FindBitFrom(startPos - __LoBufferedBit, value, ref x) && x < __BufferedBits)
                     {
                         pos = __LoBufferedBit + x;
 
@@ -135,7 +135,7 @@ public class LinearSpaceBitmapper : IBitSpace
 
                         // The stop test only happens between windows. A match found inside a
                         // window is returned even if it lies past maxBits.
-                        if (startPos > maxBits)
+                        if (startPos > maxBits || startPos >= BitCount)
                             return false;
 
                         __BufferizeBulk(startPos);
