@@ -19,7 +19,7 @@ public class OsFileSpaceException : Win32Exception
 
 /// <summary>
 /// A disk device or image file opened through native helpers. It exposes clusters, in the device's
-/// sector size or a given size, and a linear byte view.
+/// sector size or a given size (4096-byte sectors are exposed as 512), and a linear byte view.
 /// </summary>
 public class OsFileSpace : IDisposable, IFileSpace
 {
@@ -138,15 +138,15 @@ public class OsFileSpace : IDisposable, IFileSpace
         if (__DefaultClusterSize == 0)
         {
             // With no default size the geometry comes from the device. The internal space is built
-            // from the raw reported sector size, before the value is forced to 512 or 4096.
+            // after the reported sector size is forced to 512 or 4096.
             GetDeviceGeometry(__Handle, ref __ClusterSize, ref __ClusterCount);
-
-            InitInternalSpace();
 
             if (__ClusterSize is not 512 and not 4096)
                 __ClusterSize = 512;
 
-            Size = ClusterCount * __ClusterSize;
+            InitInternalSpace();
+
+            Size = ClusterCount * ClusterSize;
         }
         else
         {
@@ -211,14 +211,14 @@ public class OsFileSpace : IDisposable, IFileSpace
 
     public bool IsInitialized { get; }
 
-    public uint ClusterSize => __ClusterSize;
+    public uint ClusterSize => __InternalSpace?.ClusterSize ?? __ClusterSize;
 
     public ulong ClusterCount
     {
         get
         {
             if (__ClusterCount <= MAX_ALLOWED_SECTOR_COUNT)
-                return __ClusterCount;
+                return __InternalSpace?.ClusterCount ?? __ClusterCount;
             else
                 return 1;
         }
@@ -297,7 +297,7 @@ public class OsFileSpace : IDisposable, IFileSpace
 
             // On a sparse file, an all-zero write is turned into a zero-range call so the range
             // can stay unallocated.
-            bool sectorEqual2Zero = WinHelpers.AreSectorsEqualWithZero(dataToWrite, clusterCount * __ClusterSize);
+            bool sectorEqual2Zero = WinHelpers.AreSectorsEqualWithZero(dataToWrite, clusterCount * ClusterSize);
 
             if(CheckIfFileSparse() && sectorEqual2Zero)
             {
@@ -315,7 +315,7 @@ public class OsFileSpace : IDisposable, IFileSpace
 
     public void WriteZeroClusters(ulong startCluster, uint clusterCount)
     {
-        WinHelpers.WinSetZeroRange(__Handle, (long)startCluster * __ClusterSize, (long)clusterCount * (long)__ClusterSize);
+        WinHelpers.WinSetZeroRange(__Handle, (long)startCluster * ClusterSize, (long)clusterCount * (long)ClusterSize);
     }
 
     public void ReadClusters(ulong startCluster, uint clusterCount, Segment destination)

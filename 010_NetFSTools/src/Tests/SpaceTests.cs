@@ -83,6 +83,15 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AnImageOpenedWith4096ByteClustersReadsBackThroughItsLinearView()
+        {
+            using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly, 4096);
+            using var bytes = new Segment(3000);
+            space.ReadData(1000, 3000, bytes);
+            CollectionAssert.AreEqual(__Image.Skip(1000).Take(3000).ToArray(), bytes.GetByteArray());
+        }
+
+        [Test]
         public void ReadsOutsideABoundedSpaceAreRefused()
         {
             using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly, 512);
