@@ -112,7 +112,7 @@ public class OsSlicedFileSpace : IFileSpace
     }
 
     /// <summary>
-    /// Cluster numbers are turned into byte positions with a fixed factor of 512, and the slice
+    /// Cluster numbers are turned into byte positions with the cluster size, and the slice
     /// bounds are compared with those byte positions. An operation that crosses a slice end is
     /// split, and the remainder is handled by the next slice.
     /// </summary>
@@ -121,8 +121,8 @@ public class OsSlicedFileSpace : IFileSpace
         int currentSliceId = (int)((long)startCluster / __FileSliceSize);
         var currentSliceStartSector = currentSliceId * __FileSliceSize;
         var currentSliceMaxSector = currentSliceId * __FileSliceSize + __FileSliceSize - 1;
-        var realPositionInFile = (long)startCluster * 512;
-        var dataToProcess = (long)clusterCount * 512;
+        var realPositionInFile = (long)startCluster * ClusterSize;
+        var dataToProcess = (long)clusterCount * ClusterSize;
 
         var allDone = false;
         // Leaves only through the break once the last piece fits inside one slice; the else branch
