@@ -217,6 +217,26 @@ namespace NetFSTools.Tests
             Assert.AreEqual(run.LastLBAExclusive, found.LastLBAExclusive);
         }
 
+        [Test]
+        public void FreeSpaceTreeWithAnInternalNodeGivesEveryFreeExtent()
+        {
+            // Files of 5 blocks aligned to a 4-block stripe unit leave a gap of 3 behind each: more
+            // free extents than a 1 KiB leaf holds, so the tree by block number gets two levels.
+            File.WriteAllBytes(Source("5k"), new byte[5120]);
+            var proto = new StringBuilder("/dev/null\n0 0\nd--755 0 0\n");
+            for (int i = 0; i < 200; i++)
+                proto.Append($"f{i} ---644 0 0 {Source("5k")}\n");
+            File.WriteAllText(Path.Combine(__Folder, "freesp.proto"), proto.Append("$\n").ToString());
+            string image = TestTools.MakeImage(Path.Combine(__Folder, "freesp.img"), 32 << 20, "mkfs.xfs",
+                $"-q -f -b size=1024 -d agcount=2,su=4k,sw=1 -p {Path.Combine(__Folder, "freesp.proto")}", "xfsprogs", TestSuite);
+            string agf = Run("xfs_db", $"-r -c \"agf 0\" -c \"print bnolevel freeblks\" -c \"agf 1\" -c \"print freeblks\" {image}");
+            StringAssert.Contains("bnolevel = 2", agf);
+
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            var free = new XFSFileSystem(space, 0, space.ClusterCount).FreeSpaceManagement.GetAbsoluteAddressedFreeBlocks();
+            Assert.AreEqual(2 * Regex.Matches(agf, @"freeblks = (\d+)").Cast<Match>().Sum(match => long.Parse(match.Groups[1].Value)), free.Sum(block => block.Count));
+        }
+
         private static List<string> RunChecker(IClusterSpace space) => TestTools.RunToTheEnd(new XFSChecker(space, 0));
     }
 }

@@ -14,8 +14,11 @@ namespace NetFSTools.XFS.BPlusTree
         protected override int __HeaderSizeWithoutFS5MetadataSize => 16;
         protected override int __FS5MetadataSize => 40;
 
-        public override int KeySize => 4;
+        public override int KeySize => 8;
         public override int PointerSize => 4;
+
+        // A leaf record holds the same start block and block count as a key.
+        public override int RecordSize => KeySize;
 
         public AGFreeSpaceTree(uint allocationGroupNumber, XFSSuperblock superblock)
         {
@@ -36,7 +39,7 @@ namespace NetFSTools.XFS.BPlusTree
         public override ulong? DescriptorToFsBlock(Segment buffer, ref int offset)
         {
             uint block = (uint)CustomMarshaler.ReadInt32(buffer.Data, offset);
-            offset += KeySize;
+            offset += PointerSize;
 
             return block == 0 || block == uint.MaxValue
                 ? null

@@ -12,6 +12,8 @@ namespace NetFSTools.XFS.BPlusTree
 
         public int KeyPointerSize => KeySize + PointerSize;
 
+        public virtual int RecordSize => KeyPointerSize;
+
         public int GetTotalHeaderSize(bool isFileSystemV5)
         {
             return __HeaderSizeWithoutFS5MetadataSize + (isFileSystemV5 ? __FS5MetadataSize : 0);

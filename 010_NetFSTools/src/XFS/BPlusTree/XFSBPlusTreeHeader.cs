@@ -106,7 +106,7 @@ namespace NetFSTools.XFS.BPlusTree
                 short numrecs = CustomMarshaler.ReadInt16(buffer.Data, offset);
                 offset += 2;
 
-                if (numrecs < 0 || remainingSpaceOnDisk < 0 || numrecs > remainingSpaceOnDisk / format.KeyPointerSize)
+                if (numrecs < 0 || remainingSpaceOnDisk < 0 || numrecs > remainingSpaceOnDisk / (level > 0 ? format.KeyPointerSize : format.RecordSize))
                 {
                     throw new PartitionException("Invalid number of records");
                 }
