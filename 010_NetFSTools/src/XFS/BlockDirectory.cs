@@ -24,9 +24,9 @@ namespace NetFSTools.XFS
                 // see https://xfs.wiki.kernel.org/Data_structures (Block)
                 XFSDirectoryHeader header = new XFSDirectoryHeader(segment, Inode.Superblock.IsFileSystemV5);
 
-                int leafCount = (ushort)segment.Size - TAIL_SIZE_IN_BYTES;
+                int leafCount = (int)segment.Size - TAIL_SIZE_IN_BYTES;
                 int leafEntryCount = CustomMarshaler.ReadInt32(segment.Data, leafCount);
-                int availableSizeInBytes = (ushort)segment.Size - header.SizeInBytes - TAIL_SIZE_IN_BYTES;
+                int availableSizeInBytes = (int)segment.Size - header.SizeInBytes - TAIL_SIZE_IN_BYTES;
 
                 if (availableSizeInBytes < 0 || leafEntryCount < 0 ||
                     leafEntryCount > availableSizeInBytes / LEAF_ENTRY_SIZE_IN_BYTES)
@@ -36,7 +36,7 @@ namespace NetFSTools.XFS
 
                 int leafSizeInBytes = leafEntryCount * LEAF_ENTRY_SIZE_IN_BYTES;
                 
-                int entryListSize = (ushort)segment.Size - header.SizeInBytes - leafSizeInBytes - TAIL_SIZE_IN_BYTES; 
+                int entryListSize = (int)segment.Size - header.SizeInBytes - leafSizeInBytes - TAIL_SIZE_IN_BYTES; 
 
                 List<IXFSEntryDescriptor> entryListDescriptors = ReadEntryFromBuffer(segment.Slice((ulong)header.SizeInBytes, (ulong)(uint)entryListSize));
 

@@ -26,7 +26,7 @@ namespace NetFSTools.XFS
             {
                 XFSDirectoryHeader header = new XFSDirectoryHeader(segment, Inode.Superblock.IsFileSystemV5);
 
-                int entryListSize = (ushort)segment.Size - header.SizeInBytes;
+                int entryListSize = (int)segment.Size - header.SizeInBytes;
 
                 foreach (IXFSEntryDescriptor desc in ReadEntryFromBuffer(
                     segment.Slice((ulong)header.SizeInBytes, (ulong)(uint)entryListSize)))

@@ -183,6 +183,19 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void ListsDirectoriesOf64KiBBlocks()
+        {
+            string image = TestTools.MakeImage(Path.Combine(__Folder, "dir64k.img"), VolumeSize, "mkfs.xfs",
+                $"-q -f -b size={BlockSize} -n size=65536 -d agcount=2 -p {Path.Combine(__Folder, "proto")}", "xfsprogs", TestSuite);
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            var fs = new XFSFileSystem(space, 0, space.ClusterCount);
+
+            var root = TestTools.List(fs, fs.RootDirectory);
+            Assert.AreEqual(BlockEntries + 2, TestTools.List(fs, fs.DirectoryForDescriptor(root["block"].Descriptor)).Count);
+            Assert.AreEqual(LeafEntries + 2, TestTools.List(fs, fs.DirectoryForDescriptor(root["leaf"].Descriptor)).Count);
+        }
+
+        [Test]
         public void CheckerRunsToTheEnd()
         {
             using var space = new OsFileSpace(Image, OsFileOpenMode.ReadOnly);
