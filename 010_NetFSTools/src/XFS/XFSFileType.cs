@@ -12,8 +12,8 @@ public enum XFSFileType : byte
 	CHAR_DEVICE,
 	BLOCK_DEVICE,
 	FIFO,
-	SYMLINK,
-	SOCKET
+	SOCKET,
+	SYMLINK
 }
 
 public static class XFSFileTypeHelper
