@@ -125,7 +125,7 @@ public readonly struct XFSSuperblock
 	public int ParsedFileSystemVersion => FileSystemVersion & XFS_SB_VERSION_NUMBITS;
 	public bool IsFileSystemV5 => ParsedFileSystemVersion == 5;
 
-	public int InodeHeaderSizeInBytes => IsFileSystemV5 ? 176 : 96;
+	public int InodeHeaderSizeInBytes => IsFileSystemV5 ? 176 : 100;
 	private bool __DirsHaveFileTypeFlag => (ReadWriteIncompatibleFeatureFlags & XFS_SB_FEAT_INCOMPAT_FTYPE) != 0x0;
 	private bool __VersionHasModeBits => IsFileSystemV5 || (FileSystemVersion & XFS_SB_VERSION_MOREBITSBIT) != 0;
 	public bool HasFileType => (IsFileSystemV5 && __DirsHaveFileTypeFlag)
