@@ -78,7 +78,14 @@ namespace NetFSTools.exFAT
                 centiseconds %= 100;
             }
             var milliseconds = centiseconds * 10;
-            return new DateTime(year, month, day, hour, minutes, seconds, milliseconds);
+            try
+            {
+                return new DateTime(year, month, day, hour, minutes, seconds, milliseconds);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return DateTime.MinValue;
+            }
         }
 
         private ExFATFileEntry ParseFileEntry(Segment entryData)

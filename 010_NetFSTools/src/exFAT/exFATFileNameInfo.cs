@@ -145,7 +145,14 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
             centiseconds = (byte)(centiseconds % 100);
         }
         int milliseconds = centiseconds * 10;
-        return new DateTime(year, month, day, hour, minute, second, milliseconds);
+        try
+        {
+            return new DateTime(year, month, day, hour, minute, second, milliseconds);
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return DateTime.MinValue;
+        }
     }
 
     private ExFATFileEntry ParseFileEntry(Segment entryData)

@@ -248,6 +248,27 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AnExFATEntryWithZeroTimesIsListed()
+        {
+            string disk = MakeDisk("exfat");
+            using (var image = new FileStream(disk, FileMode.Open, FileAccess.ReadWrite))
+            {
+                var boot = new byte[512];
+                image.Position = (long)PartitionStart * 512;
+                image.Read(boot, 0, boot.Length);
+                // Empty.txt's entry set follows Inner File.txt's 96 bytes in SubDir (cluster 30); its
+                // times are bytes 8..19.
+                image.Position = (long)(PartitionStart + BitConverter.ToUInt32(boot, 88)) * 512 + (30 - 2) * (512 << boot[109]) + 96 + 8;
+                image.Write(new byte[12], 0, 12);
+            }
+            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+            IFileSystem fs = Mount("exfat", space);
+
+            IFSDirectory subDir = fs.DirectoryForDescriptor(Entry(fs, fs.RootDirectory, "SubDir").Descriptor);
+            CollectionAssert.AreEqual(new[] { "Inner File.txt", "Empty.txt" }, subDir.EnumDirContents(fs).Select(info => info.FileName));
+        }
+
+        [Test]
         public void AnEmptyExFATFileHasNoBytesAndNoClusters()
         {
             using var space = new OsFileSpace(MakeDisk("exfat"), OsFileOpenMode.ReadOnly);
