@@ -74,6 +74,24 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void BlocksLargerThanAClusterEndWithTheShortLastBlock()
+        {
+            using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly);
+            var blocks = new ClusterLinearizer(space, 3000).ReadAllByBlocks(1024).Select(block => block.GetByteArray()).ToList();
+            CollectionAssert.AreEqual(new[] { 1024, 1024, 952 }, blocks.Select(block => block.Length));
+            CollectionAssert.AreEqual(__Image.Take(3000).ToArray(), blocks.SelectMany(block => block).ToArray());
+        }
+
+        [Test]
+        public void AnImageOpenedWith4096ByteClustersReadsBackThroughItsLinearView()
+        {
+            using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly, 4096);
+            using var bytes = new Segment(3000);
+            space.ReadData(1000, 3000, bytes);
+            CollectionAssert.AreEqual(__Image.Skip(1000).Take(3000).ToArray(), bytes.GetByteArray());
+        }
+
+        [Test]
         public void ReadsOutsideABoundedSpaceAreRefused()
         {
             using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly, 512);

@@ -248,6 +248,27 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AnExFATEntryWithZeroTimesIsListed()
+        {
+            string disk = MakeDisk("exfat");
+            using (var image = new FileStream(disk, FileMode.Open, FileAccess.ReadWrite))
+            {
+                var boot = new byte[512];
+                image.Position = (long)PartitionStart * 512;
+                image.Read(boot, 0, boot.Length);
+                // Empty.txt's entry set follows Inner File.txt's 96 bytes in SubDir (cluster 30); its
+                // times are bytes 8..19.
+                image.Position = (long)(PartitionStart + BitConverter.ToUInt32(boot, 88)) * 512 + (30 - 2) * (512 << boot[109]) + 96 + 8;
+                image.Write(new byte[12], 0, 12);
+            }
+            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+            IFileSystem fs = Mount("exfat", space);
+
+            IFSDirectory subDir = fs.DirectoryForDescriptor(Entry(fs, fs.RootDirectory, "SubDir").Descriptor);
+            CollectionAssert.AreEqual(new[] { "Inner File.txt", "Empty.txt" }, subDir.EnumDirContents(fs).Select(info => info.FileName));
+        }
+
+        [Test]
         public void AnEmptyExFATFileHasNoBytesAndNoClusters()
         {
             using var space = new OsFileSpace(MakeDisk("exfat"), OsFileOpenMode.ReadOnly);
@@ -310,6 +331,18 @@ namespace NetFSTools.Tests
 
             Assert.AreEqual("FAT12", fs.FSTypeName);
             CollectionAssert.AreEqual(__Small1, ReadAll(fs.FileForDescriptor(Entry(fs, fs.RootDirectory, "SMALL1.BIN").Descriptor), fs));
+        }
+
+        [Test]
+        public void AFAT16JustUnderTheFAT32CountMounts()
+        {
+            // 65471 one-sector clusters; with the root directory's 32 sectors added instead of
+            // subtracted they would be 65535, a FAT32 count, and the FAT16 boot sector check fails.
+            Run("mkfs.fat", "-F 16 -S 512 -s 1 -C fs.img 33020");
+            using var space = new OsFileSpace(Path.Combine(__Dir, "fs.img"), OsFileOpenMode.ReadOnly);
+            var fs = new FATFileSystem(space, 0, space.ClusterCount);
+
+            Assert.AreEqual("FAT16", fs.FSTypeName);
         }
 
         [TestCase("fat12")]
