@@ -1,6 +1,6 @@
 /*
- * AFF4Lib.c - a stand-in for the native AFF4Lib.dll that 004_Aff4/Aff4Adapter.cs calls,
- * built as libAFF4Lib.so (Mono finds it through 004_Aff4/Aff4.dll.config).
+ * AFF4Lib.c - a stand-in for the native AFF4Lib.dll that Aff4/Aff4Adapter.cs calls,
+ * built as libAFF4Lib.so (Mono finds it through Aff4/Aff4.dll.config).
  *
  * It is NOT an AFF4 library: a real AFF4 container is a ZIP with RDF turtle metadata and
  * compressed chunks. This stand-in keeps the same things in its own plain container file:
