@@ -106,9 +106,9 @@ namespace Common
             var singleSectorLongCount = sectorSize / 8;
             for (int j = 0; j < singleSectorLongCount; j++)
             {
-                var ptr = j * 8 + sectorNo * (int)sectorSize;
-                if (Marshal.ReadInt64(block1.Data, ptr) !=
-                    Marshal.ReadInt64(block2.Data, ptr))
+                var offset = j * 8 + sectorNo * (int)sectorSize;
+                if (Marshal.ReadInt64(block1.Data, offset) !=
+                    Marshal.ReadInt64(block2.Data, offset))
                     return false;
             }
             return true;
@@ -130,19 +130,19 @@ namespace Common
             Check.Requires(byteData != null, "");
             Check.Requires(structureType != null, "");
 
-            object obj;
+            object structure;
             // The array is pinned so the GC cannot move it while PtrToStructure reads from its
             // start. The array must hold at least the marshalled size of structureType.
             GCHandle handle = GCHandle.Alloc(byteData, GCHandleType.Pinned);
             try
             {
-                obj = Marshal.PtrToStructure(handle.AddrOfPinnedObject(), structureType);
+                structure = Marshal.PtrToStructure(handle.AddrOfPinnedObject(), structureType);
             }
             finally
             {
                 handle.Free();
             }
-            return obj;
+            return structure;
         }
 
         public static byte[] StructureToByteArray(object obj)
@@ -250,13 +250,13 @@ namespace Common
         public static string CutString(double maxWidth, string text, FontInformation fontInfo)
         {
 
-            double lenght = GetWidthOfText(text, fontInfo);
+            double textWidth = GetWidthOfText(text, fontInfo);
 
             // A width below 10 or NaN returns the text unchanged, whatever its measured width.
             if (maxWidth < 10 || double.IsNaN(maxWidth))
                 return text; //no reason to cut text
 
-            if (lenght <= maxWidth)
+            if (textWidth <= maxWidth)
                 return text;
 
             var dotsWidth = Helper.GetWidthOfText("...", fontInfo);
@@ -946,10 +946,10 @@ namespace Common
         {
             Check.Requires(seg != null, "seg");
 
-            byte[] array = new byte[firstNBytes];
-            seg.ReadData(0, (uint)firstNBytes, array);
+            byte[] bytes = new byte[firstNBytes];
+            seg.ReadData(0, (uint)firstNBytes, bytes);
 
-            return array;
+            return bytes;
         }
 
         // Returns complete byte array for the segment
@@ -957,10 +957,10 @@ namespace Common
         {
             Check.Requires(seg != null, "seg");
 
-            byte[] array = new byte[seg.Size];
-            seg.ReadData(0, (uint)array.Length, array);
+            byte[] bytes = new byte[seg.Size];
+            seg.ReadData(0, (uint)bytes.Length, bytes);
 
-            return array;
+            return bytes;
         }
 
 
