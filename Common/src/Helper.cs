@@ -345,8 +345,7 @@ namespace Common
                 string hexvalue = hexText.Substring(0, 2);
                 hexText = hexText.Substring(2);
 
-                byte num = byte.Parse(hexvalue, System.Globalization.NumberStyles.HexNumber);
-                result.Add(num);
+                result.Add(byte.Parse(hexvalue, System.Globalization.NumberStyles.HexNumber));
             }
 
             return result.AsReadOnly();
@@ -463,7 +462,7 @@ namespace Common
             try
             {
                 string[] parseCIDR = s.Split('/');
-                var x = IPAddress.Parse(parseCIDR[0]);
+                IPAddress.Parse(parseCIDR[0]);
 
                 uint maskIPinBytes = 0;
                 foreach (var octet in IPAddress.Parse(parseCIDR[1]).GetAddressBytes())
