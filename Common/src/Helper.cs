@@ -946,7 +946,7 @@ namespace Common
             Check.Requires(seg != null, "seg");
 
             byte[] bytes = new byte[firstNBytes];
-            seg.ReadData(0, (uint)firstNBytes, bytes);
+            seg.ReadData(0, firstNBytes, bytes);
 
             return bytes;
         }

@@ -208,7 +208,7 @@ namespace NetFSTools
 
 					// For example, 64 KiB items over 4 KiB clusters give 16 clusters per block. A
 					// second block then starts 16 clusters after the first.
-					var clustersInCacheItem = (uint)(__CacheItemSize / target.ClusterSize);
+					var clustersInCacheItem = __CacheItemSize / target.ClusterSize;
 
 					// сразу передаем указанное число кластеров.
 					uint clustersToRead = unreadElementsInRow * clustersInCacheItem;
@@ -219,13 +219,13 @@ namespace NetFSTools
 
 					for (ulong i = 0; i < unreadElementsInRow; i++)
 					{
-						var cacheItemSegment = cacheBuffer.Slice((ulong)(i * __CacheItemSize), __CacheItemSize);
+						var cacheItemSegment = cacheBuffer.Slice(i * __CacheItemSize, __CacheItemSize);
 						if (i == 0)
 						{
 							// в буфер возвращается только первая часть.
 							cacheItem = (Common.Segment)cacheItemSegment.Clone();
 						}
-						AddToCache(cacheItemSegment, ((ulong)(startСluster + i * clustersInCacheItem)));
+						AddToCache(cacheItemSegment, startСluster + i * clustersInCacheItem);
 					}
 				}
 				if (cacheItem != null)
