@@ -137,8 +137,8 @@ namespace NetFSTools
 							// This counts how many blocks in a row are missing, stopping at the
 							// first one already cached. Read-ahead therefore never re-reads a
 							// block that is already held.
-							var val = ReadCache(startCluster + i * __ClustersInCacheItem);
-							if (val != null)
+							var cachedSegment = ReadCache(startCluster + i * __ClustersInCacheItem);
+							if (cachedSegment != null)
 							{
 								// в кэше уже есть сохраненное значение.
 								return i;
@@ -162,7 +162,7 @@ namespace NetFSTools
 		/// Если же данных в кэше нету, то метод заполняет кэш и буффер 
 		/// итерационно.
 		/// </summary>
-		public void Read(ulong startСluster, uint clusterCount, IClusterSpace target, Common.Segment buffer)
+		public void Read(ulong startCluster, uint clusterCount, IClusterSpace target, Common.Segment buffer)
 		{
 			if (target == null)
 				throw new ArgumentNullException("target");
@@ -176,7 +176,7 @@ namespace NetFSTools
 			if (__Method == CacheMethod.NoCaching ||
 				__CacheItemSize != (clusterCount * target.ClusterSize))
 			{
-				target.ReadClusters(startСluster, clusterCount, buffer, false);
+				target.ReadClusters(startCluster, clusterCount, buffer, false);
 				return;
 			}
 
@@ -187,15 +187,15 @@ namespace NetFSTools
 					throw new ArgumentException("buffer.Size < __CacheItemSize : " + buffer.Size);
 				}
 
-				var cacheItem = ReadCache(startСluster);
+				var cacheItem = ReadCache(startCluster);
 				if (cacheItem == null)
 				{
 					// Идет избыточная загрузка. 
 					// Сейчас загружается блок сверх данного,
 					// но может и надо больше.
 					__ClustersInCacheItem = __CacheItemSize / target.ClusterSize;
-					uint unreadElementsInRow = (uint)GetUnreadBlocksInRow(startСluster);
-					ulong unreadClustersInRow = (target.ClusterCount - startСluster) / __CacheItemSize;
+					uint unreadElementsInRow = (uint)GetUnreadBlocksInRow(startCluster);
+					ulong unreadClustersInRow = (target.ClusterCount - startCluster) / __CacheItemSize;
 					if (unreadClustersInRow <= 0)
 						unreadClustersInRow = 1;
 
@@ -215,7 +215,7 @@ namespace NetFSTools
 
 					// One read fills every block at once. Each block is then a slice of this
 					// buffer.
-					target.ReadClusters(startСluster, clustersToRead, cacheBuffer, false);
+					target.ReadClusters(startCluster, clustersToRead, cacheBuffer, false);
 
 					for (ulong i = 0; i < unreadElementsInRow; i++)
 					{
@@ -225,7 +225,7 @@ namespace NetFSTools
 							// в буфер возвращается только первая часть.
 							cacheItem = (Common.Segment)cacheItemSegment.Clone();
 						}
-						AddToCache(cacheItemSegment, startСluster + i * clustersInCacheItem);
+						AddToCache(cacheItemSegment, startCluster + i * clustersInCacheItem);
 					}
 				}
 				if (cacheItem != null)
