@@ -49,7 +49,7 @@ namespace Common
                 case SizeType.Bytes: return 1;
                 case SizeType.KBytes: return 1000;
                 case SizeType.MBytes: return 1000000;
-                case SizeType.GBytes: return 1000000000;
+                case SizeType.GBytes: return CommonConstants.BYTES_IN_GB;
                 default:
                     throw new NotSupportedException($"Size type {type} is not implemented.");
             }
@@ -65,8 +65,8 @@ namespace Common
             {
                 case SizeType.Bytes: return 1;
                 case SizeType.KBytes: return 1024;
-                case SizeType.MBytes: return 1024*1024;
-                case SizeType.GBytes: return 1024*1024*1024;
+                case SizeType.MBytes: return CommonConstants.BYTES_IN_MiB;
+                case SizeType.GBytes: return CommonConstants.BYTES_IN_GiB;
                 default:
                     throw new NotSupportedException($"Size type {type} is not implemented.");
             }

@@ -65,7 +65,7 @@ namespace NetFSTools
 			{
 				// For example, 64 KiB items give 32 blocks per read-ahead, which is 2 MiB in one
 				// device read.
-				__MaxItemsPerRead = (2 * 1024 * 1024) / cacheItemSize;
+				__MaxItemsPerRead = MAX_SIZE_TO_READ / cacheItemSize;
 			}
 
 			__Cache = System.Runtime.Caching.MemoryCache.Default;
