@@ -86,7 +86,7 @@ namespace Common
             return true;
         }
 
-        public static bool SectorsAreEqual(Segment block1, int sectorNo1, Segment block2, int sectorNo2, uint sectorSize = 512)
+        public static bool SectorsAreEqual(Segment block1, int sectorNo1, Segment block2, int sectorNo2, uint sectorSize = CommonConstants.BYTES_PER_STANDARD_SECTOR)
         {
             // The division truncates, so only whole 8-byte words are compared. The byte offset is
             // the word index times 8 plus the sector start. For example, sector 3 of 512 bytes,
@@ -101,7 +101,7 @@ namespace Common
             return true;
         }
 
-        public static bool SectorsAreEqual(Segment block1, Segment block2, int sectorNo, uint sectorSize = 512)
+        public static bool SectorsAreEqual(Segment block1, Segment block2, int sectorNo, uint sectorSize = CommonConstants.BYTES_PER_STANDARD_SECTOR)
         {
             var singleSectorLongCount = sectorSize / 8;
             for (int j = 0; j < singleSectorLongCount; j++)
@@ -1134,7 +1134,7 @@ namespace Common
         {
             // Every multiple of 512, such as 4096 or 0, becomes 512. Other values are returned
             // unchanged.
-            return sectorSize%512 == 0 ? 512 : sectorSize;
+            return sectorSize%CommonConstants.BYTES_PER_STANDARD_SECTOR == 0 ? CommonConstants.BYTES_PER_STANDARD_SECTOR : sectorSize;
         }
 
         public static uint DetermineSectorSizeByFileSize(ulong fileSize, uint sourceSectorSize)
@@ -1144,9 +1144,9 @@ namespace Common
                 return sourceSectorSize;
             }
 
-            if (fileSize % 512 == 0)
+            if (fileSize % CommonConstants.BYTES_PER_STANDARD_SECTOR == 0)
             {
-                return 512;
+                return CommonConstants.BYTES_PER_STANDARD_SECTOR;
             }
 
             // If neither the source size nor 512 divides the file size, the smallest divisor from
@@ -1161,7 +1161,7 @@ namespace Common
             }
 
 
-            return 512;
+            return CommonConstants.BYTES_PER_STANDARD_SECTOR;
         }
 
         public static Process StartProcess(
