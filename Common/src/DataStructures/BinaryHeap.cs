@@ -125,25 +125,25 @@ namespace Common.DataStructures
 
             while (true)
             {
-                // Despite the name, this holds the child that belongs nearest the top under
-                // Compare, which is the smaller one in a min heap.
-                int largestIndex = i;
+                // This holds the child that belongs nearest the top under Compare, which is the
+                // smaller one in a min heap.
+                int topIndex = i;
                 int leftChildIndex = Left(i);
                 int rightChildIndex = Right(i);
 
                 // Only indices below __Count count as heap members. HeapSort shrinks __Count while
                 // leaving the sorted tail in the list, and the tail must not be touched.
-                if (leftChildIndex < __Count && Compare(__Heap[largestIndex], __Heap[leftChildIndex]) > 0)
-                    largestIndex = leftChildIndex;
+                if (leftChildIndex < __Count && Compare(__Heap[topIndex], __Heap[leftChildIndex]) > 0)
+                    topIndex = leftChildIndex;
 
-                if (rightChildIndex < __Count && Compare(__Heap[largestIndex], __Heap[rightChildIndex]) > 0)
-                    largestIndex = rightChildIndex;
+                if (rightChildIndex < __Count && Compare(__Heap[topIndex], __Heap[rightChildIndex]) > 0)
+                    topIndex = rightChildIndex;
 
-                if (largestIndex == i)
+                if (topIndex == i)
                     break;
 
-                Swap(i, largestIndex);
-                i = largestIndex;
+                Swap(i, topIndex);
+                i = topIndex;
             }
         }
 
