@@ -209,8 +209,7 @@ namespace Common
 		/// </summary>
 		public void SkipWrite(int length)
 		{
-			byte[] data = new byte[length];
-			WriteBytesToBytes(data);
+			WriteBytesToBytes(new byte[length]);
 		}
 
 		/// <summary>

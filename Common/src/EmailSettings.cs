@@ -123,10 +123,8 @@ namespace Common
             }
 
             // The field order here must match the parsing order in the string constructor.
-            var settingsString = String.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11};{12}", this.SettingsId, this.EmailRecipientName, this.EmailSendOnStart, this.EmailSendEveryNMinutes, this.EmailNMinutesIntervalId,
+            return String.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11};{12}", this.SettingsId, this.EmailRecipientName, this.EmailSendOnStart, this.EmailSendEveryNMinutes, this.EmailNMinutesIntervalId,
                 this.EmailSendOnFinish, this.EmailUseSmtp, this.EmailSmtpServer, this.EmailPort, this.EmailSender, this.EmailAuthRequired, this.EmailAuthLogin, strPsw);
-
-            return settingsString;
         }
 
         public int SettingsId { get; set; }

@@ -23,8 +23,7 @@ public class ReadOnlyMultiDictionary<K, V> : ICollection<K>
     {
       keys.Add(kvp.Key);
       // Wraps the array rather than copying it; a null array throws ArgumentNullException here.
-      var readOnlyCollection = new ReadOnlyCollection<V>(kvp.Value);
-      values.Add(readOnlyCollection);
+      values.Add(new ReadOnlyCollection<V>(kvp.Value));
     }
     __Keys = keys.AsReadOnly();
     __Values = values.AsReadOnly();

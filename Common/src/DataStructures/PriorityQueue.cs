@@ -76,16 +76,12 @@ namespace Common.DataStructures
 
         public TValue Top()
         {
-            PriorityQueueNode<TKey, TValue> node = __Heap.Top;
-            
-            return node.Value;
+            return __Heap.Top.Value;
         }
 
         public TValue ExtractTop()
         {
-            PriorityQueueNode<TKey, TValue> node = __Heap.ExtractTop();
-
-            return node.Value;
+            return __Heap.ExtractTop().Value;
         }
 
         public void TopPair(out TKey key, out TValue value)

@@ -65,8 +65,7 @@ namespace Common.VersionPreset
             var propertyName = member.Member.Name;
             // The expression is compiled and run to read the current value. Its body must be a
             // plain member access, or the cast above throws.
-            var obj = memberExpression.Compile()();
-            AddToDataModel(obj, propertyName);
+            AddToDataModel(memberExpression.Compile()(), propertyName);
         }
 
         /// <summary>

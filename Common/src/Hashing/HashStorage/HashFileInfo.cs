@@ -195,8 +195,7 @@ namespace Common.Hashing.HashStorage
         public static HashFileInfo FromHashSourceInfo(HashSourceInfo sourceInfo, Guid guid)
         {
             // ToByteArray gives the 16 bytes that FileId holds.
-            var info = new HashFileInfo(sourceInfo.SelectedHashType, guid.ToByteArray());
-            return info;
+            return new HashFileInfo(sourceInfo.SelectedHashType, guid.ToByteArray());
         }
     }
 }

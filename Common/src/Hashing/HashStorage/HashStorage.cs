@@ -104,9 +104,7 @@ namespace Common.Hashing.HashStorage
             return HashFileResult.Ok;
          }
 
-         var res = file.Remove(chunk.Id);
-
-         return res;
+         return file.Remove(chunk.Id);
       }
 
       /// <summary>
@@ -304,9 +302,7 @@ namespace Common.Hashing.HashStorage
             __Files.Add(file);
          }
 
-         var chunkImportResult = file.Join(sourceInfo, callBack, cancellationToken);
-
-         return chunkImportResult;
+         return file.Join(sourceInfo, callBack, cancellationToken);
       }
 
       /// <summary>
