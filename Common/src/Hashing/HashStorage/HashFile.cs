@@ -78,10 +78,10 @@ namespace Common.Hashing.HashStorage
           return new Tuple<HashFile, HashFileResult, String>(null, HashFileResult.NotAccess, String.Empty);
         }
 
-        var hwFileInfo = HashFileInfo.FromHashSourceInfo(sourceInfo, Guid.NewGuid());
-        hwFileInfo.HashList = hashList;
+        var fileInfo = HashFileInfo.FromHashSourceInfo(sourceInfo, Guid.NewGuid());
+        fileInfo.HashList = hashList;
 
-        return new Tuple<HashFile, HashFileResult, String>(new HashFile(stream, hwFileInfo, true), HashFileResult.Ok, String.Empty);
+        return new Tuple<HashFile, HashFileResult, String>(new HashFile(stream, fileInfo, true), HashFileResult.Ok, String.Empty);
       }
       catch (Exception e)
       {
@@ -214,8 +214,8 @@ namespace Common.Hashing.HashStorage
 
         // The header is added only after all hashes are written. A failed or aborted import
         // therefore leaves no Placed entry pointing at partial data.
-        var hwfChunk = new HashChunkHeader(chunk.Offset, chunk.GetSize(), elementCount, sourceInfo.ChunkName, chunkId, HashChunkStatus.Placed);
-        __HashFileInfo.Add(hwfChunk, __Stream);
+        var chunkHeader = new HashChunkHeader(chunk.Offset, chunk.GetSize(), elementCount, sourceInfo.ChunkName, chunkId, HashChunkStatus.Placed);
+        __HashFileInfo.Add(chunkHeader, __Stream);
         __Chunks.Add(chunk);
         __Stream.Flush();
         ChangeAccess(FileAccess.Read);
@@ -290,8 +290,8 @@ namespace Common.Hashing.HashStorage
           callBack(100f * i / chunks.Count);
         }
         var chunkInfo = chunks[i];
-        var hwfChunk = new HashChunk(this, chunkInfo.Offset, chunkInfo.Elements, new Guid(chunkInfo.chunkId), chunkInfo.Name);
-        __Chunks.Add(hwfChunk);
+        var chunk = new HashChunk(this, chunkInfo.Offset, chunkInfo.Elements, new Guid(chunkInfo.chunkId), chunkInfo.Name);
+        __Chunks.Add(chunk);
       }
     }
     public void Close()
@@ -313,14 +313,14 @@ namespace Common.Hashing.HashStorage
       // Hash data follows the chunk's bucket header table.
       var chunkOffset = hashChunk.Offset + HeaderTable20Bit.Size();
       var hashCounter = new UInt32[HeaderTable20Bit.Count()];
-      int ecountPrc = 0;
+      int writtenCount = 0;
       foreach (var hash in ReadHashFromSource(sourceInfo, null))
       {
         if (hash == null)
         {
           continue;
         }
-        if (ecountPrc % 10000 == 0)
+        if (writtenCount % 10000 == 0)
         {
           if (token.IsCancellationRequested)
           {
@@ -328,7 +328,7 @@ namespace Common.Hashing.HashStorage
           }
           if (callBack is not null)
           {
-            callBack(HashSetImportStage.WriteHashs, 100 * (PERCENT_FOR_ANALYSE + ((1 - PERCENT_FOR_ANALYSE) * ecountPrc) / hashChunk.Elements));
+            callBack(HashSetImportStage.WriteHashs, 100 * (PERCENT_FOR_ANALYSE + ((1 - PERCENT_FOR_ANALYSE) * writtenCount) / hashChunk.Elements));
           }
         }
 
@@ -343,7 +343,7 @@ namespace Common.Hashing.HashStorage
         //Seek
         __Stream.Seek(hashOffset, SeekOrigin.Begin);
         __Stream.Write(GetSubHash(hash), 0, (int)__SubHashLen);
-        ecountPrc++;
+        writtenCount++;
       }
   }
     private Byte[] GetSubHash(Byte[] hash)
@@ -389,15 +389,15 @@ namespace Common.Hashing.HashStorage
       {
         return null;
       }
-      var bitCount = hex.Length;
-      var ascii = new byte[bitCount / 2];
-      for (int i = 0; i < bitCount; i += 2)
+      var digitCount = hex.Length;
+      var bytes = new byte[digitCount / 2];
+      for (int i = 0; i < digitCount; i += 2)
       {
         // Convert.ToByte throws on non-hex characters. During import, Append catches this and
         // reports UnknownError.
-        ascii[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+        bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
       }
-      return ascii;
+      return bytes;
     }
   }
 }

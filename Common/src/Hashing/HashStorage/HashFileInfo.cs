@@ -66,9 +66,9 @@ namespace Common.Hashing.HashStorage
                 }
             }
 
-            var data = GetNextFileInfo(fs, true);
-            if (data.HasValue)
-                data.Value.Add(header, fs);
+            var nextInfo = GetNextFileInfo(fs, true);
+            if (nextInfo.HasValue)
+                nextInfo.Value.Add(header, fs);
 
         }
 
@@ -162,12 +162,12 @@ namespace Common.Hashing.HashStorage
             return CurrentOffset + (ulong)Size();
         }
 
-        public static byte[] ToBytes(HashFileInfo str)
+        public static byte[] ToBytes(HashFileInfo info)
         {
             var size = Size();
             var arr = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(str, ptr, true);
+            Marshal.StructureToPtr(info, ptr, true);
             Marshal.Copy(ptr, arr, 0, size);
             Marshal.FreeHGlobal(ptr);
             return arr;
@@ -178,18 +178,18 @@ namespace Common.Hashing.HashStorage
             var size = Size();
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(arr, 0, ptr, size);
-            HashFileInfo str = (HashFileInfo)Marshal.PtrToStructure(ptr, typeof(HashFileInfo));
+            HashFileInfo info = (HashFileInfo)Marshal.PtrToStructure(ptr, typeof(HashFileInfo));
             Marshal.FreeHGlobal(ptr);
-            return str;
+            return info;
         }
 
         public static HashFileInfo FromHashFile(Stream fs)
         {
             // The first block always sits at the start of the file.
             fs.Seek(0, SeekOrigin.Begin);
-            var org = new byte[Size()];
-            fs.Read(org, 0, org.Length);
-            return FromBytes(org);
+            var data = new byte[Size()];
+            fs.Read(data, 0, data.Length);
+            return FromBytes(data);
         }
 
         public static HashFileInfo FromHashSourceInfo(HashSourceInfo sourceInfo, Guid guid)

@@ -237,8 +237,8 @@ namespace Common.Hashing.HashStorage
             {
                throw new NullReferenceException("hashFileResult");
             }
-            var regRes = operationResult.Item2;
-            if (regRes == HashFileResult.Ok)
+            var openResult = operationResult.Item2;
+            if (openResult == HashFileResult.Ok)
             {
                var hashFile = operationResult.Item1;
                // A second file with the same FileGuid is ignored, but not reported as an error.
@@ -250,7 +250,7 @@ namespace Common.Hashing.HashStorage
             }
             else
             {
-               result[filePath] = regRes;
+               result[filePath] = openResult;
             }
          }
 

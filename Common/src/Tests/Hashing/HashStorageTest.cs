@@ -126,14 +126,14 @@ namespace Common.Tests.Hashing
                     hashs.Add(sr.ReadLine());
                 }
             }
-            int count2 = 0;
+            int foundCount = 0;
             foreach (string hash in hashs)
             {
                 if (__Storage.Exists(hash, hashType, hashList))
-                    count2++;
+                    foundCount++;
             }
 
-            return count2;
+            return foundCount;
         }
 
         private string GetSourceByIndex(int index)
