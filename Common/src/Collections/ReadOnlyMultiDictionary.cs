@@ -76,13 +76,13 @@ public class ReadOnlyMultiDictionary<K, V> : ICollection<K>
 	/// </summary>
 	public K GetKey(V value)
 	{
-		var Index = 0;
-    foreach (var Collection in __Values)
+		var index = 0;
+    foreach (var group in __Values)
     {
-      if (Collection.Contains(value))
-        return __Keys[Index];
+      if (group.Contains(value))
+        return __Keys[index];
 
-      Index++;
+      index++;
     }
     return default(K);
 	}

@@ -221,21 +221,21 @@ namespace Common.VersionPreset
         /// <param name="onlyVersionHistory">فقط چک فیلد های مربوط به نسخه</param>
         public void CheckAllCapabilities(bool onlyVersionHistory=false)
         {
-            var check = new List<string>();
+            var propertyNames = new List<string>();
             foreach (var item in __TargetClassType.GetProperties())
-                check.Add(item.Name);
+                propertyNames.Add(item.Name);
 
-            bool a, b;
-            foreach (var item in check)
+            bool hasVersion, isIgnored;
+            foreach (var item in propertyNames)
             {
-                a = __DataModel.IsVariebleVersionExist(item);
-                b = __DataModel.IsVariebleVersionIgnored(item);
+                hasVersion = __DataModel.IsVariebleVersionExist(item);
+                isIgnored = __DataModel.IsVariebleVersionIgnored(item);
                 // Each property of the target class must be either in the version history or
                 // marked ignored, never both and never neither. Unless only the history is
                 // checked, a versioned property must also have imported data, and an ignored one
                 // must have none.
-                if ((a == b)
-                    || ((!onlyVersionHistory && (!__DataModel.IsDataImported(item) || !a)) && (!b || __DataModel.IsDataImported(item))))// error in properties in class and version history
+                if ((hasVersion == isIgnored)
+                    || ((!onlyVersionHistory && (!__DataModel.IsDataImported(item) || !hasVersion)) && (!isIgnored || __DataModel.IsDataImported(item))))// error in properties in class and version history
                     throw new Exception("fail copability");
             }
         }
@@ -286,10 +286,10 @@ namespace Common.VersionPreset
                 {
                     // Only the first version set that lists the requested name is used. Its
                     // entries give the same setting's name at each release.
-                    var a = item.Set.FirstOrDefault(e => e.PropertyName == propertyName);
-                    if (a != null)
+                    var entry = item.Set.FirstOrDefault(e => e.PropertyName == propertyName);
+                    if (entry != null)
                     {
-                        PropertyVersion fId = null;
+                        PropertyVersion fileVersionEntry = null;
                         try
                         {
                             Version ver = null;
@@ -303,17 +303,17 @@ namespace Common.VersionPreset
                                 ver = item.Set.Where(e => e.Version <= __DataModel.Version).Max(e => e.Version);
 
                             // When no entry falls in the range, Max throws on the empty sequence.
-                            // The catch leaves fId null, and the original name is used for
-                            // reading.
-                            fId = item.Set.FirstOrDefault(x => x.Version == ver);
+                            // The catch leaves fileVersionEntry null, and the original name is
+                            // used for reading.
+                            fileVersionEntry = item.Set.FirstOrDefault(x => x.Version == ver);
                         }
                         catch { }
 
-                        if (fId == null)// نسخه فایل داده جهت بارگذاری متغییر مدنظر (نسخه فعال فایل داده) یپدا نشد
+                        if (fileVersionEntry == null)// نسخه فایل داده جهت بارگذاری متغییر مدنظر (نسخه فعال فایل داده) یپدا نشد
                             break;
 
 
-                        propertyNameUsedForReadFile = fId.PropertyName;
+                        propertyNameUsedForReadFile = fileVersionEntry.PropertyName;
 
                         break;
                     }
