@@ -30,14 +30,14 @@ namespace Common
                 {
                     try
                     {
-                        string lang_file = LanguageFilePath;
-                        if (File.Exists(lang_file))
+                        string filePath = LanguageFilePath;
+                        if (File.Exists(filePath))
                         {
-                            using (StreamReader langFile = new StreamReader(lang_file))
+                            using (StreamReader reader = new StreamReader(filePath))
                             {
                                 // ReadLine returns null on an empty file; that becomes an empty
                                 // string, which also marks the value as loaded.
-                                __LanguageOverride = (langFile.ReadLine() ?? "").Trim();
+                                __LanguageOverride = (reader.ReadLine() ?? "").Trim();
                             }
                         }
                         else

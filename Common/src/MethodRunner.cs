@@ -137,12 +137,12 @@ namespace Common
         public static TRes RetryRunOnException<TRes>(Func<TRes> action)
         {
             Check.Requires(action != null, "");
-            TRes r;
+            TRes result;
             for (int i = 0; i < METHOD_RETRY_COUNT; ++i)
             {
                 try
                 {
-                    r = action.Invoke();
+                    result = action.Invoke();
                 }
                 catch (Exception)
                 {
@@ -153,7 +153,7 @@ namespace Common
 
                     continue;
                 }
-                return r;
+                return result;
             }
 
             // Not reached, because every pass either returns or rethrows.
@@ -174,11 +174,11 @@ namespace Common
 
             for (int i = 0; i < METHOD_RETRY_COUNT; ++i)
             {
-                TRes r = action.Invoke();
+                TRes result = action.Invoke();
 
-                if (condition.Invoke(r))
+                if (condition.Invoke(result))
                 {
-                    return r;
+                    return result;
                 }
 
                 System.Threading.Thread.Sleep(50);

@@ -38,18 +38,18 @@ public class ProgressState {
 		if (__Progress > MAX_PROGRESS) __Progress = MAX_PROGRESS;
 		if (__BaseProgressState is null) __LongOperation.Progress = __Progress;
 		else {
-			var __TotalCountLeft = MAX_PROGRESS - __LastUpdatedProgress;
-			var __MyCountDoneNow = __Progress - __LastUpdatedProgress;
+			var totalCountLeft = MAX_PROGRESS - __LastUpdatedProgress;
+			var myCountDoneNow = __Progress - __LastUpdatedProgress;
 			// Releases the share of the remaining slice matching this step's share of the
 			// remaining scale. A slice of 20 reaching 30 releases round(20*30/100)=6, leaving 14;
 			// reaching 60 releases round(14*30/70)=6.
-			var __AmountToRelease = (int)Math.Round((double)(__AvailableProgress * __MyCountDoneNow) / (double)__TotalCountLeft);
-			if (__AmountToRelease>0) {
+			var amountToRelease = (int)Math.Round((double)(__AvailableProgress * myCountDoneNow) / (double)totalCountLeft);
+			if (amountToRelease>0) {
 				// If rounding gives zero, the mark stays put, so small steps build up until they
 				// release something.
 				__LastUpdatedProgress = __Progress;
-				__AvailableProgress -= __AmountToRelease;
-				__BaseProgressState?.AddProgress(__AmountToRelease);
+				__AvailableProgress -= amountToRelease;
+				__BaseProgressState?.AddProgress(amountToRelease);
 			}
 		}
 	}

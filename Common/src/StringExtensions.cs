@@ -26,12 +26,12 @@ namespace Common
             {
                 if (value != null && value.Length > maxLength)
                 {
-                    string[] spt = value.Split('\\');
-                    if (spt.Length > 2)
+                    string[] parts = value.Split('\\');
+                    if (parts.Length > 2)
                     {
                         // A leading backslash leaves the first split part empty, so the next part
                         // is used as the root.
-                        string drive = spt[0].Equals(string.Empty) ? spt[1] : spt[0];
+                        string drive = parts[0].Equals(string.Empty) ? parts[1] : parts[0];
                         // Five extra characters are kept aside for the two backslashes and the
                         // three dots put in front of the tail.
                         int i = drive.Length + 5;

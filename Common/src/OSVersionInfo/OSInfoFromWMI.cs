@@ -48,18 +48,18 @@ namespace Common.OSVersionInfo
                 using var collection = searcher.Get();
                 foreach (var managementObject in collection)
                 {
-                    var _Name = managementObject.GetPropertyValue("Caption");
-                    if (_Name != null)
+                    var caption = managementObject.GetPropertyValue("Caption");
+                    if (caption != null)
                     {
-                        __NameAndEdition = _Name.ToString().Trim();
+                        __NameAndEdition = caption.ToString().Trim();
                         if (!string.IsNullOrEmpty(__NameAndEdition))
                         {
-                            var _ServicePackMajorVersion = managementObject.GetPropertyValue("ServicePackMajorVersion");
+                            var servicePackMajorVersion = managementObject.GetPropertyValue("ServicePackMajorVersion");
                             // A major version of 0 leaves ServicePack unset instead of producing
                             // "Service Pack 0".
-                            if (_ServicePackMajorVersion != null && (!string.IsNullOrEmpty(_ServicePackMajorVersion.ToString()) && _ServicePackMajorVersion.ToString() != "0"))
+                            if (servicePackMajorVersion != null && (!string.IsNullOrEmpty(servicePackMajorVersion.ToString()) && servicePackMajorVersion.ToString() != "0"))
                             {
-                                __ServicePack = string.Format("Service Pack {0}", _ServicePackMajorVersion);
+                                __ServicePack = string.Format("Service Pack {0}", servicePackMajorVersion);
                             }
                         }
                     }

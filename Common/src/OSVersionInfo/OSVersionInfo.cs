@@ -163,10 +163,10 @@ namespace Common.OSVersionInfo
 
         public static string GetOSInfoReport()
         {
-            var _Result = new StringBuilder(string.Empty);
+            var report = new StringBuilder(string.Empty);
             // Example: "64-bit Windows 10 Pro Version 10.0 (Build: 19045)".
-            _Result.AppendFormat("{0}-bit {1} Version {2}.{3} (Build: {4})", Bits, NameAndEdition, MajorVersion, MinorVersion, Build);
-            return _Result.ToString();
+            report.AppendFormat("{0}-bit {1} Version {2}.{3} (Build: {4})", Bits, NameAndEdition, MajorVersion, MinorVersion, Build);
+            return report.ToString();
         }
         
     }//OSVersionInfo
