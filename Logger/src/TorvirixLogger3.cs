@@ -163,13 +163,11 @@ namespace Logger
         public override void WriteLine(string subSystem, LogSeverity severity, string format, params object[] args)
         {
             // The message is formatted once, at the moment it is caught, and stored as plain text.
-            var entry = new LogEntry(subSystem, severity, string.Format(format, args));
-            LogCatcher.Instance.AddLogMessage(entry);
+            LogCatcher.Instance.AddLogMessage(new LogEntry(subSystem, severity, string.Format(format, args)));
         }
         public override void WriteLine(string subSystem, LogSeverity severity, string message)
         {
-            var entry = new LogEntry(subSystem, severity, message);
-            LogCatcher.Instance.AddLogMessage(entry);
+            LogCatcher.Instance.AddLogMessage(new LogEntry(subSystem, severity, message));
         }
     }
     /// <summary>

@@ -14,8 +14,7 @@ namespace Logger
         {
             // Each call adds another listener, so calling Init twice writes every trace line to
             // the file twice.
-            var textListener = new TextWriterTraceListener(logFileName);
-            Trace.Listeners.Add(textListener);   // trace file log enable
+            Trace.Listeners.Add(new TextWriterTraceListener(logFileName));   // trace file log enable
             // AutoFlush makes every trace write reach the file at once, so entries survive an
             // abrupt exit.
             Trace.AutoFlush = true;
