@@ -57,14 +57,14 @@ namespace Logger
                 // name uses part 2, as in "yy-MM-dd 2 ProcessName.log".
                 __CurrentLogFileName = CreateLogFileName(i);
 
-                string GeneratedLogFileName = CurrentLogFileName;
+                string logFilePath = CurrentLogFileName;
 
-                if (!File.Exists(GeneratedLogFileName))
+                if (!File.Exists(logFilePath))
                 {
                     //if file is not exist, but log folder name has been changed - it has to recreate it in new folder.
-                    StreamWriter SW = File.CreateText(GeneratedLogFileName);
-                    SW.Close();
-                    SW.Dispose();
+                    StreamWriter writer = File.CreateText(logFilePath);
+                    writer.Close();
+                    writer.Dispose();
                     return;
                 }
                 else
@@ -72,7 +72,7 @@ namespace Logger
                     // A part is skipped only when it already holds more than MAX_FILE_LENGTH
                     // bytes; a part just under the limit is reused and can grow past it, because
                     // Write never checks the size.
-                    if (File.ReadAllBytes(GeneratedLogFileName).Length > MAX_FILE_LENGTH)
+                    if (File.ReadAllBytes(logFilePath).Length > MAX_FILE_LENGTH)
                     {
                         i++;
                     }
