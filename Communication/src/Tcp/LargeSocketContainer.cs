@@ -11,7 +11,7 @@ namespace Communication.Tcp
 		{
 			// Allocated once per container and reused for every large request, so its contents are
 			// overwritten by the next receive.
-			__Data = new byte[2098152];
+			__Data = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
 		}
 
 		internal override byte[] GetDataBuffer(int bufferSize)

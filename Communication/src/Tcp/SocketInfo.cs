@@ -10,7 +10,7 @@ namespace Communication.Tcp
             this.Header = new byte[6];
             // Allocated once per connection at about two megabytes; arrays this large go on the
             // large object heap.
-            this.Data = new byte[2098152];
+            this.Data = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
         }
 
         public System.Net.Sockets.Socket Socket { get; internal set; }

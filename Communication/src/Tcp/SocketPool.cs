@@ -34,7 +34,7 @@ namespace Communication.Tcp
 				__Sockets.Add(
 					SocketContainer.Create(
 						new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp),
-						(ushort)(4440 + i)),
+						(ushort)(CommunicationConstants.SOCKET_POOL_BASE_PORT_NUMBER + i)),
 					false);
 			}
 		}
