@@ -16,20 +16,20 @@ namespace Communication.Tcp
 			for(int i = 0; i < __Table.Length; ++i)
 				{
 				// ReSharper disable once TooWideLocalVariableScope
-				uint temp;
-				temp = (uint)i;
+				uint entry;
+				entry = (uint)i;
 				for(int j = 8; j > 0; --j)
 					{
-					if((temp & 1) == 1)
+					if((entry & 1) == 1)
 						{
-						temp = (uint)((temp >> 1) ^ TABLE_POLYNOM);
+						entry = (entry >> 1) ^ TABLE_POLYNOM;
 						}
 					else
 						{
-						temp >>= 1;
+						entry >>= 1;
 						}
 					}
-				__Table[i] = temp;
+				__Table[i] = entry;
 				}
 			}
 
@@ -74,7 +74,7 @@ namespace Communication.Tcp
 				uint crcFull = 0;
 				// Starts from all ones and inverts at the end; e.g. the ASCII bytes "123456789"
 				// give 0xCBF43926.
-				crcFull = (uint)(crcFull ^ CRC_SEED);
+				crcFull = crcFull ^ CRC_SEED;
 				for(int i = startIndex; i < startIndex + length; i++)
 					{
 					// The low byte of the running value xored with the input byte picks the table
