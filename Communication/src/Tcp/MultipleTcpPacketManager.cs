@@ -100,8 +100,7 @@ namespace Communication.Tcp
 				data = binaryDataFormatter.Serialize(dataPacket);
 				// The packet is sent as one serialized buffer, and the reply is deserialized with
 				// the same formatter.
-				byte[] buff = tcpPacketGateway.Send(new[] { data });
-				retVal = binaryDataFormatter.Deserialize(buff);
+				retVal = binaryDataFormatter.Deserialize(tcpPacketGateway.Send(new[] { data }));
 				}
 			return retVal;
 			}
@@ -114,8 +113,7 @@ namespace Communication.Tcp
 			OneUnitTcpPacketGateway tcpPacketGateway = this.UnitToGatewayMap[unit];
 			if(tcpPacketGateway != null && tcpPacketGateway.IsConnected)
 				{
-				byte[] buff = tcpPacketGateway.Send(new[] { byteData });
-				return buff;
+				return tcpPacketGateway.Send(new[] { byteData });
 				}
 			return null;
 			}
