@@ -37,9 +37,9 @@ namespace ScriptEngine.Attributes
                     throw new Exception(string.Format(Str.Get("TypeUnsupported_ExceptionMessage"), Value.GetType().FullName));
                 }
 
-                string validValue = opValue.ToString();
+                string valueText = opValue.ToString();
 
-                if (!Regex.IsMatch(validValue, pattern))
+                if (!Regex.IsMatch(valueText, pattern))
                 {
                     // The hint is cut from the pattern between "(?:(?:" and the closing group,
                     // then has ? and : removed; a pattern without both markers makes IndexOf
@@ -50,16 +50,16 @@ namespace ScriptEngine.Attributes
                         .Replace(":", "");
 
                     throw new ValidationErrors.ParameterValueException(
-                        Str.Get("WrongValue_ExceptionMessage"), 0, 0, hint, validValue);
+                        Str.Get("WrongValue_ExceptionMessage"), 0, 0, hint, valueText);
                 }
 
                 return;
             }
 
-            string[] validValues = value as string[];
-            if (validValues != null)
+            string[] stringValue = value as string[];
+            if (stringValue != null)
             {
-                string opValue = validValues[0];
+                string opValue = stringValue[0];
                 string[] values = Value as string[];
                 if (values != null)
                 {

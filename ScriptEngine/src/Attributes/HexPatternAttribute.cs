@@ -19,13 +19,13 @@ namespace ScriptEngine.Attributes
 
         private bool CheckInternal(object value)
         {
-            string val = value as string;
+            string hex = value as string;
             // Quotes and spaces are removed first, so "0f fA ED" checks as 0ffAED.
-            val = val.Trim().Replace("\"", "").Replace(" ", "");
+            hex = hex.Trim().Replace("\"", "").Replace(" ", "");
 
             // Empty text and a leading lowercase 0x both fail; an uppercase 0X goes on to the
             // digit check.
-            if (string.IsNullOrWhiteSpace(val) || val.StartsWith("0x"))
+            if (string.IsNullOrWhiteSpace(hex) || hex.StartsWith("0x"))
             {
                 return false;
             }
@@ -33,17 +33,17 @@ namespace ScriptEngine.Attributes
             {
                 // Digits are parsed two at a time and an odd length leaves one digit at the end;
                 // any non-hex character fails.
-                for (int i = 0; i < val.Length; i+=2)
+                for (int i = 0; i < hex.Length; i+=2)
                 {
                     try
                     {
-                        string values = val[i].ToString();
-                        if (i + 1 < val.Length)
+                        string digits = hex[i].ToString();
+                        if (i + 1 < hex.Length)
                         {
-                            values += val[i + 1].ToString();
+                            digits += hex[i + 1].ToString();
                         }
 
-                        Convert.ToInt64(values, 16);
+                        Convert.ToInt64(digits, 16);
                     }
                     catch
                     {

@@ -26,21 +26,21 @@ namespace ScriptEngine.Attributes
             }
 
             {
-                var val = value[0];
+                var argument = value[0];
 
                 // A string[] argument is treated as raw script text still in quotes, so two extra
                 // characters are allowed.
-                string[] val2 = val as string[];
+                string[] quotedText = argument as string[];
 
-                if (val2 != null)
+                if (quotedText != null)
                 {
                     // Escaped quotes are replaced by one space each before counting, so \" counts
                     // as one character.
-                    string val3 = val2[0].Replace("\\\"", " ");
+                    string countedText = quotedText[0].Replace("\\\"", " ");
 
                     // Any quote left after trimming the outer ones is an unescaped inner quote;
                     // its position is reported 1-based.
-                    int pos = val3.Trim('\"').IndexOf('\"');
+                    int pos = countedText.Trim('\"').IndexOf('\"');
 
                     if (pos >= 0)
                     {
@@ -51,7 +51,7 @@ namespace ScriptEngine.Attributes
 
                     // With a limit of 512, a quoted literal of 514 characters including the quotes
                     // passes, and 515 fails.
-                    if (val3.Length > (int)Value + 2)
+                    if (countedText.Length > (int)Value + 2)
                     {
                         ThrowTooLongException(value);
                     }
@@ -61,9 +61,9 @@ namespace ScriptEngine.Attributes
 
                 // A plain string is checked against the limit without the two-character allowance
                 // for quotes.
-                if (val is string)
+                if (argument is string)
                 {
-                    if (val.ToString().Replace("\\\"", " ").Length > (int)Value)
+                    if (argument.ToString().Replace("\\\"", " ").Length > (int)Value)
                     {
                         ThrowTooLongException(value);
                     }
@@ -81,18 +81,18 @@ namespace ScriptEngine.Attributes
 
         public override string Validate(object parsedValue)
         {
-            string val = parsedValue as string;
+            string text = parsedValue as string;
 
-            if (val != null)
+            if (text != null)
             {
-                string val2 = val.Replace("\\\"", " ");
+                string countedText = text.Replace("\\\"", " ");
 
-                if (val2.Trim('\"').IndexOf('\"') >= 0)
+                if (countedText.Trim('\"').IndexOf('\"') >= 0)
                 {
                     return Str.Get("WrongCharacter_ExceptionMessage");
                 }
 
-                if (val2.Length > (int)Value + 2)
+                if (countedText.Length > (int)Value + 2)
                 {
                     return Str.Get("StringTooLong_ExceptionMessage", ParameterName, Value);
                 }

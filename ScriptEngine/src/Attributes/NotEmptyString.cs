@@ -22,15 +22,15 @@ namespace ScriptEngine.Attributes
         /// </summary>
         private bool CheckInternal(object value)
         {
-            var result = value as string;
-            if (string.IsNullOrEmpty(result))
+            var text = value as string;
+            if (string.IsNullOrEmpty(text))
             {
                 return false;
             }
 
             // A quoted literal of length two or less counts as empty: "\"\"" has no content, and a
             // lone "\"" both starts and ends with a quote.
-            if (result.StartsWith("\"") && result.EndsWith("\"") && result.Length <= 2)
+            if (text.StartsWith("\"") && text.EndsWith("\"") && text.Length <= 2)
             {
                 return false;
             }
