@@ -26,46 +26,39 @@ namespace ScriptEngine.Attributes
             // decimal and uint, falls through to the exception at the end.
             if (value is char) 
             {
-                var result = (char)value;
-                return result >= (char)Value;
+                return (char)value >= (char)Value;
             }
 
             if (value is byte)
             {
-                var result = (byte)value;
                 // If Value is not boxed as the same type, the "as" cast yields null and the lifted
                 // comparison is false, so the value is rejected rather than converted.
-                return result >= (Value as byte?);
+                return (byte)value >= (Value as byte?);
             }
 
             if (value is short)
             {
-                var result = (short)value;
-                return result >= (Value as short?);
+                return (short)value >= (Value as short?);
             }
 
             if (value is int)
             {
-                var result = (int)value;
-                return result >= (Value as int?);
+                return (int)value >= (Value as int?);
             }
 
             if (value is long)
             {
-                var result = (long)value;
-                return result >= (Value as long?);
+                return (long)value >= (Value as long?);
             }
 
             if (value is float)
             {
-                var result = (float)value;
-                return result >= (Value as float?);
+                return (float)value >= (Value as float?);
             }
 
             if (value is double)
             {
-                var result = (double)value;
-                return result >= (Value as double?);
+                return (double)value >= (Value as double?);
             }
 
             // A null value reaches here and throws on GetType instead of being reported as an
