@@ -690,7 +690,7 @@ namespace ScriptEngine
 				throw new ArgumentNullException("fields");
 			}
 
-			List<string> strBufTemp = new List<string>();
+			List<string> tokens = new List<string>();
 			MatchCollection matches = __MethodParamsRegex.Matches(command.Trim());
 
 			for (int i = 0; i < matches.Count; i++)
@@ -698,16 +698,16 @@ namespace ScriptEngine
 				Match m = matches[i];
 				if (m.Success)
 				{
-					strBufTemp.Add(m.Value.Trim());
+					tokens.Add(m.Value.Trim());
 				}
 			}
 
 
-			// strBufTemp[0] is the command name. Lookup keys are upper-case, matching
+			// tokens[0] is the command name. Lookup keys are upper-case, matching
 			// BuildMethodsList.
-			if (!methods.ContainsKey(strBufTemp[0].ToUpper()))
+			if (!methods.ContainsKey(tokens[0].ToUpper()))
 			{
-				throw new CommandNameException(string.Format(Str.Get("MethodNotFound_ExceptionMessage"), strBufTemp[0]), 0, 0, Str.Get("MethodNotFound_ExceptionHint"), strBufTemp[0]);
+				throw new CommandNameException(string.Format(Str.Get("MethodNotFound_ExceptionMessage"), tokens[0]), 0, 0, Str.Get("MethodNotFound_ExceptionHint"), tokens[0]);
 			}
 
 			List<object> ret = new List<object>();
@@ -716,14 +716,14 @@ namespace ScriptEngine
 
 			// Find all the _correct_ parameter lists having the same name (for not having to sort).
 			int n = 1;
-			MethodInfo method = methods[strBufTemp[0].ToUpper()];
+			MethodInfo method = methods[tokens[0].ToUpper()];
 			var parameters = method.GetParameters();
 
 			// pc counts logical parameters. A quoted string split into several tokens counts once.
 			// It starts at -1 so that the command name itself is not counted.
 			int pc = -1;
 			bool inQuotes = false;
-			foreach (string str in from p in strBufTemp select p.Trim())
+			foreach (string str in from p in tokens select p.Trim())
 			{
 				if (!inQuotes)
 				{
@@ -756,56 +756,56 @@ namespace ScriptEngine
 
 			// If no overload has exactly pc parameters, the last overload tried is kept, and the
 			// count checks below report too many or too few.
-			while (parameters.Length != pc && methods.ContainsKey(strBufTemp[0].ToUpper() + n.ToString()))
+			while (parameters.Length != pc && methods.ContainsKey(tokens[0].ToUpper() + n.ToString()))
 			{
-				method = methods[strBufTemp[0].ToUpper() + n];
+				method = methods[tokens[0].ToUpper() + n];
 				parameters = method.GetParameters();
 				n++;
 			}
 			if (parameters.Length < pc)
 			{
-				throw new ParameterCountException(Str.Get("Parameter_CountMore_ExceptionMessage"), 0, -1, null, strBufTemp[0]); // Too many parameters
+				throw new ParameterCountException(Str.Get("Parameter_CountMore_ExceptionMessage"), 0, -1, null, tokens[0]); // Too many parameters
 			}
 			if (parameters.Length > pc)
 			{
-				throw new ParameterCountException(Str.Get("Parameter_CountLess_ExceptionMessage"), 0, -1, null, strBufTemp[0]); // Not enough parameters
+				throw new ParameterCountException(Str.Get("Parameter_CountLess_ExceptionMessage"), 0, -1, null, tokens[0]); // Not enough parameters
 			}
 
 			ScriptCommandAttribute[] attributes = (ScriptCommandAttribute[])System.Attribute.GetCustomAttributes(method, typeof(ScriptCommandAttribute));
-			for (int i = 1, parmNum = 0; i < strBufTemp.Count; i++)
+			for (int i = 1, parmNum = 0; i < tokens.Count; i++)
 			{
 				object value = null;
 				string str = "";
 
 				// Ensure we get the whole string...
-				if (strBufTemp[i].StartsWith("\""))
+				if (tokens[i].StartsWith("\""))
 				{
-					if (strBufTemp[i].Trim() == "\"")
+					if (tokens[i].Trim() == "\"")
 					{
-						str += strBufTemp[i] + " ";
+						str += tokens[i] + " ";
 						i++;
 					}
 
-					for (; i < strBufTemp.Count && (!strBufTemp[i].EndsWith("\"") || strBufTemp[i].EndsWith("\\\"")); i++)
+					for (; i < tokens.Count && (!tokens[i].EndsWith("\"") || tokens[i].EndsWith("\\\"")); i++)
 					{
-						str += strBufTemp[i] + " ";
+						str += tokens[i] + " ";
 					}
 					
 					// The tokens ran out before a closing quote, so the string is unterminated.
-					if (i == strBufTemp.Count)
+					if (i == tokens.Count)
 					{
-						throw new ParameterValueException(string.Format(Str.Get("Parameter_ValueWrong_ExceptionMessage"), str), 0, parmNum, string.Format(Str.Get("Parameter_ValueWrong_ExceptionHint"), str), strBufTemp[i - 1]);
+						throw new ParameterValueException(string.Format(Str.Get("Parameter_ValueWrong_ExceptionMessage"), str), 0, parmNum, string.Format(Str.Get("Parameter_ValueWrong_ExceptionHint"), str), tokens[i - 1]);
 					}
 
-					str += strBufTemp[i];
+					str += tokens[i];
 				}
-				else if (string.IsNullOrWhiteSpace(strBufTemp[i]))
+				else if (string.IsNullOrWhiteSpace(tokens[i]))
 				{
 					str = null;
 				}
 				else
 				{
-					str = strBufTemp[i];
+					str = tokens[i];
 				}
 
 				if (str != null)
@@ -912,11 +912,11 @@ namespace ScriptEngine
 			// null, which the token count above does not see.
 			if (ret.Count > parameters.Length)
 			{
-				throw new ParameterCountException(Str.Get("Parameter_CountMore_ExceptionMessage"), 0, 0, null, strBufTemp[0]); // Too many parameters
+				throw new ParameterCountException(Str.Get("Parameter_CountMore_ExceptionMessage"), 0, 0, null, tokens[0]); // Too many parameters
 			}
 			if (ret.Count < parameters.Length)
 			{
-				throw new ParameterCountException(Str.Get("Parameter_CountLess_ExceptionMessage"), 0, 0, null, strBufTemp[0]); // Not enough parameters
+				throw new ParameterCountException(Str.Get("Parameter_CountLess_ExceptionMessage"), 0, 0, null, tokens[0]); // Not enough parameters
 			}
 
 			return new ScriptMethod(method.Name, ret.ToArray(), method.ReturnType.Name);
@@ -1054,26 +1054,26 @@ namespace ScriptEngine
 			switch (type.FullName)
 			{
 				case "System.Int64":
-					long svalue;
-					if (ParseLong(originalValue, out svalue))
+					long longValue;
+					if (ParseLong(originalValue, out longValue))
 					{
 						result = true;
-						foreach (ScriptCommandAttribute gc in constr)
+						foreach (ScriptCommandAttribute constraint in constr)
 						{
 							// Constraint attributes may throw. Those exceptions go up to
 							// ParseCommand, which adds the parameter position.
-							gc.Check<long>(svalue);
+							constraint.Check<long>(longValue);
 						}
-						resultValue = svalue;
+						resultValue = longValue;
 					}
 					break;
 				case "System.Object":
 					if (ValidateObject(originalValue))
 					{
 						result = true;
-						foreach (ScriptCommandAttribute gc in constr)
+						foreach (ScriptCommandAttribute constraint in constr)
 						{
-							gc.Check<string>(originalValue);
+							constraint.Check<string>(originalValue);
 						}
 
 						resultValue = originalValue;
@@ -1081,34 +1081,34 @@ namespace ScriptEngine
 					break;
 				case "System.String":
 					result = true;
-					var svalue1 = ParseString(originalValue);
-					foreach (ScriptCommandAttribute gc in constr)
+					var stringValue = ParseString(originalValue);
+					foreach (ScriptCommandAttribute constraint in constr)
 					{
-						gc.Check<string>(svalue1);
+						constraint.Check<string>(stringValue);
 						// VerbatimStringLiteral attributes rewrite the value after it is checked.
 						// Any attribute later in the sequence then checks the rewritten value.
-						if (gc is VerbatimStringLiteralAttribute)
+						if (constraint is VerbatimStringLiteralAttribute)
 						{
-							svalue1 = ((VerbatimStringLiteralAttribute)gc).Transform(svalue1);
+							stringValue = ((VerbatimStringLiteralAttribute)constraint).Transform(stringValue);
 						}
 					}
-					resultValue = svalue1;
+					resultValue = stringValue;
 					break;
 				case "System.Boolean":
-					bool svalue2;
-					if (ParseBool(originalValue, out svalue2))
+					bool boolValue;
+					if (ParseBool(originalValue, out boolValue))
 					{
 						result = true;
-						resultValue = svalue2;
+						resultValue = boolValue;
 					}
 					break;
 				case "System.Byte[]":
 					if (ValidateByteArray(originalValue))
 					{
 						result = true;
-						foreach (ScriptCommandAttribute gc in constr)
+						foreach (ScriptCommandAttribute constraint in constr)
 						{
-							gc.Check<string>(originalValue);
+							constraint.Check<string>(originalValue);
 						}
 						resultValue = originalValue;
 					}
@@ -1146,37 +1146,37 @@ namespace ScriptEngine
 		/// </summary>
 		public static Dictionary<string, FieldInfo> BuildFieldsList(Type facade)
 		{
-			Dictionary<string, FieldInfo> methodsDictionary;
+			Dictionary<string, FieldInfo> fieldsDictionary;
 			if (facade == null)
 			{
 				throw new System.ArgumentNullException(FACADE_JAVA_OBJECT_NAME);
 			}
 			if (__FieldsBuffer.ContainsKey(facade.FullName))
 			{
-				methodsDictionary = __FieldsBuffer[facade.FullName];
+				fieldsDictionary = __FieldsBuffer[facade.FullName];
 			}
 			else
 			{
-				methodsDictionary = new Dictionary<string, FieldInfo>();
+				fieldsDictionary = new Dictionary<string, FieldInfo>();
 				foreach (FieldInfo fieldInfo in facade.GetFields().OrderBy(m => m.Name).ToList())
 				{
-					if (!methodsDictionary.ContainsKey(fieldInfo.Name.ToUpper()))
+					if (!fieldsDictionary.ContainsKey(fieldInfo.Name.ToUpper()))
 					{
-						methodsDictionary.Add(fieldInfo.Name.ToUpper(), fieldInfo);
+						fieldsDictionary.Add(fieldInfo.Name.ToUpper(), fieldInfo);
 					}
 					else
 					{
 						int i = 1;
-						while (methodsDictionary.ContainsKey(fieldInfo.Name.ToUpper() + i))
+						while (fieldsDictionary.ContainsKey(fieldInfo.Name.ToUpper() + i))
 						{
 							i++;
 						}
-						methodsDictionary.Add(fieldInfo.Name.ToUpper() + i, fieldInfo);
+						fieldsDictionary.Add(fieldInfo.Name.ToUpper() + i, fieldInfo);
 					}
 				}
-				__FieldsBuffer.Add(facade.FullName, methodsDictionary);
+				__FieldsBuffer.Add(facade.FullName, fieldsDictionary);
 			}
-			return methodsDictionary;
+			return fieldsDictionary;
 		}
 
 		/// <summary>
@@ -1862,9 +1862,9 @@ namespace ScriptEngine
 
 		private static int GetPosition(string scriptLine, string marker)
 		{
-			var x = scriptLine.IndexOf(marker, StringComparison.Ordinal);
+			var index = scriptLine.IndexOf(marker, StringComparison.Ordinal);
 			// Index 0 is reported as -1, the same as not found.
-			return x > 0 ? x : -1;
+			return index > 0 ? index : -1;
 		}
 
 		private static string PostReplace(string line)
@@ -2041,11 +2041,11 @@ namespace ScriptEngine
 				}
 				else if (value.Contains("["))
 				{
-					string t =
+					string arrayName =
 						value.Substring(0, value.IndexOf("[", StringComparison.Ordinal)).ToUpperInvariant();
-					if (fieldTypes.ContainsKey(t))
+					if (fieldTypes.ContainsKey(arrayName))
 					{
-						type = GetArrayElementTypeName(GetCsharpTypeName(fieldTypes[t]), true);							//NOTE: FieldFacadeSlot
+						type = GetArrayElementTypeName(GetCsharpTypeName(fieldTypes[arrayName]), true);							//NOTE: FieldFacadeSlot
 					}
 				}
 				else if (slc.Class.HasFlag(ScriptLineClass.NoParams))
@@ -2371,11 +2371,11 @@ namespace ScriptEngine
 
 			string csCode = ScriptToCScode(scriptText, facade);
 			// Casts are added before compiling, so byte-array literals and assignments compile.
-			string javaCode = GetFixedCsharpCode(csCode, facade); // assigns explicit types to variables
+			string fixedCsCode = GetFixedCsharpCode(csCode, facade); // assigns explicit types to variables
 
 			// compile C# script with roslyn
 			assemblies ??= new string[] { facade.Assembly.Location };
-			var emitResult = CompileCsCode(javaCode, GetDefaultFacadeUsings(facade), assemblies);
+			var emitResult = CompileCsCode(fixedCsCode, GetDefaultFacadeUsings(facade), assemblies);
 
 			if (!emitResult.Success)
 			{
@@ -2394,7 +2394,7 @@ namespace ScriptEngine
 				}
 			}
 
-			return javaCode;
+			return fixedCsCode;
 		}
 
 		public static string Execute(string scriptText, Type facade, string templateFolderPath, params string[] assemblies)
