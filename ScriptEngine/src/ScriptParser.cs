@@ -1715,8 +1715,7 @@ namespace ScriptEngine
 						if (!declaredVars.ContainsKey(slc.Variable))
 						{
 							declaredVars.Add(slc.Variable, type);
-							string varFiller = initializer.Trim();
-							cl = type + " " + varFiller + ";";
+							cl = type + " " + initializer.Trim() + ";";
 						}
 						else
 						{
@@ -1785,9 +1784,7 @@ namespace ScriptEngine
 				// This line's output is the new text appended after the previous result. The text
 				// is found by removing the earlier output with Replace, so a repeat of earlier
 				// text inside this line would also be removed.
-				string resLine = (string.IsNullOrEmpty(last) ? res.ToString() : res.ToString().Replace(last, ""));
-
-				slc.Line = resLine;
+				slc.Line = (string.IsNullOrEmpty(last) ? res.ToString() : res.ToString().Replace(last, ""));
 
 				// pre check line for compiler key words
 				PreCheckLine(slc, n);
