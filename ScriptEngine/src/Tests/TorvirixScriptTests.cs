@@ -133,12 +133,9 @@ fff =   ReadNativeMaxAddress
             // If Parse does not throw, Assert.Fail runs and the case fails.
             foreach (var script in wrongScript)
             {
-                // The loop variable is copied into a local before use.
-                var script1 = script;
-
                 try
                 {
-                    Parse(script1);
+                    Parse(script);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -373,8 +370,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -389,8 +385,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -405,8 +400,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -421,8 +415,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -438,8 +431,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
@@ -454,8 +446,7 @@ fff =   ReadNativeMaxAddress
             {
                 try
                 {
-                    var script = scripts[c];
-                    Parse(script);
+                    Parse(scripts[c]);
                     Assert.Fail("Expected exception was not thrown.");
                 }
                 catch(Exception ex) when (ex is not AssertionException)
