@@ -116,7 +116,7 @@ fff =   ReadNativeMaxAddress
                     torvirixScript1 + torvirixScript2
                 };
 
-            var compilers =
+            var expectedCode =
                 new[]
                 {
                     csCode1 + csCode2
@@ -127,7 +127,7 @@ fff =   ReadNativeMaxAddress
             for (int i = 0; i < scripts.Length; i++)
             {
                 resultCode[i] = Parse(scripts[i]);
-                CompareCode(compilers[i], resultCode[i]);
+                CompareCode(expectedCode[i], resultCode[i]);
             }
 
             // If Parse does not throw, Assert.Fail runs and the case fails.
@@ -199,7 +199,7 @@ fff =   ReadNativeMaxAddress
                     torvirixScript2
                 };
 
-            var compilers =
+            var expectedCode =
                 new[]
                 {
                     csCode1,
@@ -211,7 +211,7 @@ fff =   ReadNativeMaxAddress
             for (int i = 0; i < scripts.Length; i++)
             {
                 resultCode[i] = Parse(scripts[i]);
-                CompareCode(compilers[i], resultCode[i]);
+                CompareCode(expectedCode[i], resultCode[i]);
             }
         }
 
@@ -299,7 +299,7 @@ fff =   ReadNativeMaxAddress
                     torvirixScript2
                 };
 
-            var compilers =
+            var expectedCode =
                 new[]
                 {
                     csCode1,
@@ -311,7 +311,7 @@ fff =   ReadNativeMaxAddress
             for (int i = 0; i < scripts.Length; i++)
             {
                 resultCode[i] = Parse(scripts[i]);
-                CompareCode(compilers[i], resultCode[i]);
+                CompareCode(expectedCode[i], resultCode[i]);
             }
         }
 
