@@ -1,6 +1,0 @@
-namespace EWFLib.Sections
-{
-	internal partial class EWFHeaderSection : EWFSection
-	{
-	}
-}
