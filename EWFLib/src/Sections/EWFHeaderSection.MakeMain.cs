@@ -20,11 +20,11 @@ namespace EWFLib.Sections {
 		/// tab-joined values, with each value at the same index as its code.
 		/// </summary>
 		private Tuple<string, string> MakeMain() {
-			var headerValues =
+			var keys =
 				new[] { "a", "c", "n", "e", "t", "md", "sn", "l", "av", "ov", "m", "u", "p", "pid", "dc", "ext" };
-			// Positional with headerValues: the nth value belongs to the nth code, so reordering
+			// Positional with keys: the nth value belongs to the nth code, so reordering
 			// either array alone mislabels every field after that point.
-			var hdrNames = new[] {
+			var values = new[] {
 				Try<string>(() => PreprocessData(Main.Description)),
 				Try<string>(() => PreprocessData(Main.CaseNumber)),
 				Try<string>(() => PreprocessData(Main.EvidenceNumber)),
@@ -46,8 +46,8 @@ namespace EWFLib.Sections {
 			if (ImageType == EWFType.L01) {
 				// Logical images use ten fields in a different order, with case number first
 				// instead of description.
-				headerValues = new[] { "c", "n", "a", "e", "t", "av", "ov", "m", "u", "p" };
-				hdrNames = new[] {
+				keys = new[] { "c", "n", "a", "e", "t", "av", "ov", "m", "u", "p" };
+				values = new[] {
 					Try<string>(() => PreprocessData(Main.CaseNumber)),
 					Try<string>(() => PreprocessData(Main.EvidenceNumber)),
 					Try<string>(() => PreprocessData(Main.Description)),
@@ -63,10 +63,10 @@ namespace EWFLib.Sections {
 
 			// Null values become empty strings, so each field still occupies its tab-separated
 			// slot and the two rows stay aligned.
-			hdrNames = hdrNames.Select(x => x ?? "").ToArray();
-			var hdrCopy = string.Join(__Tab.ToString(), headerValues);
-			var hdrResult = string.Join(__Tab.ToString(), hdrNames);
-			return new Tuple<string, string>(hdrCopy, hdrResult);
+			values = values.Select(x => x ?? "").ToArray();
+			var keyLine = string.Join(__Tab.ToString(), keys);
+			var valueLine = string.Join(__Tab.ToString(), values);
+			return new Tuple<string, string>(keyLine, valueLine);
 		}
 	}
 }

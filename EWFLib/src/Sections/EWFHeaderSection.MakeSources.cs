@@ -13,7 +13,7 @@ namespace EWFLib.Sections
         /// </summary>
         private Tuple<string, string> MakeSources()
         {
-            string[] cycle1 = new string[]
+            string[] keys = new string[]
             {
                 "p"
                 , "n"
@@ -30,9 +30,9 @@ namespace EWFLib.Sections
                 , "aq"
             };
 
-            // Must stay index-aligned with cycle1: the value at position i belongs to key i, so
+            // Must stay index-aligned with keys: the value at position i belongs to key i, so
             // both arrays need twelve entries in the same order.
-            string[] cycle2 = new string[]
+            string[] values = new string[]
             {
                 ""
                 , ""
@@ -51,9 +51,9 @@ namespace EWFLib.Sections
 
             // Try can yield null when a value cannot be read; null entries become empty strings so
             // the joined line keeps one field per key.
-            cycle2 = cycle2.Select(x => x ?? "").ToArray();
+            values = values.Select(x => x ?? "").ToArray();
             
-            return new Tuple<string, string>(string.Join(__Tab.ToString(), cycle1), string.Join(__Tab.ToString(), cycle2));
+            return new Tuple<string, string>(string.Join(__Tab.ToString(), keys), string.Join(__Tab.ToString(), values));
         }
     }
 }

@@ -13,12 +13,12 @@ namespace EWFLib.Sections
         /// </summary>
         private Tuple<string, string> MakeSubjects()
         {
-            var __Keys = new[] { "p", "n", "id", "nu", "co", "gu" };
-            // The two leading empty entries keep each value aligned with its key in __Keys, and a
+            var keys = new[] { "p", "n", "id", "nu", "co", "gu" };
+            // The two leading empty entries keep each value aligned with its key in keys, and a
             // null from Try becomes empty text so Join never writes a missing field.
-            var __Data = new[] { "", "", Try<string>(() => PreprocessData(Subjects.Identifier)), Try<string>(() => PreprocessData(Subjects.Number)), Try<string>(() => PreprocessData(Subjects.Comment)), Try<string>(() => PreprocessData(Subjects.GUID)) }.Select(x => x ?? "").ToArray();
+            var values = new[] { "", "", Try<string>(() => PreprocessData(Subjects.Identifier)), Try<string>(() => PreprocessData(Subjects.Number)), Try<string>(() => PreprocessData(Subjects.Comment)), Try<string>(() => PreprocessData(Subjects.GUID)) }.Select(x => x ?? "").ToArray();
 
-            return new Tuple<string, string>(string.Join($"{__Tab}", __Keys), string.Join($"{__Tab}", __Data));
+            return new Tuple<string, string>(string.Join($"{__Tab}", keys), string.Join($"{__Tab}", values));
         }
     }
 }

@@ -98,31 +98,31 @@ internal partial class EWFHeaderSection : EWFSection
 
         // The first line is the category count: "3" for Header2 with main, srce and sub, and "1"
         // for the plain header with main only.
-        var write = new List<string> {Type == SectionType.Header2 ? "3" : "1", "main"};
+        var lines = new List<string> {Type == SectionType.Header2 ? "3" : "1", "main"};
 
-        var main = MakeMain();
-        write.Add(main.Item1);
-        write.Add(main.Item2);
+        var category = MakeMain();
+        lines.Add(category.Item1);
+        lines.Add(category.Item2);
 
         if (Type == SectionType.Header2)
         {
-            write.Add("");
-            write.Add("srce");
+            lines.Add("");
+            lines.Add("srce");
             // Each extra category writes its count line, its first row, a "0 0" line and its
             // second row, in the order the parser expects.
-            write.Add("0 1");
-            main   =  MakeSources();
-            write.Add(main.Item1);
-            write.Add("0 0");
-            write.Add(main.Item2);
-            write.Add("");
-            write.Add("sub");
-            write.Add("0 1");
-            main = MakeSubjects();
-            write.Add(main.Item1);
-            write.Add("0 0");
-            write.Add(main.Item2);
-            write.Add("");
+            lines.Add("0 1");
+            category   =  MakeSources();
+            lines.Add(category.Item1);
+            lines.Add("0 0");
+            lines.Add(category.Item2);
+            lines.Add("");
+            lines.Add("sub");
+            lines.Add("0 1");
+            category = MakeSubjects();
+            lines.Add(category.Item1);
+            lines.Add("0 0");
+            lines.Add(category.Item2);
+            lines.Add("");
         }
 
         byte[] data;
@@ -130,11 +130,11 @@ internal partial class EWFHeaderSection : EWFSection
         {
             // Header2 is written as little-endian UTF-16 with an FF FE preamble, which is the
             // byte-order mark the reader checks for.
-            data = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(string.Join(__Eol, write))).ToArray();
+            data = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(string.Join(__Eol, lines))).ToArray();
         }
         else
         {
-            data = Encoding.ASCII.GetBytes(string.Join(__Eol, write));
+            data = Encoding.ASCII.GetBytes(string.Join(__Eol, lines));
         }
 
         var sectionSize = WriteBody(data, io, true);
