@@ -115,9 +115,9 @@ internal class EWFFileIo : IDisposable
 		Check.Requires(bufferLength != 0, "");
 		Check.Requires((object)buffer != null, "buffer");
 		ReadInternal(buffer.Data, bufferLength);
-		int y = Marshal.ReadInt32(buffer.Data, (int)bufferLength - 4);
-		int num = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - 4));
-		if (y != num)
+		int storedChecksum = Marshal.ReadInt32(buffer.Data, (int)bufferLength - 4);
+		int computedChecksum = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - 4));
+		if (storedChecksum != computedChecksum)
 		{
 			throw new EWFChecksumException(Position, bufferLength, EWFHelper.ErrorMsg("checksum error", "ReadWithChecksum"));
 		}
@@ -145,8 +145,8 @@ internal class EWFFileIo : IDisposable
 	{
 		Check.Requires((object)buffer != null, "buffer");
 		Check.Requires(buffer.Size != 0L, "");
-		uint data = __Zlib.Adler32(buffer);
-		Marshal.WriteInt32(__ChecksumBuff.Data, (int)data);
+		uint checksum = __Zlib.Adler32(buffer);
+		Marshal.WriteInt32(__ChecksumBuff.Data, (int)checksum);
 		WriteInternal(buffer.Data, (uint)buffer.Size);
 		Position += buffer.Size;
 		WriteInternal(__ChecksumBuff.Data, 4u);
@@ -185,63 +185,63 @@ internal class EWFFileIo : IDisposable
 		Check.Requires(compressedLength != 0, "");
 		Check.Requires((object)buffer != null, "buffer");
 		Check.Requires(uncompressedLength >= (int)buffer.Size, "");
-		bool flag = uncompressedLength > buffer.Size;
-		var segment = (flag ? __BufferPool.Allocate(uncompressedLength) : buffer);
-		var segment2 = __BufferPool.Allocate(Math.Max(2097152u, compressedLength));
+		bool needsTemporaryBuffer = uncompressedLength > buffer.Size;
+		var uncompressedBuffer = (needsTemporaryBuffer ? __BufferPool.Allocate(uncompressedLength) : buffer);
+		var compressedBuffer = __BufferPool.Allocate(Math.Max(2097152u, compressedLength));
 		try
 		{
-			ReadInternal(segment2.Data, compressedLength);
-			var (zlibResult, num) = __Zlib.Uncompress(segment2.Slice(0uL, compressedLength), segment);
+			ReadInternal(compressedBuffer.Data, compressedLength);
+			var (zlibResult, uncompressedSize) = __Zlib.Uncompress(compressedBuffer.Slice(0uL, compressedLength), uncompressedBuffer);
 			if ((int)zlibResult < 0)
 			{
-				ProcessZlibError((uint)segment.Size, zlibResult, hideBufferTooSmallException);
+				ProcessZlibError((uint)uncompressedBuffer.Size, zlibResult, hideBufferTooSmallException);
 				return 0u;
 			}
-			if (num <= 0)
+			if (uncompressedSize <= 0)
 			{
-				throw new EWFDataError("Wrong uncompressed size: " + num);
+				throw new EWFDataError("Wrong uncompressed size: " + uncompressedSize);
 			}
-			uint num2 = Math.Min((uint)num - (flag ? Math.Min(uncompressedOffset, (uint)num) : 0u), (uint)buffer.Size);
-			if (flag)
+			uint copiedLength = Math.Min((uint)uncompressedSize - (needsTemporaryBuffer ? Math.Min(uncompressedOffset, (uint)uncompressedSize) : 0u), (uint)buffer.Size);
+			if (needsTemporaryBuffer)
 			{
-				buffer.FillFrom(segment, uncompressedOffset, 0u, num2);
+				buffer.FillFrom(uncompressedBuffer, uncompressedOffset, 0u, copiedLength);
 			}
 			Position += compressedLength;
-			return num2;
+			return copiedLength;
 		}
 		finally
 		{
-			if (flag)
+			if (needsTemporaryBuffer)
 			{
-				__BufferPool.Free(segment);
+				__BufferPool.Free(uncompressedBuffer);
 			}
-			__BufferPool.Free(segment2);
+			__BufferPool.Free(compressedBuffer);
 		}
 	}
 
 	public Segment AllocateReadCompressed(uint compressedLength)
 	{
 		Check.Requires(compressedLength != 0, "");
-		uint num = compressedLength;
+		uint bufferSize = compressedLength;
 		while (true)
 		{
-			num *= 2;
-			using Segment segment = new Segment(num);
+			bufferSize *= 2;
+			using Segment buffer = new Segment(bufferSize);
 			if (compressedLength > __ChunkSize)
 			{
 				InitializeBuffers(compressedLength);
 			}
-			Segment segment2 = null;
+			Segment result = null;
 			try
 			{
-				uint num2 = ReadCompressed(segment, compressedLength, 0u, (uint)segment.Size, hideBufferTooSmallException: true);
-				if (num2 == 0)
+				uint length = ReadCompressed(buffer, compressedLength, 0u, (uint)buffer.Size, hideBufferTooSmallException: true);
+				if (length == 0)
 				{
 					continue;
 				}
-				segment2 = new Segment(num2);
-				Segment.HLCopyMemory(segment2.Data, segment.Data, num2);
-				return segment2;
+				result = new Segment(length);
+				Segment.HLCopyMemory(result.Data, buffer.Data, length);
+				return result;
 			}
 			catch (EWFIoException ex)
 			{
@@ -253,7 +253,7 @@ internal class EWFFileIo : IDisposable
 			}
 			catch (Exception)
 			{
-				segment2?.Dispose();
+				result?.Dispose();
 				throw;
 			}
 		}
@@ -271,7 +271,7 @@ internal class EWFFileIo : IDisposable
 		{
 			return WriteCompressedUnlessBigger(buffer, compressionLevel);
 		}
-		return (WriteWithChecksum(buffer), item2: false);
+		return (WriteWithChecksum(buffer), false);
 	}
 
 	private (uint length, bool isInflated) WriteCompressedUnlessBigger(Segment buffer, EWFCompressionLevel level)
@@ -283,25 +283,25 @@ internal class EWFFileIo : IDisposable
 	{
 		Check.NotNull(src, "src");
 		Check.Requires(src.Size != 0L, "");
-		var segment = __BufferPool.Allocate(__Zlib.CompressBound((uint)src.Size));
+		var compressionBuffer = __BufferPool.Allocate(__Zlib.CompressBound((uint)src.Size));
 		try
 		{
-			var (zlibResult, num) = __Zlib.Compress2(src, segment, level.ToLevel());
+			var (zlibResult, compressedLength) = __Zlib.Compress2(src, compressionBuffer, level.ToLevel());
 			if ((int)zlibResult < 0)
 			{
 				ProcessZlibError((uint)src.Size, zlibResult);
 			}
-			if (num > src.Size && writeUncompressedIfSmaller)
+			if (compressedLength > src.Size && writeUncompressedIfSmaller)
 			{
 				return (length: WriteWithChecksum(src), isInflated: true);
 			}
-			WriteInternal(segment.Data, num);
-			Position += num;
-			return (length: num, isInflated: false);
+			WriteInternal(compressionBuffer.Data, compressedLength);
+			Position += compressedLength;
+			return (length: compressedLength, isInflated: false);
 		}
 		finally
 		{
-			__BufferPool.Free(segment);
+			__BufferPool.Free(compressionBuffer);
 		}
 	}
 
@@ -309,16 +309,16 @@ internal class EWFFileIo : IDisposable
 	{
 		Check.NotNull(subSegments, "subSegments");
 		Check.NotNull(appendChunksOffsets, "appendChunksOffsets");
-		var array = AllocateCompressionBuffers(subSegments);
+		var compressionBuffers = AllocateCompressionBuffers(subSegments);
 		try
 		{
-			var compressedChunksData = CompressInParallel(subSegments, array, level);
+			var compressedChunksData = CompressInParallel(subSegments, compressionBuffers, level);
 			Position = appendChunksOffsets(compressedChunksData);
 			WriteParallellyCompressed(compressedChunksData);
 		}
 		finally
 		{
-			var array2 = array;
+			var array2 = compressionBuffers;
 			foreach (var segment in array2)
 			{
 				__BufferPool.Free(segment);
@@ -341,13 +341,13 @@ internal class EWFFileIo : IDisposable
 			ulong compressSize = 0uL;
 			Parallel.For(0, threadsCount, delegate(int i)
 			{
-				var arg = subSegments.ElementAt(i);
-				Segment segment = compressionBuffers[i];
-				ulong num = CompressOneChunk(arg, segment, level);
-				compressResults[i] = num;
+				var chunk = subSegments.ElementAt(i);
+				Segment compressionBuffer = compressionBuffers[i];
+				ulong compressedLength = CompressOneChunk(chunk, compressionBuffer, level);
+				compressResults[i] = compressedLength;
 				lock (compressResults)
 				{
-					compressSize += num;
+					compressSize += compressedLength;
 				}
 			});
 			if (threadsCount * subSegments.First().Size * 80 / 100 < compressSize)
@@ -364,30 +364,30 @@ internal class EWFFileIo : IDisposable
 			}
 			Parallel.For(8, subSegments.Count, delegate(int i)
 			{
-				var arg = subSegments.ElementAt(i);
-				Segment segment = compressionBuffers[i];
-				ulong num = CompressOneChunk(arg, segment, level);
-				compressedSegments[i] = new CompressionResult(arg, segment.Slice(0uL, num));
+				var chunk = subSegments.ElementAt(i);
+				Segment compressionBuffer = compressionBuffers[i];
+				ulong compressedLength = CompressOneChunk(chunk, compressionBuffer, level);
+				compressedSegments[i] = new CompressionResult(chunk, compressionBuffer.Slice(0uL, compressedLength));
 			});
 			return compressedSegments;
 		}
-		Parallel.ForEach(subSegments, delegate(Segment segment, ParallelLoopState _, long index)
+		Parallel.ForEach(subSegments, delegate(Segment chunk, ParallelLoopState _, long index)
 		{
-			Segment segment2 = compressionBuffers[(int)index];
-			ulong num2 = CompressOneChunk(segment, segment2, level);
-			compressedSegments[(int)index] = new CompressionResult(segment, segment2.Slice(0uL, num2));
+			Segment compressionBuffer = compressionBuffers[(int)index];
+			ulong compressedLength = CompressOneChunk(chunk, compressionBuffer, level);
+			compressedSegments[(int)index] = new CompressionResult(chunk, compressionBuffer.Slice(0uL, compressedLength));
 		});
 		return compressedSegments;
 	}
 
 	private ulong CompressOneChunk(Segment segment, Segment compressed, EWFCompressionLevel level)
 	{
-		var (zlibResult, num) = __Zlib.Compress2(segment, compressed, level.ToLevel());
+		var (zlibResult, compressedLength) = __Zlib.Compress2(segment, compressed, level.ToLevel());
 		if ((int)zlibResult < 0)
 		{
 			ProcessZlibError(__ChunkSize, zlibResult, hideBufferTooSmallException: false);
 		}
-		return num;
+		return compressedLength;
 	}
 
 	private void WriteParallellyCompressed(IEnumerable<CompressionResult> compressedChunksData)
