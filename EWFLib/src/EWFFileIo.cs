@@ -89,7 +89,7 @@ internal class EWFFileIo : IDisposable
 	public uint ReadRaw(Segment buffer)
 	{
 		Check.Requires((int)buffer.Size > 0, "");
-		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer != null, "buffer");
 		ReadInternal(buffer.Data, (uint)buffer.Size);
 		Position += buffer.Size;
 		return (uint)buffer.Size;
@@ -105,7 +105,7 @@ internal class EWFFileIo : IDisposable
 
 	public void WriteRaw(Segment buffer)
 	{
-		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer != null, "buffer");
 		WriteInternal(buffer.Data, (uint)buffer.Size);
 		Position += buffer.Size;
 	}
@@ -113,7 +113,7 @@ internal class EWFFileIo : IDisposable
 	public uint ReadWithChecksum(Segment buffer, uint bufferLength)
 	{
 		Check.Requires(bufferLength != 0, "");
-		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer != null, "buffer");
 		ReadInternal(buffer.Data, bufferLength);
 		int storedChecksum = Marshal.ReadInt32(buffer.Data, (int)bufferLength - 4);
 		int computedChecksum = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - 4));
@@ -143,7 +143,7 @@ internal class EWFFileIo : IDisposable
 
 	public uint WriteWithChecksum(Segment buffer)
 	{
-		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer != null, "buffer");
 		Check.Requires(buffer.Size != 0L, "");
 		uint checksum = __Zlib.Adler32(buffer);
 		Marshal.WriteInt32(__ChecksumBuff.Data, (int)checksum);
@@ -183,7 +183,7 @@ internal class EWFFileIo : IDisposable
 		Check.Requires(((int)buffer.Size > 0), "");
 		Check.Requires(uncompressedLength != 0, "");
 		Check.Requires(compressedLength != 0, "");
-		Check.Requires((object)buffer != null, "buffer");
+		Check.Requires(buffer != null, "buffer");
 		Check.Requires(uncompressedLength >= (int)buffer.Size, "");
 		bool needsTemporaryBuffer = uncompressedLength > buffer.Size;
 		var uncompressedBuffer = (needsTemporaryBuffer ? __BufferPool.Allocate(uncompressedLength) : buffer);
@@ -318,8 +318,7 @@ internal class EWFFileIo : IDisposable
 		}
 		finally
 		{
-			var array2 = compressionBuffers;
-			foreach (var segment in array2)
+			foreach (var segment in compressionBuffers)
 			{
 				__BufferPool.Free(segment);
 			}
