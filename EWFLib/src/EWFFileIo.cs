@@ -18,7 +18,7 @@ internal class EWFFileIo : IDisposable
 
 		public Segment SourceBuffer { get; }
 
-		public uint Length => (uint)(IsCompressed ? CompressedBuffer.Size : (SourceBuffer.Size + 4));
+		public uint Length => (uint)(IsCompressed ? CompressedBuffer.Size : (SourceBuffer.Size + ADLER32_CHECKSUM_LEN));
 
 		public bool IsCompressed => SourceBuffer.Size > CompressedBuffer.Size;
 
@@ -39,7 +39,7 @@ internal class EWFFileIo : IDisposable
 
 	private readonly EWFBufferPool __BufferPool;
 
-	private readonly Segment __ChecksumBuff = new Segment(4u);
+	private readonly Segment __ChecksumBuff = new Segment(ADLER32_CHECKSUM_LEN);
 
 	private volatile uint __ChunkSize;
 
@@ -115,8 +115,8 @@ internal class EWFFileIo : IDisposable
 		Check.Requires(bufferLength != 0, "");
 		Check.Requires(buffer != null, "buffer");
 		ReadInternal(buffer.Data, bufferLength);
-		int storedChecksum = Marshal.ReadInt32(buffer.Data, (int)bufferLength - 4);
-		int computedChecksum = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - 4));
+		int storedChecksum = Marshal.ReadInt32(buffer.Data, (int)(bufferLength - ADLER32_CHECKSUM_LEN));
+		int computedChecksum = (int)__Zlib.Adler32(buffer.Slice(0uL, bufferLength - ADLER32_CHECKSUM_LEN));
 		if (storedChecksum != computedChecksum)
 		{
 			throw new EWFChecksumException(Position, bufferLength, EWFHelper.ErrorMsg("checksum error", "ReadWithChecksum"));
@@ -132,7 +132,7 @@ internal class EWFFileIo : IDisposable
 		try
 		{
 			ReadWithChecksum(segment, (uint)segment.Size);
-			return segment.Shrink(0u, (uint)(length - 4));
+			return segment.Shrink(0u, (uint)(length - ADLER32_CHECKSUM_LEN));
 		}
 		catch
 		{
@@ -149,9 +149,9 @@ internal class EWFFileIo : IDisposable
 		Marshal.WriteInt32(__ChecksumBuff.Data, (int)checksum);
 		WriteInternal(buffer.Data, (uint)buffer.Size);
 		Position += buffer.Size;
-		WriteInternal(__ChecksumBuff.Data, 4u);
-		Position += 4L;
-		return (uint)buffer.Size + 4;
+		WriteInternal(__ChecksumBuff.Data, ADLER32_CHECKSUM_LEN);
+		Position += ADLER32_CHECKSUM_LEN;
+		return (uint)buffer.Size + ADLER32_CHECKSUM_LEN;
 	}
 
 	private void ReadInternal(nint buffer, uint bufferLength)
@@ -245,7 +245,7 @@ internal class EWFFileIo : IDisposable
 			}
 			catch (EWFIoException ex)
 			{
-				if (ex.Code == -5)
+				if (ex.Code == (int)ZlibResult.Z_BUF_ERROR)
 				{
 					continue;
 				}
@@ -267,7 +267,7 @@ internal class EWFFileIo : IDisposable
 	public (uint, bool) WriteChunk(Segment buffer, ulong fileOffset, EWFCompressionLevel compressionLevel)
 	{
 		Position = fileOffset;
-		if (compressionLevel != 0)
+		if (compressionLevel != EWFCompressionLevel.None)
 		{
 			return WriteCompressedUnlessBigger(buffer, compressionLevel);
 		}
@@ -357,11 +357,11 @@ internal class EWFFileIo : IDisposable
 				}
 				return compressedSegments;
 			}
-			for (int k = 0; k < 8; k++)
+			for (int k = 0; k < threadsCount; k++)
 			{
 				compressedSegments[k] = new CompressionResult(subSegments.ElementAt(k), compressionBuffers[k].Slice(0uL, compressResults[k]));
 			}
-			Parallel.For(8, subSegments.Count, delegate(int i)
+			Parallel.For(threadsCount, subSegments.Count, delegate(int i)
 			{
 				var chunk = subSegments.ElementAt(i);
 				Segment compressionBuffer = compressionBuffers[i];

@@ -308,7 +308,7 @@ namespace EWFLib
                 var length = chunksOffsets[(int)i + 1] - chunksOffsets[(int)i];
                 // A stored length other than chunk size plus four is taken as a compressed chunk;
                 // an uncompressed chunk occupies exactly chunk size plus four bytes.
-                CreateNewChunk(length != __ChunkSize + 4).AdjustWrittenLength(length);
+                CreateNewChunk(length != __ChunkSize + EWFFileIo.ADLER32_CHECKSUM_LEN).AdjustWrittenLength(length);
             }
 
             if (save.LastChunkCache.Length != 0)

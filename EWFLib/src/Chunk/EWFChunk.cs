@@ -94,7 +94,7 @@ namespace EWFLib.Chunk
 
             // An uncompressed chunk stores a 4-byte checksum after its data, so the media size is
             // the stored length minus 4.
-            return GetReadLength() - 4;
+            return GetReadLength() - EWFFileIo.ADLER32_CHECKSUM_LEN;
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace EWFLib.Chunk
             // return the raw bytes.
             if (offsetInChunk == 0 && buffer.Size == __ChunkSize)
             {
-                return __Io.ReadWithChecksum(buffer, GetReadLength()) - 4;
+                return __Io.ReadWithChecksum(buffer, GetReadLength()) - EWFFileIo.ADLER32_CHECKSUM_LEN;
             }
             return __Io.ReadRaw(buffer);
         }

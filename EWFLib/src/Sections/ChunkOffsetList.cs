@@ -100,7 +100,7 @@ namespace EWFLib.Sections
             {
                 var data = Helper.GetByteArray(segment);
                 // Adds 4 for the checksum that follows the 24-byte header.
-                bytesRead += (ulong)data.Length + 4;
+                bytesRead += (ulong)data.Length + EWFFileIo.ADLER32_CHECKSUM_LEN;
                 var reader = new BinaryReaderWriter(data);
                 numberOfEntries = reader.Read<uint>();
                 reader.SkipRead(4);
@@ -130,7 +130,7 @@ namespace EWFLib.Sections
                     bytePositionToReadFrom += 4;
                 }
 
-                bytesRead += (ulong)bytePositionToReadFrom + 4;
+                bytesRead += (ulong)bytePositionToReadFrom + EWFFileIo.ADLER32_CHECKSUM_LEN;
             }
 
             return bytesRead;

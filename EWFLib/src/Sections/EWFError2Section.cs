@@ -80,7 +80,7 @@ internal class EWFError2Section : EWFSection
         {
             var bytes = Helper.GetByteArray(errorInformation);
 
-            readedSize += (UInt64)bytes.Length + 4; // 516 + 4 
+            readedSize += (UInt64)bytes.Length + EWFFileIo.ADLER32_CHECKSUM_LEN; // 516 + 4 
 
             var br = new BinaryReaderWriter(bytes);
             numberOfEntries = br.Read<UInt32>();
@@ -95,7 +95,7 @@ internal class EWFError2Section : EWFSection
                 __Entries.Add(new Tuple<UInt32, UInt32>((UInt32)Marshal.ReadInt32(chunkOfErrEntries.Data, bytesOffset), (UInt32)Marshal.ReadInt32(chunkOfErrEntries.Data, bytesOffset + 4)));
                 bytesOffset += sizeof(Int32) * 2;
             }
-            readedSize += (UInt64)bytesOffset + 4;
+            readedSize += (UInt64)bytesOffset + EWFFileIo.ADLER32_CHECKSUM_LEN;
         }
 
         // check
