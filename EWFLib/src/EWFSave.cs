@@ -25,18 +25,18 @@ public struct EWFSave
 			{
 				return new byte[0];
 			}
-			List<byte> list = new List<byte>();
-			list.AddRange(BitConverter.GetBytes(ChunksOffsets.Count));
+			List<byte> bytes = new List<byte>();
+			bytes.AddRange(BitConverter.GetBytes(ChunksOffsets.Count));
 			for (int i = 0; i < ChunksOffsets.Count; i++)
 			{
-				list.AddRange(BitConverter.GetBytes(ChunksOffsets[i]));
+				bytes.AddRange(BitConverter.GetBytes(ChunksOffsets[i]));
 			}
-			list.AddRange(BitConverter.GetBytes(SegmentNumber));
-			list.AddRange(BitConverter.GetBytes(PortionStart));
-			list.AddRange(BitConverter.GetBytes(PortionSize));
-			list.AddRange(BitConverter.GetBytes(LastChunkCache.Length));
-			list.AddRange(LastChunkCache);
-			return list.ToArray();
+			bytes.AddRange(BitConverter.GetBytes(SegmentNumber));
+			bytes.AddRange(BitConverter.GetBytes(PortionStart));
+			bytes.AddRange(BitConverter.GetBytes(PortionSize));
+			bytes.AddRange(BitConverter.GetBytes(LastChunkCache.Length));
+			bytes.AddRange(LastChunkCache);
+			return bytes.ToArray();
 		}
 		catch (Exception ex)
 		{
@@ -47,43 +47,43 @@ public struct EWFSave
 
 	public static EWFSave DeserializeStream(Stream stream)
 	{
-		List<uint> list = new List<uint>();
-		byte[] array = new byte[4];
-		stream.Read(array, 0, array.Length);
-		var b = BitConverter.ToUInt32(array, 0);
-		EnsureAvailable(stream, (ulong)b * 4uL);
-		for (ulong num = 0uL; num < b; num++)
+		List<uint> chunksOffsets = new List<uint>();
+		byte[] int32Bytes = new byte[4];
+		stream.Read(int32Bytes, 0, int32Bytes.Length);
+		var count = BitConverter.ToUInt32(int32Bytes, 0);
+		EnsureAvailable(stream, (ulong)count * 4uL);
+		for (ulong i = 0uL; i < count; i++)
 		{
-			if (stream.Read(array, 0, array.Length) != array.Length) throw new EndOfStreamException();
-			list.Add(BitConverter.ToUInt32(array, 0));
+			if (stream.Read(int32Bytes, 0, int32Bytes.Length) != int32Bytes.Length) throw new EndOfStreamException();
+			chunksOffsets.Add(BitConverter.ToUInt32(int32Bytes, 0));
 		}
-		byte[] array2 = new byte[8];
-		stream.Read(array, 0, array.Length);
-		int segmentNumber = BitConverter.ToInt32(array, 0);
-		stream.Read(array2, 0, array2.Length);
-		ulong portionStart = BitConverter.ToUInt64(array2, 0);
-		stream.Read(array2, 0, array2.Length);
-		ulong portionSize = BitConverter.ToUInt64(array2, 0);
-		stream.Read(array, 0, array.Length);
-		b = BitConverter.ToUInt32(array, 0);
-		EnsureAvailable(stream, b);
-		byte[] array3 = new byte[b];
-		for (ulong num2 = 0uL; num2 < b; num2++)
+		byte[] int64Bytes = new byte[8];
+		stream.Read(int32Bytes, 0, int32Bytes.Length);
+		int segmentNumber = BitConverter.ToInt32(int32Bytes, 0);
+		stream.Read(int64Bytes, 0, int64Bytes.Length);
+		ulong portionStart = BitConverter.ToUInt64(int64Bytes, 0);
+		stream.Read(int64Bytes, 0, int64Bytes.Length);
+		ulong portionSize = BitConverter.ToUInt64(int64Bytes, 0);
+		stream.Read(int32Bytes, 0, int32Bytes.Length);
+		count = BitConverter.ToUInt32(int32Bytes, 0);
+		EnsureAvailable(stream, count);
+		byte[] lastChunkCache = new byte[count];
+		for (ulong i = 0uL; i < count; i++)
 		{
 			int value = stream.ReadByte();
 			if (value < 0)
 			{
 				throw new EndOfStreamException();
 			}
-			array3[num2] = (byte)value;
+			lastChunkCache[i] = (byte)value;
 		}
 		return new EWFSave
 		{
-			ChunksOffsets = list,
+			ChunksOffsets = chunksOffsets,
 			SegmentNumber = segmentNumber,
 			PortionStart = portionStart,
 			PortionSize = portionSize,
-			LastChunkCache = array3
+			LastChunkCache = lastChunkCache
 		};
 	}
 
