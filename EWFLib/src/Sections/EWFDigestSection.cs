@@ -113,13 +113,13 @@ internal class EWFDigestSection : EWFSection
 
         dataWriter.SkipWrite(40); //unused data at section underfined by ewf doc
 
-        UInt64 dataCheckSum;
+        UInt64 writtenLength;
 
         using (var digestSegment = EWFHelper.GetSegment(dataWriter.Data))
         {
-            dataCheckSum = io.WriteWithChecksum(digestSegment);
+            writtenLength = io.WriteWithChecksum(digestSegment);
         }
 
-        WriteFinalizeSectionDescriptor(dataCheckSum, io);
+        WriteFinalizeSectionDescriptor(writtenLength, io);
     }
 }

@@ -121,12 +121,12 @@ internal class EWFError2Section : EWFSection
         bw.Write((UInt32)__Entries.Count);
         bw.SkipWrite(512);
 
-        UInt64 dataCheckSum;
+        UInt64 writtenLength;
 
         using (var numberOfEntriesSegment = EWFHelper.GetSegment(bw.Data))
         {
             // store a number of defect sectors
-            dataCheckSum = io.WriteWithChecksum(numberOfEntriesSegment);
+            writtenLength = io.WriteWithChecksum(numberOfEntriesSegment);
         }
 
         // write a pair of 4 bytes
@@ -138,9 +138,9 @@ internal class EWFError2Section : EWFSection
                 Marshal.WriteInt32(valuesSegment.Data, i * sizeof(Int32) * 2 + 4, (Int32)__Entries[i].Item2);
             }
 
-            dataCheckSum += io.WriteWithChecksum(valuesSegment);
+            writtenLength += io.WriteWithChecksum(valuesSegment);
         }
 
-        WriteFinalizeSectionDescriptor(dataCheckSum, io);
+        WriteFinalizeSectionDescriptor(writtenLength, io);
     }
 }

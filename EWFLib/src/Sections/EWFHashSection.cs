@@ -87,11 +87,11 @@ internal class EWFHashSection : EWFSection
         // skip all other hash length
         bw.SkipWrite(16);
 
-        UInt64 dataCheckSum;
+        UInt64 writtenLength;
         using (var hashSegment = EWFHelper.GetSegment(bw.Data))
         {
-            dataCheckSum = io.WriteWithChecksum(hashSegment);
+            writtenLength = io.WriteWithChecksum(hashSegment);
         }
-        this.WriteFinalizeSectionDescriptor(dataCheckSum, io);
+        this.WriteFinalizeSectionDescriptor(writtenLength, io);
     }
 }

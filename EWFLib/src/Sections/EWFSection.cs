@@ -57,18 +57,18 @@ namespace EWFLib.Sections
 			var typeString = EWFHelper.GetSectionHeaderString(Type);
 			// This is the next-offset field; it occupies the same bytes that ReadSectionDescriptor
 			// reads at 0x10.
-			var checksum = BitConverter.GetBytes(NextOffset);
+			var nextOffset = BitConverter.GetBytes(NextOffset);
 			var sectionSize = BitConverter.GetBytes(Size);
 			// The 16-byte name plus two 8-byte fields plus 40 bytes of padding makes exactly 72
 			// bytes, which the slice below relies on.
 			var buffer = new byte[40];	// Padding
 
 			io.Position = SectionStart;
-			using var segment = EWFHelper.SegmentFromBytesArrays(new[] { typeString, checksum, sectionSize, buffer });
+			using var segment = EWFHelper.SegmentFromBytesArrays(new[] { typeString, nextOffset, sectionSize, buffer });
 
-			var s = segment.Slice(0ul, 72ul);
+			var fields = segment.Slice(0ul, 72ul);
 			// The checksum appended here brings the written descriptor to SECTION_DESCRIPTOR_SIZE.
-			io.WriteWithChecksum(s);
+			io.WriteWithChecksum(fields);
 		}
 
 		private struct EWFSectionDescriptor
@@ -207,13 +207,13 @@ namespace EWFLib.Sections
 				size = BitConverter.ToUInt64(header, 0x18);
 			}
 
-			EWFSectionDescriptor c;
-			c.Name = name;
-			c.Type = type;
-			c.Size = size;
-			c.Start = start;
-			c.NextOffset = nextOffset;
-			return c;
+			EWFSectionDescriptor descriptor;
+			descriptor.Name = name;
+			descriptor.Type = type;
+			descriptor.Size = size;
+			descriptor.Start = start;
+			descriptor.NextOffset = nextOffset;
+			return descriptor;
 		}
 
 		public static EWFSection ReadParseSection(EWFFileIo io, EWFSection previousSection, out bool isUnknownFormat)

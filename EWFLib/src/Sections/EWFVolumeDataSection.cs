@@ -98,10 +98,10 @@ internal abstract class EWFVolumeDataSection : EWFSection
         using var segment = EWFHelper.GetSegment(data.Data);
 
         // The descriptor is finalized only after the body is written, because it needs the
-        // checksum computed over that body.
-        var checksum = io.WriteWithChecksum(segment);
+        // length written for that body.
+        var writtenLength = io.WriteWithChecksum(segment);
 
-        WriteFinalizeSectionDescriptor(checksum, io);
+        WriteFinalizeSectionDescriptor(writtenLength, io);
     }
 
     /// <summary>

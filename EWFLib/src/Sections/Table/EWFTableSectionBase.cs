@@ -39,8 +39,8 @@ internal abstract class EWFTableSectionBase : EWFSection
         SetPosAfterSectionDescriptor(io);
 
         // Calculate new checksum
-        var checksum = ChunksOffsets.Write(TableOffset!.Value, BaseOffset);
+        var writtenLength = ChunksOffsets.Write(TableOffset!.Value, BaseOffset);
 
-        WriteFinalizeSectionDescriptor(checksum, io);
+        WriteFinalizeSectionDescriptor(writtenLength, io);
     }
 }
