@@ -62,7 +62,7 @@ namespace EWFLib
 		{
 			// Worst-case room for the trailing sections, scaled by chunk count. With 32768-byte
 			// chunks and 100 chunks: 1688 + 64*12 + 2*(76+400) = 3408 bytes.
-			return 1688 + (0x200000 / chunkSize) * 12 + 2 * (76 + currentChunkCount * 4);
+			return 1688 + (0x200000 / chunkSize) * 12 + 2 * (EWFSection.SECTION_DESCRIPTOR_SIZE + currentChunkCount * 4);
 		}
 
 		internal ulong SegmentMediaDataStartOffset { get; }

@@ -245,7 +245,7 @@ internal class EWFSegmentsFactory(IEWFDataSourceFactory dataSourceFactory, uint?
                 // failure after a table2, volume or data section ends the list with a
                 // corrupted-sectors marker placed after that section.
                 if (section is EWFTable2Section or EWFVolumeSection or EWFDataSection) {
-                    section = new EWFCorruptedSectorsSection(section.NextOffset, 0, 76);
+                    section = new EWFCorruptedSectorsSection(section.NextOffset, 0, EWFSection.SECTION_DESCRIPTOR_SIZE);
                     sectionList.Add(section);
                     return sectionList;
                 }
@@ -254,7 +254,7 @@ internal class EWFSegmentsFactory(IEWFDataSourceFactory dataSourceFactory, uint?
                 // replaced, because its data cannot be trusted.
                 if (section is EWFSectorsSection) {
                     sectionList.Remove(section);
-                    section = new EWFCorruptedSectorsSection(section.SectionStart, 0, 76);
+                    section = new EWFCorruptedSectorsSection(section.SectionStart, 0, EWFSection.SECTION_DESCRIPTOR_SIZE);
                     sectionList.Add(section);
                     return sectionList;
                 }

@@ -71,7 +71,7 @@ internal class EWFError2Section : EWFSection
 
         isUnknownFormat = false;
         // header read complete, first 76 bytes
-        UInt64 readedSize = 76;
+        UInt64 readedSize = SECTION_DESCRIPTOR_SIZE;
 
         UInt64 numberOfEntries = 0;
 

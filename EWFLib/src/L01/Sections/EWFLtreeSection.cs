@@ -42,8 +42,8 @@ internal class EWFLtreeSection : EWFSection
     private void ReadHeader(EWFFileIo io)
     {
         // The 48-byte ltree header follows the 76-byte section descriptor.
-        io.Position = SectionStart + 76;
-        Segment ltreeBuffer = io.AllocateReadRaw(48);
+        io.Position = SectionStart + SECTION_DESCRIPTOR_SIZE;
+        Segment ltreeBuffer = io.AllocateReadRaw(LtreeHeader.SIZE);
         __Header = LtreeHeader.Parse(ltreeBuffer);
     }
 
@@ -73,7 +73,7 @@ internal class EWFLtreeSection : EWFSection
 
             // Computes the position from what is left, so every pass finds its own place after the
             // header.
-            io.Position = SectionStart + 76 + 48 + (ulong)__Header.DataSize - bytesLeft;
+            io.Position = SectionStart + SECTION_DESCRIPTOR_SIZE + LtreeHeader.SIZE + (ulong)__Header.DataSize - bytesLeft;
             var actualRead = io.ReadRaw(readBuffer);
             bytesLeft -= actualRead;
             yield return readBuffer;
@@ -108,10 +108,10 @@ internal class EWFLtreeSection : EWFSection
     {
         ulong dataSize = 0;
         var dataBytes = GetDataLazy(Data.Serialize());
-        io.Position = SectionStart + 76;
+        io.Position = SectionStart + SECTION_DESCRIPTOR_SIZE;
         // Reserves the header space with zeros; the real header is only known once the data hash
         // is ready.
-        Segment buf = new Segment(48);
+        Segment buf = new Segment(LtreeHeader.SIZE);
         io.WriteRaw(buf);
         ClientChecksum checksum = new ClientChecksum(HashType.MD5);
         foreach (var segment in dataBytes)
@@ -126,13 +126,13 @@ internal class EWFLtreeSection : EWFSection
             (long)dataSize, 0u, Header.Unknown).WithChecksum();
 
         // Goes back to write the finished header over the placeholder.
-        io.Position = SectionStart + 76;
+        io.Position = SectionStart + SECTION_DESCRIPTOR_SIZE;
         var headerBytes = header.Serialize();
         buf.FillFrom(headerBytes, -1, 0);
         io.WriteRaw(buf);
         
         // The declared content size covers the header plus the data.
-        WriteFinalizeSectionDescriptor(dataSize + 48, io);
+        WriteFinalizeSectionDescriptor(dataSize + LtreeHeader.SIZE, io);
     }
 
     static IEnumerable<Segment> GetDataLazy(IEnumerable<string> serialized)

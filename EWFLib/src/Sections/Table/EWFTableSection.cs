@@ -44,7 +44,7 @@ internal sealed class EWFTableSection : EWFTableSectionBase
         isUnknownFormat = false;
 
         // The section descriptor takes 76 bytes and is counted before the table content.
-        ulong readBytes = 76;
+        ulong readBytes = SECTION_DESCRIPTOR_SIZE;
         readBytes += ChunksOffsets.Read(out var baseOffset);
         BaseOffset = baseOffset;
 

@@ -29,7 +29,7 @@ internal abstract class EWFTableSectionBase : EWFSection
     /// Null until the section has a position; the table starts after the 76-byte descriptor.
     /// </summary>
     internal ulong? TableOffset => SectionStart > 0
-        ? SectionStart + 76
+        ? SectionStart + SECTION_DESCRIPTOR_SIZE
         : null;
 
     /// <inheritdoc />

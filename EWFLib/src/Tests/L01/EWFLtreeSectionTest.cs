@@ -9,6 +9,7 @@ using ATADevices;
 
 using EWFLib.L01;
 using EWFLib.L01.Sections;
+using EWFLib.Sections;
 
 using NUnit.Framework;
 
@@ -38,8 +39,8 @@ internal class EWFLtreeSectionTest
     {
         // The section is copied to offset 76 of the buffer, so the first 76 bytes stay zero and
         // are skipped when the written output is compared.
-        var buffer = new byte[this.__SectionData.Length + 76];
-        Array.Copy(this.__SectionData, 0, buffer, 76, this.__SectionData.Length);
+        var buffer = new byte[this.__SectionData.Length + EWFSection.SECTION_DESCRIPTOR_SIZE];
+        Array.Copy(this.__SectionData, 0, buffer, EWFSection.SECTION_DESCRIPTOR_SIZE, this.__SectionData.Length);
 
         return new MemoryStream(buffer);
     }
@@ -83,7 +84,7 @@ internal class EWFLtreeSectionTest
         var serialized = string.Join("\n", section.Data.Serialize());
         // The section bytes from offset 48 are decoded as UTF-16, and only as many characters as
         // were serialized are compared, so trailing bytes after the text are ignored.
-        var expected = Encoding.Unicode.GetString(this.__SectionData, 48, this.__SectionData.Length - 48).Take(serialized.Length);
+        var expected = Encoding.Unicode.GetString(this.__SectionData, LtreeHeader.SIZE, this.__SectionData.Length - LtreeHeader.SIZE).Take(serialized.Length);
 
         Assert.That(serialized, Is.EqualTo(expected));
     }
@@ -104,8 +105,8 @@ internal class EWFLtreeSectionTest
 
         // The 76-byte prefix is skipped because the comparison covers only the region where the
         // section bytes were placed.
-        var fromWrite = ds.Buffer.ToArray().Skip(76);
-        var expected = this.__Ds.Buffer.ToArray().Skip(76);
+        var fromWrite = ds.Buffer.ToArray().Skip(EWFSection.SECTION_DESCRIPTOR_SIZE);
+        var expected = this.__Ds.Buffer.ToArray().Skip(EWFSection.SECTION_DESCRIPTOR_SIZE);
 
         Assert.That(fromWrite, Is.EqualTo(expected));
     }

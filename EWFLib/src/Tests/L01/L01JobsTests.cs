@@ -7,6 +7,7 @@ using Common;
 using Common.Hashing;
 using Common.Logical;
 using EWFLib.L01.Sections;
+using EWFLib.Sections;
 using EWFLib.L01.Sections.Categories.Sources;
 using NetFSTools.Checksum;
 using NUnit.Framework;
@@ -226,7 +227,7 @@ namespace EWFLib.Tests.L01
             Assert.IsNotNull(read.Data.FileEntries.FindEntry("/a.txt"));
 
             // One character of the tree text changed after the header's MD5 was taken.
-            ds.Buffer.Position = 76 + LtreeHeader.SIZE + 2;
+            ds.Buffer.Position = EWFSection.SECTION_DESCRIPTOR_SIZE + LtreeHeader.SIZE + 2;
             ds.Buffer.WriteByte((byte)'7');
             Assert.Throws<InvalidDataException>(() => new EWFLtreeSection(0, 0, 0).Read(new EWFFileIo(ds, new EWFBufferPool(), EWFType.L01)));
         }
