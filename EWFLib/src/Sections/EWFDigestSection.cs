@@ -43,11 +43,11 @@ internal class EWFDigestSection : EWFSection
         var md5Sha1 = ReadBody(io, false);
 
         // copy MD5 raw hash value in internal array
-        __Md5 = new byte[16]; // MD5 hash length
-        __Sha1 = new byte[20]; // SHA hash length
+        __Md5 = new byte[CommonConstants.MD5_CHECKSUM_LENGTH]; // MD5 hash length
+        __Sha1 = new byte[CommonConstants.SHA1_CHECKSUM_LENGTH]; // SHA hash length
 
         Array.Copy(md5Sha1, 0, __Md5, 0, __Md5.Length);
-        Array.Copy(md5Sha1, 16, __Sha1, 0, __Sha1.Length);
+        Array.Copy(md5Sha1, CommonConstants.MD5_CHECKSUM_LENGTH, __Sha1, 0, __Sha1.Length);
     }
 
     /// <summary>
@@ -62,9 +62,9 @@ internal class EWFDigestSection : EWFSection
         }
         set
         {
-            if (value != null && value.Length != 16)
+            if (value != null && value.Length != CommonConstants.MD5_CHECKSUM_LENGTH)
             {
-                throw new EWFVerificationException("valueMD5 hash length doest not equals " + 16);
+                throw new EWFVerificationException("valueMD5 hash length doest not equals " + CommonConstants.MD5_CHECKSUM_LENGTH);
             }
 
             __Md5 = value;
@@ -82,9 +82,9 @@ internal class EWFDigestSection : EWFSection
         }
         set
         {
-            if (value != null && value.Length != 20)
+            if (value != null && value.Length != CommonConstants.SHA1_CHECKSUM_LENGTH)
             {
-                throw new EWFVerificationException("SHA1 hash length does not equals " + 20);
+                throw new EWFVerificationException("SHA1 hash length does not equals " + CommonConstants.SHA1_CHECKSUM_LENGTH);
             }
 
             __Sha1 = value;
@@ -106,10 +106,10 @@ internal class EWFDigestSection : EWFSection
         var dataWriter = new BinaryReaderWriter();
 
         // write MD5 hash, or empty if not exists
-        dataWriter.Write(__Md5 ?? new byte[16]);
+        dataWriter.Write(__Md5 ?? new byte[CommonConstants.MD5_CHECKSUM_LENGTH]);
 
         // write SHA1 hash, or empty if not exists
-        dataWriter.Write(__Sha1 ?? new byte[20]);
+        dataWriter.Write(__Sha1 ?? new byte[CommonConstants.SHA1_CHECKSUM_LENGTH]);
 
         dataWriter.SkipWrite(40); //unused data at section underfined by ewf doc
 

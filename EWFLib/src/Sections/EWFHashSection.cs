@@ -35,7 +35,7 @@ internal class EWFHashSection : EWFSection
         var md5 = ReadBody(io, false);
 
         // copy md5 raw hash value in internal array
-        __Md5 = new byte[16];
+        __Md5 = new byte[CommonConstants.MD5_CHECKSUM_LENGTH];
 
         Array.Copy(md5, 0, __Md5, 0, __Md5.Length);
     }
@@ -52,9 +52,9 @@ internal class EWFHashSection : EWFSection
 
         set
         {
-            if (value != null && value.Length != 16)
+            if (value != null && value.Length != CommonConstants.MD5_CHECKSUM_LENGTH)
             {
-                throw new Exceptions.EWFVerificationException("MD5 hash string length not equals " + 16);
+                throw new Exceptions.EWFVerificationException("MD5 hash string length not equals " + CommonConstants.MD5_CHECKSUM_LENGTH);
             }
 
             __Md5 = value;
@@ -81,7 +81,7 @@ internal class EWFHashSection : EWFSection
         }
         else
         {
-            bw.SkipWrite(16);
+            bw.SkipWrite(CommonConstants.MD5_CHECKSUM_LENGTH);
         }
 
         // skip all other hash length
