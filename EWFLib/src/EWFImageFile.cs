@@ -541,9 +541,9 @@ namespace EWFLib
             ReadData(new Segment(destination, byteCount, false), dataOffset, byteCount);
         }
 
-        public void Write(nint destination, uint byteCount, ulong dataOffset)
+        public void Write(nint source, uint byteCount, ulong dataOffset)
         {
-            WriteData(new Segment(destination, byteCount, false), dataOffset, byteCount);
+            WriteData(new Segment(source, byteCount, false), dataOffset, byteCount);
         }
     }
 }

@@ -84,12 +84,11 @@ namespace EWFLib.DataSources
         }
 
         /// <summary>
-        /// Writes byteCount bytes from the unmanaged buffer to byte offset dataOffset; despite its
-        /// name, destination is the source of the data.
+        /// Writes byteCount bytes from the unmanaged buffer at source to byte offset dataOffset.
         /// </summary>
-        public void Write(IntPtr destination, uint byteCount, ulong dataOffset)
+        public void Write(IntPtr source, uint byteCount, ulong dataOffset)
         {
-            if (!WriteDevice(__Handle, dataOffset, byteCount, 1, destination))
+            if (!WriteDevice(__Handle, dataOffset, byteCount, 1, source))
             {
                 throw new IOException($"Could not write file {__Filepath} at position {dataOffset} and length {byteCount}",
                     Marshal.GetLastWin32Error());

@@ -64,12 +64,12 @@ internal class L01LogicalFile : L01LogicalEntry, IDataSourceHashSaver
         __Ds.Read(destination, byteCount, dataOffset);
     }
 
-    public void Write(IntPtr destination, uint byteCount, ulong dataOffset)
+    public void Write(IntPtr source, uint byteCount, ulong dataOffset)
     {
         lock (__Sync)
         {
             __IsDirty = true;
-            __Ds.Write(destination, byteCount, dataOffset);
+            __Ds.Write(source, byteCount, dataOffset);
         }
     }
 

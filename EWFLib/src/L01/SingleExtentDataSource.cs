@@ -42,7 +42,7 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
         __Target.Read(destination, byteCount, realOffset);
     }
 
-    public void Write(IntPtr destination, uint byteCount, ulong dataOffset)
+    public void Write(IntPtr source, uint byteCount, ulong dataOffset)
     {
         // Writes may start at the end and extend the file but may not leave a gap.
         if ((long)dataOffset > __Size)
@@ -51,7 +51,7 @@ internal class SingleExtentDataSource : IDataSource, IWithAlignment
         }
 
         var realOffset = (ulong)Extent.Offset + dataOffset;
-        __Target.Write(destination, byteCount, realOffset);
+        __Target.Write(source, byteCount, realOffset);
         // The size only grows; writing over earlier data does not shrink it.
         __Size = Math.Max(__Size, (long)dataOffset + byteCount);
     }

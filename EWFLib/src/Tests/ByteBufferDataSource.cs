@@ -56,14 +56,14 @@ internal class ByteBufferDataSource(MemoryStream buffer) : IDataSource, IDisposa
     }
 
     /// <inheritdoc />
-    public void Write(nint destination, uint byteCount, ulong dataOffset) {
+    public void Write(nint source, uint byteCount, ulong dataOffset) {
         lock (Buffer) {
             // If the offset is past the end, the stream is extended, and MemoryStream fills the
             // gap with zero bytes.
             Buffer.Position = (long)dataOffset;
             var num = byteCount;
             var buffer = new byte[num];
-            Marshal.Copy(destination, buffer, 0, (int)num);
+            Marshal.Copy(source, buffer, 0, (int)num);
             Buffer.Write(buffer, 0, (int)num);
         }
     }
