@@ -111,22 +111,22 @@ namespace EWFLib
                 lastLength = (uint)(bytesInLast % __ChunkSize);
             }
 
-            var g_datacount = 0u;
+            var bytesRead = 0u;
 
             if (firstLength > 0)
-                g_datacount += GetChunk(firstChunk++).Read(buffer.Slice(g_datacount, firstLength), offset);
+                bytesRead += GetChunk(firstChunk++).Read(buffer.Slice(bytesRead, firstLength), offset);
 
             if (chunksToRead > 0)
                 for (ulong i = 0; i < chunksToRead; i++)
-                    g_datacount += GetChunk(firstChunk++).Read(buffer.Slice(g_datacount, __ChunkSize));
+                    bytesRead += GetChunk(firstChunk++).Read(buffer.Slice(bytesRead, __ChunkSize));
 
             if (lastLength > 0)
-                g_datacount += GetChunk(firstChunk).Read(buffer.Slice(g_datacount, lastLength));
+                bytesRead += GetChunk(firstChunk).Read(buffer.Slice(bytesRead, lastLength));
 
-            if (g_datacount != length)
+            if (bytesRead != length)
                 throw new EWFDataError(offsetInPortion, length, "request length and bytes read mismatch");
 
-            return g_datacount;
+            return bytesRead;
         }
 
         private ulong GetRemainingForRead(ulong offsetInPortion)

@@ -72,10 +72,10 @@ namespace EWFLib
 		public bool IsCorrupt => __SectionList.Last() is EWFCorruptedSectorsSection;
 		private static uint DetermineChunkSize(EWFFileIo io, SectionList sectionList, EWFCompressionLevel compressionLevel)
 		{
-			EWFVolumeDataSection lvfVolumeSection = sectionList.FirstSectionOfType<EWFVolumeDataSection>();
-			if (lvfVolumeSection != null)
+			EWFVolumeDataSection volumeDataSection = sectionList.FirstSectionOfType<EWFVolumeDataSection>();
+			if (volumeDataSection != null)
 			{
-				return lvfVolumeSection.BytesPerSector * lvfVolumeSection.SectorsPerChunk;
+				return volumeDataSection.BytesPerSector * volumeDataSection.SectorsPerChunk;
 			}
 			var table = sectionList.SectionsOfType<EWFTableSection>().FirstOrDefault();
 			var sector = sectionList.SectionsOfType<EWFSectorsSection>().FirstOrDefault();
@@ -93,11 +93,11 @@ namespace EWFLib
 
 				// With only one chunk, its size may be a short final chunk. It is rounded up to a
 				// power of two from 32768, so 40000 gives 65536.
-				uint cs = DEFAULT_CHUNK_SIZE;
-				while (chunkSize > cs)
-					cs *= 2;
+				uint roundedChunkSize = DEFAULT_CHUNK_SIZE;
+				while (chunkSize > roundedChunkSize)
+					roundedChunkSize *= 2;
 
-				return cs;
+				return roundedChunkSize;
 			}
 		}
 		private static uint CalculateMaxPortionDataSize(uint chunkSize)

@@ -55,9 +55,9 @@ internal class EWFSegmentsFactory(IEWFDataSourceFactory dataSourceFactory, uint?
     private static ulong WriteSegmentHeader(EWFFileIo io, uint segmentIndex) {
         io.Position = 0;
         using var signature = EWFHelper.GetSegment(Encoding.UTF8.GetBytes(io.Type.Signature));
-        using var fileHeader1 = EWFHelper.GetSegment(__GetEWFFileHeaderEnd(segmentIndex));
+        using var fileHeaderEnd = EWFHelper.GetSegment(__GetEWFFileHeaderEnd(segmentIndex));
         io.WriteRaw(signature);
-        io.WriteRaw(fileHeader1);
+        io.WriteRaw(fileHeaderEnd);
         return io.Position;
     }
 

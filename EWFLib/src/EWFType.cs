@@ -54,19 +54,19 @@ public class EWFType
     /// each 676 names. So 100 becomes EAA, 775 becomes EZZ and 776 becomes FAA.
     /// </summary>
     public string GenerateExtension(int segmentIndex) {
-        var num = segmentIndex + 1;
-        var f = _extensionFirstLetter;
-        if (num >= 1 && num <= 99) {
-            return $"{f}{num.ToString().PadLeft(2, '0')}";
+        var segmentNumber = segmentIndex + 1;
+        var firstLetter = _extensionFirstLetter;
+        if (segmentNumber >= 1 && segmentNumber <= 99) {
+            return $"{firstLetter}{segmentNumber.ToString().PadLeft(2, '0')}";
         }
 
-        if (num >= 100 && num <= MaxSegmentCount) {
-            var i = num - 100;
-            var p = (char)(65 + i % 26);
+        if (segmentNumber >= 100 && segmentNumber <= MaxSegmentCount) {
+            var i = segmentNumber - 100;
+            var lastLetter = (char)(65 + i % 26);
             i /= 26;
-            var s = (char)(65 + i % 26);
+            var middleLetter = (char)(65 + i % 26);
             i /= 26;
-            return $"{(char)(f + i)}{s}{p}";
+            return $"{(char)(firstLetter + i)}{middleLetter}{lastLetter}";
         }
 
         // Numbers below 1, which means negative indexes, also end up here.

@@ -94,15 +94,15 @@ namespace EWFLib
             var destSize = Marshal.AllocHGlobal(sizeof(int));
             Marshal.WriteInt32(destSize, (int)destLen);
 
-            var numberberRead = (ulong)(3 * 1024 * 1024) * 2;
+            var sectorsToRead = (ulong)(3 * 1024 * 1024) * 2;
             var sw = Stopwatch.StartNew();
             using (var dataSegment = new Segment(2 * 1024 * 1024))
             using (var destBuffer = new Segment((int)destLen))
             {
                 ulong offset = 0;
-                while (offset < numberberRead)
+                while (offset < sectorsToRead)
                 {
-                    var read = Math.Min(4096, numberberRead - offset);
+                    var read = Math.Min(4096, sectorsToRead - offset);
                     io.ReadClusters(offset, (uint)read, dataSegment, false);
                     // compress2 overwrites destLen with the output size, so it is reset to full
                     // capacity before every call.
@@ -114,7 +114,7 @@ namespace EWFLib
             }
             sw.Stop();
             // Elapsed time covers both the cluster reads and the compression.
-            var speed = numberberRead * 512 / 1000d / 1000d / sw.Elapsed.TotalSeconds;
+            var speed = sectorsToRead * 512 / 1000d / 1000d / sw.Elapsed.TotalSeconds;
             Console.WriteLine("Speed: {0} MB/sec", speed);
         }
 
@@ -194,9 +194,9 @@ namespace EWFLib
             Console.WriteLine("Seed: " + seed);
             var rand = new Random(seed);
 
-            // "kib" sets the chunk size in bytes; WriteToFile divides it by 512, giving 64 or 2
-            // sectors per chunk.
-            var kib = big ? 32768 : 1024;
+            // "ewfChunkSize" sets the chunk size in bytes; WriteToFile divides it by 512, giving 64
+            // or 2 sectors per chunk.
+            var ewfChunkSize = big ? 32768 : 1024;
 
             var fileSize = (ulong) (big ? 2200000000 : 10000000);
 
@@ -205,8 +205,8 @@ namespace EWFLib
             if (resume)
                 fileSize /= 2;
 
-            var minChunkSize = (big ? 64*kib : 2*kib);
-            var maxChunkSize = (big ? 96*kib : 3*kib);
+            var minChunkSize = (big ? 64*ewfChunkSize : 2*ewfChunkSize);
+            var maxChunkSize = (big ? 96*ewfChunkSize : 3*ewfChunkSize);
 
             if (log)
             {
@@ -215,13 +215,13 @@ namespace EWFLib
             }
 
             var processed = 0ul;
-            WriteToFile(compressed, sequential, log, originfilename, ewfname, kib, maxChunkSize, ref processed,
+            WriteToFile(compressed, sequential, log, originfilename, ewfname, ewfChunkSize, maxChunkSize, ref processed,
                 fileSize, rand, minChunkSize, sw, 5000, false);
 
             if (resume)
             {
                 fileSize = 2*fileSize;
-                WriteToFile(compressed, sequential, log, originfilename, ewfname, kib, maxChunkSize, ref processed,
+                WriteToFile(compressed, sequential, log, originfilename, ewfname, ewfChunkSize, maxChunkSize, ref processed,
                     fileSize, rand, minChunkSize, sw, 5000, true);
             }
 

@@ -139,11 +139,11 @@ internal class EWFLtreeSection : EWFSection
     {
         var nextLine = "\n";
         var sb = new StringBuilder();
-        foreach (var q in serialized)
+        foreach (var line in serialized)
         {
-            if (q.Length > 0)
+            if (line.Length > 0)
             {
-                sb.Append(q);
+                sb.Append(line);
             }
 
             // Empty lines still add a newline; they separate categories.
