@@ -194,7 +194,7 @@ namespace EWFLib
             // chunk size 32768, portion offset 40000 gives chunk 1, offset 7232, at most 25536
             // bytes.
             var offset = (uint) (offsetInPortion - firstChunk * __ChunkSize);
-            var firstLength = (uint) Math.Min(__ChunkSize - (uint) offset, requestLength);
+            var firstLength = (uint) Math.Min(__ChunkSize - offset, requestLength);
             var bytesInLast = requestLength - firstLength;
             ulong chunksToRead = 0;
             uint lastLength = 0;

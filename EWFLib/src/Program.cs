@@ -391,7 +391,7 @@ namespace EWFLib
         {
             // Fixed placeholder metadata; only the chunk size and compression mode vary between
             // tests.
-            var par = new EWFImageFileCreateParams(ewfName, 0, new Version())
+            return new EWFImageFileCreateParams(ewfName, 0, new Version())
             {
                 CaseNumber = "case",
                 Description = "desc",
@@ -405,7 +405,6 @@ namespace EWFLib
                 MediaType = EWFMediaType.Fixed,
                 MediaFlags = EWFMediaFlags.Physical
             };
-            return par;
         }
     }
 }

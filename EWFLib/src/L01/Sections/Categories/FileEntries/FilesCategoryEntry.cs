@@ -130,7 +130,6 @@ namespace EWFLib.L01.Sections.Categories.FileEntries
         /// </summary>
         public FilesCategoryEntry CreateChild(string absolutePath, EntryInfo entryInfo)
         {
-            FilesCategoryEntry result;
             int index = absolutePath.LastIndexOf('/');
 
             string path = "";
@@ -154,8 +153,7 @@ namespace EWFLib.L01.Sections.Categories.FileEntries
 
             // Recurses on the parent with only the last segment, so the next call always takes the
             // direct-create branch.
-            result = parent.CreateChild(absolutePath[(absolutePath.LastIndexOf('/') + 1)..], entryInfo);
-            return result;
+            return parent.CreateChild(absolutePath[(absolutePath.LastIndexOf('/') + 1)..], entryInfo);
         }
 
         /// <summary>
