@@ -47,11 +47,11 @@ internal class ByteBufferDataSource(MemoryStream buffer) : IDataSource, IDisposa
             Buffer.Position = (long)dataOffset;
             // Reads past the end of the stream are cut short, and a read that starts beyond the
             // end copies nothing.
-            var num = Math.Min(byteCount, Buffer.Length - Buffer.Position);
+            var count = Math.Min(byteCount, Buffer.Length - Buffer.Position);
             // ToArray makes a copy of the whole stream on every read, so the cost grows with the
             // buffer size.
-            if (num > 0)
-                Marshal.Copy(Buffer.ToArray(), (int)Buffer.Position, destination, (int)num);
+            if (count > 0)
+                Marshal.Copy(Buffer.ToArray(), (int)Buffer.Position, destination, (int)count);
         }
     }
 

@@ -184,10 +184,10 @@ namespace EWFLib.Tests
         {
             // Each request covers between 1 and 5 chunks of sectors. With 64 sectors per chunk
             // that is up to 320 sectors.
-            const int chunksOffset = 5;
-            long maxReadSectorsCount = chunksOffset * file.SectorsPerChunk;
+            const int maxReadChunksCount = 5;
+            long maxReadSectorsCount = maxReadChunksCount * file.SectorsPerChunk;
 
-            List<Segment> buffersToChunksCounts = CreateSegments(file, chunksOffset);
+            List<Segment> buffersToChunksCounts = CreateSegments(file, maxReadChunksCount);
 
             // Starting at startAtSector lets a second call resume or overwrite from that sector up
             // to sizeInSectors.
@@ -416,9 +416,9 @@ namespace EWFLib.Tests
                 (801, "FBA"),
                 (14970, "ZZZ")
             };
-            foreach(var (acc, ext) in testCases)
+            foreach(var (segmentIndex, ext) in testCases)
             {
-                Assert.AreEqual(ext, EWFType.E01.GenerateExtension(acc));
+                Assert.AreEqual(ext, EWFType.E01.GenerateExtension(segmentIndex));
             }
             Assert.Throws<ArgumentException>(() =>
             {

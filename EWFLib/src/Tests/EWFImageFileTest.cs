@@ -61,11 +61,11 @@ namespace EWFLib.Tests
             var types = new[] {"*.E01", "*.img"};
             foreach(var type in types)
             {
-                foreach(var eewEwf in Directory.EnumerateFiles(PATH_TO_FILES, type))
+                foreach(var path in Directory.EnumerateFiles(PATH_TO_FILES, type))
                 {
-                    if(Path.GetFileName(eewEwf) == "test.E01" || Path.GetFileName(eewEwf) == "test-compression-best.e01")
+                    if(Path.GetFileName(path) == "test.E01" || Path.GetFileName(path) == "test-compression-best.e01")
                         continue;
-                    File.Delete(eewEwf);
+                    File.Delete(path);
                 }
             }
         }
@@ -74,8 +74,8 @@ namespace EWFLib.Tests
         {
             Console.WriteLine(@"Test {0} {1}{2}{3}.", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? " big" : "", resume ? " with resume" : "");
 
-            string ewfName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
-            string ewfCopy = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}-csharp.E01", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
+            string originName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
+            string ewfName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}-csharp.E01", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
             string copyName = string.Format(PATH_TO_FILES + @"/{0}-{1}{2}-copy.img", sequential ? "sequential" : "random", compressed ? "compressed" : "notcompressed", big ? "-big" : "");
             // Big runs always log their progress, because they run for a long time.
             log |= big;
@@ -103,7 +103,7 @@ namespace EWFLib.Tests
                 sw.Start();
             }
             ulong processed = 0;
-            WriteToFile(compressed, randomData, sequential, ewfName, ewfCopy, ewfChunkSize, minChunkSize, maxChunkSize,
+            WriteToFile(compressed, randomData, sequential, originName, ewfName, ewfChunkSize, minChunkSize, maxChunkSize,
                         ref processed, fileSize, random, sw, false, log, logSpeedInterval);
 
             if(resume)
@@ -111,7 +111,7 @@ namespace EWFLib.Tests
                 // The second pass reopens the image and continues from processed up to the doubled
                 // size.
                 fileSize *= 2;
-                WriteToFile(compressed, randomData, sequential, ewfName, ewfCopy, ewfChunkSize, minChunkSize,
+                WriteToFile(compressed, randomData, sequential, originName, ewfName, ewfChunkSize, minChunkSize,
                             maxChunkSize, ref processed, fileSize, random, sw, true, log, logSpeedInterval);
             }
             
@@ -121,7 +121,7 @@ namespace EWFLib.Tests
                 Console.WriteLine(@"Reading...");
                 sw.Restart();
             }
-            ReadValidateFromFile(log, ewfCopy, ewfName, maxChunkSize, copyName, random, minChunkSize, sw, logSpeedInterval);
+            ReadValidateFromFile(log, ewfName, originName, maxChunkSize, copyName, random, minChunkSize, sw, logSpeedInterval);
             if(log)
             {
                 Console.WriteLine(@"Done.");
@@ -130,7 +130,7 @@ namespace EWFLib.Tests
             }
             // The final check compares the plain copy written alongside the image with the bytes
             // read back from it, byte for byte.
-            if(!Helper.FilesAreEqual(new FileInfo(ewfName), new FileInfo(copyName)))
+            if(!Helper.FilesAreEqual(new FileInfo(originName), new FileInfo(copyName)))
                 throw new Exception("Files are different.");
             if(log)
             {
@@ -201,12 +201,12 @@ namespace EWFLib.Tests
                             FillArray(randomData, random, bufferBytes);
                             originIn.Write(bufferBytes, 0, (int)toProcess);
                             Marshal.Copy(bufferBytes, 0, buffer.Data, (int)toProcess);
-                            ulong iwant = (ulong)file.WriteData(buffer, processed, (uint)toProcess);
-                            if(iwant != toProcess)
+                            ulong written = (ulong)file.WriteData(buffer, processed, (uint)toProcess);
+                            if(written != toProcess)
                             {
                                 throw new Exception(
                                     string.Format("Write size and request size mismatch: request {0}, result {1}", toProcess,
-                                                  iwant));
+                                                  written));
                             }
                             processed += toProcess;
 
@@ -272,8 +272,8 @@ namespace EWFLib.Tests
             {
                 // With non-random data the buffer is filled with a single byte value, which
                 // compresses very well.
-                var b = (byte) random.Next();
-                Helper.FillArray(bufferBytes, b);
+                var fillValue = (byte) random.Next();
+                Helper.FillArray(bufferBytes, fillValue);
             }
         }
 

@@ -15,20 +15,20 @@ namespace EWFLib.Tests
         [Test, Ignore("Here should be some reason"), Category("NeedsAbsentData")]
         public void TestSupport()
         {
-            foreach(var sub in EnumerateFilesRecursive(TEST_FILES_ROOT_DIR, "*.E01"))
+            foreach(var file in EnumerateFilesRecursive(TEST_FILES_ROOT_DIR, "*.E01"))
             {
                 try
                 {
                     // The image is only opened and closed, and any exception counts as not
                     // supported and is reported by type name.
-                    EWFImageFile.OpenExisting(sub, EmptyLongOperation.Instance).Dispose();
+                    EWFImageFile.OpenExisting(file, EmptyLongOperation.Instance).Dispose();
                 }
                 catch(Exception e)
                 {
-                    Console.WriteLine(sub + " [ERROR] " + e.GetType().Name);
+                    Console.WriteLine(file + " [ERROR] " + e.GetType().Name);
                     continue;
                 }
-                Console.WriteLine(sub + " [OK]");
+                Console.WriteLine(file + " [OK]");
             }
         }
 

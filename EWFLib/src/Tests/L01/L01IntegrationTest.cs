@@ -27,8 +27,8 @@ internal class L01IntegrationTest
 
         // The test data holds two files, but three names are expected; the count covers every name
         // listed in the file entries.
-        var sectorBitmaps = image.Ltree.Data.FileEntries.GetFileNames().Count();
-        Assert.That(sectorBitmaps, Is.EqualTo(3));
+        var fileNamesCount = image.Ltree.Data.FileEntries.GetFileNames().Count();
+        Assert.That(fileNamesCount, Is.EqualTo(3));
     }
 
     [Test, Category("NeedsAbsentData")]
@@ -149,9 +149,9 @@ internal class L01IntegrationTest
             // The file is reopened inside the same image before disposal, so a read of data not
             // yet finalized is tested.
             var ds = (IDataSource)l01.GetRootDirectory().OpenFile(filePathToWrite);
-            var symbol = this.AllocateZeros((int)ds.Size);
-            ds.Read(symbol.Data, (uint)symbol.Size, 0);
-            Assert.That(CalculateChecksum(symbol, HashType.EWF_HASH_TYPE_MD5), Is.EqualTo(checksum));
+            var readBack = this.AllocateZeros((int)ds.Size);
+            ds.Read(readBack.Data, (uint)readBack.Size, 0);
+            Assert.That(CalculateChecksum(readBack, HashType.EWF_HASH_TYPE_MD5), Is.EqualTo(checksum));
         }
     }
 
@@ -179,9 +179,9 @@ internal class L01IntegrationTest
             }
 
             var ds = (IDataSource)l01.GetRootDirectory().OpenFile(filePathToWrite);
-            var symbol = this.AllocateZeros((int)ds.Size);
-            ds.Read(symbol.Data, (uint)symbol.Size, 0);
-            Assert.That(CalculateChecksum(symbol, HashType.EWF_HASH_TYPE_MD5), Is.EqualTo(checksum));
+            var readBack = this.AllocateZeros((int)ds.Size);
+            ds.Read(readBack.Data, (uint)readBack.Size, 0);
+            Assert.That(CalculateChecksum(readBack, HashType.EWF_HASH_TYPE_MD5), Is.EqualTo(checksum));
             Assert.That(image.CompressionLevel, Is.EqualTo(expectedCompressionLevel));
         }
     }
