@@ -99,9 +99,9 @@ namespace EWFLib.Tests
             try {
                 // The media size must equal exactly the number of sectors written times 512 bytes.
                 // For example, 1001 sectors give 512512 bytes.
-                Assert.AreEqual(sizeInSectors*512, file.MediaSize);
+                Assert.AreEqual(sizeInSectors*STANDARD_SECTOR_SIZE, file.MediaSize);
                 DoIO(sizeInSectors, file, 0, (block, buffer) => {
-                    Assert.AreEqual( file.ReadData(buffer, (ulong)(block.LBA*512), (uint)buffer.Size), buffer.Size, "Actual read and request lengths mismatch");
+                    Assert.AreEqual( file.ReadData(buffer, (ulong)(block.LBA*STANDARD_SECTOR_SIZE), (uint)buffer.Size), buffer.Size, "Actual read and request lengths mismatch");
                     validator?.Second.Update(buffer, (int)buffer.Size);
                 });
                 validator?.Validate();
@@ -158,7 +158,7 @@ namespace EWFLib.Tests
                 DoIO(sizeInSectors, file, startAtSector, (block, buff) => {
                     FillRandom(buff);
                     validator?.First.Update(buff, (int) buff.Size);
-                    Assert.AreEqual(file.WriteData(buff, (ulong) (block.LBA*512), (uint) buff.Size), block.LBCount*512, "Processed less than requested");
+                    Assert.AreEqual(file.WriteData(buff, (ulong) (block.LBA*STANDARD_SECTOR_SIZE), (uint) buff.Size), block.LBCount*STANDARD_SECTOR_SIZE, "Processed less than requested");
                     writtenSectors += (ulong) block.LBCount;
                 });
                 // The MD5 of everything written is stored in the image, so the external checker
