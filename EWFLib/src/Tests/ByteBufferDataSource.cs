@@ -61,10 +61,9 @@ internal class ByteBufferDataSource(MemoryStream buffer) : IDataSource, IDisposa
             // If the offset is past the end, the stream is extended, and MemoryStream fills the
             // gap with zero bytes.
             Buffer.Position = (long)dataOffset;
-            var num = byteCount;
-            var buffer = new byte[num];
-            Marshal.Copy(source, buffer, 0, (int)num);
-            Buffer.Write(buffer, 0, (int)num);
+            var buffer = new byte[byteCount];
+            Marshal.Copy(source, buffer, 0, (int)byteCount);
+            Buffer.Write(buffer, 0, (int)byteCount);
         }
     }
 

@@ -227,8 +227,7 @@ namespace EWFLib.Tests
             // larger buffer but never a smaller one.
             int mustExpand = (int)Math.Ceiling((double)curSectorsCount / file.SectorsPerChunk) - 1;
             int idx = oneMoreChunk > mustExpand ? oneMoreChunk : mustExpand;
-            Segment buff = buffersToChunksCounts[idx];
-            return buff;
+            return buffersToChunksCounts[idx];
         }
 
         private void VerifySegments(ulong segmentSize)
