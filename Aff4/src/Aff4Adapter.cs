@@ -20,7 +20,7 @@ namespace Aff4
         private delegate long ReadFunctionDelegate(nint dstBuffer, long length, long offset);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate long WriteFunctionDelegate(nint dstBuffer, long length, long offset);
+        private delegate long WriteFunctionDelegate(nint srcBuffer, long length, long offset);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate long SizeDelegate();
@@ -31,7 +31,7 @@ namespace Aff4
         // To read and write to the file from the native code, we need a few properties that are not accessible from the filestream.
         // So we extract tose properties from the filestream, and store it in these members
         // We can then call the native functions with those members, allowing the native code to read and write to the disk
-        private (FileStream?, SafeFileHandle?) __NativeFile;
+        private (FileStream? FileStream, SafeFileHandle? Handle) __NativeFile;
 
         // need to keep track of the size of the file manually because we mess around with the "native" properties
         private long __NativeFileActualSize;
@@ -159,18 +159,18 @@ namespace Aff4
                 // FileMode.OpenOrCreate creates an empty file if the path is missing, and OpenAFF4
                 // then fails on it. FileShare.Read lets other readers in while this handle is
                 // open.
-                __NativeFile.Item1 = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-                __NativeFile.Item2 = __NativeFile.Item1.SafeFileHandle;
+                __NativeFile.FileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                __NativeFile.Handle = __NativeFile.FileStream.SafeFileHandle;
             }
             catch (UnauthorizedAccessException)
             {
                 // On a read-only file or share, open for reading only. A later Write would then
                 // fail when WriteFile reports an error.
-                __NativeFile.Item1 = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
-                __NativeFile.Item2 = __NativeFile.Item1.SafeFileHandle;
+                __NativeFile.FileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
+                __NativeFile.Handle = __NativeFile.FileStream.SafeFileHandle;
             }
 
-            __NativeFileActualSize = __NativeFile.Item1.Length;
+            __NativeFileActualSize = __NativeFile.FileStream.Length;
 
             timer.Restart();
 
@@ -214,9 +214,9 @@ namespace Aff4
             Aff4Metadata.CheckMetadataLength(metadata);
 
             // CreateFile truncates any existing file at this path.
-            __NativeFile.Item1 = CreateFile(filePath);
-            __NativeFile.Item2 = __NativeFile.Item1.SafeFileHandle;
-            __NativeFileActualSize = __NativeFile.Item1.Length;
+            __NativeFile.FileStream = CreateFile(filePath);
+            __NativeFile.Handle = __NativeFile.FileStream.SafeFileHandle;
+            __NativeFileActualSize = __NativeFile.FileStream.Length;
 
             // call native API to open/create AFF4 container and write metadata into container
             __Aff4Stream = CreateAFF4(__ReadFunction, __WriteFunction, __SizeFunction, ref metadata);
@@ -295,14 +295,14 @@ namespace Aff4
         /// </summary>
         private long ReadFunction(nint dstBuffer, long length, long offset)
         {
-            if (__NativeFile.Item1 == null || __NativeFile.Item2 == null)
+            if (__NativeFile.FileStream == null || __NativeFile.Handle == null)
             {
                 throw new ObjectDisposedException(nameof(Aff4Adapter));
             }
 
             // The move method is from the start of the file. A seek that fails leaves result
             // unequal to offset, and that is treated as failure.
-            SetFilePointerEx(__NativeFile.Item2, offset, out var result, 0);
+            SetFilePointerEx(__NativeFile.Handle, offset, out var result, 0);
 
             if (result != offset)
             {
@@ -311,7 +311,7 @@ namespace Aff4
 
             // Length is narrowed to int, so a single request larger than int.MaxValue wraps
             // around.
-            if (ReadFile(__NativeFile.Item2, dstBuffer, (int)length, out var readLength, IntPtr.Zero) != true)
+            if (ReadFile(__NativeFile.Handle, dstBuffer, (int)length, out var readLength, IntPtr.Zero) != true)
             {
                 throw new IOException("ReadFile failed");
             }
@@ -321,19 +321,19 @@ namespace Aff4
 
         private long WriteFunction(nint srcBuffer, long length, long offset)
         {
-            if (__NativeFile.Item1 == null || __NativeFile.Item2 == null)
+            if (__NativeFile.FileStream == null || __NativeFile.Handle == null)
             {
                 throw new ObjectDisposedException(nameof(Aff4Adapter));
             }
 
-            SetFilePointerEx(__NativeFile.Item2, offset, out var result, 0);
+            SetFilePointerEx(__NativeFile.Handle, offset, out var result, 0);
 
             if (result != offset)
             {
                 throw new IOException("Seek failed");
             }
 
-            if (WriteFile(__NativeFile.Item2, srcBuffer, (int)length, out var actualLength, IntPtr.Zero) != true)
+            if (WriteFile(__NativeFile.Handle, srcBuffer, (int)length, out var actualLength, IntPtr.Zero) != true)
             {
                 throw new IOException("WriteFile failed");
             }
@@ -398,18 +398,18 @@ namespace Aff4
                 __Aff4Stream = null;
             }
 
-            if (__NativeFile.Item1 != null)
+            if (__NativeFile.FileStream != null)
             {
-                __NativeFile.Item1?.Dispose();
-                __NativeFile.Item1 = null;
+                __NativeFile.FileStream?.Dispose();
+                __NativeFile.FileStream = null;
             }
 
             // The FileStream owns the handle and has closed it; Mono throws on a second Dispose.
-            if (__NativeFile.Item2 != null)
+            if (__NativeFile.Handle != null)
             {
-                if (!__NativeFile.Item2.IsClosed)
-                    __NativeFile.Item2.Dispose();
-                __NativeFile.Item2 = null;
+                if (!__NativeFile.Handle.IsClosed)
+                    __NativeFile.Handle.Dispose();
+                __NativeFile.Handle = null;
             }
         }
     }

@@ -466,14 +466,14 @@ namespace Aff4.Tests
         private static void ReadAff4(string filePath, MD5 digest, Action<Aff4Adapter> action = null)
         {
             using var adapter = Aff4Adapter.OpenExisting(filePath);
-            var hasSize = adapter.Size;
+            var size = adapter.Size;
 
             var origSize = 2 * 1024 * 1024;
             var segment = new Segment(origSize);
 
             // Reads are done in 2 MiB chunks up to adapter.Size. The last chunk is shorter if Size
             // is not a multiple of 2 MiB.
-            OnRange(CreateReadAction(adapter, segment, digest), (long)hasSize, 2 * 1024 * 1024);
+            OnRange(CreateReadAction(adapter, segment, digest), (long)size, 2 * 1024 * 1024);
 
             action?.Invoke(adapter);
         }
