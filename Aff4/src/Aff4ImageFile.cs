@@ -148,7 +148,7 @@ namespace Aff4
         /// <summary>
         /// Bytes are converted with 512-byte sectors. Example: 1,048,576 bytes gives 2048 sectors.
         /// </summary>
-        public override ulong SectorCount => (__File?.Size ?? 0) / 512;
+        public override ulong SectorCount => (__File?.Size ?? 0) / CommonConstants.BYTES_PER_STANDARD_SECTOR;
         public override IClusterSpace Space => this;
         public override void ChangeExtension() => __FilePath = Path.ChangeExtension(__FilePath, AFF4_EXTENSION);
         public override bool IsFileOpened => __File is not null;
@@ -183,9 +183,9 @@ namespace Aff4
             {
                 // This truncates silently to MAX_EXAMINER_NAME (50), unlike CheckMetadataLength,
                 // which throws. A null value throws here.
-                if (value.Length > 50)
+                if (value.Length > Aff4Metadata.MAX_EXAMINER_NAME)
                 {
-                    value = value.Substring(0, 50);
+                    value = value.Substring(0, Aff4Metadata.MAX_EXAMINER_NAME);
                 }
 
                 __ExaminerName = value;
@@ -201,9 +201,9 @@ namespace Aff4
             get => __EvidenceNumber;
             set
             {
-                if (value.Length > 50)
+                if (value.Length > Aff4Metadata.MAX_EVIDENCE_NUMBER)
                 {
-                    value = value.Substring(0, 50);
+                    value = value.Substring(0, Aff4Metadata.MAX_EVIDENCE_NUMBER);
                 }
 
                 __EvidenceNumber = value;

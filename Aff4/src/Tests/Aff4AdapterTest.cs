@@ -180,14 +180,14 @@ namespace Aff4.Tests
             // length is twice the character count. This checks that nothing is cut off on a round
             // trip.
             var md = new Aff4Metadata(
-                new string('д', 50),
-                new string('д', 50),
-                new string('д', 50),
-                new string('д', 200),
-                new string('д', 50),
-                new string('д', 50),
-                new string('д', 50),
-                new string('д', 100),
+                new string('д', Aff4Metadata.MAX_EVIDENCE_NUMBER),
+                new string('д', Aff4Metadata.MAX_EXAMINER_NAME),
+                new string('д', Aff4Metadata.MAX_CASE_NAME),
+                new string('д', Aff4Metadata.MAX_CASE_DESCRIPTION),
+                new string('д', Aff4Metadata.MAX_DISK_MODEL),
+                new string('д', Aff4Metadata.MAX_DISK_SERIAL),
+                new string('д', Aff4Metadata.MAX_DISK_INTERFACE),
+                new string('д', Aff4Metadata.MAX_DISK_NAME),
                 512, 1000, Aff4CompressionLevel.ZLIB);
 
             var md5Create = MD5.Create();
