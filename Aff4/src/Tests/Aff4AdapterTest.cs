@@ -468,8 +468,7 @@ namespace Aff4.Tests
             using var adapter = Aff4Adapter.OpenExisting(filePath);
             var size = adapter.Size;
 
-            var origSize = 2 * 1024 * 1024;
-            var segment = new Segment(origSize);
+            var segment = new Segment(2 * 1024 * 1024);
 
             // Reads are done in 2 MiB chunks up to adapter.Size. The last chunk is shorter if Size
             // is not a multiple of 2 MiB.
