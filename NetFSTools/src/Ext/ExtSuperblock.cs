@@ -18,28 +18,28 @@ namespace NetFSTools.Ext
                 throw new ArgumentNullException($"{nameof(ExtSuperblock)}.{nameof(IClusterSpace)} {space} is null");
 
             Segment segment = new Segment(1024);
-            Segment b1 = new Segment(1024);
-            Segment b3 = new Segment(1024);
+            Segment dataAtStart = new Segment(1024);
+            Segment dataAfterBootRecord = new Segment(1024);
 
-            space.ReadClusters(2, 2, b3);
-            space.ReadClusters(0, 2, b1);
+            space.ReadClusters(2, 2, dataAfterBootRecord);
+            space.ReadClusters(0, 2, dataAtStart);
 
-            ExtSuperblockFields bootSector1 =
-                (ExtSuperblockFields)Marshal.PtrToStructure(b3.Data, typeof(ExtSuperblockFields));
+            ExtSuperblockFields fieldsAfterBootRecord =
+                (ExtSuperblockFields)Marshal.PtrToStructure(dataAfterBootRecord.Data, typeof(ExtSuperblockFields));
 
-            ExtSuperblockFields bootSector2 =
-                (ExtSuperblockFields)Marshal.PtrToStructure(b1.Data, typeof(ExtSuperblockFields));
+            ExtSuperblockFields fieldsAtStart =
+                (ExtSuperblockFields)Marshal.PtrToStructure(dataAtStart.Data, typeof(ExtSuperblockFields));
 
-            if (ExtBootSector.IsExtBootSector(bootSector1))
+            if (ExtBootSector.IsExtBootSector(fieldsAfterBootRecord))
             {
-                segment = b3;
-                __CommonFields = bootSector1;
+                segment = dataAfterBootRecord;
+                __CommonFields = fieldsAfterBootRecord;
                 __SpaceForBootRecordDataSkipped = false;
             }
-            else if (ExtBootSector.IsExtBootSector(bootSector2))
+            else if (ExtBootSector.IsExtBootSector(fieldsAtStart))
             {
-                segment = b1;
-                __CommonFields = bootSector2;
+                segment = dataAtStart;
+                __CommonFields = fieldsAtStart;
                 __SpaceForBootRecordDataSkipped = true;
             }
             else
