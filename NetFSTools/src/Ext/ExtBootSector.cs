@@ -8,20 +8,20 @@ public class ExtBootSector
 	public static FileSystemType.EXT GetPartitionType(Segment seg)
 	{
 		ExtSuperblock sb = new ExtSuperblock(seg);
-		if (sb.RevisionLevel == 0)
+		if (sb.RevisionLevel == ExtConstants.EXT2_GOOD_OLD_REV)
 		{
 			return FileSystemType.EXT.EXT2;
 		}
-		if (sb.RevisionLevel == 1)
+		if (sb.RevisionLevel == ExtConstants.EXT2_DYNAMIC_REV)
 		{
 			// Ext4 is chosen when incompat bit 8 is clear and both ro_compat and incompat have
 			// bits set outside the masks. Ext3 requires compat bit 4 and no such extra bits.
 			// Anything else falls back to Ext2.
-			if (!((sb.ExtendedFields.s_feature_incompat & 8) == 8) && (sb.ExtendedFields.s_feature_ro_compat & 0xFFFFFFF8u) != 0 && (sb.ExtendedFields.s_feature_incompat & 0xFFFFFFE9u) != 0)
+			if (!((sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_JOURNAL_DEV) == ExtConstants.EXT3_FEATURE_INCOMPAT_JOURNAL_DEV) && (sb.ExtendedFields.s_feature_ro_compat & ExtConstants.EXT3_FEATURE_RO_COMPAT_UNSUPPORTED) != 0 && (sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_UNSUPPORTED) != 0)
 			{
 				return FileSystemType.EXT.EXT4;
 			}
-			if ((sb.ExtendedFields.s_feature_compat & 4) == 4 && (sb.ExtendedFields.s_feature_ro_compat & 0xFFFFFFF8u) == 0 && (sb.ExtendedFields.s_feature_incompat & 0xFFFFFFE9u) == 0)
+			if ((sb.ExtendedFields.s_feature_compat & ExtConstants.EXT3_FEATURE_COMPAT_HAS_JOURNAL) == ExtConstants.EXT3_FEATURE_COMPAT_HAS_JOURNAL && (sb.ExtendedFields.s_feature_ro_compat & ExtConstants.EXT3_FEATURE_RO_COMPAT_UNSUPPORTED) == 0 && (sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_UNSUPPORTED) == 0)
 			{
 				return FileSystemType.EXT.EXT3;
 			}
@@ -63,8 +63,7 @@ public class ExtBootSector
 		{
 			return false;
 		}
-		// 61267 is 0xEF53, the superblock magic number.
-		if (superblock.s_magic != 61267)
+		if (superblock.s_magic != ExtConstants.EXT2_SUPER_MAGIC)
 		{
 			return false;
 		}
@@ -91,21 +90,21 @@ public class ExtBootSector
 			throw new Exception("Boot sector of the Ext partition is not valid.");
 		}
 		// The volume size in 512-byte sectors, e.g. 1000 blocks of 4096 bytes gives 8000 sectors.
-		__NumberOfSectors = (long)((ulong)sb.CommonFields.s_blocks_count * (ulong)(uint)(1024 << (int)sb.CommonFields.s_log_block_size)) / 512L;
-		if (sb.RevisionLevel == 0)
+		__NumberOfSectors = (long)((ulong)sb.CommonFields.s_blocks_count * (ulong)(uint)(1024 << (int)sb.CommonFields.s_log_block_size)) / ExtHelper.SECTOR_SIZE;
+		if (sb.RevisionLevel == ExtConstants.EXT2_GOOD_OLD_REV)
 		{
 			__ExtType = ExtType.Ext2;
 			return;
 		}
 		// Revisions other than 0 and 1 leave __ExtType at its default value.
-		if (sb.RevisionLevel == 1)
+		if (sb.RevisionLevel == ExtConstants.EXT2_DYNAMIC_REV)
 		{
-			if (!((sb.ExtendedFields.s_feature_incompat & 8) == 8) && (sb.ExtendedFields.s_feature_ro_compat & 0xFFFFFFF8u) != 0 && (sb.ExtendedFields.s_feature_incompat & 0xFFFFFFE9u) != 0)
+			if (!((sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_JOURNAL_DEV) == ExtConstants.EXT3_FEATURE_INCOMPAT_JOURNAL_DEV) && (sb.ExtendedFields.s_feature_ro_compat & ExtConstants.EXT3_FEATURE_RO_COMPAT_UNSUPPORTED) != 0 && (sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_UNSUPPORTED) != 0)
 			{
 				__ExtType = ExtType.Ext4;
 				return;
 			}
-			if ((sb.ExtendedFields.s_feature_compat & 4) == 4 && (sb.ExtendedFields.s_feature_ro_compat & 0xFFFFFFF8u) == 0 && (sb.ExtendedFields.s_feature_incompat & 0xFFFFFFE9u) == 0)
+			if ((sb.ExtendedFields.s_feature_compat & ExtConstants.EXT3_FEATURE_COMPAT_HAS_JOURNAL) == ExtConstants.EXT3_FEATURE_COMPAT_HAS_JOURNAL && (sb.ExtendedFields.s_feature_ro_compat & ExtConstants.EXT3_FEATURE_RO_COMPAT_UNSUPPORTED) == 0 && (sb.ExtendedFields.s_feature_incompat & ExtConstants.EXT3_FEATURE_INCOMPAT_UNSUPPORTED) == 0)
 			{
 				__ExtType = ExtType.Ext3;
 				return;

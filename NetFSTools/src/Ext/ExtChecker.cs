@@ -64,13 +64,13 @@ public class ExtChecker : BaseSpaceCheckerJob
         }
 
         // Only values 1 to 3 are accepted; any other value, including 0, warns.
-        if (sb.CommonFields.s_errors is < 1 or > 3)
+        if (sb.CommonFields.s_errors is < ExtConstants.EXT2_ERRORS_CONTINUE or > ExtConstants.EXT2_ERRORS_PANIC)
         {
             Emit(ESpaceCheckerMessageType.FscmtWarning, Str.Get("Diagnostics_FileSystems_Ext_VerifySuperblockConstants_BehaviourWhenDetectingErrorsHasInValidValue", sb.CommonFields.s_errors.ToString()));
         }
 
         // Values 0 to 4 are accepted.
-        if (sb.CommonFields.s_creator_os > 4)
+        if (sb.CommonFields.s_creator_os > ExtConstants.EXT2_OS_LITES)
         {
             Emit(ESpaceCheckerMessageType.FscmtWarning, Str.Get("Diagnostics_FileSystems_Ext_VerifySuperblockConstants_OSHasInValidValue", sb.CommonFields.s_creator_os.ToString()));
         }

@@ -41,7 +41,7 @@ namespace NetFSTools.Ext
             var name = System.Text.Encoding.UTF8.GetString(Superblock.ExtendedFields.s_volume_name);
             __PartitionLabel = Regex.Replace(name, FsHelper.GetFileAndPathInvalidCharactersRegex(), "");
             DataSpace = new CachedSpace(new ClusterMultiplier(new BoundedClusterSpace(Space, 0, Space.ClusterCount),
-                Superblock.BlockSize / 512), 7, 128);
+                Superblock.BlockSize / ExtHelper.SECTOR_SIZE), 7, 128);
 
             DescriptorsTable = new ExtGroupDescriptorsTable(this);
 
@@ -86,7 +86,7 @@ namespace NetFSTools.Ext
         public Encoding Encoding { get; set; }
         public Encoding DefaultEncoding { get; }
 
-        public ulong SectorsPerCluster => Superblock.BlockSize / 512;
+        public ulong SectorsPerCluster => Superblock.BlockSize / ExtHelper.SECTOR_SIZE;
 
         public ExtGroupDescriptorsTable DescriptorsTable { get; }
         
@@ -285,7 +285,7 @@ namespace NetFSTools.Ext
 
         public IEnumerable<Extent> GetContentMetadata()
         {
-            return GetDirectoryContentMetadata(new ExtClusterSpace(this, 2));
+            return GetDirectoryContentMetadata(new ExtClusterSpace(this, ROOT_DIRECTORY_INODE));
         }
     }
 }

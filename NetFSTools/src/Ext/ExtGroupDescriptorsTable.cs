@@ -20,7 +20,7 @@ namespace NetFSTools.Ext
 
             __Table = new ExtGroupDescriptor[groupsCount];
             
-            __Use64BitDescriptors = __FileSystem.Superblock.GroupDescriptorSize == 64;
+            __Use64BitDescriptors = __FileSystem.Superblock.GroupDescriptorSize == ExtConstants.EXT_64_BIT_GROUP_DESCRIPTOR_SIZE;
         }
 
         public int Count => __Table.Length;

@@ -57,11 +57,11 @@ namespace NetFSTools.Ext
                 (ExtSuperblockExtendedFields)Marshal.PtrToStructure(new IntPtr(ptr), typeof(ExtSuperblockExtendedFields));
 
             ushort inodeSize = InodeSize;
-            if (inodeSize < 128 || inodeSize > __BlockSize || (inodeSize & (inodeSize - 1)) != 0)
+            if (inodeSize < ExtConstants.EXT2_GOOD_OLD_INODE_SIZE || inodeSize > __BlockSize || (inodeSize & (inodeSize - 1)) != 0)
                 throw new Exception(Str.Get("extSuperBlock_FileSystemNotValid"));
 
             GroupDescriptorSize = 32;
-            if (RevisionLevel == 1 && (ExtendedFields.s_feature_incompat & 0x80) == 0x80)
+            if (RevisionLevel == ExtConstants.EXT2_DYNAMIC_REV && (ExtendedFields.s_feature_incompat & ExtConstants.EXT4_FEATURE_INCOMPAT_64_BIT) == ExtConstants.EXT4_FEATURE_INCOMPAT_64_BIT)
             {
                 // s_desc_size contains the size of each group descriptor in bytes.
                 GroupDescriptorSize = Marshal.ReadInt16(segment.Data, 254);
@@ -95,7 +95,7 @@ namespace NetFSTools.Ext
                 if (__ExtendedFields.s_inode_size != 0)
                     return __ExtendedFields.s_inode_size;
 
-                return 128;
+                return ExtConstants.EXT2_GOOD_OLD_INODE_SIZE;
             }
         }
         public UInt32 BlockSize                                 => __BlockSize;
