@@ -23,10 +23,10 @@ public class ExtFileNameInfo : IFileNameInfo, IFileAttributes
         if (spaceData == null)
             throw new ArgumentNullException(nameof(spaceData));
 
-        var superblockOffset = (int)offset;
+        var entryOffset = (int)offset;
         // An offset equal to the block size is the end of the block; UsedOffset 0 marks that no
         // entry was read.
-        if (superblockOffset == (long)fileSystem.Superblock.BlockSize)
+        if (entryOffset == (long)fileSystem.Superblock.BlockSize)
         {
             UsedOffset = 0;
             return;
@@ -46,15 +46,15 @@ public class ExtFileNameInfo : IFileNameInfo, IFileAttributes
             return;
         }
 
-        var nameLength = Marshal.ReadByte(spaceData.Data, superblockOffset + nameLengthOffset);
+        var nameLength = Marshal.ReadByte(spaceData.Data, entryOffset + nameLengthOffset);
         // The name must also fit after the header, or no entry is produced.
-        if (nameLength > segmentSize - superblockOffset - entryHeaderSize)
+        if (nameLength > segmentSize - entryOffset - entryHeaderSize)
         {
             UsedOffset = 0;
             return;
         }
 
-        var entryRecord = ExtEntryRecord.Parse(spaceData.Data, superblockOffset);
+        var entryRecord = ExtEntryRecord.Parse(spaceData.Data, entryOffset);
 
         InodeNumber = entryRecord.InodeNumber;
         BinaryFileName = entryRecord.BinaryFileName;

@@ -191,11 +191,11 @@ namespace NetFSTools.Ext
                     }
 
                     Int32 blockOfffset = (int) blockStart;
-                    ExtEntryRecord er = blockOfffset == Superblock.BlockSize
+                    ExtEntryRecord entryRecord = blockOfffset == Superblock.BlockSize
                         ? default(ExtEntryRecord)
                         : ExtEntryRecord.Parse(buffer.Data, blockOfffset);
 
-                    if (er.Length == 0)
+                    if (entryRecord.Length == 0)
                     {
                         if (i >= directoryClusterSpace.ClusterCount - 1)
                             break;
@@ -204,38 +204,38 @@ namespace NetFSTools.Ext
                         continue;
                     }
 
-                    if (er.InodeNumber == 0)
+                    if (entryRecord.InodeNumber == 0)
                     {
-                        if (blockStart + er.Length >= Superblock.BlockSize)
+                        if (blockStart + entryRecord.Length >= Superblock.BlockSize)
                         {
                             if (i >= directoryClusterSpace.ClusterCount - 1)
                                 break;
                             i++;
-                            blockStart = (blockStart + er.Length) - Superblock.BlockSize;
+                            blockStart = (blockStart + entryRecord.Length) - Superblock.BlockSize;
                         }
                         else
                         {
-                            blockStart += er.Length;
+                            blockStart += entryRecord.Length;
                         }
                     }
                     else
                     {
-                        if (blockStart + er.Length >= Superblock.BlockSize)
+                        if (blockStart + entryRecord.Length >= Superblock.BlockSize)
                         {
                             if (i >= directoryClusterSpace.ClusterCount - 1)
                                 break;
                             i++;
-                            blockStart = (blockStart + er.Length) - Superblock.BlockSize;
+                            blockStart = (blockStart + entryRecord.Length) - Superblock.BlockSize;
 
-                            if (er.InodeNumber == 0)
+                            if (entryRecord.InodeNumber == 0)
                                 continue;
                         }
                         else
                         {
-                            blockStart += er.Length;
+                            blockStart += entryRecord.Length;
                         }
 
-                        yield return er.InodeNumber;
+                        yield return entryRecord.InodeNumber;
                     }
                 }
             }

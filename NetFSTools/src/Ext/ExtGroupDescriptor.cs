@@ -21,40 +21,40 @@ namespace NetFSTools.Ext
 
         public static ExtGroupDescriptor Parse(nint data, bool use64BitDescriptor)
         {
-            ExtGroupDescriptor gdt = new ExtGroupDescriptor();
+            ExtGroupDescriptor descriptor = new ExtGroupDescriptor();
 
             int offset = 0;
-            gdt.__BgBlockBitmap |= (uint) Marshal.ReadInt32(data + offset);
+            descriptor.__BgBlockBitmap |= (uint) Marshal.ReadInt32(data + offset);
             offset += 4;
-            gdt.__BgInodeBitmap |= (uint) Marshal.ReadInt32(data + offset);
+            descriptor.__BgInodeBitmap |= (uint) Marshal.ReadInt32(data + offset);
             offset += 4;
-            gdt.__BgInodeTable  |= (uint) Marshal.ReadInt32(data + offset);
+            descriptor.__BgInodeTable  |= (uint) Marshal.ReadInt32(data + offset);
             offset += 4;
-            gdt.__BgFreeBlocksCount |= (ushort) Marshal.ReadInt16(data + offset);
+            descriptor.__BgFreeBlocksCount |= (ushort) Marshal.ReadInt16(data + offset);
             offset += 2;
-            gdt.__BgFreeInodesCount |= (ushort) Marshal.ReadInt16(data + offset);
+            descriptor.__BgFreeInodesCount |= (ushort) Marshal.ReadInt16(data + offset);
             offset += 2;
-            gdt.__BgUsedDirsCount   |= (ushort) Marshal.ReadInt16(data + offset);
+            descriptor.__BgUsedDirsCount   |= (ushort) Marshal.ReadInt16(data + offset);
             offset += 2;
-            gdt.__BgFlags |= (ushort) Marshal.ReadInt16(data + offset);
+            descriptor.__BgFlags |= (ushort) Marshal.ReadInt16(data + offset);
             
             if (use64BitDescriptor)
             {
                 offset = 32;
-                gdt.__BgBlockBitmap |= (ulong) Marshal.ReadInt32(data + offset) << 32;
+                descriptor.__BgBlockBitmap |= (ulong) Marshal.ReadInt32(data + offset) << 32;
                 offset += 4;
-                gdt.__BgInodeBitmap |= (ulong) Marshal.ReadInt32(data + offset) << 32;
+                descriptor.__BgInodeBitmap |= (ulong) Marshal.ReadInt32(data + offset) << 32;
                 offset += 4;
-                gdt.__BgInodeTable  |= (ulong) Marshal.ReadInt32(data + offset) << 32;
+                descriptor.__BgInodeTable  |= (ulong) Marshal.ReadInt32(data + offset) << 32;
                 offset += 4;
-                gdt.__BgFreeBlocksCount |= (uint) Marshal.ReadInt16(data + offset) << 16;
+                descriptor.__BgFreeBlocksCount |= (uint) Marshal.ReadInt16(data + offset) << 16;
                 offset += 2;
-                gdt.__BgFreeInodesCount |= (uint) Marshal.ReadInt16(data + offset) << 16;
+                descriptor.__BgFreeInodesCount |= (uint) Marshal.ReadInt16(data + offset) << 16;
                 offset += 2;
-                gdt.__BgUsedDirsCount   |= (uint) Marshal.ReadInt16(data + offset) << 16;
+                descriptor.__BgUsedDirsCount   |= (uint) Marshal.ReadInt16(data + offset) << 16;
             }
 
-            return gdt;
+            return descriptor;
         }
     }
 }

@@ -38,10 +38,10 @@ namespace NetFSTools.Ext
 
         private ExtGroupDescriptor GetDescriptor(int groupNumber)
         {
-            ExtGroupDescriptor gdt = __Table[groupNumber];
+            ExtGroupDescriptor descriptor = __Table[groupNumber];
 
-            if (gdt != null)
-                return gdt;
+            if (descriptor != null)
+                return descriptor;
 
             Int16 gdtSize = __FileSystem.Superblock.GroupDescriptorSize;
             int descriptorsPerBlockCount = (int) __FileSystem.Superblock.BlockSize / gdtSize;
