@@ -10,18 +10,18 @@ namespace NetFSTools.HFS.Utils
     public static partial class CustomMarshaler
     {
         /// <summary>
-        /// Reads one big-endian field at byte <paramref name="size"/> of <paramref name="data"/> into
-        /// <paramref name="obj"/> and returns the offset after it. Nested structures and ByValArray
+        /// Reads one big-endian field at byte <paramref name="offset"/> of <paramref name="data"/> into
+        /// <paramref name="structure"/> and returns the offset after it. Nested structures and ByValArray
         /// arrays are read in place; a string is the key's node name: a Pascal string (length byte)
         /// in an HFS key, an HFSUniStr255 (length word, UTF-16BE) in an HFS+ key.
         /// </summary>
-        private static int ProcessField(Type structureType, FieldInfo finfo, object obj, Segment data, int size)
+        private static int ProcessField(Type structureType, FieldInfo finfo, object structure, Segment data, int offset)
         {
             Type fieldType = finfo.FieldType;
             object value;
             if (fieldType == typeof(string))
             {
-                value = ReadNodeName(structureType, data, ref size);
+                value = ReadNodeName(structureType, data, ref offset);
             }
             else if (fieldType.IsArray)
             {
@@ -31,20 +31,20 @@ namespace NetFSTools.HFS.Utils
                 {
                     throw new CustomMarshalerException("CustomMarshaler.ProcessField method. Array field " + finfo.Name + " has no MarshalAs size.");
                 }
-                var array = Array.CreateInstance(itemType, ((MarshalAsAttribute)attributes[0]).SizeConst);
-                for (int i = 0; i < array.Length; i++)
+                var items = Array.CreateInstance(itemType, ((MarshalAsAttribute)attributes[0]).SizeConst);
+                for (int i = 0; i < items.Length; i++)
                 {
-                    array.SetValue(ReadValue(itemType, data, ref size), i);
+                    items.SetValue(ReadValue(itemType, data, ref offset), i);
                 }
-                value = array;
+                value = items;
             }
             else
             {
-                value = ReadValue(fieldType, data, ref size);
+                value = ReadValue(fieldType, data, ref offset);
             }
 
-            finfo.SetValue(obj, value);
-            return size;
+            finfo.SetValue(structure, value);
+            return offset;
         }
 
         private static object ReadValue(Type type, Segment data, ref int offset)

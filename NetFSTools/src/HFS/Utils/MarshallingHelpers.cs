@@ -170,7 +170,7 @@ namespace NetFSTools.HFS.Utils
         /// </summary>
         private static object PtrToStructure(Segment seg, Type structureType, ref int offset)
         {
-            var obj = FormatterServices.GetUninitializedObject(structureType);
+            var structure = FormatterServices.GetUninitializedObject(structureType);
             Int32 size = 0;
 
             var data = seg;
@@ -185,14 +185,14 @@ namespace NetFSTools.HFS.Utils
                 Array.Sort(fields, (first, second) => first.MetadataToken.CompareTo(second.MetadataToken));
 
                 foreach (FieldInfo finfo in fields)
-                    size = ProcessField(structureType, finfo, obj, data, size);
+                    size = ProcessField(structureType, finfo, structure, data, size);
             }
 
             // Moves the caller's offset past the bytes consumed; the public overloads throw that
             // advanced value away.
             offset = offset + size;
 
-            return obj;
+            return structure;
         }
     }
 }
