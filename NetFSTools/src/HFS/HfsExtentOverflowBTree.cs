@@ -231,16 +231,16 @@ namespace NetFSTools.HFS
         private int CompareKeys<ExtentKey>(ExtentKey originalKey, uint fileID)
         {
             // "fileID" is offset 2 (bytes), "forkType" is offset 8 (bytes) for HFSExtentKey and HFSPlusExtentKey
-            UInt32 emulatedKeyFileID = Convert.ToUInt32(originalKey.GetType().GetField("fileID").GetValue(originalKey));
-            if (emulatedKeyFileID == fileID && Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey)) != 0)
+            UInt32 keyFileID = Convert.ToUInt32(originalKey.GetType().GetField("fileID").GetValue(originalKey));
+            if (keyFileID == fileID && Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey)) != 0)
             {
                 return 1;
             }
-            if (emulatedKeyFileID < fileID)
+            if (keyFileID < fileID)
             {
                 return -1;
             }
-            else if(emulatedKeyFileID == fileID)
+            else if(keyFileID == fileID)
             {
                 return 0;
             }

@@ -12,8 +12,8 @@ namespace NetFSTools.HFS.Utils
         /// </summary>
         public static string Trim(string origName)
         {
-            string str = System.IO.Path.GetInvalidFileNameChars().Aggregate<char, string>(origName, (string current, char c) => current.Replace(c.ToString(), ""));
-            return System.IO.Path.GetInvalidPathChars().Aggregate<char, string>(str, (string current, char c) => current.Replace(c.ToString(), ""));
+            string trimmed = System.IO.Path.GetInvalidFileNameChars().Aggregate<char, string>(origName, (string current, char c) => current.Replace(c.ToString(), ""));
+            return System.IO.Path.GetInvalidPathChars().Aggregate<char, string>(trimmed, (string current, char c) => current.Replace(c.ToString(), ""));
         }
     }
 }
