@@ -96,7 +96,7 @@ namespace NetFSTools.HFS
         public Segment ReadNode(UInt32 nodeNumber)
         {
             // nodeSize is more likely greater than 512. We should use the header-read field supplied in the HFS+ VolumeHeader specification.
-            UInt32 startingSector = (UInt32)(nodeNumber * __HeaderRecord.nodeSize / __Space.ClusterSize);
+            UInt32 startingSector = nodeNumber * __HeaderRecord.nodeSize / __Space.ClusterSize;
             Segment nodeData = new Segment((Int32)__HeaderRecord.nodeSize);
             __Space.ReadClusters(startingSector, __HeaderRecord.nodeSize / __Space.ClusterSize, nodeData);
 

@@ -149,7 +149,7 @@ namespace NetFSTools.HFS
             for (int i = 0; i < numberOfTests; i++)
             {
                 if (token.IsCancellationRequested) return null;
-                int offset = i % 2 == 0 ? (int)(i / 2) : -(int)(i / 2);
+                int offset = i % 2 == 0 ? i / 2 : -(i / 2);
                 var result = GetJournalHeader(VolumeHeader.NativeFields.journalInfoBlock + offset);
 
                 if (result != null)
