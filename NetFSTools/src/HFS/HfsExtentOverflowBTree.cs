@@ -1,4 +1,5 @@
 using System;
+using NetFSTools.HFS.DataStructures;
 using NetFSTools.HFS.DataStructures.Native;
 using NetFSTools.HFS.Utils;
 using System.Collections.Generic;
@@ -143,7 +144,7 @@ namespace NetFSTools.HFS
             switch (nodeDescriptor.kind)
             {
                 // Index node
-                case 0:
+                case HfsConstants.BT_INDEX_NODE:
                     if (offsets.Count == 0)
                     {
                         break;
@@ -189,7 +190,7 @@ namespace NetFSTools.HFS
                     }
                     break;
                 // Leaf node
-                case 255:
+                case HfsConstants.BT_LEAF_NODE:
                     bool searchComplete = false;
                     foreach (UInt16 offset in offsets)
                     {

@@ -140,7 +140,7 @@ namespace NetFSTools.HFS
 
         public Tuple<HfsJournalHeader, ulong> GetJournalHeader(Action<float> callBack, CancellationToken token)
         {
-            if (VolumeHeader.HFSType == 0)
+            if (VolumeHeader.HFSType == HfsType.Hfs)
             {
                 return null;
             }

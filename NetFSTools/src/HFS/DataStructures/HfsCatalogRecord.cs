@@ -117,7 +117,7 @@ namespace NetFSTools.HFS.DataStructures
             {
                 var bsd = (Native.HfsPlusBSDInfo)record.GetType().GetField("permissions").GetValue(record);
                 // 0xA000 is the POSIX symbolic-link file type within the mode bits.
-                isLink = (bsd.fileMode & 0xA000) == 0xA000;
+                isLink = (bsd.fileMode & HfsConstants.S_IFLNK) == HfsConstants.S_IFLNK;
 
                 var forkData = (Native.HfsPlusForkData)record.GetType().GetField("dataFork").GetValue(record);
                 ulong size = forkData.logicalSize;
@@ -167,7 +167,7 @@ namespace NetFSTools.HFS.DataStructures
             if (dataForkType == typeof(Native.HfsPlusForkData))
             {
                 var bsd = (Native.HfsPlusBSDInfo)record.GetType().GetField("permissions").GetValue(record);
-                isLink = (bsd.fileMode & 0xA000) == 0xA000;
+                isLink = (bsd.fileMode & HfsConstants.S_IFLNK) == HfsConstants.S_IFLNK;
 
                 var data = (Native.HfsPlusForkData)record.GetType().GetField("dataFork").GetValue(record);
                 size = data.logicalSize;
