@@ -30,25 +30,25 @@ namespace NetFSTools.FAT
       if (bytesPerSector * sectorsPerCluster > 65536 || bytesPerSector == 0 || sectorsPerCluster == 0)
         return EStructureValidationStatus.Invalid;
 
-      uint rootDirectoryEntries = (uint)((ushort)Marshal.ReadInt16(data.Data, 17) * 32 + bytesPerSector - 1) / bytesPerSector;
+      uint rootDirectorySectors = (uint)((ushort)Marshal.ReadInt16(data.Data, 17) * 32 + bytesPerSector - 1) / bytesPerSector;
 
       uint reservedSectorsCount = (ushort)Marshal.ReadInt16(data.Data, 14);
 
       uint totalSectors16 = (ushort)Marshal.ReadInt16(data.Data, 19);
-      uint totalSectors32 = (ushort)Marshal.ReadInt16(data.Data, 22);
-      uint totalSectors;
+      uint fatSize16 = (ushort)Marshal.ReadInt16(data.Data, 22);
+      uint fatSize;
 
-      if (totalSectors32 != 0)
-        totalSectors = totalSectors32;
+      if (fatSize16 != 0)
+        fatSize = fatSize16;
       else
-        totalSectors = (uint)Marshal.ReadInt32(data.Data, 36);
+        fatSize = (uint)Marshal.ReadInt32(data.Data, 36);
 
       uint dataSectors;
       if (totalSectors16 != 0)
         dataSectors = totalSectors16;
       else
         dataSectors = (uint)Marshal.ReadInt32(data.Data, 32);
-      dataSectors = dataSectors - (reservedSectorsCount + fats * totalSectors + rootDirectoryEntries);
+      dataSectors = dataSectors - (reservedSectorsCount + fats * fatSize + rootDirectorySectors);
       __FATClusters = dataSectors / sectorsPerCluster;
 
       return EStructureValidationStatus.LooksLike;

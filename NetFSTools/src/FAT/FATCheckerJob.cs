@@ -92,16 +92,16 @@ namespace NetFSTools.FAT
                 break;
               }
             }
-            int ec = 0;
+            int equalPairs = 0;
             for (int idx = 0; idx < fatsCount - 1; idx++)
             {
               for (int j = idx + 1; j < fatsCount; j++)
               {
                 if (fatSegment[idx].IsMemEqual(fatSegment[j]))
-                  ec++;
+                  equalPairs++;
               }
             }
-            equalFats += ec;
+            equalFats += equalPairs;
             checkCount++;
             fatPosition += step;
           }

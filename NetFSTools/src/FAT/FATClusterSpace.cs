@@ -33,21 +33,21 @@ namespace NetFSTools.FAT
         throw new ArgumentNullException($"FATClusterSpace.ICusterSpace {space}");
       __FS = fileSystem ?? throw new ArgumentNullException($"FATClusterSpace.FATChain {fileSystem}");
       ExtentList extentList = new ExtentList();
-      ulong num = fileSize / __FS.SystemData.BytesPerCluster;
-      num += (ulong)(fileSize % __FS.SystemData.BytesPerCluster == 0 ? 0 : 1);
+      ulong clusterCount = fileSize / __FS.SystemData.BytesPerCluster;
+      clusterCount += (ulong)(fileSize % __FS.SystemData.BytesPerCluster == 0 ? 0 : 1);
       // Проверяем выделенный кусок на реальный выход за пределы тома
-      if (firstCluster + num > space.ClusterCount)
+      if (firstCluster + clusterCount > space.ClusterCount)
       {
-        ulong inVirt = (firstCluster + num) - space.ClusterCount;
+        ulong inVirt = (firstCluster + clusterCount) - space.ClusterCount;
         if(firstCluster < space.ClusterCount)
         {
-          num = space.ClusterCount - firstCluster;
-          extentList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), num);
+          clusterCount = space.ClusterCount - firstCluster;
+          extentList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), clusterCount);
           extentList.AddMapping(extentList.HighestVcn + 1, ulong.MaxValue - 1, inVirt);
         }
       }
-      else if (num > 0)
-        extentList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), num);
+      else if (clusterCount > 0)
+        extentList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), clusterCount);
 
       __MappedClusterSpace = new MappedClusterSpace(space, extentList);
       ExtentList = extentList;
