@@ -137,7 +137,7 @@ namespace NetFSTools.APFS
                 else
                 {
                     // Sparse ranges use a crypto id of zero.
-                    retval.AddMapping(new ApfsExtent(0, leftmostClust, 0xFFFFFFFFFFFFFFFE, (length % blkSize == 0) ? rightmostClus : rightmostClus + 1));
+                    retval.AddMapping(new ApfsExtent(0, leftmostClust, ExtentList.NONE_CLUSTER, (length % blkSize == 0) ? rightmostClus : rightmostClus + 1));
                 }
 
                 position            += length;

@@ -43,7 +43,7 @@ namespace NetFSTools.FAT
         {
           clusterCount = space.ClusterCount - firstCluster;
           extentList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), clusterCount);
-          extentList.AddMapping(extentList.HighestVcn + 1, ulong.MaxValue - 1, inVirt);
+          extentList.AddMapping(extentList.HighestVcn + 1, ExtentList.NONE_CLUSTER, inVirt);
         }
       }
       else if (clusterCount > 0)
