@@ -107,7 +107,7 @@ namespace NetFSTools.APFS
             var descBlocks   = superblock.XpDescBlocks;
             var data         = new Segment(superblock.BlockSize);
             var linearizer   = new ClusterLinearizer(Space);
-            var latestOffset = (ulong) 0;
+            var latestXid = (ulong) 0;
 
             // Stops at the end of the descriptor area or of the space, whichever comes first.
             for (var offset = xpDescBase; offset < (xpDescBase + descBlocks) && offset < Space.ClusterCount; offset++)
@@ -116,7 +116,7 @@ namespace NetFSTools.APFS
                 var testSuperblock = Marshal.PtrToStructure<APFS_Superblock>(data.Data);
 
                 if ((BitConverter.ToInt32(testSuperblock.Magic, 0) != 0x4253584E) ||
-                    (testSuperblock.Header.Xid <= latestOffset))
+                    (testSuperblock.Header.Xid <= latestXid))
                 {
                     continue;
                 }
@@ -127,7 +127,7 @@ namespace NetFSTools.APFS
                     continue;
                 }
 
-                latestOffset = testSuperblock.Header.Xid;
+                latestXid = testSuperblock.Header.Xid;
                 retval       = testSuperblock;
             }
 

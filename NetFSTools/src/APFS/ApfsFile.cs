@@ -123,7 +123,7 @@ namespace NetFSTools.APFS
                 var leftmostClust = position / blkSize;
                 // Example: 10000 bytes with 4096-byte blocks gives 2, and the remainder rounds it
                 // up to 3 clusters.
-                var rightmostClus = length / blkSize;
+                var wholeClusters = length / blkSize;
 
                 // A zero physical block marks a sparse range; it is mapped to a special tag
                 // instead of a disk block.
@@ -132,12 +132,12 @@ namespace NetFSTools.APFS
                     // When the position lies inside an extent, both the physical block and the
                     // crypto id advance by the same block offset.
                     var blockOffset = currentOffset / blkSize;
-                    retval.AddMapping(new ApfsExtent(cryptoId + blockOffset, leftmostClust, currPBN + blockOffset, (length % blkSize == 0) ? rightmostClus : rightmostClus + 1));
+                    retval.AddMapping(new ApfsExtent(cryptoId + blockOffset, leftmostClust, currPBN + blockOffset, (length % blkSize == 0) ? wholeClusters : wholeClusters + 1));
                 }
                 else
                 {
                     // Sparse ranges use a crypto id of zero.
-                    retval.AddMapping(new ApfsExtent(0, leftmostClust, ExtentList.NONE_CLUSTER, (length % blkSize == 0) ? rightmostClus : rightmostClus + 1));
+                    retval.AddMapping(new ApfsExtent(0, leftmostClust, ExtentList.NONE_CLUSTER, (length % blkSize == 0) ? wholeClusters : wholeClusters + 1));
                 }
 
                 position            += length;

@@ -50,10 +50,10 @@ public static class ApfsHelper
     public static unsafe bool VerifyBlock(byte[] bytes)
     {
         int sizeInUint = bytes.Length / sizeof(uint);
-        fixed (byte* dataData = bytes)
+        fixed (byte* bytesPointer = bytes)
         {
-            uint* data = (uint*)dataData;
-            ulong checksum = (ulong)(*(long*)dataData); //0 offset of checksum
+            uint* data = (uint*)bytesPointer;
+            ulong checksum = (ulong)(*(long*)bytesPointer); //0 offset of checksum
             if (checksum == 0)
             {
                 return false;
@@ -86,19 +86,19 @@ public static class ApfsHelper
             throw new ApfsException(Common.Str.Get("APFS_WrongChecksum", 0.ToString()));
         }
 
-        var superblockObj = Marshal.PtrToStructure<APFS_Superblock>(buffer.Data);
-        if (!CheckSuperblock(superblockObj))
+        var superblock = Marshal.PtrToStructure<APFS_Superblock>(buffer.Data);
+        if (!CheckSuperblock(superblock))
         {
             return null;
         }
 
-        if (superblockObj.BlockSize != blockSize)
+        if (superblock.BlockSize != blockSize)
         {
             buffer.Dispose();
-            buffer = new(superblockObj.BlockSize);
-            blockSize = superblockObj.BlockSize;
+            buffer = new(superblock.BlockSize);
+            blockSize = superblock.BlockSize;
             diskSpace.ReadData(0, blockSize, buffer);
-            superblockObj = Marshal.PtrToStructure<APFS_Superblock>(buffer.Data);
+            superblock = Marshal.PtrToStructure<APFS_Superblock>(buffer.Data);
         }
 
         if (!VerifyBlock(buffer))
@@ -106,9 +106,9 @@ public static class ApfsHelper
             throw new ApfsException(Common.Str.Get("APFS_WrongChecksum", 0.ToString()));
         }
 
-        superblockObj = FindMainSuperblock(blockSize, diskSpace, superblockObj);
+        superblock = FindMainSuperblock(blockSize, diskSpace, superblock);
 
-        return superblockObj;
+        return superblock;
     }
 
     private static APFS_Superblock FindMainSuperblock(uint blockSize, ClusterLinearizer diskSpace,
