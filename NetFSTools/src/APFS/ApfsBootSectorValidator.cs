@@ -38,7 +38,7 @@ namespace NetFSTools.APFS
             }
 
             // 0x4253584E read little-endian is the ASCII bytes "NXSB".
-            if (readMagic != 0x4253584E)
+            if (readMagic != ApfsHelper.APFS_NX_MAGIC)
             {
                 return EStructureValidationStatus.Invalid;
             }

@@ -52,7 +52,7 @@ namespace NetFSTools.APFS
             if (volume.IsNewTextFormat)
             {
                 searchKey = new APFS_EntryKeyName(
-                    ((__Inode & 0x0FFFFFFFFFFFFFFF) | 0x9000000000000000),
+                    ((__Inode & 0x0FFFFFFFFFFFFFFF) | ApfsNodeEntryKeyType.NAME_9),
                     0,
                     0,
                     string.Empty);
@@ -60,7 +60,7 @@ namespace NetFSTools.APFS
             else // Old format
             {
                 searchKey = new APFS_EntryKeyNameOld(
-                    ((__Inode & 0x0FFFFFFFFFFFFFFF) | 0x9000000000000000),
+                    ((__Inode & 0x0FFFFFFFFFFFFFFF) | ApfsNodeEntryKeyType.NAME_9),
                     0,
                     string.Empty);
             }
