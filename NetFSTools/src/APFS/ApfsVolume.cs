@@ -76,8 +76,7 @@ public partial class ApfsVolume : IFileSystemWithBitmap
             __PasswordHint = "";
         }
 
-        string tmpName = Encoding.GetString(__Superblock.VolumeName);
-        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(tmpName.Trim(), "");
+        __Name = Common.Helper.ReplaceInvalidFilenameCharacters(Encoding.GetString(__Superblock.VolumeName).Trim(), "");
         OccupiedSpace = new PartitionBitmapSpace(this);
 
         if (IsSealed)
