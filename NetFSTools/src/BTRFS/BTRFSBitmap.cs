@@ -35,10 +35,10 @@ namespace NetFSTools.BTRFS
         public void ReadData(ulong startPos, uint byteCount, Common.Segment destination)
         {
             // Find the test range
-            (ulong it, ulong end) range = (startPos * 8, byteCount * 8);
+            (ulong start, ulong length) range = (startPos * 8, byteCount * 8);
             var recognized = __MappedChunks.Select(it => {
-                ulong first = Math.Max(it.First, range.it);
-                ulong last = Math.Min(it.Last, range.it + range.end);
+                ulong first = Math.Max(it.First, range.start);
+                ulong last = Math.Min(it.Last, range.start + range.length);
                 return first <= last ? (first, last) : (0UL, 0UL);
             }).Where(it => it != (0UL, 0UL));
 

@@ -111,14 +111,14 @@ namespace NetFSTools.BTRFS
                 {
                     ulong data_size = fileExtentItem.RamBytes;
                     logical += data_size;
-                    ulong cluster_count_ = (ulong)Math.Ceiling((float)fileExtentItem.RamBytes / (float)cluster_size);
+                    ulong inline_cluster_count = (ulong)Math.Ceiling((float)fileExtentItem.RamBytes / (float)cluster_size);
                     if (current_extent != null)
                     {
                         result.AddMapping(current_extent);
                         current_extent = null;
                     }
-                    result.AddMapping(vcn, __FS.MappingTree.LogicalBytenrToCluster(path.Nodes[0].Start + path.GetItem(0).Offset + 21 + BTRFSConstants.BTRFS_HEADER_SIZE), cluster_count_);
-                    vcn += cluster_count_;
+                    result.AddMapping(vcn, __FS.MappingTree.LogicalBytenrToCluster(path.Nodes[0].Start + path.GetItem(0).Offset + 21 + BTRFSConstants.BTRFS_HEADER_SIZE), inline_cluster_count);
+                    vcn += inline_cluster_count;
                     continue;
                 }
                 
@@ -163,9 +163,9 @@ namespace NetFSTools.BTRFS
                 var lookResult = LookupFileExtent(path, start + dst_cursor);
                 if (!lookResult.Success)
                 {
-                    ulong s = Math.Min(lookResult.Found - start, (ulong)count) - dst_cursor;
-                    local_dst.FillZero(0, (uint)s);
-                    dst_cursor += (uint)s;
+                    ulong hole_size = Math.Min(lookResult.Found - start, (ulong)count) - dst_cursor;
+                    local_dst.FillZero(0, (uint)hole_size);
+                    dst_cursor += (uint)hole_size;
                     local_dst = dst.Slice(dst_cursor);
                     continue;
                 }
@@ -255,22 +255,22 @@ namespace NetFSTools.BTRFS
             }
 
             ulong extentSize = fileExtent.NumBytes;
-            ulong available2 = Math.Min(key.Offset + extentSize, fileOffset + numBytes) - fileOffset;
+            ulong extentAvailable = Math.Min(key.Offset + extentSize, fileOffset + numBytes) - fileOffset;
 
             if (fileExtent.Type == BTRFSConstants.BTRFS_FILE_EXTENT_PREALLOC || fileExtent.DiskBytenr == 0)
             {
-                dst.FillZero(0, (uint)available2);
-                return available2;
+                dst.FillZero(0, (uint)extentAvailable);
+                return extentAvailable;
             }
 
-            ulong offset1 = fileExtent.DiskBytenr + fileExtent.Offset + fileOffset - key.Offset;
+            ulong dataBytenr = fileExtent.DiskBytenr + fileExtent.Offset + fileOffset - key.Offset;
 
             ulong total = 0;
-            Segment buffer2 = dst;
-            while(total < available2)
+            Segment dstRest = dst;
+            while(total < extentAvailable)
             {
-                total += __FS.ExtentTree.ReadData(offset1, total, available2, buffer2);
-                buffer2 = dst.Slice(total);
+                total += __FS.ExtentTree.ReadData(dataBytenr, total, extentAvailable, dstRest);
+                dstRest = dst.Slice(total);
             }
             return total > 0 ? total : null;
         }
