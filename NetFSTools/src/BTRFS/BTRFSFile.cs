@@ -217,7 +217,7 @@ namespace NetFSTools.BTRFS
             const ulong max = ulong.MaxValue;
             
             path.Slots[0]++;
-            if (path.Slots[0] >= (long)(ulong)path.Nodes[0].Header.Nrtimes)
+            if (path.Slots[0] >= (long)(ulong)path.Nodes[0].Header.Nritems)
             {
                 if (!path.NextLeaf())
                     return (false, max);

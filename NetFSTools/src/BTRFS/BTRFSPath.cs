@@ -46,7 +46,7 @@ namespace NetFSTools.BTRFS
             while (true)
             {
                 int level = node.Header.Level;
-                int count = (int)node.Header.Nrtimes;
+                int count = (int)node.Header.Nritems;
                 Nodes[level] = node;
                 // The first slot whose key is above the key searched for.
                 int low = 0, high = count;
@@ -77,7 +77,7 @@ namespace NetFSTools.BTRFS
         public bool NextLeaf()
         {
             int level = 1;
-            while (level < BTRFSConstants.BTRFS_MAX_LEVEL && Nodes[level] != null && Slots[level] + 1 >= Nodes[level].Header.Nrtimes)
+            while (level < BTRFSConstants.BTRFS_MAX_LEVEL && Nodes[level] != null && Slots[level] + 1 >= Nodes[level].Header.Nritems)
                 level++;
             if (level == BTRFSConstants.BTRFS_MAX_LEVEL || Nodes[level] == null)
                 return false;
@@ -87,7 +87,7 @@ namespace NetFSTools.BTRFS
                 Nodes[level - 1] = Nodes[level].ReadChild(Slots[level]);
                 Slots[level - 1] = 0;
             }
-            return Nodes[0].Header.Nrtimes > 0 || NextLeaf();
+            return Nodes[0].Header.Nritems > 0 || NextLeaf();
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace NetFSTools.BTRFS
         public int SearchKeysNext(BTRFSKeyRange range)
         {
             Slots[0]++;
-            if (Slots[0] >= Nodes[0].Header.Nrtimes && !NextLeaf())
+            if (Slots[0] >= Nodes[0].Header.Nritems && !NextLeaf())
                 return 1;
             return range.Contains(GetKey(0)) ? 0 : 1;
         }

@@ -36,7 +36,7 @@ namespace NetFSTools.BTRFS
         public bool SearchKeysStart(BTRFSKeyRange range, BTRFSPath path)
         {
             path.Search(Node, range.First);
-            if (path.Slots[0] >= path.Nodes[0].Header.Nrtimes && !path.NextLeaf())
+            if (path.Slots[0] >= path.Nodes[0].Header.Nritems && !path.NextLeaf())
                 return false;
             return range.Contains(path.GetKey(0));
         }

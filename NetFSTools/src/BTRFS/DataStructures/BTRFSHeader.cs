@@ -24,7 +24,7 @@ internal readonly struct BTRFSHeader
     public readonly ulong Owner;
 
     // nritems: the number of items (leaf) or key pointers (node)
-    public readonly uint Nrtimes;
+    public readonly uint Nritems;
 
     // 0 for a leaf
     public readonly byte Level;
