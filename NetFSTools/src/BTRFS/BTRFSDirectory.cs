@@ -27,7 +27,7 @@ namespace NetFSTools.BTRFS
 
         public static BTRFSDirectory CreateRootDirectory(BTRFSFileSystem fs)
         {
-            BTRFSInode inode = new BTRFSInode(fs.DefaultRoot, fs.DefaultRoot.RootDirId, 2);
+            BTRFSInode inode = new BTRFSInode(fs.DefaultRoot, fs.DefaultRoot.RootDirId, BTRFSConstants.BTRFS_FT_DIR);
             return new BTRFSDirectory(new BTRFSFileNameInfo(inode), inode, fs);
         }
 
@@ -38,7 +38,7 @@ namespace NetFSTools.BTRFS
 
         public IEnumerable<IFileNameInfo> EnumDirContents(IFileSystem FileSystem, bool fast = false)
         {
-            BTRFSKeyRange filter_key = new BTRFSKeyRange(Inode.Ino, 96, 96, 0, ulong.MaxValue);
+            BTRFSKeyRange filter_key = new BTRFSKeyRange(Inode.Ino, BTRFSConstants.BTRFS_DIR_INDEX_KEY, BTRFSConstants.BTRFS_DIR_INDEX_KEY, 0, ulong.MaxValue);
             BTRFSPath path = BTRFSPath.Create();
             if (!Inode.Root.SearchKeysStart(filter_key, path))
                 yield break;

@@ -33,7 +33,7 @@ namespace NetFSTools.BTRFS
             AccessTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Atime.Sec).DateTime;
             CreateTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Otime.Sec).DateTime;
             ModifyTime = DateTimeOffset.FromUnixTimeSeconds((long)inodeItem.Mtime.Sec).DateTime;
-            IsDirectory = inode.FileType == 2;
+            IsDirectory = inode.FileType == BTRFSConstants.BTRFS_FT_DIR;
         }
 
         public override bool Equals(object obj)

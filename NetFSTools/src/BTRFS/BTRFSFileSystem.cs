@@ -59,8 +59,8 @@ namespace NetFSTools.BTRFS
       StartSector = startSector;
       SectorCount = sectorCount;
 
-      Segment superblock = new Segment(4096);
-      space.ReadClusters(StartSector + 128, 4096 / space.ClusterSize, superblock);
+      Segment superblock = new Segment(BTRFSConstants.BTRFS_SUPERBLOCK_SIZE_IN_BYTES);
+      space.ReadClusters(StartSector + BTRFSConstants.BTRFS_SUPERBLOCK_OFFSET, BTRFSConstants.BTRFS_SUPERBLOCK_SIZE_IN_BYTES / space.ClusterSize, superblock);
       Superblock = BTRFSSuperblock.Create(superblock) ?? throw new PartitionException("Invalid BTRFS superblock");
 
       SectorsPerCluster = Superblock.SectorSize / space.ClusterSize;

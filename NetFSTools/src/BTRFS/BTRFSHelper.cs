@@ -9,7 +9,7 @@ namespace NetFSTools.BTRFS
     public static T GetStructureByItemPtr<T>(Segment data, int slot, Func<Segment, T> factory)
     {
       var item = GetBTRFSItem(data, slot);
-      return factory(data.Slice(101 + item.Offset));
+      return factory(data.Slice(BTRFSConstants.BTRFS_HEADER_SIZE + item.Offset));
     }
 
     public static BTRFSKey GetItemKey(Segment data, int slot)
@@ -20,7 +20,7 @@ namespace NetFSTools.BTRFS
 
     public static BTRFSItem GetBTRFSItem(Segment data, int slot)
     {
-      return Marshal.PtrToStructure<BTRFSItem>(data.Data + 101 + (slot * BTRFSConstants.BTRFS_ITEM_SIZE));
+      return Marshal.PtrToStructure<BTRFSItem>(data.Data + BTRFSConstants.BTRFS_HEADER_SIZE + (slot * BTRFSConstants.BTRFS_ITEM_SIZE));
     }
   }
 }

@@ -81,7 +81,7 @@ namespace NetFSTools.BTRFS.Utils
     private static UInt32 ReadLZOCompressLenght(Segment input)
     {
       Byte[] buffer = new Byte[LZO_LEN];
-      input.ReadData(0, 4, buffer);
+      input.ReadData(0, LZO_LEN, buffer);
       return BitConverter.ToUInt32(buffer, 0);
     }
 
