@@ -329,7 +329,7 @@ namespace NetFSTools.BTRFS
         private ulong? ReadCompressedInline(BTRFSPath path, BTRFSFileExtentItem fileExtent, Segment dst)
         {
             ulong item_size = path.GetItem(0).Size;
-            if (item_size < 21 || fileExtent.RamBytes > (ulong)dst.Size)
+            if (item_size < 21 || fileExtent.RamBytes > dst.Size)
                 return null;
             ulong extent_size = item_size - 21;
             byte compression_type = fileExtent.Compression;

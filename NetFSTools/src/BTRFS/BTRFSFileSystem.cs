@@ -157,8 +157,7 @@ namespace NetFSTools.BTRFS
       ulong rootDirId = 0;
       ulong rootBytenr = 0;
 
-      ulong t = rootId;
-      switch (t)
+      switch (rootId)
       {
         case BTRFSConstants.BTRFS_ROOT_TREE_OBJECTID:
           rootBytenr = Superblock.Root;

@@ -42,7 +42,7 @@ namespace NetFSTools.BTRFS.DataStructures
 
     public BTRFSChunk(Segment data)
     {
-      if ((UInt64)data.Size < (UInt64)SIZE)
+      if (data.Size < (UInt64)SIZE)
       {
         throw new PartitionException("Invalid chunk item");
       }
@@ -57,7 +57,7 @@ namespace NetFSTools.BTRFS.DataStructures
       this.NumStripes = (UInt16)Marshal.ReadInt16(data.Data + 44);
       this.SubStripes = (UInt16)Marshal.ReadInt16(data.Data + 46);
 
-      if ((UInt64)data.Size < (UInt64)SIZE + (UInt64)this.NumStripes * (UInt64)BTRFSStripe.SIZE)
+      if (data.Size < (UInt64)SIZE + (UInt64)this.NumStripes * (UInt64)BTRFSStripe.SIZE)
       {
         throw new PartitionException("Invalid chunk item");
       }

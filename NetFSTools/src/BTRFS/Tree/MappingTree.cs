@@ -75,7 +75,7 @@ namespace NetFSTools.BTRFS.Tree
         var cluster_nr = (chunkMap.Physical[0] + offset) / ClusterSize;
         var sizeToCopy = Math.Min(clusterCount, (UInt32)(ClusterCount - cluster_nr));
 
-        __Space.ReadClusters(cluster_nr, (UInt32)sizeToCopy, destination);
+        __Space.ReadClusters(cluster_nr, sizeToCopy, destination);
       }
     }
 

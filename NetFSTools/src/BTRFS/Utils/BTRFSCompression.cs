@@ -65,7 +65,7 @@ namespace NetFSTools.BTRFS.Utils
         }
 
         cSizeRead += cSegmentLen + LZO_LEN;
-        dSizeRead += (UInt32)nbrByteDecompressed;
+        dSizeRead += nbrByteDecompressed;
 
         UInt32 ocLen = lzoSectorSize - (UInt32)cSizeRead % lzoSectorSize;
 
