@@ -11,7 +11,7 @@ public class ClientChecksum : Checksum, IDisposable, IClientChecksum
 {
     private const int MAX_BUFFER_SIZE = 256;
     private IntPtr __HashObj = IntPtr.Zero;
-    private readonly Segment __StateBuffer = new Segment(256);
+    private readonly Segment __StateBuffer = new Segment(MAX_BUFFER_SIZE);
 
     public ClientChecksum(HashType hashType)
         : base(hashType)
@@ -102,12 +102,12 @@ public class ClientChecksum : Checksum, IDisposable, IClientChecksum
         lock (__LockObject)
         {
             __StateBuffer.FillZero();
-            if (WinHelpers.HashSerializeStateToBuffer(HashType, __HashObj, __StateBuffer.Data, 256uL) != 0)
+            if (WinHelpers.HashSerializeStateToBuffer(HashType, __HashObj, __StateBuffer.Data, MAX_BUFFER_SIZE) != 0)
             {
                 throw new Exception("Internal error: Checksum.GetState");
             }
-            byte[] result = new byte[256];
-            for (int i = 0; i < 256; i++)
+            byte[] result = new byte[MAX_BUFFER_SIZE];
+            for (int i = 0; i < MAX_BUFFER_SIZE; i++)
             {
                 result[i] = Marshal.ReadByte(__StateBuffer.Data, i);
             }
@@ -124,7 +124,7 @@ public class ClientChecksum : Checksum, IDisposable, IClientChecksum
             {
                 Marshal.WriteByte(__StateBuffer.Data, i, state[i]);
             }
-            if (WinHelpers.HashGetStateFromBuffer(HashType, __HashObj, __StateBuffer.Data, 256uL) != 0)
+            if (WinHelpers.HashGetStateFromBuffer(HashType, __HashObj, __StateBuffer.Data, MAX_BUFFER_SIZE) != 0)
             {
                 throw new Exception("Internal error: Checksum.SetState");
             }
