@@ -66,7 +66,7 @@ namespace NetFSTools.FAT
         __Chain.Add(cluster);
         uint offset = cluster * __FS.SystemData.FATEntrySize / (uint)(__FS.SystemData.BytesPerSector * 8);
         uint index = ((cluster * __FS.SystemData.FATEntrySize) % (uint)(__FS.SystemData.BytesPerSector * 8)) / 8;
-        if ((ulong)index + (ulong)(__FS.SystemData.FATEntrySize / 8) > (ulong)fatCluster.Size)
+        if ((ulong)index + (ulong)(__FS.SystemData.FATEntrySize / 8) > fatCluster.Size)
           break;
         if (prevOffset != offset)
         {
