@@ -25,7 +25,7 @@ internal class CheckPointMap
             }
 
             var checkPointMapHeader =
-                Marshal.PtrToStructure<DataStructures.Native.CheckPointMap.AFPS_CheckPointMap>(blockBuffer.Data);
+                Marshal.PtrToStructure<DataStructures.Native.CheckPointMap.APFS_CheckPointMap>(blockBuffer.Data);
             if (checkPointMapHeader.Header.HeaderType != APFS_BlockType.Checkpoint)
             {
                 throw new PartitionException($"CheckPointMap init invalid header type in block = {blockId}");
@@ -37,7 +37,7 @@ internal class CheckPointMap
     {
         Common.Segment blockBuffer = new(__Container.BlockSize);
         int mappingSize = Marshal.SizeOf<DataStructures.Native.CheckPointMap.APFS_CheckPointMapping>();
-        int checkPointMapHeaderSize = Marshal.SizeOf<DataStructures.Native.CheckPointMap.AFPS_CheckPointMap>();
+        int checkPointMapHeaderSize = Marshal.SizeOf<DataStructures.Native.CheckPointMap.APFS_CheckPointMap>();
 
         for (ulong i = 0; i < __BlockCount; i++)
         {
@@ -49,7 +49,7 @@ internal class CheckPointMap
             }
 
             var checkPointMapHeader =
-                Marshal.PtrToStructure<DataStructures.Native.CheckPointMap.AFPS_CheckPointMap>(blockBuffer.Data);
+                Marshal.PtrToStructure<DataStructures.Native.CheckPointMap.APFS_CheckPointMap>(blockBuffer.Data);
 
             for (int j = 0; j < (long)checkPointMapHeader.Count; j++)
             {
