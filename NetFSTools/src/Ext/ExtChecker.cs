@@ -12,7 +12,7 @@ public class ExtChecker : BaseSpaceCheckerJob
     /// <summary>
     /// 1024 bytes: the boot area before the superblock, and also the superblock's own size.
     /// </summary>
-    private const int TWO_SECTORS = 2 * 512;
+    private const int TWO_SECTORS = 2 * ExtHelper.SECTOR_SIZE;
 
     #region Fields
 
