@@ -43,12 +43,12 @@ namespace NetFSTools.FAT
                 __FileSystem.Cached = true;
             }
 
-            ulong curClusterPos = startPos;
+            ulong curBitmapPos = startPos;
             ulong curDestPos = 0;
-            while (curClusterPos < startPos + byteCount)
+            while (curBitmapPos < startPos + byteCount)
             {
                 byte bmpByte = 0;
-                ulong firstCluster = curClusterPos * 8;
+                ulong firstCluster = curBitmapPos * 8;
                 ulong sectorNumber = firstCluster / __EntriesPerSector;
                 ulong clusterNumber = firstCluster % __EntriesPerSector;
                 // The two reserved leading FAT entries are skipped. Example for FAT16 with
@@ -76,7 +76,7 @@ namespace NetFSTools.FAT
                 }
 
                 Marshal.WriteByte(destination.Data, (int)curDestPos, bmpByte);
-                ++curClusterPos;
+                ++curBitmapPos;
                 ++curDestPos;
             }
         }

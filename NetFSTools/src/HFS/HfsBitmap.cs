@@ -31,20 +31,20 @@ namespace NetFSTools.HFS
 		public void ReadData(ulong startPos, uint byteCount, Common.Segment destination)
 		{
 			var buffer = new Common.Segment(__Space.ClusterSize);
-			for (ulong i = 0, storageBitOffset = startPos; i < byteCount; i++)
+			for (ulong i = 0, storageByteOffset = startPos; i < byteCount; i++)
 			{
 				// Reloads a cluster on the first byte and whenever the source offset
 				// crosses a cluster boundary, so each cluster is read once.
-				if (i == 0 || storageBitOffset % __Space.ClusterSize == 0)
-					__Space.ReadClusters(storageBitOffset / __Space.ClusterSize, 1, buffer);
+				if (i == 0 || storageByteOffset % __Space.ClusterSize == 0)
+					__Space.ReadClusters(storageByteOffset / __Space.ClusterSize, 1, buffer);
 
-				var index = (int)(storageBitOffset % __Space.ClusterSize);
+				var index = (int)(storageByteOffset % __Space.ClusterSize);
 				// Bits are mirrored so the most significant bit of the stored byte becomes bit 0
 				// of the output byte.
 				var reversed = ReverseByteBits(Marshal.ReadByte(buffer.Data, index));
 
 				Marshal.WriteByte(destination.Data, (int) i, reversed);
-				storageBitOffset++;
+				storageByteOffset++;
 			}
 		}
 

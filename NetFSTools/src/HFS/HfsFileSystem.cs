@@ -108,8 +108,8 @@ namespace NetFSTools.HFS
             }
             ulong currentJournalOffset = 0;
 
-            uint clustersToAnalysis = Space.ClusterSize * numberOfSectors * 2;
-            Segment segment = new Segment(clustersToAnalysis);
+            uint bytesToAnalyse = Space.ClusterSize * numberOfSectors * 2;
+            Segment segment = new Segment(bytesToAnalyse);
 
             uint blockSize = VolumeHeader.BlockSize;
             long i = 0;
@@ -131,7 +131,7 @@ namespace NetFSTools.HFS
                     //cluster was corrupted no need to analyse it
                 }
 
-                currentJournalOffset += clustersToAnalysis;
+                currentJournalOffset += bytesToAnalyse;
             }
 
             return deletedEntities;
