@@ -735,10 +735,10 @@ namespace NetFSTools
             {
                 UniqueFileItem t = ( UniqueFileItem ) obj;
 
-                ulong TherentMFTRef = ( ulong ) t.Item.FSDependedParentTag;
-                var Thisrent = ( ulong ) __Item.FSDependedParentTag;
+                ulong otherParentMftRef = ( ulong ) t.Item.FSDependedParentTag;
+                var thisParentMftRef = ( ulong ) __Item.FSDependedParentTag;
 
-                return TherentMFTRef == Thisrent && t.Item.Name == __Item.Name;
+                return otherParentMftRef == thisParentMftRef && t.Item.Name == __Item.Name;
             }
 
             public override int GetHashCode ()

@@ -68,15 +68,15 @@ namespace NetFSTools
                 {
                     // The 32-bit flags field at offset 56 is byte-reversed before the cast, so
                     // FILE_ATTR_FLAGS values are compared against this reversed order.
-                    uint V = (uint)Marshal.ReadInt32(__Segment.Data, (int)__Offset + 56);
+                    uint flags = (uint)Marshal.ReadInt32(__Segment.Data, (int)__Offset + 56);
 
-                    uint b1 = (V >> 0) & 0xff;
-                    uint b2 = (V >> 8) & 0xff;
-                    uint b3 = (V >> 16) & 0xff;
-                    uint b4 = (V >> 24) & 0xff;
+                    uint b1 = (flags >> 0) & 0xff;
+                    uint b2 = (flags >> 8) & 0xff;
+                    uint b3 = (flags >> 16) & 0xff;
+                    uint b4 = (flags >> 24) & 0xff;
 
-                    V = (b1 << 24) | (b2 << 16) | (b3 << 8) | (b4 << 0);
-                    return (FILE_ATTR_FLAGS)V;
+                    flags = (b1 << 24) | (b2 << 16) | (b3 << 8) | (b4 << 0);
+                    return (FILE_ATTR_FLAGS)flags;
                 }
             }
         }
