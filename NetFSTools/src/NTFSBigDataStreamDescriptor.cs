@@ -149,7 +149,7 @@ namespace NetFSTools
         {
             get
             {
-                return (byte)(Marshal.ReadByte(this.Segment.Data, (int)this.Offset + 34));
+                return Marshal.ReadByte(this.Segment.Data, (int)this.Offset + 34);
             }
         }
 
@@ -203,13 +203,13 @@ namespace NetFSTools
 
                 }
 
-                if((uint)this.MappingPairsOffset >= (uint)this.Length)
+                if((uint)this.MappingPairsOffset >= this.Length)
                 {
                     throw new NTFSException(StringsHelper.GetResource("NTFSException_ExtentListError_Stage1"));
                 }
 
-                this.__CachedExtents = this.__DecodeExtents(((System.IntPtr)this.Segment.Data) + (int)this.Offset + this.MappingPairsOffset,
-                    (uint)this.Length - this.MappingPairsOffset,
+                this.__CachedExtents = this.__DecodeExtents(this.Segment.Data + (int)this.Offset + this.MappingPairsOffset,
+                    this.Length - this.MappingPairsOffset,
                     this.LowestVCN);
 
 
