@@ -289,7 +289,7 @@ namespace NetFSTools
 
         private void RecursiveAddWithParents ( FileSystemBlock FSBlock, FSDirectoryItem Item )
         {
-            if ( ( ( ulong ) Item.FSDependedTag & 0x0000FFFFFFFFFFFFUL ) == 5UL )
+            if ( ( ( ulong ) Item.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK ) == 5UL )
             {
                 return;
             }
@@ -299,7 +299,7 @@ namespace NetFSTools
             {
                 FSBlock.AddItem ( Item, existed_parent );
             }
-            else if ( ( ( ulong ) Item.FSDependedParentTag & 0x0000FFFFFFFFFFFFUL ) == 5UL )
+            else if ( ( ( ulong ) Item.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK ) == 5UL )
             {
                 FSBlock.AddItem ( Item, FSBlock.RootDirectory );
             }
@@ -603,7 +603,7 @@ namespace NetFSTools
                 {
                     if ( null == Item.Parent )
                     {
-                        if ( ( ( ulong ) Item.FSDependedTag & 0x0000FFFFFFFFFFFFUL ) == 5UL )
+                        if ( ( ( ulong ) Item.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK ) == 5UL )
                         {
                             // If I should add item here, I'm so afraid of the
                             // error condition that the MFT structure got changed
@@ -614,7 +614,7 @@ namespace NetFSTools
                             continue;
                         }
 
-                        if ( ( ( ulong ) Item.FSDependedParentTag & 0x0000FFFFFFFFFFFFUL ) == 5UL )
+                        if ( ( ( ulong ) Item.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK ) == 5UL )
                         {
                             // Add root subdirectory
                             Params.FSBlock.AddItem ( Item,
@@ -657,7 +657,7 @@ namespace NetFSTools
                     ulong MFTRef = ( ulong ) vfe.FSDependedParentTag;
 
                     FSDirectoryItem parent_dir_item = Params.FSBlock.LostDirectory;
-                    if ( ( MFTRef & 0x0000FFFFFFFFFFFFUL ) == 5UL )
+                    if ( ( MFTRef & NetFSConstants.NTFS_MFT_REF_MASK ) == 5UL )
                     {
                         parent_dir_item = Params.FSBlock.RootDirectory;
                     }
