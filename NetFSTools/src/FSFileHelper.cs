@@ -166,16 +166,16 @@ namespace NetFSTools
         /// </summary>
         public static string FriendlySizeString( ulong size )
         {
-            string sStr;
+            string result;
             if( size <= 1000 ) // B
-                sStr = Str.Get( "FileSizeFriendlyString_Bytes", size );
+                result = Str.Get( "FileSizeFriendlyString_Bytes", size );
             else if( size <= 1000000 ) // KB
-                sStr = Str.Get( "FileSizeFriendlyString_KBytes", size / 1000 );
+                result = Str.Get( "FileSizeFriendlyString_KBytes", size / 1000 );
             else if( size <= 1000000000 ) // MB
-                sStr = Str.Get( "FileSizeFriendlyString_MBytes", size / 1000000 );
+                result = Str.Get( "FileSizeFriendlyString_MBytes", size / 1000000 );
             else // GB
-                sStr = Str.Get( "FileSizeFriendlyString_GBytes", size / 1000000000 );
-            return sStr;
+                result = Str.Get( "FileSizeFriendlyString_GBytes", size / 1000000000 );
+            return result;
         }
 
 
@@ -191,9 +191,9 @@ namespace NetFSTools
             // is "ab". If no prefix matches, the result is empty.
             while (length > 0)
             {
-                int num = length / 2;
-                string leftSide = dataStr.Substring(0, num);
-                string rightSide = dataStr.Substring(num, num);
+                int halfLength = length / 2;
+                string leftSide = dataStr.Substring(0, halfLength);
+                string rightSide = dataStr.Substring(halfLength, halfLength);
                 if (leftSide.Equals(rightSide))
                 {
                     link = leftSide;
