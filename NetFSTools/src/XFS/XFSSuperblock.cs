@@ -127,9 +127,9 @@ public readonly struct XFSSuperblock
 
 	public int InodeHeaderSizeInBytes => IsFileSystemV5 ? 176 : 100;
 	private bool __DirsHaveFileTypeFlag => (ReadWriteIncompatibleFeatureFlags & XFS_SB_FEAT_INCOMPAT_FTYPE) != 0x0;
-	private bool __VersionHasModeBits => IsFileSystemV5 || (FileSystemVersion & XFS_SB_VERSION_MOREBITSBIT) != 0;
+	private bool __VersionHasMoreBits => IsFileSystemV5 || (FileSystemVersion & XFS_SB_VERSION_MOREBITSBIT) != 0;
 	public bool HasFileType => (IsFileSystemV5 && __DirsHaveFileTypeFlag)
-							   || (__VersionHasModeBits && (Features2 & XFS_SB_VERSION2_FTYPE) != 0);
+							   || (__VersionHasMoreBits && (Features2 & XFS_SB_VERSION2_FTYPE) != 0);
 	#endregion
 
 	#region Constant 
