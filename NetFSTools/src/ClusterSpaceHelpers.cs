@@ -11,11 +11,11 @@ namespace NetFSTools
         {
             unsafe
             {
-                fixed (byte* pDstPtr = &destination[0])
+                fixed (byte* destinationPointer = &destination[0])
                 {
                     // The Segment is only valid inside the fixed block; it must not escape,
                     // because the array can move once it is unpinned.
-                    Common.Segment destSegment = new Common.Segment((System.IntPtr)pDstPtr, (uint)destination.Length, false);
+                    Common.Segment destSegment = new Common.Segment((System.IntPtr)destinationPointer, (uint)destination.Length, false);
                     try
                     {
                         space.ReadClusters(startCluster, clusterCount, destSegment, true);

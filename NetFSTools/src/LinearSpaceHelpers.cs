@@ -13,9 +13,9 @@ namespace NetFSTools
     {
       unsafe
       {
-        fixed (byte* result = &destination[0])
+        fixed (byte* destinationPointer = &destination[0])
         {
-          Segment target = new Segment(new System.IntPtr(result), (uint)destination.Length, false);
+          Segment target = new Segment(new System.IntPtr(destinationPointer), (uint)destination.Length, false);
           try
           {
             space.ReadData(startPos, size, target);
