@@ -66,13 +66,13 @@ namespace NetFSTools
             // with 512-byte sectors give 32 sectors.
             UInt32 rootDirSectors = (((((UInt32)(UInt16)Marshal.ReadInt16(data.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
             UInt32 reservedSectors = (UInt16)Marshal.ReadInt16(data.Data, 0x0E);
-            UInt32 sizeBigTotalSectors = (UInt16)Marshal.ReadInt16(data.Data, 0x13); // TotSec16
-            UInt32 sizeTotalSectors2 = (UInt16)Marshal.ReadInt16(data.Data, 0x16);
+            UInt32 totalSectors16 = (UInt16)Marshal.ReadInt16(data.Data, 0x13); // TotSec16
+            UInt32 fatSize16 = (UInt16)Marshal.ReadInt16(data.Data, 0x16);
             UInt32 sizeBigFatSize;
             // A 16-bit FAT size of zero means the 32-bit size at offset 0x24 applies instead.
-            if (sizeTotalSectors2 != 0)
+            if (fatSize16 != 0)
             {
-                sizeBigFatSize = sizeTotalSectors2;
+                sizeBigFatSize = fatSize16;
             }
             else
             {
@@ -80,9 +80,9 @@ namespace NetFSTools
             }
             UInt32 sizeOfVolumeInSectors; // TotSec32
             // A 16-bit total of zero means the 32-bit total at offset 0x20 applies instead.
-            if (sizeBigTotalSectors != 0)
+            if (totalSectors16 != 0)
             {
-                sizeOfVolumeInSectors = sizeBigTotalSectors;
+                sizeOfVolumeInSectors = totalSectors16;
             }
             else
             {
@@ -90,8 +90,8 @@ namespace NetFSTools
             }
             // Unsigned arithmetic: if reserved plus FAT sectors exceed the volume size, the result
             // wraps around to a huge value instead of going negative.
-            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
-            __FATClusters = __DataSectors / sectorsPerCluster;
+            UInt32 dataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
+            __FATClusters = dataSectors / sectorsPerCluster;
             return EStructureValidationStatus.LooksLike;
         } //-- Validate
         protected bool CheckBootSignature(Common.Segment segment)

@@ -149,28 +149,28 @@ namespace NetFSTools
             }
             UInt32 rootDirSectors = (((((UInt32)(UInt16)Marshal.ReadInt16(sector.Data, 0x11)) * 32) + (bytesPerSector - 1)) / bytesPerSector);
             UInt32 reservedSectors = (UInt16)Marshal.ReadInt16(sector.Data, 0x0E);
-            UInt32 sizeBigTotalSectors = (UInt16)Marshal.ReadInt16(sector.Data, 0x13); // TotSec16
-            UInt32 sizeTotalSectors2 = (UInt16)Marshal.ReadInt16(sector.Data, 0x16);
+            UInt32 totalSectors16 = (UInt16)Marshal.ReadInt16(sector.Data, 0x13); // TotSec16
+            UInt32 fatSize16 = (UInt16)Marshal.ReadInt16(sector.Data, 0x16);
             UInt32 sizeBigFatSize;
-            if (sizeTotalSectors2 != 0)
+            if (fatSize16 != 0)
             {
-                sizeBigFatSize = sizeTotalSectors2;
+                sizeBigFatSize = fatSize16;
             }
             else
             {
                 sizeBigFatSize = (UInt32)Marshal.ReadInt32(sector.Data, 0x24);
             }
             UInt32 sizeOfVolumeInSectors; // TotSec32
-            if (sizeBigTotalSectors != 0)
+            if (totalSectors16 != 0)
             {
-                sizeOfVolumeInSectors = sizeBigTotalSectors;
+                sizeOfVolumeInSectors = totalSectors16;
             }
             else
             {
                 sizeOfVolumeInSectors = (UInt32)Marshal.ReadInt32(sector.Data, 0x20);
             }
-            UInt32 __DataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
-            return __DataSectors / sectorsPerCluster;
+            UInt32 dataSectors = sizeOfVolumeInSectors - (reservedSectors + (numFats * sizeBigFatSize) + rootDirSectors);
+            return dataSectors / sectorsPerCluster;
         }//-- __GetFatClusters
         /// <summary>
         /// Only exactly 512-byte sectors are examined. fatType is written only when the method
