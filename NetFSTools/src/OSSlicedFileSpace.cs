@@ -63,7 +63,7 @@ namespace NetFSTools
         public OSSlicedFileSpace(string FileName, long SliceSize, long FullSize, uint ClusterSize)
         {
 
-            var resss = OpenDeviceWRW(FileName);
+            var probeHandle = OpenDeviceWRW(FileName);
 
             __FileSliceSize = SliceSize;
 
@@ -80,7 +80,7 @@ namespace NetFSTools
             // A zero slice size would make the division below throw, so it only marks failure. In
             // that case __Slices stays null, which Dispose tolerates by catching
             // NullReferenceException.
-            if (SliceSize == 0 || resss.ToInt32() == -1)
+            if (SliceSize == 0 || probeHandle.ToInt32() == -1)
                 __IsSuccessfully = false;
             else
                 __Slices = new SliceSpace[(FullSize / SliceSize) + 1];
@@ -89,7 +89,7 @@ namespace NetFSTools
 
             // This only closes the probe handle and suppresses finalization. Slice files stay open
             // until Dispose() is called.
-            Dispose(resss);
+            Dispose(probeHandle);
         }
         ~OSSlicedFileSpace()
         {
@@ -137,29 +137,29 @@ namespace NetFSTools
             var currentSliceStartSector = currentSliceId * __FileSliceSize;
             var currentSliceMaxSector = (currentSliceId * __FileSliceSize) + __FileSliceSize - 1;
 
-            long __startClusterInt = (long)startCluster * __DefaultClusterSize;
+            long position = (long)startCluster * __DefaultClusterSize;
 
             // The multiplication is done in long, so it does not wrap in uint.
-            long __clusterCount = (long)clusterCount * __DefaultClusterSize;
+            long bytesLeft = (long)clusterCount * __DefaultClusterSize;
 
             bool exitNow = false;
 
             // The loop can only leave through the break once the remaining range fits in one
             // slice. The exitNow test never ends it by itself.
-            while (exitNow == false || __clusterCount > 0)
+            while (exitNow == false || bytesLeft > 0)
             {
-                if (__startClusterInt >= currentSliceStartSector && __startClusterInt <= currentSliceMaxSector)
+                if (position >= currentSliceStartSector && position <= currentSliceMaxSector)
                 {
-                    var realPositionInFile = __startClusterInt % __FileSliceSize;
+                    var realPositionInFile = position % __FileSliceSize;
                     try
                     {
                         var slice = GetSliceSpace(currentSliceId, currentSliceStartSector, currentSliceMaxSector);
 
                         // The whole remainder ends at or before the slice's last byte, so one call
                         // finishes the request.
-                        if(__startClusterInt + __clusterCount <= currentSliceMaxSector + 1)
+                        if(position + bytesLeft <= currentSliceMaxSector + 1)
                         {
-                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)__clusterCount, data);
+                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)bytesLeft, data);
                             exitNow = true;
                             break;
                         }
@@ -168,13 +168,13 @@ namespace NetFSTools
                             // This is the byte count up to the slice end. For example, with a
                             // 1000-byte slice, a start at byte 900 and 300 bytes remaining, it
                             // moves 100 bytes here and leaves 200 for slice 1.
-                            long __dataToWrite = (currentSliceMaxSector + 1) - __startClusterInt;
-                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)__dataToWrite, data);
+                            long bytesInSlice = (currentSliceMaxSector + 1) - position;
+                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)bytesInSlice, data);
                             // The segment is advanced by the bytes already handled, so the next
                             // slice fills or writes from the right offset.
-                            data = new Segment(data, (uint)__dataToWrite);
-                            __clusterCount -= __dataToWrite;
-                            __startClusterInt += __dataToWrite;
+                            data = new Segment(data, (uint)bytesInSlice);
+                            bytesLeft -= bytesInSlice;
+                            position += bytesInSlice;
                         }
 
                     }
@@ -182,16 +182,16 @@ namespace NetFSTools
                     {
                         // Native failures are rewrapped with the slice start and the remaining
                         // length so the caller sees which slice failed.
-                        throw new SpaceIOException((ulong)currentSliceStartSector, (uint)__clusterCount, ex.NativeErrorCode, ex);
+                        throw new SpaceIOException((ulong)currentSliceStartSector, (uint)bytesLeft, ex.NativeErrorCode, ex);
                     }
                     catch (SpaceAccessViolationException ex)
                     {
-                        throw new SpaceIOException((ulong)currentSliceStartSector, (uint)__clusterCount, 0, ex);
+                        throw new SpaceIOException((ulong)currentSliceStartSector, (uint)bytesLeft, 0, ex);
                     }
                 }
                 else
                 {
-                    currentSliceId = (int)(__startClusterInt / __FileSliceSize);
+                    currentSliceId = (int)(position / __FileSliceSize);
                     currentSliceMaxSector = (currentSliceId * __FileSliceSize) + __FileSliceSize - 1;
                     currentSliceStartSector = currentSliceId * __FileSliceSize;
                 }
