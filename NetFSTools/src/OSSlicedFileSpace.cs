@@ -159,7 +159,7 @@ namespace NetFSTools
                         // finishes the request.
                         if(position + bytesLeft <= currentSliceMaxSector + 1)
                         {
-                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)bytesLeft, data);
+                            clustersProcessAction(slice, (ulong)realPositionInFile, (uint)bytesLeft, data);
                             exitNow = true;
                             break;
                         }
@@ -169,7 +169,7 @@ namespace NetFSTools
                             // 1000-byte slice, a start at byte 900 and 300 bytes remaining, it
                             // moves 100 bytes here and leaves 200 for slice 1.
                             long bytesInSlice = (currentSliceMaxSector + 1) - position;
-                            clustersProcessAction((SliceSpace)slice, (ulong)realPositionInFile, (uint)bytesInSlice, data);
+                            clustersProcessAction(slice, (ulong)realPositionInFile, (uint)bytesInSlice, data);
                             // The segment is advanced by the bytes already handled, so the next
                             // slice fills or writes from the right offset.
                             data = new Segment(data, (uint)bytesInSlice);

@@ -98,12 +98,12 @@ namespace NetFSTools
 		
 		private static void WriteData(SliceSpace slice, UInt64 realPositionInFile, UInt32 dataToOperate, Segment data)
 		{
-			slice.Space.WriteClusters(realPositionInFile, (uint)dataToOperate, data);
+			slice.Space.WriteClusters(realPositionInFile, dataToOperate, data);
 		}
 		
 		private static void ReadData(SliceSpace slice, UInt64 realPositionInFile, UInt32 dataToOperate, Segment data)
 		{
-			slice.Space.ReadClusters(realPositionInFile, (uint)dataToOperate, data, true);
+			slice.Space.ReadClusters(realPositionInFile, dataToOperate, data, true);
 		}
 		
 		public bool CheckIfFileSparse()
