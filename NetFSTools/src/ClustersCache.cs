@@ -99,7 +99,7 @@ namespace NetFSTools
       }
     }
 
-    public void Read(ulong startСluster, uint clusterCount, IClusterSpace target, Segment buffer)
+    public void Read(ulong startCluster, uint clusterCount, IClusterSpace target, Segment buffer)
     {
       if (target == null)
       {
@@ -117,7 +117,7 @@ namespace NetFSTools
       // target.
       if (this.__Method == CacheMethod.NoCaching || this.__CacheItemSize != (clusterCount * target.ClusterSize))
       {
-        target.ReadClusters(startСluster, clusterCount, buffer, false);
+        target.ReadClusters(startCluster, clusterCount, buffer, false);
         return;
       }
 
@@ -129,14 +129,14 @@ namespace NetFSTools
         }
 
         //try reading from cache
-        Segment fc = this.ReadCache(startСluster);
+        Segment fc = this.ReadCache(startCluster);
         if (fc == null)
         {
           //not found - we should read from disk
-          uint unreadClusters = (uint)this.GetUnreadBlocksInRow(startСluster);
+          uint unreadClusters = (uint)this.GetUnreadBlocksInRow(startCluster);
           // Divides a cluster count by an item size in bytes, so the limit mixes units; it is
           // forced to at least 1 below.
-          ulong leftStartClusters = (target.ClusterCount - startСluster) / this.__CacheItemSize;
+          ulong leftStartClusters = (target.ClusterCount - startCluster) / this.__CacheItemSize;
           if (leftStartClusters <= 0)
           {
             leftStartClusters = 1;
@@ -155,7 +155,7 @@ namespace NetFSTools
           // read 24 clusters.
           uint clustersToRead = unreadClusters * clustersPerItem;
           //read up to maximum allowed - takes too long to read big volumes
-          target.ReadClusters(startСluster, clustersToRead, readAll, false);
+          target.ReadClusters(startCluster, clustersToRead, readAll, false);
 
           //extract items from read data and fill cache
           for (ulong i = 0; i < unreadClusters; i++)
@@ -167,7 +167,7 @@ namespace NetFSTools
               //clone first item
               fc = (Segment)part.Clone();
             }
-            this.AddToCache(part, startСluster + (i * clustersPerItem));
+            this.AddToCache(part, startCluster + (i * clustersPerItem));
           }
         }
 
