@@ -162,14 +162,14 @@ namespace NetFSTools
                             clustersOnsegDestOp = __ClustersPerLine;
                         }
                         UInt32 bytes2Read = (UInt32)(clustersOnsegDestOp * __Target.ClusterSize);
-                        ulong _desiredLine = (desiredLine << __LineBits);
+                        ulong desiredLineFirstCluster = (desiredLine << __LineBits);
                         if (__Lines[lineOnCache].LineData.Size < bytes2Read)
                         {
                             // A line's buffer is replaced only when it is too small and is never
                             // shrunk.
                             __Lines[lineOnCache].LineData = new Common.Segment(bytes2Read);
                         } //-- if
-                        __Target.ReadClusters(_desiredLine, (UInt32)clustersOnsegDestOp, __Lines[lineOnCache].LineData, useCache);
+                        __Target.ReadClusters(desiredLineFirstCluster, (UInt32)clustersOnsegDestOp, __Lines[lineOnCache].LineData, useCache);
                     } // try
                     catch
                     {
