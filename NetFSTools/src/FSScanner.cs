@@ -64,18 +64,18 @@ namespace NetFSTools
         private void ProcessBlock(Segment buffer, ulong pos)
         {
             EStructureComplexity besetValidatorComplexity;
-            bool structureLikesNotFound;
+            bool looksLikeFound;
             FSStructure bestStructure;
             EStructureValidationStatus validationFlag;
             uint tagValue;
             FSStructureValidator validator;
             uint i;
             Segment block;
-            uint beginPosition;
+            uint bufferSize;
 
             // The bound is the buffer size captured once; a size that is not a multiple of the
             // granularity leaves a short final slice.
-            for(i = 0, beginPosition = (uint)buffer.Size; i < beginPosition; i += __Granularity)
+            for(i = 0, bufferSize = (uint)buffer.Size; i < bufferSize; i += __Granularity)
             {
                 if (IsStopping)
                     return;
@@ -90,7 +90,7 @@ namespace NetFSTools
                 {
                     block = buffer.Slice(i, __Granularity);
                     besetValidatorComplexity = EStructureComplexity.Simple;
-                    structureLikesNotFound = false;
+                    looksLikeFound = false;
                     bestStructure = new FSStructure();
 
                     // Validator order matters: the first Valid result wins and stops the search,
@@ -108,7 +108,7 @@ namespace NetFSTools
                             // dropped, so at most one structure is added per sector.
                             AddStructure(new FSStructure((uint)((pos + i) / __Granularity), validatorIndex, tagValue));
 
-                            structureLikesNotFound = false;
+                            looksLikeFound = false;
                             break;
                         }
                         else
@@ -120,7 +120,7 @@ namespace NetFSTools
                                 if (currentComplexity >= besetValidatorComplexity)
                                 {
                                     bestStructure = new FSStructure((uint)((pos + i) / __Granularity), validatorIndex, tagValue);
-                                    structureLikesNotFound = true;
+                                    looksLikeFound = true;
                                     besetValidatorComplexity = currentComplexity;
                                 }
                             }
@@ -129,7 +129,7 @@ namespace NetFSTools
 
                     // Only reached when no validator returned Valid but at least one returned
                     // LooksLike.
-                    if (structureLikesNotFound)
+                    if (looksLikeFound)
                     {
                         AddStructure(bestStructure);
                         if (bestStructure.GetValidator(__ScannerContext) is IFileInformationProvider)
