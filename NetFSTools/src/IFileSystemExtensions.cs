@@ -96,7 +96,7 @@ namespace NetFSTools
             if (usedClusters == null || usedClusters.Count == 0)
                 return mmSectors;
             Extent cur = null;
-            ulong lcn = 0;
+            ulong length = 0;
             if (abortHelper.IsAborted)
                 return new ExtentList();
             foreach (Extent extent in usedClusters)
@@ -112,18 +112,18 @@ namespace NetFSTools
                 if (cur == null)
                 {
                     cur = extent;
-                    lcn = extent.Length;
+                    length = extent.Length;
                 }
                 else
                 {
-                    PutExtent(cur, mmSectors, fileSystem, lcn);
+                    PutExtent(cur, mmSectors, fileSystem, length);
                     cur = extent;
-                    lcn = extent.Length;
+                    length = extent.Length;
                 }
             }
             if (cur != null)
             {
-                PutExtent(cur, mmSectors, fileSystem, lcn);
+                PutExtent(cur, mmSectors, fileSystem, length);
             }
             if (abortHelper.IsAborted)
                 return new ExtentList();
@@ -145,8 +145,8 @@ namespace NetFSTools
                 var absTag = GetAbsoluteTag(startExtent, fileSystem);
                 // The length is converted from clusters to sectors. For example, 3 clusters at 8
                 // sectors per cluster gives 24.
-                var endCrytptoSector = computedLength * fileSystem.SectorsPerCluster;
-                var ae = new ApfsExtent(apfsExtent.CryptoId, startExtent.Vcn * fileSystem.SectorsPerCluster, absTag, endCrytptoSector);
+                var lengthInSectors = computedLength * fileSystem.SectorsPerCluster;
+                var ae = new ApfsExtent(apfsExtent.CryptoId, startExtent.Vcn * fileSystem.SectorsPerCluster, absTag, lengthInSectors);
                 resultList.AddMapping(ae);
             }
             else
