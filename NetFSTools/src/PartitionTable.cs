@@ -209,12 +209,12 @@ namespace NetFSTools
                             diskSpace.ReadClusters((ulong)info.StartingSector, 1, partBootSector);
                             NTFS.NTFSBootSectorValidator validator = new NTFS.NTFSBootSectorValidator();
                             exFAT.ExFATBootSectorValidator exFATValidator = new exFAT.ExFATBootSectorValidator();
-                            uint proba = 0;
+                            uint tagValue = 0;
                             // Test whether this is really NTFS (e.g: exFAT can have the same indentifiers as NTFS)
-                            if (validator.Validate(partBootSector, null, ref proba) !=
+                            if (validator.Validate(partBootSector, null, ref tagValue) !=
                                 FSStructureValidator.ValidationResults.NotThisStructure) {
                                 pt = FileSystemType.NTFS;
-                            } else if (exFATValidator.Validate(partBootSector, null, ref proba) !=
+                            } else if (exFATValidator.Validate(partBootSector, null, ref tagValue) !=
                                 FSStructureValidator.ValidationResults.NotThisStructure) {
                                 pt = FileSystemType.ExFAT;
                             }
