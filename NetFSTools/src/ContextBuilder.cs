@@ -70,7 +70,7 @@ namespace NetFSTools
       {
         // Speed is position change per millisecond; the casts to double make a zero interval give
         // infinity or NaN, not DivideByZeroException.
-        this.ScannerSpeed = (ulong)(((ulong)(this.__Scanner.CurrentScannerPosition - this.__LastScannerPosition) * 1.0) / ((sender.MillisecondsPassed - this.__LastMillisValue) * 1.0));
+        this.ScannerSpeed = (ulong)(((this.__Scanner.CurrentScannerPosition - this.__LastScannerPosition) * 1.0) / ((sender.MillisecondsPassed - this.__LastMillisValue) * 1.0));
       }
       catch (DivideByZeroException)
       {

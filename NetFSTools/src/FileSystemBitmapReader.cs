@@ -28,7 +28,7 @@ namespace NetFSTools
         {
             var bitmapSize = fileSystem.Bitmap.Size;
             var requiredBitmapSize = (UInt64)Math.Ceiling(partitionSectorCount / fileSystem.SectorsPerCluster / BITS_IN_BYTE);
-            return (UInt64)Math.Min(bitmapSize, requiredBitmapSize);
+            return Math.Min(bitmapSize, requiredBitmapSize);
         }
 
         private UInt32 GetBytesToRead(UInt64 startCluster)

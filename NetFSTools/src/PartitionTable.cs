@@ -203,7 +203,7 @@ namespace NetFSTools
                         info.StartingSector = absoluteMbrSector + mbrEntry.starting_sector;
                         info.RealStartingSector = info.StartingSector;
                         info.SectorCount = mbrEntry.sectors_count;
-                        __PartitionByte2TypeStatus((byte)mbrEntry.partition_type, out FileSystemType pt);
+                        __PartitionByte2TypeStatus(mbrEntry.partition_type, out FileSystemType pt);
                         if (pt == FileSystemType.NTFS) {
                             Segment partBootSector = new Segment(diskSpace.ClusterSize);
                             diskSpace.ReadClusters((ulong)info.StartingSector, 1, partBootSector);
