@@ -453,8 +453,7 @@ public class ExtentList : IEnumerable<Extent>, ICloneable, ISerializable
     {
         // Only the order changes. FragmentCount and the VCN bounds are not recomputed, and the
         // stored list is replaced by a new List.
-        var fatCheck = __Extents.OrderBy( x => x.Vcn ).ToList();
-        __Extents = fatCheck;
+        __Extents = __Extents.OrderBy( x => x.Vcn ).ToList();
     }
 
     /// <inheritdoc />

@@ -22,8 +22,7 @@ namespace NetFSTools
         {
             // The cap is 64 Mi divided by sectors per cluster, never above 65536. With 8 sectors
             // per cluster that gives 8 Mi, so the result is 65536; with 2048 it is 32768.
-            var result = (int)Math.Min((ulong)64 * 1024 * 1024 / fileSystem.SectorsPerCluster, (ulong)(1 << 16));
-            return result;
+            return (int)Math.Min((ulong)64 * 1024 * 1024 / fileSystem.SectorsPerCluster, (ulong)(1 << 16));
         }
 
         /// <summary>
