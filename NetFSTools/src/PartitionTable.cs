@@ -157,7 +157,7 @@ namespace NetFSTools
                     MBR.SPartitionEntry mbrEntry = mbr.Entries[cMBREntry];
 
                     // Logical / Extended partition
-                    if (mbrEntry.partition_type == 0x05) {
+                    if (mbrEntry.partition_type == MBR.PARTITION_EXTENDED) {
                         if (addressScheme == PartitionAddressScheme.PasStandard) {
                             PartitionInfo info = new PartitionInfo();
                             info.StartingSector = absoluteMbrSector + mbrEntry.starting_sector;
@@ -179,7 +179,7 @@ namespace NetFSTools
                         }
                     }
                     // MBR Extended Partition
-                    else if (mbrEntry.partition_type == 0x0F) {
+                    else if (mbrEntry.partition_type == MBR.PARTITION_XINT13_EXTENDED) {
                         PartitionInfo info = new PartitionInfo();
                         info.SectorCount = mbrEntry.sectors_count;
                         info.PartitionType = FileSystemType.ExtendedPartition;
@@ -419,7 +419,7 @@ namespace NetFSTools
                     MBR.SPartitionEntry mbrEntry = mbr.Entries[cMBREntry];
 
                     // Logical / Extended partition
-                    if (mbrEntry.partition_type == 0x05) {
+                    if (mbrEntry.partition_type == MBR.PARTITION_EXTENDED) {
                         if (addressScheme == PartitionAddressScheme.PasStandard) {
                             yield return absoluteMbrSector + mbrEntry.starting_sector;
                             foreach (var cluster in __EnumPartitionTableOccupiedSectors(diskSpace, absoluteMbrSector + mbrEntry.starting_sector, mbrEntry.starting_sector, PartitionAddressScheme.Pas0F))
@@ -429,7 +429,7 @@ namespace NetFSTools
                             foreach (var cluster in __EnumPartitionTableOccupiedSectors(diskSpace, extendedBaseSector + mbrEntry.starting_sector, extendedBaseSector, addressScheme))
                                 yield return cluster;
                         }
-                    } else if (mbrEntry.partition_type == 0x0F) {
+                    } else if (mbrEntry.partition_type == MBR.PARTITION_XINT13_EXTENDED) {
                         yield return absoluteMbrSector + mbrEntry.starting_sector;
                         foreach (var cluster in __EnumPartitionTableOccupiedSectors(diskSpace, absoluteMbrSector + mbrEntry.starting_sector, absoluteMbrSector + mbrEntry.starting_sector, PartitionAddressScheme.Pas0F))
                             yield return cluster;
