@@ -120,10 +120,10 @@ namespace NetFSTools.NTFS
                 return 0;
 
             // We calculate the offset from start in clusters...
-            ulong bytesFromStart = blockStartCluster - startExtent.Vcn;
+            ulong clustersFromStart = blockStartCluster - startExtent.Vcn;
 
             // Calculate the size in clusters from this compression extent...
-            ulong compressedClusters = paddingExtent.Vcn - startExtent.Vcn - bytesFromStart;
+            ulong compressedClusters = paddingExtent.Vcn - startExtent.Vcn - clustersFromStart;
 
 
             // If this is shorter than the compression block we're aiming for, and there is a nice padding at the end (aligning to the cluster), then we're done...

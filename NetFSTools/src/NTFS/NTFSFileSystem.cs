@@ -86,9 +86,9 @@ namespace NetFSTools.NTFS
 
             //read volume name from $Volume file
             NtfsFileEntry volEntry=MFT.ReadMftEntry(3UL);
-            NtfsFile voldf=new NtfsFile();
-            voldf.Initialize(volEntry,this.Space,MFT);
-            __PartitionLabel=voldf.VolumeName;
+            NtfsFile volumeFile=new NtfsFile();
+            volumeFile.Initialize(volEntry,this.Space,MFT);
+            __PartitionLabel=volumeFile.VolumeName;
 
             Bitmap=new NtfsBitmap(this);
 

@@ -36,22 +36,22 @@ namespace NetFSTools.NTFS
                 {
                 throw new ArgumentNullException(nameof(fileSystem));
                 }
-            foreach (NTFSFileNameAttr fun in EnumDirContents(fileSystem.Space))
+            foreach (NTFSFileNameAttr fnAttr in EnumDirContents(fileSystem.Space))
                 {
                 if (!fast)
                     {//slow mode
                     NtfsFileSystem sys = fileSystem as NtfsFileSystem;
-                    NtfsFileEntry entry=sys.MFT.ReadMftEntry(fun.MFTRef);
+                    NtfsFileEntry entry=sys.MFT.ReadMftEntry(fnAttr.MFTRef);
                     if (entry.MftRef < 24UL)
                         {
-                        yield return fun;
+                        yield return fnAttr;
                         }
                     }
                 else
                     {
-                    if ((fun.MFTRef & NetFSConstants.NTFS_MFT_REF_MASK) < 24UL)
+                    if ((fnAttr.MFTRef & NetFSConstants.NTFS_MFT_REF_MASK) < 24UL)
                         {
-                        yield return fun;
+                        yield return fnAttr;
                         }
                     }
                 }

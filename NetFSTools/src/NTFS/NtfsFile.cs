@@ -313,8 +313,8 @@ namespace NetFSTools.NTFS
         #region IFSFile
 
         /// <summary>
-        /// The entry must be a base entry. Sector math assumes 512-byte sectors, so sectorSize here
-        /// means sectors per cluster. With 4096-byte clusters and 1024-byte records this is 8
+        /// The entry must be a base entry. Sector math assumes 512-byte sectors, so sectorsPerCluster
+        /// is the cluster size over 512. With 4096-byte clusters and 1024-byte records this is 8
         /// sectors per cluster and 2 sectors per record, and MftRef 13 starts at sector 26, which
         /// is cluster 3 at offset 2.
         /// </summary>
@@ -322,18 +322,18 @@ namespace NetFSTools.NTFS
         {
             // prepare metadata access properties
             var clusterSize = volumeSpace.ClusterSize;
-            var sectorSize = clusterSize / 512u;
+            var sectorsPerCluster = clusterSize / 512u;
             // how often is the MFT entry located
             __SectorsPerReference = mft.MftRecordSize / 512u;
             // get sector for this MFT reference
             var firstEntrySectorNumber = entry.MftRef * __SectorsPerReference;
-            var firstEntryClusterNumber = firstEntrySectorNumber / sectorSize;
-            var firstEntryClusterOffsetInSectors = firstEntrySectorNumber - firstEntryClusterNumber * sectorSize;
+            var firstEntryClusterNumber = firstEntrySectorNumber / sectorsPerCluster;
+            var firstEntryClusterOffsetInSectors = firstEntrySectorNumber - firstEntryClusterNumber * sectorsPerCluster;
             // compute sector address of entry location
             __EntryClusterNumber = mft.GetClusterForMftReference(firstEntryClusterNumber);
             // A record smaller than a cluster still counts as one whole cluster.
             __EntrySizeInClusters = mft.MftRecordSize > volumeSpace.ClusterSize ? (uint)(mft.MftRecordSize / (uint)volumeSpace.ClusterSize) : 1u;
-            __EntrySectorNumber = __EntryClusterNumber * sectorSize + firstEntryClusterOffsetInSectors;
+            __EntrySectorNumber = __EntryClusterNumber * sectorsPerCluster + firstEntryClusterOffsetInSectors;
 
             // initialize
             if (!entry.IsBaseEntry)

@@ -263,9 +263,9 @@ namespace NetFSTools.NTFS
                         // AllocatedSize divided by cluster count gives bytes per cluster. For
                         // example, 8192 bytes over VCNs 0 to 1 gives 4096. A result that is not a
                         // power of two gives unknown, and so does a result of zero.
-                        uint clusters = (uint)(attribute.AllocatedSize / (attribute.HighestVcn + 1));
+                        uint clusterSize = (uint)(attribute.AllocatedSize / (attribute.HighestVcn + 1));
                         // it's possible that number isn't power of two
-                        return (clusters & (clusters - 1)) == 0 ? clusters : CLUSTER_SIZE_UNKNOWN;
+                        return (clusterSize & (clusterSize - 1)) == 0 ? clusterSize : CLUSTER_SIZE_UNKNOWN;
                     }
                 }
             }
