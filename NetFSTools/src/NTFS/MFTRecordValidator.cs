@@ -104,9 +104,9 @@ namespace NetFSTools.NTFS
                 bool retVal=true;
                 try
                     {
-                    structureContainingBuffer.ReadData(structureOffset,(uint)NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE,__StructureSegment);
+                    structureContainingBuffer.ReadData(structureOffset,NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE,__StructureSegment);
                     NtfsFileEntry entry=new NtfsFileEntry(__StructureSegment,context.SectorSize,false, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
-                    skipBytes=(uint)NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE;
+                    skipBytes=NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE;
                     isDeleted=entry.IsDeleted;
                     isDirectory=entry.IsDirectoryEntry;
                     if (!isDeleted)

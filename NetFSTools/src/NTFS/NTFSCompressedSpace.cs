@@ -59,7 +59,7 @@ namespace NetFSTools.NTFS
             // With compressionUnit 4 and 4096-byte clusters, a block is 16 clusters and 65536
             // bytes.
             __CompressionBlockSize = __CompressionBlockClusters * targetSpace.ClusterSize;            
-            __CompressionBlockMask = (uint)(__CompressionBlockClusters - 1);
+            __CompressionBlockMask = __CompressionBlockClusters - 1;
 
             // Create the output buffer
             __TmpOutBuffer = new Segment(__CompressionBlockSize);

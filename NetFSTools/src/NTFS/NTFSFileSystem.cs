@@ -65,7 +65,7 @@ namespace NetFSTools.NTFS
             this.SectorCount=sectorCount;            
             NTFSBootSector bootSector=new NTFSBootSector(customBootSector);           
             this.BootSector=bootSector;
-            this.Space=new ClusterMultiplier(__Space,(uint)bootSector.SectorsPerCluster);
+            this.Space=new ClusterMultiplier(__Space,bootSector.SectorsPerCluster);
 
 
             //get MFT

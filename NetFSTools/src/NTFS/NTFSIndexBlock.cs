@@ -117,7 +117,7 @@ namespace NetFSTools.NTFS
                     break;
                 }
 
-                NTFSIndexEntry newEntry = new NTFSIndexEntry(segment, (UInt32)currentEntryOffset);
+                NTFSIndexEntry newEntry = new NTFSIndexEntry(segment, currentEntryOffset);
 
                 currentEntryOffset += newEntry.Length;
                 if(newEntry.Length == 0)

@@ -45,9 +45,9 @@ namespace NetFSTools.NTFS
                 return;
             }
 
-            PrintOffset = (short)Marshal.ReadInt16(buffer.Data + pos);
+            PrintOffset = Marshal.ReadInt16(buffer.Data + pos);
             pos += 2;
-            PrintLen = (short)Marshal.ReadInt16(buffer.Data + pos);
+            PrintLen = Marshal.ReadInt16(buffer.Data + pos);
             pos += 2;
 
             if ((reparse_tag & IO_REPARSE_TAG_SYMLINK) == IO_REPARSE_TAG_SYMLINK)

@@ -332,7 +332,7 @@ namespace NetFSTools.NTFS
             // compute sector address of entry location
             __EntryClusterNumber = mft.GetClusterForMftReference(firstEntryClusterNumber);
             // A record smaller than a cluster still counts as one whole cluster.
-            __EntrySizeInClusters = mft.MftRecordSize > volumeSpace.ClusterSize ? (uint)(mft.MftRecordSize / (uint)volumeSpace.ClusterSize) : 1u;
+            __EntrySizeInClusters = mft.MftRecordSize > volumeSpace.ClusterSize ? mft.MftRecordSize / volumeSpace.ClusterSize : 1u;
             __EntrySectorNumber = __EntryClusterNumber * sectorsPerCluster + firstEntryClusterOffsetInSectors;
 
             // initialize

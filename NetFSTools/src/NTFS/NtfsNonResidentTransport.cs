@@ -37,7 +37,7 @@ namespace NetFSTools.NTFS
         /// <summary>
         /// Метод сжатия - 0xFF - сжатие LZNT1.
         /// </summary>
-        public Byte CompressionUnit => (Byte)Marshal.ReadByte(this.Segment.Data, (Int32)this.Offset + 34);
+        public Byte CompressionUnit => Marshal.ReadByte(this.Segment.Data, (Int32)this.Offset + 34);
         /// <summary>
         /// Данный атрибут также считает необходимым следить за выделенным размером под данные
         /// </summary>
