@@ -153,10 +153,8 @@ namespace NetFSTools.NTFS
             {
                 NtfsFile file = new NtfsFile();
 
-                NtfsFileEntry mef = volume.MFT.ReadMftEntry(mftRef);
-
                 file.Initialize(
-                    mef,
+                    volume.MFT.ReadMftEntry(mftRef),
                     volume.Space,
                     volume.MFT);
 

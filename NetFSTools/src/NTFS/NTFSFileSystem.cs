@@ -434,8 +434,7 @@ namespace NetFSTools.NTFS
             {
             if (descriptor is UInt64)
                 {
-                ulong retVal=(ulong)descriptor;
-                return retVal;
+                return (ulong)descriptor;
                 }
             else
                 {

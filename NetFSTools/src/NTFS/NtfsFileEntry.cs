@@ -373,8 +373,7 @@ namespace NetFSTools.NTFS
             {
                 if (attribute.Type == ATTR_TYPES.AT_FILE_NAME)
                 {
-                    var fileName = new NTFSFileNameAttr(Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength, MftRef);
-                    yield return fileName;
+                    yield return new NTFSFileNameAttr(Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength, MftRef);
                 }
             }
         }
@@ -388,8 +387,7 @@ namespace NetFSTools.NTFS
             {
                 if (attribute.Type == ATTR_TYPES.AT_INDEX_ROOT)
                 {
-                    var indexRoot = new NTFSIndexRootAttr(Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength, attribute);
-                    yield return indexRoot;
+                    yield return new NTFSIndexRootAttr(Segment, attribute.Offset + attribute.ValueOffset, attribute.ValueLength, attribute);
                 }
             }
         }
@@ -403,8 +401,7 @@ namespace NetFSTools.NTFS
             {
                 if (attribute.Type == ATTR_TYPES.AT_INDEX_ALLOCATION)
                 {
-                    var indexBlock = new NtfsIndexBlockAttr(attribute);
-                    yield return indexBlock;
+                    yield return new NtfsIndexBlockAttr(attribute);
                 }
             }
         }

@@ -170,9 +170,7 @@ namespace NetFSTools.NTFS
             this.__LinearVolumeSpace.ReadData((startCluster * this.__VolumeSpace.ClusterSize) + (mftIndex * this.__MftRecordSize),
                 this.__MftRecordSize, seg);
 
-            NtfsFileEntry result = new NtfsFileEntry(seg, this.__SectorSize, false, mftIndex);
-
-            return result;
+            return new NtfsFileEntry(seg, this.__SectorSize, false, mftIndex);
         }
 
         private void AddNtfsEntries(ICollection<NtfsFileEntry> resultEntries, bool onlyDeletedEntries, UInt32 entriesCountToAdd, UInt64 currentEntry)
