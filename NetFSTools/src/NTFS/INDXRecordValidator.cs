@@ -48,7 +48,7 @@ namespace NetFSTools.NTFS
         public override EStructureValidationStatus Validate(Segment data, FSScannerContext context, ref uint tagValue)
             {
             //"INDX" magic
-            if (Marshal.ReadInt32(data.Data)!=0x58444E49)
+            if (Marshal.ReadInt32(data.Data)!=(int)NTFS_RECORD_TYPES.magic_INDX)
                 {
                 return EStructureValidationStatus.Invalid;
                 }

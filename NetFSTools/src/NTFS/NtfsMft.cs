@@ -159,7 +159,7 @@ namespace NetFSTools.NTFS
         /// <exception cref="Exception"></exception>
         private NtfsFileEntry ReadMftBaseEntry(UInt64 mftReference, UInt64 startCluster)
         {
-            UInt64 mftMask = 0x0000FFFFFFFFFFFF;
+            UInt64 mftMask = NetFSConstants.NTFS_MFT_REF_MASK;
             UInt64 mftIndex = mftReference & mftMask;
             if (mftIndex >= 4)
             {
@@ -178,7 +178,7 @@ namespace NetFSTools.NTFS
             UInt32 allSegmentSize = entriesCountToAdd * this.__MftRecordSize;
 
             //Получаем маску для отсеивания заметок.
-            UInt64 mftMask = 0x0000FFFFFFFFFFFF;
+            UInt64 mftMask = NetFSConstants.NTFS_MFT_REF_MASK;
             //Выделяем саму референцию заметки.
             UInt64 currentMftReference = currentEntry & mftMask;
             Segment readEntriesSeg = new Segment(allSegmentSize);
@@ -252,7 +252,7 @@ namespace NetFSTools.NTFS
         public void ReadMftEntries(UInt64 startMftReference, UInt64 entriesCount, 
             List<NtfsFileEntry> resultEntries, bool onlyDeletedEntries = false)
         {
-            UInt64 mftMask = 0x0000FFFFFFFFFFFF;
+            UInt64 mftMask = NetFSConstants.NTFS_MFT_REF_MASK;
             if((startMftReference & mftMask) > this.TotalMftRecords)
             {
                 throw new NTFSException(Str.Get("NTFSException_MFT_InvalidReference", startMftReference));
@@ -280,7 +280,7 @@ namespace NetFSTools.NTFS
         }
         public static bool IsRootDirEntry(UInt64 mftRef)
         {
-            UInt64 mftMask = 0x0000FFFFFFFFFFFF;
+            UInt64 mftMask = NetFSConstants.NTFS_MFT_REF_MASK;
             return (mftRef & mftMask) == 5;
         }
     }
