@@ -44,11 +44,11 @@ internal class CachedBitmap
         if (bitmapRemainingBytes <= 0)
             return ;
 
-        var b = (uint)Math.Min(bitmapRemainingBytes, __BaseCachedBlock.Size);
+        var bytesToCache = (uint)Math.Min(bitmapRemainingBytes, __BaseCachedBlock.Size);
         
-        __Bitmap.ReadData(bitmapByte, b, __BaseCachedBlock);
+        __Bitmap.ReadData(bitmapByte, bytesToCache, __BaseCachedBlock);
         CachedBlockStartCluster = bitmapByte * BITS_IN_BYTE;
-        CachedClusterCount = b * BITS_IN_BYTE;
-        CachedBlock = __BaseCachedBlock.Size == b ? __BaseCachedBlock : __BaseCachedBlock.Slice(0, (uint)b);
+        CachedClusterCount = bytesToCache * BITS_IN_BYTE;
+        CachedBlock = __BaseCachedBlock.Size == bytesToCache ? __BaseCachedBlock : __BaseCachedBlock.Slice(0, (uint)bytesToCache);
     }
 }

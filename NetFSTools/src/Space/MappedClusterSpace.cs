@@ -69,12 +69,12 @@ public class MappedClusterSpace : IClusterSpace
             if (remains + clustersToRead > e.Length)
                 clustersToRead = e.Length - remains;
 
-            uint size0 = (uint)clustersToRead * clusterSize;
+            uint bytesToRead = (uint)clustersToRead * clusterSize;
 
             // This tag marks a sparse run. It has no backing clusters and reads as zeros.
             if (e.Tag == 0xFFFF_FFFF_FFFF_FFFEUL)
             {
-                destination.FillZero(offset, size0);
+                destination.FillZero(offset, bytesToRead);
             }
             else
             {
@@ -83,7 +83,7 @@ public class MappedClusterSpace : IClusterSpace
                 ReadClustersInternal(e.Tag + remains, e, (uint)clustersToRead, destination.Slice(offset));
             }
 
-            offset += size0;
+            offset += bytesToRead;
             clusterCount -= (uint)clustersToRead;
 
             vcn += clustersToRead;

@@ -564,23 +564,23 @@ public class OsFileSpace : IDisposable, IFileSpace
 
             ulong remainsOfMain = clusterCount - leftToAlign;
 
-            ulong mainSectorsToRead = 0;
+            ulong mainSectorsToWrite = 0;
             ulong remainsLeft = 0;
 
             if (remainsOfMain > 0)
             {
-                mainSectorsToRead = remainsOfMain / __RealToEmulatingRatio;
+                mainSectorsToWrite = remainsOfMain / __RealToEmulatingRatio;
                 remainsLeft = remainsOfMain % __RealToEmulatingRatio;
             }
 
-            ulong sectorToRead = nearestRealSectorStart;
+            ulong sectorToWrite = nearestRealSectorStart;
             int offset = 0;
 
             if (leftToAlign > 0)
             {
                 // A partial physical sector is read first so the emulated sectors not being
                 // written keep their contents when it is written back.
-                if (!ReadDevice(__Handle, sectorToRead, 1, __RealClusterSize, __BufferBig.Data))
+                if (!ReadDevice(__Handle, sectorToWrite, 1, __RealClusterSize, __BufferBig.Data))
                     throw new SpaceIOException(startCluster, clusterCount, Marshal.GetLastWin32Error());
 
                 uint sizeToWrite = (uint)(leftToAlign * __EmulatedClusterSize);
@@ -588,42 +588,42 @@ public class OsFileSpace : IDisposable, IFileSpace
 
                 Segment.HLCopyMemory(__BufferBig.Data + (int)copyOffset, dataToWrite.Data + offset, sizeToWrite);
 
-                if (!WriteDevice(__Handle, sectorToRead, 1, __RealClusterSize, __BufferBig.Data))
+                if (!WriteDevice(__Handle, sectorToWrite, 1, __RealClusterSize, __BufferBig.Data))
                     throw new SpaceIOException(startCluster, clusterCount, Marshal.GetLastWin32Error());
 
                 offset += (int)sizeToWrite;
-                ++sectorToRead;
+                ++sectorToWrite;
             }
 
-            while (mainSectorsToRead > 0)
+            while (mainSectorsToWrite > 0)
             {
-                uint sectorsToWrite = (uint)mainSectorsToRead;
+                uint sectorsToWrite = (uint)mainSectorsToWrite;
 
-                if (!WriteDevice(__Handle, sectorToRead, sectorsToWrite, __RealClusterSize, dataToWrite.Data + offset))
+                if (!WriteDevice(__Handle, sectorToWrite, sectorsToWrite, __RealClusterSize, dataToWrite.Data + offset))
                     throw new SpaceIOException(startCluster, clusterCount, Marshal.GetLastWin32Error());
 
-                sectorToRead += sectorsToWrite;
+                sectorToWrite += sectorsToWrite;
                 offset += (int)sectorsToWrite * (int)__RealClusterSize;
 
-                mainSectorsToRead -= sectorsToWrite;
+                mainSectorsToWrite -= sectorsToWrite;
             }
 
             if (remainsLeft > 0)
             {
                 // The tail is read-modify-written too. Only the leading slices of the last
                 // physical sector are replaced.
-                if (!ReadDevice(__Handle, sectorToRead, 1, __RealClusterSize, __BufferBig.Data))
+                if (!ReadDevice(__Handle, sectorToWrite, 1, __RealClusterSize, __BufferBig.Data))
                     throw new SpaceIOException(startCluster, clusterCount, Marshal.GetLastWin32Error());
 
                 uint sizeToWrite = (uint)(remainsLeft * __EmulatedClusterSize);
 
                 Segment.HLCopyMemory(__BufferBig.Data, dataToWrite.Data + offset, sizeToWrite);
 
-                if (!WriteDevice(__Handle, sectorToRead, 1, __RealClusterSize, __BufferBig.Data))
+                if (!WriteDevice(__Handle, sectorToWrite, 1, __RealClusterSize, __BufferBig.Data))
                     throw new SpaceIOException(startCluster, clusterCount, Marshal.GetLastWin32Error());
 
                 offset += (int)sizeToWrite;
-                ++sectorToRead;
+                ++sectorToWrite;
             }
         }
 
