@@ -49,6 +49,6 @@ internal class CachedBitmap
         __Bitmap.ReadData(bitmapByte, bytesToCache, __BaseCachedBlock);
         CachedBlockStartCluster = bitmapByte * BITS_IN_BYTE;
         CachedClusterCount = bytesToCache * BITS_IN_BYTE;
-        CachedBlock = __BaseCachedBlock.Size == bytesToCache ? __BaseCachedBlock : __BaseCachedBlock.Slice(0, (uint)bytesToCache);
+        CachedBlock = __BaseCachedBlock.Size == bytesToCache ? __BaseCachedBlock : __BaseCachedBlock.Slice(0, bytesToCache);
     }
 }

@@ -131,7 +131,7 @@ public class OsSlicedFileSpace : IFileSpace
         {
             if (realPositionInFile >= currentSliceStartSector && realPositionInFile <= currentSliceMaxSector)
             {
-                var realPositionInSlice = (long)realPositionInFile % (long)__FileSliceSize;
+                var realPositionInSlice = realPositionInFile % __FileSliceSize;
 
                 try
                 {
@@ -144,12 +144,12 @@ public class OsSlicedFileSpace : IFileSpace
                     // 1.
                     if (realPositionInFile + dataToProcess <= currentSliceMaxSector + 1) //operation completely inside slice
                     {
-                        clustersProcessAction((SliceSpace)slice, (ulong)realPositionInSlice, (uint)dataToProcess, data);
+                        clustersProcessAction(slice, (ulong)realPositionInSlice, (uint)dataToProcess, data);
                         allDone = true;
                         break;
                     }
                     var writtenSize = currentSliceMaxSector + 1 - realPositionInFile;
-                    clustersProcessAction((SliceSpace)slice, (ulong)realPositionInSlice, (uint)writtenSize, data); //or if rest of portion does not fit into slice
+                    clustersProcessAction(slice, (ulong)realPositionInSlice, (uint)writtenSize, data); //or if rest of portion does not fit into slice
 
                     // Advances the caller's segment so the next piece lands directly after the
                     // bytes just handled.
