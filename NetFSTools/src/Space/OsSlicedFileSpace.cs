@@ -206,10 +206,9 @@ public class OsSlicedFileSpace : IFileSpace
         if (currentSliceId > 0)
         {
 
-            var path = Path.GetExtension(fileName) == MULTI_FILE_EXTENSION
+            return Path.GetExtension(fileName) == MULTI_FILE_EXTENSION
                            ? GetMultiExtensionSliceFile(fileName, currentSliceId)
                            : string.Format("{0}.part{1:000}", fileName, currentSliceId);
-            return path;
         }
         return fileName;
     }
@@ -286,10 +285,8 @@ public class OsSlicedFileSpace : IFileSpace
     /// </summary>
     public static string GetMultiExtensionSliceFile(string baseFileName, long sliceId)
     {
-        string file = Path.Combine(
+        return Path.Combine(
             Path.GetDirectoryName(baseFileName), 
             Path.GetFileNameWithoutExtension(baseFileName)) + string.Format(".{0:000}", sliceId + 1);
-
-        return file;
     }
 }
