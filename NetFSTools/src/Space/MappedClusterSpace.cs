@@ -72,7 +72,7 @@ public class MappedClusterSpace : IClusterSpace
             uint bytesToRead = (uint)clustersToRead * clusterSize;
 
             // This tag marks a sparse run. It has no backing clusters and reads as zeros.
-            if (e.Tag == 0xFFFF_FFFF_FFFF_FFFEUL)
+            if (e.Tag == ExtentList.NONE_CLUSTER)
             {
                 destination.FillZero(offset, bytesToRead);
             }
