@@ -26,11 +26,11 @@ namespace NetFSTools.LVM
             // Sorting by label LBA lists the physical volumes in disk order, whichever one the
             // container was created from.
             listOfBootsectors.Sort((LVMContainerBootSector a, LVMContainerBootSector b) => a.BootSectorLBA.CompareTo(b.BootSectorLBA));
-            foreach (LVMContainerBootSector lvmm in listOfBootsectors)
+            foreach (LVMContainerBootSector bootSector in listOfBootsectors)
             {
                 // The second item of PVHeaders is the PV header (UUID and size) and the third is
                 // its extension (version).
-                Emit(ESpaceCheckerMessageType.FscmtNotify, Str.Get("Diagnostics_PartitionChecker_LVM_FoundPhysicalVolume", lvmm.BootSectorLBA, lvmm.PVHeaders.Item2.UUID, lvmm.PVHeaders.Item2.PhysicalVolumeSizeInBytes, lvmm.PVHeaders.Item3.Version));
+                Emit(ESpaceCheckerMessageType.FscmtNotify, Str.Get("Diagnostics_PartitionChecker_LVM_FoundPhysicalVolume", bootSector.BootSectorLBA, bootSector.PVHeaders.Item2.UUID, bootSector.PVHeaders.Item2.PhysicalVolumeSizeInBytes, bootSector.PVHeaders.Item3.Version));
             }
             // The group data is read from the main label only, because Create joins only labels
             // that carry the same group Id.

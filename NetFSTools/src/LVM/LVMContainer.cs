@@ -76,19 +76,19 @@ namespace NetFSTools.LVM
                 // a PartitionException out of Create.
                 foreach (FnMPartitionInfo fnm in partitionsList.Where(it=>it.FSType == FileSystemType.LVM))
                 {
-                    LVMContainerBootSector bootSector2 = LVMContainerBootSector.Create(space, (ulong)fnm.CustomBootSectorLBA, fnm.PartitionLabel);
+                    LVMContainerBootSector otherBootSector = LVMContainerBootSector.Create(space, (ulong)fnm.CustomBootSectorLBA, fnm.PartitionLabel);
                     // Members of the group share its Id and physical volume count. The
                     // start-sector test leaves out the label this container was created from.
                     if (
-                        bootSector2.VolumeGroup.PhysicalVolumes.Count==bootSector.VolumeGroup.PhysicalVolumes.Count &&
-                        bootSector2.VolumeGroup.Id==bootSector.VolumeGroup.Id &&
-                        bootSector2.StartSector!=bootSector.StartSector
+                        otherBootSector.VolumeGroup.PhysicalVolumes.Count==bootSector.VolumeGroup.PhysicalVolumes.Count &&
+                        otherBootSector.VolumeGroup.Id==bootSector.VolumeGroup.Id &&
+                        otherBootSector.StartSector!=bootSector.StartSector
                     )
                     {
-                        IClusterSpace rootSpace2 = new BoundedClusterSpace(space, bootSector2.StartSector, bootSector2.SectorCount);
-                        allClusterSpaces.Add(rootSpace2);
+                        IClusterSpace otherSpace = new BoundedClusterSpace(space, otherBootSector.StartSector, otherBootSector.SectorCount);
+                        allClusterSpaces.Add(otherSpace);
                         anotherPartitionsInThisFileSystem.Add(fnm);
-                        anotherBootSectors.Add(bootSector2);
+                        anotherBootSectors.Add(otherBootSector);
                     }
                 }
                 // Example: a group of 3 physical volumes needs exactly 2 other matches. Missing or

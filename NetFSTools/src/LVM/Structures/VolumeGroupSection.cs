@@ -19,9 +19,9 @@ internal class VolumeGroupSection
 	/// </summary>
 	public static VolumeGroupSection Create(Common.Segment buffer, int metadataSizeInBytes)
 	{
-		var metadataTreeList = new LVMMetadataTree(buffer, metadataSizeInBytes);
+		var metadataTree = new LVMMetadataTree(buffer, metadataSizeInBytes);
 
-		var volumeGroup = metadataTreeList.Root.Nodes
+		var volumeGroup = metadataTree.Root.Nodes
 			.OfType<LVMTreeNode.Container>()
 			.Select(VolumeGroup.Create)
 			.First()
