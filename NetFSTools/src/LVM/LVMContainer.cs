@@ -85,8 +85,7 @@ namespace NetFSTools.LVM
                         otherBootSector.StartSector!=bootSector.StartSector
                     )
                     {
-                        IClusterSpace otherSpace = new BoundedClusterSpace(space, otherBootSector.StartSector, otherBootSector.SectorCount);
-                        allClusterSpaces.Add(otherSpace);
+                        allClusterSpaces.Add(new BoundedClusterSpace(space, otherBootSector.StartSector, otherBootSector.SectorCount));
                         anotherPartitionsInThisFileSystem.Add(fnm);
                         anotherBootSectors.Add(otherBootSector);
                     }

@@ -158,14 +158,12 @@ namespace NetFSTools.LVM
                 throw new PartitionException(Str.Get("FileRecovery_LVM_InvalidMetadataArea"));
             }
             
-            VolumeGroupSection volumeGroupSection = ReadStructure(
+            return ReadStructure(
                 readable,
                 vgStartSector,
                 metadataSizeInSectors,
                 buffer => VolumeGroupSection.Create(buffer, (int)metadataSizeInBytes)
             );
-
-            return volumeGroupSection;
         }
 
         /// <summary>

@@ -56,8 +56,7 @@ namespace NetFSTools.LVM
             var relativeClusters = __LogicalVolume.Segments.First().Stripes.First().StartExtent * __ExtentSizeInSectors;
             // The result is the container start, plus the PV start from the metadata, plus the
             // extent offset of the logical volume.
-            ulong absoluteClusters = __PhysicalVolumeStartSector + partInfo + relativeClusters;
-            return absoluteClusters;
+            return __PhysicalVolumeStartSector + partInfo + relativeClusters;
         }
 
         public static LVMLogicalVolumeReadable Create(IReadOnlyList<LVMPhysicalVolumeReadable> physicalVolumeReadables, LogicalVolume logicalVolume, ulong physicalVolumeStartSector,ulong extentSizeInSectors)
@@ -79,8 +78,7 @@ namespace NetFSTools.LVM
             if (clusterSpaces.Count <= 1) //The conversion in StrippedSpace causes significant slow-down to the file system reading performance. So, ignore it, then there is only 1 segment.
                 return clusterSpaces.First();
 
-            IClusterSpace readable = new StrippedSpace(clusterSpaces);
-            return readable;
+            return new StrippedSpace(clusterSpaces);
         }
 
         private static IClusterSpace ReadableFromStripe(
@@ -98,8 +96,7 @@ namespace NetFSTools.LVM
             ulong stripeStartSector = stripe.StartExtent * physicalVolumeReadable.ExtentSizeInSectors;
             // Example: 100 extents of 8192 sectors on one stripe gives 819200 sectors.
             ulong stripeSizeInSectors = segment.ExtentCount * physicalVolumeReadable.ExtentSizeInSectors / stripesInSegmentCount;
-            IClusterSpace readable = new BoundedClusterSpace(physicalVolumeReadable, stripeStartSector, stripeSizeInSectors);
-            return readable;
+            return new BoundedClusterSpace(physicalVolumeReadable, stripeStartSector, stripeSizeInSectors);
         }
 
         private static ulong GetPhysicalVolumeStartSectors(LogicalVolume logicalVolume, IReadOnlyList<LVMPhysicalVolumeReadable> physicalVolumeReadables)
@@ -110,8 +107,7 @@ namespace NetFSTools.LVM
                 physicalVolumeReadables.FirstOrDefault(pv => pv.PhysicalVolume.Name == physicalVolumeName) ??
                 throw new Exceptions.PhysicalVolumeNotFoundException(physicalVolumeName);
 
-            ulong physicalVolumeStartSectors = physicalVolumeReadable.PhysicalVolume.StartExtentInSectors;
-            return physicalVolumeStartSectors;
+            return physicalVolumeReadable.PhysicalVolume.StartExtentInSectors;
         }
         public void ReadClusters(ulong startCluster, uint clusterCount, Segment destination) => __Readable.ReadClusters(startCluster, clusterCount, destination);
         public void WriteClusters(ulong startCluster, uint clusterCount, Segment dataToWrite) => throw new System.NotImplementedException();
