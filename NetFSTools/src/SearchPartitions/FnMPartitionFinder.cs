@@ -25,7 +25,7 @@ namespace NetFSTools.SearchPartitions
     {
         /// <summary>
         /// The validators are stateless here and shared by every instance. Each Validate call gets
-        /// a fresh benchmarkFrom of 0 and a null context.
+        /// a fresh tagValue of 0 and a null context.
         /// </summary>
         private static readonly NTFSBootSectorValidator __NtfsSectorValidator = new NTFSBootSectorValidator();
         private static readonly FAT32BootSectorValidator __Fat32BootSectorValidator = new FAT32BootSectorValidator();
@@ -302,15 +302,15 @@ namespace NetFSTools.SearchPartitions
                     {
                         try
                         {
-                            var b = new Segment(512);
-                            __Space.ReadClusters((ulong)sector, 1, b);
+                            var sectorBuffer = new Segment(512);
+                            __Space.ReadClusters((ulong)sector, 1, sectorBuffer);
 
-                            if (NTFSBootSector.IsNTFSBootSector(b))
+                            if (NTFSBootSector.IsNTFSBootSector(sectorBuffer))
                             {
-                                var partAfter = new NTFSBootSector(b);
+                                var partAfter = new NTFSBootSector(sectorBuffer);
 
-                                __Space.ReadClusters((ulong)part.StartSector, 1, b);
-                                var bootSector = new NTFSBootSector(b);
+                                __Space.ReadClusters((ulong)part.StartSector, 1, sectorBuffer);
+                                var bootSector = new NTFSBootSector(sectorBuffer);
 
                                 if (partAfter.VolumeSerialNumber == bootSector.VolumeSerialNumber)
                                 {
@@ -474,7 +474,7 @@ namespace NetFSTools.SearchPartitions
                 // then 2047, and so on.
                 for (int i = 0; i < 16; i++)
                 {
-                    var fnMPartitionInfo2 = new FnMPartitionInfo(
+                    var candidate = new FnMPartitionInfo(
                         FileSystemType.NTFS,
                         fnMPartitionInfo.StartSector - fnMPartitionInfo.SectorsCount - i,
                         fnMPartitionInfo.SectorsCount,
@@ -483,15 +483,15 @@ namespace NetFSTools.SearchPartitions
                         UseCustomBootSector = true,
                         CustomBootSectorLBA = fnMPartitionInfo.StartSector
                     };
-                    if (ValidateNtfsPartition(longThread, fnMPartitionInfo2, out validFileSystem))
+                    if (ValidateNtfsPartition(longThread, candidate, out validFileSystem))
                     {
                         // The input object itself is moved to the recovered start and marked to
                         // use the boot sector at the old StartSector, so the returned list
                         // reflects the corrected position.
-                        fnMPartitionInfo.StartSector = fnMPartitionInfo2.StartSector;
-                        fnMPartitionInfo.SectorsCount = fnMPartitionInfo2.SectorsCount;
+                        fnMPartitionInfo.StartSector = candidate.StartSector;
+                        fnMPartitionInfo.SectorsCount = candidate.SectorsCount;
                         fnMPartitionInfo.UseCustomBootSector = true;
-                        fnMPartitionInfo.CustomBootSectorLBA = fnMPartitionInfo2.CustomBootSectorLBA;
+                        fnMPartitionInfo.CustomBootSectorLBA = candidate.CustomBootSectorLBA;
                         fnMPartitionInfo.ValidFileSystem = validFileSystem;
                         return Tuple.Create(true, returnValue);
                     }
@@ -787,9 +787,9 @@ namespace NetFSTools.SearchPartitions
             return false;
         }
 
-        private bool ValidateLVMPartition(ILongOperationThread longThread, FnMPartitionInfo fnMPartitionInfo, out LVMContainer? validFileSystem)
+        private bool ValidateLVMPartition(ILongOperationThread longThread, FnMPartitionInfo fnMPartitionInfo, out LVMContainer? container)
         {
-            validFileSystem = null;
+            container = null;
             if (longThread.IsAborted)
                 return false;
 
@@ -805,10 +805,10 @@ namespace NetFSTools.SearchPartitions
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
                 }
 
-                validFileSystem = LVMContainer.Create(__Space, fnMPartitionInfo, __FoundPartitions);
+                container = LVMContainer.Create(__Space, fnMPartitionInfo, __FoundPartitions);
                 // The container is kept on the entry so that ValidatePartition can carry it into
                 // the entry it returns.
-                fnMPartitionInfo.LVMContainer = validFileSystem;
+                fnMPartitionInfo.LVMContainer = container;
                 return true;
             }
             catch (Exception e)
@@ -970,11 +970,11 @@ namespace NetFSTools.SearchPartitions
             //This method has to validate all the boot sector formats supported. Editing this for new creation, please always
             //add the format to the last place
 
-            var benchmarkFrom = (uint)0;
+            var tagValue = (uint)0;
 
             // LVM is tested first and is not part of the else-if chain. If building the LVM header
             // throws, checking continues with the other formats.
-            if (__LVMBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+            if (__LVMBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
             {
                 if (longThread.IsAborted)
                     return __UnknownPartition;
@@ -996,7 +996,7 @@ namespace NetFSTools.SearchPartitions
                 }
             }
 
-            if (__ApfsBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+            if (__ApfsBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
             {
                 // The APFS block size and block count follow the object header and a 4-byte field.
                 // The size in 512-byte sectors is blockSize × blockCount / 512. For example, 4096
@@ -1008,7 +1008,7 @@ namespace NetFSTools.SearchPartitions
 
                 return new FnMPartitionInfo(FileSystemType.APFS, sectorStart, (long)(blockSize * blockCount / 512), label);
             }
-            else if (__NtfsSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+            else if (__NtfsSectorValidator.Validate(oneSector, null, ref tagValue) != default)
             {
                 if (longThread.IsAborted)
                     return __UnknownPartition;
@@ -1023,7 +1023,7 @@ namespace NetFSTools.SearchPartitions
                     LogException(longThread, e);
                 }
             }
-            else if (__ExFatBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+            else if (__ExFatBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
             {
                 if (longThread.IsAborted)
                     return __UnknownPartition;
@@ -1041,7 +1041,7 @@ namespace NetFSTools.SearchPartitions
                     LogException(longThread, e);
                 }
             }
-            else if (__Fat32BootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default || __Fat16BootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+            else if (__Fat32BootSectorValidator.Validate(oneSector, null, ref tagValue) != default || __Fat16BootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
             {
                 if (longThread.IsAborted)
                     return __UnknownPartition;
@@ -1079,7 +1079,7 @@ namespace NetFSTools.SearchPartitions
                 // of -2 or -1.
                 if ((ulong)sectorStart < __Space.ClusterCount - 2)
                 {
-                    if (__ExtBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+                    if (__ExtBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
                     {
                         if (longThread.IsAborted)
                             return __UnknownPartition;
@@ -1117,7 +1117,7 @@ namespace NetFSTools.SearchPartitions
                         // Unknown, and the HFS, XFS and BTRFS checks are not tried.
                         return __UnknownPartition;
                     }
-                    else if (__HfsVolumeHeaderValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+                    else if (__HfsVolumeHeaderValidator.Validate(oneSector, null, ref tagValue) != default)
                     {
                         if (longThread.IsAborted)
                             return __UnknownPartition;
@@ -1151,7 +1151,7 @@ namespace NetFSTools.SearchPartitions
 
                         return __UnknownPartition;
                     }
-                    else if (__XFSBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+                    else if (__XFSBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
                     {
                         if (longThread.IsAborted)
                             return __UnknownPartition;
@@ -1167,7 +1167,7 @@ namespace NetFSTools.SearchPartitions
                 // sectorStart - 128.
                 if ((ulong)sectorStart < __Space.ClusterCount - 128)
                 {
-                    if (__BTRFSBootSectorValidator.Validate(oneSector, null, ref benchmarkFrom) != default)
+                    if (__BTRFSBootSectorValidator.Validate(oneSector, null, ref tagValue) != default)
                     {
                         if (longThread.IsAborted)
                             return __UnknownPartition;
