@@ -618,7 +618,7 @@ namespace NetFSTools.SearchPartitions
                 {
                     if (__Space.ClusterCount <= start) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
-                    size = (ulong)(__Space.ClusterCount - (ulong)fnMPartitionInfo.StartSector);
+                    size = __Space.ClusterCount - (ulong)fnMPartitionInfo.StartSector;
                 }
 
 
@@ -654,7 +654,7 @@ namespace NetFSTools.SearchPartitions
                 {
                     if (__Space.ClusterCount <= (ulong)fnMPartitionInfo.StartSector) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
-                    size = (ulong)(__Space.ClusterCount - (ulong)fnMPartitionInfo.StartSector);
+                    size = __Space.ClusterCount - (ulong)fnMPartitionInfo.StartSector;
                 }
 
                 validFileSystem = new ExtFileSystem(__Space, start, size);
@@ -686,7 +686,7 @@ namespace NetFSTools.SearchPartitions
                 {
                     if (__Space.ClusterCount <= start) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
-                    size = (ulong)(__Space.ClusterCount - start);
+                    size = __Space.ClusterCount - start;
                 }
 
                 validFileSystem = new HfsFileSystem(__Space, start, size);
@@ -715,7 +715,7 @@ namespace NetFSTools.SearchPartitions
                     if (__Space.ClusterCount <= start) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
 
-                    size = (ulong)(__Space.ClusterCount - start);
+                    size = __Space.ClusterCount - start;
                 }
 
                 validFileSystem = new exFATFileSystem(__Space, start, size);
@@ -744,7 +744,7 @@ namespace NetFSTools.SearchPartitions
                     if (__Space.ClusterCount <= start) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
 
-                    size = (ulong)(__Space.ClusterCount - start);
+                    size = __Space.ClusterCount - start;
                 }
 
                 validFileSystem = new XFSFileSystem(__Space, start, size);
@@ -773,7 +773,7 @@ namespace NetFSTools.SearchPartitions
                     if (__Space.ClusterCount <= start) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
 
-                    size = (ulong)(__Space.ClusterCount - start);
+                    size = __Space.ClusterCount - start;
                 }
 
                 validFileSystem = new BTRFSFileSystem(__Space, start, size);
@@ -837,7 +837,7 @@ namespace NetFSTools.SearchPartitions
                     if (__Space.ClusterCount <= (ulong)fnMPartitionInfo.StartSector) return false;
                     LogException(longThread, new Exception(Str.Get("FileRecovery_PartitionOversizedWarning")));
 
-                    size = (ulong)(__Space.ClusterCount - start);
+                    size = __Space.ClusterCount - start;
                 }
 
 
