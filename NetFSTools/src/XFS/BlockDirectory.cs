@@ -24,8 +24,8 @@ namespace NetFSTools.XFS
                 // see https://xfs.wiki.kernel.org/Data_structures (Block)
                 XFSDirectoryHeader header = new XFSDirectoryHeader(segment, Inode.Superblock.IsFileSystemV5);
 
-                int leafCount = (int)segment.Size - TAIL_SIZE_IN_BYTES;
-                int leafEntryCount = CustomMarshaler.ReadInt32(segment.Data, leafCount);
+                int tailOffset = (int)segment.Size - TAIL_SIZE_IN_BYTES;
+                int leafEntryCount = CustomMarshaler.ReadInt32(segment.Data, tailOffset);
                 int availableSizeInBytes = (int)segment.Size - header.SizeInBytes - TAIL_SIZE_IN_BYTES;
 
                 if (availableSizeInBytes < 0 || leafEntryCount < 0 ||

@@ -29,8 +29,8 @@ public class XFSFreeSpaceManagement : IPartitionOccupiedSpace
 
 	public static XFSFreeSpaceManagement Create(XFSClusterSpace space, ulong partitionStartSector)
 	{
-		ulong sectorsInAllocationGroup = space.Superblock.AllocationGroupSizeInBlocks;
-		long offsetInSectorsForAGBlock = (long)sectorsInAllocationGroup * space.Superblock.BlockSizeInSectors;
+		ulong blocksInAllocationGroup = space.Superblock.AllocationGroupSizeInBlocks;
+		long offsetInSectorsForAGBlock = (long)blocksInAllocationGroup * space.Superblock.BlockSizeInSectors;
 		List<AllocationGroupFreeSpaceBlock> allocationGroups = new List<AllocationGroupFreeSpaceBlock>();
 
 		for (int allocationGroupIndex = 0; allocationGroupIndex < space.Superblock.AllocationGroupCount; allocationGroupIndex++)
