@@ -27,8 +27,7 @@ namespace NetFSTools.XFS.FileSystem
         {
             get
             {
-                XFSSuperblock superBlock = RootInode.Superblock;
-                return superBlock.ParsedFileSystemVersion.ToString();
+                return RootInode.Superblock.ParsedFileSystemVersion.ToString();
             }
         }
         public bool IsFSCaseSensitive { get; }

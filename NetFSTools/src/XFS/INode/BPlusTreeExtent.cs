@@ -23,9 +23,7 @@ public class BPlusTreeExtent : XFSExtent
 	{
 		XFSBPlusTreeHeader.RootNodeHeader rootNodeHeader = XFSBPlusTreeHeader.RootNodeHeader.Create(buffer, inode);
 		InternalNode<XFSExtentRecord> rootNode = new InternalNode<XFSExtentRecord>(rootNodeHeader, buffer, space, ParseExtentRecord);
-		XFSBPlusTree<XFSExtentRecord> extentBtree = new XFSBPlusTree<XFSExtentRecord>(rootNode);
-
-		return extentBtree;
+		return new XFSBPlusTree<XFSExtentRecord>(rootNode);
 	}
 
 	private static XFSExtentRecord ParseExtentRecord(Segment segment, ref ulong offset)

@@ -24,8 +24,7 @@ public class XFSExtentList : XFSExtent
 		for (int i = 0; i < extentCount; i++)
 		{
 			Segment recordSegment = buffer.Slice(offset, RECORD_SIZE_IN_BYTES);
-			XFSExtentRecord record = new XFSExtentRecord(recordSegment);
-			yield return record;
+			yield return new XFSExtentRecord(recordSegment);
 
 			offset += RECORD_SIZE_IN_BYTES;
 		}
