@@ -81,12 +81,12 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
         {
             throw new ArgumentException("Entry data is too short.");
         }
-        int num = 32;
+        int entryOffset = 32;
         FileName = "";
-        for (byte i = 0; i < continuations; num += 32, i++)
+        for (byte i = 0; i < continuations; entryOffset += 32, i++)
         {
-            byte entryType = Marshal.ReadByte(entryData.Data, num);
-            Segment auxData = entryData.Slice((uint)num, 32ul);
+            byte entryType = Marshal.ReadByte(entryData.Data, entryOffset);
+            Segment auxData = entryData.Slice((uint)entryOffset, 32ul);
             switch (entryType)
             {
             case 192:
