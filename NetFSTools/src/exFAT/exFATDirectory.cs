@@ -33,9 +33,9 @@ public class ExFATDirectory : ExFATFile, IFSDirectory, IFsFile
         for (; ; )
         {
             byte entryType = Marshal.ReadByte(clusterData.Data, (int)currentOffset);
-            if (entryType != 133)
+            if (entryType != ExFATConstants.ENTRY_FILE)
             {
-                if (entryType == 0)
+                if (entryType == ExFATConstants.ENTRY_EOD)
                 {
                     yield break;
                 }

@@ -28,19 +28,19 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
         get
         {
             FileAttributes result = 0;
-            if ((__FileEntry.attributes & 32) == 32)
+            if ((__FileEntry.attributes & ExFATConstants.ATTRIB_ARCH) == ExFATConstants.ATTRIB_ARCH)
             {
                 result |= FileAttributes.Archive;
             }
-            if ((__FileEntry.attributes & 2) == 2)
+            if ((__FileEntry.attributes & ExFATConstants.ATTRIB_HIDDEN) == ExFATConstants.ATTRIB_HIDDEN)
             {
                 result |= FileAttributes.Hidden;
             }
-            if ((__FileEntry.attributes & 4) == 4)
+            if ((__FileEntry.attributes & ExFATConstants.ATTRIB_SYSTEM) == ExFATConstants.ATTRIB_SYSTEM)
             {
                 result |= FileAttributes.System;
             }
-            if ((__FileEntry.attributes & 1) == 1)
+            if ((__FileEntry.attributes & ExFATConstants.ATTRIB_RO) == ExFATConstants.ATTRIB_RO)
             {
                 result |= FileAttributes.ReadOnly;
             }
@@ -52,13 +52,13 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
 
     public bool IsAlias => false;
 
-    public bool IsDirectory => (__FileEntry.attributes & 16) == 16;
+    public bool IsDirectory => (__FileEntry.attributes & ExFATConstants.ATTRIB_DIR) == ExFATConstants.ATTRIB_DIR;
 
     public ulong FileSize => __FileInfo.size;
 
     public uint StartCluster => __FileInfo.startCluster;
 
-    public bool IsFATChainValid => !((__FileInfo.flags & 2) == 2);
+    public bool IsFATChainValid => !((__FileInfo.flags & ExFATConstants.FLAG_FAT_CHAIN_INVALID) == ExFATConstants.FLAG_FAT_CHAIN_INVALID);
 
     public ExFATFileNameInfo(Segment entryData)
     {
@@ -66,7 +66,7 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
         {
             throw new ArgumentNullException();
         }
-        if (Marshal.ReadByte(entryData.Data) != 133)
+        if (Marshal.ReadByte(entryData.Data) != ExFATConstants.ENTRY_FILE)
         {
             throw new ArgumentException("Wrong entry type.");
         }
@@ -89,10 +89,10 @@ public class ExFATFileNameInfo : IFileNameInfo, IFileAttributes
             Segment auxData = entryData.Slice((uint)entryOffset, 32ul);
             switch (entryType)
             {
-            case 192:
+            case ExFATConstants.ENTRY_FILE_INFO:
                 __FileInfo = ParseFileInfo(auxData);
                 continue;
-            case 193:
+            case ExFATConstants.ENTRY_FILE_NAME:
                 break;
             default:
                 continue;
