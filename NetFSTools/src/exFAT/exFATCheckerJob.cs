@@ -48,11 +48,11 @@ public class exFATCheckerJob : BaseSpaceCheckerJob
         Segment mainBootSectorBytes = new Segment(BYTES_PER_SECTOR);
         Segment backupBootSectorBytes = new Segment(BYTES_PER_SECTOR);
         Space.ReadClusters(0ul, 1u, mainBootSectorBytes);
-        Space.ReadClusters(12ul, 1u, backupBootSectorBytes);
+        Space.ReadClusters(STANDART_SECTORS_COUNT_PER_BOOT, 1u, backupBootSectorBytes);
         for (int i = 0; i < (int)mainBootSectorBytes.Size; i++)
         {
             if (Marshal.ReadByte(mainBootSectorBytes.Data, i) != Marshal.ReadByte(backupBootSectorBytes.Data, i)
-                && (i < 106 || (i >= 108 && i < 112) || i >= 113))
+                && (i < VOLUME_FLAGS_OFFSET || (i >= VOLUME_FLAGS_OFFSET + VOLUME_FLAGS_SIZE && i < PERCENT_IN_USE_OFFSET) || i >= PERCENT_IN_USE_OFFSET + PERCENT_IN_USE_SIZE))
             {
                 return false;
             }
