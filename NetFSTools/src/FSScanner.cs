@@ -305,9 +305,9 @@ namespace NetFSTools
             // 5 MiB is trimmed down to a whole number of sectors, so every buffer splits evenly
             // into granularity-sized blocks; with 4096-byte sectors it stays 5242880.
             uint buffSize = 5242880;
-            uint bsperg = buffSize % __ScannerContext.SectorSize;
-            if (bsperg != 0)
-                buffSize -= bsperg;
+            uint remainder = buffSize % __ScannerContext.SectorSize;
+            if (remainder != 0)
+                buffSize -= remainder;
             
             
             __ScannedSpace = __ScannerContext.Space;
