@@ -187,12 +187,12 @@ namespace NetFSTools
                         StringsHelper.GetResource ( "NTFSException_InvalidAttrLength", new object [] { AttrLength } ) );
                 }
 
-                byte [] ariByte = new byte [ AttrLength ];
+                byte [] valueBytes = new byte [ AttrLength ];
 
                 IntPtr valueStart = new IntPtr ( Segment.Data.ToInt64 () + Offset + AttrValueOffset );
-                Marshal.Copy ( valueStart, ariByte, 0, (int) AttrLength );
+                Marshal.Copy ( valueStart, valueBytes, 0, (int) AttrLength );
 
-                return ariByte;
+                return valueBytes;
             }
         }
     }
