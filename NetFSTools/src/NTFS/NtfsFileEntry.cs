@@ -65,8 +65,8 @@ namespace NetFSTools.NTFS
         public bool HasAttrLists { get; }
         public bool HasNonResidentAttrLists { get; }
 
-        public bool IsDeleted => (__MftRecord.flags & 1) == 0;
-        public bool IsDirectoryEntry => (__MftRecord.flags & 2) != 0;
+        public bool IsDeleted => (__MftRecord.flags & (int)NTFSEntryFlags.InUse) == 0;
+        public bool IsDirectoryEntry => (__MftRecord.flags & (int)NTFSEntryFlags.Folder) != 0;
 
         public ushort LinkCount => __MftRecord.link_count;
 
