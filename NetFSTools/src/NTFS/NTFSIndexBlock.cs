@@ -111,7 +111,7 @@ namespace NetFSTools.NTFS
 
             while(currentEntryOffset + 16 < segment.Size)
             {
-                if((Marshal.ReadInt16(segment.Data, (Int32)currentEntryOffset + 12) & 2) == 2)
+                if((Marshal.ReadInt16(segment.Data, (Int32)currentEntryOffset + 12) & (int)INDEX_ENTRY_FLAGS.INDEX_ENTRY_END) == (int)INDEX_ENTRY_FLAGS.INDEX_ENTRY_END)
                 {
                     //Последний индекс, выходим.
                     break;
