@@ -594,10 +594,10 @@ namespace GUILib.Controls.HexEditor
         {
             byte[] selectedBytes = GetSelectedData();
             string hexString = HexEditorHelper.GetHexString(selectedBytes);
-            DataObject obj = new DataObject();
-            obj.SetData("ByteData", selectedBytes);
-            obj.SetData(DataFormats.Text, hexString);
-            System.Windows.Clipboard.SetDataObject(obj);
+            DataObject dataObject = new DataObject();
+            dataObject.SetData("ByteData", selectedBytes);
+            dataObject.SetData(DataFormats.Text, hexString);
+            System.Windows.Clipboard.SetDataObject(dataObject);
         }
 
         /// <summary>
@@ -984,9 +984,9 @@ namespace GUILib.Controls.HexEditor
                 // (-1, -1) means no anchor was recorded by a press. In that case the selection
                 // extends from its current end instead of from the clicked anchor.
                 ValueTuple<long, sbyte> lastMouseClick = __LastMouseClick;
-                long itemOne = lastMouseClick.Item1;
-                sbyte itemTwo = lastMouseClick.Item2;
-                if (itemOne == -1 && itemTwo == -1)
+                long clickLine = lastMouseClick.Item1;
+                sbyte clickElement = lastMouseClick.Item2;
+                if (clickLine == -1 && clickElement == -1)
                 {
                     ExtendSelection(visualLine, element);
                 }
@@ -1015,8 +1015,8 @@ namespace GUILib.Controls.HexEditor
             if (currentPosition.Y <= 10.0)
             {
                 EnableAutoScrolling(true);
-                Thread thread2 = new Thread(SlowlyScrollUp);
-                thread2.Start();
+                Thread thread = new Thread(SlowlyScrollUp);
+                thread.Start();
             }
         }
 
@@ -1357,26 +1357,26 @@ namespace GUILib.Controls.HexEditor
         public void BuildDataMapping()
         {
             __DataVisualMapping.Clear();
-            int i = OffsetSectionSize + SectionOffset;
-            int num = 0;
-            num += OffsetSectionSize;
-            num += SectionOffset;
-            num += GetHexStringLength();
-            num += SectionOffset;
+            int hexColumn = OffsetSectionSize + SectionOffset;
+            int textColumn = 0;
+            textColumn += OffsetSectionSize;
+            textColumn += SectionOffset;
+            textColumn += GetHexStringLength();
+            textColumn += SectionOffset;
             for (int j = 0; j < BytesPerLine; j++)
             {
                 if (j > 0 && j % BytesPerSubsection == 0)
                 {
-                    i += SubsectionOffset;
+                    hexColumn += SubsectionOffset;
                 }
                 else if (j > 0)
                 {
-                    i++;
+                    hexColumn++;
                 }
 
-                HexEditorElementDescriptor descriptor = new HexEditorElementDescriptor(i, i + 1, num + j, num + j, j);
+                HexEditorElementDescriptor descriptor = new HexEditorElementDescriptor(hexColumn, hexColumn + 1, textColumn + j, textColumn + j, j);
                 __DataVisualMapping.Add(descriptor);
-                i += 2;
+                hexColumn += 2;
             }
         }
 
@@ -1719,12 +1719,11 @@ namespace GUILib.Controls.HexEditor
 
                     break;
                 case HexEditorSelectionDirection.Left:
-                    int number = 1;
                     if (__Selection.LastElement > 0)
                     {
                         __Selection.Set(__Selection.LastLine, (sbyte)(__Selection.LastElement - 1));
                     }
-                    else if (__Selection.LastLine > number)
+                    else if (__Selection.LastLine > 1)
                     {
                         __Selection.Set(__Selection.LastLine - 1, (sbyte)(BytesPerLine - 1));
                         if (IsCaptionLine(__Selection.LastLine))
@@ -1735,13 +1734,13 @@ namespace GUILib.Controls.HexEditor
 
                     break;
                 case HexEditorSelectionDirection.Up:
-                    int num = 1;
-                    if (__Selection.LastLine > num)
+                    int firstDataLine = 1;
+                    if (__Selection.LastLine > firstDataLine)
                     {
                         __Selection.Set(__Selection.LastLine - 1, __Selection.LastElement);
                     }
 
-                    if (IsCaptionLine(__Selection.LastLine) && __Selection.LastLine >= num)
+                    if (IsCaptionLine(__Selection.LastLine) && __Selection.LastLine >= firstDataLine)
                     {
                         MoveSelectionTo(__Selection.LastLine - 1, __Selection.LastElement);
                     }
@@ -2238,7 +2237,7 @@ namespace GUILib.Controls.HexEditor
         /// </summary>
         public ChangedByteDescriptor[] DataWasSaved()
         {
-            List<ChangedByteDescriptor> list = new List<ChangedByteDescriptor>();
+            List<ChangedByteDescriptor> changedBytes = new List<ChangedByteDescriptor>();
             foreach (ulong offset in this.WriteCache.ChangedBytes)
             {
                 long sectorId = (long)offset / SectorSize;
@@ -2251,7 +2250,7 @@ namespace GUILib.Controls.HexEditor
                 byte cachedValue = this.WriteCache.GetValue(offset);
                 if (cachedValue != sourceValue)
                 {
-                    list.Add(new ChangedByteDescriptor((long)offset, sourceValue, cachedValue));
+                    changedBytes.Add(new ChangedByteDescriptor((long)offset, sourceValue, cachedValue));
                     (DataSource as DiskData).SetValue(offset, cachedValue);
                 }
             }
@@ -2275,7 +2274,7 @@ namespace GUILib.Controls.HexEditor
             }
 
             InvalidateVisibleLines();
-            return list.ToArray();
+            return changedBytes.ToArray();
         }
 
         /// <summary>
@@ -2398,9 +2397,9 @@ namespace GUILib.Controls.HexEditor
             // Every sector touched by the paste is read, and the first BAD one throws
             // DiskException before any byte is cached, so a paste never half-lands in a bad area.
             // The loop's last sector is computed as (start + length − 1) / SectorSize.
-            ulong index = startByte / SectorSize;
-            long num = (long)((startByte + (uint)availableLength - 1) / SectorSize);
-            for (long i = (long)index; i <= num; i++)
+            ulong firstSector = startByte / SectorSize;
+            long lastSector = (long)((startByte + (uint)availableLength - 1) / SectorSize);
+            for (long i = (long)firstSector; i <= lastSector; i++)
             {
                 (DataSource as DiskData)?.ReadSector(i, false);
                 if (DataSource.GetSectorState(i) == SectorState.BAD)
@@ -2503,12 +2502,12 @@ namespace GUILib.Controls.HexEditor
             // headroom, minus one line's worth per sector started. With 512-byte sectors and 40
             // rows, that is 35·16 = 560 bytes, minus ceil(560/512)·16 = 32, leaving 528 bytes, or
             // 33 lines.
-            uint internalMaxLinesPerContainer =
+            uint internalMaxBytesPerContainer =
                 (uint)(BytesPerLine * (int)(ActualHeight / CharSize.Height - 5.0));
-            internalMaxLinesPerContainer -=
-                (uint)(Math.Ceiling(internalMaxLinesPerContainer / (float)SectorSize) *
+            internalMaxBytesPerContainer -=
+                (uint)(Math.Ceiling(internalMaxBytesPerContainer / (float)SectorSize) *
                        (BytesPerLine - (double)(SectorSize % BytesPerLine)));
-            __ScrollBar.Maximum = internalVisualMaxLinesCount - internalMaxLinesPerContainer / BytesPerLine;
+            __ScrollBar.Maximum = internalVisualMaxLinesCount - internalMaxBytesPerContainer / BytesPerLine;
             __ScrollBar.LargeChange = internalLinesPerContainer;
             __ScrollBar.SmallChange = 1.0;
             __ScrollBar.ViewportSize = (double)internalLinesPerContainer / internalVisualMaxLinesCount;
@@ -2635,29 +2634,29 @@ namespace GUILib.Controls.HexEditor
             base.OnMouseWheel(e);
             if (__ScrollBar != null)
             {
-                long num;
+                long newScrollValue;
                 if (e.Delta < 0)
                 {
                     if (LastScrollbarValue + 8.0 < __ScrollBar.Maximum)
                     {
-                        num = (long)(LastScrollbarValue + 8.0);
+                        newScrollValue = (long)(LastScrollbarValue + 8.0);
                     }
                     else
                     {
-                        num = (long)__ScrollBar.Maximum;
+                        newScrollValue = (long)__ScrollBar.Maximum;
                     }
                 }
                 else if (LastScrollbarValue - 8.0 >= 0.0)
                 {
-                    num = (long)(LastScrollbarValue - 8.0);
+                    newScrollValue = (long)(LastScrollbarValue - 8.0);
                 }
                 else
                 {
-                    num = 0L;
+                    newScrollValue = 0L;
                 }
 
                 VerticalScrollBar_Scroll(__ScrollBar,
-                    new ScrollEventArgs(ScrollEventType.ThumbPosition, num));
+                    new ScrollEventArgs(ScrollEventType.ThumbPosition, newScrollValue));
                 e.Handled = true;
             }
         }
@@ -2812,13 +2811,13 @@ namespace GUILib.Controls.HexEditor
                     break;
                 }
 
-                byte? nullable = this.GetByte(startOffset + i);
-                if (!nullable.HasValue)
+                byte? value = this.GetByte(startOffset + i);
+                if (!value.HasValue)
                 {
                     break;
                 }
 
-                resultList.Add(nullable.Value);
+                resultList.Add(value.Value);
             }
 
             return resultList.ToArray();
