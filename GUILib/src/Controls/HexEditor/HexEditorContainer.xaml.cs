@@ -98,7 +98,7 @@ namespace GUILib.Controls.HexEditor
         public static int BytesPerSubsection = 8;
         public static byte SectionOffset = 4;
         public static byte SubsectionOffset = 2;
-        private readonly HexEditorControl __HexEditorHelper;
+        private readonly HexEditorControl __HexEditorControl;
 
         public delegate void LinkTemplateWasClickedEvent(params object[] args);
 
@@ -198,7 +198,7 @@ namespace GUILib.Controls.HexEditor
             CommandBindings.Add(new CommandBinding(__CalculateHashCommand, CalculateHash, CanCalculateHash));
             InputBindings.Add(new KeyBinding(__CalculateHashCommand,
                 new KeyGesture(Key.H, ModifierKeys.Control)));
-            __HexEditorHelper =
+            __HexEditorControl =
                 new HexEditorControl(new HexEditorContainerWorker(this, __Lines));
             UpdateColumnsWidthIfNeeded();
             DataInspector.OnBytesChanged += DataInspector_OnBytesChanged;
@@ -893,7 +893,7 @@ namespace GUILib.Controls.HexEditor
                 bytes = new byte[(uint)((DataSource as DiskData)!).ReadCount];
             }
 
-            __HexEditorHelper.FillWithLines(bytes, DataSource.FromOffset, default);
+            __HexEditorControl.FillWithLines(bytes, DataSource.FromOffset, default);
             SetScrollBarProperties();
             BuildDataMapping();
             BuildElementToByteTable();
@@ -1110,7 +1110,7 @@ namespace GUILib.Controls.HexEditor
                 MoveSelection(visualLine, element);
             }
 
-            HashSet<long> lbas = en(GetRealLineNumber(__Selection.StartLine) / LinesPerSector,
+            HashSet<long> lbas = InclusiveRange(GetRealLineNumber(__Selection.StartLine) / LinesPerSector,
                 GetRealLineNumber(__Selection.EndLine) / LinesPerSector).ToHashSet();
             if (lbas.Any(lba => DataSource.GetSectorState(lba) != SectorState.READY))
             {
@@ -2944,7 +2944,7 @@ namespace GUILib.Controls.HexEditor
         /// <summary>
         /// Yields every value from start through limit, inclusive.
         /// </summary>
-        internal static IEnumerable<long> en(long start, long limit)
+        internal static IEnumerable<long> InclusiveRange(long start, long limit)
         {
             while (start <= limit)
             {

@@ -8,17 +8,17 @@ namespace GUILib.Controls.HexEditor
     /// </summary>
     public class HexEditorControl
     {
-        private readonly HexEditorContainerWorker __CurrentHexViewerType;
-        public HexEditorControl(HexEditorContainerWorker currentHexViewerType)
+        private readonly HexEditorContainerWorker __Worker;
+        public HexEditorControl(HexEditorContainerWorker worker)
         {
-            __CurrentHexViewerType = currentHexViewerType;
+            __Worker = worker;
         }
 
         public HexEditorContainer HexEditorContainer
         {
             get
             {
-                return __CurrentHexViewerType.HexEditor;
+                return __Worker.HexEditor;
             }
         }
 
@@ -30,7 +30,7 @@ namespace GUILib.Controls.HexEditor
         {
             if (data != null && !token.IsCancellationRequested)
             {
-                __CurrentHexViewerType.FillWithLines(data, offset);
+                __Worker.FillWithLines(data, offset);
             }
         }
     }
