@@ -228,19 +228,19 @@ namespace GUILib.Controls.HexEditor
             IEnumerable<CaptionLine> caprionLines = from l in __Lines
                 where l.IsCaptionLine
                 select l as CaptionLine;
-            foreach (HexEditorLine line in caprionLines)
+            foreach (CaptionLine line in caprionLines)
             {
                 if (ShowTemplates)
                 {
-                    (line as CaptionLine)!.SelectTemplateCaptionItem -= this.CaptionLineWithTemplateWasChecked;
-                    (line as CaptionLine)!.SelectTemplateCaptionItem += this.CaptionLineWithTemplateWasChecked;
+                    line.SelectTemplateCaptionItem -= this.CaptionLineWithTemplateWasChecked;
+                    line.SelectTemplateCaptionItem += this.CaptionLineWithTemplateWasChecked;
                 }
 
                 if (IsLocateSectorsEnabled)
                 {
-                    (line as CaptionLine)!.IsLocateSectorsEnabled = true;
-                    (line as CaptionLine)!.LocateSector -= this.LineOnLocateSector;
-                    (line as CaptionLine)!.LocateSector += this.LineOnLocateSector;
+                    line.IsLocateSectorsEnabled = true;
+                    line.LocateSector -= this.LineOnLocateSector;
+                    line.LocateSector += this.LineOnLocateSector;
                 }
             }
         }
@@ -890,7 +890,7 @@ namespace GUILib.Controls.HexEditor
             }
             else
             {
-                bytes = new byte[(uint)((DataSource as DiskData)!).ReadCount];
+                bytes = new byte[((DataSource as DiskData)!).ReadCount];
             }
 
             __HexEditorControl.FillWithLines(bytes, DataSource.FromOffset, default);
