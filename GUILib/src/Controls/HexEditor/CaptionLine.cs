@@ -176,18 +176,18 @@ namespace GUILib.Controls.HexEditor
 
                 var innerRectDim = diameter - 2;
 
-                var q2 = new Rect(x + 1, y + 1, innerRectDim, innerRectDim);
+                var innerRect = new Rect(x + 1, y + 1, innerRectDim, innerRectDim);
 
 
                 drawingContext.DrawRoundedRectangle(Brushes.LightGray, null,
-                   q2, innerRectDim / 2, innerRectDim / 2);
+                   innerRect, innerRectDim / 2, innerRectDim / 2);
 
-                FormattedText t = new FormattedText("?", CultureInfo.CurrentCulture, FlowDirection, Typeface, 14, 
+                FormattedText questionMark = new FormattedText("?", CultureInfo.CurrentCulture, FlowDirection, Typeface, 14, 
                                                        Brushes.Gray);
 
-                Point textPoint = new Point(x + diameter / 2 - t.Width / 2, p.Y + this.Height / 2 - t.Height / 2);
+                Point textPoint = new Point(x + diameter / 2 - questionMark.Width / 2, p.Y + this.Height / 2 - questionMark.Height / 2);
 
-                drawingContext.DrawText(t, textPoint);
+                drawingContext.DrawText(questionMark, textPoint);
 
                 if (this.__QuestionMarkToolTip == null)
                 {
@@ -202,9 +202,9 @@ namespace GUILib.Controls.HexEditor
             if (IsLocateSectorsEnabled && this.IsVisible)
             {
                 CreateLocateSectorImage(drawingContext);
-                Point p2 = Mouse.PrimaryDevice.GetPosition(this);
+                Point mousePosition = Mouse.PrimaryDevice.GetPosition(this);
                 // The tooltip's open state is re-synced with the pointer position on each render.
-                this.__LocateSectorsToolTip.IsOpen = __LocateSectorBackgroundRect.Contains(p2);
+                this.__LocateSectorsToolTip.IsOpen = __LocateSectorBackgroundRect.Contains(mousePosition);
             }
         }
 
@@ -281,12 +281,12 @@ namespace GUILib.Controls.HexEditor
                 {
                     // The sector index is LineOffset / SectorSize. For example, offset 1024 with
                     // 512-byte sectors gives sector 2.
-                    long lineIndex = LineOffset / (long)this.SectorSize;
+                    long sector = LineOffset / (long)this.SectorSize;
 
                     // The hover highlight is dropped before LocateSector is raised.
                     this.__LocateSectorBackgroundBrush = new SolidColorBrush(Colors.Transparent);
 
-                    LocateSector?.Invoke(lineIndex);
+                    LocateSector?.Invoke(sector);
                 }
 
                 if (this.__QuestionMarkToolTip != null)

@@ -28,7 +28,7 @@ namespace GUILib.Controls.HexEditor
             __TemporaryArray.Clear();
             ulong bytePosition = startOffset;
             uint allBytesToFind = (uint)Values.Length;
-            bool isCurrent;
+            bool isMatch;
             // корректировка смещения для найденного  - currentOffset;
             if ((IsNext && allBytesToFind != 1 && bytePosition > (allBytesToFind - 2u)) ||
                 (IsNext && allBytesToFind == 1))
@@ -81,28 +81,28 @@ namespace GUILib.Controls.HexEditor
 
 
 
-                isCurrent = false;
+                isMatch = false;
 
                 if (__TemporaryArray.Count == allBytesToFind)
                 {
-                    isCurrent = true;
+                    isMatch = true;
                     __TemporaryArray.CopyTo(__Buffer, 0);
 
                     if (IsNext)
-                        for (int i = 0; ((i < __Buffer.Length) & isCurrent); i++)
+                        for (int i = 0; ((i < __Buffer.Length) & isMatch); i++)
                         {
                             if (Values[i] != __Buffer[i])
-                                isCurrent = false;
+                                isMatch = false;
                         }
                     else
-                        for (int i = __Buffer.Length - 1; ((i >= 0) & isCurrent); i--)
+                        for (int i = __Buffer.Length - 1; ((i >= 0) & isMatch); i--)
                         {
                             if (Values[allBytesToFind - i - 1] != __Buffer[i])
-                                isCurrent = false;
+                                isMatch = false;
                         }
                 }
 
-                if (isCurrent)
+                if (isMatch)
                 {
                     Finded(bytePosition);
                     return;

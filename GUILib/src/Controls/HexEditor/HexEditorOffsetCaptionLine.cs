@@ -98,18 +98,18 @@ namespace GUILib.Controls.HexEditor
 
             drawingContext.DrawRectangle(Background, null, new Rect(RenderSize));
 
-            double width0 = DrawMultiLanguageTextToPosition(drawingContext, offset, OffsetSectionSize + HexEditorContainer.SectionOffset);
+            double offsetCaptionEnd = DrawMultiLanguageTextToPosition(drawingContext, offset, OffsetSectionSize + HexEditorContainer.SectionOffset);
             // The hex caption is given at least BytesPerLine * 3 characters, the same width
             // GetHexString pads data lines to.
-            double width1 = DrawMultiLanguageTextToPosition(drawingContext, outputDataRepresentation, Math.Max(BytesPerLine * 3, outputDataRepresentation.Length) + HexEditorContainer.SectionOffset, width0);
+            double hexCaptionEnd = DrawMultiLanguageTextToPosition(drawingContext, outputDataRepresentation, Math.Max(BytesPerLine * 3, outputDataRepresentation.Length) + HexEditorContainer.SectionOffset, offsetCaptionEnd);
 
-            double width2 = width1;
+            double captionsEnd = hexCaptionEnd;
             if (DrawDataRepresentation)
             {
-                width2 = DrawMultiLanguageTextToPosition(drawingContext, dataRepresentationCaption, dataRepresentationCaption.Length + HexEditorContainer.SubsectionOffset, width1);
+                captionsEnd = DrawMultiLanguageTextToPosition(drawingContext, dataRepresentationCaption, dataRepresentationCaption.Length + HexEditorContainer.SubsectionOffset, hexCaptionEnd);
             }
             // CAPTION_ALIGNMENT adds extra width after the last caption.
-            Width = width2 + CAPTION_ALIGNMENT;
+            Width = captionsEnd + CAPTION_ALIGNMENT;
         }
 
         private double DrawMultiLanguageTextToPosition(DrawingContext drawingContext, string text, int textLength, double textOffset = 0)
