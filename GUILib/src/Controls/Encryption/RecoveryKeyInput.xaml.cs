@@ -78,11 +78,11 @@ namespace GUILib.Controls.Encryption
         /// </summary>
         private String RestrictInvalidChars(String text)
         {
-            Match ams = Regex.Match(text, NOT_VALID_SYMBOLS_PATTERT);
+            Match match = Regex.Match(text, NOT_VALID_SYMBOLS_PATTERT);
             String adjusted = text;
-            if (ams.Length > 0)
+            if (match.Length > 0)
             {
-                foreach (var group in ams.Groups)
+                foreach (var group in match.Groups)
                 {
                     adjusted = adjusted.Replace(group.ToString(), "");
                 }

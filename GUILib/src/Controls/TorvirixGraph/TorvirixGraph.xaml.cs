@@ -364,18 +364,18 @@ namespace GUILib.Controls.TorvirixGraph
                 return;
             }
 
-            var result = 0;
+            var maxIndex = 0;
             for (var i = 1; i < histogramData.Count; i++)
             {
                 if (record.OperationTime < histogramData[i].OperationTime)
                 {
                     record = histogramData[i];
-                    result = i;
+                    maxIndex = i;
                 }
             }
 
             MaxOperationTime = record.OperationTime;
-            __MaxElementIndex = result;
+            __MaxElementIndex = maxIndex;
         }
 
         /// <summary>

@@ -154,13 +154,13 @@ namespace GUILib.Controls.EntityMatching.UI
             if (string.IsNullOrEmpty(str))
                 return true;
 
-            if (!long.TryParse(str, out long filetime))
+            if (!long.TryParse(str, out long ticks))
                 return false;
 
             // Values are DateTime ticks, as written by ExportData. Zero or negative ticks leave
             // the date unchanged.
-            if (filetime > 0)
-                date = new DateTime(filetime);
+            if (ticks > 0)
+                date = new DateTime(ticks);
             return true;
         }
 

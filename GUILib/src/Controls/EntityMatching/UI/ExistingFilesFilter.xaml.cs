@@ -165,8 +165,8 @@ namespace GUILib.Controls.EntityMatching.UI
                 return false;
             }
 
-            var bs = HashStorage.DecodeHexStatic(value);
-            if (bs == null)
+            var entityHash = HashStorage.DecodeHexStatic(value);
+            if (entityHash == null)
             {
                 return false;
             }
@@ -174,22 +174,22 @@ namespace GUILib.Controls.EntityMatching.UI
             foreach(var pair in __Hashs)
             {
                 var key = pair.Key;
-                if (key.Length != bs.Length)
+                if (key.Length != entityHash.Length)
                 {
                     continue;
                 }
 
-                var flag = true;
+                var bytesEqual = true;
                 for (var i = 0 ; i < key.Length ; i++)
                 {
-                    if (bs[i] != key[i])
+                    if (entityHash[i] != key[i])
                     {
-                        flag = false;
+                        bytesEqual = false;
                         break;
                     }
                 }
 
-                if (flag)
+                if (bytesEqual)
                 {
                     return true;
                 }

@@ -279,11 +279,11 @@ public partial class FilterBox : UserControl, INotifyPropertyChanged
     private PropertyVersionSets GetHistory()
     {
         var history = new PropertyVersionSets();
-        var result  = new PropertyVersionSet();
+        var versionSet = new PropertyVersionSet();
 
-        result.Add(MODEL_PROPERTY_NAME, new Version(4, 3));
+        versionSet.Add(MODEL_PROPERTY_NAME, new Version(4, 3));
 
-        history.AddSet(result);
+        history.AddSet(versionSet);
 
         return history;
     }
