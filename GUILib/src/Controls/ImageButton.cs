@@ -52,11 +52,11 @@ namespace GUILib.Controls
 
         private static void OnCornerRadiusChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var ImageButton = sender as ImageButton;
+            var imageButton = sender as ImageButton;
             // The inner border radius is derived from the outer one whenever CornerRadius changes,
             // which keeps the two in step. InnerBorderCornerRadius has no public setter.
-            var InnerCornerRadius = UIHelper.GetNewInnerCornerRadius((CornerRadius)e.NewValue);
-            ImageButton?.SetValue(InnerBorderCornerRadiusProperty, InnerCornerRadius);
+            var innerCornerRadius = UIHelper.GetNewInnerCornerRadius((CornerRadius)e.NewValue);
+            imageButton?.SetValue(InnerBorderCornerRadiusProperty, innerCornerRadius);
         }
         #endregion
         #region Properties

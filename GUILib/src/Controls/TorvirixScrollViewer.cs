@@ -460,29 +460,29 @@ namespace GUILib.Controls
         /// </summary>
         internal void ScrollToTheLeft()
         {
-            double newVerticalTargetOffset = TargetHorizontalOffset;
-            newVerticalTargetOffset = NormalizeScrollPosition(
+            double newHorizontalTargetOffset = TargetHorizontalOffset;
+            newHorizontalTargetOffset = NormalizeScrollPosition(
                 this,
-                newVerticalTargetOffset - ScrollStep,
+                newHorizontalTargetOffset - ScrollStep,
                 Orientation.Horizontal
                 );
-            if (Math.Abs(newVerticalTargetOffset - TargetHorizontalOffset) > TOLERANCE)
+            if (Math.Abs(newHorizontalTargetOffset - TargetHorizontalOffset) > TOLERANCE)
             {
-                TargetHorizontalOffset = newVerticalTargetOffset;
+                TargetHorizontalOffset = newHorizontalTargetOffset;
             }
         }
 
         internal void ScrollToTheRight()
         {
-            double newVerticalTargetOffset = TargetHorizontalOffset;
-            newVerticalTargetOffset = NormalizeScrollPosition(
+            double newHorizontalTargetOffset = TargetHorizontalOffset;
+            newHorizontalTargetOffset = NormalizeScrollPosition(
                 this,
-                newVerticalTargetOffset + ScrollStep,
+                newHorizontalTargetOffset + ScrollStep,
                 Orientation.Horizontal
                 );
-            if (Math.Abs(newVerticalTargetOffset - TargetHorizontalOffset) > TOLERANCE)
+            if (Math.Abs(newHorizontalTargetOffset - TargetHorizontalOffset) > TOLERANCE)
             {
-                TargetHorizontalOffset = newVerticalTargetOffset;
+                TargetHorizontalOffset = newHorizontalTargetOffset;
             }
         }
 

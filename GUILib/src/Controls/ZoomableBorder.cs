@@ -207,13 +207,13 @@ namespace GUILib.Controls
                 return;
             }
 
-            var transforms = GetTranslateTransform(__Child);
-            var scaleTransforms = GetScaleTransform(__Child);
+            var translateTransform = GetTranslateTransform(__Child);
+            var scaleTransform = GetScaleTransform(__Child);
             // The drag vector is the start point minus the current point, so the translation moves
             // the opposite way from v and follows the cursor.
             Vector v = __Start - e.GetPosition(this);
-            double renderWidth = __Child.ActualWidth * (scaleTransforms.ScaleX);
-            double renderHeight = __Child.ActualHeight * (scaleTransforms.ScaleY);
+            double renderWidth = __Child.ActualWidth * (scaleTransform.ScaleX);
+            double renderHeight = __Child.ActualHeight * (scaleTransform.ScaleY);
             double renderTransformOriginX = __Child.RenderTransformOrigin.X;
             double renderTransformOriginY = __Child.RenderTransformOrigin.Y;
             // Extra size added on the origin side by scaling. Example: width 100, scale 1.4,
@@ -245,8 +245,8 @@ namespace GUILib.Controls
             {
                 tempY = topY;
             }
-            transforms.X = tempX;
-            transforms.Y = tempY;
+            translateTransform.X = tempX;
+            translateTransform.Y = tempY;
         }
 
         /// <summary>

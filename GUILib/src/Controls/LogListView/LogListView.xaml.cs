@@ -81,9 +81,9 @@ namespace GUILib.Controls.LogListView
             }
             set
             {
-                var __Visibility = (value ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
-                FilterPanel.Visibility = __Visibility;
-                FilterPanelBorder.Visibility = __Visibility;
+                var visibility = (value ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+                FilterPanel.Visibility = visibility;
+                FilterPanelBorder.Visibility = visibility;
             }
         }
 
