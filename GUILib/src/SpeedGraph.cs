@@ -1218,7 +1218,7 @@ public sealed class SpeedGraph : Control
 		}
 
 		// Y captions run bottom up with the same overlap rule.
-		var topCaptionBorder = (int)Height;
+		var topCaptionBorder = Height;
 		for(var i = 0; i < __HGuidesCount; i++)
 		{
 			if(__HGuidesCount == 0)

@@ -141,8 +141,8 @@ namespace GUILib.Controls
         {
             // A __MaxX or __MaxY of zero makes these factors infinite, and every plotted
             // coordinate then becomes non-finite.
-            __XScaleFactor =  (double)__Canvas.GraphDiagramCanvas.Width / __MaxX;
-            __YScaleFactor = (double)__Canvas.GraphDiagramCanvas.Height / __MaxY;           
+            __XScaleFactor =  __Canvas.GraphDiagramCanvas.Width / __MaxX;
+            __YScaleFactor = __Canvas.GraphDiagramCanvas.Height / __MaxY;           
         }
 
         protected virtual void AdoptToScreenScalingAndResolution()
