@@ -878,8 +878,8 @@ public sealed class SpeedGraph : Control
 	{
 		// Local counterparts of __LastNotCorrectedValue and __LastNotCorrectedX, restarted for
 		// each full pass.
-		var lastY = 0f;
-		long lastInvalidX = 0;
+		var lastNotCorrectedValue = 0f;
+		long lastNotCorrectedX = 0;
 
 		// первый проход по всем элементам графика
 		for(var x = 0; x < __DrawingRect.Width; x++)
@@ -906,11 +906,11 @@ public sealed class SpeedGraph : Control
 			// Проверка границ для условия ниже, чтобы корректно выводить края
 			if(x > 0 && Math.Abs(
 				(int)__GraphVertexLeft[x].Y - (int)__GraphVertexRight[x - 1].Y) == 1 &&
-				Math.Abs(__GraphVertexLeft[x].Y - lastY) < 1 &&
-				lastInvalidX >= x - 3)
+				Math.Abs(__GraphVertexLeft[x].Y - lastNotCorrectedValue) < 1 &&
+				lastNotCorrectedX >= x - 3)
 			{
-				// Same snapping rule as in AddValue, using the local lastY and lastInvalidX in
-				// place of the persistent fields.
+				// Same snapping rule as in AddValue, using the local lastNotCorrectedValue and
+				// lastNotCorrectedX in place of the persistent fields.
 				__GraphVertexLeft[x].Y = __GraphVertexRight[x - 1].Y;
 				if(progressesEqual)
 				{
@@ -921,16 +921,16 @@ public sealed class SpeedGraph : Control
 				__GraphVertexRight[x].Y = __DrawingRect.Y
 					+ __DrawingRect.Height - (progress2 * __CurrentVScale) - 1;
 
-				lastInvalidX = x;
-				lastY = __GraphVertexRight[x].Y;
+				lastNotCorrectedX = x;
+				lastNotCorrectedValue = __GraphVertexRight[x].Y;
 				continue;
 			}
 
 			__GraphVertexRight[x].Y = __DrawingRect.Y
 				+ __DrawingRect.Height - (progress2 * __CurrentVScale) - 1;
 
-			lastInvalidX = x;
-			lastY = __GraphVertexRight[x].Y;
+			lastNotCorrectedX = x;
+			lastNotCorrectedValue = __GraphVertexRight[x].Y;
 		}
 
 		ReCalcGuides();
@@ -968,11 +968,11 @@ public sealed class SpeedGraph : Control
 		}
 
 		// Выбор по максимальному значению по логарифму 
-		var tmp1 = __MaxY;
+		var reducedMaxY = __MaxY;
 		long toAdd = 1;
-		while(tmp1 > 10)
+		while(reducedMaxY > 10)
 		{
-			tmp1 /= 10;
+			reducedMaxY /= 10;
 			toAdd *= 10;
 		}
 
@@ -1321,14 +1321,14 @@ public sealed class SpeedGraph : Control
 		if(__MouseToolTipX != e.X || __MouseToolTipY != e.Y)
 		{
 			// For rect X 56, mouse X 306, width 500 and MaxX 100000 this gives 50,000.
-			var result = (double)((e.X - __DrawingRect.X) * __MaxX) / __DrawingRect.Width;
+			var sectorNumber = (double)((e.X - __DrawingRect.X) * __MaxX) / __DrawingRect.Width;
 
-			if(result >= 0 && result <= __MaxX)
+			if(sectorNumber >= 0 && sectorNumber <= __MaxX)
 			{
 				// A new ToolTip is created on each change of position inside the graph.
 				__SectorNumberToolTip?.Dispose();
 				__SectorNumberToolTip = new ToolTip();
-				__SectorNumberToolTip.SetToolTip(this, result.ToString("N0"));
+				__SectorNumberToolTip.SetToolTip(this, sectorNumber.ToString("N0"));
 				__MouseToolTipX = e.X;
 				__MouseToolTipY = e.Y;
 			}

@@ -162,14 +162,14 @@ namespace GUILib.Controls
             // The earliest run is always first so that it alone gets the star mark when captions
             // are drawn.
             var intervalSectionsToDraw = new List<IntervalSection> { GetFirstIntervalSection() };
-            var lastNonZeroSection = GetLastSignificantIntervalSection();
-            if (lastNonZeroSection != null)
+            var lastSignificantSection = GetLastSignificantIntervalSection();
+            if (lastSignificantSection != null)
             {
                 // The last long run is added only when it is a different run from the earliest
                 // one.
-                if (lastNonZeroSection.from != intervalSectionsToDraw[0].from)
+                if (lastSignificantSection.from != intervalSectionsToDraw[0].from)
                 {
-                    intervalSectionsToDraw.Add(lastNonZeroSection);
+                    intervalSectionsToDraw.Add(lastSignificantSection);
                 }
             }
             
@@ -255,8 +255,7 @@ namespace GUILib.Controls
                                     {
                                         intervalSectionsToDraw.Add(duplicate);
                                         duplicatesDrawn++;
-                                        int notFromDuplicatesPartStep = duplicatesPartStep;
-                                        j += notFromDuplicatesPartStep;
+                                        j += duplicatesPartStep;
                                     }
                                 }
                             } 
