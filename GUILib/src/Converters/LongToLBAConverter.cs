@@ -11,22 +11,22 @@ namespace GUILib.Converters
         {
             // Only the exact lowercase string "true" as parameter hides negative values; any other
             // parameter keeps them.
-            var reverse = parameter?.ToString() == "true";
-            return Convert(value, reverse);
+            var emptyIfNegative = parameter?.ToString() == "true";
+            return Convert(value, emptyIfNegative);
         }
 
         public static string Convert(object value, bool emptyIfNegative = false)
         {
-            long track;
+            long lba;
             // Only a boxed long is accepted; an int or other numeric type gives an empty string.
             if (value is long)
-                track = (long)value;
+                lba = (long)value;
             else
                 return "";
 
             // Formats with group separators and no decimals in the current culture, e.g. 1234567
             // becomes "1,234,567".
-            return emptyIfNegative && track < 0 ? "" : $"{track:N0}";
+            return emptyIfNegative && lba < 0 ? "" : $"{lba:N0}";
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

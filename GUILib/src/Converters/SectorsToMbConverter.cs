@@ -12,16 +12,16 @@ namespace GUILib.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            long sectorSize;
+            long sectorCount;
             // Only a boxed long is accepted; anything else shows 0.
             if (value is long)
-                sectorSize = (long)value;
+                sectorCount = (long)value;
             else
                 return 0;
 
             // Sector count times 512 bytes, divided by the mebibyte multiplier; integer division
             // truncates, e.g. 3000 sectors is 1,536,000 bytes, giving 1.
-            return (sectorSize * SECTOR_SIZE) / SizeType.MBytes.GetBinaryMultiplier();
+            return (sectorCount * SECTOR_SIZE) / SizeType.MBytes.GetBinaryMultiplier();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
