@@ -265,16 +265,16 @@ namespace GUILib
             for (int i = 0; i < childrenCount; i++)
             {
                 var child = VisualTreeHelper.GetChild(element, i);
-                var childOfChild = child as FrameworkElement;
-                if (childOfChild == null) continue;
+                var childElement = child as FrameworkElement;
+                if (childElement == null) continue;
 
-                if (child is T && childOfChild.Name.Equals(childName))
+                if (child is T && childElement.Name.Equals(childName))
                 {
                     foundChild = (T)child;
                     break;
                 }
 
-                foundChild = FindElementByName<T>(childOfChild, childName);
+                foundChild = FindElementByName<T>(childElement, childName);
                 if (foundChild != null) break;
             }
 

@@ -147,14 +147,14 @@ namespace GUILib.SectorTemplates
 				return;
 			}
 
-			var dockPanel = UIHelper.FindElementByName <Grid> (TreeView, "HierarchicalDataTemplateGrid");
+			var rowGrid = UIHelper.FindElementByName <Grid> (TreeView, "HierarchicalDataTemplateGrid");
 
 			// The value column gets the width left after 60 and the offset and field columns of
 			// the first row grid. For example, 500 - 60 - 40 - 150 = 250. Results of 100 or less
 			// become 100.
 			double valueWidth = ActualWidth - 60;
 
-			var columns = dockPanel?.ColumnDefinitions;
+			var columns = rowGrid?.ColumnDefinitions;
 
 			if (columns?.Count > 1)
 			{
@@ -432,7 +432,7 @@ namespace GUILib.SectorTemplates
 
 			// NumberStyles.Number with the current culture, so group separators are allowed. Text
 			// that is not a number throws.
-			var idx = long.Parse (item.Value, NumberStyles.Number);
+			var linkValue = long.Parse (item.Value, NumberStyles.Number);
 
 			string rootTemplateName = __RootShortInfoCollection[__SelectedTemplateRootIndex].Name;
 
@@ -441,13 +441,13 @@ namespace GUILib.SectorTemplates
 			    rootTemplateName.Equals (Str.Get ("Templates_ExtendedBootRecord_ExtendedBootRecord")))
 			{
 				// Даже если это негодный сектор, всё равно функция посчитает даже для негодного сектора корректно.
-				sectorToMigrateTo = item.LinkValueToSector (idx, __FirstEbrEntrySector);
+				sectorToMigrateTo = item.LinkValueToSector (linkValue, __FirstEbrEntrySector);
 			}
 			else if (rootTemplateName.Equals (Str.Get ("Templates_GUIDPartitionTable_GUIDPartitionTable")) ||
 			         rootTemplateName.Equals (Str.Get ("Templates_GUIDPartitionHeader_GUIDPartitionHeader")))
 			{
 				// Для случая GPT мы не высчитываем номера секторов, а сразу даём LBA
-				sectorToMigrateTo = idx;
+				sectorToMigrateTo = linkValue;
 			}
 			else
 			{
@@ -462,7 +462,7 @@ namespace GUILib.SectorTemplates
 				// sectors per cluster and the root at sector 2048 gives 4 * 8 + 2048 = 2080. The
 				// root sector is taken as the first "#" followed by digits in FullName, and
 				// Matches[0] throws if the caption has none.
-				sectorToMigrateTo = idx * sectorsPerCluster + rootTemplateOffset;
+				sectorToMigrateTo = linkValue * sectorsPerCluster + rootTemplateOffset;
 			}
 
 			// LinkTemplateWasClicked is raised before ParsedSectorChanged.
@@ -493,10 +493,10 @@ namespace GUILib.SectorTemplates
 				return sectorsPerCluster;
 			}
 
-			long sector = Convert.ToInt64 (node.Value);
-			if (sector > 0)
+			long value = Convert.ToInt64 (node.Value);
+			if (value > 0)
 			{
-				sectorsPerCluster = sector;
+				sectorsPerCluster = value;
 			}
 
 			return sectorsPerCluster;

@@ -48,12 +48,12 @@ public class DocumentPaginatorWrapper : DocumentPaginator
             var posy = page.Size.Height - text.LineHeight - 20;
             dc.DrawText(text, new Point(posx, posy));
         }
-        ContainerVisual c = new ContainerVisual();
-        c.Children.Add(page.Visual);
+        ContainerVisual smallerPage = new ContainerVisual();
+        smallerPage.Children.Add(page.Visual);
         // Scales content to 95% and shifts it by 2.5% of the content box to center it: a 700-wide
         // box yields 665 wide at offset 17.5.
-        c.Transform = new MatrixTransform(0.95, 0, 0, 0.95, 0.025 * page.ContentBox.Width, 0.025 * page.ContentBox.Height);
-        newpage.Children.Add(c);
+        smallerPage.Transform = new MatrixTransform(0.95, 0, 0, 0.95, 0.025 * page.ContentBox.Width, 0.025 * page.ContentBox.Height);
+        newpage.Children.Add(smallerPage);
         newpage.Children.Add(title);
         // Margin offset applies to the whole page, and Move shifts the reported boxes by the same
         // amount.
