@@ -53,8 +53,7 @@ namespace GUILib
             set
             {
                 // Long paths are shortened line by line before display.
-                var nw = ShorterFileNameDevices(value);
-                __DeviceName = nw;
+                __DeviceName = ShorterFileNameDevices(value);
                 OnPropertyChanged();
             }
         }
