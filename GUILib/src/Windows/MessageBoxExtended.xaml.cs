@@ -56,10 +56,10 @@ namespace GUILib.Windows
 
         private static Button CreateButton (string content)
         {
-            Button MessageBoxButton = new Button { Content = content, Margin = new Thickness (8, 0, 0, 0), Width = System.Double.NaN };
+            Button button = new Button { Content = content, Margin = new Thickness (8, 0, 0, 0), Width = System.Double.NaN };
             // The first button added becomes the default, so Enter presses it.
-            MessageBoxButton.IsDefault = MessageBoxExtended.__Window.__ButtonsStackPanel.Children.Count == 0;
-            MessageBoxButton.Click += new RoutedEventHandler (btn_Click);
+            button.IsDefault = MessageBoxExtended.__Window.__ButtonsStackPanel.Children.Count == 0;
+            button.Click += new RoutedEventHandler (btn_Click);
             // This runs before the button is added, so a count of zero means this is the first
             // button. These assignments overwrite the defaultResult from Show: OK first, then
             // Cancel, leaves Cancel, which is what Escape returns.
@@ -75,53 +75,53 @@ namespace GUILib.Windows
             }
             else if (__Result != MessageBoxExtendedResult.Cancel)
                 __Grayed = true;
-            return MessageBoxButton;
+            return button;
         }
 
         private static ImageSource CreateImage (MessageBoxExtendedImage icon)
         {
-            System.Drawing.Icon IconHandle;
+            System.Drawing.Icon systemIcon;
             switch (icon)
             {
                 case MessageBoxExtendedImage.Asterisk:
-                    IconHandle = System.Drawing.SystemIcons.Asterisk;
+                    systemIcon = System.Drawing.SystemIcons.Asterisk;
                     break;
 
                 case MessageBoxExtendedImage.Error:
-                    IconHandle = System.Drawing.SystemIcons.Error;
+                    systemIcon = System.Drawing.SystemIcons.Error;
                     break;
 
                 case MessageBoxExtendedImage.Exclamation:
-                    IconHandle = System.Drawing.SystemIcons.Exclamation;
+                    systemIcon = System.Drawing.SystemIcons.Exclamation;
                     break;
 
                 case MessageBoxExtendedImage.Hand:
-                    IconHandle = System.Drawing.SystemIcons.Hand;
+                    systemIcon = System.Drawing.SystemIcons.Hand;
                     break;
 
                 case MessageBoxExtendedImage.Information:
-                    IconHandle = System.Drawing.SystemIcons.Information;
+                    systemIcon = System.Drawing.SystemIcons.Information;
                     break;
 
                 case MessageBoxExtendedImage.Question:
-                    IconHandle = System.Drawing.SystemIcons.Question;
+                    systemIcon = System.Drawing.SystemIcons.Question;
                     break;
 
                 case MessageBoxExtendedImage.Shield:
-                    IconHandle = System.Drawing.SystemIcons.Shield;
+                    systemIcon = System.Drawing.SystemIcons.Shield;
                     break;
 
                 case MessageBoxExtendedImage.Warning:
-                    IconHandle = System.Drawing.SystemIcons.Warning;
+                    systemIcon = System.Drawing.SystemIcons.Warning;
                     break;
 
                 // Any value not listed falls back to the application icon.
                 default:
-                    IconHandle = System.Drawing.SystemIcons.Application;
+                    systemIcon = System.Drawing.SystemIcons.Application;
                     break;
             }
             // The GDI icon is encoded to PNG and decoded again so WPF gets an ImageSource.
-            System.Drawing.Bitmap Bitmap = IconHandle.ToBitmap ();
+            System.Drawing.Bitmap Bitmap = systemIcon.ToBitmap ();
             MemoryStream MS = new MemoryStream ();
             Bitmap.Save (MS, System.Drawing.Imaging.ImageFormat.Png);
             // Save leaves the stream at its end, and the decoder reads from the current position.
