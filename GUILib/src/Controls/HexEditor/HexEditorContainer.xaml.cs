@@ -1223,8 +1223,8 @@ namespace GUILib.Controls.HexEditor
                 return;
             }
 
-            byte result = 0;
-            if (!byte.TryParse(e.Text, NumberStyles.HexNumber, null, out result))
+            byte digit = 0;
+            if (!byte.TryParse(e.Text, NumberStyles.HexNumber, null, out digit))
             {
                 return;
             }
@@ -1234,7 +1234,7 @@ namespace GUILib.Controls.HexEditor
                 return;
             }
 
-            ModifyCurrentElement(result, true, true);
+            ModifyCurrentElement(digit, true, true);
         }
 
         /// <summary>
