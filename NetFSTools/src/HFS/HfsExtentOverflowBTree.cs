@@ -173,19 +173,9 @@ namespace NetFSTools.HFS
                     // We skipped all of the records and have not yet analized record with target key.
                     if (!targetRecordAnalized)
                     {
-                        if (nodeDescriptor.fLink == 0)
+                        foreach (KeyValuePair<UInt32, ExtentObject> item in GetAdditionalDataStream<ExtentKey, ExtentObject>(lastPointedNode, fileID, visitedNodes))
                         {
-                            foreach (KeyValuePair<UInt32, ExtentObject> item in GetAdditionalDataStream<ExtentKey, ExtentObject>(lastPointedNode, fileID, visitedNodes))
-                            {
-                                yield return item;
-                            }
-                        }
-                        else
-                        {
-                            foreach (KeyValuePair<uint, ExtentObject> item in GetAdditionalDataStream<ExtentKey, ExtentObject>(lastPointedNode, fileID, visitedNodes))
-                            {
-                                yield return item;
-                            }
+                            yield return item;
                         }
                     }
                     break;
