@@ -2160,7 +2160,7 @@ namespace ScriptEngine
 					string numValue = sToken.StartsWith("0X") ? sToken.Substring(2) : sToken;
 
 					long number;
-					if (!IsLikeDoubleValue(numValue) && long.TryParse(numValue, System.Globalization.NumberStyles.AllowHexSpecifier, null, out number))
+					if (!IsLikeDoubleValue(numValue) && long.TryParse(numValue, sToken.StartsWith("0X") ? System.Globalization.NumberStyles.AllowHexSpecifier : System.Globalization.NumberStyles.None, null, out number))
 					{
 						parsedType = "LONG";
 					}
@@ -2171,8 +2171,8 @@ namespace ScriptEngine
 						parsedType = "STRING";
 					}
 
-					// boolean
-					else if (__FalseBooleanValues.Contains(sToken) || __TrueBooleanValues.Contains(sToken))
+					// boolean; a declared variable such as n or on keeps its own type
+					else if (!fieldTypes.ContainsKey(sToken) && (__FalseBooleanValues.Contains(sToken.ToLower()) || __TrueBooleanValues.Contains(sToken.ToLower())))
 					{
 						parsedType = "BOOL";
 					}
@@ -2305,7 +2305,7 @@ namespace ScriptEngine
 
 		private static string GetTypeName(string methodName, bool isIndexerUsed)
 		{
-			Type propType = (__BlockMethods.Contains(methodName.ToUpperInvariant()) ? typeof(Block) : typeof(Result)).GetMethod(methodName)?.ReturnType;
+			Type propType = (__BlockMethods.Contains(methodName.ToUpperInvariant()) ? typeof(Block) : typeof(Result)).GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.ReturnType;
 
 			if (propType == typeof(long))
 			{
@@ -2322,9 +2322,8 @@ namespace ScriptEngine
 				return "String";
 			}
 
-			// propType is null when the method is not found on the chosen type, and this line then
-			// throws NullReferenceException. The caller's checks make sure the name is a method of
-			// Result or Block.
+			// The caller's checks make sure the name is a method of Result or Block; it is looked up
+			// whatever its case (OK, Number).
 			var arrayType = GetArrayElementTypeName(GetCsharpTypeName(propType.Name.ToLower()), isIndexerUsed);
 
 			if (!string.IsNullOrEmpty(arrayType))

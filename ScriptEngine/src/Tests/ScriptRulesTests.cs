@@ -69,6 +69,17 @@ namespace ScriptEngine.Tests
             Assert.AreEqual("byte[] b = new byte[] {(byte)0x10,(byte) 200};", Parse("b = new {0x10, 200}").Trim());
         }
 
+        // Literals and declared variables in an expression: a name of hex letters keeps its
+        // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
+        [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
+        [TestCase("b = true & false", "boolean b = true & false;")]
+        [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
+        public void TypesExpressions(string script, string lastLine)
+        {
+            var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
+            Assert.AreEqual(lastLine, lines[lines.Length - 1].Trim());
+        }
+
         // Line and position count from 0 in the trimmed script line; -1 is a name at the line's
         // start. A quoted value's position is its first character inside the quotes.
         [TestCase("Repeat 3\n  Repeat 11", typeof(ParameterValueException), 1, 7)] // MaxValue
