@@ -42,10 +42,21 @@ public class ExtentList : IEnumerable<Extent>, ICloneable, ISerializable
     /// <param name="extents">Initial extent list</param>
     public ExtentList( IList<Extent> extents )
     {
-        // The caller's list is kept by reference, and LowestVcn, HighestVcn, FragmentCount and
-        // MappingLength are not computed from it. They stay at their initial values until mappings
-        // are added.
+        // The caller's list is kept by reference. Its extents, in VCN order as AddMapping keeps
+        // them, give LowestVcn, HighestVcn, FragmentCount and MappingLength.
         __Extents = extents;
+        foreach ( var extent in extents )
+        {
+            // As in AddMapping, only a VCN gap starts a new fragment.
+            if ( FragmentCount == 0 || HighestVcn + 1 != extent.Vcn )
+            {
+                FragmentCount++;
+            }
+
+            LowestVcn = Math.Min( LowestVcn, extent.Vcn );
+            HighestVcn = extent.Vcn + extent.Length - 1;
+            MappingLength += extent.Length;
+        }
     }
 
     /// <summary>

@@ -74,6 +74,18 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void AnExtentListMadeFromExtentsHasTheirBoundsFragmentsAndLength()
+        {
+            var built = new ExtentList();
+            built.AddMapping(2, 100, 4);
+            built.AddMapping(6, 300, 2);
+            built.AddMapping(10, 50, 1);
+            var made = new ExtentList(built.ToList());
+            Assert.AreEqual(built, made);
+            Assert.AreEqual(7ul, made.MappingLength);
+        }
+
+        [Test]
         public void BlocksLargerThanAClusterEndWithTheShortLastBlock()
         {
             using var space = new OsFileSpace(__ImagePath, OsFileOpenMode.ReadOnly);
