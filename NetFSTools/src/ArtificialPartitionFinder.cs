@@ -59,10 +59,10 @@ namespace NetFSTools
           for (int k = 0; k < placementPositions.Count; k++)
           {
             // Unsigned subtraction wraps when the placement lies after the signature, and the cast
-            // to int then yields a negative distance.
+            // to int then yields a negative distance, which is no start.
             int distance = (int)(sigPositions[j] - placementPositions[k]);
             // Only multiples of 63 sectors are kept as candidate starts.
-            if (distance % 63 != 0)
+            if (distance < 0 || distance % 63 != 0)
             {
               continue;
             }

@@ -51,6 +51,31 @@ namespace NetFSTools.Tests
         }
 
         [Test]
+        public void APlacementAfterItsSignatureProposesNoStart()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "netfstools-scan-" + Guid.NewGuid() + ".img");
+            File.WriteAllBytes(path, new byte[1 << 20]);
+            try
+            {
+                using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+                var context = new FSScannerContext(new ClusterLinearizer(space), 512);
+                // A signature at sector 126: the placement 63 gives the start 63; 189 lies after it.
+                context.AddFileSignatureSector(0, 126);
+                context.AddFilePlacement(0, 63);
+                context.AddFilePlacement(0, 189);
+                var finder = new ArtificialPartitionFinder(context, 4, 0);
+                finder.Start();
+                finder.WaitCompletion();
+
+                Assert.AreEqual(63, context.Partitions.Single().StartingSector);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Test]
         public void ALoneCandidateStartIsProposedToTheEndOfTheSpace()
         {
             // One JPEG on an NTFS volume at sector 4032 of 32 MiB: one signature, one placement.
