@@ -123,16 +123,18 @@ namespace Common.DataStructures
             Contract.Requires<ArgumentNullException>(key != null, "key");
             Contract.Requires<ArgumentNullException>(newKey != null, "newKey");
 
-            // The stored value is discarded: the replacement node carries only the new key, so its
-            // Value is the type's default.
+            PriorityQueueNode<TKey, TValue> node = new PriorityQueueNode<TKey, TValue>()
+            {
+                Key   = key
+            };
+
+            // The replacement node carries the new key and the stored value.
             __Heap.Modify(
+                node,
                 new PriorityQueueNode<TKey, TValue>()
                 {
-                    Key   = key
-                },
-                new PriorityQueueNode<TKey, TValue>()
-                {
-                    Key   = newKey
+                    Key   = newKey,
+                    Value = __Heap.First(node.Equals).Value
                 });
         }
 
