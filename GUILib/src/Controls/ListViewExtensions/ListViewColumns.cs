@@ -10,8 +10,9 @@ namespace GUILib.Controls.ListViewExtensions
         #region public bool Stretch
 
         /// <summary>
-        /// The coerce callback hooks Loaded and SizeChanged. Coercion runs only when the property
-        /// is set, so a ListView that only has the default value gets no stretching.
+        /// The coerce callback hooks Loaded and SizeChanged when the value is true and unhooks them
+        /// when it is false. Coercion runs only when the property is set, so a ListView that only
+        /// has the default value gets no stretching.
         /// </summary>
         public static readonly DependencyProperty StretchProperty = DependencyProperty.RegisterAttached("Stretch",
             typeof(bool), typeof(ListViewColumns), new UIPropertyMetadata(true, null, OnCoerceStretch));
@@ -49,16 +50,21 @@ namespace GUILib.Controls.ListViewExtensions
 
         public static object OnCoerceStretch(DependencyObject source, object value)
         {
-            // Only ListViews may carry Stretch. The handlers are hooked for any value, including
-            // false, and the value is returned unchanged.
+            // Only ListViews may carry Stretch. The handlers are hooked only while the value is
+            // true, and the value is returned unchanged.
             if (!(source is ListView))
             {
                 throw new ArgumentException("This property may only be used on ListViews");
             }
 
             ListView lv = source as ListView;
-            lv.Loaded += ListView_Loaded;
-            lv.SizeChanged += ListView_SizeChanged;
+            lv.Loaded -= ListView_Loaded;
+            lv.SizeChanged -= ListView_SizeChanged;
+            if ((bool)value)
+            {
+                lv.Loaded += ListView_Loaded;
+                lv.SizeChanged += ListView_SizeChanged;
+            }
             return value;
         }
 
