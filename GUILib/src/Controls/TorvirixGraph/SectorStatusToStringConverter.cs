@@ -13,9 +13,9 @@ namespace GUILib.Controls.TorvirixGraph
                 return "";
             }
 
-            // value is typed as object, so this returns the enum member name, not the localised
-            // text from SectorStatusExtensions.
-            return value.ToString();
+            // The enum's own ToString hides the extension, so it is called statically for the
+            // localised text.
+            return SectorStatusExtensions.ToString((SectorStatus)value);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
