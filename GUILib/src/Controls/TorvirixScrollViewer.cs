@@ -491,7 +491,7 @@ namespace GUILib.Controls
             double newVerticalTargetOffset = TargetVerticalOffset;
             newVerticalTargetOffset = NormalizeScrollPosition(
                 this,
-                newVerticalTargetOffset + ScrollStep,
+                newVerticalTargetOffset - ScrollStep,
                 Orientation.Vertical
                 );
             if (Math.Abs(newVerticalTargetOffset - TargetVerticalOffset) > TOLERANCE)
@@ -505,7 +505,7 @@ namespace GUILib.Controls
             double newVerticalTargetOffset = TargetVerticalOffset;
             newVerticalTargetOffset = NormalizeScrollPosition(
                 this,
-                newVerticalTargetOffset - ScrollStep,
+                newVerticalTargetOffset + ScrollStep,
                 Orientation.Vertical
                 );
             if (Math.Abs(newVerticalTargetOffset - TargetVerticalOffset) > TOLERANCE)
