@@ -112,13 +112,14 @@ namespace NetFSTools.LVM
 
 
             var volumeGroup = bootSector.VolumeGroup;
-            // allClusterSpaces is matched to PhysicalVolumes by index. It holds the matches in
-            // discovery order and the main volume last, so the pairing only holds when that order
-            // matches the metadata order.
+            // allClusterSpaces holds the matches in discovery order and the main volume last, as
+            // allBootSectors does. Each space is paired with the physical volume whose Id, without
+            // dashes, matches its label's UUID, so the metadata order does not matter.
+            List<LVMContainerBootSector> allBootSectors = anotherBootSectors.Append(bootSector).ToList();
             for (int m = 0; m < volumeGroup.PhysicalVolumes.Count; ++m)
             {
                 allPhysicalVolumes.Add(
-                    new LVMPhysicalVolumeReadable(allClusterSpaces[m], volumeGroup.ExtentSizeInSectors, volumeGroup.PhysicalVolumes[m])
+                    new LVMPhysicalVolumeReadable(allClusterSpaces[m], volumeGroup.ExtentSizeInSectors, volumeGroup.PhysicalVolumes.First(pv => pv.IdWithoutDashes == allBootSectors[m].PVHeaders.Item2.UUID))
                 );
             }
 

@@ -181,11 +181,11 @@ creation_time = 1600000000
         /// <summary>
         /// The partition entry a search gives for the label it found.
         /// </summary>
-        private static FnMPartitionInfo LabelPartition(IClusterSpace space)
+        private static FnMPartitionInfo LabelPartition(IClusterSpace space, ulong start = 0)
         {
-            ulong? labelLBA = LVMContainerBootSector.FindBootSectorLBA(space, 0);
-            Assert.AreEqual(1ul, labelLBA);
-            return new FnMPartitionInfo(FileSystemType.LVM, 0, (long)space.ClusterCount, "pv")
+            ulong? labelLBA = LVMContainerBootSector.FindBootSectorLBA(space, start);
+            Assert.AreEqual(start + 1, labelLBA);
+            return new FnMPartitionInfo(FileSystemType.LVM, (long)start, (long)(space.ClusterCount - start), "pv")
             {
                 UseCustomBootSector = true,
                 CustomBootSectorLBA = (long)labelLBA
@@ -273,10 +273,10 @@ creation_time = 1600000000
             }, messages);
         }
 
-        [Test]
-        public void CreateGivesNothingWhenAnotherPhysicalVolumeOfTheGroupIsMissing()
-        {
-            string path = WriteImage("two-pvs.img", metadata => metadata.Replace("physical_volumes {\n", @"physical_volumes {
+        /// <summary>
+        /// Lists a second physical volume, pv1, ahead of pv0 in the group.
+        /// </summary>
+        private static string WithPv1(string metadata) => metadata.Replace("physical_volumes {\n", @"physical_volumes {
 pv1 {
 id = ""Mn12Bv-34Cx-56Zl-78Kj-90Hg-12Fd-34SaPo""
 device = ""/dev/sdc""
@@ -284,10 +284,43 @@ dev_size = 14336
 pe_start = 2048
 pe_count = 6
 }
-"));
+");
+
+        [Test]
+        public void CreateGivesNothingWhenAnotherPhysicalVolumeOfTheGroupIsMissing()
+        {
+            string path = WriteImage("two-pvs.img", WithPv1);
             using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
             var partition = LabelPartition(space);
             Assert.IsNull(LVMContainer.Create(space, partition, new List<FnMPartitionInfo> { partition }));
+        }
+
+        [Test]
+        public void CreatePairsEachPhysicalVolumeWithThePartitionOfItsLabel()
+        {
+            // pv0 starts the disk and pv1 follows it. pv1 is listed first in the metadata and
+            // Create starts from pv1's label. lv_data's second segment moves to pv1, and pv1's
+            // copy of extents 0-1 is wiped, so a wrong pairing finds no file system.
+            Func<string, string> edit = metadata => WithPv1(metadata).Replace("\"pv0\", 4", "\"pv1\", 4");
+            byte[] pv0 = File.ReadAllBytes(WriteImage("pv0.img", edit));
+            byte[] pv1 = File.ReadAllBytes(WriteImage("pv1.img", edit, image =>
+            {
+                Array.Clear(image, (int)PeStart, 2 * ExtentSize);
+                Encoding.ASCII.GetBytes("Mn12Bv34Cx56Zl78Kj90Hg12Fd34SaPo").CopyTo(image, 512 + 32);
+            }));
+            string path = Path.Combine(__Folder, "pv0-pv1.img");
+            File.WriteAllBytes(path, pv0.Concat(pv1).ToArray());
+            using var space = new OsFileSpace(path, OsFileOpenMode.ReadOnly);
+            var first = LabelPartition(space);
+            var second = LabelPartition(space, (ulong)pv0.Length / 512);
+            var container = LVMContainer.Create(space, second, new List<FnMPartitionInfo> { first, second });
+
+            var fs = container.GetFileSystems(null).Single().ValidFileSystem;
+            IFileNameInfo info = fs.EnumDirContents(fs.RootDirectory).Single(i => i.FileName == "data.bin");
+            ILinearSpace stream = fs.FileForDescriptor(info.Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            using var buffer = new Segment(stream.Size);
+            stream.ReadData(0, (uint)stream.Size, buffer);
+            CollectionAssert.AreEqual(__Data, buffer.GetByteArray());
         }
 
         [Test]
