@@ -61,7 +61,10 @@ namespace NetFSTools.BTRFS
                 BTRFSPath path = BTRFSPath.Create();
                 var lookResult = LookupFileExtent(path, offset);
                 if (!lookResult.Success)
-                    return true;
+                {
+                    offset = lookResult.Found;
+                    continue;
+                }
 
                 BTRFSFileExtentItem fileExtent = path.GetStructure(0,
                     (Segment it) => new BTRFSFileExtentItem(it));
@@ -269,7 +272,7 @@ namespace NetFSTools.BTRFS
             Segment dstRest = dst;
             while(total < extentAvailable)
             {
-                total += __FS.ExtentTree.ReadData(dataBytenr, total, extentAvailable, dstRest);
+                total += __FS.ExtentTree.ReadData(dataBytenr, total, extentAvailable - total, dstRest);
                 dstRest = dst.Slice(total);
             }
             return total > 0 ? total : null;

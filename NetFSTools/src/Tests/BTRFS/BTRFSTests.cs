@@ -44,6 +44,7 @@ namespace NetFSTools.Tests
             __Files["small.txt"] = System.Text.Encoding.ASCII.GetBytes("Hello, btrfs!\n");
             __Files["big.bin"] = big;
             __Files["sub/inner.txt"] = System.Text.Encoding.ASCII.GetBytes("inner file\n");
+            __Files["hole.bin"] = System.Text.Encoding.ASCII.GetBytes("data before a hole\n").Concat(new byte[20000]).ToArray();
             foreach (string name in new[] { "zlib.txt", "lzo.txt", "zstd.txt" })
                 __Files[name] = System.Text.Encoding.ASCII.GetBytes(name + "\n" + text);
             // Enough entries that the file tree has more than one leaf.
@@ -63,6 +64,10 @@ namespace NetFSTools.Tests
             CompressExtent(fsTree, "zlib.txt", 1, Zlib);
             CompressExtent(fsTree, "lzo.txt", 2, Lzo);
             CompressExtent(fsTree, "zstd.txt", 3, data => new Compressor().Wrap(data).ToArray());
+            // mkfs.btrfs writes a sparse file's holes as data, so hole.bin's extent is cut to its first
+            // 4 KiB (num_bytes, offset 45): the rest is a hole without an extent item, as with no-holes.
+            using (var image = File.Open(__Image, FileMode.Open))
+                PatchExtentItem(image, FindExtent(fsTree, "hole.bin"), 45, BitConverter.GetBytes(4096ul));
         }
 
         [OneTimeTearDown]
@@ -186,7 +191,7 @@ namespace NetFSTools.Tests
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
 
             var root = TestTools.List(fs, fs.RootDirectory);
-            CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "sub", "many" }, root.Keys);
+            CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "hole.bin", "sub", "many" }, root.Keys);
             Assert.AreEqual(14ul, root["small.txt"].FileSize);
             Assert.AreEqual(300000ul, root["big.bin"].FileSize);
             Assert.AreEqual(FileTime, root["big.bin"].ModifyTime);
@@ -219,6 +224,7 @@ namespace NetFSTools.Tests
             }
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["small.txt"].Descriptor)).IsCompressed());
+            Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["hole.bin"].Descriptor)).IsCompressed());
         }
 
         [Test]
