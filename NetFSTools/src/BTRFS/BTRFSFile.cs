@@ -90,8 +90,8 @@ namespace NetFSTools.BTRFS
                 var lookResult = LookupFileExtent(path, logical);
                 if (!lookResult.Success)
                 {
-                    if (lookResult.Found == ulong.MaxValue) // This would happen if metadata didn't have, say, an EOF extent
-                        throw new PartitionException("Failed to read the requested amount of bytes");
+                    if (lookResult.Found == ulong.MaxValue) // No extent follows: with no-holes (btrfs's default) the rest of the file is a hole, as ReadFile reads it
+                        break;
                     else // Found < max - a hole
                     {
                         if (current_extent != null)

@@ -225,6 +225,7 @@ namespace NetFSTools.Tests
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["big.bin"].Descriptor)).IsCompressed());
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["small.txt"].Descriptor)).IsCompressed());
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["hole.bin"].Descriptor)).IsCompressed());
+            Assert.AreEqual(1ul, fs.FileForDescriptor(root["hole.bin"].Descriptor).GetUsedClusters(new FSFileAbortToken()).MappingLength);
         }
 
         [Test]
