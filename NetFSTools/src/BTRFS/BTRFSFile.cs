@@ -61,7 +61,10 @@ namespace NetFSTools.BTRFS
                 BTRFSPath path = BTRFSPath.Create();
                 var lookResult = LookupFileExtent(path, offset);
                 if (!lookResult.Success)
-                    return true;
+                {
+                    offset = lookResult.Found;
+                    continue;
+                }
 
                 BTRFSFileExtentItem fileExtent = path.GetStructure(0,
                     (Segment it) => new BTRFSFileExtentItem(it));
@@ -87,8 +90,8 @@ namespace NetFSTools.BTRFS
                 var lookResult = LookupFileExtent(path, logical);
                 if (!lookResult.Success)
                 {
-                    if (lookResult.Found == ulong.MaxValue) // This would happen if metadata didn't have, say, an EOF extent
-                        throw new PartitionException("Failed to read the requested amount of bytes");
+                    if (lookResult.Found == ulong.MaxValue) // No extent follows: with no-holes (btrfs's default) the rest of the file is a hole, as ReadFile reads it
+                        break;
                     else // Found < max - a hole
                     {
                         if (current_extent != null)
@@ -269,7 +272,7 @@ namespace NetFSTools.BTRFS
             Segment dstRest = dst;
             while(total < extentAvailable)
             {
-                total += __FS.ExtentTree.ReadData(dataBytenr, total, extentAvailable, dstRest);
+                total += __FS.ExtentTree.ReadData(dataBytenr, total, extentAvailable - total, dstRest);
                 dstRest = dst.Slice(total);
             }
             return total > 0 ? total : null;
