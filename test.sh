@@ -7,7 +7,7 @@ need=""
 # command:package pairs; the tests make their images with these tools.
 for cp in mono:mono-complete gcc:gcc xvfb-run:xvfb xauth:xauth ewfverify:ewf-tools mkfs.fat:dosfstools \
           mcopy:mtools mkfs.exfat:exfatprogs mkfs.ext4:e2fsprogs mkntfs:ntfs-3g mkfs.xfs:xfsprogs \
-          mkapfs:apfsprogs mkfs.btrfs:btrfs-progs; do
+          mkapfs:apfsprogs mkfs.btrfs:btrfs-progs hformat:hfsutils; do
   command -v "${cp%%:*}" >/dev/null || need="$need ${cp#*:}"
 done
 ldconfig -p | grep -q liblzo2.so.2 || need="$need liblzo2-2"

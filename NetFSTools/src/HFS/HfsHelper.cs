@@ -250,8 +250,8 @@ namespace NetFSTools.HFS
                         try
                         {
                             recordType = CustomMarshaler.ReadInt16(segment.Data, offset + CustomMarshaler.SizeOf(key));
-                            // The HFS path decodes the body with the HFS+ file and folder layouts.
-                            HfsCatalogRecord currentItem = ParseCatalogRecord<HfsPlusCatalogFile, HfsPlusCatalogFolder>(segment, recordType, key, offset);
+                            // The HFS path decodes the body with the classic HFS file and folder layouts.
+                            HfsCatalogRecord currentItem = ParseCatalogRecord<HfsCatalogFile, HfsCatalogFolder>(segment, recordType, key, offset);
                             if (currentItem != null)
                             {
                                 result.Add(currentItem);

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Common;
 using NetFSTools.HFS;
 using NetFSTools.Space;
@@ -10,7 +12,8 @@ using NUnit.Framework;
 namespace NetFSTools.Tests
 {
     /// <summary>
-    /// HFS+ and HFSX volumes built from bytes by HfsImage, mounted from an image file.
+    /// HFS+ and HFSX volumes built from bytes by HfsImage, and a classic HFS volume made with hfsutils,
+    /// mounted from an image file.
     /// </summary>
     [TestFixture]
     public class HfsTests
@@ -97,6 +100,42 @@ namespace NetFSTools.Tests
             var fs = new HfsFileSystem(space, 0, space.ClusterCount);
 
             CollectionAssert.AreEqual(HfsImage.Fragmented, Read(fs, TestTools.List(fs, fs.RootDirectory)["frag.bin"]));
+        }
+
+        /// <summary>
+        /// A classic HFS volume made with hfsutils: deleting a-longer-name.txt moves deleted.txt's
+        /// record down its catalog leaf, so once deleted.txt is deleted too, its old copy lies whole
+        /// in the leaf's free space. The name has odd length: hfsutils counts an even name's pad
+        /// byte in keyLength.
+        /// </summary>
+        [Test]
+        public void FindsADeletedRecordOnAClassicHfsVolume()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "netfstools-hfs-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string image = Path.Combine(folder, "classic.img"), file = Path.Combine(folder, "file");
+                File.WriteAllText(file, "gone\n");
+                // hfsutils keeps the current volume in $HOME/.hcwd.
+                Action<ProcessStartInfo> home = start => start.Environment["HOME"] = folder;
+                TestTools.MakeImage(image, 1 << 20, "hformat", "-l Classic", "hfsutils", home);
+                foreach (var (tool, arguments) in new[] { ("hmount", image), ("hcopy", "-r " + file + " :a-longer-name.txt"),
+                    ("hcopy", "-r " + file + " :deleted.txt"), ("hdel", ":a-longer-name.txt"), ("hdel", ":deleted.txt") })
+                    TestTools.Run(tool, arguments, "hfsutils", home);
+
+                using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+                var fs = new HfsFileSystem(space, 0, space.ClusterCount);
+                fs.HfsHelper.PrepareForRecover(CancellationToken.None);
+                // Node 1 is the catalog's only leaf.
+                var found = fs.HfsHelper.GetDeletedEntities(fs.CatalogFile.ReadNode(1)).Single(record => record.Name == "deleted.txt");
+                Assert.AreEqual(17u, found.ID);
+                Assert.AreEqual(5ul, found.Size);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private List<string> RunChecker(byte[] image, uint percent)
