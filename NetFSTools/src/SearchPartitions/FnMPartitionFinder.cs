@@ -585,7 +585,7 @@ namespace NetFSTools.SearchPartitions
 
             try
             {
-                container = ApfsContainer.Create(__Space, (uint)fnMPartitionInfo.StartSector, (uint)fnMPartitionInfo.SectorsCount, fnMPartitionInfo.PartitionLabel);
+                container = ApfsContainer.Create(__Space, (ulong)fnMPartitionInfo.StartSector, (ulong)fnMPartitionInfo.SectorsCount, fnMPartitionInfo.PartitionLabel);
                 return true;
             }
             catch (Exception e)

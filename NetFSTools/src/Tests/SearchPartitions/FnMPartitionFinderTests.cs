@@ -6,6 +6,7 @@ using System.Text;
 using Common;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
+using NetFSTools.GPT;
 using NetFSTools.NTFS;
 using NetFSTools.SearchPartitions;
 using NetFSTools.Space;
@@ -119,6 +120,42 @@ namespace NetFSTools.Tests
             Assert.IsTrue(copy.UseCustomBootSector);
             Assert.AreEqual(NtfsStart + NtfsCount - 1, copy.CustomBootSectorLBA);
             Assert.AreEqual("NTFSVOL", copy.ValidFileSystem.PartitionLabel);
+        }
+
+        /// <summary>
+        /// A sparse GPT disk whose APFS partition (an mkapfs container) starts past 2 TiB, a start
+        /// that needs more than 32 bits.
+        /// </summary>
+        [Test]
+        public void CheckMbrPartitionsMountsAnApfsContainerPast2TiB()
+        {
+            const long start = (1L << 32) + 2048, count = 128 << 11;
+            string apfs = ApfsImage.Make(__Folder, "apfs.img", "APFSVOL", Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+            string disk = Path.Combine(__Folder, "gpt.img");
+            var head = new byte[3 * 512];
+            Entry(head, 0, 0xEE, 1, uint.MaxValue);
+            // The GPT header: its first usable LBA and its entries' LBA, count and size; then the entry.
+            Encoding.ASCII.GetBytes("EFI PART").CopyTo(head, 512);
+            BitConverter.GetBytes(34UL).CopyTo(head, 512 + 40);
+            BitConverter.GetBytes(2UL).CopyTo(head, 512 + 72);
+            BitConverter.GetBytes(128U).CopyTo(head, 512 + 80);
+            BitConverter.GetBytes(128U).CopyTo(head, 512 + 84);
+            GPTTypes.M_APFS_PARTITION.ToByteArray().CopyTo(head, 1024);
+            BitConverter.GetBytes(start).CopyTo(head, 1024 + 32);
+            BitConverter.GetBytes(start + count - 1).CopyTo(head, 1024 + 40);
+            using (var file = File.Create(disk))
+            {
+                file.Write(head, 0, head.Length);
+                file.SetLength((start + count) * 512);
+            }
+            TestTools.Run("dd", $"if={apfs} of={disk} bs=4096 seek={start / 8} conv=sparse,notrunc", "coreutils");
+
+            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+            var finder = new FnMPartitionFinder(space);
+            finder.CheckMbrPartitions(EmptyLongOperation.Instance);
+            var container = finder.FoundPartitions.Single();
+            Assert.AreEqual(start, container.StartSector);
+            Assert.AreEqual("APFSVOL", container.SubItems.Single().ValidFileSystem.PartitionLabel);
         }
 
         [Test]
