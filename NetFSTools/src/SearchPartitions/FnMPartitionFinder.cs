@@ -585,8 +585,9 @@ namespace NetFSTools.SearchPartitions
 
             try
             {
+                // Create gives null for a container whose superblock can't be read.
                 container = ApfsContainer.Create(__Space, (ulong)fnMPartitionInfo.StartSector, (ulong)fnMPartitionInfo.SectorsCount, fnMPartitionInfo.PartitionLabel);
-                return true;
+                return container != null;
             }
             catch (Exception e)
             {

@@ -129,7 +129,34 @@ namespace NetFSTools.Tests
         [Test]
         public void CheckMbrPartitionsMountsAnApfsContainerPast2TiB()
         {
-            const long start = (1L << 32) + 2048, count = 128 << 11;
+            const long start = (1L << 32) + 2048;
+            using var space = new OsFileSpace(ApfsGptDisk(start, null), OsFileOpenMode.ReadOnly);
+            var finder = new FnMPartitionFinder(space);
+            finder.CheckMbrPartitions(EmptyLongOperation.Instance);
+            var container = finder.FoundPartitions.Single();
+            Assert.AreEqual(start, container.StartSector);
+            Assert.AreEqual("APFSVOL", container.SubItems.Single().ValidFileSystem.PartitionLabel);
+        }
+
+        /// <summary>
+        /// The superblock's block keeps its magic but fails its checksum: the container can't be read.
+        /// </summary>
+        [Test]
+        public void CheckMbrPartitionsSkipsAnApfsContainerItCannotRead()
+        {
+            using var space = new OsFileSpace(ApfsGptDisk(2048, 1000), OsFileOpenMode.ReadOnly);
+            var finder = new FnMPartitionFinder(space);
+            finder.CheckMbrPartitions(EmptyLongOperation.Instance);
+            Assert.IsEmpty(finder.FoundPartitions);
+        }
+
+        /// <summary>
+        /// A sparse GPT disk with one APFS partition at start, a byte of whose first block is
+        /// changed where damagedByte is given.
+        /// </summary>
+        private string ApfsGptDisk(long start, int? damagedByte)
+        {
+            const long count = 128 << 11;
             string apfs = ApfsImage.Make(__Folder, "apfs.img", "APFSVOL", Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
             string disk = Path.Combine(__Folder, "gpt.img");
             var head = new byte[3 * 512];
@@ -149,13 +176,13 @@ namespace NetFSTools.Tests
                 file.SetLength((start + count) * 512);
             }
             TestTools.Run("dd", $"if={apfs} of={disk} bs=4096 seek={start / 8} conv=sparse,notrunc", "coreutils");
-
-            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
-            var finder = new FnMPartitionFinder(space);
-            finder.CheckMbrPartitions(EmptyLongOperation.Instance);
-            var container = finder.FoundPartitions.Single();
-            Assert.AreEqual(start, container.StartSector);
-            Assert.AreEqual("APFSVOL", container.SubItems.Single().ValidFileSystem.PartitionLabel);
+            if (damagedByte is int offset)
+            {
+                using var file = File.OpenWrite(disk);
+                file.Seek(start * 512 + offset, SeekOrigin.Begin);
+                file.WriteByte(0xA5);
+            }
+            return disk;
         }
 
         [Test]
