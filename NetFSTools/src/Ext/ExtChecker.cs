@@ -139,14 +139,15 @@ public class ExtChecker : BaseSpaceCheckerJob
 
         if (slackSpace > 0)
         {
-            var slackOffset = (int)(ExtHelper.SECTOR_SIZE * (__ExtStart + 4) % Space.ClusterSize);
+            var slackStart = ExtHelper.SECTOR_SIZE * (__ExtStart + 4);
+            var slackOffset = (int)(slackStart % Space.ClusterSize);
             var slackClusterCount = (uint)Math.Ceiling((double)(slackOffset + slackSpace) / Space.ClusterSize);
 
             var segment = new Segment(slackClusterCount * Space.ClusterSize);
 
             // Sector extStart + 4 lies 2048 bytes past the start; with extStart 0 and 4096-byte
             // clusters this is byte 2048 of cluster 0, where the test starts.
-            Space.ReadClusters(ExtHelper.SECTOR_SIZE * (__ExtStart + 4) / Space.ClusterSize, slackClusterCount, segment);
+            Space.ReadClusters(slackStart / Space.ClusterSize, slackClusterCount, segment);
             if (Helper.GetByteArray(segment).Skip(slackOffset).Take(2 * TWO_SECTORS).Any(b => b != 0))
             {
                 Emit(ESpaceCheckerMessageType.FscmtWarning, Str.Get("Diagnostics_FileSystems_Ext_SuperblockSlackSpaceContainData"));
