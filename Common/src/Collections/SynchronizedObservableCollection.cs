@@ -11,7 +11,7 @@ namespace Common.Collections
 {
   /// <summary>
   /// Changes run on the UI dispatcher and under __Lock. This class then raises its own
-  /// CollectionChanged and PropertyChanged on the calling thread, after the change is done.
+  /// CollectionChanged and PropertyChanged on the UI dispatcher too, after the change is done.
   /// </summary>
   public class SynchronizedObservableCollection<T> : IList<T>, INotifyCollectionChanged, INotifyPropertyChanged
   {
@@ -153,9 +153,13 @@ namespace Common.Collections
     }
     private void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
     {
-      // Count is announced before CollectionChanged on every change, Replace included.
-      OnPropertyChanged("Count");
-      CollectionChanged?.Invoke(this, e);
+      // Count is announced before CollectionChanged on every change, Replace included; bound
+      // views take both only on the UI thread.
+      RunInUIThread(() =>
+      {
+        OnPropertyChanged("Count");
+        CollectionChanged?.Invoke(this, e);
+      });
     }
     // INotifyCollectionChanged
     public event NotifyCollectionChangedEventHandler CollectionChanged;
