@@ -408,7 +408,8 @@ namespace GUILib.Controls
             if (d is TorvirixScrollViewer instance)
             {
                 double newValue = (double)e.NewValue;
-                if (Math.Abs(newValue - instance.__AnimatedVerticalScrollBar.Value) > TOLERANCE)
+                // Before the template is applied there is no scrollbar to keep in step yet.
+                if (instance.__AnimatedVerticalScrollBar != null && Math.Abs(newValue - instance.__AnimatedVerticalScrollBar.Value) > TOLERANCE)
                 {
                     instance.__AnimatedVerticalScrollBar.Value = newValue;
                 }
@@ -423,7 +424,7 @@ namespace GUILib.Controls
             if (d is TorvirixScrollViewer instance)
             {
                 double newValue = (double)e.NewValue;
-                if (Math.Abs(instance.__AnimatedHorizontalScrollBar.Value - newValue) > TOLERANCE)
+                if (instance.__AnimatedHorizontalScrollBar != null && Math.Abs(instance.__AnimatedHorizontalScrollBar.Value - newValue) > TOLERANCE)
                 {
                     instance.__AnimatedHorizontalScrollBar.Value = newValue;
                 }
