@@ -579,9 +579,10 @@ namespace GUILib.Dialogs.Printing
             // GetTempFileName creates an empty file at the base path. The ".xps" name is a
             // separate path, which SaveAsXps overwrites.
             __TempFileName = Path.GetTempFileName() + ".xps";
-            // Any queue whose name contains "XPS" (case-sensitive) is treated as a file target
-            // instead of a physical printer.
-            if (__PrintQueue.FullName.Contains("XPS"))
+            // Any queue whose name contains "XPS" (case-sensitive), or no queue at all when the
+            // machine has no default printer, is treated as a file target instead of a physical
+            // printer.
+            if (__PrintQueue == null || __PrintQueue.FullName.Contains("XPS"))
             {
                 PrintToXps(owner, flowDocument, fileName);
             }
@@ -649,9 +650,10 @@ namespace GUILib.Dialogs.Printing
         {
             VerifyPrintSettings();
 
-            // Any queue that is not an XPS one returns "", which PrintToXps treats like a cancel.
+            // Any queue that is not an XPS one returns "", which PrintToXps treats like a cancel;
+            // with no queue at all the document can only go to a file.
             string fileName = "";
-            if (__PrintQueue.FullName.Contains("XPS"))
+            if (__PrintQueue == null || __PrintQueue.FullName.Contains("XPS"))
             {
                 owner.Dispatcher.Invoke(() =>
                  {
