@@ -54,7 +54,7 @@ namespace NetFSTools
             uint ErrorCode = 0;
             // A null second argument and a discarded error code mean only the pass or fail result
             // is reported.
-            if (Validator.Validate(bootSector, null, ref ErrorCode) == false) { return false; }
+            if (Validator.Validate(bootSector, null, ref ErrorCode) == EStructureValidationStatus.Invalid) { return false; }
 
             // Otherwise, the boot sector is valid.
             return true;
