@@ -2370,7 +2370,7 @@ namespace ScriptEngine
 			string fixedCsCode = GetFixedCsharpCode(csCode, facade); // assigns explicit types to variables
 
 			// compile C# script with roslyn
-			assemblies ??= new string[] { facade.Assembly.Location };
+			assemblies = assemblies?.Length > 0 ? assemblies : new string[] { facade.Assembly.Location, typeof(ScriptParser).Assembly.Location };
 			var emitResult = CompileCsCode(fixedCsCode, GetDefaultFacadeUsings(facade), assemblies);
 
 			if (!emitResult.Success)

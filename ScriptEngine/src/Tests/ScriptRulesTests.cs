@@ -61,6 +61,8 @@ namespace ScriptEngine.Tests
             var expect = "boolean b = true;\nString s = \"abc\";\nif(s.equals(\"abc\")){\nfacade.Open(\"C:\\\\dir\");}\nResult r = facade.Repeat(2L);\nif (r.OK()){\nfacade.Flag(b);}\n"
                 + "byte[] bytes = new byte[] {(byte)1,(byte) 2};\nbytes =(byte[])( bytes);\n\n";
             Assert.AreEqual(expect, Parse(script).Replace("\r\n", "\n"));
+            // Without assembly paths the facade's and ScriptEngine's are referenced.
+            Assert.AreEqual(expect, ScriptParser.Execute(script, typeof(RuleFacade), null).Replace("\r\n", "\n"));
         }
 
         [Test]
