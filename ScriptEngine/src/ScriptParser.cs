@@ -1918,9 +1918,9 @@ namespace ScriptEngine
 					return result;
 				}
 
-				// Any line that contains '[' has its whole assigned value cast to byte. This
+				// A line whose target contains '[' has its whole assigned value cast to byte. This
 				// targets assignments to byte-array elements.
-				if (line.Contains("["))
+				if (line.Substring(0, valueGroup.Index).Contains("["))
 				{
 					// byte[] band149 = new byte[] { 0x80, 0x3A, 0x30, 0xD8, 0xF3 };
 					result = line.Substring(0, valueGroup.Index) + "(byte)" + value + line.Substring(valueGroup.Index + valueGroup.Length);

@@ -76,6 +76,8 @@ namespace ScriptEngine.Tests
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
+        [TestCase("n = 1\nm = 300\nb = new {1, 2}\nn = m + b[0]", "n = m + ScriptHelper.CastArrayElement(b[(int)0]);")]
+        [TestCase("r = Repeat 2\ns = \"a\"\ns = r.Strings[0]", "s = ScriptHelper.CastArrayElement(r.Strings()[(int)0]);")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');

@@ -80,13 +80,13 @@ fff =   ReadNativeMaxAddress
 ;
 
             // Indexing a result array casts the index to int and wraps the element with
-            // ScriptHelper.CastArrayElement and a byte cast.
+            // ScriptHelper.CastArrayElement; the long target takes the value uncast.
             var csCode2 =
             @"
                 Result res = facade.ReadNativeMaxAddress();
                 long L = 100L;
                 L = res.Number();
-                L += (byte)ScriptHelper.CastArrayElement(res.Blocks()[(int)2]).First();"
+                L += ScriptHelper.CastArrayElement(res.Blocks()[(int)2]).First();"
 ;
 
             var wrongScript =
