@@ -1528,13 +1528,13 @@ namespace ScriptEngine
 			var declaredVars = new Dictionary<string, string>();
 			var fields = new List<string>();
 
-			// Public static facade fields are known variables from the start, with their CLR type
-			// names.
+			// Public static facade fields are known variables from the start, with their script type
+			// names (Long, Bool), or the CLR name of a type the script has no name for.
 			List<FieldInfo> facadeFields = facade.GetFields().Where(x => x.IsPublic && x.IsStatic).ToList();
 			foreach (FieldInfo field in facadeFields)
 			{
 				fields.Add(field.Name);
-				declaredVars.Add(field.Name, field.FieldType.Name);
+				declaredVars.Add(field.Name, TypeToString(field.FieldType) ?? field.FieldType.Name);
 			}
 			// Variables declared by "#CS" lines are collected before conversion begins, so lines
 			// that use them earlier in the script still know their types. A duplicate declaration

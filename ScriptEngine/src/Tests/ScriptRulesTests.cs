@@ -8,10 +8,13 @@ namespace ScriptEngine.Tests
 {
     /// <summary>
     /// Commands for the rule and help tests: one rule attribute each, and the help attributes on
-    /// Repeat.
+    /// Repeat; Limit and Armed are facade fields.
     /// </summary>
     public class RuleFacade
     {
+        public static long Limit = 8;
+        public static bool Armed;
+
         [MaxValue("count", 10L)]
         [MinValue("count", 1L)]
         [CommandHelp("Repeat_CommandHelp")]
@@ -73,11 +76,16 @@ namespace ScriptEngine.Tests
 
         // Literals and declared variables in an expression: a name of hex letters keeps its
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
+        // An array element read into a long or String is not cast to byte; a facade field has its
+        // script type (long, bool).
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
         [TestCase("n = 1\nm = 300\nb = new {1, 2}\nn = m + b[0]", "n = m + ScriptHelper.CastArrayElement(b[(int)0]);")]
         [TestCase("r = Repeat 2\ns = \"a\"\ns = r.Strings[0]", "s = ScriptHelper.CastArrayElement(r.Strings()[(int)0]);")]
+        [TestCase("n = Limit", "long n = facade.Limit;")]
+        [TestCase("b = Armed", "boolean b = facade.Armed;")]
+        [TestCase("n = 1\nn = n + Limit", "n = n + facade.Limit;")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
