@@ -1731,10 +1731,10 @@ namespace ScriptEngine
 
 						foreach (string filed in fields)
 						{
-							// The field name is used unescaped as a case-insensitive pattern, so
-							// any substring that contains it is also prefixed with the facade
-							// name.
-							cl = Regex.Replace(cl, "(?i:" + filed + ")", facade.Name + "." + filed); // handled 'case insensitive' for user's fields
+							// The field name, in any case, is prefixed with the facade name where it
+							// stands as a whole name: not inside another identifier, after a '.' or
+							// in a string.
+							cl = Regex.Replace(cl, @"(?<![\w.])(?i:" + filed + @")(?!\w)", m => IsMatchInString(m, cl) ? m.Value : facade.Name + "." + filed); // handled 'case insensitive' for user's fields
 						}
 
 						if (!slc.Class.HasFlag(ScriptLineClass.IsIf) && !slc.Class.HasFlag(ScriptLineClass.IsElse)) // if condition or else case (they are checked in CS compiler)
@@ -2064,7 +2064,7 @@ namespace ScriptEngine
 			}
 			foreach (string filed in fields)
 			{
-				expr = Regex.Replace(expr, "(?i:" + filed + ")", facade.Name + "." + filed); // replace user's fields
+				expr = Regex.Replace(expr, @"(?<![\w.])(?i:" + filed + @")(?!\w)", m => IsMatchInString(m, expr) ? m.Value : facade.Name + "." + filed); // replace user's fields
 			}
 
 			if (type == "String")

@@ -77,7 +77,7 @@ namespace ScriptEngine.Tests
         // Literals and declared variables in an expression: a name of hex letters keeps its
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
         // An array element read into a long or String is not cast to byte; a facade field has its
-        // script type (long, bool).
+        // script type (long, bool) and is prefixed only where it stands as a name of its own.
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
@@ -86,6 +86,9 @@ namespace ScriptEngine.Tests
         [TestCase("n = Limit", "long n = facade.Limit;")]
         [TestCase("b = Armed", "boolean b = facade.Armed;")]
         [TestCase("n = 1\nn = n + Limit", "n = n + facade.Limit;")]
+        [TestCase("limits = 2\nlimits += Limit", "limits += facade.Limit;")]
+        [TestCase("s = \"no limit\"", "String s = \"no limit\";")]
+        [TestCase("s = \"no\"\ns += \" limit\"", "s += \" limit\";")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
