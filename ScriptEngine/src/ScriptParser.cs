@@ -1575,7 +1575,9 @@ namespace ScriptEngine
 				string cl = PreReplace(l);
 				if (slc.Class.HasFlag(ScriptLineClass.IsCScode))
 				{
-					if (!string.IsNullOrWhiteSpace(slc.Value) && slc.Value != facade.Name)
+					// A name followed by '.' is a member access, such as a static call on a type,
+					// and declares nothing.
+					if (!string.IsNullOrWhiteSpace(slc.Value) && slc.Value != facade.Name && !slc.Method.StartsWith("."))
 					{
 						// "#CS Name = code" with no type puts the name into the type group. It is
 						// moved into Variable and typed as Result.

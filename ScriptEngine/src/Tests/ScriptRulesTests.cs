@@ -77,7 +77,8 @@ namespace ScriptEngine.Tests
         // Literals and declared variables in an expression: a name of hex letters keeps its
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
         // An array element read into a long or String is not cast to byte; a facade field has its
-        // script type (long, bool) and is prefixed only where it stands as a name of its own.
+        // script type (long, bool) and is prefixed only where it stands as a name of its own. A #CS
+        // call on a type declares nothing.
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
@@ -89,6 +90,7 @@ namespace ScriptEngine.Tests
         [TestCase("limits = 2\nlimits += Limit", "limits += facade.Limit;")]
         [TestCase("s = \"no limit\"", "String s = \"no limit\";")]
         [TestCase("s = \"no\"\ns += \" limit\"", "s += \" limit\";")]
+        [TestCase("#CS Console.WriteLine(\"done\");", "Console.WriteLine(\"done\");")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
