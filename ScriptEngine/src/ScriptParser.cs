@@ -1618,7 +1618,8 @@ namespace ScriptEngine
 
 					if (!string.IsNullOrEmpty(lineTemplate))
 					{
-						cl = string.Format(lineTemplate, slc.Variable, slc.Value);
+						// A variable declared before is assigned, without the template's "byte[] ".
+						cl = string.Format(declaredVars.ContainsKey(slc.Variable) ? lineTemplate.Substring(BYTE_ARRAY.Length + 1) : lineTemplate, slc.Variable, slc.Value);
 						if (!declaredVars.ContainsKey(slc.Variable))
 						{
 							declaredVars.Add(slc.Variable, BYTE_ARRAY);

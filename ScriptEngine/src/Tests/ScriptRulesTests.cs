@@ -78,7 +78,7 @@ namespace ScriptEngine.Tests
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
         // An array element read into a long or String is not cast to byte; a facade field has its
         // script type (long, bool) and is prefixed only where it stands as a name of its own. A #CS
-        // call on a type declares nothing.
+        // call on a type declares nothing, and a second new array for a byte[] is an assignment.
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
@@ -91,6 +91,8 @@ namespace ScriptEngine.Tests
         [TestCase("s = \"no limit\"", "String s = \"no limit\";")]
         [TestCase("s = \"no\"\ns += \" limit\"", "s += \" limit\";")]
         [TestCase("#CS Console.WriteLine(\"done\");", "Console.WriteLine(\"done\");")]
+        [TestCase("b = new byte[2]\nb = new {3, 4}", "b = new byte[] {3, 4};")]
+        [TestCase("b = new {1, 2}\nb = new byte[4]", "b =(byte[])( new byte[(int)4]);")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
