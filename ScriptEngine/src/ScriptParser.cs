@@ -1528,13 +1528,13 @@ namespace ScriptEngine
 			var declaredVars = new Dictionary<string, string>();
 			var fields = new List<string>();
 
-			// Public static facade fields are known variables from the start, with their CLR type
-			// names.
+			// Public static facade fields are known variables from the start, with their script type
+			// names (Long, Bool), or the CLR name of a type the script has no name for.
 			List<FieldInfo> facadeFields = facade.GetFields().Where(x => x.IsPublic && x.IsStatic).ToList();
 			foreach (FieldInfo field in facadeFields)
 			{
 				fields.Add(field.Name);
-				declaredVars.Add(field.Name, field.FieldType.Name);
+				declaredVars.Add(field.Name, TypeToString(field.FieldType) ?? field.FieldType.Name);
 			}
 			// Variables declared by "#CS" lines are collected before conversion begins, so lines
 			// that use them earlier in the script still know their types. A duplicate declaration
@@ -1575,7 +1575,9 @@ namespace ScriptEngine
 				string cl = PreReplace(l);
 				if (slc.Class.HasFlag(ScriptLineClass.IsCScode))
 				{
-					if (!string.IsNullOrWhiteSpace(slc.Value) && slc.Value != facade.Name)
+					// A name followed by '.' is a member access, such as a static call on a type,
+					// and declares nothing.
+					if (!string.IsNullOrWhiteSpace(slc.Value) && slc.Value != facade.Name && !slc.Method.StartsWith("."))
 					{
 						// "#CS Name = code" with no type puts the name into the type group. It is
 						// moved into Variable and typed as Result.
@@ -1616,7 +1618,8 @@ namespace ScriptEngine
 
 					if (!string.IsNullOrEmpty(lineTemplate))
 					{
-						cl = string.Format(lineTemplate, slc.Variable, slc.Value);
+						// A variable declared before is assigned, without the template's "byte[] ".
+						cl = string.Format(declaredVars.ContainsKey(slc.Variable) ? lineTemplate.Substring(BYTE_ARRAY.Length + 1) : lineTemplate, slc.Variable, slc.Value);
 						if (!declaredVars.ContainsKey(slc.Variable))
 						{
 							declaredVars.Add(slc.Variable, BYTE_ARRAY);
@@ -1731,10 +1734,10 @@ namespace ScriptEngine
 
 						foreach (string filed in fields)
 						{
-							// The field name is used unescaped as a case-insensitive pattern, so
-							// any substring that contains it is also prefixed with the facade
-							// name.
-							cl = Regex.Replace(cl, "(?i:" + filed + ")", facade.Name + "." + filed); // handled 'case insensitive' for user's fields
+							// The field name, in any case, is prefixed with the facade name where it
+							// stands as a whole name: not inside another identifier, after a '.' or
+							// in a string.
+							cl = Regex.Replace(cl, @"(?<![\w.])(?i:" + filed + @")(?!\w)", m => IsMatchInString(m, cl) ? m.Value : facade.Name + "." + filed); // handled 'case insensitive' for user's fields
 						}
 
 						if (!slc.Class.HasFlag(ScriptLineClass.IsIf) && !slc.Class.HasFlag(ScriptLineClass.IsElse)) // if condition or else case (they are checked in CS compiler)
@@ -1918,9 +1921,9 @@ namespace ScriptEngine
 					return result;
 				}
 
-				// Any line that contains '[' has its whole assigned value cast to byte. This
+				// A line whose target contains '[' has its whole assigned value cast to byte. This
 				// targets assignments to byte-array elements.
-				if (line.Contains("["))
+				if (line.Substring(0, valueGroup.Index).Contains("["))
 				{
 					// byte[] band149 = new byte[] { 0x80, 0x3A, 0x30, 0xD8, 0xF3 };
 					result = line.Substring(0, valueGroup.Index) + "(byte)" + value + line.Substring(valueGroup.Index + valueGroup.Length);
@@ -2064,7 +2067,7 @@ namespace ScriptEngine
 			}
 			foreach (string filed in fields)
 			{
-				expr = Regex.Replace(expr, "(?i:" + filed + ")", facade.Name + "." + filed); // replace user's fields
+				expr = Regex.Replace(expr, @"(?<![\w.])(?i:" + filed + @")(?!\w)", m => IsMatchInString(m, expr) ? m.Value : facade.Name + "." + filed); // replace user's fields
 			}
 
 			if (type == "String")
@@ -2370,7 +2373,7 @@ namespace ScriptEngine
 			string fixedCsCode = GetFixedCsharpCode(csCode, facade); // assigns explicit types to variables
 
 			// compile C# script with roslyn
-			assemblies ??= new string[] { facade.Assembly.Location };
+			assemblies = assemblies?.Length > 0 ? assemblies : new string[] { facade.Assembly.Location, typeof(ScriptParser).Assembly.Location };
 			var emitResult = CompileCsCode(fixedCsCode, GetDefaultFacadeUsings(facade), assemblies);
 
 			if (!emitResult.Success)

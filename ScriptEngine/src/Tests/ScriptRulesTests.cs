@@ -8,10 +8,13 @@ namespace ScriptEngine.Tests
 {
     /// <summary>
     /// Commands for the rule and help tests: one rule attribute each, and the help attributes on
-    /// Repeat.
+    /// Repeat; Limit and Armed are facade fields.
     /// </summary>
     public class RuleFacade
     {
+        public static long Limit = 8;
+        public static bool Armed;
+
         [MaxValue("count", 10L)]
         [MinValue("count", 1L)]
         [CommandHelp("Repeat_CommandHelp")]
@@ -61,6 +64,8 @@ namespace ScriptEngine.Tests
             var expect = "boolean b = true;\nString s = \"abc\";\nif(s.equals(\"abc\")){\nfacade.Open(\"C:\\\\dir\");}\nResult r = facade.Repeat(2L);\nif (r.OK()){\nfacade.Flag(b);}\n"
                 + "byte[] bytes = new byte[] {(byte)1,(byte) 2};\nbytes =(byte[])( bytes);\n\n";
             Assert.AreEqual(expect, Parse(script).Replace("\r\n", "\n"));
+            // Without assembly paths the facade's and ScriptEngine's are referenced.
+            Assert.AreEqual(expect, ScriptParser.Execute(script, typeof(RuleFacade), null).Replace("\r\n", "\n"));
         }
 
         [Test]
@@ -71,9 +76,23 @@ namespace ScriptEngine.Tests
 
         // Literals and declared variables in an expression: a name of hex letters keeps its
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
+        // An array element read into a long or String is not cast to byte; a facade field has its
+        // script type (long, bool) and is prefixed only where it stands as a name of its own. A #CS
+        // call on a type declares nothing, and a second new array for a byte[] is an assignment.
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
+        [TestCase("n = 1\nm = 300\nb = new {1, 2}\nn = m + b[0]", "n = m + ScriptHelper.CastArrayElement(b[(int)0]);")]
+        [TestCase("r = Repeat 2\ns = \"a\"\ns = r.Strings[0]", "s = ScriptHelper.CastArrayElement(r.Strings()[(int)0]);")]
+        [TestCase("n = Limit", "long n = facade.Limit;")]
+        [TestCase("b = Armed", "boolean b = facade.Armed;")]
+        [TestCase("n = 1\nn = n + Limit", "n = n + facade.Limit;")]
+        [TestCase("limits = 2\nlimits += Limit", "limits += facade.Limit;")]
+        [TestCase("s = \"no limit\"", "String s = \"no limit\";")]
+        [TestCase("s = \"no\"\ns += \" limit\"", "s += \" limit\";")]
+        [TestCase("#CS Console.WriteLine(\"done\");", "Console.WriteLine(\"done\");")]
+        [TestCase("b = new byte[2]\nb = new {3, 4}", "b = new byte[] {3, 4};")]
+        [TestCase("b = new {1, 2}\nb = new byte[4]", "b =(byte[])( new byte[(int)4]);")]
         public void TypesExpressions(string script, string lastLine)
         {
             var lines = Parse(script).Replace("\r\n", "\n").Trim().Split('\n');
