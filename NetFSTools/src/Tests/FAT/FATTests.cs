@@ -228,6 +228,34 @@ namespace NetFSTools.Tests
             CollectionAssert.AreEqual(__Inner, ReadAll(fs.FileForDescriptor(Entry(fs, subDir, "Inner File.txt").Descriptor), fs));
         }
 
+        [TestCase("fat12")]
+        [TestCase("fat16")]
+        public void TheBitmapSetsOneBitPerClusterTheFilesTake(string kind)
+        {
+            string disk = MakeDisk(kind);
+            using (var image = new FileStream(disk, FileMode.Open, FileAccess.ReadWrite))
+            {
+                // The free cluster 450 marked bad (0xFF7, 0xFFF7): its bit stays clear. Its FAT12
+                // entry is even, so it takes the low 12 bits of its two bytes.
+                byte[] boot = new byte[512];
+                image.Position = (long)PartitionStart * 512;
+                image.Read(boot, 0, 512);
+                image.Position = (long)(PartitionStart + BitConverter.ToUInt16(boot, 14)) * 512 + (kind == "fat12" ? 450 * 3 / 2 : 450 * 2);
+                image.Write(BitConverter.GetBytes((ushort)(kind == "fat12" ? 0xFF7 : 0xFFF7)), 0, 2);
+            }
+            using var space = new OsFileSpace(disk, OsFileOpenMode.ReadOnly);
+            IFileSystem fs = Mount(kind, space);
+
+            IFSDirectory subDir = fs.DirectoryForDescriptor(Entry(fs, fs.RootDirectory, "SubDir").Descriptor);
+            IFileNameInfo[] files = { Entry(fs, fs.RootDirectory, "Big Fragmented File.bin"), Entry(fs, fs.RootDirectory, "SMALL2.BIN"),
+                Entry(fs, fs.RootDirectory, "SubDir"), Entry(fs, subDir, "Inner File.txt") };
+            int taken = files.Sum(info => fs.FileForDescriptor(info.Descriptor).GetUsedClusters(new FSFileAbortToken()).Sum(extent => (int)extent.Length));
+            IFileSystemBitmap bitmap = ((FATFileSystem)fs).Bitmap;
+            using var bits = new Segment(bitmap.Size);
+            bitmap.ReadData(0, (uint)bitmap.Size, bits);
+            Assert.AreEqual(taken, bits.GetByteArray().Sum(b => Convert.ToString(b, 2).Count(c => c == '1')));
+        }
+
         [Test]
         public void ExFATListsAndReadsTheRootAndASubdirectory()
         {
