@@ -165,6 +165,13 @@ namespace NetFSTools.Tests
 
             foreach (string name in __Files.Keys)
                 CollectionAssert.AreEqual(__Files[name], TestTools.ReadFile(fs, root[name]), name);
+
+            // A byte of frag.bin's second extent (stored before its first) is at its absolute byte of the image.
+            ILinearSpace frag = fs.FileForDescriptor(root["frag.bin"].Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            long inTail = (FragHeadBlocks + FragHoleBlocks) * BlockSize + 100;
+            using var image = File.OpenRead(Image);
+            image.Position = frag.GetAbsoluteByte(inTail);
+            Assert.AreEqual(__Files["frag.bin"][inTail], image.ReadByte());
         }
 
         [Test]

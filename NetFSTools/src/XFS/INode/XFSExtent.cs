@@ -200,6 +200,11 @@ public abstract class XFSExtent : XFSDataFork
 
 	public override long GetAbsoluteByte(long relativeByte)
 	{
-		return this.__XFSSpace.GetAbsoluteSector(relativeByte / (long)(ulong)this.__BlockSize);
+		ulong fileBlock = (ulong)relativeByte / this.__BlockSize;
+		XFSExtentRecord record = this.Records.First(r => r.FileOffsetInBlocks <= fileBlock && fileBlock < r.FileOffsetInBlocks + r.FileSystemBlockCount);
+		ulong fsBlock = record.FileSystemBlockNumber + (fileBlock - record.FileOffsetInBlocks);
+		ulong rawBlock = XFSClusterSpace.AGBlockToRawFSBlock(XFSClusterSpace.FSBlockToAGNumber(fsBlock, this.__XFSSpace.Superblock),
+			XFSClusterSpace.FSBlockToAGBlock(fsBlock, this.__XFSSpace.Superblock), this.__XFSSpace.Superblock.AllocationGroupSizeInBlocks);
+		return this.__XFSSpace.GetAbsoluteSector((long)rawBlock) * (this.__BlockSize / this.__XFSSpace.GetSectorsPerBlock()) + relativeByte % this.__BlockSize;
 	}
 }
