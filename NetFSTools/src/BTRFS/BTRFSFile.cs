@@ -187,16 +187,14 @@ namespace NetFSTools.BTRFS
             if (__Inode.Root.SearchKey(key, path))
                 return (true, 0);
             
-            const ulong max = ulong.MaxValue;
-           
-            if (path.Slots[0] == 0)
-                return (false, max);
-            
-            path.Slots[0]--;
+            // The slot is that of the first key above the offset. When no item precedes it (slot 0),
+            // or the item before is not one of this file's extents, NextItem looks at that key.
+            if (path.Slots[0]-- == 0)
+                return NextItem(path);
 
             BTRFSKey found = path.GetKey(0);
             if (found.ObjectId != __Inode.Ino || found.Type != BTRFSConstants.BTRFS_EXTENT_DATA_KEY)
-                return (false, max);
+                return NextItem(path);
             
             if (found.Type == BTRFSConstants.BTRFS_EXTENT_DATA_KEY)
             {

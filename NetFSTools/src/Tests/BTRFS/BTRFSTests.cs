@@ -45,6 +45,7 @@ namespace NetFSTools.Tests
             __Files["big.bin"] = big;
             __Files["sub/inner.txt"] = System.Text.Encoding.ASCII.GetBytes("inner file\n");
             __Files["hole.bin"] = System.Text.Encoding.ASCII.GetBytes("data before a hole\n").Concat(new byte[20000]).ToArray();
+            __Files["front.bin"] = new byte[4096].Concat(System.Text.Encoding.ASCII.GetBytes("data after a hole\n")).ToArray();
             foreach (string name in new[] { "zlib.txt", "lzo.txt", "zstd.txt" })
                 __Files[name] = System.Text.Encoding.ASCII.GetBytes(name + "\n" + text);
             // Enough entries that the file tree has more than one leaf.
@@ -66,8 +67,21 @@ namespace NetFSTools.Tests
             CompressExtent(fsTree, "zstd.txt", 3, data => new Compressor().Wrap(data).ToArray());
             // mkfs.btrfs writes a sparse file's holes as data, so hole.bin's extent is cut to its first
             // 4 KiB (num_bytes, offset 45): the rest is a hole without an extent item, as with no-holes.
+            // front.bin's extent is cut to its second 4 KiB (key offset, offset 37 and num_bytes 45 all
+            // 4096): the file begins with a hole, the extent following its INODE_REF.
+            var front = FindExtent(fsTree, "front.bin");
+            byte[] four = BitConverter.GetBytes(4096ul);
             using (var image = File.Open(__Image, FileMode.Open))
-                PatchExtentItem(image, FindExtent(fsTree, "hole.bin"), 45, BitConverter.GetBytes(4096ul));
+            {
+                PatchExtentItem(image, FindExtent(fsTree, "hole.bin"), 45, four);
+                PatchExtentItem(image, front, 37, four);
+                PatchExtentItem(image, front, 45, four);
+                foreach (long node in Physical(front.Leaf))
+                {
+                    image.Seek(node + 101 + 25 * front.Slot + 9, SeekOrigin.Begin);
+                    image.Write(four, 0, four.Length);
+                }
+            }
         }
 
         [OneTimeTearDown]
@@ -84,20 +98,20 @@ namespace NetFSTools.Tests
 
         /// <summary>
         /// Where a file's extent item for offset 0 is (its leaf's logical address and its offset there),
-        /// the extent's logical address and its size.
+        /// the extent's logical address and its size, and the item's slot in the leaf.
         /// </summary>
-        private static (ulong Leaf, int ItemOffset, ulong DiskBytenr, int RamBytes) FindExtent(string fsTree, string name)
+        private static (ulong Leaf, int ItemOffset, ulong DiskBytenr, int RamBytes, int Slot) FindExtent(string fsTree, string name)
         {
             string ino = Regex.Match(fsTree, @"location key \((\d+) INODE_ITEM 0\) type FILE\s+transid \d+ data_len \d+ name_len \d+\s+name: " + Regex.Escape(name) + "\n").Groups[1].Value;
-            Match item = Regex.Match(fsTree, @"leaf (\d+) items(?:(?!\nleaf \d+ items)[\s\S])*?item \d+ key \(" + ino + @" EXTENT_DATA 0\) itemoff (\d+)[\s\S]*?disk byte (\d+) nr \d+\s+extent data offset 0 nr \d+ ram (\d+)");
+            Match item = Regex.Match(fsTree, @"leaf (\d+) items(?:(?!\nleaf \d+ items)[\s\S])*?item (\d+) key \(" + ino + @" EXTENT_DATA 0\) itemoff (\d+)[\s\S]*?disk byte (\d+) nr \d+\s+extent data offset 0 nr \d+ ram (\d+)");
             Assert.IsTrue(item.Success, name);
-            return (ulong.Parse(item.Groups[1].Value), int.Parse(item.Groups[2].Value), ulong.Parse(item.Groups[3].Value), int.Parse(item.Groups[4].Value));
+            return (ulong.Parse(item.Groups[1].Value), int.Parse(item.Groups[3].Value), ulong.Parse(item.Groups[4].Value), int.Parse(item.Groups[5].Value), int.Parse(item.Groups[2].Value));
         }
 
         /// <summary>
         /// Writes bytes at a field's offset of a struct btrfs_file_extent_item, in each copy of its leaf.
         /// </summary>
-        private void PatchExtentItem(Stream image, (ulong Leaf, int ItemOffset, ulong, int) item, int field, byte[] bytes)
+        private void PatchExtentItem(Stream image, (ulong Leaf, int ItemOffset, ulong, int, int) item, int field, byte[] bytes)
         {
             foreach (long node in Physical(item.Leaf))
             {
@@ -191,7 +205,7 @@ namespace NetFSTools.Tests
             var fs = new BTRFSFileSystem(space, 0, space.ClusterCount);
 
             var root = TestTools.List(fs, fs.RootDirectory);
-            CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "hole.bin", "sub", "many" }, root.Keys);
+            CollectionAssert.AreEquivalent(new[] { "small.txt", "big.bin", "zlib.txt", "lzo.txt", "zstd.txt", "hole.bin", "front.bin", "sub", "many" }, root.Keys);
             Assert.AreEqual(14ul, root["small.txt"].FileSize);
             Assert.AreEqual(300000ul, root["big.bin"].FileSize);
             Assert.AreEqual(FileTime, root["big.bin"].ModifyTime);
@@ -226,6 +240,10 @@ namespace NetFSTools.Tests
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["small.txt"].Descriptor)).IsCompressed());
             Assert.IsFalse(((BTRFSFile)fs.FileForDescriptor(root["hole.bin"].Descriptor)).IsCompressed());
             Assert.AreEqual(1ul, fs.FileForDescriptor(root["hole.bin"].Descriptor).GetUsedClusters(new FSFileAbortToken()).MappingLength);
+            // It begins with a hole: its one extent comes after the search's slot.
+            CollectionAssert.AreEqual(__Files["front.bin"], TestTools.ReadFile(fs, root["front.bin"]));
+            ExtentList frontClusters = fs.FileForDescriptor(root["front.bin"].Descriptor).GetUsedClusters(new FSFileAbortToken());
+            Assert.AreEqual((1ul, 1ul), (frontClusters.LowestVcn, frontClusters.MappingLength));
         }
 
         [Test]
