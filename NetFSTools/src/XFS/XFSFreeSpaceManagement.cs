@@ -57,6 +57,7 @@ public class XFSFreeSpaceManagement : IPartitionOccupiedSpace
 	public IEnumerable<BlockOfSectors> GetAbsoluteAddressedOccupiedBlocks()
 	{
 		BlockOfSectors prevFreeBlock = new BlockOfSectors((long)ClusterSpaceStartLba, 0L);
+		long volumeEndExclusive = (long)ClusterSpaceStartLba + (long)(__XFSSpace.Superblock.DataBlocks * __XFSSpace.GetSectorsPerBlock());
 		return GetAbsoluteAddressedFreeBlocks().Select(freeBlock =>
 		{
 			long prevEndExclusive = prevFreeBlock.LastLBAExclusive;
@@ -64,7 +65,9 @@ public class XFSFreeSpaceManagement : IPartitionOccupiedSpace
 			prevFreeBlock = freeBlock;
 
 			return occupiedBlock;
-		});
+		})
+			// Then the blocks from the last free one's end to the volume's end, once the free ones are read.
+			.Concat(Enumerable.Repeat(volumeEndExclusive, 1).Select(end => new BlockOfSectors(prevFreeBlock.LastLBAExclusive, end - prevFreeBlock.LastLBAExclusive)));
 	}
 
 	public IEnumerable<BlockOfSectors> GetAbsoluteAddressedFreeBlocks()

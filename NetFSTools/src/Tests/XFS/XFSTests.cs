@@ -257,6 +257,23 @@ namespace NetFSTools.Tests
             Assert.AreEqual(2 * Regex.Matches(agf, @"freeblks = (\d+)").Cast<Match>().Sum(match => long.Parse(match.Groups[1].Value)), free.Sum(block => block.Count));
         }
 
+        [Test]
+        public void BlocksUsedAfterTheLastFreeOneAreOccupied()
+        {
+            // A file in a directory of the second AG, filling that AG's free space to its end.
+            File.WriteAllBytes(Source("fill"), new byte[3728 * BlockSize]);
+            File.WriteAllText(Path.Combine(__Folder, "fill.proto"), $"/dev/null\n0 0\nd--755 0 0\nd d--755 0 0\nf ---644 0 0 {Source("fill")}\n$\n$\n");
+            string image = TestTools.MakeImage(Path.Combine(__Folder, "fill.img"), VolumeSize, "mkfs.xfs",
+                $"-q -f -b size={BlockSize} -d agcount=2 -p {Path.Combine(__Folder, "fill.proto")}", "xfsprogs", TestSuite);
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            XFSFreeSpaceManagement spaceMap = new XFSFileSystem(space, 0, space.ClusterCount).FreeSpaceManagement;
+            List<BlockOfSectors> free = spaceMap.GetAbsoluteAddressedFreeBlocks().ToList();
+            Assert.Less(free.Last().LastLBAExclusive, VolumeSize / 512, "the volume ends free");
+
+            Assert.IsTrue(spaceMap.IsOccupiedSector(VolumeSize / 512 - 1));
+            Assert.AreEqual(VolumeSize / 512 - free.Sum(block => block.Count), (long)spaceMap.GetOccupiedSectors());
+        }
+
         private static List<string> RunChecker(IClusterSpace space) => TestTools.RunToTheEnd(new XFSChecker(space, 0));
     }
 }
