@@ -165,6 +165,13 @@ namespace NetFSTools.Tests
 
             foreach (string name in __Files.Keys)
                 CollectionAssert.AreEqual(__Files[name], TestTools.ReadFile(fs, root[name]), name);
+
+            // A byte of frag.bin's second extent (stored before its first) is at its absolute byte of the image.
+            ILinearSpace frag = fs.FileForDescriptor(root["frag.bin"].Descriptor).EnumDataStreams(fs.DataSpace).Single();
+            long inTail = (FragHeadBlocks + FragHoleBlocks) * BlockSize + 100;
+            using var image = File.OpenRead(Image);
+            image.Position = frag.GetAbsoluteByte(inTail);
+            Assert.AreEqual(__Files["frag.bin"][inTail], image.ReadByte());
         }
 
         [Test]
@@ -248,6 +255,23 @@ namespace NetFSTools.Tests
             using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
             var free = new XFSFileSystem(space, 0, space.ClusterCount).FreeSpaceManagement.GetAbsoluteAddressedFreeBlocks();
             Assert.AreEqual(2 * Regex.Matches(agf, @"freeblks = (\d+)").Cast<Match>().Sum(match => long.Parse(match.Groups[1].Value)), free.Sum(block => block.Count));
+        }
+
+        [Test]
+        public void BlocksUsedAfterTheLastFreeOneAreOccupied()
+        {
+            // A file in a directory of the second AG, filling that AG's free space to its end.
+            File.WriteAllBytes(Source("fill"), new byte[3728 * BlockSize]);
+            File.WriteAllText(Path.Combine(__Folder, "fill.proto"), $"/dev/null\n0 0\nd--755 0 0\nd d--755 0 0\nf ---644 0 0 {Source("fill")}\n$\n$\n");
+            string image = TestTools.MakeImage(Path.Combine(__Folder, "fill.img"), VolumeSize, "mkfs.xfs",
+                $"-q -f -b size={BlockSize} -d agcount=2 -p {Path.Combine(__Folder, "fill.proto")}", "xfsprogs", TestSuite);
+            using var space = new OsFileSpace(image, OsFileOpenMode.ReadOnly);
+            XFSFreeSpaceManagement spaceMap = new XFSFileSystem(space, 0, space.ClusterCount).FreeSpaceManagement;
+            List<BlockOfSectors> free = spaceMap.GetAbsoluteAddressedFreeBlocks().ToList();
+            Assert.Less(free.Last().LastLBAExclusive, VolumeSize / 512, "the volume ends free");
+
+            Assert.IsTrue(spaceMap.IsOccupiedSector(VolumeSize / 512 - 1));
+            Assert.AreEqual(VolumeSize / 512 - free.Sum(block => block.Count), (long)spaceMap.GetOccupiedSectors());
         }
 
         private static List<string> RunChecker(IClusterSpace space) => TestTools.RunToTheEnd(new XFSChecker(space, 0));
