@@ -1926,7 +1926,8 @@ namespace ScriptEngine
 				if (line.Substring(0, valueGroup.Index).Contains("["))
 				{
 					// byte[] band149 = new byte[] { 0x80, 0x3A, 0x30, 0xD8, 0xF3 };
-					result = line.Substring(0, valueGroup.Index) + "(byte)" + value + line.Substring(valueGroup.Index + valueGroup.Length);
+					string expression = value.TrimEnd(';');
+					result = line.Substring(0, valueGroup.Index) + "(byte)(" + expression + ")" + value.Substring(expression.Length) + line.Substring(valueGroup.Index + valueGroup.Length);
 				}
 			}
 

@@ -76,14 +76,16 @@ namespace ScriptEngine.Tests
 
         // Literals and declared variables in an expression: a name of hex letters keeps its
         // declared type, a boolean literal is a bool, and a Result method is typed whatever its case.
-        // An array element read into a long or String is not cast to byte; a facade field has its
-        // script type (long, bool) and is prefixed only where it stands as a name of its own. A #CS
-        // call on a type declares nothing, and a second new array for a byte[] is an assignment.
+        // An array element read into a long or String is not cast to byte, and one written takes
+        // the whole value cast to byte; a facade field has its script type (long, bool) and is
+        // prefixed only where it stands as a name of its own. A #CS call on a type declares
+        // nothing, and a second new array for a byte[] is an assignment.
         [TestCase("face = \"abc\"\nb = face + \"d\"", "String b = face + \"d\";")]
         [TestCase("b = true & false", "boolean b = true & false;")]
         [TestCase("r = Repeat 2\nb = r.OK & r.Error", "boolean b = r.OK() & r.Error();")]
         [TestCase("n = 1\nm = 300\nb = new {1, 2}\nn = m + b[0]", "n = m + ScriptHelper.CastArrayElement(b[(int)0]);")]
         [TestCase("r = Repeat 2\ns = \"a\"\ns = r.Strings[0]", "s = ScriptHelper.CastArrayElement(r.Strings()[(int)0]);")]
+        [TestCase("b = new {1, 2}\nn = 1\nb[1] = n + 1", "b[(int)1] = (byte)(n + 1);")]
         [TestCase("n = Limit", "long n = facade.Limit;")]
         [TestCase("b = Armed", "boolean b = facade.Armed;")]
         [TestCase("n = 1\nn = n + Limit", "n = n + facade.Limit;")]
